@@ -1,0 +1,765 @@
+using System;
+using System.Collections.Generic;
+using TalleNo.Core;
+using TalleNo.Net;
+using UnityEngine;
+using UnityEngine.UIElements;
+using Color = UnityEngine.Color;
+using Image = UnityEngine.UIElements.Image;
+
+namespace TalleNo.App
+{
+    [RequireComponent(typeof(UIDocument))]
+    public partial class ChatWindowUI : MonoBehaviour
+    {
+        private sealed partial class ki
+        {
+            internal void Tick()
+            {
+                if ((object)over.panel == null)
+                {
+                    blj();
+                    return;
+                }
+                float a = Time.realtimeSinceStartup;
+                // Clamp the real frame delta to 0.05 s so a hitch cannot jump the timeline. For
+                // example, a 0.3 s stall still advances it by only 0.05 s.
+                float b = Mathf.Min(0.05f, a - lastReal);
+                lastReal = a;
+                // During hit-stop the timeline is frozen. lastReal was still updated above, so
+                // time does not pile up and jump once stopUntil passes.
+                float c = ((a < stopUntil) ? 0f : b);
+                // The sent flag makes send fire exactly once, the first frame the timeline reaches
+                // 0.3 s.
+                if (!sent && t >= 0.3f)
+                {
+                    sent = true;
+                    send?.Invoke();
+                }
+                // From just before bkv(), while _ascGot is still false, wait collects timeline
+                // seconds. Past 6 s the effect gives up through blj.
+                if (!bks._ascGot && t + c >= bkv() - 0.05f)
+                {
+                    wait += c;
+                    if (wait > 6f)
+                    {
+                        blj();
+                        return;
+                    }
+                }
+                // bli runs only once _ascGot is set and only while built is false.
+                if (bks._ascGot && !built)
+                {
+                    bli();
+                }
+                // A skip request is consumed only after built. It jumps only if t is still before
+                // bky().
+                if (skipReq && built)
+                {
+                    skipReq = false;
+                    if (t < bky())
+                    {
+                        // Jumping to bky() clears every particle, flash and shake and drops
+                        // hit-stop. c becomes 0 so this frame adds no further time.
+                        t = bky();
+                        parts.Clear();
+                        confs.Clear();
+                        flashes.Clear();
+                        shakes.Clear();
+                        stopUntil = 0f;
+                        c = 0f;
+                        // The "skip" marker makes the staggered children below show at full
+                        // opacity.
+                        fired.Add("skip");
+                    }
+                }
+                // d keeps the previous time, so blw receives the interval from d to t and the
+                // delta c.
+                float d = t;
+                t += c;
+                blw(d, t, c);
+                rot += c * (0.4f + 2.2f * ChatWindowUI.yt(t));
+                Rect e = over.layout;
+                float f = e.width;
+                float g = e.height;
+                // Width is zero before the first layout pass. Time has already advanced, but
+                // nothing is positioned this frame.
+                if (f <= 0f)
+                {
+                    return;
+                }
+                float h = 0f;
+                float i = 0f;
+                float j;
+                float k;
+                float l;
+                float m;
+                bool n;
+                bool o;
+                bool p;
+                float q;
+                float r;
+                Color s;
+                int u;
+                float x;
+                // Each shake is (strength, start, duration). x is its 0–1 progress, and the offset
+                // fades linearly to zero at the end. Each axis takes its own bku() sample.
+                foreach ((float, float, float) w in shakes)
+                {
+                    x = (t - w.Item2) / w.Item3;
+                    if (x >= 0f && x < 1f)
+                    {
+                        h += bku() * 2f * w.Item1 * (1f - x);
+                        i += bku() * 2f * w.Item1 * (1f - x);
+                    }
+                }
+                // The 190 and 320 offsets centre a 380 by 640 stage. For example, a 1000-wide
+                // overlay puts it at 310 + shake.
+                cam.style.translate = new Translate(f / 2f - 190f + h, g / 2f - 320f + i);
+                j = bkz(t);
+                k = ChatWindowUI.yt(t);
+                l = blg(t);
+                m = ChatWindowUI.FK(t, 0f, 0.4f);
+                // n means the result failed and bkv() is reached. o means the failure is past
+                // bla(). p keeps the prism visible until a success reaches bkw() or a failure
+                // reaches bla().
+                n = built && !ok && t >= bkv();
+                o = built && !ok && t >= bla();
+                p = !(built && ok && t >= bkw()) && !o;
+                dim.style.opacity = 0.2f + 0.3f * k + ((built && t >= bkw()) ? (0.15f * ChatWindowUI.FK(t, bkw(), 0.5f)) : 0f) + 0.5f * (1f - m);
+                // Pedestals fade out over 0.35 s from bkw(). They stay fully visible until built.
+                q = (built ? (1f - ChatWindowUI.FK(t, bkw(), 0.35f)) : 1f);
+                StyleEnum<DisplayStyle> bc;
+                for (int y = 0; y < NM; y++)
+                {
+                    float z = beats[y];
+                    // ac ramps up in the 0.4 s before this beat, and ar runs 0.22 s from the beat.
+                    // The material shrinks from 50 to 25 and fades as ar goes 0 to 1.
+                    float ac = ChatWindowUI.FK(t, z - 0.4f, 0.4f);
+                    float ar = ChatWindowUI.FK(t, z, 0.22f);
+                    float @as = blh(y, t);
+                    float at = 0.35f + 0.65f * (1f - ChatWindowUI.FK(t, z + 0.1f, 0.5f));
+                    
+                    pedEl[y].style.opacity = pedSh[y].style.opacity = q;
+                    pedGlow[y].style.unityBackgroundImageTintColor = ChatWindowUI.WithA(PINK, 0.45f * at * m * q);
+                    // Material, glow and white overlay are hidden once ar reaches 1.
+                    matEl[y].style.display = matGlow[y].style.display = matWhite[y].style.display = (ar < 1f) ? DisplayStyle.Flex : DisplayStyle.None;
+                    if (ar < 1f)
+                    {
+                        float aw = 50f * (1f - ar * 0.5f);
+                        ChatWindowUI.FxPlace(matEl[y], peds[y].x - aw / 2f, @as - aw / 2f, aw, aw);
+                        matEl[y].style.opacity = (1f - ar) * m;
+                        ChatWindowUI.FxPlace(matWhite[y], peds[y].x - aw / 2f, @as - aw / 2f, aw, aw);
+                        matWhite[y].style.opacity = 0.28f * ac * (1f - ar) + 0.5f * ar;
+                        float ax = 88f;
+                        ChatWindowUI.FxPlace(matGlow[y], peds[y].x - ax / 2f, @as - ax / 2f, ax, ax);
+                        matGlow[y].style.unityBackgroundImageTintColor = ChatWindowUI.WithA(matC, (0.45f + 0.35f * ac) * (1f - ar) * m);
+                    }
+                }
+                float bg = o ? (1f - ChatWindowUI.FK(t, bla(), 0.3f)) : 1f;
+                // The halo gets zero size when neither p nor o holds.
+                float bi = (70f + 80f * j + 40f * k) * 2f * ((p || o) ? 1f : 0f);
+                ChatWindowUI.FxPlace(this.halo, 190f - bi / 2f, l - bi / 2f, bi, bi);
+                Color bs = n ? Color.Lerp(Color.Lerp(PINKL, Color.white, k * 0.6f), new Color(1f, 0.47f, 0.5f), ChatWindowUI.FK(t, bkv(), 0.3f)) : Color.Lerp(this.matC, Color.white, k * 0.6f);
+                this.halo.style.unityBackgroundImageTintColor = ChatWindowUI.WithA(bs, Mathf.Min(1f, (0.3f + 0.5f * j + 0.35f * k) * bg));
+                this.prBox.style.display = (p ? DisplayStyle.Flex : DisplayStyle.None);
+                if (p)
+                {
+                    // High-frequency jitter grows with k. After a failure it gains up to 3 more
+                    // over 0.6 s.
+                    float bt = (k * 2.2f + (n ? (ChatWindowUI.FK(t, bkv(), 0.6f) * 3f) : 0f)) * Mathf.Sin(t * 70f);
+                    float bw = Mathf.Sin(t * 0.9f) * 3.4f + bt * 0.23f;
+                    float bx = (built && ok) ? ChatWindowUI.FK(t, bkv(), bkw() - bkv()) : 0f;
+                    this.prBox.style.translate = new Translate(bt * 0.6f, l - 214f);
+                    this.prBox.style.rotate = new Rotate(bw);
+                    this.prBox.style.opacity = m;
+                    this.prDark.style.unityBackgroundImageTintColor = new Color(0.05f, 0.063f, 0.14f, 0.72f * (1f - j));
+                    float by = 0.6f + 0.4f * Mathf.Sin(t * (TickWatchingSeconds + 20f * k));
+                    if (n)
+                    {
+                        bool cb = Mathf.Sin(t * 38f) > 0f;
+                        this.prHot.style.unityBackgroundImageTintColor = new Color(1f, 0.36f, 0.42f, (cb ? 0.55f : 0.18f) * (0.4f + 0.6f * ChatWindowUI.FK(t, bkv(), 0.6f)));
+                    }
+                    else
+                    {
+                        this.prHot.style.unityBackgroundImageTintColor = new Color(1f, 1f, 1f, Mathf.Min(0.85f, 0.3f * k * by + 0.32f * bx));
+                    }
+                }
+                if (this.shards != null)
+                {
+                    // Shard time counts from bla(). Shards fade between 0.5 and 1 s and hide at 0,
+                    // and they fall with 380·ch² px.
+                    float ch = t - bla();
+                    float ci = 1f - ChatWindowUI.FK(ch, 0.5f, 0.5f);
+                    foreach (ChatWindowUI.FxShard cr in this.shards)
+                    {
+                        cr.el.style.display = ((ci > 0f) ? DisplayStyle.Flex : DisplayStyle.None);
+                        if (!(ci <= 0f))
+                        {
+                            float cs = 40f + 200f * ChatWindowUI.FOut(ChatWindowUI.FK(ch, 0f, 0.9f));
+                            cr.el.style.opacity = ci;
+                            cr.el.style.translate = new Translate(cr.vx * cs, cr.vy * cs + 380f * ch * ch);
+                            // 57.29578 turns radians into degrees for Rotate.
+                            cr.el.style.rotate = new Rotate(cr.w * 3f * ch * 57.29578f);
+                        }
+                    }
+                }
+                // The cone glow shows on success only, from bkv() until 0.1 s past bkw().
+                if (built && ok && t >= bkv() && t < bkw() + 0.1f)
+                {
+                    float cv = ChatWindowUI.FK(t, bkv(), 0.18f);
+                    float cx = ChatWindowUI.FK(t, bkv(), bkw() - bkv());
+                    float cy = (50f + 70f * cx) * 2f;
+                    ChatWindowUI.FxPlace(this.coneGlow, 190f - cy / 2f, 310f - cy / 2f, cy, cy);
+                    this.coneGlow.style.opacity = 1f;
+                    this.coneGlow.style.unityBackgroundImageTintColor = ChatWindowUI.WithA(CYANL, 0.6f * cv);
+                }
+                else
+                {
+                    this.coneGlow.style.opacity = 0f;
+                }
+                if (built && t >= bkw())
+                {
+                    float dc = t - bkw();
+                    Vector2 dg = new Vector2(190f, 300f);
+                    if (ok)
+                    {
+                        float @do = ChatWindowUI.FK(dc, 0f, 0.4f) * (0.75f + 0.25f * Mathf.Sin(t * 4f));
+                        ChatWindowUI.FxPlace(this.pillar, dg.x - 80f, -300f, 160f, dg.y + 340f);
+                        this.pillar.style.opacity = @do * 0.7f;
+                        this.pillar.style.unityBackgroundImageTintColor = ChatWindowUI.WithA(CYANL, 0.7f);
+                        ChatWindowUI.FxPlace(this.revGlow, dg.x - 190f, dg.y - 190f, 380f, 380f);
+                        this.revGlow.style.opacity = ChatWindowUI.FK(dc, 0f, 0.4f);
+                        this.revGlow.style.unityBackgroundImageTintColor = ChatWindowUI.WithA(Color.Lerp(CYANL, Color.white, 0.2f), 0.6f);
+                        float dp = ChatWindowUI.FK(dc, 0.04f, 0.6f);
+                        // Scale pops from 0.2 to 1.2 over the first 55% of dp, then settles back
+                        // to 1. For example, eb peaks at 132 × 1.2 = 158.4.
+                        float dt = ((dp < 0.55f) ? Mathf.Lerp(0.2f, 1.2f, ChatWindowUI.FOut(dp / 0.55f)) : Mathf.Lerp(1.2f, 1f, ChatWindowUI.FSmooth((dp - 0.55f) / 0.45f)));
+                        // Bobbing starts only 0.8 s into the reveal, after the pop has settled.
+                        float dv = ((dc > 0.8f) ? (Mathf.Sin(t * 2.4f) * 4f) : 0f);
+                        float eb = 132f * dt;
+                        ChatWindowUI.FxPlace(this.revAura, dg.x - eb * 0.85f, dg.y + dv - eb * 0.85f, eb * 1.7f, eb * 1.7f);
+                        this.revAura.style.opacity = dp;
+                        this.revAura.style.unityBackgroundImageTintColor = ChatWindowUI.WithA(CYANL, 0.75f);
+                        this.revItem.style.display = DisplayStyle.Flex;
+                        ChatWindowUI.FxPlace(this.revItem, dg.x - eb / 2f, dg.y + dv - eb / 2f, eb, eb);
+                        this.revItem.style.rotate = new Rotate(Mathf.Sin(t * 1.3f) * 2.3f);
+                    }
+                    else if (!leg)
+                    {
+                        float ed = ChatWindowUI.FK(dc, 0f, 0.8f);
+                        // The ore falls from 120 px above its rest point with a bounce over 0.8 s.
+                        // Its shadow widens from 22 to 44 meanwhile.
+                        float ej = Mathf.Lerp(dg.y - 120f, dg.y, ChatWindowUI.FBounce(ed));
+                        IStyle mi = this.oreEl.style;
+                        this.oreSh.style.display = bc = DisplayStyle.Flex;
+                        mi.display = bc;
+                        ChatWindowUI.FxPlace(this.oreEl, dg.x - 32f, ej - 32f, 64f, 64f);
+                        float el = 44f * (0.5f + 0.5f * ed);
+                        ChatWindowUI.FxPlace(oreSh, dg.x - el / 2f, dg.y + 29f, el, TickWatchingSeconds);
+                        this.oreSh.style.opacity = ed;
+                        ChatWindowUI.FxPlace(revGlow, dg.x - 70f, dg.y - 70f, 140f, 140f);
+                        this.revGlow.style.opacity = ChatWindowUI.FK(dc, 0.5f, 0.6f) * (0.8f + 0.2f * Mathf.Sin(t * 3f));
+                        this.revGlow.style.unityBackgroundImageTintColor = new Color(0.78f, 0.75f, 1f, 0.4f);
+                    }
+                }
+                r = 0f;
+                s = Color.white;
+                foreach ((Color, float, float, float) fl in flashes)
+                {
+                    // Each flash is (colour, peak, start, duration). It rises over the first 10%
+                    // and then decays linearly. The strongest active flash decides both colour and
+                    // opacity.
+                    float fr = (t - fl.Item3) / fl.Item4;
+                    if (!(fr < 0f) && !(fr > 1f))
+                    {
+                        float fu = fl.Item2 * ((fr < 0.1f) ? (fr / 0.1f) : (1f - (fr - 0.1f) / 0.9f));
+                        if (fu > r)
+                        {
+                            r = fu;
+                            s = fl.Item1;
+                        }
+                    }
+                }
+                flash.style.backgroundColor = s;
+                flash.style.opacity = r;
+                u = 0;
+                // u counts beats that are at least 0.25 s behind, which gives the "u / NM"
+                // progress in the caption.
+                for (int fv = 0; fv < NM; fv++)
+                {
+                    if (t >= beats[fv] + 0.25f)
+                    {
+                        u++;
+                    }
+                }
+                // The caption is empty for the first 0.5 s and shows progress until 0.3 s after
+                // the last beat. It then reads the bending text until built and bkw(), and is
+                // blank after that.
+                blf((t < 0.5f) ? "" : ((t < beats[NM - 1] + 0.3f) ? ((tae ? "아티팩트의 빛을 월장석에 모은다  " : (craft ? "프리즘 원석의 빛을 모은다  " : (leg ? "전설의 빛을 프리즘에 모은다  " : "신화의 빛을 프리즘에 모은다  "))) + u.ToString() + " / " + NM.ToString()) : ((!built || t < bkw()) ? ((!bks._ascGot && wait > 0.3f) ? "빛이 꺾인다… 거의 다 됐어요" : "빛이 꺾인다…") : "")));
+                ((VisualElement)cap).style.top = (StyleLength)(g - 64f);
+                ((VisualElement)cap).style.left = (StyleLength)((f - 240f) / 2f);
+                ((VisualElement)cap).style.right = StyleKeyword.Auto;
+                // The fired set makes blm and blo run once each, even if t later passes their
+                // times again.
+                if (built && t >= bkx() && !fired.Contains("card"))
+                {
+                    fired.Add("card");
+                    blm();
+                }
+                if (built && t >= bky() && !fired.Contains("btn"))
+                {
+                    fired.Add("btn");
+                    blo();
+                }
+                foreach (VisualElement child in ui.Children())
+                {
+                    object obj = child.userData;
+                    float gd;
+                    float gg;
+                    // Only children whose userData is a float are animated, with that float as
+                    // their start time. Children with ap-btns take 0.26 s, the rest 0.4 s.
+                    if (obj is float gh)
+                    {
+                        gd = gh;
+                        gg = ChatWindowUI.FK(t, gd, child.ClassListContains("ap-btns") ? 0.26f : 0.4f);
+                        if (child.ClassListContains("asc-banner"))
+                        {
+                            float gr = ChatWindowUI.FK(t, gd + 0.1f, 0.4f);
+                            child.style.opacity = Mathf.Clamp01(gr / 0.7f);
+                            // The banner slams in from 2.2× scale to 0.95× over 70% of gr, then
+                            // settles at 1×.
+                            float gs = ((gr < 0.7f) ? Mathf.Lerp(2.2f, 0.95f, gr / 0.7f) : Mathf.Lerp(0.95f, 1f, (gr - 0.7f) / 0.3f));
+                            child.style.scale = new Scale(new Vector2(gs, gs));
+                            child.style.rotate = new Rotate(-3f * ChatWindowUI.FK(gr, 0f, 0.7f));
+                        }
+                        else
+                        {
+                            if (fired.Contains("skip"))
+                            {
+                                gg = 1f;
+                            }
+                            child.style.opacity = gg;
+                            // Non-banner children slide up from TickWatchingSeconds px below as
+                            // they fade in.
+                            child.style.translate = new Translate(0f, TickWatchingSeconds * (1f - ChatWindowUI.FOut(gg)));
+                        }
+                    }
+                }
+                ((VisualElement)skipTip).style.opacity = ((built && t >= bky()) ? 0f : 1f);
+                // All canvases repaint every tick because their contents depend on t.
+                backCv.MarkDirtyRepaint();
+                crackCv.MarkDirtyRepaint();
+                coneCv.MarkDirtyRepaint();
+                raysCv.MarkDirtyRepaint();
+                frontCv.MarkDirtyRepaint();
+                confCv.MarkDirtyRepaint();
+            }
+        }
+        private sealed class LegendUpConfirm
+        {
+            public int at;
+
+            public ChatWindowUI.ki fx;
+
+            /// <summary>
+            /// blj runs before the index is passed to bks.
+            /// </summary>
+            internal void Confirm()
+            {
+                fx.blj();
+                fx.bks.ConfirmLegendUp(at);
+            }
+        }
+        private sealed class TaechoConfirm
+        {
+            public int at;
+
+            public ChatWindowUI.ki fx;
+
+            internal void Confirm()
+            {
+                fx.blj();
+                fx.bks.ConfirmTaecho(at);
+            }
+        }
+        private sealed class AscendConfirm
+        {
+            public int at;
+
+            public ChatWindowUI.ki fx;
+
+            internal void Confirm()
+            {
+                fx.blj();
+                fx.bks.ConfirmAscend(at);
+            }
+        }
+        private sealed class NotifySettingsScope
+        {
+            public int cur;
+            public ChatWindowUI owner;
+            public VisualElement chips;
+            /// <summary>
+            /// A chip is marked on when its value equals cur. With a colour, the on chip is filled
+            /// with it and white text, and off chips use it only as text colour.
+            /// </summary>
+            internal void AddChip(int v, string label, Color? col)
+            {
+                NotifyChip chip = new NotifyChip();
+                chip.scope = this;
+                chip.v = v;
+                bool b = cur == chip.v;
+                Button d = new Button(chip.Select);
+                d.text = label;
+                d.AddToClassList("nt-chip");
+                if (b)
+                {
+                    d.AddToClassList("nt-chip-on");
+                }
+                if (col.HasValue)
+                {
+                    if (b)
+                    {
+                        d.style.backgroundColor = col.Value;
+                        d.style.color = Color.white;
+                    }
+                    else
+                    {
+                        d.style.color = col.Value;
+                    }
+                }
+                chips.Add(d);
+            }
+
+            internal void Preview()
+            {
+                owner.NotifyPreview();
+            }
+        }
+        private sealed class NotifyChip
+        {
+            public int v;
+            public ChatWindowUI.NotifySettingsScope scope;
+            /// <summary>
+            /// Selection is saved immediately. The settings view is then reopened so the chips
+            /// rebuild with the new current value.
+            /// </summary>
+            internal void Select()
+            {
+                PlayerPrefs.SetInt(PrefNotifyMin, v);
+                PlayerPrefs.Save();
+                scope.owner.OpenNotifySettings();
+            }
+        }
+        private sealed class NotifyToggle
+        {
+            public (string, string, string, Color32) kk;
+            public ChatWindowUI.NotifySettingsScope scope;
+            /// <summary>
+            /// Flips the stored flag for this type under "talleno.notify." + id, based on its
+            /// current NotifyOn state.
+            /// </summary>
+            internal void Toggle()
+            {
+                PlayerPrefs.SetInt("talleno.notify." + kk.Item1, (ChatWindowUI.NotifyOn(kk.Item1) ? 0 : 1));
+                PlayerPrefs.Save();
+                scope.owner.OpenNotifySettings();
+            }
+        }
+        private sealed class PetSorter
+        {
+            public string rep;
+            /// <summary>
+            /// Group 0 is the pet whose u equals rep, group 1 other active pets, group 2 inactive
+            /// ones.
+            /// </summary>
+            internal int Group(PetRow x)
+            {
+                if (!(x.u == rep))
+                {
+                    if (!x.active)
+                    {
+                        return 2;
+                    }
+                    return 1;
+                }
+                return 0;
+            }
+            /// <summary>
+            /// Groups come first, then higher r, then higher lv. For example, the featured pet at r
+            /// 1 still precedes an active r 6 pet.
+            /// </summary>
+            internal int Compare(PetRow x, PetRow y)
+            {
+                return (Group(x) != Group(y)) ? (Group(x) - Group(y)) : ((y.r != x.r) ? (y.r - x.r) : (y.lv - x.lv));
+            }
+        }
+        private sealed partial class mz
+        {
+            public VisualElement stage;
+            public System.Random rnd;
+            public List<FxP> parts;
+            public float now;
+            public float TC2;
+            public float wait;
+            public bool done;
+            public IVisualElementScheduledItem job;
+            public VisualElement over;
+            public ChatWindowUI owner;
+            public List<Texture2D> made;
+            public HatchResult res;
+            public float t0;
+            public List<(float, float, float, float, float, float, float, ValueTuple<Color>)> chips;
+            public List<(float, float, float, float, float, float)> dust;
+            public List<(float, float, float)> shakes;
+            public float stopUntil;
+            public bool rocksDown;
+            public VisualElement rock;
+            public VisualElement shardBox;
+            public List<(VisualElement el, float vx, float vy, float w)> rockShards;
+            public VisualElement pick;
+            public float TCrumble;
+            public Texture2D rockT;
+            public int RW;
+            public float BW;
+            public int RH;
+            public float BH;
+            public Color32[] rockPx;
+            public float TGlow;
+            public bool revealed;
+            public float TC1;
+            public float lastReal;
+            public Texture2D bgT;
+            public VisualElement bg;
+            public VisualElement rockShadow;
+            public Label cap;
+            public float[] hitAt;
+            public float[] upFor;
+            public Vector2[] tgt;
+            public Texture2D crackT;
+            public VisualElement egg;
+            public FxCanvas cvBack;
+            public FxCanvas cvTop;
+            public float confettiUntil;
+            public VisualElement petArt;
+            public VisualElement plate;
+            public Label banner;
+            public float shakeUntil;
+            public VisualElement btnRow;
+            /// <summary>
+            /// The layer is absolute and never takes pointer input. A texture, when given, is
+            /// stretched to fill it, and a null one yields an empty layer.
+            /// </summary>
+            internal VisualElement AddLayer(Texture2D t)
+            {
+                VisualElement visualElement = new VisualElement();
+                visualElement.style.position = Position.Absolute;
+                visualElement.pickingMode = PickingMode.Ignore;
+                if (t != null)
+                {
+                    visualElement.style.backgroundImage = new StyleBackground(t);
+                    visualElement.style.backgroundSize = new BackgroundSize(Length.Percent(100f), Length.Percent(100f));
+                }
+                stage.Add(visualElement);
+                return visualElement;
+            }
+            internal float Rand01()
+            {
+                return (float)rnd.NextDouble();
+            }
+            /// <summary>
+            /// Returns a value in [-0.5, 0.5).
+            /// </summary>
+            internal float RandSigned()
+            {
+                return Rand01() - 0.5f;
+            }
+            /// <summary>
+            /// Particles are stamped with the current now. The default gravity is 500.
+            /// </summary>
+            internal void Spawn(float x, float y, float vx, float vy, float life, Color c, float sz, float g = 500f)
+            {
+                parts.Add(new FxP
+                {
+                    x = x,
+                    y = y,
+                    vx = vx,
+                    vy = vy,
+                    life = life,
+                    at = now,
+                    c = c,
+                    sz = sz,
+                    g = g
+                });
+            }
+            /// <summary>
+            /// For example, with TC2 = 3, rarity 5 or higher and wait 0, the reveal is at 3.75 s.
+            /// </summary>
+            internal float RevealTime()
+            {
+                return TC2 + 0.5f + (IsHighRarity() ? 0.25f : 0f) + wait;
+            }
+            /// <summary>
+            /// The done flag makes repeated calls harmless. Generated textures are destroyed only
+            /// after the overlay is removed and the owner's references are cleared.
+            /// </summary>
+            internal void Close()
+            {
+                if (done)
+                {
+                    return;
+                }
+                done = true;
+                IVisualElementScheduledItem iVisualElementScheduledItem = job;
+                if (iVisualElementScheduledItem != null)
+                {
+                    iVisualElementScheduledItem.Pause();
+                }
+                over.RemoveFromHierarchy();
+                owner._gacha = null;
+                owner._hatchHold = null;
+                owner._hatchFail = null;
+                foreach (Texture2D item in made)
+                {
+                    if (item != null)
+                    {
+                        UnityEngine.Object.Destroy(item);
+                    }
+                }
+                owner.ReopenAfterFx();
+            }
+
+            internal void OnResult(HatchResult r)
+            {
+                res = r;
+            }
+            /// <summary>
+            /// A failure arriving after a result is ignored, so the reveal still plays.
+            /// </summary>
+            internal void OnFail()
+            {
+                if (res == null)
+                {
+                    Close();
+                }
+            }
+            /// <summary>
+            /// A click only skips when a result exists and the reveal has not started. The jump
+            /// lands 0.6 s past the reveal.
+            /// </summary>
+            internal void OnSkip(ClickEvent e)
+            {
+                e.StopPropagation();
+                if (res != null && !(now >= RevealTime()))
+                {
+                    float num = RevealTime() + 0.6f;
+                    // t0 moves back by the same amount that now jumps forward.
+                    t0 -= num - now;
+                    now = num;
+                    parts.Clear();
+                    chips.Clear();
+                    dust.Clear();
+                    shakes.Clear();
+                    stopUntil = 0f;
+                    // The rock, its shards and the pick are hidden outright, because the crumble
+                    // never plays after a skip.
+                    rocksDown = true;
+                    rock.style.display = DisplayStyle.None;
+                    shardBox.Clear();
+                    rockShards.Clear();
+                    pick.style.display = DisplayStyle.None;
+                }
+            }
+            internal Color RarityColor()
+            {
+                if (res == null || res.pet == null)
+                {
+                    return new Color(0.85f, 0.88f, 0.95f);
+                }
+                return ChatWindowUI.CardColor(ChatWindowUI.PetRar(res.pet.r));
+            }
+            internal int Rarity()
+            {
+                // -1 means there is no result yet, so IsHighRarity is false and RevealTime adds no
+                // extra delay.
+                if (res == null || res.pet == null)
+                {
+                    return -1;
+                }
+                return res.pet.r;
+            }
+            internal bool IsHighRarity()
+            {
+                return Rarity() >= 5;
+            }
+            internal Color GlowColor(float t2)
+            {
+                // From rarity 7, the glow cycles through all hues every 1/0.35 ≈ 2.86 s.
+                if (Rarity() >= 7)
+                {
+                    return Color.HSVToRGB(t2 * 0.35f % 1f, 0.72f, 1f);
+                }
+                return RarityColor();
+            }
+            /// <summary>
+            /// The pick stays at 0 until TCrumble and eases in to 44 px over 0.32 s. It then dips
+            /// by up to 8 px over 0.22 s.
+            /// </summary>
+            internal float PickOffset(float t)
+            {
+                if (t < TCrumble)
+                {
+                    return 0f;
+                }
+                float num = ChatWindowUI.abr(t, TCrumble, 0.32f);
+                if (!(num < 1f))
+                {
+                    return 44f - 8f * Mathf.Sin(ChatWindowUI.abr(t, TCrumble + 0.32f, 0.22f) * (float)Math.PI);
+                }
+                return 44f * num * num;
+            }
+            internal void CarveRock(float lx, float ly, float rad)
+            {
+                // Nothing is carved without a rock texture.
+                if (!(rockT == null))
+                {
+                    // Layout units are scaled to texture pixels separately on each axis.
+                    float num = (float)RW / BW;
+                    float num2 = (float)RH / BH;
+                    // Seven jittered blobs make up each hit. Each has a radius of 35–75% of rad
+                    // and an edge wobbling ±18% in five lobes.
+                    for (int i = 0; i < 7; i++)
+                    {
+                        float num3 = (lx + RandSigned() * rad) * num;
+                        float num4 = (ly + RandSigned() * rad * 0.8f) * num2;
+                        float num5 = rad * (0.35f + Rand01() * 0.4f) * num;
+                        // Bounds are clamped to the texture, so hits near the edge stay in range.
+                        int num6 = Mathf.Max(0, (int)(num3 - num5));
+                        int num7 = Mathf.Min(RW - 1, (int)(num3 + num5));
+                        int num8 = Mathf.Max(0, (int)(num4 - num5));
+                        int num9 = Mathf.Min(RH - 1, (int)(num4 + num5));
+                        for (int j = num8; j <= num9; j++)
+                        {
+                            for (int k = num6; k <= num7; k++)
+                            {
+                                float num10 = (float)k - num3;
+                                float num11 = (float)j - num4;
+                                float num12 = 1f + 0.18f * Mathf.Sin(Mathf.Atan2(num11, num10) * 5f + (float)i);
+                                if (!(num10 * num10 + num11 * num11 > num5 * num5 * num12 * num12))
+                                {
+                                    // Rows are flipped because Texture2D pixel rows start at the
+                                    // bottom.
+                                    rockPx[(RH - 1 - j) * RW + k].a = 0;
+                                }
+                            }
+                        }
+                    }
+                    // The whole pixel array is uploaded once after all blobs are carved.
+                    rockT.SetPixels32(rockPx);
+                    rockT.Apply();
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,304 @@
+using System;
+using System.Collections.Generic;
+using TalleNo.Core;
+using TalleNo.Net;
+using UnityEngine;
+using UnityEngine.UIElements;
+
+namespace TalleNo.App
+{
+    public partial class ChatWindowUI : MonoBehaviour
+    {
+        private sealed partial class mz
+        {
+            internal void bqz()
+            {
+                if (over.panel == null) { bqm(); return; }
+                float eb = Time.realtimeSinceStartup; float dt = Mathf.Min(0.05f, eb - lastReal); lastReal = eb;
+                // While the hit-stop window lasts, t0 moves forward with real time, so now stays
+                // frozen. The 0.05 s cap on dt means one long frame can add at most 0.05 s to the
+                // freeze.
+                if (eb < stopUntil) t0 += dt;
+                // prev keeps last frame's time. Every "prev < X && now >= X" check below then
+                // fires exactly once, on the frame that crosses X.
+                float prev = now; now = eb - t0;
+                // Once the hatch point passes without a result, wait grows by each frame's delta.
+                // This pushes the reveal later and shows "…". After 6 s of waiting the scene
+                // closes.
+                if (res == null && now >= TC2 + 0.45f + wait) { wait += now - prev; if (wait > 6f) { bqm(); return; } }
+                float W = over.layout.width, H = over.layout.height;
+                if (W <= 0) return;   // 아직 레이아웃 전
+                float cx = W / 2, cyr = H * 0.60f;
+                float rl = cx - BW / 2, rt = cyr - BH / 2 - 6;
+
+                // ===== 배경 (어두운 광산 + 단계별 밝기) =====
+                float bgW = W + 48, bgH = bgW * (bgT != null ? (float)bgT.height / bgT.width : 1.5f);
+                bg.style.left = -24; bg.style.width = bgW; bg.style.height = bgH;
+                bg.style.top = cyr + BH / 2 - 12 - 0.77f * bgH;   // 바위가 서 있는 지평선=그림 77%. 바위 아래가 허공이 안 되게
+                bg.style.unityBackgroundImageTintColor = Color.Lerp(new Color(.80f, .80f, .80f), new Color(.50f, .50f, .52f), abr(now, TGlow, .6f));
+
+                // ===== 바위 =====
+                rock.style.left = rl; rock.style.top = rt; rock.style.width = BW; rock.style.height = BH;
+                // e2 is the eased crumble progress over 0.45 s. The shadow shrinks from 96% of the
+                // rock width to 96 px and rises 12 px.
+                float e2 = abq(abr(now, TCrumble, .45f));
+                float shW = Mathf.Lerp(BW * .96f, 96f, e2), shH = Mathf.Lerp(22, 14, e2);
+                rockShadow.style.left = cx - shW / 2; rockShadow.style.top = cyr + BH / 2 - 11 - shH / 2 - 12 * e2;
+                rockShadow.style.width = shW; rockShadow.style.height = shH;
+                rockShadow.style.backgroundColor = new StyleColor(new Color(0, 0, 0, Mathf.Lerp(.45f, .38f, e2)));
+                rockShadow.style.borderTopLeftRadius = rockShadow.style.borderTopRightRadius = rockShadow.style.borderBottomLeftRadius = rockShadow.style.borderBottomRightRadius = 11;
+                // The shadow fades over 0.3 s, starting at the hatch time bql().
+                rockShadow.style.opacity = 1 - abr(now, bql(), .3f);
+                cap.style.top = H - 64; cap.style.left = (W - 240) / 2; cap.style.right = StyleKeyword.Auto;
+
+                // ===== 곡괭이 =====
+                pick.style.display = DisplayStyle.None;
+                for (int i = 0; i < 3; i++)
+                {
+                    // The pickaxe is visible from its wind-up (upFor plus 0.08 s before the hit)
+                    // until 0.22 s after the hit.
+                    float h = hitAt[i], up = h - upFor[i] - .08f, dn = h + .22f;
+                    // The third hit is the heavy one: a bigger impact, more shake and a longer
+                    // hit-stop.
+                    bool bomb = i == 2;
+                    if (prev < h && now >= h)
+                    {
+                        var p = new Vector2(cx, cyr) + tgt[i];
+                        bqv(p.x - rl, p.y - rt, bomb ? 44 : 32);
+                        for (int k = 0; k < 12; k++) { float a2 = bqi() * 6.283f, s2 = 80 + bqi() * 220; chips.Add((p.x, p.y, Mathf.Cos(a2) * s2, Mathf.Sin(a2) * s2 * .6f - 160, now, 3 + bqi() * 4, bqj() * 14, (k % 5 == 0 ? new Color(.23f, .56f, .91f) : new Color(.54f + bqi() * .1f, .51f + bqi() * .08f, .48f + bqi() * .06f)))); }
+                        for (int k = 0; k < 7; k++) dust.Add((p.x + bqj() * 20, p.y, bqj() * ReelCellW, -15 - bqi() * 30, now, 8 + bqi() * 8));
+                        for (int k = 0; k < EmblemCount; k++) bqk(p.x, p.y, bqj() * 440, -(ReelCellW + bqi() * 240), .35f + bqi() * .3f, k % 3 == 0 ? Color.white : new Color(1, .85f + bqi() * .1f, .45f), 1.4f + bqi() * 1.6f, 700);
+                        // stopUntil is in real time (eb), so the freeze lasts its full length even
+                        // though now stops advancing.
+                        shakes.Add((bomb ? 5 : 3, now, .2f)); stopUntil = eb + (bomb ? .08f : .05f);
+                    }
+                    // rocksDown hides the pickaxe for good once the rock has crumbled.
+                    if (now >= up && now <= dn && !rocksDown)
+                    {
+                        var hp = new Vector2(cx, cyr) + tgt[i] + new Vector2(50, 32);
+                        float far = bomb ? 80 : ReelCellW;
+                        float a;
+                        // Wind-up: the u * 1.4 factor reaches the raised angle at about 71% of
+                        // upFor. The heavy hit also trembles after 70%.
+                        if (now < h - .08f) { float u = abr(now, up, upFor[i]); a = Mathf.Lerp(TickWatchingSeconds, far, abq(Mathf.Min(1, u * 1.4f))) + (bomb && u > .7f ? Mathf.Sin(now * ReelCellW) * 2 : 0); }
+                        else if (now < h) a = Mathf.Lerp(far, 0, (now - (h - .08f)) / .08f);
+                        else a = Mathf.Lerp(0, 18, abq((now - h) / .22f));
+                        pick.style.display = DisplayStyle.Flex; pick.style.left = hp.x - ReelCellW; pick.style.top = hp.y - 62; pick.style.rotate = new Rotate(a);
+                        // The fade starts 0.14 s after the hit and takes 0.08 s, so it reaches 0
+                        // exactly at dn (hit + 0.22 s).
+                        pick.style.opacity = now > h + .14f ? 1 - (now - h - .14f) / .08f : 1;
+                    }
+                }
+
+                // ===== 깨짐 → 껍질 분리 =====
+                if (!rocksDown && now >= TCrumble)
+                {
+                    // Set first so that the crumble burst and the shard spawn run only once.
+                    rocksDown = true;
+                    bqw(rl, rt);
+                    for (int k = 0; k < 24; k++) { float a = bqi() * 6.283f, s = 100 + bqi() * 240; chips.Add((cx + bqj() * 150, cyr + bqj() * 130, Mathf.Cos(a) * s, Mathf.Sin(a) * s * .6f - 150, now, 4 + bqi() * 5, bqj() * 14, new Color(.5f + bqi() * BagFxGap, .47f + bqi() * .1f, .44f + bqi() * .08f))); }
+                    for (int k = 0; k < 12; k++) dust.Add((cx + bqj() * 180, cyr + 40 + bqj() * ReelCellW, bqj() * 80, -10 - bqi() * 30, now, 14 + bqi() * 12));
+                    shakes.Add((5, now, .35f));
+                }
+                // 껍질 조각
+                if (rockShards.Count > 0)
+                {
+                    float u = now - TCrumble;
+                    foreach (var r in rockShards)
+                    {
+                        // Shard speed eases up over 0.8 s. Opacity fades between 0.45 s and 0.9 s
+                        // after the crumble.
+                        float sp = 30 + 190 * abq(abr(u, 0, .8f)), fade = 1 - abr(u, .45f, .45f);
+                        r.el.style.opacity = fade; r.el.style.display = fade > 0 ? DisplayStyle.Flex : DisplayStyle.None;
+                        // 520 * u * u is the falling term, so the shards arc downward.
+                        r.el.style.translate = new StyleTranslate(new Translate(Mathf.Cos(r.ang) * sp, Mathf.Sin(r.ang) * sp * .6f + 520 * u * u));
+                        r.el.style.rotate = new Rotate(r.ang * 2 * u * Mathf.Rad2Deg);
+                    }
+                    // By 1 s every shard has faded, so the elements are removed.
+                    if (u > 1f) { shardBox.Clear(); rockShards.Clear(); }
+                }
+
+                // ===== 빛 → 알 =====
+                if (prev < TCrumble + .32f && now >= TCrumble + .32f)
+                {
+                    for (int k = 0; k < 8; k++) dust.Add((cx + bqj() * 70, cyr + 56 + 44, bqj() * 90, -8 - bqi() * 14, now, 8 + bqi() * 8));
+                    shakes.Add((2.5f, now, .15f));
+                }
+                if (prev < TC1 && now >= TC1)
+                {
+                    if (crackT != null) egg.style.backgroundImage = new StyleBackground(crackT);
+                    for (int k = 0; k < 10; k++) bqk(cx + bqj() * 30, cyr + 34, bqj() * 180, -(40 + bqi() * 120), .6f, Color.Lerp(bqq(), Color.white, .5f), 2, 300);
+                    shakes.Add((2, now, .15f));
+                }
+                if (prev < TC2 && now >= TC2)
+                {
+                    for (int k = 0; k < EmblemCount; k++) bqk(cx + bqj() * 30, cyr + 34, bqj() * 240, -(50 + bqi() * 160), .6f, Color.Lerp(bqq(), Color.white, .5f), 2.2f, 300);
+                    shakes.Add((3, now, .2f));
+                }
+
+                // ===== 알: 금이 간 다음부터 떨림 + 은은한 빛 + 천천히 숨쉬듯 커짐 =====
+                if (bqs() && now >= TC1 && !revealed && bqi() < .6f)   // 빛 알갱이가 알 쪽으로 빨려 듦
+                {
+                    float ang = bqi() * 6.283f, rad = 150 + bqi() * 90, life = .42f + bqi() * BagFxGap;
+                    float px = cx + Mathf.Cos(ang) * rad, py = cyr + Mathf.Sin(ang) * rad;
+                    bqk(px, py, (cx - px) / life, (cyr - py) / life, life, Color.Lerp(bqt(now), Color.white, .4f), 1.6f + bqi() * 1.6f, 0);
+                }
+                if (!revealed)
+                {
+                    // The wobble starts only after TGlow. It grows with progress from TC1 toward
+                    // the hatch time.
+                    float tt = now > TGlow ? Mathf.Sin(now * 30) * 3 * abr(now, TC1, bql() - TC1) : 0;   // 세게 금이 간 동안만
+                    float pu = now > TGlow ? 1 + .03f * Mathf.Sin(now * (6 + TickWatchingSeconds * abr(now, TGlow, bql() - TGlow))) : 1;
+                    egg.style.left = cx - 59; egg.style.top = cyr - 62 + bqu(now); egg.style.rotate = new Rotate(tt);
+                    // The x and y scale always add to 2, so the egg squashes and stretches with
+                    // roughly constant area. For example, pu 1.03 gives 0.97 × 1.03.
+                    egg.style.scale = new Scale(new Vector2(2 - pu, pu));
+                    egg.style.unityBackgroundImageTintColor = now > TGlow ? Color.Lerp(Color.white, Color.Lerp(bqq(), Color.white, .55f), .35f * abr(now, TGlow, .6f)) : Color.white;
+                }
+
+                // ===== 글씨 =====
+                int nh = 0; for (int i = 0; i < 3; i++) if (now >= hitAt[i]) nh++;
+                cap.text = now < TCrumble ? "광석 바위 속에 뭔가 있다…  " + nh + " / 3"
+                         : now < TGlow ? "알이다!"
+                         : now < bql() ? (res == null && wait > .3f ? "…" : "빛이 새어 나온다…") : "";
+                // With an empty caption the label is hidden, not left as an empty box.
+                cap.style.opacity = cap.text.Length > 0 ? 1 : 0;
+
+                // ===== 알까기 → 펫 =====
+                if (now >= bql())
+                {
+                    // Particles keep animating while the result is still missing. The reveal waits
+                    // until res arrives.
+                    if (res == null) { cvBack.MarkDirtyRepaint(); cvTop.MarkDirtyRepaint(); return; }   // 반응 기다리는 중
+                    // This block builds the pet, the plate and the buttons once. The code after it
+                    // animates them every frame.
+                    if (!revealed)
+                    {
+                        revealed = true; egg.style.display = DisplayStyle.None;
+                        var rc = bqq();
+                        for (int k = 0; k < EmblemCount; k++) bqk(cx, cyr + 40, bqj() * 340, -(80 + bqi() * 220), .9f, new Color(.86f, .88f, .93f), 2.5f + bqi() * 2.5f, 900);
+                        // r 5 and up counts as big. Small bursts use 24 + 10·r particles, so r 3
+                        // gives 54.
+                        bool big = res.pet.r >= 5; int cc = big ? MaxLogRows + res.pet.r * EmblemCount : 24 + res.pet.r * 10;
+                        for (int k = 0; k < cc; k++) bqk(cx, cyr, bqj() * (big ? 900 : 460), bqj() * (big ? 900 : 460) - 40, .55f + bqi() * (big ? .9f : .5f), k % 2 == 0 ? Color.white : Color.Lerp(rc, Color.white, .35f), 1.5f + bqi() * (big ? 3f : 2f), big ? 120 : 240);
+                        if (big) confettiUntil = now + 3.2f;
+                        shakes.Add((big ? 7 : 4, now, .35f));
+                        var art = PetTexBig(res.pet.sp);
+                        petArt.style.display = DisplayStyle.Flex; petArt.style.width = 116; petArt.style.height = 116;
+                        if (art != null) { petArt.style.backgroundImage = new StyleBackground(art); petArt.style.backgroundSize = new StyleBackgroundSize(new BackgroundSize(BackgroundSizeType.Contain)); }
+                        petArt.style.transformOrigin = new StyleTransformOrigin(new TransformOrigin(Length.Percent(50), Length.Percent(88)));
+                        plate.Clear(); plate.style.display = DisplayStyle.Flex;
+                        plate.style.backgroundColor = Color.Lerp(NcDark, rc, .2f);
+                        plate.style.borderLeftColor = plate.style.borderRightColor = plate.style.borderTopColor = plate.style.borderBottomColor = rc;
+                        var row = new VisualElement { style = { flexDirection = FlexDirection.Row, alignItems = Align.Center, justifyContent = Justify.Center } };
+                        var nm = new Label(res.pet.name); nm.AddToClassList("hatch-name"); nm.style.color = rc; row.Add(nm);
+                        // The index is clamped to 0–7, so PetRarNames must hold at least 8
+                        // entries.
+                        var tag = new Label(PetRarNames[Mathf.Clamp(res.pet.r, 0, 7)]); tag.AddToClassList("forge-tag");
+                        tag.style.backgroundColor = rc; tag.style.color = res.pet.r == 6 ? new Color(BagFxGap, .14f, .18f) : Color.white;
+                        if (res.pet.r >= 7) bqg.RarityBg(tag, Rarity.스페셜);
+                        row.Add(tag);
+                        if (res.pet.r >= 7) bqg.NameColor(nm, Rarity.스페셜);
+                        plate.Add(row);
+                        var eff = new Label(PetEffRich(res.pet)); eff.AddToClassList("hatch-skill"); plate.Add(eff);
+                        var sub = new Label("Lv.1 · 먹이로 Lv." + (bqg._s.pet != null ? bqg._s.pet.lvMax : 10) + " 까지 · 최대 +" + PetPvMax(res.pet).ToString("0.#") + res.pet.unit + PetOffNote(res.pet));
+                        sub.AddToClassList("hatch-sub"); plate.Add(sub);
+                        if (res.pet.r >= 5) // 전설 이상 — 화면에 뜨는 등급 글씨
+                        {
+                            banner.style.display = DisplayStyle.Flex; banner.text = PetRarNames[Mathf.Clamp(res.pet.r, 0, 7)] + "!"; banner.style.color = res.pet.r >= 7 ? Color.white : rc; shakeUntil = now + .7f;
+                        }
+                        btnRow.Clear(); btnRow.style.display = DisplayStyle.Flex; btnRow.style.alignItems = Align.Center;
+                        // u is copied to a local so the button acts on this pet's id.
+                        var u = res.pet.u;
+                        // The scene closes before the equip action runs.
+                        var equip = new Button(() => { bqm(); bqg.Act(() => { bqg._chat.PetEquip(u); }, bqg.OpenPetSheet); });
+                        equip.text = bqg._s.pet != null && bqg._s.pet.mode == "own" ? "대표로" : "데리고 다니기"; equip.AddToClassList("reel-skip"); equip.style.marginTop = 0; equip.style.marginLeft = 6;
+                        var close = new Button(bqm); close.text = "닫기"; close.AddToClassList("reel-skip"); close.AddToClassList("reel-skip-close"); close.style.marginTop = 0; close.style.marginRight = 6; close.style.height = 30;
+                        btnRow.Add(close); btnRow.Add(equip);   // 닫기가 앞, 대표로가 맨 오른쪽
+                    }
+                    float u0 = now - bql();
+                    float pop = abq(Mathf.Clamp01(u0 / .32f));
+                    // The bump peaks at 1.35× at u0 = 0.225 and is back to 1 by 0.45 s.
+                    float bump = u0 < .45f ? 1 + .35f * Mathf.Sin(Mathf.Clamp01(u0 / .45f) * Mathf.PI) : 1;
+                    // The idle bob starts 0.5 s after the hatch. Height uses 2 - bob so the squash
+                    // matches the egg's.
+                    float bob = 1 + .03f * Mathf.Sin(Mathf.Max(0, u0 - .5f) * 4.2f);
+                    petArt.style.left = cx - 58; petArt.style.top = cyr - 70 + (1 - pop) * 40;
+                    petArt.style.scale = new Scale(new Vector2(bump * bob, bump * (2 - bob)));
+                    petArt.style.opacity = Mathf.Clamp01(u0 / .18f);
+                    // The plate slides up and fades in between 0.22 s and 0.57 s.
+                    float ap = abq(Mathf.Clamp01((u0 - .22f) / .35f));
+                    plate.style.left = cx - 118; plate.style.top = cyr + 56 + (1 - ap) * 18; plate.style.opacity = ap;
+                    // The buttons fade in between 0.5 s and 0.8 s, after the plate.
+                    btnRow.style.top = cyr + 172; btnRow.style.opacity = abq(Mathf.Clamp01((u0 - .5f) / .3f));
+                    if (banner.style.display == DisplayStyle.Flex)
+                    {
+                        float bp = abq(Mathf.Clamp01(u0 / .4f));
+                        banner.style.top = cyr - 180 - (1 - bp) * 26; banner.style.opacity = bp;
+                        // The banner starts at 1.5× and settles to 1 over 0.35 s, on top of a 6%
+                        // pulse.
+                        float bs = 1 + .06f * Mathf.Sin(u0 * 4.4f) + (u0 < .35f ? .5f * (1 - u0 / .35f) : 0);
+                        banner.style.scale = new Scale(new Vector2(bs, bs));
+                        if (bqr() >= 7) banner.style.color = bqt(now);
+                    }
+                    if (now < confettiUntil && bqi() < .85f)
+                    {
+                        float fx = bqi() * W; var cc = bqi() < .5f ? Color.white : Color.Lerp(bqt(now), Color.white, .25f);
+                        bqk(fx, -8, bqj() * 26, ReelCellW + bqi() * 70, 1.9f + bqi() * .8f, cc, 1.4f + bqi() * 2.2f, 26);
+                    }
+                    // A short shake is re-added every frame. Its strength falls linearly from
+                    // TickWatchingSeconds to 0 over the 0.7 s window.
+                    if (now < shakeUntil) shakes.Add((TickWatchingSeconds * (shakeUntil - now) / .7f, now, .05f));
+                }
+                float amp = 0;
+                // Each shake decays linearly over its own duration, and only the strongest active
+                // one counts. Shakes that are finished or not yet started are skipped.
+                foreach (var s in shakes) { float p = (now - s.t0) / s.d; if (p < 0 || p >= 1) continue; amp = Mathf.Max(amp, s.a * (1 - p)); }
+                // Entries are appended in time order, so trimming the front keeps the newest
+                // LupinKeep.
+                if (shakes.Count > LupinKeep) shakes.RemoveRange(0, shakes.Count - LupinKeep);
+                stage.style.translate = new StyleTranslate(new Translate(bqj() * 2 * amp, bqj() * 2 * amp));
+                cvBack.MarkDirtyRepaint(); cvTop.MarkDirtyRepaint();
+            }
+        }
+
+        private sealed partial class nb
+        {
+            public VisualElement layer;
+            public IVisualElementScheduledItem job;
+            public VisualElement pic;
+            public Label lvL;
+            public PetFeedResult r;
+            public VisualElement tile;
+            public float t0;
+            public List<(VisualElement el, float y, Vector2 tr, float ang)> ores;
+            public float U;
+            public Vector2 pc;
+            public List<(VisualElement el, Vector2 pos, float vr)> crumbs;
+            public System.Random rnd;
+            public float END;
+            public VisualElement barBg;
+            public VisualElement barFill;
+            public bool up;
+            public float LV;
+            public float before;
+            public int n;
+            public float after;
+            public float bw;
+            public bool bumped;
+            public VisualElement glowFrame;
+            public Label upL;
+            public Label pill;
+            public FxCanvas canvas;
+
+            internal VisualElement bre(float l, float t, float w, float h)
+            {
+                // Picking is ignored so these decorations never take clicks meant for the controls
+                // under the layer.
+                var e = new VisualElement { pickingMode = PickingMode.Ignore };
+                e.style.position = Position.Absolute; e.style.left = l; e.style.top = t; e.style.width = w; e.style.height = h;
+                layer.Add(e); return e;
+            }
+        }
+    }
+}

@@ -1,0 +1,478 @@
+using System;
+using System.Collections.Generic;
+using TalleNo.Core;
+using TalleNo.Net;
+using UnityEngine;
+using UnityEngine.UIElements;
+
+namespace TalleNo.App
+{
+    public partial class ChatWindowUI
+    {
+        // ─── 조합 쇼 ───────────────────────────
+        private sealed partial class ii
+        {
+            internal float bcv(float tt)
+            {
+                if (tt < TDropEnd) return BagFxGap + 0.72f * landed / N;
+                return 0.84f + 0.16f * FK(tt, TDropEnd, 0.50f);
+            }
+            internal Color bcw(float tt, float k)
+            {
+                if (bct(tt)) return Ramp(GoldRamp, k);
+                if (bcu(tt)) { float ft = FK(tt, bci(), 0.5f); return Ramp(HeatRamp, k * Mathf.Lerp(1f, 0.5f, ft) * (0.92f + 0.08f * Mathf.Sin(tt * 40f))); }
+                return Ramp(HeatRamp, k);
+            }
+
+            // 쇳물량
+            internal float bcx(float tt)
+            {
+                // The cast makes this a float division. Before bce() the level tracks the landed
+                // portions; it then drains by bcs() until bcg().
+                if (tt < bce()) return (float)landed / N;
+                if (tt < bcg()) return 1f - bcs(tt);
+                return 0f;
+            }
+            internal Vector2 bcy(Vector2 l, float th) // 용기 회전
+            {
+                float ca = Mathf.Cos(th), sa = Mathf.Sin(th);
+                // This rotates the local point l by th about PV: with th = π/2, l = (1, 0) maps to
+                // PV + (0, 1).
+                return new Vector2(PV.x + l.x * ca - l.y * sa, PV.y + l.x * sa + l.y * ca);
+            }
+            internal float[] bcz(float tt)
+            {
+                // Index 0 stays 0 so that entries 1 to 3 line up with bcl(1) to bcl(3).
+                return new[] {
+                    0f,
+                    FOut(FK(tt, bcl(1), 0.18f)),
+                    FOut(FK(tt, bcl(2), 0.18f)),
+                    FOut(FK(tt, bcl(3), 0.22f)),
+                };
+            }
+            internal float bda(float tt)
+            {
+                // The baseline is 0.3. Each reached stage adds a lasting 0.18 plus a spike of 0.9
+                // that decays at rate 7. Right at bcl(1), amp is 1.38; one second later that stage
+                // adds about 0.18.
+                float amp = 0.3f;
+                for (int i = 1; i <= 3; i++)
+                    if (tt >= bcl(i)) amp += 0.18f + 0.9f * Mathf.Exp(-(tt - bcl(i)) * 7f);
+                amp += 1.3f * FK(tt, bcm() - 0.3f, 0.3f);
+                return amp;
+            }
+            internal float bdb(float tt)
+            {
+                // The scale starts at 1. Stages 1 to 3 add pulses of 0.018, 0.026 and 0.034 that
+                // decay at rate 12.
+                float mg = 1f;
+                for (int i = 1; i <= 3; i++)
+                    if (tt >= bcl(i)) mg += (0.018f + 0.008f * (i - 1)) * Mathf.Exp(-(tt - bcl(i)) * 12f);
+                mg += 0.025f * Mathf.Pow(FK(tt, bcm() - 0.3f, 0.3f), 2f);
+                return mg;
+            }
+
+            // ─── 카메라 타임라인
+            internal void bdc()
+            {
+                CAM.Clear();
+                CAM.Add(new[] { 0f, 1f, 190f, 330f });
+                CAM.Add(new[] { TDrop, 1.2f, 150f, 285f });
+                CAM.Add(new[] { TDropEnd, 1.26f, 142f, 270f });
+                CAM.Add(new[] { bcd() + 0.2f, 1.14f, 162f, 318f });
+                CAM.Add(new[] { bce() + 0.35f, 1.2f, 192f, 392f });
+                CAM.Add(new[] { bcg(), 1.3f, 200f, 452f });
+                CAM.Add(new[] { bck() + 0.3f, 1.42f, 200f, 462f });
+                CAM.Add(new[] { bcm(), 1.34f, 200f, 458f });
+                CAM.Add(new[] { bcn() + 0.55f, 1f, 190f, 320f });
+                // The 999 row repeats the final values, so any time after the last real key still
+                // lands in a segment and holds there.
+                CAM.Add(new[] { 999f, 1f, 190f, 320f });
+            }
+            internal Vector3 bdd(float tt)
+            {
+                // Keyframes are rebuilt on every call, so they follow the current phase times from
+                // bcd(), bce() and the rest. Rows must stay in ascending time order for the search
+                // below.
+                bdc();
+                for (int i = 1; i < CAM.Count; i++)
+                    if (tt <= CAM[i][0])
+                    {
+                        var a = CAM[i - 1]; var b = CAM[i];
+                        float f = FSmooth(FK(tt, a[0], b[0] - a[0]));
+                        return new Vector3(Mathf.Lerp(a[1], b[1], f), Mathf.Lerp(a[2], b[2], f), Mathf.Lerp(a[3], b[3], f));
+                    }
+                // This is reached only past 999, and it matches the final keyframe.
+                return new Vector3(1f, 190f, 320f);
+            }
+            internal void bde(float s)
+            {
+                // The hit-stop is skipped at speed 40 and above. realtimeSinceStartup keeps the
+                // pause independent of Time.timeScale.
+                if (speed < 40f) stopUntil = Time.realtimeSinceStartup + s;
+            }
+            internal void bdf(Color c, float a, float d)
+                { flashes.Add((c, a, t, d)); }
+            internal void bdg(float a, float d)
+                { shakes.Add((a, t, d)); }
+            internal void bdh(float x, float y, int n, Color c1, Color c2, float s0, float s1, float g, float life)
+            {
+                for (int i = 0; i < n; i++)
+                {
+                    // 6.283 is about 2π, so bcb() is spread over the full circle. Subtracting
+                    // 0.35·sp from vy tilts the spray upward, since UI y grows downward.
+                    float ang = bcb() * 6.283f, sp = s0 + bcb() * (s1 - s0);
+                    // Even and odd particles alternate between c1 and c2.
+                    parts.Add(new FxQ
+                    {
+                        x = x, y = y, vx = Mathf.Cos(ang) * sp, vy = Mathf.Sin(ang) * sp - sp * 0.35f, g = g,
+                        life = life * (0.6f + bcb() * 0.6f), sz = 1.6f + bcb() * 2.2f,
+                        c = (i % 2 == 0 ? c1 : c2)
+                    });
+                }
+            }
+
+            /// <summary>
+            /// This skips restyling when the text is unchanged. Null or empty text hides the
+            /// caption through opacity.
+            /// </summary>
+            internal void bdi(string s)
+                { if (cap.text == s) return; cap.text = s; cap.style.opacity = string.IsNullOrEmpty(s) ? 0f : 1f; }
+
+            internal void bdj()
+            {
+                built = true;
+                // Only a non-burst result of tier 1 or more counts as an upgrade and gets the
+                // stamp.
+                up = bca._fuseTier >= 1 && !bca._fuseBurst;
+                burst = bca._fuseBurst;
+                shapeId = bca._fuseReward;
+                // A burst or a missing reward borrows a random appraisable equip of the ore's
+                // rarity that has art, leaving out _hi and _lo ids. It falls back to eq_pick_basic
+                // when none match.
+                if (burst || shapeId == null)
+                {
+                    var pool = new List<string>();
+                    int rar = (int)Items.RarityOf(oreId);
+                    foreach (var d in Items.All)
+                        if (d != null && d.Kind == ItemKind.Equip && d.rarity == rar && d.CanAppraise && ItemArt.Tex(d.id) != null && !d.id.EndsWith("_hi") && !d.id.EndsWith("_lo"))
+                            pool.Add(d.id);
+                    shapeId = pool.Count > 0 ? pool[rnd.Next(pool.Count)] : "eq_pick_basic";
+                }
+                itemT = ItemArt.Tex(shapeId);
+                silT = ItemArt.Silhouette(shapeId);
+                rc = burst ? (Color)new Color32(0xE0, 0x39, 0x39, 0xFF) : Rarities.Color(Items.RarityOf(shapeId));
+                if (silT != null)
+                {
+                    cavEdge.style.backgroundImage = new StyleBackground(silT);
+                    cavDark.style.backgroundImage = new StyleBackground(silT);
+                    fillSil.style.backgroundImage = new StyleBackground(silT);
+                    slagLi.style.backgroundImage = new StyleBackground(silT);
+                    slagRi.style.backgroundImage = new StyleBackground(silT);
+                }
+                // Sizing is applied even when no silhouette was set.
+                foreach (var e in new[] { cavEdge, cavDark, fillSil, slagLi, slagRi })
+                    e.style.backgroundSize = new BackgroundSize(Length.Percent(100f), Length.Percent(100f));
+                if (itemT != null)
+                {
+                    fillDet.style.backgroundImage = new StyleBackground(itemT);
+                    coolArt.style.backgroundImage = new StyleBackground(itemT);
+                    revItem.style.backgroundImage = new StyleBackground(itemT);
+                    foreach (var e in new[] { fillDet, coolArt, revItem })
+                        e.style.backgroundSize = new BackgroundSize(Length.Percent(100f), Length.Percent(100f));
+                }
+                shards = MakeShards(moldT, silT, rc);
+                foreach (var s in shards)
+                {
+                    s.el = FxEl(shardBox, s.tex);
+                    // Every shard starts at the mold position in a 250×171 box and stays hidden
+                    // until shown.
+                    FxPlace(s.el, MOLD.x, MOLD.y, 250, 171);
+                    s.el.style.transformOrigin = new TransformOrigin(s.sx, s.sy);
+                    s.el.style.display = DisplayStyle.None;
+                }
+            }
+
+            internal void bdk()
+            {
+                // The done flag makes closing run once, since the OK button, a click after bcq()
+                // and bdo all end here.
+                if (done) return;
+                done = true;
+                job?.Pause();
+                over.RemoveFromHierarchy();
+                bca._gacha = null;
+                // Shard textures are made for each show in bdj and released here.
+                if (shards != null)
+                    foreach (var s in shards)
+                        if (s.tex != null) UnityEngine.Object.Destroy(s.tex);
+                // _fuseHold is cleared before it runs, so a re-entrant close cannot run it twice.
+                // The try/finally resets _fuseQuiet even if the callback throws.
+                var hold = bca._fuseHold;
+                bca._fuseHold = null;
+                bca._fuseQuiet = true;
+                try { hold?.Invoke(); }
+                finally { bca._fuseQuiet = false; }
+                bca.ReopenAfterFx();
+            }
+
+            internal void bdl(ClickEvent e)
+            {
+                e.StopPropagation();
+                // StopPropagation keeps the click off elements underneath. Before bcq(), a click
+                // only asks to skip ahead.
+                if (t >= bcq()) { bdk(); return; }
+                skipReq = true;
+            }
+
+            internal void bdm()
+            {
+                // Labels are placed relative to half of the overlay's laid-out height.
+                float cy = over.layout.height / 2f;
+                if (burst)
+                {
+                    var title = new Label("조합 실패…");
+                    title.AddToClassList("fx-rname");
+                    title.style.color = (Color)new Color32(0xFF, 0x7A, 0x6A, 0xFF);
+                    title.style.top = cy - 2f;
+                    ui.Add(title);
+                    var lost = new Label("쇳물이 굳어 버렸어요 · " + Items.NameOf(oreId) + " " + oreTotal.ToString("N0") + "개가 사라졌어요");
+                    lost.AddToClassList("fx-rsub");
+                    lost.style.top = cy + 26f;
+                    ui.Add(lost);
+                    foreach (var l in new[] { title, lost }) l.pickingMode = PickingMode.Ignore;
+                    return;
+                }
+                var rar = Items.RarityOf(shapeId);
+                var nameCol = Color.Lerp(rc, Color.white, 0.3f);
+                var name = new Label(Items.NameOf(shapeId));
+                name.AddToClassList("fx-rname");
+                name.style.color = nameCol;
+                name.style.top = cy - 2f;
+                ui.Add(name);
+                // Tier 2 or more, tier 1 and negative tiers each get a phrase; tier 0 adds
+                // nothing.
+                string tierTxt = bca._fuseTier >= 2 ? "두 등급 위!!" : bca._fuseTier == 1 ? "한 등급 위!" : bca._fuseTier < 0 ? "한 등급 아래…" : "";
+                // Batches replace the tier text and the unappraised note with a
+                // best-of-several-bundles note.
+                var sub = new Label(Rarities.Name(rar) + " · " + (bca._fuseGroups != null ? "여러 묶음 중 가장 좋은 것" : (tierTxt != "" ? tierTxt + " · " : "") + "미감정"));
+                sub.AddToClassList("fx-rsub");
+                sub.style.top = cy + 26f;
+                ui.Add(sub);
+                name.pickingMode = sub.pickingMode = PickingMode.Ignore;
+                if (up)
+                {
+                    var stamp = new VisualElement();
+                    stamp.AddToClassList("fx-stamp");
+                    stamp.pickingMode = PickingMode.Ignore;
+                    stamp.style.top = cy - 262f;
+                    var stampT = new Label(bca._fuseTier >= 2 ? "대박! 두 등급 위" : "등급 상승!");
+                    stampT.AddToClassList("fx-stamp-t");
+                    stamp.Add(stampT);
+                    // This shows the rarity before the jump, clamped at 0: a result rarity of 3
+                    // with tier 2 reads 1 → 3.
+                    var stampS = new Label(Rarities.Name((Rarity)Mathf.Max(0, (int)rar - bca._fuseTier)) + " → " + Rarities.Name(rar));
+                    stampS.AddToClassList("fx-stamp-s");
+                    stamp.Add(stampS);
+                    ui.Add(stamp);
+                    stamp.userData = t;
+                }
+                if (bca._fuseGroups != null)
+                {
+                    var box = new VisualElement();
+                    box.AddToClassList("fx-batch");
+                    box.pickingMode = PickingMode.Ignore;
+                    box.style.top = cy + 52f;
+                    ui.Add(box);
+                    int total = 0, bursts = 0;
+                    var byRar = new SortedDictionary<int, int>();
+                    foreach (var g in bca._fuseGroups)
+                    {
+                        total += g.n;
+                        // Burst items are counted separately and never enter the rarity chips.
+                        if (g.burst) bursts += g.n;
+                        else
+                        {
+                            int k = (int)Items.RarityOf(g.reward);
+                            byRar[k] = (byRar.ContainsKey(k) ? byRar[k] : 0) + g.n;
+                        }
+                    }
+                    var head = new VisualElement();
+                    head.AddToClassList("fx-batch-h");
+                    box.Add(head);
+                    var headT = new Label("장비 " + (total - bursts).ToString("N0") + "개" + (bursts > 0 ? " · 터짐 " + bursts : ""));
+                    headT.AddToClassList("fx-batch-t");
+                    head.Add(headT);
+                    var chips = new VisualElement();
+                    chips.style.flexDirection = FlexDirection.Row;
+                    head.Add(chips);
+                    var keys = new List<int>(byRar.Keys);
+                    // SortedDictionary iterates in ascending rarity, so the reversed key list
+                    // shows chips from the highest rarity down.
+                    keys.Reverse();
+                    foreach (var k in keys)
+                    {
+                        var chip = new Label(Rarities.Name((Rarity)k) + " " + byRar[k].ToString("N0"));
+                        chip.AddToClassList("fx-chip");
+                        chip.style.backgroundColor = Rarities.Color((Rarity)k);
+                        chips.Add(chip);
+                    }
+                    var grid = new VisualElement();
+                    grid.AddToClassList("fx-grid");
+                    box.Add(grid);
+                    var sorted = new List<FuseAgg>(bca._fuseGroups);
+                    // Successes sort before bursts, and higher rarity comes first within each.
+                    // Bursts are then skipped, so only the order of successes matters.
+                    sorted.Sort((a, b) => a.burst == b.burst
+                        ? ((int)Items.RarityOf(b.reward)).CompareTo((int)Items.RarityOf(a.reward))
+                        : !a.burst ? -1 : 1);
+                    int idx = 0;
+                    foreach (var g in sorted)
+                    {
+                        if (g.burst) continue;
+                        // idx is shared across groups, which caps the grid at 27 cells in total.
+                        // It also goes into userData as the cell's position.
+                        for (int j = 0; j < g.n && idx < 27; j++, idx++)
+                        {
+                            var cell = new VisualElement();
+                            cell.AddToClassList("fx-mi");
+                            var col = Rarities.Color(Items.RarityOf(g.reward));
+                            cell.style.borderTopColor = cell.style.borderBottomColor = cell.style.borderLeftColor = cell.style.borderRightColor = col;
+                            cell.style.backgroundColor = WithA(col, 0.14f);
+                            cell.Add(new ItemArt(g.reward, 26f));
+                            cell.userData = idx;
+                            cell.style.opacity = 0f;
+                            grid.Add(cell);
+                        }
+                    }
+                }
+                else
+                {
+                    var hint = new Label("가방에 넣었어요 · 감정하면 옵션이 정해져요");
+                    hint.AddToClassList("fx-hint");
+                    hint.pickingMode = PickingMode.Ignore;
+                    hint.style.top = cy + 56f;
+                    // This centers a 250-wide hint across the overlay.
+                    hint.style.left = (over.layout.width - 250f) / 2f;
+                    hint.style.right = StyleKeyword.Auto;
+                    ui.Add(hint);
+                }
+            }
+
+            internal void bdn()
+            {
+                var btns = new VisualElement();
+                btns.AddToClassList("ap-btns");
+                btns.style.position = Position.Absolute;
+                ui.Add(btns);
+                var ok = new Button(bdk) { text = "확인" };
+                ok.AddToClassList("ap-btn");
+                ok.AddToClassList("ap-ok");
+                btns.Add(ok);
+                // A zero or negative fuseCount counts as 1. With lots 3 and fuseCount 5, the bag
+                // needs 15 ore before another round is offered.
+                int need = lots * Mathf.Max(1, bca._s.fuseCount);
+                if (bca.BagCount(oreId) >= need)
+                {
+                    var more = new Button(bdo) { text = burst ? "다시 조합" : "한 번 더 조합" };
+                    more.AddToClassList("ap-btn");
+                    more.AddToClassList("ap-more");
+                    btns.Add(more);
+                }
+                btns.userData = t;
+            }
+
+            internal void bdo()
+            {
+                // The current show must close first, so its hold callback and reopen run before
+                // the next FuseFx starts with the same ore, lots and send.
+                bdk();
+                bca.FuseFx(oreId, lots, send);
+            }
+
+            internal void bdp(Painter2D p, float w, float h)
+            {
+                ij lineCtx;
+                lineCtx.p = p;
+                if (t >= bcm()) return;
+                float rot = bcr(t) + wob * 0.06f;
+                var ar = bcy(new Vector2(-58f, -26f), rot), ge = bcy(new Vector2(52f, -26f), rot);
+                var gate = new Vector2(PV.x - 4f, PV.y - 122f);
+                aan(ar, gate, ref lineCtx); aan(ge, gate, ref lineCtx); aan(gate, new Vector2(gate.x, -60f), ref lineCtx);
+                p.strokeColor = new Color32(0x1B, 0x1C, 0x20, 0xFF); p.lineWidth = 3.5f;
+                // The ring is stroked twice, first dark and wide, then lighter and narrow, which
+                // gives it an outline.
+                p.BeginPath(); p.Arc(gate, 6f, (Angle)0f, (Angle)360f, ArcDirection.Clockwise); p.Stroke();
+                p.strokeColor = new Color32(0x7A, 0x80, 0x8A, 0xFF); p.lineWidth = 1.5f;
+                p.BeginPath(); p.Arc(gate, 6f, (Angle)0f, (Angle)360f, ArcDirection.Clockwise); p.Stroke();
+            }
+            // 쇳물
+            internal void bdq(Painter2D p, float w, float h)
+            {
+                if (t >= bcm()) return;
+                float rot = bcr(t) + wob * 0.06f;
+                float pc = bcv(t);
+                Color mc = bcw(t, pc);
+                var O = new Vector2(CPX + OPEN.x, CPY + OPEN.y);
+                var bowl = EllipsePts(O, 50f, 14f, 0f, 28);
+                FillPoly(p, EllipsePts(O, 47f, 13f, 0f, 28), WithA(mc, 0.3f * pc));
+                float lot2 = bcx(t);
+                if (lot2 > 0.005f)
+                {
+                    // fi is 0 before bcd(), eases between bcd() and bce(), then stays 1, which
+                    // slides the surface from OPEN toward the lip.
+                    float fi = t < bcd() ? 0f : t < bce() ? FIO(FK(t, bcd(), bce() - bcd())) : 1f;
+                    var P = new Vector2(CPX + Mathf.Lerp(OPEN.x, LIP.x - 14f, fi), CPY + Mathf.Lerp(OPEN.y + 26f - 20f * Mathf.Min(1f, lot2), LIP.y + 7f, fi));
+                    // The half-width grows from 26 to 54 and tops out once lot2 reaches about 0.71
+                    // (1/1.4). The height stays at 0.27 of the width.
+                    float hw = 26f + 28f * Mathf.Min(1f, lot2 * 1.4f), hh = hw * 0.27f;
+                    var body = ClipConvex(EllipsePts(P, hw, hh, -rot, 28), bowl);
+                    FillPoly(p, body, bcw(t, 0.8f));
+                    FillPoly(p, ClipConvex(EllipsePts(P + new Vector2(-hw * 0.15f, -hh * 0.2f), hw * 0.7f, hh * 0.6f, -rot, 28), bowl), bcw(t, 0.92f));
+                    FillPoly(p, ClipConvex(EllipsePts(P + new Vector2(-hw * 0.25f, -hh * 0.3f), hw * 0.35f, hh * 0.3f, -rot, 28), bowl), bcw(t, 1f));
+                    foreach (var b in bubbles)
+                    {
+                        // Each bubble lives 0.5 s from its b.z start.
+                        float age = (t - b.z) / 0.5f; if (age < 0 || age > 1) continue;
+                        p.strokeColor = WithA(bcw(t, 1f), (1f - age) * 0.9f); p.lineWidth = 1.2f;
+                        p.BeginPath(); p.Arc(P + new Vector2(b.x * hw / ReelCellW, b.y), b.y * 0f + 1.5f + 3f * age, (Angle)0f, (Angle)360f, ArcDirection.Clockwise); p.Stroke();
+                    }
+                    foreach (var rp in ripples)
+                    {
+                        // Ripples live 0.6 s, widening from 6 to 42 with a height ratio of 0.24.
+                        float age = (t - rp.y) / 0.6f; if (age < 0 || age > 1) continue;
+                        FillPoly(p, ClipConvex(EllipsePts(P + new Vector2(rp.x, 0f), 6f + age * 36f, (6f + age * 36f) * 0.24f, -rot, 28), bowl), WithA(bcw(t, 1f), (1f - age) * 0.25f));
+                    }
+                }
+            }
+            internal void bdr(Painter2D p, float w, float h)
+            {
+                ik paintCtx;
+                paintCtx.p = p;
+                // bdj() must have run first, since rc, silT and shards come from it.
+                if (t >= bcm() || !built) return;
+                float sA = FK(t, bcj(), 0.9f);
+                Color dc = burst ? new Color32(0x1D, 0x14, 0x11, 0xFF) : new Color32(0x3A, 0x3F, 0x46, 0xFF);
+                // The channel shape shows from just after bce() until half a second after bcg(),
+                // shifting toward the dark color dc by sA.
+                if (t >= bce() + 0.1f && t < bcg() + 0.5f)
+                {
+                    Color nc = Color.Lerp(bcw(t, 0.95f), dc, sA); nc.a = 1f - FK(t, bcg(), 0.5f) * 0.6f;
+                    p.fillColor = nc;
+                    p.BeginPath();
+                    p.MoveTo(new Vector2(108f, 30f)); p.LineTo(new Vector2(142f, 30f)); p.LineTo(new Vector2(129f, 48f)); p.LineTo(new Vector2(129f, 56f)); p.LineTo(new Vector2(121f, 56f)); p.LineTo(new Vector2(121f, 48f)); p.ClosePath(); p.Fill(FillRule.NonZero);
+                }
+                if (t >= bck())
+                {
+                    il progCtx;
+                    progCtx.pr = bcz(t);
+                    float amp = bda(t);
+                    // The passes are drawn widest to narrowest, so the thin bright lines sit on
+                    // top of the dark and glow passes. Min caps alpha at 1 because amp can exceed
+                    // it.
+                    bds(6f, WithA(rc, 0.1f * amp), ref paintCtx, ref progCtx); bds(3.1f, new Color(0.030f, 0.020f, 0.012f, 0.96f), ref paintCtx, ref progCtx); bds(1.4f, WithA(Color.Lerp(rc, Color.white, 0.25f), Mathf.Min(1f, 0.45f * amp)), ref paintCtx, ref progCtx); bds(0.55f, WithA(Color.Lerp(rc, Color.white, 0.8f), Mathf.Min(1f, 0.35f + 0.35f * amp)), ref paintCtx, ref progCtx);
+                }
+            }
+        }
+    }
+}
