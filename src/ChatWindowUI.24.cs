@@ -278,7 +278,7 @@ namespace TalleNo.App {
       // The post-increment cycles the five samples in the order stated in the caption below.
       int idx = _previewKind++ % 5;
       switch (idx) {
-        case 0: Notifier.Show(TalleNo.Core.Items.NameOf("eq_pick_3"), "희귀", "획득 · 미리 보기", ToColor32(Rarities.Color(Rarity.희귀)), ItemArt.Tex("eq_pick_3")); break;
+        case 0: Notifier.Show(TalleNo.Core.Items.NameOf("eq_pick_3"), "희귀", "획득 · 미리 보기", ToColor32(Rarities.Color(Rarity.레어)), ItemArt.Tex("eq_pick_3")); break;
         case 1: Notifier.Show("파견 복귀 — 깊은 갱도", "파견 복귀", "철광석 12 · 금광석 3", NotifyColor("disp"), ItemArt.Tex("ore_gold")); break;
         case 2: Notifier.Show("누군가 님이 광차를 뒤져요!", "광차 털림", "5분 안에 들어와 막으세요", NotifyColor("rob")); break;
         case 3: Notifier.Show("흑요석 드래곤이 깨어났다!", "월드 레이드", "오늘 1번 무료 · 모두 함께 잡아요", NotifyColor("raid"), Resources.Load<Texture2D>("boss/raid")); break;

@@ -405,7 +405,7 @@ namespace TalleNo.App
                 _reelBigGlow.style.width = gs;
                 _reelBigGlow.style.height = gs;
                 _reelBigGlow.style.unityBackgroundImageTintColor = WithA(Color.Lerp(_reelRevCol, Color.white, .25f),
-                    (_reelRevRar >= Rarity.Rare ? .6f : .35f) * (.85f + .15f * Mathf.Sin(now * 5)));
+                    (_reelRevRar >= Rarity.레어 ? .6f : .35f) * (.85f + .15f * Mathf.Sin(now * 5)));
             }
 
             // The loop walks backwards so RemoveAt does not skip the next entry.

@@ -199,9 +199,9 @@ namespace TalleNo.App {
                 ItemStack st = _s.bag[i];
                 ItemDef d = Items.Get(st.id); if (d == null) continue;
                 if (st.id == "eq_pick_basic") continue;
-                bool any = d.Kind == ItemKind.Equip || d.Kind == ItemKind.Mat || d.Kind == ItemKind.Scroll || d.Kind == ItemKind.Ticket || d.Kind == ItemKind.Chest || st.id == "tk_hot";
+                bool any = d.Kind == ItemKind.Equip || d.Kind == ItemKind.Ore || d.Kind == ItemKind.Scroll || d.Kind == ItemKind.Ticket || d.Kind == ItemKind.Chest || st.id == "tk_hot";
                 // 드롭이 없는 재료와 프리즘은 올리지 않는다.
-                if (!any || d.Kind == ItemKind.Mat && d.drop <= 0 && !d.deep || st.id == "prism") continue;
+                if (!any || d.Kind == ItemKind.Ore && d.drop <= 0 && !d.deep || st.id == "prism") continue;
                 // The cell keeps the bag index from draw time, not the item id, so the index
                 // points at the right stack only while the bag is unchanged.
                 cells++; int at = i;

@@ -409,15 +409,15 @@ namespace TalleNo.App {
 
         static bool IsGear(string id) {
             var d = Items.Get(id);
-            return d != null && d.Kind == ItemKind.Equip && d.Slot != TalleNo.Core.EquipSlot.None;
+            return d != null && d.Kind == ItemKind.Equip && d.Slot != TalleNo.Core.EquipSlot.Pickaxe;
         }
 
         // 오라가 도는가 — 장신구는 +11부터, 그 밖의 장비는 +15부터
         static bool AuraOn(string id, int plus) {
             var d = Items.Get(id);
-            // Items with a slot get an aura from +11, and slotless equipment from +15.
+            // Worn gear gets an aura from +11, and the pickaxe from +15.
             return d != null && d.Kind == ItemKind.Equip &&
-                   plus >= (d.Slot == TalleNo.Core.EquipSlot.None ? 15 : 11);
+                   plus >= (d.Slot == TalleNo.Core.EquipSlot.Pickaxe ? 15 : 11);
         }
 
         static int AuraTier(string id, int plus) {

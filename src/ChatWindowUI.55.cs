@@ -186,7 +186,7 @@ namespace TalleNo.App
             foreach (var d in Items.All)
             {
                 bool eq = d.Kind == ItemKind.Equip && d.id != "eq_pick_basic" && d.rarity < 7;
-                bool ore = d.Kind == ItemKind.Resource && d.drop > 0;
+                bool ore = d.Kind == ItemKind.Ore && d.drop > 0;
                 bool scr = d.Kind == ItemKind.Scroll;
                 bool chest = d.Kind == ItemKind.Chest && d.id != "chest" && d.rarity < 7;
                 bool tkt = d.Kind == ItemKind.Ticket && d.id != "prism" && d.id != "tk_dungeon"; //   가챠 입장권은 보상 풀에서 제외
@@ -277,7 +277,7 @@ namespace TalleNo.App
             if (d == null) return 1;
             if (d.Kind == ItemKind.Scroll)
                 return chestId == "chest_scroll" ? rnd.Next(_s.scrollBoxMin, _s.scrollBoxMax + 1) : 1;
-            if (d.Kind != ItemKind.Resource) return 1;
+            if (d.Kind != ItemKind.Ore) return 1;
             var ci = _s.chestInfo;
             if (chestId == "chest_ore" && ci?.oreIds != null && ci.oreLo != null && ci.oreHi != null)
             {
@@ -355,7 +355,7 @@ namespace TalleNo.App
             {
                 string gold = "eq_pick_4";
                 foreach (var d in Items.All)
-                    if (d.Kind == ItemKind.Equip && d.Slot == EquipSlot.Tool && d.Rarity == Rarity.신화) { gold = d.id; break; }
+                    if (d.Kind == ItemKind.Equip && d.Slot == EquipSlot.Pickaxe && d.Rarity == Rarity.신화) { gold = d.id; break; }
                 strip.RemoveAt(target + 1); strip.Insert(target + 1, ReelCell(gold));
                 ghost.RemoveAt(target + 1); ghost.Insert(target + 1, ReelCell(gold));
             }

@@ -539,7 +539,7 @@ namespace TalleNo.App
                     // userData stores the creation time t for these rows.
                     row.userData = t;
                     ui.Add(row);
-                    Rarity reared = tae ? Rarity.Taecho : leg ? Rarity.Mythic : Rarity.Artifact;
+                    Rarity reared = tae ? Rarity.태초 : leg ? Rarity.신화 : Rarity.아티팩트;
                     var rarityTag = new Label(Rarities.Name(reared));
                     rarityTag.AddToClassList("asc-tag");
                     bks.RarityBg(rarityTag, reared);

@@ -189,7 +189,7 @@ namespace TalleNo.App
                     : "곡괭이를 눌러 [강화 초기화] — +N · 강화 옵션 · 10강 보너스가 0 으로 돌아갑니다. 감정값은 남습니다."));
                 pop.Add(PopButton("거래소", () => { CloseSheet(); OpenMarket(); }));
             }
-            else if (def != null && def.Kind == ItemKind.Good && it.count >= _s.fuseCount)
+            else if (def != null && def.Kind == ItemKind.Ore && it.count >= _s.fuseCount)
             {
                 // If fuseCount is zero or less, the branch condition holds for every good, and
                 // this guard shows 0 bundles instead of dividing by zero. For example, 7 items

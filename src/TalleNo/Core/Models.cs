@@ -291,7 +291,7 @@ namespace TalleNo.Core
             }
         }
         /// <summary>옵션 값 + 단위 (골드·크리 소수 2자리, 나머지 소수 3자리)</summary>
-        public static string Text(PickOption opt, float v, string unit)
+        public static string Text(PickOption opt, float v, string unit = "")
         {
             // Gold and Crit share two decimals and everything else gets three, with trailing zeros
             // dropped. For example, 12.3456 becomes "12.35" or "12.346", and 5 becomes "5".
@@ -416,6 +416,23 @@ namespace TalleNo.Core
             if (i < d.optMin.Length) lo = d.optMin[i];
             if (i < d.optMax.Length) hi = d.optMax[i];
         }
+        /// <summary>옵션 아이콘 색 (골드 노랑 · 크리 빨강 · 파밍 초록).</summary>
+        public static UnityEngine.Color OptionColor(PickOption opt)
+            => opt == PickOption.Gold ? new UnityEngine.Color(0.95f, 0.72f, 0.12f)
+             : opt == PickOption.Crit ? new UnityEngine.Color(0.90f, 0.30f, 0.26f)
+             : new UnityEngine.Color(0.30f, 0.72f, 0.36f);
+        /// <summary>옵션 아이콘의 그림 id.</summary>
+        public static string OptionIconOf(PickOption opt)
+            => opt == PickOption.Gold ? "gold" : opt == PickOption.Crit ? "opt_crit" : "opt_farm";
+        /// <summary>"옵션 이름 값단위" — 이름·단위는 기본 이름표에서.</summary>
+        public static string OptionText(string id, PickOption opt, float v)
+        {
+            var info = PickOptions.Fallback(opt);
+            return info.name + " " + PickOptions.Text(opt, v, info.unit);
+        }
+        /// <summary>강화 한 번 뒤의 값 — 장비의 기본 옵션만큼 더한다.</summary>
+        public static string OptionTextStepFrom(string id, PickOption opt, float v)
+            => OptionText(id, opt, v + BaseOption(id, opt));
         private static readonly Dictionary<string, ItemDef> _byId = new Dictionary<string, ItemDef>();
         private static readonly List<ItemDef> _all = new List<ItemDef>();
     }
