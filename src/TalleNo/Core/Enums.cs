@@ -28,10 +28,11 @@ namespace TalleNo.Core
         public int r, lv;           // 등급 · 레벨
         public long xp, need;       // 경험치 · 다음 레벨까지 필요치
         public string label, unit;  // 특기 이름 · 단위
-        public float eff;           // 특기 값
+        public float eff, effMax;   // 특기 값 · 최대값
         public float value, max;    // 특기 현재값 · 최대값
         public float pv, pvMax;     // 보유 효과 현재값 · 최대값
         public bool active;         // 효과가 켜져 있나
         public bool own;            // 보유 효과인가
+        public bool away;           // 파견 나가 있나
     }
 }
