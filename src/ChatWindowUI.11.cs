@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using TalleNo.Core;
 using TalleNo.Net;
-using TalleNo.World;
 using UnityEngine;
 using UnityEngine.UIElements;
 
@@ -332,6 +331,12 @@ namespace TalleNo.App
             ok.clicked += () => FuseFx(id, qty, () => Act(() => _chat.Fuse(id, qty), OpenForge));
             refresh();
             CenterOnRoot(pop);
+        }
+
+        // 제작·조합 대기 — 여러 개를 한 번에 만들면 첫 개 뒤로 개당 이만큼(초) 기다린다.
+        static class Skills
+        {
+            public const int CraftCooldownSec = 2;
         }
     }
 }

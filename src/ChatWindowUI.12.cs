@@ -49,7 +49,7 @@ namespace TalleNo.App
         /// Returns false when no forge effect is running, so the caller must apply the result
         /// itself. Otherwise the handle and reward are parked for the effect to pick up.
         /// </summary>
-        bool ForgeFxTake(System.Action handle, string reward, bool burst, int tier = 0)
+        bool ForgeFxTake(System.Action handle, string reward, bool burst = false, int tier = 0)
         {
             if (!ForgeFxRunning) return false;
             _forgeHold = handle; _forgeReward = reward;

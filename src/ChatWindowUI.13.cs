@@ -13,6 +13,8 @@ namespace TalleNo.App
             if (_gacha != null) return; CloseToast(); ClosePop();
             // Clear results from any earlier chest, so a stale _gcOpen cannot end this shake.
             _gcOpen = _gcDouble = _gcTake = null;
+            // 간단한 모드: 연출 없이 바로 연다(결과는 goldChest 처리에서 바로 받기).
+            if (Simple) { send?.Invoke(); return; }
             // An absent or empty multiplier list falls back to GcMulsFallback. The last entry is
             // always styled and captioned as the jackpot.
             var muls = (_s.chestInfo != null && _s.chestInfo.goldChest != null
@@ -35,7 +37,7 @@ namespace TalleNo.App
             if (hasFrames) { chest = new VisualElement(); chest.style.width = 112; chest.style.height = 112; chest.style.backgroundSize = new StyleBackgroundSize(new BackgroundSize(BackgroundSizeType.Contain)); }
             else chest = new ItemArt("chest_gold", 72f);
             chest.style.position = Position.Absolute; chest.pickingMode = PickingMode.Ignore; over.Add(chest);
-            void bed(int f) { if (hasFrames) { var tx = frames[f]; if (tx != null) chest.style.backgroundImage = new StyleBackground(tx); } else ((ItemArt)chest).Art = f == 5 ? "chest_gold" : "chest_closed"; }
+            void bed(int f) { if (hasFrames) { var tx = frames[f]; if (tx != null) chest.style.backgroundImage = new StyleBackground(tx); } else ((ItemArt)chest).ItemId = f == 5 ? "chest_gold" : "chest_closed"; }
             bed(0);
             var amt = new Label(""); amt.AddToClassList("gc-amt"); amt.style.position = Position.Absolute; amt.style.left = 0; amt.style.right = 0; over.Add(amt);
             var row = new VisualElement(); row.AddToClassList("gc-row"); row.style.position = Position.Absolute; row.style.left = 0; row.style.right = 0; over.Add(row);
@@ -56,141 +58,26 @@ namespace TalleNo.App
             var coins = new System.Collections.Generic.List<(float hx, float hy, float ang, float speed, float life, float maxL)>();
             var rnd = new System.Random();
             string phase = "shake";
-            float t0 = Time.realtimeSinceStartup, now = 0f, phaseT0 = 0f;
+            // 단계 시계는 실제 시각(GoldChestFxRun.Next/Sp) — 흔들기는 t0부터 잰다.
+            float t0 = Time.realtimeSinceStartup, now = 0f, phaseT0 = t0;
             bool sent = false, done = false;
             float W = 0, H = 0, cx = 0, cy = 0;
             long shown = 0; int target = 0;
             int lit = -1, doubles = 0; long amount = 0;
             bool flipWin = false;
             var seq = new System.Collections.Generic.List<int>();
-            cv.Draw = (p, w, h) =>
+            var fx = new GoldChestFxRun
             {
-                W = w; H = h; now = Time.realtimeSinceStartup - t0;
-                if (hasFrames)
-                {
-                    int want = -1;
-                    if (phase == "shake" || (phase == "burst" && now - phaseT0 < 0.25f)) want = 5;
-                    else if (phase == "pick" && doubles == 0) want = 1;
-                    if (want != curFrame) { curFrame = want; if (want >= 0) bed(want); }
-                }
-                if (phase == "burst")
-                {
-                    int want = lit < 0 ? 2 : 3;
-                    if (want != curFrame) { curFrame = want; bed(want); }
-                }
-                // The chest centre sits at 22% of the height but never above 44. Example: h=400
-                // gives cy=88.
-                cx = w / 2f; cy = UnityEngine.Mathf.Max(44f, h * 0.22f);
-                // 56 is half of the 112-unit frame size.
-                chest.style.left = cx - 56f; chest.style.top = cy - 56f;
-                // Shake is ±5° at full strength until 0.9 s, then decays by e^(-1.6·t). By 1.9 s
-                // it is about 1°.
-                chest.style.rotate = new Rotate(phase == "shake" ? Mathf.Sin(now * 24f) * 5f * Mathf.Exp(-Mathf.Max(0f, now - 0.9f) * 1.6f) : 0f);
-                row.style.top = cy + 62f; cap.style.top = cy + 88f; cap2.style.top = cy + 106f;
-                var cs = row.resolvedStyle; float cw = cs.width > 0 ? cs.width : Mathf.Min(252f, 46f * muls.Length); float gap = 4f;
-                // This centres the cells with 4-unit gaps. Example: w=400, cw=46, 5 cells gives
-                // 246 wide and x0=77.
-                float x0 = (w - (cw + gap * (muls.Length - 1))) / 2f;
-                // During pick the moving highlight is lit. During reveal the landed cell stays
-                // lit.
-                for (int i = 0; i < muls.Length; i++) { var sl = cells[i]; sl.style.left = x0 + i * (cw + gap); sl.style.top = 0; sl.style.width = cw; sl.style.height = 32; bool on = phase == "pick" ? lit == i : (phase == "reveal" && seq.Count > 0 ? seq[seq.Count - 1] == i : false); sl.EnableInClassList("gc-lit", on); }
-                amt.style.top = cy + 54f; amt.style.fontSize = Mathf.Min(40f, w * 0.22f);
-                // Prizes of 200 or less are shown as "+0" with the gc-zero style and spawn no
-                // coins.
-                if (phase == "burst" && target <= 200) { amt.text = "+0"; amt.AddToClassList("gc-zero"); row.style.display = DisplayStyle.None; }
-                else if (phase == "burst" && target > 200) { amt.text = "+" + target.ToString("N0"); amt.RemoveFromClassList("gc-zero"); row.style.display = DisplayStyle.None; }
-                else if (phase == "reveal") { amt.text = "+" + shown.ToString("N0") + "G"; amt.RemoveFromClassList("gc-zero"); row.style.display = DisplayStyle.None; }
-                else { amt.text = ""; row.style.display = DisplayStyle.Flex; }
-                p.fillColor = new Color(0f, 0f, 0f, 0.9f); p.BeginPath(); p.MoveTo(new Vector2(0, 0)); p.LineTo(new Vector2(w, 0)); p.LineTo(new Vector2(w, h)); p.LineTo(new Vector2(0, h)); p.ClosePath(); p.Fill();
-                if (phase == "burst")
-                {
-                    if (!(target <= 200)) for (int k = 0; k < 40; k++)
-                        {
-                            // Each of the 40 tries spawns with chance 0.185, about 7.4 coins per
-                            // draw.
-                            if (rnd.NextDouble() >= 0.185f) continue;
-                            // Base speed 110–300 is scaled by 0.8 plus target/10000, capped at
-                            // 1.8. Example: a target of 5000 gives ×1.3.
-                            float ang = (float)rnd.NextDouble() * Mathf.PI * 2f, sp = (110f + (float)rnd.NextDouble() * 190f) * (0.8f + Mathf.Min(target, 10000) / 10000f * 1.0f);
-                            coins.Add((cx, cy, ang, sp, 0.9f + (float)rnd.NextDouble() * 0.6f, 1.5f));
-                        }
-                }
-                // Walk backwards so RemoveAt does not skip the next coin.
-                for (int i = coins.Count - 1; i >= 0; i--)
-                {
-                    // Motion uses a fixed 0.016 step per draw, not the real elapsed time.
-                    var c = coins[i]; float nx = c.hx + Mathf.Cos(c.ang) * c.speed * 0.016f, ny = c.hy + Mathf.Sin(c.ang) * c.speed * 0.016f + 420f * 0.016f * c.speed * 0.16f;
-                    // The tuple is a value copy, so it must be written back into the list.
-                    c.hx = nx; c.hy = ny; c.life -= 0.016f; coins[i] = c;
-                    if (c.life <= 0f) { coins.RemoveAt(i); continue; }
-                    // Alpha fades over the last 0.5 s of a coin's life.
-                    float a = Mathf.Min(1f, c.life / 0.5f); float cy2 = (float)rnd.NextDouble(); var col = cy2 < 0.3f ? p.fillColor : (cy2 < 0.6f ? gold : gold2);
-                    // Radius is 1% of the shorter side, kept within 1–3.5.
-                    p.fillColor = new Color(col.r, col.g, col.b, a); p.BeginPath(); p.Arc(new Vector2(c.hx, c.hy), Mathf.Max(1f, Mathf.Min(3.5f, Mathf.Min(w, h) * 0.01f)), 0f, 360f); p.Fill();
-                }
+                bec = this, send = send, muls = muls, doubleMax = doubleMax, over = over, cv = cv, frames = frames, hasFrames = hasFrames,
+                curFrame = curFrame, chest = chest, amt = amt, row = row, cells = cells, cap = cap, cap2 = cap2, btns = btns, bDouble = bDouble,
+                gold = gold, gold2 = gold2, coins = coins, rnd = rnd, phase = phase, t0 = t0, now = now, sent = sent, done = done,
+                W = W, H = H, cx = cx, cy = cy, shown = shown, target = target, lit = lit, doubles = doubles, amount = amount, flipWin = flipWin, seq = seq,
+                phaseT0 = phaseT0,
             };
-            IVisualElementScheduledItem job = null;
-            bDouble.clicked += () =>
-            {
-                // Doubling is allowed only while the prize is shown (burst or reveal), before
-                // taking, and below the cap.
-                if (done || doubles >= doubleMax || (phase != "burst" && phase != "reveal")) return;
-                // phaseT0 is measured from t0 so it matches the tick's el. The pick spin restarts
-                // from cell 0.
-                doubles++; seq.Clear(); lit = 0; phase = "pick"; phaseT0 = Time.realtimeSinceStartup - t0; cap2.text = "";
-            };
-            bTake.clicked += () =>
-            {
-                // done makes Take act once, and it also blocks any further doubles.
-                if (done) return; done = true;
-                btns.style.display = DisplayStyle.None; cap2.text = "";
-                // The result stays up for 900 ms before removal. _gacha is cleared only if it
-                // still points at this overlay.
-                over.schedule.Execute(() => { job?.Pause(); if (_gacha == over) _gacha = null; over.RemoveFromHierarchy(); }).ExecuteLater(900);
-            };
-            job = over.schedule.Execute(() =>
-            {
-                // Stop ticking once the overlay has left the panel.
-                if (over.panel == null) { job?.Pause(); return; }
-                float el = Time.realtimeSinceStartup - t0;
-                // The request goes out on the first tick, once, after the overlay is already on
-                // screen.
-                if (!sent) { sent = true; send?.Invoke(); }
-                // Burst needs both one second of shaking and a server result in _gcOpen. Until
-                // that result arrives, the chest keeps shaking.
-                if (phase == "shake" && el >= 1f && _gcOpen != null)
-                {
-                    target = (int)_gcOpen.amount; amount = target; shown = 0; phase = "burst"; phaseT0 = el;
-                    cap.text = "그냥 받기  +" + target.ToString("N0") + "G    더블!  →  최대 ×" + muls[muls.Length - 1];
-                    btns.style.display = DisplayStyle.Flex;
-                    if (doubleMax > 0) cap2.text = "(더블해도 지면 절반만)";
-                }
-                else if (phase == "pick")
-                {
-                    // The highlight moves one cell per 90 ms and wraps. Example: with 5 cells, 0.5
-                    // s gives 5 % 5, which is cell 0.
-                    lit = (int)((el - phaseT0) / 0.09f) % muls.Length;
-                    if (el - phaseT0 >= 1.2f)
-                    {
-                        // The landing cell is the double count clamped to the last index, so the
-                        // first double lands on muls[1] and later ones on muls[2] and on. Nothing
-                        // random is involved in the shown code.
-                        seq.Clear(); seq.Add(Mathf.Min(doubles, muls.Length - 1));
-                        flipWin = muls[seq[0]] >= 1f;
-                        // A multiplier of 1 or more multiplies and rounds. Below 1, the amount is
-                        // halved by integer division, whatever the multiplier is. Example: 1000 at
-                        // ×1.5 gives 1500, and 1001 on a loss gives 500.
-                        amount = flipWin ? (long)System.Math.Round(amount * (double)muls[seq[0]]) : amount / 2;
-                        // shown restarts at 0 and counts up by amount/40 (at least 1) per 16 ms
-                        // tick, about 40 ticks to reach amount.
-                        shown = 0; lit = -1; phase = "reveal"; phaseT0 = el;
-                        cap.text = "+" + amount.ToString("N0") + "G";
-                        if (doubles >= doubleMax) bDouble.style.display = DisplayStyle.None;
-                    }
-                }
-                else if (phase == "reveal" && shown < amount) shown = System.Math.Min(amount, shown + System.Math.Max(1L, amount / 40));
-                cv.MarkDirtyRepaint();
-            }).Every(16);
+            cv.Draw = fx.beh;
+            bDouble.clicked += fx.bek;
+            bTake.clicked += fx.bel;
+            fx.job = over.schedule.Execute(fx.Tick).Every(16);
         }
         /// <summary>
         /// Server rarity values are clamped into 0..7 before casting.

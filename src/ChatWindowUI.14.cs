@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using TalleNo.Core;
 using TalleNo.Net;
-using TalleNo.Text;
 using UnityEngine;
 using UnityEngine.UIElements;
 
@@ -516,6 +515,14 @@ namespace TalleNo.App
             if (_growLayer.parent != _root) _root.Add(_growLayer);
             _growLayer.BringToFront();
             return _growLayer;
+        }
+
+        // 펫 합성 결과가 왔다: 합성 연출이 기다리고 있으면 연출에 넘기고 true (부화의 HatchTake와 같은 약속).
+        bool PetFuseTake(PetFuseResult r)
+        {
+            if (!PetFuseFxRunning || _petFuseHold == null) return false;
+            _petFuseHold(r);
+            return true;
         }
     }
 }

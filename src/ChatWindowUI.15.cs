@@ -99,7 +99,7 @@ namespace TalleNo.App {
             }
 
             var rnd = new System.Random();
-            var parts = new List<FxQ>();
+            var parts = new List<FxSp>();
             var confs = new List<FxConf>();
             float last = t0;
             float t = 0;
@@ -129,7 +129,7 @@ namespace TalleNo.App {
                         // place from one frame to the next.
                         var x0 = (((n ^ 0x243F6A88) & 0x7fffffff) * 9973f + j * 131071f) % 100000f / 100000f;
                         var X = x0 * w;
-                        var Y = FxSmooth(te) * h * 0.96f - 24;
+                        var Y = FSmooth(te) * h * 0.96f - 24;
                         var A = FImpDec((te - 0.15f) / 0.85f);
                         if (j == 6) AddConfetti(parts, confs, X + 16, Y - 24, (n * 31415926 + j * 65537) & 0x7fffffff, new Color32(251, 191, 36, 255));
                         else AddBurst(parts, X, Y, 38, 46, gold, 10, 3, 0.95f, A, (n * 31415926 + j * 65537) & 0x7fffffff);
@@ -400,12 +400,12 @@ namespace TalleNo.App {
             _lastGuildSender = key;
             var b = me
                 ? Bubble(null, m.text, true, cont, at: m.at,
-                         emoji: m.pet, pet: m.pr)
-                : Bubble(m.name, m.text, false, cont, who: m.name,
+                         pet: m.pet, pr: m.pr)
+                : Bubble(m.name, m.text, false, cont, profile: m.name,
                          at: m.at, title: m.title,
-                         petTitle: string.IsNullOrEmpty(m.title) ? -1 : m.tt,
+                         titleTier: string.IsNullOrEmpty(m.title) ? -1 : m.tt,
                          lv: m.lv, avatar: m.avatar,
-                         emoji: m.pet, pet: m.pr);
+                         pet: m.pet, pr: m.pr);
             Push(_guildRows, b);
         }
 
@@ -428,6 +428,115 @@ namespace TalleNo.App {
             // to such ids, for example 0 gives "em01".
             if (string.IsNullOrEmpty(id) || id.Length != 4 || !id.StartsWith("em")) return null;
             return Resources.Load<Texture2D>("emblems/" + id);
+        }
+
+        // ---- 레벨업 FX 입자 — 처음 그려진 순간부터 나이를 센다 ----
+        // mode 1 is a dot and mode 2 a small square (see the draw loop in LevelUpFx). Bursts and
+        // confetti carry their seed, so re-adding the same seed moves the existing particles
+        // instead of making new ones.
+        sealed class FxSp
+        {
+            public float x, y, vx, vy, g, life = 0.6f, size = 3f, amp = 1f, born = -1f;
+            public int mode = 1, seed = -1;
+            public Color color = Color.white;
+            float Age(float t) { if (born < 0f) born = t; return t - born; }
+            public Vector2 pos(float t) { float a = Age(t); return new Vector2(x + vx * a, y + vy * a + 0.5f * g * a * a); }
+            public float r(float t) { float k = Age(t) / life; return k >= 1f ? 0f : size * (1f - 0.6f * k); }
+            public float alpha(float t) { float k = Age(t) / life; return k >= 1f ? 0f : amp * (1f - k * k); }
+        }
+
+        // 반짝이 하나 — rise px/s로 떠오르며 사라진다. size는 지름.
+        static FxSp FxSpawn(float x, float y, float rise, float size = 6f, int mode = 1)
+        {
+            return new FxSp { x = x, y = y, vy = -rise, life = 0.6f, size = size * 0.5f, mode = mode, color = new Color(1f, 0.97f, 0.82f) };
+        }
+
+        // 터지는 불꽃 n개: 수명 동안 d0~d1 px 퍼진다. 같은 seed면 원점과 알파만 갱신한다.
+        static void AddBurst(List<FxSp> parts, float x, float y, float d0, float d1, Color c, int n, float sz, float life, float alpha, int seed)
+        {
+            if (FxReseed(parts, seed, x, y, alpha)) return;
+            var rnd = new System.Random(seed);
+            for (int i = 0; i < n; i++)
+            {
+                float an = (float)rnd.NextDouble() * Mathf.PI * 2f;
+                float sp = (d0 + (float)rnd.NextDouble() * (d1 - d0)) / life;
+                parts.Add(new FxSp { x = x, y = y, vx = Mathf.Cos(an) * sp, vy = Mathf.Sin(an) * sp, life = life, size = sz * (0.6f + 0.4f * (float)rnd.NextDouble()), amp = alpha, seed = seed, color = c });
+            }
+        }
+
+        // 색종이 한 줌 — 위로 튀었다가 떨어지는 네모 12개. confs에는 터진 자리를 남긴다.
+        static void AddConfetti(List<FxSp> parts, List<FxConf> confs, float x, float y, int seed, Color c)
+        {
+            if (FxReseed(parts, seed, x, y, 1f)) return;
+            confs.Add(new FxConf { x = x, y = y, c = c });
+            var rnd = new System.Random(seed);
+            for (int i = 0; i < 12; i++)
+            {
+                float an = -Mathf.PI / 2f + ((float)rnd.NextDouble() - 0.5f) * 2.2f;
+                float sp = 90f + (float)rnd.NextDouble() * 110f;
+                // Every other piece is a lighter shade of the colour.
+                Color pc = i % 2 == 0 ? c : Color.Lerp(c, Color.white, 0.45f);
+                parts.Add(new FxSp { x = x, y = y, vx = Mathf.Cos(an) * sp, vy = Mathf.Sin(an) * sp, g = 420f, life = 1.1f + (float)rnd.NextDouble() * 0.4f, size = 3f + (float)rnd.NextDouble() * 2f, mode = 2, seed = seed, color = pc });
+            }
+        }
+
+        static bool FxReseed(List<FxSp> parts, int seed, float x, float y, float alpha)
+        {
+            bool found = false;
+            foreach (var q in parts)
+                if (q.seed == seed) { q.x = x; q.y = y; q.amp = alpha; found = true; }
+            return found;
+        }
+
+        static float FInOutSine(float k) { k = Mathf.Clamp01(k); return -(Mathf.Cos(Mathf.PI * k) - 1f) / 2f; }
+        // 1에서 0으로 빠르게 줄어드는 감쇠
+        static float FImpDec(float k) { k = Mathf.Clamp01(k); return (1f - k) * (1f - k); }
+        static Vector2 FBez(float t, Vector2 a, Vector2 b, Vector2 c, Vector2 d)
+        {
+            float u = 1f - t;
+            return u * u * u * a + 3f * u * u * t * b + 3f * u * t * t * c + t * t * t * d;
+        }
+
+        // CSS 이징 이름(linear, ease, ease-in, ease-out, ease-in-out) 또는 "cubic-bezier(x1,y1,x2,y2)".
+        static float FEase(float k, string ease)
+        {
+            k = Mathf.Clamp01(k);
+            float x1, y1, x2, y2;
+            switch (ease)
+            {
+                case "linear": return k;
+                case "ease": x1 = 0.25f; y1 = 0.1f; x2 = 0.25f; y2 = 1f; break;
+                case "ease-in": x1 = 0.42f; y1 = 0f; x2 = 1f; y2 = 1f; break;
+                case "ease-out": x1 = 0f; y1 = 0f; x2 = 0.58f; y2 = 1f; break;
+                case "ease-in-out": x1 = 0.42f; y1 = 0f; x2 = 0.58f; y2 = 1f; break;
+                default:
+                    var a = ease.Substring(ease.IndexOf('(') + 1).TrimEnd(')').Split(',');
+                    var inv = System.Globalization.CultureInfo.InvariantCulture;
+                    x1 = float.Parse(a[0], inv); y1 = float.Parse(a[1], inv); x2 = float.Parse(a[2], inv); y2 = float.Parse(a[3], inv);
+                    break;
+            }
+            // Newton steps find the curve parameter whose x is k; its y is the eased value.
+            float s = k;
+            for (int i = 0; i < 8; i++)
+            {
+                float dx = FBzAt(s, x1, x2) - k, sl = FBzSlope(s, x1, x2);
+                if (Mathf.Abs(dx) < 1e-5f || Mathf.Abs(sl) < 1e-6f) break;
+                s = Mathf.Clamp01(s - dx / sl);
+            }
+            return FBzAt(s, y1, y2);
+        }
+        static float FBzAt(float s, float p1, float p2) { float u = 1f - s; return 3f * u * u * s * p1 + 3f * u * s * s * p2 + s * s * s; }
+        static float FBzSlope(float s, float p1, float p2) { float u = 1f - s; return 3f * u * u * p1 + 6f * u * s * (p2 - p1) + 3f * s * s * (1f - p2); }
+
+        // 구역명·성공률 HUD가 든 맨 위 요소를 루트의 맨 앞으로 올린다.
+        void BringZoneHudToFront()
+        {
+            foreach (var e in new VisualElement[] { _hdrFloor, _statRate })
+            {
+                var top = e;
+                while (top != null && top.parent != _root) top = top.parent;
+                top?.BringToFront();
+            }
         }
     }
 }

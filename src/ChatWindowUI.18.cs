@@ -2,11 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TalleNo.Core;
-using TalleNo.Data;
-using TalleNo.Game;
 using TalleNo.Net;
-using TalleNo.Platform;
-using TalleNo.World;
 using UnityEngine;
 using UnityEngine.UIElements;
 
@@ -86,7 +82,7 @@ namespace TalleNo.App
                 var g = GStage(cur, hp0, mul);
                 // Math.Min keeps the bar at full width when stage 99 leaves front above cap.
                 fill.style.width = new StyleLength(new Length(Math.Min(100f, g.front * 100f / g.cap), LengthUnit.Percent));
-                hpl.text = "단계 " + g.stage + "   " + FormatStat(Math.Max(0L, g.cap - g.front)) + " / " + FormatStat(g.cap);
+                hpl.text = "단계 " + g.stage + "   " + Big(Math.Max(0L, g.cap - g.front)) + " / " + Big(g.cap);
             }
             refresh();
 
@@ -161,7 +157,7 @@ namespace TalleNo.App
                     Sfx.Play(big ? "boss_hit" : "click");
                     // rnd.Next(6) <= 2 is true for 3 of 6 values, so about half the effects show
                     // the generic label instead of the number.
-                    if (fv != null && !fvEnded) fv.Fx(big ? "crit" : "hit", rnd.Next(6) <= 2 ? "강타!" : "-" + FormatStat(hit));
+                    if (fv != null && !fvEnded) fv.Fx(big ? "crit" : "hit", rnd.Next(6) <= 2 ? "강타!" : "-" + Big(hit));
                 }
                 if (lastHit) end();
             }
@@ -183,7 +179,7 @@ namespace TalleNo.App
                 _dgSkip = null;
                 if (fv != null && !fvEnded) { fvEnded = true; fv.Skip = null; }
                 // The final record is the damage gained in this fight, never below zero.
-                var fin = new Label("최종 기록 " + FormatStat(Math.Max(0L, cur - Math.Max(0L, r.before))));
+                var fin = new Label("최종 기록 " + Big(Math.Max(0L, cur - Math.Max(0L, r.before))));
                 fin.AddToClassList("dg-fight-name");
                 wrap.Add(fin);
             }
@@ -237,24 +233,35 @@ namespace TalleNo.App
             over.BringToFront();
             _gacha = over;
 
-            var dim = Abs(over, 0f, 0f, W, H);
+            var dim = MakeBox(over, 0f, 0f, W, H);
             dim.style.backgroundColor = new StyleColor(new Color(0.03f, 0.04f, 0.05f, 1f));
             dim.style.opacity = new StyleFloat(0f);
             float cx = W / 2f, cy = H * 0.48f, S = 160f * U;
-            var glow = Abs(over, cx - 170f * U, cy - 170f * U, 340f * U, 340f * U);
+            var glow = MakeBox(over, cx - 170f * U, cy - 170f * U, 340f * U, 340f * U);
             glow.style.backgroundImage = new StyleBackground(FxSoft());
             glow.style.unityBackgroundImageTintColor = new StyleColor(new Color(1f, 0.62f, 0.2f));
             glow.style.opacity = new StyleFloat(0f);
             var tex = Resources.Load<Texture2D>("items/tk_hot");
-            var ticket = Abs(over, cx - S / 2f, cy - S / 2f, S, S);
+            var ticket = MakeBox(over, cx - S / 2f, cy - S / 2f, S, S);
             if (tex != null) ticket.style.backgroundImage = new StyleBackground(tex);
             var cap = new Label((all ? "다같이 핫타임" : "혼자 핫타임") + " ×" + mult.ToString("0.#")) { pickingMode = PickingMode.Ignore };
             cap.AddToClassList("hotfx-cap");
             cap.style.position = Position.Absolute; cap.style.left = 0f; cap.style.width = W; cap.style.top = cy + S * 0.62f;
             over.Add(cap);
             cap.style.opacity = new StyleFloat(0f);
+            // 글귀 양옆에서 안쪽을 가리키는 금빛 삼각 장식
+            VisualElement Tri(bool left)
+            {
+                float ts = 12f * U;
+                var t = new Tri(ts, new Color(1f, 0.82f, 0.35f), new Color(0.6f, 0.35f, 0.05f)) { pickingMode = PickingMode.Ignore };
+                t.style.left = left ? cx - 120f * U - ts : cx + 120f * U;
+                t.style.top = cy + S * 0.62f + 4f * U;
+                t.style.rotate = new Rotate(new Angle(left ? 90f : -90f));
+                over.Add(t);
+                return t;
+            }
             VisualElement hl = Tri(true), hr = Tri(false);
-            var flash = Abs(over, 0f, 0f, W, H);
+            var flash = MakeBox(over, 0f, 0f, W, H);
             flash.style.backgroundColor = new StyleColor(new Color(1f, 0.95f, 0.8f));
             flash.style.opacity = new StyleFloat(0f);
 
@@ -265,7 +272,7 @@ namespace TalleNo.App
                 float ang = -Mathf.PI / 2f + ((float)rnd.NextDouble() - 0.5f) * 3.2f;
                 float dist = (160f + (float)rnd.NextDouble() * 260f) * 1.2f * U;
                 float size = (18f + (float)rnd.NextDouble() * 30f) * U;
-                var p = Abs(over, cx - size / 2f, cy - size / 2f, size, size);
+                var p = MakeBox(over, cx - size / 2f, cy - size / 2f, size, size);
                 p.style.backgroundImage = new StyleBackground(FxSoft());
                 p.style.unityBackgroundImageTintColor = new StyleColor(rnd.NextDouble() < 0.4 ? new Color(1f, 0.93f, 0.7f) : rnd.NextDouble() < 0.6 ? new Color(1f, 0.62f, 0.18f) : new Color(1f, 0.32f, 0.1f));
                 p.style.opacity = new StyleFloat(0f);
@@ -278,7 +285,7 @@ namespace TalleNo.App
             for (int i = 0; i < 10; i++)
             {
                 float os = 30f * U;
-                var o = Abs(_root, 0f, 0f, os, os);
+                var o = MakeBox(_root, 0f, 0f, os, os);
                 o.style.backgroundImage = new StyleBackground(FxSoft());
                 o.style.unityBackgroundImageTintColor = new StyleColor(new Color(1f, 0.7f, 0.22f));
                 o.style.opacity = new StyleFloat(0f);
@@ -290,18 +297,18 @@ namespace TalleNo.App
             if (all)
             {
                 var tint = new Color(1f, 0.45f, BagFxGap);
-                var tT = Abs(_root, 0f, 0f, W, 70f * U);
+                var tT = MakeBox(_root, 0f, 0f, W, 70f * U);
                 tT.style.backgroundImage = new StyleBackground(HotRamp(true));
                 tT.style.unityBackgroundImageTintColor = new StyleColor(tint);
                 tT.style.scale = new StyleScale(new Scale(new Vector2(1f, -1f)));
-                var tB = Abs(_root, 0f, H - 100f * U, W, 100f * U);
+                var tB = MakeBox(_root, 0f, H - 100f * U, W, 100f * U);
                 tB.style.backgroundImage = new StyleBackground(HotRamp(true));
                 tB.style.unityBackgroundImageTintColor = new StyleColor(tint);
-                var tL = Abs(_root, 0f, 0f, 56f * U, H);
+                var tL = MakeBox(_root, 0f, 0f, 56f * U, H);
                 tL.style.backgroundImage = new StyleBackground(HotRamp(false));
                 tL.style.unityBackgroundImageTintColor = new StyleColor(tint);
                 tL.style.scale = new StyleScale(new Scale(new Vector2(-1f, 1f)));
-                var tR = Abs(_root, W - 56f * U, 0f, 56f * U, H);
+                var tR = MakeBox(_root, W - 56f * U, 0f, 56f * U, H);
                 tR.style.backgroundImage = new StyleBackground(HotRamp(false));
                 tR.style.unityBackgroundImageTintColor = new StyleColor(tint);
                 foreach (var t in new[] { tT, tB, tL, tR })
@@ -314,10 +321,10 @@ namespace TalleNo.App
 
             var log = _root.Q("log");
             float bandY = (log != null && log.worldBound.height > 0f) ? RootRect(log).y + 8f * U : H * 0.24f;
-            var band = Abs(_root, 18f * U, bandY, W - 36f * U, 54f * U);
+            var band = MakeBox(_root, 18f * U, bandY, W - 36f * U, 54f * U);
             band.AddToClassList("hotfx-band");
             band.style.opacity = new StyleFloat(0f);
-            var bi = Abs(band, 8f * U, 5f * U, 44f * U, 44f * U);
+            var bi = MakeBox(band, 8f * U, 5f * U, 44f * U, 44f * U);
             if (tex != null) bi.style.backgroundImage = new StyleBackground(tex);
             var bt = new Label(all ? "다같이 핫타임!" : "혼자 핫타임!") { pickingMode = PickingMode.Ignore };
             bt.AddToClassList("hotfx-band-t");
@@ -433,7 +440,7 @@ namespace TalleNo.App
                     for (int i = 0; i < 12; i++)
                     {
                         float a = Mathf.PI * 2f / 12f * i;
-                        var sparks = Abs(_root, hpos.x - 1f, hpos.y - hrad * 0.25f, 2f, hrad * 0.5f);
+                        var sparks = MakeBox(_root, hpos.x - 1f, hpos.y - hrad * 0.25f, 2f, hrad * 0.5f);
                         sparks.style.position = Position.Absolute;
                         sparks.style.left = hpos.x + Mathf.Cos(a) * hrad * 0.4f + (float)(rnd.NextDouble() - BagFxGap) * 4f;
                         sparks.style.top = hpos.y + Mathf.Sin(a) * hrad * 0.4f + (float)(rnd.NextDouble() - BagFxGap) * 4f;
@@ -450,13 +457,13 @@ namespace TalleNo.App
                         float ang = -Mathf.PI / 2f + ((float)rnd.NextDouble() - 0.5f) * 3.3f;
                         float pdist = (140f + (float)rnd.NextDouble() * 240f) * 1.2f * U;
                         float psize = (7f + (float)rnd.NextDouble() * 9f) * U;
-                        var pd = Abs(over, cx - 4f * U, cy - 4f * U, 8f * U, 8f * U);
+                        var pd = MakeBox(over, cx - 4f * U, cy - 4f * U, 8f * U, 8f * U);
                         pd.style.backgroundColor = new StyleColor(rnd.NextDouble() < 0.35 ? new Color(1f, 0.93f, 0.7f) : rnd.NextDouble() < 0.55 ? new Color(1f, 0.6f, 0.2f) : new Color(1f, 0.3f, 0.12f));
                         pd.style.width = pd.style.height = new StyleLength(psize);
                         pd.style.opacity = new StyleFloat(1f);
                         fl.Insert(0, (pd, new Vector2(Mathf.Cos(ang) * pdist, Mathf.Sin(ang) * pdist), 0.45f + (float)rnd.NextDouble() * 0.3f, 0.16f + (float)rnd.NextDouble() * BagFxGap));
                     }
-                    var ring = Abs(over, cx - 40f * U, cy - 40f * U, 80f * U, 80f * U);
+                    var ring = MakeBox(over, cx - 40f * U, cy - 40f * U, 80f * U, 80f * U);
                     ring.style.backgroundImage = new StyleBackground(Frame(new Color(1f, 0.85f, 0.4f, 0.75f)));
                     ring.style.opacity = new StyleFloat(0.8f);
                     fl.Add((ring, new Vector2(0f, 0f), 0f, 0.6f));
@@ -669,6 +676,34 @@ namespace TalleNo.App
             if (t.TotalDays >= 1) return (int)t.TotalDays + "일 " + t.Hours + "시간";
             if (t.TotalHours >= 1) return t.Hours + "시간 " + t.Minutes + "분";
             return t.Minutes + "분 " + t.Seconds + "초";
+        }
+
+        // 알림 줄(notice-line)에 글을 띄운다. hot이면 핫타임 꾸밈을 켠다. 다음 RefreshStatus가 다시 덮어쓴다.
+        void ShowNotice(string text, bool hot)
+        {
+            if (_noticeLine == null) return;
+            _noticeLine.text = text;
+            _noticeLine.EnableInClassList("notice-hot", hot);
+        }
+
+        // 가는 고리 텍스처(64×64) — 가장자리가 부드러운 c색 원 테두리.
+        static Texture2D Frame(Color c)
+        {
+            const int S = 64;
+            var tex = new Texture2D(S, S, TextureFormat.RGBA32, false);
+            tex.wrapMode = TextureWrapMode.Clamp; tex.filterMode = FilterMode.Bilinear;
+            var px = new Color32[S * S];
+            for (int y = 0; y < S; y++)
+                for (int x = 0; x < S; x++)
+                {
+                    // The ring is centred at radius 28 and about 4 px wide, fading over 1.5 px at
+                    // each side.
+                    float d = new Vector2(x + 0.5f - S / 2f, y + 0.5f - S / 2f).magnitude;
+                    float a = Mathf.Clamp01(1f - (Mathf.Abs(d - 28f) - 2f) / 1.5f);
+                    px[y * S + x] = new Color(c.r, c.g, c.b, c.a * a);
+                }
+            tex.SetPixels32(px); tex.Apply();
+            return tex;
         }
     }
 }

@@ -91,9 +91,9 @@ namespace TalleNo.App
             var box = LottoCardBox(Color.white);
             var hr = new VisualElement(); hr.style.flexDirection = FlexDirection.Row; hr.style.alignItems = Align.Center; hr.style.marginBottom = 4;
             var ht = LottoLabel(l.label + " 추첨 결과", 13, new Color(0.15f, 0.2f, 0.24f), true); ht.style.flexGrow = 1; hr.Add(ht);
-            // A pending draw opens the live race. A finished one replays it from the stored
-            // result.
-            var play = new Button(() => { if (l.pending) LottoRaceFx(); else ServerLottoRaceFx(l); }) { text = l.pending ? "보러 가기" : "경주 다시 보기" };
+            // Either way the server is asked for the race: live while pending, otherwise the
+            // stored recording.
+            var play = new Button(new LottoLastCtx { owner = this, l = l }.Race) { text = l.pending ? "보러 가기" : "경주 다시 보기" };
             play.AddToClassList("item-btn"); play.style.height = 24; play.style.fontSize = 11; hr.Add(play);
             box.Add(hr);
             // While the draw is still running there are no winning ores to show, so the card stops

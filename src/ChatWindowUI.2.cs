@@ -175,11 +175,11 @@ namespace TalleNo.App
             fx.IY = fx.CY - 64f;
             fx.job = null;
             fx.skipReq = false;
-            fx.over.RegisterCallback<PointerDownEvent>(fx.OnPointerDown);
+            fx.over.RegisterCallback<PointerDownEvent>(fx.OnSkipDown);
             fx.over.RegisterCallback<ClickEvent>(fx.OnClick);
-            fx.backCv.Draw = fx.DrawBack;
-            fx.heroCv.Draw = fx.DrawHero;
-            fx.topCv.Draw = fx.DrawTop;
+            fx.backCv.Draw = fx.DrawMotes;
+            fx.heroCv.Draw = fx.DrawGlow;
+            fx.topCv.Draw = fx.bfr;
             // Ticks every 16 ms, about 60 times a second.
             fx.job = fx.over.schedule.Execute(fx.Tick).Every(16);
         }
@@ -348,7 +348,7 @@ namespace TalleNo.App
         void AscendFx(string[] mats, bool craft, Action send, bool tae = false, bool leg = false)
         {
             var fx = new AscendFxRun();
-            fx.owner = this;
+            fx.bks = this;
             fx.tae = tae;
             fx.craft = craft;
             fx.leg = leg;
@@ -569,14 +569,14 @@ namespace TalleNo.App
             fx.job = null;
             // Points the shared abort at this run, so AscendFxFail reaches the ritual that is
             // currently showing.
-            _ascAbort = fx.Abort;
-            fx.over.RegisterCallback<ClickEvent>(fx.OnClick);
-            fx.backCv.Draw = fx.DrawBack;
-            fx.crackCv.Draw = fx.DrawCrack;
-            fx.coneCv.Draw = fx.DrawCone;
-            fx.raysCv.Draw = fx.DrawRays;
-            fx.frontCv.Draw = fx.DrawFront;
-            fx.confCv.Draw = fx.DrawConf;
+            _ascAbort = fx.blj;
+            fx.over.RegisterCallback<ClickEvent>(fx.blk);
+            fx.backCv.Draw = fx.DrawBeams;
+            fx.crackCv.Draw = fx.DrawCracks;
+            fx.coneCv.Draw = fx.DrawPillar;
+            fx.raysCv.Draw = fx.DrawBurst;
+            fx.frontCv.Draw = fx.DrawParticles;
+            fx.confCv.Draw = fx.DrawConfetti;
             fx.job = fx.over.schedule.Execute(fx.Tick).Every(16);
         }
     }

@@ -5,7 +5,6 @@ using UnityEngine;
 using UnityEngine.UIElements;
 using TalleNo.Core;
 using TalleNo.Net;
-using TalleNo.Presentation.Panels;
 
 namespace TalleNo.App
 {
@@ -428,5 +427,8 @@ namespace TalleNo.App
             // callback.
             _root.schedule.Execute(() => MemSnapTake("A_idle", MemSnapChurn)).ExecuteLater(20000);
         }
+
+        // 업데이트 받는 곳 — 메뉴의 "내려받는 곳 열기"와 같은 주소.
+        static string UpdateUrl => TalleNo.Net.ChatClient.HttpUrl + "/download";
     }
 }

@@ -184,7 +184,7 @@ namespace TalleNo.App {
     void HotMeCard(Shout sh) {
       var hcol = new Color(1f, 0.69f, 0.23f);
       var line = sh.name + " 님이 <color=#" + Hex(hcol) + ">혼자 핫타임</color> ×" + sh.mult.ToString("0.#");
-      var card = NewsCard("핫타임", hcol, null, line, new List<VisualElement> { Chip(MsgTime(sh.until).ToString("tt h:mm", new CultureInfo("ko-KR")) + " 까지"), Chip("핫타임 이용권") });
+      var card = NewsCard("핫타임", hcol, null, line, new List<VisualElement> { Chip(MsgTime(sh.until).ToString("tt h:mm", new CultureInfo("ko-KR")) + " 까지"), Chip("핫타임 이용권") }, sh);
       AddFlame(card, true);
       _lastTalkSender = null; Push(_talkRows, card);
     }

@@ -290,7 +290,9 @@ public partial class ChatWindowUI : MonoBehaviour {
         // Clamped to 6 so it indexes the seven DUR entries. Rarities above 6 flip like 6.
         int tier = Mathf.Clamp((int)rar, 0, 6);
         Color c = Rarities.Color(rar);
-        if (Simple) { Pick3ShowFront(card, id); Pick3Burst(over, row, card, rar); return; }
+        // Each finished flip is counted; once all cards are up, Pick3Select accepts a pick.
+        var flip = new Pick3FlipFx { ui = this, over = over };
+        if (Simple) { Pick3ShowFront(card, id); Pick3Burst(over, row, card, rar); flip.CountFlip(); return; }
         float[] DUR = { 1.0f, 1.2f, 1.6f, 2.0f, 2.6f, 3.2f, 4.0f };
         var steps = new Color[tier + 1];
         // Glow colours ramp from near-white through each lower rarity's colour. At 6 and above the
@@ -359,6 +361,7 @@ public partial class ChatWindowUI : MonoBehaviour {
             glow.Level = tier; glow.style.opacity = 1 - g;
         }, () => {
             card.style.translate = new Translate(0, 0); card.style.scale = new Scale(Vector2.one);
+            flip.CountFlip();
             if (tier >= 4) Pick3Rain(fx, tier, c);
             // 3.5 s outlasts the rain, which starts 0.3 s late and gives each drop at most 3 s.
             fx.schedule.Execute(() => fx.RemoveFromHierarchy()).StartingIn(3500);
@@ -413,6 +416,30 @@ public partial class ChatWindowUI : MonoBehaviour {
         for (int k = 0; k < _pick3Cards.Length; k++) { bool s = k == i; _pick3Cards[k].style.scale = new Scale(new Vector2(s?1.1f:1f,s?1.1f:1f)); _pick3Cards[k].style.translate = new Translate(0, s ? -10 : 0); } // ホバー浮き上がり(.p3-card:hover)
         _pick3Ok.style.display = DisplayStyle.Flex; _pick3Ok.SetEnabled(true);
         _pick3Hint.text = "";
+    }
+
+    // 뒷면 카드 — ui/card_back 그림이 있으면 그 그림, 없으면 p3-back 판만.
+    VisualElement Pick3BackCard()
+    {
+        var c = new VisualElement(); c.AddToClassList("p3-card"); c.AddToClassList("p3-back");
+        var tex = Resources.Load<Texture2D>("ui/card_back");
+        if (tex != null) { c.AddToClassList("p3-back-img"); c.style.backgroundImage = new StyleBackground(tex); }
+        return c;
+    }
+
+    // 카드 앞면 그림 — 카드 전체를 덮고 클릭은 카드로 흘려보낸다.
+    static VisualElement CardImg(Texture2D tex)
+    {
+        var img = new VisualElement { pickingMode = PickingMode.Ignore };
+        img.AddToClassList("p3-img");
+        img.style.position = Position.Absolute;
+        img.style.left = 0; img.style.top = 0; img.style.right = 0; img.style.bottom = 0;
+        if (tex != null)
+        {
+            img.style.backgroundImage = new StyleBackground(tex);
+            img.style.backgroundSize = new StyleBackgroundSize(new BackgroundSize(Length.Percent(100), Length.Percent(100)));
+        }
+        return img;
     }
 }
 }

@@ -2,9 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UIElements;
 using TalleNo.Core;
-using TalleNo.Data;
 using TalleNo.Net;
-using TalleNo.Services;
 
 namespace TalleNo.App
 {

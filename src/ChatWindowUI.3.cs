@@ -482,11 +482,11 @@ namespace TalleNo.App
                     sockGlow.style.left = SX * 0.35f - 20; sockGlow.style.top = SY * 0.95f - 20; sockGlow.style.width = SX * 0.3f + 40; sockGlow.style.height = SX * 0.3f + 40;
                     sockGlow.style.unityBackgroundImageTintColor = WithA(oc, 0.3f);
                     fly.style.display = DisplayStyle.None; sockGem.style.display = DisplayStyle.Flex;
-                    flash.style.backgroundColor = adim(oc, 0.7f);
+                    flash.style.backgroundColor = WithA(oc, 0.7f);
                     parts.Add(new FxQ { t0 = t, life = 0.9f, x = SX * 0.5f, y = SY * 0.95f, vx = 0, vy = 0, r = 14, spr = tGlow, sz = 96, tint = new Color32(255, 255, 240, 255) });
                     for (int i = 0; i < 10; i++) { float an = rnd.NextFloat(0, 12.5664f); parts.Add(new FxQ { t0 = t, life = 0.45f + rnd.NextFloat(0, 0.25f), x = SX * 0.5f, y = SY * 0.95f, vx = Mathf.Cos(an) * (50 + rnd.NextFloat(0, 50)), vy = Mathf.Sin(an) * (50 + rnd.NextFloat(0, 50)), r = 4.5f + rnd.NextFloat(0, 5), col = oc }); }
                     shakes.Add((3.2f, now + 1.0f, 1.2f)); shakes.Add((1f, now + 0.45f, 0.5f));
-                    for (int i = 0; i < 3; i++) ScheduleAt(600 + i * 300, () => Sfx.PlingRising(i));
+                    for (int i = 0; i < 3; i++) { int j = i; ScheduleAt(600 + j * 300, () => Sfx.PlingRising(j)); }
                     card.style.scale = new Scale(Vector3.one * 0.7f); card.style.opacity = 0;
                     ui.Add(_gacha.Q("spinBtns"));
                     foreach (var gI in gemIc) gI.style.display = DisplayStyle.Flex;
@@ -505,7 +505,7 @@ namespace TalleNo.App
                 Color ncol = mid && pw > 0 ? (Color)new Color32(255, 227, 138, 255) : oc;
                 num.style.opacity = mid ? 1f : 0f; num.style.transformOrigin = new TransformOrigin(Length.Percent(50), Length.Percent(50));
                 if (mid && pw > 0) num.text = RouletteAscend.Plus(pw * 43f);
-                else if (byte.Parse(ItemData.Rgb(Items.RarityOf(eqId))[0..2], System.Globalization.NumberStyles.HexNumber) > 95f) num.text = RouletteAscend.Abbr(b.gain, lo > 0f);
+                else if (byte.Parse(Hex(Rarities.Color(Items.RarityOf(eqId)))[0..2], System.Globalization.NumberStyles.HexNumber) > 95f) num.text = RouletteAscend.Abbr(b.gain, lo > 0f);
                 if (mid && pw > 0) num.style.color = ncol;
                 num.style.scale = new Scale(mid && pw > 0 ? Vector3.one * Mathf.Min(1.3f, 1 + 0.1f * (t - (mid ? 0 : 0) - (t >= EndSec ? (t - EndSec) / 0.8f : 0))) : Vector3.one);
                 fill.style.width = mid ? Length.Percent(rl[2] / 130 * 100) : 0;
@@ -541,6 +541,39 @@ namespace TalleNo.App
                     }
                 }
             }).Every(16);
+        }
+
+        // 룰렛 숫자 글자 — 범위 끝(Range), 더한 값(Plus), 얻은 값 줄임(Abbr: 1000 이상은 k).
+        static class RouletteAscend
+        {
+            public static string Range(float v) { return v.ToString("0.##"); }
+            public static string Plus(float v) { return "+" + v.ToString("0.#"); }
+            public static string Abbr(float v, bool sign)
+            {
+                string s = v >= 1000f ? (v / 1000f).ToString("0.#") + "k" : v.ToString("0.##");
+                return sign ? "+" + s : s;
+            }
+        }
+
+        // ms 밀리초 뒤에 한 번 실행한다.
+        void ScheduleAt(long ms, Action a) { _root.schedule.Execute(a).ExecuteLater(ms); }
+
+        // 연출 끝의 버튼 줄 — 안내 한 줄과 버튼들. 줄은 "spinBtns"라는 이름으로 _gacha(없으면 루트)에 붙고,
+        // 버튼마다 userData에 제 글자를 둔다.
+        Button[] FxSpinButtons(string caption, string[] labels)
+        {
+            var box = new VisualElement { name = "spinBtns" };
+            box.AddToClassList("ap-btns");
+            var cap = new Label(caption); cap.AddToClassList("bfx-cap"); cap.pickingMode = PickingMode.Ignore; box.Add(cap);
+            var btns = new Button[labels.Length];
+            for (int i = 0; i < labels.Length; i++)
+            {
+                btns[i] = new Button { text = labels[i], userData = labels[i] };
+                btns[i].AddToClassList("ap-btn");
+                box.Add(btns[i]);
+            }
+            (_gacha ?? _root).Add(box);
+            return btns;
         }
     }
 }

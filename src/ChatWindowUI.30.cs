@@ -10,16 +10,6 @@ namespace TalleNo.App
     [RequireComponent(typeof(UIDocument))]
     public partial class ChatWindowUI : MonoBehaviour
     {
-        const string PrefRank = "TalleNo.RankSeen.";
-        System.Action _reopen;
-        ScrollView _sheetBody;
-        Tip _tip;
-        int _questTab;
-        VisualElement _sheetTool;
-        Packet _rank;
-        GameState _s;
-        readonly ChatClient _chat;
-        string _rankBy;
         void OpenRank2()
         {
             var tabs = new VisualElement(); tabs.AddToClassList("bag-tabs"); tabs.AddToClassList("rank-tabs");

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using TalleNo.Lang;
 using TalleNo.Core;
 using TalleNo.Net;
 using UnityEngine;
@@ -18,13 +17,8 @@ namespace TalleNo.App
         bool _rfxGot;              // 결과 도착 플래그
         IVisualElementScheduledItem _soldWait; // 판매 영수증 대기열 드레인 job
 
-        const float TickWatchingSeconds = 10f;
-        VisualElement _root;
-        Label _noticeGold;
         VisualElement _gacha;          // 전체 화면 이펙트 오버레이(열려 있을 때만)
         readonly Queue<MkTrade> _soldQ = new Queue<MkTrade>(); // 판매 영수증 대기열(FIFO)
-        GameState _s;
-        bool Simple => WorldScene.Instance && WorldScene.Instance.IsLazyRepresentativePlayer; // 간소 시각화 — 대표 1명만 풀 이펙트
 
         // 전체 화면 재련 연출. 화면을 누르면 결과로 건너뛴다.
         void RefineFx(string itemId, int from, int plus, float[] roll, int slot, int at, System.Action send)
@@ -101,10 +95,20 @@ namespace TalleNo.App
             bool sent = false, done = false, built = false, ok = false, skipReq = false;
             var fired = new HashSet<string>();
             VisualElement[] shards = null;
+            var fx = new RefineFxRun
+            {
+                owner = this, send = send, itemId = itemId, from = from, to = to, plus = plus, roll = roll, slot = slot, at = at,
+                oreId = oreId, oreT = OreTex, chance0 = Chance0, tgt = tgt, sock = sock, OC = OC, OC2 = OC2, GOLD = GOLD, GOLDL = GOLDL, MOONB = MOONB,
+                rnd = rnd, parts = parts, flashes = flashes, shakes = shakes, fired = fired, t = t, wait = wait, stopUntil = stopUntil, lastReal = last,
+                sent = sent, done = done, built = built, ok = ok, skipReq = skipReq,
+                over = over, cam = cam, dim = dim, skyGlow = skyGlow, gems = gems, gemGlow = gemGlow, itemGlow = itemGlow, itemBox = itemBox,
+                itemHot = itemHot, oreGlow = oreGlow, oreEl = oreEl, shardBox = shardBox, flash = flash, cap = cap, ui = ui, skipTip = skipTip,
+                beamCv = beamCv, dustCv = dustCv, frontCv = frontCv,
+            };
             // An abort forces the skip path and marks the outcome as not successful.
-            _rfxAbort = () => { skipReq = true; ok = false; };
+            _rfxAbort = () => { fx.skipReq = true; fx.ok = false; };
             // Tapping skips only after the request has been sent, and only once.
-            over.RegisterCallback<ClickEvent>(_ => { if (sent && !skipReq) skipReq = true; });
+            over.RegisterCallback<ClickEvent>(_ => { if (fx.sent && !fx.skipReq) fx.skipReq = true; });
             beamCv.Draw = (p, w, h) =>
             {
                 p.fillColor = new Color(0.55f, 0.66f, 1f, .07f); // 빛 기둥 2겹
@@ -112,19 +116,10 @@ namespace TalleNo.App
                 p.fillColor = new Color(.70f, .80f, 1f, .05f);
                 p.BeginPath(); p.MoveTo(new Vector2(150, -20)); p.LineTo(new Vector2(230, -20)); p.LineTo(new Vector2(220, 388)); p.LineTo(new Vector2(160, 388)); p.ClosePath(); p.Fill();
             };
-            dustCv.Draw = DrawRfxDust;
-            frontCv.Draw = DrawRfxFront;
-            IVisualElementScheduledItem job = null;
-            job = over.schedule.Execute(() =>
-            {
-                // Realtime is used so the animation ignores timeScale. dt is capped at 50 ms, so a
-                // stalled frame advances the animation by at most 0.05 s.
-                float now = Time.realtimeSinceStartup, dt = Mathf.Min(0.05f, now - last); last = now;
-                // t and wait keep advancing during a hold. Frames are skipped only until t reaches
-                // stopUntil.
-                t += dt; wait += dt; if (t < stopUntil) return;
-                UpdateRefineFxFrame(t);
-            }).Every(16);
+            dustCv.Draw = fx.PaintBeams;
+            frontCv.Draw = fx.PaintFront;
+            // The tick keeps its own real-time clock (capped at 50 ms a frame) and hit-stop.
+            fx.job = over.schedule.Execute(fx.Tick).Every(16);
         }
 
         // 같은 아이템을 다시 재련 — 장착 칸이 맞으면 그것, 아니면 가방에서 at 칸 우선으로 찾는다.
@@ -205,6 +200,7 @@ namespace TalleNo.App
             card.style.overflow = Overflow.Hidden;
             card.style.transformOrigin = new TransformOrigin(Length.Percent(50), Length.Percent(0));
             over.Add(card);
+            var fx = new SoldCard { owner = this, over = over, dim = dim, card = card, U = U };
             AddLabel("거래소 영수증", "sold-title", card);
             var head = new VisualElement { pickingMode = PickingMode.Ignore };
             head.AddToClassList("sold-head");
@@ -223,9 +219,9 @@ namespace TalleNo.App
             long fee = Math.Max(0L, r.price - r.gain);
             // A zero price yields 0% instead of dividing by zero. With 50 of 1000 this gives 5.
             int pct = r.price > 0 ? Mathf.RoundToInt(100f * fee / r.price) : 0;
-            SoldRow(card, U, "판 값", r.price.ToString("N0"), "sold-v");
-            var feeRow = SoldRow(card, U, "수수료 " + pct + "%", "−" + fee.ToString("N0"), "sold-v-fee");
-            SoldRow(card, U, "받은 골드", "+" + r.gain.ToString("N0"), "sold-v-gain");
+            fx.AddRow("판 값", r.price.ToString("N0"), "sold-v");
+            var feeRow = fx.AddRow("수수료 " + pct + "%", "−" + fee.ToString("N0"), "sold-v-fee");
+            fx.AddRow("받은 골드", "+" + r.gain.ToString("N0"), "sold-v-gain");
             // 카드 아래 톱니 가장자리
             var teeth = new VisualElement { pickingMode = PickingMode.Ignore };
             teeth.style.position = Position.Absolute;
@@ -268,9 +264,10 @@ namespace TalleNo.App
             var rnd = new System.Random();
             float t0 = Time.realtimeSinceStartup, jump = 0f;
             bool folded = false, done = false, placed = false;
-            over.RegisterCallback<PointerDownEvent>(e => SoldFxTap(e));
-            IVisualElementScheduledItem job = null;
-            job = _root.schedule.Execute(() => SoldFxStep()).Every(16);
+            fx.feeRow = feeRow; fx.stamp = stamp; fx.plus = plus; fx.goldR = goldR; fx.coins = coins; fx.rnd = rnd;
+            fx.t0 = t0; fx.jump = jump; fx.folded = folded; fx.done = done; fx.placed = placed;
+            over.RegisterCallback<PointerDownEvent>(fx.OnSkipDown);
+            fx.job = _root.schedule.Execute(fx.bzx).Every(16);
         }
     }
 }

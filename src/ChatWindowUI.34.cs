@@ -287,17 +287,28 @@ namespace TalleNo.App
             double lastReal = Time.realtimeSinceStartup;
             bool sent = false, done = false, built = false, ok = false, skipReq = false;
             var fired = new HashSet<string>();
-            Reward reward = null;
-            List<RewardShard> shards = null;
+            string reward = null;
+            List<FxShard> shards = null;
             IVisualElementScheduledItem job = null;
-            _ascAbort = AscendAbort;
+            var fx = new pz
+            {
+                bzy = this, send = send, chance0 = chance0, rnd = rnd, parts = parts, flashes = flashes, shakes = shakes,
+                t = t, wait = wait, stopUntil = stopUntil, lastReal = (float)lastReal, sent = sent, done = done, built = built,
+                ok = ok, skipReq = skipReq, fired = fired, reward = reward, shards = shards, job = job,
+                LAVA = LAVA, LAVAL = LAVAL, GOLD = GOLD, CYAN = CYAN, MOON = MOON, coreA = coreA, coreB = coreB,
+                peds = peds, beats = beats, pulses = pulses, over = over, cam = cam, dim = dim, poolGlow = poolGlow,
+                matEl = matEl, matGlow = matGlow, coreGlow = coreGlow, haloEl = haloEl, coreBox = coreBox, coreBEl = coreBEl,
+                coreDark = coreDark, shardBox = shardBox, revGlow = revGlow, revItem = revItem, revHot = revHot, oreEl = oreEl,
+                flash = flash, cap = cap, ui = ui, skipTip = skipTip, backCv = backCv, raysCv = raysCv, frontCv = frontCv,
+            };
+            _ascAbort = fx.car;
 
-            over.RegisterCallback<ClickEvent>(AscendClick, TrickleDown.NoTrickleDown);
-            backCv.Draw = AscendDrawBack;
-            raysCv.Draw = AscendDrawRays;
-            frontCv.Draw = AscendDrawFront;
+            over.RegisterCallback<ClickEvent>(fx.cas, TrickleDown.NoTrickleDown);
+            backCv.Draw = fx.cax;
+            raysCv.Draw = fx.PaintRays;
+            frontCv.Draw = fx.PaintParts;
             // The tick runs every 16 ms, about 60 times a second.
-            job = over.schedule.Execute(AscendTick).Every(16);
+            fx.job = over.schedule.Execute(fx.Tick).Every(16);
         }
 
         void OpenZoomPop()

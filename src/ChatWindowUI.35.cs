@@ -121,8 +121,8 @@ namespace TalleNo.App {
       fx.done = false;
       fx.job = null;
       fx.over.RegisterCallback<ClickEvent>(fx.OnClick);
-      fx.raysCv.Draw = fx.DrawRays;
-      fx.frontCv.Draw = fx.DrawFront;
+      fx.raysCv.Draw = fx.PaintRays;
+      fx.frontCv.Draw = fx.Draw;
       // Ticks every 16 ms, roughly 60 per second. lastReal gives the first tick its real-time
       // starting point.
       fx.job = fx.over.schedule.Execute(fx.Tick).Every(16);
@@ -379,7 +379,7 @@ namespace TalleNo.App {
       if (markSeen) MarkTutorialSeen();
       // 튜토리얼을 끝냈는데 닉네임이 아직 없으면 닉네임 창을 0.4초 뒤에 열어 준다.
       if (markSeen && _loggedIn && !_chat.NickSet)
-        _root.schedule.Execute(() => NicknameDialog(firstRun: true)).ExecuteLater(400);
+        _root.schedule.Execute(() => NicknameDialog(first: true)).ExecuteLater(400);
     }
   }
 }

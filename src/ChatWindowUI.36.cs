@@ -8,8 +8,6 @@ namespace TalleNo.App {
     /// 앱 UI(UI Toolkit). 대화/로그/로그인 화면과 시트·메뉴 버튼을 묶는 중앙 허브다.
     /// </summary>
     public partial class ChatWindowUI : MonoBehaviour {
-        private readonly ChatClient _chat;
-
         // ───────── 레이아웃: UI Toolkit ─────────
 
         private void ShowJoin(bool open) {
@@ -182,6 +180,8 @@ namespace TalleNo.App {
             _loginNew.clicked += () => ShowJoin(!_joinOpen);
             _scrim = _root.Q<VisualElement>("scrim");
             _sheet = _root.Q<VisualElement>("sheet");
+            // 누른 자리 — 상세창을 그 옆에 편다(ShowDetailOver)
+            _root.RegisterCallback<PointerDownEvent>(e => _downPos = new Vector2(e.position.x, e.position.y), TrickleDown.TrickleDown);
             _sheetTitle = _root.Q<Label>("sheet-title");
 			// 제목 배경 띠 — 시트 첫 자식으로 꽂고, 높이는 제목 배치가 바뀔 때마다 (제목 하단+4px)로 맞춘다.
 			// 변할 때만 대입해 레이아웃 루프를 막는다

@@ -373,7 +373,7 @@ namespace TalleNo.App
                 _jumpWrap.style.display = on && !_sheet.ClassListContains("open") ? DisplayStyle.Flex : DisplayStyle.None;
         }
 
-        void Push(List<VisualElement> rows, VisualElement row, bool isTalkList)
+        void Push(List<VisualElement> rows, VisualElement row, bool isTalkList = false)
         {
             rows.Add(row);
             VisualElement removed = null;
@@ -404,7 +404,7 @@ namespace TalleNo.App
 
         void Sys(string text)
         {
-            AlertAdd(text);
+            AlertAdd(text, false);
             if (ShortNote(text)) Notify(text);
         }
 

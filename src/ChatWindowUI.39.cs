@@ -61,7 +61,7 @@ namespace TalleNo.App
                                     if (e.opt >= 0 && e.opt < 3) optSum[e.opt] += e.gain;
                                     if (HasBonus(e.bonus))
                                     {
-                                        lines.Add(new ToastLine("+" + e.bonus.plus + "  보너스 룰렛 대기!", new Color(0.85f, 0.45f, 0f), bold: true));
+                                        lines.Add(new ToastLine("+" + e.bonus.plus + "  보너스 룰렛 대기!", new Color(0.85f, 0.45f, 0f), rainbow: true));
                                         // Each later bonus overwrites the earlier one, so only the
                                         // last bonus of the batch reaches the roulette.
                                         roll = e.bonus;            // 연타 중 나온 건 마지막 것만 따로 돌림
@@ -328,7 +328,7 @@ namespace TalleNo.App
                                 best_.Add(oi.name + " +" + PickOptions.Text(o, v, oi.unit));
                             }
                             int gnT = p.appraiseAll.Length;
-                            Toast(Items.NameOf(best.id), gnT + "개 중 가장 잘 나온 것\n" + (best_.Count > 0 ? string.Join("\n", best_) : "옵션 없음"), bold: true, color: Rarities.Color(Items.RarityOf(best.id)), itemId: best.id, itemSize: -1, lines: lines);
+                            Toast(Items.NameOf(best.id), gnT + "개 중 가장 잘 나온 것\n" + (best_.Count > 0 ? string.Join("\n", best_) : "옵션 없음"), good: true, tint: Rarities.Color(Items.RarityOf(best.id)), itemId: best.id, wow: -1, list: lines);
                             break;
                         }
                         var ops = new List<string>();
@@ -345,7 +345,7 @@ namespace TalleNo.App
                         string oneMsg = aname + " 감정 완료\n" + (ops.Count > 0 ? string.Join(" · ", ops) : "옵션 없음");
                         if (AppraiseFxTake(ap, null, () => Sys(oneMsg))) break;
                         Sys(oneMsg);
-                        Toast(aname, "감정 완료", bold: true, color: Rarities.Color(Items.RarityOf(ap.id)), itemId: ap.id, itemSize: -1, lines: oLines.Count > 0 ? oLines : null);
+                        Toast(aname, "감정 완료", good: true, tint: Rarities.Color(Items.RarityOf(ap.id)), itemId: ap.id, wow: -1, list: oLines.Count > 0 ? oLines : null);
                         break;
                     }
 
@@ -396,7 +396,7 @@ namespace TalleNo.App
                     if (ehr == null || !ehr.ok) break;
                     string ehrName = Items.NameOf(ehr.id);
                     Sys(ehrName + " +" + ehr.plusBefore + " 강화 초기화 — +0 으로 돌아갔습니다.");
-                    Toast(ehrName + " +0", "+" + ehr.plusBefore + " 강화가 초기화됐습니다\n감정값은 그대로입니다", bold: true, color: Rarities.Color(Items.RarityOf(ehr.id)), itemId: ehr.id, itemSize: -1);
+                    Toast(ehrName + " +0", "+" + ehr.plusBefore + " 강화가 초기화됐습니다\n감정값은 그대로입니다", good: true, tint: Rarities.Color(Items.RarityOf(ehr.id)), itemId: ehr.id, wow: -1);
                     break;
 
                 case "questDone":                     // 일일 퀘스트 완료
@@ -439,7 +439,7 @@ namespace TalleNo.App
                     string aheroId = extras.Length > 0 ? extras[extras.Length - 1].id : (at.rewards != null && at.rewards.Length > 0 ? at.rewards[0].id : null);   // 덤이 있으면 마지막 덤, 아니면 첫 보상
                     // Gold has no item art here, so no item is shown for it. The icon is drawn
                     // larger when an extra reward came along.
-                    Toast(acell, (arew.Length > 0 ? arew + " 받았습니다" : "연속 " + at.streak + "일째") + brag, bold: true, itemId: aheroId == "gold" ? null : aheroId, itemSize: extras.Length == 0 ? 1 : 2);
+                    Toast(acell, (arew.Length > 0 ? arew + " 받았습니다" : "연속 " + at.streak + "일째") + brag, good: true, itemId: aheroId == "gold" ? null : aheroId, wow: extras.Length == 0 ? 1 : 2);
                     break;
 
                 case "lock":
@@ -482,7 +482,7 @@ namespace TalleNo.App
                     if (!Simple && _gacha == null) TitlePlaqueFx(tc);
                     else Toast("칭호 획득!  [" + tc.name + "]", TierNames[Mathf.Clamp(tc.tier, 0, 5)] + " 등급 · 보상: " + tcr, true,
                         TierColor(tc.tier), tc.reward != null && tc.reward.Length > 0 ? tc.reward[0].id : null,
-                        itemSize: tc.tier >= 5 ? 3 : tc.tier >= 4 ? 2 : tc.tier >= 3 ? 1 : 0);
+                        wow: tc.tier >= 5 ? 3 : tc.tier >= 4 ? 2 : tc.tier >= 3 ? 1 : 0);
                     break;
 
                 case "titleSet":
@@ -537,7 +537,7 @@ namespace TalleNo.App
                     Sys(orn + " " + or.optName + " 강화 초기화 — " + orv + " (" + or.count + "번) 사라짐, +" + or.plusBefore + " → +" + or.plus);
                     // 옵션 하나의 강화 누적만 0으로 — 감정값은 그대로
                     Toast(orn + " +" + or.plus, or.optName + " 강화가 초기화됐습니다\n" + orv + " · " + or.count + "번 · +" + or.plusBefore + " → +" + or.plus,
-                        bold: true, color: Rarities.Color(Items.RarityOf(or.id)), itemId: or.id, itemSize: -1);
+                        good: true, tint: Rarities.Color(Items.RarityOf(or.id)), itemId: or.id, wow: -1);
                     break;
 
                 case "chest":
@@ -664,18 +664,18 @@ namespace TalleNo.App
                         crRes = () =>
                         {
                             Sys(oncr + " " + crUsed.ToString("N0") + "개로 " + crTries + "번 두들겨 " + cncr + " " + ccr.made + "개를 만들었습니다. (실패 " + ccr.failed + ")");
-                            if (ccr.made > 0) Toast(cncr + " " + ccr.made + "개!", crTries + "번 중 " + ccr.made + "번 성공 · " + oncr + " " + crUsed.ToString("N0") + "개", bold: true, color: Rarities.Color(Items.RarityOf(ccr.id)), itemId: ccr.id, itemSize: ccr.made);
-                            else Toast("모두 실패…", oncr + " " + crUsed.ToString("N0") + "개가 사라졌습니다", bold: false, itemId: ccr.oreId, itemSize: 0);
+                            if (ccr.made > 0) Toast(cncr + " " + ccr.made + "개!", crTries + "번 중 " + ccr.made + "번 성공 · " + oncr + " " + crUsed.ToString("N0") + "개", good: true, tint: Rarities.Color(Items.RarityOf(ccr.id)), itemId: ccr.id, wow: ccr.made);
+                            else Toast("모두 실패…", oncr + " " + crUsed.ToString("N0") + "개가 사라졌습니다", good: false, itemId: ccr.oreId, wow: 0);
                         };
                     else if (ccr.success) crRes = () =>
                     {
                         Sys(oncr + " " + ccr.oreN + "개로 " + cncr + Josa.Eul(cncr) + " 만들었습니다.");
-                        Toast(cncr + " 제작 성공!", oncr + " " + ccr.oreN + "개 → " + cncr, bold: true, color: Rarities.Color(Items.RarityOf(ccr.id)), itemId: ccr.id, itemSize: 1);
+                        Toast(cncr + " 제작 성공!", oncr + " " + ccr.oreN + "개 → " + cncr, good: true, tint: Rarities.Color(Items.RarityOf(ccr.id)), itemId: ccr.id, wow: 1);
                     };
                     else crRes = () =>
                     {
                         Sys(oncr + " " + ccr.oreN + "개로 " + cncr + " 제작에 실패했습니다…");
-                        Toast("제작 실패…", oncr + " " + ccr.oreN + "개가 사라졌습니다", bold: false, itemId: ccr.oreId, itemSize: 0);
+                        Toast("제작 실패…", oncr + " " + ccr.oreN + "개가 사라졌습니다", good: false, itemId: ccr.oreId, wow: 0);
                     };
                     if (ForgeFxRunning)     // 연출 중이면 연출이 끝난 뒤 결과를 보여 준다
                     {
@@ -706,6 +706,8 @@ namespace TalleNo.App
                     var gc = p.goldChest;
                     if (gc == null || !gc.ok) break;
                     if (GoldChestFxTake(gc)) break;
+                    // 연출 없이 연 상자(간단한 모드)는 바로 받는다 — 결과는 아래 take에서 알림.
+                    if (gc.act == "open") { _chat.GoldChest("take"); break; }
                     if (gc.act == "take")
                         Toast("+" + gc.amount.ToString("N0") + " 골드", "골드 상자 ×" + gc.mul.ToString("0.#"), true, new Color(1f, 0.85f, 0.29f), "chest_gold", gc.mul >= TickWatchingSeconds ? 2 : 0);
                     break;
@@ -777,7 +779,7 @@ namespace TalleNo.App
                     // With the full UI, the sale joins the sold-effect queue. In simple mode, or
                     // without a root, it shows a toast instead.
                     if (mso2) SoldFxEnqueue(mso);
-                    else Toast("팔렸습니다!  +" + mso.gain.ToString("N0") + " 골드", msn + " → " + mso.buyer + " 님", bold: true, itemId: mso.id, itemSize: -1);
+                    else Toast("팔렸습니다!  +" + mso.gain.ToString("N0") + " 골드", msn + " → " + mso.buyer + " 님", good: true, itemId: mso.id, wow: -1);
                     break;
 
                 case "buy":

@@ -62,7 +62,7 @@ namespace TalleNo.App
                 }
             }
             // Both row and bubble trigger this, since either can move or resize the bubble.
-            EventCallback<GeometryChangedEvent> onGeometry = _ => { if (full) ReelPeekWork(deco, peek, mine, t); deco.MarkDirtyRepaint(); };
+            EventCallback<GeometryChangedEvent> onGeometry = new BubbleSkin { deco = deco, sp = sp, t = t, mine = mine, full = full, bw = bw, row = row, bub = bub, peek = peek }.OnGeometry;
             row.RegisterCallback(onGeometry);
             bub.RegisterCallback(onGeometry);
             return deco;

@@ -16,7 +16,7 @@ namespace TalleNo.App
             _profileName = name;
             // Captures both name and gear so the same sheet can be rebuilt later without fetching
             // again.
-            _reopen = () => OpenProfile(name, worn);
+            _reopen = () => DrawProfile(name, worn);
             var d = _profileStats;
             // 이름 옆 온라인/오프라인(서버가 알려줄 때만) — 시트 도구줄에 얹는다
             bool on = _profileOnline == 1;
@@ -211,7 +211,7 @@ namespace TalleNo.App
                     // reload.
                     if (isBlocked) { _chat.Unblock(name); _blocked.Remove(name); }
                     else { _chat.Block(name); _blocked.Add(name); }
-                    OpenFriends();
+                    OpenUsers();
                 });
                 blk.AddToClassList("confirm-ok");
                 blk.AddToClassList("item-btn-2");

@@ -273,8 +273,8 @@ namespace TalleNo.App
             var sv = new ScrollView();
             sv.horizontalScrollerVisibility = ScrollerVisibility.Hidden;
             sv.style.maxHeight = 360;
-            Section(sv, "내 거래", m.mine, true);
-            Section(sv, "최근 거래 (전체)", m.all, false);
+            new MarketHistory { sv = sv, owner = this }.AddSection("내 거래", m.mine, true);
+            new MarketHistory { sv = sv, owner = this }.AddSection("최근 거래 (전체)", m.all, false);
             box.Add(sv);
             var close = PopButton("닫기", ClosePop);
             close.AddToClassList("confirm-no");
@@ -372,6 +372,7 @@ namespace TalleNo.App
             var tf = new TextField { maxLength = 12, value = first ? "" : (_chat.MyName ?? "") };
             tf.AddToClassList("nick-field");
             box.Add(tf);
+            void Submit() => new RenameDialog { tf = tf, owner = this, first = first, cost = cost }.Submit();
             var row = new VisualElement(); row.AddToClassList("confirm-btns");
             var go = PopButton(first ? "정하기" : "변경 (" + cost.ToString("N0") + " 골드)", Submit);
             row.Add(go);

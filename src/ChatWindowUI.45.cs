@@ -277,7 +277,7 @@ namespace TalleNo.App
                         }).ExecuteLater(180);
                         stage.schedule.Execute(() =>
                         {
-                            Sfx(69, .9f, 1.25f);
+                            Sfx.Tone(69, .9f, 1.25f);
                             if (fv != null) { fv.Key = "6"; fv.Remain = 0f; }
                             if (fv != null) fv.Pause();
                             ClosePop();

@@ -199,7 +199,7 @@ namespace TalleNo.App
         }
 
         // 버튼에서 부르는 진입점: 다시 여는 법을 기억해 두고 보낸다
-        void Act(Action send, Action reopen)
+        void Act(Action send, Action reopen = null)
         {
             if (_frozen) return;
             if (!_loggedIn) { Sys("들어와야 할 수 있습니다. 채팅 탭에서 로그인하세요."); return; }
@@ -436,6 +436,14 @@ namespace TalleNo.App
                 if (gPicked) { var go_c = new Label(tutShow && _enhMode == "dopa" && go == 1 ? "체험 · 무료" : go > 1 && gWorst > eC * go ? (eC * go).ToString("N0") + "~" + gWorst.ToString("N0") + " 골드" : (eC * go).ToString("N0") + " 골드"); go_c.AddToClassList("enh-go-c"); go_btn.Add(go_c); }
                 _sheetBody.Add(go_btn);
             }
+        }
+        // 강화하기 — 고른 칸·방식·연속 횟수·스크롤·보호권을 서버에 보낸다. 결과는 prog의 enhance로 온다.
+        void ArmEnhance(string mode)
+        {
+            if (mode != "plain" && mode != "dopa") return;
+            int slot = (int)_enhSlot, times = Mathf.Max(1, _enhTimes), scrolls = _armScrolls;
+            bool guard = _enhGuard && _s.CountItem("tk_guard") > 0;
+            Act(() => _chat.Enhance(slot, mode, times, scrolls, guard), OpenPickaxe);
         }
     }
 }

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using UnityEngine;
 using UnityEngine.UIElements;
-using TalleNo.Common;
 using TalleNo.Core;
 using TalleNo.Net;
 

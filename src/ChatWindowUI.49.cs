@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using TalleNo.Core;
 using TalleNo.Net;
-using TalleNo.Voice;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Text = UnityEngine.UIElements.TextElement;
@@ -247,7 +246,7 @@ namespace TalleNo.App {
             meta.style.flexGrow = 1; meta.style.flexShrink = 1;
             head.Add(meta);
             // 보따리는 머리줄에서 구성품을 볼 수 있다.
-            Button contentBtn = new Button(() => ContentsOf(id)) { text = "구성품" };
+            Button contentBtn = new Button(() => ChestContentsPop(id)) { text = "구성품" };
             contentBtn.AddToClassList("bag-tab");
             contentBtn.style.alignSelf = Align.FlexStart; contentBtn.style.flexShrink = 0; contentBtn.style.marginLeft = 6;
             // The contents button is only put in the header for chests.
@@ -308,7 +307,7 @@ namespace TalleNo.App {
                 // dialog opened.
                 if (_loggedIn) { if (swap) _chat.Swap(id, qty, (d.Kind == ItemKind.Chest || d.Kind == ItemKind.Ticket) && _shopTab == 0); else _chat.Buy(id, qty); }
                 else _s.SetItem(id, has + qty);
-                if (id == ItemDefs.Lens) _bagTabIdx = 0;
+                if (id == ItemDefs.Lens) _bagFilter = 0;
             }); Refresh(); CenterOnRoot(pop);
         }
     }

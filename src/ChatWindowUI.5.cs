@@ -463,5 +463,36 @@ namespace TalleNo.App
                 if (age >= 5.5f) { job.Pause(); FadeGone(card); }
             }).Every(16);
         }
+
+        // 네 갈래 반짝별 — 중심 (x, y), 끝까지 반지름 sz, rot 라디안만큼 돈다.
+        static void FxStar(Painter2D p, float x, float y, float sz, float rot, Color c)
+        {
+            if (sz <= 0.3f || c.a <= 0.01f) return;
+            p.fillColor = c;
+            p.BeginPath();
+            // Eight points alternate between the tip radius and an inner radius of 28%.
+            for (int i = 0; i < 8; i++)
+            {
+                float a = rot + i * Mathf.PI / 4f, r = i % 2 == 0 ? sz : sz * 0.28f;
+                var v = new Vector2(x + Mathf.Cos(a) * r, y + Mathf.Sin(a) * r);
+                if (i == 0) p.MoveTo(v); else p.LineTo(v);
+            }
+            p.ClosePath();
+            p.Fill();
+        }
+
+        // 지금 불투명도에서 sec초 동안 흐려진 뒤 떼어 낸다.
+        void FadeGone(VisualElement ve, float sec = 0.35f)
+        {
+            if (ve == null) return;
+            float a0 = ve.resolvedStyle.opacity, t0 = Time.realtimeSinceStartup;
+            IVisualElementScheduledItem job = null;
+            job = ve.schedule.Execute(() =>
+            {
+                float k = Mathf.Clamp01((Time.realtimeSinceStartup - t0) / sec);
+                ve.style.opacity = a0 * (1f - k);
+                if (k >= 1f) { job?.Pause(); ve.RemoveFromHierarchy(); }
+            }).Every(16);
+        }
     }
 }

@@ -161,7 +161,7 @@ namespace TalleNo.App
                     // Selling the whole stack removes the slot, which shifts the index of every
                     // later slot.
                     if (rest <= 0) _s.bag.RemoveAt(at); else _s.bag[at].count = rest;
-                    OnSellEquip(new ItemStack { id = st.id, count = n, lvl = st.lvl, plus = st.plus }, p);
+                    Act(() => _chat.MkPost(at, n, p), OpenExchange);
                 }
                 else
                 {
@@ -170,14 +170,10 @@ namespace TalleNo.App
                     // clamp.
                     if (qf != null) Int32.TryParse(qf.value, out n);
                     n = Mathf.Clamp(n, 1, _s.bag[at].count);
-                    // The pending id is recorded before the request is sent.
-                    PendingSell = st.id;
-                    Send("{\"type\":\"sell\",\"id\":\"" + st.id + "\",\"n\":" + n + "}");
+                    Act(() => _chat.MkPost(at, n, p), OpenExchange);
                 }
                 ClosePop();
-                RefreshResources();
-                RefreshReel();
-                RefreshSellHint();
+                RefreshStatus();
             });
             ok.AddToClassList("confirm-ok");
             pbtns.Add(ok);

@@ -20,6 +20,12 @@ namespace TalleNo.App
             var clock = new Label(mv == null ? "시세를 받는 중…" : "");
             clock.AddToClassList("pr-clock"); clock.style.marginTop = 0; head.Add(clock);
             _sheetBody.Add(head);
+            // 다음 시세 갱신까지 남은 시간(서버가 알려 줄 때) + 지금 시각
+            void LiveClock()
+            {
+                long left = mv != null && mv.next > 0 ? (mv.next - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()) / 1000 : -1;
+                clock.text = DateTime.Now.ToString("HH:mm:ss") + " 기준" + (left > 0 ? " · 다음 시세 " + (left / 60) + ":" + (left % 60).ToString("00") : "");
+            }
             if (mv != null)
             {
                 // Draw the clock once right away so the label isn't blank for the first second.
@@ -127,7 +133,7 @@ namespace TalleNo.App
                 counts[oid] = left;
                 // The net value of all sellable units after the fee, rounded down. For example, a
                 // quote of 1,005 with a 5% fee gives floor(954.75) = 954.
-                gets[oid] = (long)Mathf.Floor(Quote(d, left) * (1f - _s.fee));
+                gets[oid] = (long)Mathf.Floor(Quote(d, left, -1) * (1f - _s.fee));
                 var row = new VisualElement();
                 row.AddToClassList("ore-bulk-row");
                 row.Add(new ItemArt(oid, 22f));
@@ -232,6 +238,20 @@ namespace TalleNo.App
             btns.Add(no);
             overlay.Add(btns);
 
+            // 수량·금액 줄·단추를 지금 qty에 맞춘다(팔기는 팔 수 있는 만큼, 사기는 살 수 있는 만큼).
+            void Refresh()
+            {
+                field.SetValueWithoutNotify(qty.ToString());
+                int sq = Mathf.Min(qty, Mathf.Max(0, sellable));
+                long get = (long)Mathf.Floor(Quote(d, sq, -1) * (1f - _s.fee));
+                sellLine.text = sq.ToString("N0") + "개 팔면 " + get.ToString("N0") + " 골드 (수수료 " + (_s.fee * 100f).ToString("0") + "%)";
+                long cost = Quote(d, qty, 1);
+                buyLine.text = qty.ToString("N0") + "개 " + cost.ToString("N0") + " 골드 · 지금 " + _s.gold.ToString("N0");
+                avgLine.text = impacts ? "많이 사고팔수록 시세가 움직여요" : "";
+                sellBtn.SetEnabled(qty > 0 && qty <= sellable);
+                buyBtn.SetEnabled(canBuy && qty > 0 && qty <= maxBuy);
+            }
+            void Nudge(int by) { qty = Mathf.Max(1, qty + by); Refresh(); }
             HoldRepeat(minus, () => Nudge(-1));
             HoldRepeat(plus, () => Nudge(1));
             maxSell.clicked += () => { qty = Mathf.Max(1, sellable); Refresh(); };

@@ -75,7 +75,7 @@ public partial class ChatWindowUI : MonoBehaviour {
             lvFill.style.width = Length.Percent(Mathf.Clamp01((float)_s.level.xp / lvMax) * 100f);
             lvBar.Add(lvFill);
             lvBox.Add(lvBar);
-            lvBox.RegisterCallback<ClickEvent>(_ => OpenTrack());
+            lvBox.RegisterCallback<ClickEvent>(_ => OpenLevelSheet());
             // Floored at zero so the tooltip never shows negative experience.
             _tip.Attach(lvBox, "광부 레벨 — 다음 레벨까지 " + Mathf.Max(0f, _s.level.need - _s.level.xp).ToString("N0") + " 경험치");
             invHero.Add(lvBox);
@@ -86,7 +86,7 @@ public partial class ChatWindowUI : MonoBehaviour {
         invAv.AddToClassList("doll2-av-btn");
         // An avatar of 0 or less falls back to avatar 1.
         FillAvatar(invAv, _s.avatar > 0 ? _s.avatar : 1, 44f, SponsorNow);   // 인벤토리 — 44px
-        invAv.RegisterCallback<ClickEvent>(_ => OpenAvatarMenu());
+        invAv.RegisterCallback<ClickEvent>(_ => OpenAvatarPop());
         _tip.Attach(invAv, "프로필 사진 바꾸기");
         invHero.Add(invAv);
 
@@ -128,7 +128,7 @@ public partial class ChatWindowUI : MonoBehaviour {
         invName.AddToClassList("doll2-name");
         invName.AddToClassList("doll2-name-btn");
         invHero.Add(invName);
-        invName.RegisterCallback<ClickEvent>(_ => OpenRename());
+        invName.RegisterCallback<ClickEvent>(_ => NicknameDialog(false));
         _tip.Attach(invName, "누르면 닉네임 변경 (" + _s.renameCost.ToString("N0") + " 골드)");
 
         invLeft.Add(invHero);
@@ -196,7 +196,7 @@ public partial class ChatWindowUI : MonoBehaviour {
             // Callbacks capture the bag index, not the display position, so clicks still hit the
             // right slot after sorting or filtering.
             int at = ii;
-            cell.RegisterCallback<ClickEvent>(_ => OnBagCell(at));
+            cell.RegisterCallback<ClickEvent>(_ => ShowBagPop(cell, at));
             // 길게 누르면 별표
             cell.RegisterCallback<PointerDownEvent>(_ => LongHoldStart(cell, () =>
                 LongHoldPick(at, IsStarCell(at) ? "극한" : "즐겨찾기", StarCell)));
@@ -210,7 +210,7 @@ public partial class ChatWindowUI : MonoBehaviour {
         invSec.AddToClassList("inv2-sec");
         var invCount = new Label("아이템 " + nItems + "개"); invCount.AddToClassList("inv2-sec-t");
         invSec.Add(invCount);
-        var bulk = new Button(OpenBulk) { text = "일괄 감정" + (ungraded > 0 ? " " + ungraded : "") };
+        var bulk = new Button(new BagView { owner = this, ungraded = ungraded, firstUn = firstUn }.Appraise) { text = "일괄 감정" + (ungraded > 0 ? " " + ungraded : "") };
         bulk.AddToClassList("bag-tab");
         if (ungraded > 0) bulk.AddToClassList("bag-tab-on");
         // Disabled when no appraisable ungraded item exists.

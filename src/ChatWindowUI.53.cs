@@ -178,6 +178,8 @@ namespace TalleNo.App {
             // Returns indices into _s.bag, which are valid only until the bag changes. Null slots,
             // unknown ids, non-equipment, eq_pick_basic and locked items are skipped.
             var cand = new List<int>();
+            // 강화 수치가 먼저, 같으면 감정한 것이 뒤 — 낮을수록 먼저 재료로 쓴다
+            int adj(int i) => _s.bag[i].plus * 2 + (_s.bag[i].graded ? 1 : 0);
             for (int i = 0; i < _s.bag.Count; i++) {
                 var st = _s.bag[i];
                 var d = st == null ? null : Items.Get(st.id);

@@ -122,7 +122,7 @@ namespace TalleNo.App
             _ => 4,                       // 스페셜
         };
         // broken = 강화 실패(파괴) — 폭발/재 2종 중 하나로 보여준다: 문구는 받은 그대로, 재일 때만 서술어를 여기서 갈아끼운다.
-        void Toast(string big, string small, bool good, Color? tint = null, string itemId = null, int wow = -1,
+        void Toast(string big, string small, bool good = false, Color? tint = null, string itemId = null, int wow = -1,
                    List<ToastLine> list = null, int auraPlus = 0, bool broken = false)
         {
             // Nothing is shown while the sheet is closed, and the request is dropped.

@@ -98,7 +98,7 @@ namespace TalleNo.App
         /// <summary>
         /// Each entry is (key, title, description, accent colour).
         /// </summary>
-        static readonly ValueTuple<string, string, string, Color32>[] NotifyKinds = {
+        static readonly (string key, string name, string desc, Color32 color)[] NotifyKinds = {
             ("disp", "파견 복귀", "파견 나간 광부가 돌아오면", new Color32(0x22,0xA4,0x5D,0xFF)),
             ("rob", "광차 털림", "누가 내 광차를 뒤지기 시작하면 (5분 안에 막아야 해요)", new Color32(0xE0,0x39,0x39,0xFF)),
             ("raid", "월드 레이드 등장", "흑요석 드래곤이 깨어나면", new Color32(0x8B,0x6C,0xFF,0xFF)),
@@ -247,6 +247,8 @@ namespace TalleNo.App
             parent.Add(label);
             return label;
         }
+
+        internal static Label AddLabel(string text, string cls, VisualElement parent) => AddLabel(parent, text, cls);
 
         internal static void SetRadius(VisualElement e, float r)
         {

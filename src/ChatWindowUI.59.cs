@@ -13,6 +13,35 @@ namespace TalleNo.App
         {
             private Color _c = Color.white;
             private float _t0 = Time.realtimeSinceStartup;
+            private Vector2[][] _lines;
+            // 0 = 안 보임, 1 = 다 자람. Grow로 직접 정하거나, Active 동안 저절로 자란다.
+            private float _grow;
+            private bool _active;
+            private IVisualElementScheduledItem _growJob;
+            public float Grow { set { float g = Mathf.Clamp01(value); if (g != _grow) { _grow = g; MarkDirtyRepaint(); } } }
+            public Color Tint { set { if (value != _c) { _c = value; MarkDirtyRepaint(); } } }
+            /// <summary>
+            /// While on, the cracks grow by themselves, fully in 0.6 s; turning it off stops the
+            /// growth where it is. Setting the same value again changes nothing.
+            /// </summary>
+            public bool Active
+            {
+                set
+                {
+                    if (value == _active) return;
+                    _active = value;
+                    _growJob?.Pause();
+                    _growJob = null;
+                    if (!value) return;
+                    float last = Time.realtimeSinceStartup;
+                    _growJob = schedule.Execute(() =>
+                    {
+                        float now = Time.realtimeSinceStartup;
+                        Grow = _grow + (now - last) / 0.6f;
+                        last = now;
+                    }).Every(16).Until(() => _grow >= 1f || panel == null);
+                }
+            }
             /// <summary>
             /// Builds the pattern once from rnd, so the same seed gives the same cracks. Six main
             /// cracks start at (52, 75), and each may get up to two side branches.
@@ -389,6 +418,11 @@ namespace TalleNo.App
             public new const float R = 170f;
             private Color _c;
             public Color Tint { set { if (value != _c) { _c = value; MarkDirtyRepaint(); } } }
+            /// <summary>
+            /// Tints by grade step, as Pick3Flip's steps: 0 is near-white, above that the colour
+            /// of that rarity.
+            /// </summary>
+            public int Level { set { Tint = value <= 0 ? new Color(0.92f, 0.94f, 0.97f) : Rarities.Color((Rarity)value); } }
             private readonly float _alpha;
             public Glow(Color c, float alpha)
             {

@@ -185,7 +185,111 @@ namespace TalleNo.App
             // A click only raises the flag. The tick decides what skipping does.
             _over.RegisterCallback<ClickEvent>(evt => { if (!skipped) skipped = true; }, TrickleDown.NoTrickleDown);
             fxCv.Draw = (p, _w, _h) => FxDraw(p);
+            bool evFired = false, stopFired = false; int popped = 0;
             IVisualElementScheduledItem job = null; job = _over.schedule.Execute(FxTick).Every(16);
+
+            // 입자 그리기: 먼지(puffs: x, y, 난 때, 크기) · 낙석(rocks: x, y, 난 때, 낙하 속도) · 반짝이(parts).
+            void FxDraw(Painter2D p)
+            {
+                foreach (var v in puffs)
+                {
+                    float k = (t - v.z) / 0.7f; if (k < 0f || k >= 1f) continue;
+                    p.fillColor = new Color(0.79f, 0.72f, 0.63f, 0.5f * (1f - k));
+                    p.BeginPath(); p.Arc(new Vector2(v.x, v.y - 14f * k), v.w * (1f + k), 0f, 360f); p.Fill();
+                }
+                foreach (var v in rocks)
+                {
+                    float a = t - v.z; if (a < 0f || a > 1.2f) continue;
+                    float y = v.y + v.w * a + 0.5f * 900f * a * a; if (y > 352f) continue;
+                    p.fillColor = new Color(0.33f, 0.29f, 0.25f, 1f);
+                    p.BeginPath(); p.Arc(new Vector2(v.x, y), 3f, 0f, 360f); p.Fill();
+                }
+                foreach (var q in parts)
+                {
+                    if (q.age >= q.life) continue;
+                    p.fillColor = new Color(q.c.r, q.c.g, q.c.b, q.c.a * (1f - q.age / q.life));
+                    p.BeginPath(); p.Arc(new Vector2(q.x, q.y), q.sz, 0f, 360f); p.Fill();
+                }
+            }
+
+            // 시간표: 0~0.8초 광차가 왼쪽에서 굴러 들어와 멈춘다 · 사건이 있으면 1.2초에 도장과 효과(반짝이·
+            // 낙석) · TL−1초부터 보상 칸이 차례로 튀어나와 개수가 오른다 · TL에 채우기 카드 · END에 닫기 버튼.
+            // 누르면 TL로 건너뛰고, 끝난 뒤에 누르면 닫는다.
+            void Close()
+            {
+                job?.Pause(); _over.RemoveFromHierarchy();
+                if (_gacha == _over) _gacha = null;
+                ReopenAfterFx();
+            }
+            void FxTick()
+            {
+                if (_over.panel == null) { job?.Pause(); if (_gacha == _over) _gacha = null; return; }
+                float now = Time.realtimeSinceStartup, dt = Mathf.Min(0.05f, now - lastReal); lastReal = now;
+                if (skipped) { skipped = false; if (done) { Close(); return; } if (t < TL) t = TL; }
+                if (now >= stopUntil) t += dt;
+                float cartX = Mathf.Lerp(-220f, 90f, FOut(t / 0.8f)), cartY = 352f - CH;
+                float shx = 0f, shy = 0f;
+                for (int i = shakes.Count - 1; i >= 0; i--)
+                {
+                    var (a, s0, d) = shakes[i]; float k = (t - s0) / d;
+                    if (k >= 1f) { shakes.RemoveAt(i); continue; }
+                    if (k >= 0f) { shx += Mathf.Sin(t * 71f + i) * a * (1f - k); shy += Mathf.Cos(t * 53f + i) * a * (1f - k); }
+                }
+                cam.style.translate = new Translate(shx, shy);
+                FxPlace(cartBox, cartX, cartY + (t < 0.8f ? Mathf.Abs(Mathf.Sin(t * 30f)) * -2f : 0f), 200f, CH);
+                FxPlace(cartSh, cartX - 10f, 352f - 22f, 220f, 30f);
+                tl.style.opacity = sl.style.opacity = Mathf.Clamp01(t / 0.4f);
+                if (!stopFired && t >= 0.8f)
+                {
+                    stopFired = true; shakes.Add((3f, t, 0.25f));
+                    for (int i = 0; i < 6; i++) puffs.Add(new Vector4(cartX + 20f + i * 32f, 350f, t, 8f + (float)rnd.NextDouble() * 8f));
+                }
+                if (hasEv && !evFired && t >= 1.2f)
+                {
+                    evFired = true; shakes.Add((cave ? 6f : 2.5f, t, cave ? 0.6f : 0.3f)); stopUntil = now + 0.08f;
+                    if (cave) for (int i = 0; i < 14; i++) rocks.Add(new Vector4(cartX + (float)rnd.NextDouble() * 200f, -20f - (float)rnd.NextDouble() * 80f, t + (float)rnd.NextDouble() * 0.4f, 60f));
+                    if (shine) for (int i = 0; i < 30; i++)
+                    {
+                        float an = (float)rnd.NextDouble() * Mathf.PI * 2f, sp = 80f + (float)rnd.NextDouble() * 160f;
+                        parts.Add(new FxQ { x = cartX + 100f, y = cartY + 30f, vx = Mathf.Cos(an) * sp, vy = Mathf.Sin(an) * sp - 60f, g = 260f, life = 0.8f + (float)rnd.NextDouble() * 0.5f, sz = 1.5f + (float)rnd.NextDouble() * 2f, c = i % 3 == 0 ? Color.white : evC });
+                    }
+                }
+                if (stamp != null)
+                {
+                    float k = Mathf.Clamp01((t - 1.2f) / 0.2f), s = Mathf.Lerp(1.6f, 1f, FOut(k));
+                    stamp.style.opacity = k; stamp.style.scale = new Scale(new Vector2(s, s));
+                    evL.style.opacity = Mathf.Clamp01((t - 1.4f) / 0.3f);
+                }
+                if (evGlow != null && shine) { FxPlace(evGlow, cartX - 60f, cartY - 80f, 320f, 320f); evGlow.style.unityBackgroundImageTintColor = evC; evGlow.style.opacity = 0.55f * Mathf.Clamp01((t - 1.2f) / 0.3f); }
+                cartTint.style.opacity = hasEv ? 0.6f * Mathf.Clamp01(1f - Mathf.Abs(t - 1.25f) / 0.15f) : 0f;
+                for (int i = 0; i < parts.Count; i++) { var q = parts[i]; q.age += dt; q.vy += q.g * dt; q.x += q.vx * dt; q.y += q.vy * dt; parts[i] = q; }
+                // 보상: 칸마다 0.12초 간격으로 튀어나오고 0.5초 동안 개수가 오른다. 나는 그림은 광차에서 솟았다가 사라진다.
+                float lootAt = TL - 1f;
+                for (int i = 0; i < cells.Count; i++)
+                {
+                    float k = (t - lootAt - i * 0.12f) / 0.3f;
+                    var (c, nl, target) = cells[i];
+                    c.style.scale = new Scale(Vector2.one * (k <= 0f ? 0f : FBack(Mathf.Clamp01(k))));
+                    nl.text = "×" + (int)Mathf.Lerp(0, target, Mathf.Clamp01((k * 0.3f) / 0.5f));
+                    if (k > 0f && i >= popped) { popped = i + 1; puffs.Add(new Vector4(cartX + 100f, cartY, t, 10f)); }
+                    float fk = Mathf.Clamp01(k / 1.6f);
+                    fly[i].style.display = k > 0f && fk < 1f ? DisplayStyle.Flex : DisplayStyle.None;
+                    FxPlace(fly[i], cartX + 83f + (i - cells.Count / 2f) * 26f * fk, cartY - 200f * FOut(fk), 34f, 34f);
+                    fly[i].style.opacity = 1f - fk;
+                }
+                mat.style.opacity = Mathf.Clamp01((t - TL) / 0.4f);
+                cap.text = t < 0.8f ? "광차가 돌아온다…" : t < TL ? (hasEv ? evName : "짐을 내리는 중") : "";
+                cap.style.opacity = string.IsNullOrEmpty(cap.text) ? 0f : 0.92f;
+                skipTip.style.opacity = !done && t > 0.6f ? 0.9f : 0f;
+                if (!done && t >= END)
+                {
+                    done = true;
+                    btns = new VisualElement(); btns.AddToClassList("ap-btns");
+                    var ok = new Button(Close) { text = "확인" }; ok.AddToClassList("ap-btn"); ok.AddToClassList("ap-ok");
+                    btns.Add(ok); ui.Add(btns);
+                }
+                fxCv.MarkDirtyRepaint();
+            }
         }
         bool DispSendFx(TalleNo.Net.DispatchSentResult r)
         {
@@ -214,7 +318,7 @@ namespace TalleNo.App
             var railT = Resources.Load<Texture2D>("dispatch/rail");
             // Tiles keep the rail texture's aspect ratio and repeat until they pass the card
             // width. The last tile is cut off by the clip's hidden overflow.
-            if (railT != null) { float v = thr * railT.width / railT.height; for (float x0 = 0f; x0 < rr.width; x0 += v) MakeOverlay(clip, x0, railY, v, thr).style.backgroundImage = new StyleBackground(railT); }
+            if (railT != null) { float v = thr * railT.width / railT.height; for (float x0 = 0f; x0 < rr.width; x0 += v) MakeBox(clip, x0, railY, v, thr).style.backgroundImage = new StyleBackground(railT); }
             var cartT = Resources.Load<Texture2D>("dispatch/cart_full");
             float CW = 76f * U; // 슬림 카드에 맞춤
             // fillF is the share of the cart texture taken by its top 58 rows. A 200-row texture
@@ -225,7 +329,7 @@ namespace TalleNo.App
             float cBase = railY + 6f * U; // 레일 정상 표면
             // The box bottom lands at cBase + 1, 6U below the rail top, so the cart overlaps the
             // rail.
-            var cartBox = MakeOverlay(clip, cx0 - CW / 2f, cBase - ceilY, CW, ceilY + 1f);
+            var cartBox = MakeBox(clip, cx0 - CW / 2f, cBase - ceilY, CW, ceilY + 1f);
             // 동행 펫
             string petKey = null;
             if (!string.IsNullOrEmpty(jb.pet) && _s.pet != null && _s.pet.list != null)
@@ -234,16 +338,16 @@ namespace TalleNo.App
             if (petKey != null) { var pt = Resources.Load<Texture2D>("pets/" + petKey);
                 // The pet is 55% of the cart width and centred. It is raised 62% of its own size
                 // above the box so it shows over the cart rim.
-                if (pt != null) { float pw = CW * 0.55f; petEl = MakeOverlay(cartBox, (CW - pw) / 2f, -pw * 0.62f, pw, pw); petEl.style.backgroundImage = new StyleBackground(pt); } }
+                if (pt != null) { float pw = CW * 0.55f; petEl = MakeBox(cartBox, (CW - pw) / 2f, -pw * 0.62f, pw, pw); petEl.style.backgroundImage = new StyleBackground(pt); } }
             // 광차는 잘린 슬라이스로.
-            { var clip0 = MakeOverlay(cartBox, 0f, 0f, CW, ceilY + 1f); clip0.style.overflow = UnityEngine.UIElements.Overflow.Hidden;
-              var cartIn = MakeOverlay(clip0, 0f, -CW2 * fillF, CW, CW2);
+            { var clip0 = MakeBox(cartBox, 0f, 0f, CW, ceilY + 1f); clip0.style.overflow = UnityEngine.UIElements.Overflow.Hidden;
+              var cartIn = MakeBox(clip0, 0f, -CW2 * fillF, CW, CW2);
               if (cartT != null) cartIn.style.backgroundImage = new StyleBackground(cartT); }
             // 레일을 지나가는 풍경선.
             var lines = new List<(VisualElement e, float y, float ph)>();
             var lr = new System.Random();
             { for (int i = 0; i < 7; i++) {
-                var ln = MakeOverlay(clip, 0f, 0f, (30f + (float)lr.NextDouble() * 50f) * U, 2f * U);
+                var ln = MakeBox(clip, 0f, 0f, (30f + (float)lr.NextDouble() * 50f) * U, 2f * U);
                 ln.style.backgroundColor = new Color(120 / 255f, 100 / 255f, 80 / 255f, .35f); ln.style.opacity = 0f;
                 // Each line gets a random height between 14U and railY − 6U and a random phase of
                 // up to 40U.
@@ -252,7 +356,7 @@ namespace TalleNo.App
             var puffs = new List<(VisualElement e, float ph, float dx, float dy, float sz)>();
             { for (int i = 0; i < 9; i++) {
                 float ps = (10f + (float)lr.NextDouble() * 12f) * U;
-                var pe = MakeOverlay(clip, 0f, 0f, ps, ps); pe.style.backgroundImage = new StyleBackground(FxSoft());
+                var pe = MakeBox(clip, 0f, 0f, ps, ps); pe.style.backgroundImage = new StyleBackground(FxSoft());
                 pe.style.unityBackgroundImageTintColor = new Color(0.79f, 0.72f, 0.63f); pe.style.opacity = 0f;
                 // Puff phases are staggered by 0.05 starting at 1.15. Offsets point left and up.
                 puffs.Add((pe, 1.15f + i * .05f, -(20f + (float)lr.NextDouble() * 60f) * U, -(float)lr.NextDouble() * 18f * U, ps)); } }
@@ -263,6 +367,36 @@ namespace TalleNo.App
 
             float t0 = Time.realtimeSinceStartup;
             IVisualElementScheduledItem jb0 = null; jb0 = clip.schedule.Execute(DispSendTick).Every(16);
+            // 출발 장면: 풍경선이 오른쪽에서 왼쪽으로 흘러 광차가 달리는 듯 보이고, 광차는 덜컹이며,
+            // 1.15초부터 연기가 피어오른다. 2.4초 뒤 0.3초 동안 흐려지고 사라진다.
+            void DispSendTick()
+            {
+                float t = Time.realtimeSinceStartup - t0;
+                if (clip.panel == null || t >= 2.7f) { jb0?.Pause(); clip.RemoveFromHierarchy(); return; }
+                pill.style.opacity = Mathf.Clamp01(t / 0.3f);
+                cartBox.style.translate = new Translate(0f, Mathf.Abs(Mathf.Sin(t * 26f)) * -1.5f * U);
+                // Lines speed up over the first 0.6 s to 420U px/s.
+                float run = 420f * U * (t < 0.6f ? t * t / 1.2f : t - 0.3f);
+                foreach (var (e, y, ph) in lines)
+                {
+                    float w = e.resolvedStyle.width, span = rr.width + w;
+                    e.style.left = rr.width - ((run + ph * 7f) % span);
+                    e.style.top = y;
+                    e.style.opacity = Mathf.Clamp01(t / 0.4f);
+                }
+                foreach (var (e, ph, dx, dy, sz) in puffs)
+                {
+                    // Each puff lives 0.8 s from its phase, drifting back and up while it grows
+                    // and fades.
+                    float k = (t - ph) / 0.8f;
+                    if (k < 0f || k >= 1f) { e.style.opacity = 0f; continue; }
+                    float g = 1f + k;
+                    e.style.left = cx0 - CW * 0.3f + dx * k - sz * g / 2f; e.style.top = cBase - ceilY + dy * k - sz * g / 2f;
+                    e.style.width = sz * g; e.style.height = sz * g;
+                    e.style.opacity = 0.7f * (1f - k);
+                }
+                clip.style.opacity = t > 2.4f ? 1f - (t - 2.4f) / 0.3f : 1f;
+            }
             return true;
         }
         // ===================================================================

@@ -83,7 +83,7 @@ namespace TalleNo.App
         }
 
         // 거래소 등록 창
-        sealed class PostDialog
+        sealed class PostDialogState
         {
             public int qty;
             public TextField qf;

@@ -9,6 +9,26 @@ namespace TalleNo.App
     {
         private sealed partial class hj
         {
+            public ChatWindowUI axy;
+            public EnhFx fx;
+            public VisualElement hero;
+            public VisualElement big;
+            public Label plusLabel;
+            public Label ghost;
+            public VisualElement layer;
+            public VisualElement stampBox;
+            public Label stamp;
+            public VisualElement strip;
+            public Label sum;
+            public bool hasStrip;
+            public float dur;
+            public Color col;
+            public int nP;
+            public Vector2[] pdir;
+            public float[] pspd;
+            public float[] psz;
+            public IVisualElementScheduledItem job;
+
             internal void DrawBurst(MeshGenerationContext ctx)
             {
                 Rect area = layer.contentRect;
@@ -241,7 +261,7 @@ namespace TalleNo.App
             /// Entries are position, velocity, a value in 0.3–0.65, a float starting at 0, color
             /// and size (see SpawnSparks).
             /// </summary>
-            public List<(Vector2, Vector2, float, float, Color, float)> parts;
+            public List<(Vector2 pos, Vector2 vel, float, float life, Color col, float dot)> parts;
             public float ghostFrom;
             public float shownFrac;
             public float ghostAt;
@@ -255,7 +275,7 @@ namespace TalleNo.App
             /// <summary>
             /// Entries are the number label, the crit tag or null, the spawn time, x, y and crit.
             /// </summary>
-            public List<(Label, Label, float, float, float, bool)> nums;
+            public List<(Label lbl, Label sh, float at, float ox, float oy, bool crit)> nums;
             public Label comboL;
             public bool closed;
             public bool ending;
@@ -263,7 +283,7 @@ namespace TalleNo.App
             /// Entries are the display time relative to t0, damage, crit, the HP fraction and the
             /// HP text.
             /// </summary>
-            public List<(float, long, bool, float, string)> queue;
+            public List<(float at, long dmg, bool c, float frac, string text)> queue;
             public float t0;
             public Label breakL;
             public VisualElement over;
@@ -291,10 +311,10 @@ namespace TalleNo.App
             public VisualElement shadow;
             public float S;
             public Texture2D bossTex;
-            public List<(VisualElement, Vector2, float, float)> shards;
+            public List<(VisualElement el, Vector2 vel, float ang, float at)> shards;
             public Label stampL;
             public float stampAt;
-            public List<(VisualElement, VisualElement, Vector2, float, float, float)> coins;
+            public List<(VisualElement box, VisualElement face, Vector2 vel, float at, float floor, float ph)> coins;
             public float PY;
             public float PX;
             public VisualElement pick;
@@ -339,10 +359,10 @@ namespace TalleNo.App
                 // Successive hits alternate sides: even combo counts go right.
                 bool right = combo % 2 == 0;
                 SpawnSparks(new Vector2(bx + (right ? 26f : -18f) * U, by + TickWatchingSeconds * U), h.Item3);
-                Label num = aac(fxLayer, h.Item2.ToString("N0"), h.Item3 ? "ff-dmg-crit" : "ff-dmg");
+                Label num = AddLabel(fxLayer, h.Item2.ToString("N0"), h.Item3 ? "ff-dmg-crit" : "ff-dmg");
                 Label critTag = null;
                 if (h.Item3)
-                    critTag = aac(fxLayer, "CRIT", "ff-crit-tag");
+                    critTag = AddLabel(fxLayer, "CRIT", "ff-crit-tag");
                 nums.Add((num, critTag, t, bx + (right ? 1 : -1) * 64f * U, by - 70f * U, h.Item3));
                 if (combo >= 2)
                     comboL.text = combo + " HIT";
@@ -361,7 +381,7 @@ namespace TalleNo.App
                 if (closed) return;
                 // Only one break banner exists at a time.
                 breakL?.RemoveFromHierarchy();
-                breakL = aac(over, text, "ff-break");
+                breakL = AddLabel(over, text, "ff-break");
                 breakL.style.left = 0f;
                 breakL.style.width = W;
                 breakL.style.top = by - 40f * U;

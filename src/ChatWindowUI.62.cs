@@ -12,7 +12,7 @@ namespace TalleNo.App
             /// <summary>
             /// Per-frame tick of the boss-fight overlay. If the overlay is closed or no longer
             /// attached to a panel, the scheduled job is paused. The cleanup then runs once, and it
-            /// clears ayh._gacha only while that still points at this overlay.
+            /// clears owner._gacha only while that still points at this overlay.
             /// </summary>
             internal void ayq()
             {
@@ -22,7 +22,7 @@ namespace TalleNo.App
                     if (!closed)
                     {
                         closed = true;
-                        if (ayh._gacha == over) { ayh._gacha = null; }
+                        if (owner._gacha == over) { owner._gacha = null; }
                     }
                     return;
                 }
@@ -36,7 +36,7 @@ namespace TalleNo.App
                     // Each queued entry fires once when its time is reached. It is then removed,
                     // and qi is stepped back so the entry that shifts into this slot is not
                     // skipped.
-                    if (elapsed >= queue[qi].Item1) { ayk(elapsed, queue[qi]); queue.RemoveAt(qi); qi--; }
+                    if (elapsed >= queue[qi].Item1) { ApplyHit(elapsed, queue[qi]); queue.RemoveAt(qi); qi--; }
                 }
                 float sinceHit = elapsed - lastHit;
                 bool crit = lastCrit;
@@ -76,9 +76,9 @@ namespace TalleNo.App
                     {
                         for (int gridX = 0; gridX < 5; gridX++)
                         {
-                            var piece = ChatWindowUI.aab(fxLayer, bx - S / 2f + gridX * cell, by - S / 2f + gridY * cell, cell, cell);
+                            var piece = ChatWindowUI.PlaceBox(fxLayer, bx - S / 2f + gridX * cell, by - S / 2f + gridY * cell, cell, cell);
                             piece.style.overflow = Overflow.Hidden;
-                            var image = ChatWindowUI.aab(piece, -gridX * cell, -gridY * cell, S, S);
+                            var image = ChatWindowUI.PlaceBox(piece, -gridX * cell, -gridY * cell, S, S);
                             if (bossTex != null) { image.style.backgroundImage = new StyleBackground(bossTex); }
                             float dx = (gridX + 0.5f - 2.5f) * cell;
                             // Each shard flies outward from the sprite centre with up to ±0.4 rad
@@ -89,7 +89,7 @@ namespace TalleNo.App
                             shards.Add((piece, new Vector2(Mathf.Cos(dir) * speed, Mathf.Sin(dir) * speed - 120f * U), ((float)rnd.NextDouble() - 0.5f) * 460f, elapsed));
                         }
                     }
-                    stampL = ChatWindowUI.aac(over, "격파!", "ff-stamp");
+                    stampL = ChatWindowUI.AddLabel(over, "격파!", "ff-stamp");
                     stampL.style.left = 0f;
                     stampL.style.width = W;
                     stampL.style.top = by - 90f * U;
@@ -97,12 +97,12 @@ namespace TalleNo.App
                     stampL.style.opacity = 0f;
                     for (int coinIndex = 0; coinIndex < 18; coinIndex++)
                     {
-                        var coin = ChatWindowUI.aab(fxLayer, bx, by, 26f * U, 26f * U);
+                        var coin = ChatWindowUI.PlaceBox(fxLayer, bx, by, 26f * U, 26f * U);
                         coin.style.backgroundColor = new Color(0.91f, 0.66f, 0.1f);
-                        ChatWindowUI.aad(coin, 13f * U);
-                        var face = ChatWindowUI.aab(coin, 3f * U, 3f * U, 20f * U, 20f * U);
+                        ChatWindowUI.SetRadius(coin, 13f * U);
+                        var face = ChatWindowUI.PlaceBox(coin, 3f * U, 3f * U, 20f * U, 20f * U);
                         face.style.backgroundColor = new Color(1f, 0.85f, 0.29f);
-                        ChatWindowUI.aad(face, TickWatchingSeconds * U);
+                        ChatWindowUI.SetRadius(face, TickWatchingSeconds * U);
                         // -π/2 points straight up in screen space, where y grows downward. The
                         // spread is ±1.1 rad around it.
                         float coinDir = -1.5707964f + ((float)rnd.NextDouble() - 0.5f) * 2.2f;
@@ -198,9 +198,9 @@ namespace TalleNo.App
                         // and crit state.
                         canvas.Draw = (Painter2D painter, float width, float height) => { ays(painter, trail, ang, swingCrit); };
                     }
-                    else { pick.style.display = DisplayStyle.None; canvas.Draw = ayi ?? (ayi = new Action<Painter2D, float, float>(ayr)); }
+                    else { pick.style.display = DisplayStyle.None; canvas.Draw = drawOverlay ?? (drawOverlay = new Action<Painter2D, float, float>(ayr)); }
                 }
-                else { pick.style.display = DisplayStyle.None; canvas.Draw = ayi ?? (ayi = new Action<Painter2D, float, float>(ayr)); }
+                else { pick.style.display = DisplayStyle.None; canvas.Draw = drawOverlay ?? (drawOverlay = new Action<Painter2D, float, float>(ayr)); }
                 canvas.MarkDirtyRepaint();
                 for (int pi = 0; pi < parts.Count; pi++)
                 {
@@ -265,11 +265,11 @@ namespace TalleNo.App
                 // The card is built once; after that it is only animated.
                 if (cardAt >= 0f && card == null && elapsed >= cardAt)
                 {
-                    card = ChatWindowUI.aab(over, 30f * U, H * 0.72f, W - ReelCellW * U, 104f * U);
+                    card = ChatWindowUI.PlaceBox(over, 30f * U, H * 0.72f, W - ReelCellW * U, 104f * U);
                     card.AddToClassList("ff-card");
-                    ChatWindowUI.aac(card, line1, "ff-card-t");
-                    ChatWindowUI.aac(card, line2, "ff-card-g");
-                    ChatWindowUI.aac(card, "눌러서 계속", "ff-card-s");
+                    ChatWindowUI.AddLabel(card, line1, "ff-card-t");
+                    ChatWindowUI.AddLabel(card, line2, "ff-card-g");
+                    ChatWindowUI.AddLabel(card, "눌러서 계속", "ff-card-s");
                     hint.style.display = DisplayStyle.None;
                 }
                 if (card != null)
@@ -278,7 +278,7 @@ namespace TalleNo.App
                     card.style.opacity = cardT;
                     card.style.translate = new Translate((new Length(0f)), (new Length((1f - cardT) * ReelCellW * U)));
                     // The overlay closes by itself 2.6 s after the card appears.
-                    if (elapsed - cardAt > 2.6f) { ayo(); }
+                    if (elapsed - cardAt > 2.6f) { Close(); }
                 }
             }
             internal void ayr(Painter2D p, float w, float h)

@@ -9,7 +9,7 @@ using Rarities = TalleNo.Core.Rarities;
 namespace TalleNo.App {
 
 public partial class ChatWindowUI : MonoBehaviour {
-    sealed partial class ForgeFx {
+    sealed partial class ForgeHammerFx {
         public System.Random rnd;
         public float h0;
         public float h1;
@@ -421,7 +421,7 @@ public partial class ChatWindowUI : MonoBehaviour {
                 if (burst && i == 2 && shards != null) continue;
                 p.strokeColor = WithA(i == 2 && up ? new Color(1f, 0.86f, 0.47f) : new Color(1f, 0.78f, 0.55f), 1f - k);
                 p.lineWidth = 3f * (1f - k) + 0.5f;
-                List<Vector2> pts = EllipsePts(new Vector2(178f, FACE), 20f + 110f * FOut(k), 6f + 26f * FOut(k), 0f, 36);
+                List<Vector2> pts = CastFx.EllipsePts(new Vector2(178f, FACE), 20f + 110f * FOut(k), 6f + 26f * FOut(k), 0f, 36);
                 p.BeginPath();
                 p.MoveTo(pts[0]);
                 for (int j = 1; j < pts.Count; j++) p.LineTo(pts[j]);

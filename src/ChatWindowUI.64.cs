@@ -18,13 +18,13 @@ namespace TalleNo.App
                 // so it fires once. A zero-dt frame (freeze or skip) fires nothing.
                 if (prev < TM && tt >= TM)
                 {
-                    bbf(178f, IY, EmblemCount, new Color[] { new Color(1f, 0.89f, 0.63f), new Color(1f, 0.7f, 0.28f), Color.white }, ReelCellW, 220f, 500f, 0.5f, -Mathf.PI / 2f, 6.28f);
-                    bbe(2f, 0.15f);
+                    Sparks(178f, IY, EmblemCount, new Color[] { new Color(1f, 0.89f, 0.63f), new Color(1f, 0.7f, 0.28f), Color.white }, ReelCellW, 220f, 500f, 0.5f, -Mathf.PI / 2f, 6.28f);
+                    Shake(2f, 0.15f);
                 }
 
                 if (built)
                 {
-                    float[] hits = bax();
+                    float[] hits = HitTimes();
                     for (int k = 0; k < 3; k++)
                     {
                         // Each hit is tested on its own, so a long frame that spans two hit times
@@ -32,30 +32,30 @@ namespace TalleNo.App
                         if (prev >= hits[k] || tt < hits[k]) continue;
 
                         bool last = k == 2;
-                        bbc(last ? 0.09f : 0.06f);
-                        bbe(last ? 6f : 3.5f, last ? 0.4f : 0.22f);
+                        HitStop(last ? 0.09f : 0.06f);
+                        Shake(last ? 6f : 3.5f, last ? 0.4f : 0.22f);
 
                         Color[] sparks = last && up
                             ? new Color[] { new Color(1f, 0.96f, 0.82f), new Color(1f, 0.85f, 0.29f), Color.white, new Color(1f, 0.69f, 0.13f) }
                             : last && burst
                                 ? new Color[] { new Color(1f, 0.38f, 0.25f), new Color(0.54f, 0.17f, 0.1f), new Color(1f, 0.7f, 0.28f) }
                                 : new Color[] { new Color(1f, 0.95f, 0.77f), new Color(1f, 0.7f, 0.28f), new Color(1f, 0.54f, 0.16f), Color.white };
-                        bbf(178f, FACE - 4f, last ? 70 : 38, sparks, 180f, last ? 620f : 460f, 900f, 0.6f, -Mathf.PI / 2f, 3.2f);
-                        bbg(178f, FACE - 4f, last ? 10 : 5, new Color[] { new Color32(58, 42, 32, 255), new Color32(122, 74, 32, 255) }, 80f, 220f);
+                        Sparks(178f, FACE - 4f, last ? 70 : 38, sparks, 180f, last ? 620f : 460f, 900f, 0.6f, -Mathf.PI / 2f, 3.2f);
+                        Debris(178f, FACE - 4f, last ? 10 : 5, new Color[] { new Color32(58, 42, 32, 255), new Color32(122, 74, 32, 255) }, 80f, 220f);
 
                         if (last && up)
-                            bbd(new Color(1f, 0.84f, 0.42f), 0.35f, 0.4f);
+                            Flash(new Color(1f, 0.84f, 0.42f), 0.35f, 0.4f);
 
                         if (last && down)
                         {
                             for (int n = 0; n < 10; n++)
-                                puffs.Add(new Vector4(178f + baw() * 40f, IY - TickWatchingSeconds, tt + bav() * 0.3f, 0.36f));
+                                puffs.Add(new Vector4(178f + RandCentered() * 40f, IY - TickWatchingSeconds, tt + Rand() * 0.3f, 0.36f));
                         }
 
                         if (last && burst)
                         {
                             for (int n = 0; n < EmblemCount; n++)
-                                puffs.Add(new Vector4(178f + baw() * ReelCellW, IY - TickWatchingSeconds, tt + bav() * 0.4f, 0.16f));
+                                puffs.Add(new Vector4(178f + RandCentered() * ReelCellW, IY - TickWatchingSeconds, tt + Rand() * 0.4f, 0.16f));
                         }
                     }
 
@@ -73,7 +73,7 @@ namespace TalleNo.App
                         // Recomputes the ingot box the same way as the showIngot block in Tick,
                         // without pop and recoil, so the shards start exactly over the ingot they
                         // replace.
-                        float grow = bbi();
+                        float grow = HitFraction();
                         float ih = 50f - BagFxIcon * grow;
                         float iw = ReelStep + 30f * grow;
                         float cy = FACE - ih / 2f + 2f;
@@ -86,15 +86,15 @@ namespace TalleNo.App
                             s.el.style.transformOrigin = new TransformOrigin(s.sx / 84f * iw, s.sy / 84f * ih);
                         }
 
-                        bbe(5f, 0.3f);
-                        bbg(178f, IY, 26, new Color[] { new Color32(42, 26, 20, 255), new Color32(74, 42, 28, 255), new Color32(106, 58, 34, 255) }, 150f, 380f);
+                        Shake(5f, 0.3f);
+                        Debris(178f, IY, 26, new Color[] { new Color32(42, 26, 20, 255), new Color32(74, 42, 28, 255), new Color32(106, 58, 34, 255) }, 150f, 380f);
                     }
 
                     // Only a non-burst result gets the reveal flash and confetti.
-                    if (!burst && prev < bay() && tt >= bay())
+                    if (!burst && prev < RevealAt() && tt >= RevealAt())
                     {
-                        bbd(new Color(1f, 0.98f, 0.92f), 0.85f, 0.4f);
-                        bbe(3f, 0.2f);
+                        Flash(new Color(1f, 0.98f, 0.92f), 0.85f, 0.4f);
+                        Shake(3f, 0.2f);
                         if (up)
                         {
                             Color32[] palette =
@@ -109,14 +109,14 @@ namespace TalleNo.App
                             {
                                 confs.Add(new FxConf
                                 {
-                                    x = bav() * 380f,
-                                    y = -20f - bav() * 80f,
-                                    vx = baw() * ReelCellW,
-                                    vy = 130f + bav() * 160f,
-                                    r = bav() * 6f,
-                                    w = baw() * 12f,
+                                    x = Rand() * 380f,
+                                    y = -20f - Rand() * 80f,
+                                    vx = RandCentered() * ReelCellW,
+                                    vy = 130f + Rand() * 160f,
+                                    r = Rand() * 6f,
+                                    w = RandCentered() * 12f,
                                     c = palette[k % 5],
-                                    at = tt + bav() * 0.4f,
+                                    at = tt + Rand() * 0.4f,
                                 });
                             }
                         }
@@ -162,7 +162,7 @@ namespace TalleNo.App
             {
                 if (over.panel == null)
                 {
-                    bbn();
+                    Close();
                     return;
                 }
 
@@ -181,8 +181,8 @@ namespace TalleNo.App
                     send?.Invoke();
                 }
 
-                if (bau._forgeGot && !built)
-                    bbm();
+                if (owner._forgeGot && !built)
+                    BuildReveal();
 
                 // 결과가 오지 않으면 6초까지 기다리다 접는다
                 if (!built && t + dt >= h2b - 0.3f)
@@ -190,21 +190,21 @@ namespace TalleNo.App
                     wait += dt;
                     if (wait > 6f)
                     {
-                        bbn();
+                        Close();
                         return;
                     }
                 }
 
                 // A skip request is cleared only once the result is built, so a skip pressed
                 // earlier stays pending and is applied on the first frame after the result
-                // arrives. It only jumps forward; if t is already at or past bba() nothing is
+                // arrives. It only jumps forward; if t is already at or past DoneAt() nothing is
                 // reset.
                 if (skipReq && built)
                 {
                     skipReq = false;
-                    if (t < bba())
+                    if (t < DoneAt())
                     {
-                        t = bba();
+                        t = DoneAt();
                         parts.Clear();
                         puffs.Clear();
                         confs.Clear();
@@ -212,7 +212,7 @@ namespace TalleNo.App
                         shakes.Clear();
                         stopUntil = 0f;
                         // With dt forced to zero, StepEvents below sees prevT equal to t, so every
-                        // timed event between the old t and bba() is dropped rather than fired in
+                        // timed event between the old t and DoneAt() is dropped rather than fired in
                         // one burst.
                         dt = 0f;
                         fired.Add("skip");
@@ -241,8 +241,8 @@ namespace TalleNo.App
                     float k = (t - sk.Item2) / sk.Item3;
                     if (k >= 0f && k < 1f)
                     {
-                        sx += baw() * 2f * sk.Item1 * (1f - k);
-                        sy += baw() * 2f * sk.Item1 * (1f - k);
+                        sx += RandCentered() * 2f * sk.Item1 * (1f - k);
+                        sy += RandCentered() * 2f * sk.Item1 * (1f - k);
                     }
                 }
                 // Trimmed after summing, so this frame still uses every shake. The oldest entries
@@ -250,7 +250,7 @@ namespace TalleNo.App
                 if (shakes.Count > LupinKeep)
                     shakes.RemoveRange(0, shakes.Count - LupinKeep);
 
-                float zoom = FIO(bbb(TM - 0.15f, 0.8f)) * (1f - (built ? FIO(bbb(bay() - 0.7f, 0.6f)) : 0f));
+                float zoom = FIO(Prog(TM - 0.15f, 0.8f)) * (1f - (built ? FIO(Prog(RevealAt() - 0.7f, 0.6f)) : 0f));
                 float scale = 1f + 0.38f * zoom;
                 float fx = Mathf.Lerp(190f, 178f, zoom);
                 float fy = Mathf.Lerp(320f, FACE - 40f, zoom);
@@ -259,15 +259,15 @@ namespace TalleNo.App
                 cam.style.translate = new Translate(w / 2f - fx * scale + sx, hgt / 2f - fy * scale + sy);
                 cam.style.scale = new Scale(new Vector2(scale, scale));
 
-                float[] hits = bax();
-                float heat = bbj();
+                float[] hits = HitTimes();
+                float heat = IngotScale();
                 Color heatC = Ramp(HeatRamp, heat);
                 float flicker = 0.85f + 0.15f * Mathf.Sin(t * 9f) * Mathf.Sin(t * 3.3f);
-                dim.style.opacity = 0.15f + 0.25f * bbb(hits[0], 2f) + 0.5f * (1f - bbb(0f, 0.35f));
+                dim.style.opacity = 0.15f + 0.25f * Prog(hits[0], 2f) + 0.5f * (1f - Prog(0f, 0.35f));
                 fireA.style.unityBackgroundImageTintColor = new Color(1f, 0.51f, 0.2f, (0.3f + BagFxGap * Mathf.Sin(t * 2f)) * flicker);
                 fireB.style.unityBackgroundImageTintColor = new Color(1f, 0.47f, 0.16f, BagFxGap * flicker);
 
-                float anvA = built && !burst ? 1f - 0.8f * bbb(bay() - 0.3f, 0.5f) : 1f;
+                float anvA = built && !burst ? 1f - 0.8f * Prog(RevealAt() - 0.3f, 0.5f) : 1f;
                 anvil.style.opacity = anvA;
                 anvSh.style.opacity = anvA;
 
@@ -279,15 +279,15 @@ namespace TalleNo.App
                 }
                 anvil.style.translate = new Translate(0f, recoil * 2.5f);
 
-                bool showIngot = t >= TM - 0.15f && !(built && t >= bay()) && shards == null;
+                bool showIngot = t >= TM - 0.15f && !(built && t >= RevealAt()) && shards == null;
                 FxPlace(faceGlow, 108f, FACE - 70f, 140f, 140f);
                 faceGlow.style.unityBackgroundImageTintColor = WithA(heatC, t >= TM - 0.2f && showIngot ? 0.45f * heat : 0f);
 
                 // 재료가 모루로 날아든다
                 for (int i = 0; i < N; i++)
                 {
-                    Vector3 pos = bbl(i, t);
-                    float fade = bbb(B0 + i * GAP - 0.35f, 0.3f);
+                    Vector3 pos = MatPos(i, t);
+                    float fade = Prog(B0 + i * GAP - 0.35f, 0.3f);
                     // Shrinks as z approaches 1, down to 20.8 at z = 1, where the element is
                     // hidden. At z = 0.5 the size is 48.1.
                     float size = 52f * (1f - 0.6f * pos.z * pos.z * pos.z);
@@ -316,8 +316,8 @@ namespace TalleNo.App
                 ingGlow.style.display = ingD;
                 if (showIngot)
                 {
-                    float pop = FBack(bbb(TM - 0.15f, 0.35f));
-                    float grow = built ? bbi() : 0f;
+                    float pop = FBack(Prog(TM - 0.15f, 0.35f));
+                    float grow = built ? HitFraction() : 0f;
                     float iw = (ReelStep + 30f * grow) * pop;
                     float ih = (50f - BagFxIcon * grow) * pop * (1f - 0.25f * recoil);
                     float jitter = burst && t > hits[2] ? Mathf.Sin(t * ReelCellW) * 1.5f : 0f;
@@ -327,14 +327,14 @@ namespace TalleNo.App
                     ingHot.style.unityBackgroundImageTintColor = WithA(heatC, 0.3f + 0.25f * heat);
 
                     if (burst && t >= hits[2])
-                        ingot.style.unityBackgroundImageTintColor = Color.Lerp(Color.white, new Color(0.35f, 0.22f, 0.18f), bbb(hits[2], 0.5f));
+                        ingot.style.unityBackgroundImageTintColor = Color.Lerp(Color.white, new Color(0.35f, 0.22f, 0.18f), Prog(hits[2], 0.5f));
                     else
                         ingot.style.unityBackgroundImageTintColor = Color.white;
 
-                    float glow = built && !burst && t >= hits[2] ? bbb(hits[2], 0.4f) : 0f;
+                    float glow = built && !burst && t >= hits[2] ? Prog(hits[2], 0.4f) : 0f;
                     ingRar.style.unityBackgroundImageTintColor = WithA(Color.Lerp(rc, Color.white, 0.3f), (down ? 0.25f : 0.7f) * glow * (0.8f + 0.2f * Mathf.Sin(t * 12f)));
 
-                    float bloom = built && !burst && t >= bay() - 0.5f ? bbb(bay() - 0.5f, 0.5f) : 0f;
+                    float bloom = built && !burst && t >= RevealAt() - 0.5f ? Prog(RevealAt() - 0.5f, 0.5f) : 0f;
                     FxPlace(ingGlow, 118f - 40f * bloom, cy - ReelCellW - 40f * bloom, 120f + 80f * bloom, 120f + 80f * bloom);
                     ingGlow.style.unityBackgroundImageTintColor = WithA(Color.Lerp(heatC, Color.white, bloom), Mathf.Min(1f, 0.35f * heat + 0.9f * bloom));
                 }
@@ -361,7 +361,7 @@ namespace TalleNo.App
                 }
 
                 // 망치와 잔상
-                float? swing = built && t >= bay() ? (float?)null : bbk();
+                float? swing = built && t >= RevealAt() ? (float?)null : HammerAngle();
                 bool swinging = swing.HasValue && t >= TM;
                 hammer.style.display = swinging ? DisplayStyle.Flex : DisplayStyle.None;
                 for (int g = 0; g < 2; g++)
@@ -384,21 +384,21 @@ namespace TalleNo.App
                 }
 
                 // 완성품이 떠오른다
-                if (built && !burst && t >= bay())
+                if (built && !burst && t >= RevealAt())
                 {
-                    float since = t - bay();
-                    float rise = FIO(bbb(bay() - 0.2f, 0.6f));
+                    float since = t - RevealAt();
+                    float rise = FIO(Prog(RevealAt() - 0.2f, 0.6f));
                     float rx = Mathf.Lerp(178f, 190f, rise);
                     float ry = Mathf.Lerp(FACE - 20f, 300f, rise) + (since > 0.8f ? Mathf.Sin(t * 2.4f) * 3f : 0f);
                     float rs = Mathf.Lerp(ReelCellW, 132f, rise);
                     revItem.style.display = DisplayStyle.Flex;
                     FxPlace(revItem, rx - rs / 2f, ry - rs / 2f, rs, rs);
-                    revWhite.style.unityBackgroundImageTintColor = new Color(1f, 1f, 1f, 1f - bbb(bay(), 0.45f));
+                    revWhite.style.unityBackgroundImageTintColor = new Color(1f, 1f, 1f, 1f - Prog(RevealAt(), 0.45f));
                     FxPlace(revGlow, TickWatchingSeconds, 120f, 360f, 360f);
-                    revGlow.style.opacity = bbb(bay(), 0.4f);
+                    revGlow.style.opacity = Prog(RevealAt(), 0.4f);
                     revGlow.style.unityBackgroundImageTintColor = WithA(Color.Lerp(rc, Color.white, 0.25f), up ? 0.6f : 0.42f);
                     FxPlace(revAura, rx - rs * 0.8f, ry - rs * 0.8f, rs * 1.6f, rs * 1.6f);
-                    revAura.style.opacity = bbb(bay() + 0.1f, 0.4f);
+                    revAura.style.opacity = Prog(RevealAt() + 0.1f, 0.4f);
                     revAura.style.unityBackgroundImageTintColor = WithA(rc, 0.55f);
                 }
 
@@ -439,11 +439,11 @@ namespace TalleNo.App
                     caption = label;
                 else if (!built || t < hits[2])
                     caption = label.TrimEnd('…') + "  두드린다  " + struck + " / 3";
-                else if (built && t < bay())
+                else if (built && t < RevealAt())
                     caption = up ? "…빛깔이 바뀐다!" : burst ? "어… 금이 간다!" : down ? "…어째 탁하다" : "모양이 잡혔다";
                 else
                     caption = "";
-                bbh(caption);
+                SetCaption(caption);
 
                 cap.style.top = hgt - 64f;
                 cap.style.left = (w - 240f) / 2f;
@@ -451,15 +451,15 @@ namespace TalleNo.App
 
                 // The fired set makes the card and the buttons appear once each, even though the
                 // time check stays true.
-                if (built && t >= baz() && !fired.Contains("card"))
+                if (built && t >= TextAt() && !fired.Contains("card"))
                 {
                     fired.Add("card");
-                    bbq();
+                    AddResultText();
                 }
-                if (built && t >= bba() && !fired.Contains("btn"))
+                if (built && t >= DoneAt() && !fired.Contains("btn"))
                 {
                     fired.Add("btn");
-                    bbs();
+                    AddOkButton();
                 }
 
                 // 결과 카드·도장·버튼이 제 시각에 나타난다
@@ -472,7 +472,7 @@ namespace TalleNo.App
                     if (child.ClassListContains("forge-stamp"))
                     {
                         // After a skip, stamps and cards show in their final state at once.
-                        float k = fired.Contains("skip") ? 1f : bbb(at + 0.1f, 0.4f);
+                        float k = fired.Contains("skip") ? 1f : Prog(at + 0.1f, 0.4f);
                         child.style.opacity = Mathf.Clamp01(k / 0.7f);
                         // The stamp drops from 2.4× to 0.95× over the first 70% of k, then settles
                         // to 1×. Opacity reaches 1 at k = 0.7.
@@ -481,13 +481,13 @@ namespace TalleNo.App
                     }
                     else
                     {
-                        float k = fired.Contains("skip") ? 1f : bbb(at, child.ClassListContains("ap-btns") ? 0.26f : 0.4f);
+                        float k = fired.Contains("skip") ? 1f : Prog(at, child.ClassListContains("ap-btns") ? 0.26f : 0.4f);
                         child.style.opacity = k;
                         child.style.translate = new Translate(0f, TickWatchingSeconds * (1f - FOut(k)));
                     }
                 }
 
-                skipTip.style.opacity = built && t >= bba() ? 0f : 1f;
+                skipTip.style.opacity = built && t >= DoneAt() ? 0f : 1f;
                 backCv.MarkDirtyRepaint();
                 crackCv.MarkDirtyRepaint();
                 sparkCv.MarkDirtyRepaint();
@@ -497,7 +497,7 @@ namespace TalleNo.App
         }
 
         /// <summary>주조 연출의 상태와 시간표 — 도가니 기울이기·붓기·식히기·틀 열기·공개.</summary>
-        private sealed partial class ForgeCastFx
+        private sealed partial class CastFx
         {
             public System.Random rnd;
             public float TDropEnd;

@@ -45,11 +45,11 @@ namespace TalleNo.App
             /// 失敗時、冷えた後に残る赤い燃えかす。
             internal void DrawEmbers(Painter2D p, float w, float h)
             {
-                if (!burst || t < CoolTime()) return;
+                if (!burst || t < TCool()) return;
                 // The fixed seed gives the same 60 positions every frame, so embers stay in place
                 // and only flicker.
                 var rng = new System.Random(9);
-                float cool = FK(t, CoolTime(), 0.9f);
+                float cool = FK(t, TCool(), 0.9f);
                 for (int i = 0; i < 60; i++)
                 {
                     float x = (float)rng.NextDouble() * 108f;
@@ -65,35 +65,35 @@ namespace TalleNo.App
             /// 注ぎの流れ・光の筋・粒・きらめき・湯気。
             internal void DrawPour(Painter2D p, float w, float h)
             {
-                // The extra 0.25 s past PourEnd gives the tail (0.22 s) time to drain.
-                if (t >= PourStart() && t <= PourEnd() + 0.25f)
+                // The extra 0.25 s past TPourEnd gives the tail (0.22 s) time to drain.
+                if (t >= TPour() && t <= TPourEnd() + 0.25f)
                 {
                     var painter = new StreamPainter { p = p };
-                    float tilt = LadleTilt(t);
-                    Vector2 from = LadlePoint(LIP + new Vector2(6f, 2f), tilt);
+                    float tilt = TiltAngle(t);
+                    Vector2 from = bcy(LIP + new Vector2(6f, 2f), tilt);
                     Vector2 ctrl = from + new Vector2(12f, BagFxIcon);
                     Vector2 to = SPRUE;
-                    float head = FOut(FK(t, PourStart(), 0.16f));
-                    float tail = FK(t, PourEnd(), 0.22f);
+                    float head = FOut(FK(t, TPour(), 0.16f));
+                    float tail = FK(t, TPourEnd(), 0.22f);
                     // Squaring the tail makes it start slowly, so the stream lingers before
                     // draining.
                     tail *= tail;
-                    float thin = 1f - FK(t, PourEnd(), 0.22f) * 0.5f;
+                    float thin = 1f - FK(t, TPourEnd(), 0.22f) * 0.5f;
                     // There are 25 points, or 24 segments. The loops below hard-code 24 and 23, so
                     // this length has to stay in step with them.
                     var path = new StreamPath { pts = new Vector2[25] };
                     for (int i = 0; i <= 24; i++)
                     {
                         // u runs only between tail and head, so the points cover just the visible
-                        // piece of the curve. The head grows from the ladle, and after PourEnd the
+                        // piece of the curve. The head grows from the ladle, and after TPourEnd the
                         // tail chases it down to the sprue.
                         float u = Mathf.Lerp(tail, head, i / 24f);
                         // This is a quadratic Bézier from the ladle lip, through ctrl, to the
                         // sprue.
                         path.pts[i] = (1f - u) * (1f - u) * from + 2f * (1f - u) * u * ctrl + u * u * to;
                     }
-                    Color hot = MetalColor(t, 1f);
-                    Color dim = MetalColor(t, 0.85f);
+                    Color hot = bcw(t, 1f);
+                    Color dim = bcw(t, 0.85f);
                     p.lineCap = LineCap.Round;
                     p.lineJoin = LineJoin.Round;
                     p.strokeColor = WithA(dim, 0.18f);
@@ -215,16 +215,25 @@ namespace TalleNo.App
                 }
             }
 
+            /// 流れの点列をひと続きの線としてなぞる（線の色・太さは呼ぶ側が決める）。
+            void TraceStream(ref StreamPainter painter, ref StreamPath path)
+            {
+                var p = painter.p;
+                p.BeginPath();
+                p.MoveTo(path.pts[0]);
+                for (int i = 1; i < path.pts.Length; i++) p.LineTo(path.pts[i]);
+            }
+
             /// 割れた後の後光と衝撃の輪（失敗時は赤い破線の輪だけ）。
             internal void DrawRays(Painter2D p, float w, float h)
             {
                 // Rays only appear after the break on success. Failure draws just the red dashed
                 // ring.
-                if (t < BreakTime() || burst)
+                if (t < TReveal() || burst)
                 {
-                    if (t >= BreakTime() && burst)
+                    if (t >= TReveal() && burst)
                     {
-                        float k = FK(t - BreakTime(), 0f, 0.8f);
+                        float k = FK(t - TReveal(), 0f, 0.8f);
                         if (k < 1f)
                         {
                             p.strokeColor = new Color(0.88f, 0.22f, 0.22f, 1f - k);
@@ -242,9 +251,9 @@ namespace TalleNo.App
                     return;
                 }
                 Vector2 center = EmblemCenter();
-                // Rays fade in over 0.5 s from RiseTime, and are held at 70% strength when up is
+                // Rays fade in over 0.5 s from TCard, and are held at 70% strength when up is
                 // false.
-                float strength = FK(t, RiseTime(), 0.5f) * (up ? 1f : 0.7f);
+                float strength = FK(t, TCard(), 0.5f) * (up ? 1f : 0.7f);
                 int rays = up ? 26 : 18;
                 float spin = t * 0.35f;
                 for (int i = 0; i < rays; i++)
@@ -266,7 +275,7 @@ namespace TalleNo.App
                         p.Fill(FillRule.NonZero);
                     }
                 }
-                float ring = FK(t - BreakTime(), 0f, 0.7f);
+                float ring = FK(t - TReveal(), 0f, 0.7f);
                 if (ring < 1f)
                 {
                     p.strokeColor = WithA(Color.Lerp(rc, Color.white, 0.5f), 1f - ring);
@@ -281,7 +290,7 @@ namespace TalleNo.App
             /// 浮き上がったエンブレムの周りで瞬く星。
             internal void DrawSparkles(Painter2D p, float w, float h)
             {
-                if (t < RiseTime() || burst) return;
+                if (t < TCard() || burst) return;
                 Vector2 center = EmblemCenter();
                 for (int i = 0; i < 12; i++)
                 {
@@ -324,9 +333,9 @@ namespace TalleNo.App
             {
                 // The back-easing overshoots slightly while rising over 0.65 s from MC to (190,
                 // 232).
-                float rise = FBack(FK(t, RiseTime(), 0.65f));
+                float rise = FBack(FK(t, TCard(), 0.65f));
                 // The ±3 bob starts only once the rise is complete.
-                float bob = t > RiseTime() + 0.65f ? Mathf.Sin((t - RiseTime()) * 2.4f) * 3f : 0f;
+                float bob = t > TCard() + 0.65f ? Mathf.Sin((t - TCard()) * 2.4f) * 3f : 0f;
                 return new Vector2(Mathf.Lerp(MC.x, 190f, rise), Mathf.Lerp(MC.y, 232f, rise) + bob);
             }
 
@@ -343,8 +352,8 @@ namespace TalleNo.App
                     if (prev < hit && tt >= hit)
                     {
                         landed++;
-                        Vector2 mouth = LadlePoint(OPEN + new Vector2(0f, 4f), 0f);
-                        Spray(mouth.x + RandSigned() * 20f, mouth.y, lots > 1 ? 3 : 7, MetalColor(tt, 1f), MetalColor(tt, 0.8f), ReelCellW, 200f, 900f, 0.6f);
+                        Vector2 mouth = bcy(OPEN + new Vector2(0f, 4f), 0f);
+                        Spray(mouth.x + RandSigned() * 20f, mouth.y, lots > 1 ? 3 : 7, bcw(tt, 1f), bcw(tt, 0.8f), ReelCellW, 200f, 900f, 0.6f);
                         ripples.Add(new Vector2(RandSigned() * 24f, tt));
                         // Impulses alternate in sign per drop, and are softened to 30% when lots >
                         // 1.
@@ -357,16 +366,16 @@ namespace TalleNo.App
                 // frequency is about √90 ≈ 9.5 rad/s.
                 wobV += -wob * 90f * dt - wobV * 6f * dt;
                 wob += wobV * dt;
-                float rate = PourRate(tt);
+                float rate = bcv(tt);
                 // The per-frame chance dt·26·rate approximates 26·rate bubbles per second. It
                 // saturates once that product reaches 1.
-                if (tt < PourEnd() && rate > 0.5f && Rand01() < dt * 26f * rate)
+                if (tt < TPourEnd() && rate > 0.5f && Rand01() < dt * 26f * rate)
                 {
                     bubbles.Add(new Vector3(RandSigned() * 70f, 1.5f, tt));
                 }
-                if (tt < PourEnd() + 0.3f && Rand01() < dt * 24f * rate)
+                if (tt < TPourEnd() + 0.3f && Rand01() < dt * 24f * rate)
                 {
-                    Vector2 mouth = LadlePoint(OPEN, LadleTilt(tt));
+                    Vector2 mouth = bcy(OPEN, TiltAngle(tt));
                     parts.Add(new FxQ
                     {
                         x = mouth.x + RandSigned() * ReelCellW,
@@ -376,7 +385,7 @@ namespace TalleNo.App
                         g = -20f,
                         life = 1.1f + Rand01(),
                         sz = 1f + Rand01() * 1.6f,
-                        c = MetalColor(tt, 0.9f),
+                        c = bcw(tt, 0.9f),
                     });
                 }
                 // Ambient embers rise from y = 560 at about 5 per second.
@@ -394,19 +403,19 @@ namespace TalleNo.App
                         c = new Color(1f, 0.6f, 0.25f, 0.7f),
                     });
                 }
-                if (built && tt > PourStart() + 0.15f && tt < PourEnd())
+                if (built && tt > TPour() + 0.15f && tt < TPourEnd())
                 {
                     if (Rand01() < dt * 40f)
                     {
-                        Spray(SPRUE.x + RandSigned() * 8f, SPRUE.y, 2, MetalColor(tt, 1f), MetalColor(tt, 0.85f), 40f, 150f, 900f, 0.5f);
+                        Spray(SPRUE.x + RandSigned() * 8f, SPRUE.y, 2, bcw(tt, 1f), bcw(tt, 0.85f), 40f, 150f, 900f, 0.5f);
                     }
-                    if (IsGlinting(tt) && Rand01() < dt * 30f)
+                    if (Shifted(tt) && Rand01() < dt * 30f)
                     {
                         // Glints are confined to the filled part of the mould. At fill 0.25, y
                         // spans MC.y + 27 to MC.y + 54.
-                        glints.Add(new Vector3(MC.x - 54f + Rand01() * 108f, MC.y - 54f + 108f * (1f - FillLevel(tt)) + Rand01() * 108f * FillLevel(tt), tt));
+                        glints.Add(new Vector3(MC.x - 54f + Rand01() * 108f, MC.y - 54f + 108f * (1f - PourFill(tt)) + Rand01() * 108f * PourFill(tt), tt));
                     }
-                    if (IsSmoking(tt) && Rand01() < dt * 14f)
+                    if (Cracked(tt) && Rand01() < dt * 14f)
                     {
                         steam.Add(new FxSteam
                         {
@@ -422,20 +431,20 @@ namespace TalleNo.App
                     }
                 }
                 // The gold burst fires only when up is set.
-                if (up && prev < GoldTime() && tt >= GoldTime())
+                if (up && prev < TShift() && tt >= TShift())
                 {
                     HitStop(0.26f);
                     Flash(new Color(1f, 0.84f, 0.42f), 0.5f, 0.45f);
                     Shake(5f, 0.35f);
                     Spray(SPRUE.x, SPRUE.y + 30f, 30, new Color(1f, 0.96f, 0.78f), new Color(1f, 0.82f, 0.29f), 120f, 320f, 500f, 0.9f);
                 }
-                if (burst && prev < BurstTime() && tt >= BurstTime())
+                if (burst && prev < TCrack() && tt >= TCrack())
                 {
                     HitStop(0.16f);
                     Shake(3f, 0.3f);
                     Spray(SPRUE.x, SPRUE.y + 20f, 14, new Color(0.48f, 0.1f, 0.04f), new Color(0.16f, 0.1f, 0.08f), ReelCellW, 200f, 700f, 0.7f);
                 }
-                if (prev < CoolTime() && tt >= CoolTime())
+                if (prev < TCool() && tt >= TCool())
                 {
                     for (int i = 0; i < 18; i++)
                     {
@@ -458,7 +467,7 @@ namespace TalleNo.App
                 }
                 for (int stage = 1; stage <= 3; stage++)
                 {
-                    float crackAt = CrackTime(stage);
+                    float crackAt = TPiece(stage);
                     if (prev >= crackAt || tt < crackAt) continue;
                     HitStop(0.055f + (stage - 1) * 0.015f);
                     Shake(1.5f + (stage - 1) * 1.2f, 0.22f);
@@ -507,7 +516,7 @@ namespace TalleNo.App
                         beams.Add(new FxBeam { x = mx, y = my, ang = ang, len = 50f + Rand01() * 70f, w = 3f + Rand01() * 3f, at = tt, life = 0.45f });
                     }
                 }
-                if (tt > BreakTime() - 0.3f && tt < BreakTime() && Rand01() < dt * 40f)
+                if (tt > TReveal() - 0.3f && tt < TReveal() && Rand01() < dt * 40f)
                 {
                     // cracks must be non-empty here; otherwise indexing fails.
                     FxCrack crack = cracks[rnd.Next(cracks.Count)];
@@ -516,7 +525,7 @@ namespace TalleNo.App
                     // The beam points away from the same reference point, 20 units above MC.
                     beams.Add(new FxBeam { x = bx, y = by, ang = Mathf.Atan2(by - MC.y + 20f, bx - MC.x), len = 70f + Rand01() * 90f, w = 3f + Rand01() * 4f, at = tt, life = 0.35f });
                 }
-                if (prev < BreakTime() && tt >= BreakTime())
+                if (prev < TReveal() && tt >= TReveal())
                 {
                     HitStop(0.13f);
                     Shake(7f, 0.45f);
@@ -565,12 +574,12 @@ namespace TalleNo.App
                     }
                 }
                 // Failure-only aftershocks follow at 0.32 s and 0.8 s after the break.
-                if (burst && prev < BreakTime() + 0.32f && tt >= BreakTime() + 0.32f)
+                if (burst && prev < TReveal() + 0.32f && tt >= TReveal() + 0.32f)
                 {
                     Shake(4f, 0.25f);
                     Spray(MC.x, MC.y + 90f, EmblemCount, new Color(0.16f, 0.1f, 0.08f), new Color(0.35f, 0.16f, 0.09f), 40f, 140f, 900f, 0.6f);
                 }
-                if (burst && prev < BreakTime() + 0.8f && tt >= BreakTime() + 0.8f)
+                if (burst && prev < TReveal() + 0.8f && tt >= TReveal() + 0.8f)
                 {
                     Spray(MC.x, MC.y + 40f, 10, new Color(0.88f, 0.22f, 0.22f), new Color(1f, 0.48f, 0.29f), 30f, 90f, 500f, 0.5f);
                     for (int i = 0; i < 8; i++)
@@ -588,7 +597,7 @@ namespace TalleNo.App
                         });
                     }
                 }
-                if (up && prev < RiseTime() + 0.5f && tt >= RiseTime() + 0.5f)
+                if (up && prev < TCard() + 0.5f && tt >= TCard() + 0.5f)
                 {
                     Flash(new Color(1f, 0.84f, 0.42f), 0.35f, 0.5f);
                     Color32[] palette =
@@ -657,6 +666,12 @@ namespace TalleNo.App
                 if (beams.Count > 60) beams.RemoveRange(0, beams.Count - 60);
                 if (bubbles.Count > LupinKeep) bubbles.RemoveRange(0, bubbles.Count - LupinKeep);
             }
+
+            // 描画中に持ち回る筆と割れ目の段ごとの進み具合、注ぎの筆と点列。
+            internal struct CrackPainter { public Painter2D p; }
+            internal struct CrackProgress { public float[] pr; }
+            internal struct StreamPainter { public Painter2D p; }
+            internal struct StreamPath { public Vector2[] pts; }
         }
     }
 }

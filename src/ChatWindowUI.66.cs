@@ -9,7 +9,7 @@ namespace TalleNo.App
 {
     public partial class ChatWindowUI : MonoBehaviour    {
 
-        private sealed partial class ii {
+        private sealed partial class CastFx {
 
             internal void bea(){
                 if (over.panel == null) { bdk(); return; }
@@ -21,28 +21,28 @@ namespace TalleNo.App
                 // or more), which plays straight through them.
                 float step = now < stopUntil && speed < 40f ? 0f : dt * speed;
                 if (!sent && t >= 0.3f) { sent = true; send?.Invoke(); }
-                // While no result has arrived and the timeline is about to pass bcd(), the advance
+                // While no result has arrived and the timeline is about to pass TTilt(), the advance
                 // goes into wait. Past 6 timeline seconds of waiting, bdk() runs and the frame
                 // ends.
-                if (!bca._fuseGot && t + step >= bcd() - 0.05f) { wait += step; if (wait > 6f) { bdk(); return; } }
-                if ((((bca._fuseGot) && !(built)))) { bdj(); }
-                // A skip is only honoured once built is set. Before bcp() it jumps there, counts
+                if (!owner._fuseGot && t + step >= TTilt() - 0.05f) { wait += step; if (wait > 6f) { bdk(); return; } }
+                if ((((owner._fuseGot) && !(built)))) { bdj(); }
+                // A skip is only honoured once built is set. Before TButtons() it jumps there, counts
                 // every ore as landed and clears all particle lists so no stale effects remain.
                 // Later, the request is simply consumed.
                 if (skipReq && built) {
                     skipReq = false;
-                    if (t < bcp()) {
-                        t = bcp(); landed = N;
+                    if (t < TButtons()) {
+                        t = TButtons(); landed = N;
                         parts.Clear(); steam.Clear(); beams.Clear(); glints.Clear(); bubbles.Clear(); ripples.Clear(); flashes.Clear(); shakes.Clear();
-                        // Zeroing step keeps this frame from advancing past bcp().
+                        // Zeroing step keeps this frame from advancing past TButtons().
                         stopUntil = 0f; step = 0f;
                     }
                 }
                 float tPrev = t;
                 t += step;
-                // In fast-forward the interval is split into 8 slices so bdz sees short steps. For
+                // In fast-forward the interval is split into 8 slices so Step sees short steps. For
                 // example, speed 40 with dt 0.05 gives a 2 s step made of 0.25 s slices.
-                if (speed >= 40f) { float sub = step / 8f, r0 = tPrev; for (int s2 = 0; s2 < 8; s2++) { bdz(r0, r0 + sub, sub); r0 += sub; } } else { bdz(tPrev, t, step); }
+                if (speed >= 40f) { float sub = step / 8f, r0 = tPrev; for (int s2 = 0; s2 < 8; s2++) { Step(r0, r0 + sub, sub); r0 += sub; } } else { Step(tPrev, t, step); }
 
                 Rect r = over.layout; float W = r.width, H = r.height;
                 // Width is 0 before the first layout pass. The timeline has already advanced, but
@@ -52,7 +52,7 @@ namespace TalleNo.App
                 float shx = 0f, shy = 0f;
                 // Each shake is (amplitude, start, duration) and fades linearly to zero over its
                 // duration.
-                foreach (var s in shakes) { float a = (t - s.Item2) / s.Item3; if (a >= 0f && a < 1f) { shx += bcc() * 2f * s.Item1 * (1f - a); shy += bcc() * 2f * s.Item1 * (1f - a); } }
+                foreach (var s in shakes) { float a = (t - s.Item2) / s.Item3; if (a >= 0f && a < 1f) { shx += RandSigned() * 2f * s.Item1 * (1f - a); shy += RandSigned() * 2f * s.Item1 * (1f - a); } }
                 // cm.x is the zoom and (cm.y, cm.z) the focus point, scaled and shifted to screen
                 // centre. For example, W 400, focus x 100 and zoom 2 give 200 − 200 = 0.
                 cam.style.translate = new StyleTranslate(new Translate(W / 2f - cm.y * cm.x + shx, H / 2f - cm.z * cm.x + shy));
@@ -62,14 +62,14 @@ namespace TalleNo.App
                 float kc = bcv(t);
                 // The product of two sines stays in −1..1, so blink flickers between 0.7 and 1.0.
                 float blink = 0.85f + 0.15f * Mathf.Sin(t * 23f) * Mathf.Sin(t * 7.3f);
-                float warm = 1f - FK(t, bcg(), 0.8f);
+                float warm = 1f - FK(t, TPourEnd(), 0.8f);
                 {
-                    var lp = bcy(OPEN, bcr(t));
+                    var lp = bcy(OPEN, TiltAngle(t));
                     FxPlace(lightA, lp.x - 260f, lp.y - 260f, 520f, 520f);
                     lightA.style.unityBackgroundImageTintColor = new StyleColor(WithA(bcw(t, kc), 0.34f * kc * blink * warm));
                 }
                 {
-                    float melt = (built && t >= bce()) ? bcs(t) : 0f; melt *= 1f - FK(t, bcj(), 0.9f);
+                    float melt = (built && t >= TPour()) ? PourFill(t) : 0f; melt *= 1f - FK(t, TCool(), 0.9f);
                     FxPlace(lightB, MC.x - 200f, MC.y - 200f, 400f, 400f);
                     lightB.style.unityBackgroundImageTintColor = new StyleColor(WithA(bcw(t, 1f), 0.26f * melt * blink));
                 }
@@ -95,26 +95,26 @@ namespace TalleNo.App
                 }
 
                 // 도가니
-                bool hangingS = t < bcm();
+                bool hangingS = t < TReveal();
                 cru.style.display = hangingS ? DisplayStyle.Flex : DisplayStyle.None;
                 if (hangingS) {
-                    cru.style.rotate = new StyleRotate(new Rotate(((bcr(t)) + wob * 0.06f) * Mathf.Rad2Deg));
+                    cru.style.rotate = new StyleRotate(new Rotate(((TiltAngle(t)) + wob * 0.06f) * Mathf.Rad2Deg));
                     cru.style.unityBackgroundImageTintColor = new StyleColor(Color.Lerp(Color.white, new Color(1f, 0.80f, 0.66f), kc * 0.55f));
                 }
-                bool pouring = t < bcm();
+                bool pouring = t < TReveal();
                 moldBox.style.display = pouring ? DisplayStyle.Flex : DisplayStyle.None;
                 moldSh.style.display = moldBox.style.display;
                 if (pouring) {
-                    float bx = FK(t, bcm() - 0.35f, 0.35f) * 2.2f;
-                    moldBox.style.translate = new StyleTranslate(new Translate(bcc() * bx, bcc() * bx));
+                    float bx = FK(t, TReveal() - 0.35f, 0.35f) * 2.2f;
+                    moldBox.style.translate = new StyleTranslate(new Translate(RandSigned() * bx, RandSigned() * bx));
                     float ps = bdb(t); moldBox.style.scale = new StyleScale(new Scale(new Vector2(ps, ps)));
                     if (built && !cavShown) { cavShown = true; }
                     // The cavity fades in at 3 per timeline second (about 0.33 s to full) and
                     // drops back to 0 while not built.
                     cavEdge.style.opacity = cavDark.style.opacity = built ? Mathf.Min(1f, cavEdge.style.opacity.value + step * 3f) : 0f;
 
-                    float melt = built ? bcs(t) : 0f, cool = FK(t, bcj(), 0.9f);
-                    var fcf = burst ? (Color)new Color32(29, 20, 17, 255) : new Color32(58, 63, 70, 255);
+                    float melt = built ? PourFill(t) : 0f, cool = FK(t, TCool(), 0.9f);
+                    var fcf = burst ? (Color)new Color32(29, 20, 17, 255) : (Color)new Color32(58, 63, 70, 255);
                     // The ×1.07 lets the fill reach its full 108 px at melt ≈ 0.935.
                     float fh = Mathf.Min(1f, melt * 1.07f) * 108f;
                     FxPlace(fillBox, 71, 162 - fh, 108, fh);
@@ -129,24 +129,24 @@ namespace TalleNo.App
                     fillDet.style.opacity = (burst ? BagFxGap : 0.32f) * (1f - cool);
                     fillGlow.style.opacity = melt > 0f ? (1f - cool) * 0.9f : 0f;
                     fillGlow.style.unityBackgroundImageTintColor = new StyleColor(WithA(fc, 0.6f));
-                    // It starts at bcj() + 0.36 and lasts 0.54, so it ends at bcj() + 0.9,
+                    // It starts at TCool() + 0.36 and lasts 0.54, so it ends at TCool() + 0.9,
                     // together with cool.
-                    coolArt.style.opacity = burst ? 0f : FK(t, bcj() + 0.9f * 0.4f, 0.54f);
+                    coolArt.style.opacity = burst ? 0f : FK(t, TCool() + 0.9f * 0.4f, 0.54f);
 
                     // 완성 직전 안쪽에서 환하게 비침
-                    float fin = FK(t, bcm() - 0.3f, 0.3f);
+                    float fin = FK(t, TReveal() - 0.3f, 0.3f);
                     finGlow.style.opacity = fin * 0.8f;
                     finGlow.style.unityBackgroundImageTintColor = new StyleColor(WithA(Color.Lerp(rc, Color.white, 0.5f), 0.8f));
                 }
 
                 // 배경이 어두워진다
-                dim.style.opacity = t >= bcm() ? 0.62f * FOut(FK(t, bcm(), 0.6f)) : 0f;
+                dim.style.opacity = t >= TReveal() ? 0.62f * FOut(FK(t, TReveal(), 0.6f)) : 0f;
 
                 // 깨진 표면 파편 — 아래로 떨어지며 사라진다
-                if (shards != null && t >= bcm()) {
-                    // Shards fade between 0.45 and 0.95 s after bcm() and fall with 700 px/s² of
+                if (shards != null && t >= TReveal()) {
+                    // Shards fade between 0.45 and 0.95 s after TReveal() and fall with 700 px/s² of
                     // gravity.
-                    float cold = t - bcm(), sk = 1f - FK(cold, 0.45f, 0.5f);
+                    float cold = t - TReveal(), sk = 1f - FK(cold, 0.45f, 0.5f);
                     foreach (var sh in shards) {
                         sh.el.style.display = sk > 0 ? DisplayStyle.Flex : DisplayStyle.None;
                         sh.el.style.opacity = sk;
@@ -156,25 +156,25 @@ namespace TalleNo.App
                 }
 
                 // 보물 — 서서히 드러난다
-                if (!burst && t >= bcm()) {
-                    var rp = bdy(); float rw = FBack(FK(t, bcn(), 0.65f));
+                if (!burst && t >= TReveal()) {
+                    var rp = EmblemCenter(); float rw = FBack(FK(t, TCard(), 0.65f));
                     float sz = Mathf.Lerp(108f, 144, rw);
                     revItem.style.display = DisplayStyle.Flex;
                     FxPlace(revItem, rp.x - sz / 2, rp.y - sz / 2, sz, sz);
-                    float da = FK(t, bcm(), 0.4f) * (0.85f + 0.15f * Mathf.Sin(t * 6f));
+                    float da = FK(t, TReveal(), 0.4f) * (0.85f + 0.15f * Mathf.Sin(t * 6f));
                     FxPlace(revGlow, rp.x - 170, rp.y - 170, 340, 340);
                     revGlow.style.opacity = da;
                     revGlow.style.unityBackgroundImageTintColor = new StyleColor(WithA(Color.Lerp(rc, Color.white, 0.25f), 0.85f));
                     if (up) {
-                        float pa = FK(t, bcn(), 0.5f) * (0.75f + 0.25f * Mathf.Sin(t * 5f));
+                        float pa = FK(t, TCard(), 0.5f) * (0.75f + 0.25f * Mathf.Sin(t * 5f));
                         FxPlace(pillar, rp.x - 70, -260, 140, rp.y + 320f);
                         pillar.style.opacity = pa * 0.8f;
                         pillar.style.unityBackgroundImageTintColor = new StyleColor(WithA(Color.Lerp(rc, Color.white, 0.4f), 0.8f));
                     }
                 }
                 // 금이 간 도가니 잔해 — 내려앉았다가 좌우로 갈라진다
-                if (burst && t >= bcm()) {
-                    float crt = t - bcm();
+                if (burst && t >= TReveal()) {
+                    float crt = t - TReveal();
                     float rise = FK(crt, 0f, 0.32f);
                     // The slag sinks 44 px over 0.32 s, then bobs up to 6 px over 0.25 s. The
                     // halves part from 0.8 s.
@@ -198,13 +198,13 @@ namespace TalleNo.App
                 flash.style.backgroundColor = fcl; flash.style.opacity = fa;
 
                 // 캡션
-                string tx = t < TDrop ? "" : t < TDropEnd ? TalleNo.Core.Items.NameOf(oreId) + " 넣는 중 · " + Mathf.RoundToInt(oreTotal * (float)landed / N).ToString("N0") + " / " + oreTotal.ToString("N0") : t < bce() ? ((!(bca._fuseGot)) && wait > 0.3f ? "녹이는 중… 거의 다 됐어요" : "녹이는 중…") : t < bcg() ? (bct(t) ? "…빛깔이 바뀐다!" : bcu(t) ? "어… 쇳물이 식어 간다…" : "붓는 중…") : t < bck() ? (burst ? "굳는다… 뭔가 이상하다" : "식히는 중…") : t < bcm() ? "…" : "";
+                string tx = t < TDrop ? "" : t < TDropEnd ? TalleNo.Core.Items.NameOf(oreId) + " 넣는 중 · " + Mathf.RoundToInt(oreTotal * (float)landed / N).ToString("N0") + " / " + oreTotal.ToString("N0") : t < TPour() ? ((!(owner._fuseGot)) && wait > 0.3f ? "녹이는 중… 거의 다 됐어요" : "녹이는 중…") : t < TPourEnd() ? (Shifted(t) ? "…빛깔이 바뀐다!" : Cracked(t) ? "어… 쇳물이 식어 간다…" : "붓는 중…") : t < TOpen() ? (burst ? "굳는다… 뭔가 이상하다" : "식히는 중…") : t < TReveal() ? "…" : "";
                 bdi(tx);
                 cap.style.top = H - 64; cap.style.left = (W - 240) / 2f; cap.style.right = StyleKeyword.Auto;
 
                 // The fired set makes bdm() and bdn() run only once each.
-                if (t >= bco() && !fired.Contains("card")) { fired.Add("card"); bdm(); }
-                if (t >= bcp() && !fired.Contains("btn")) { fired.Add("btn"); bdn(); }
+                if (t >= TStamp() && !fired.Contains("card")) { fired.Add("card"); bdm(); }
+                if (t >= TButtons() && !fired.Contains("btn")) { fired.Add("btn"); bdn(); }
                 // 도장·로트·버튼이 차례로 나타난다
                 foreach (var ue in ui.Children()) {
                     // A stamp starts 0.15 s after its stored time. Over the first 70% of 0.4 s it
@@ -215,21 +215,21 @@ namespace TalleNo.App
                         var items = ue.Query<VisualElement>(null, "fx-mi").ToList();
                         foreach (var mi in items) {
                             // userData must hold an int index. Each lot is staggered by 0.04 s.
-                            int k0 = (int)mi.userData; float nn = FK(t, bco() + 0.15f + k0 * 0.04f, 0.28f);
+                            int k0 = (int)mi.userData; float nn = FK(t, TStamp() + 0.15f + k0 * 0.04f, 0.28f);
                             mi.style.opacity = Mathf.Clamp01(nn / 0.6f);
                             mi.style.scale = new StyleScale(new Scale(Vector2.one * (nn < 0.6f ? Mathf.Lerp(0.3f, 1.15f, nn / 0.6f) : Mathf.Lerp(1.15f, 1f, (nn - 0.6f) / 0.4f))));
                         }
                     }
                     if (ue.ClassListContains("ap-btns") && ue.userData is float bt2) { float nb = FK(t, bt2, 0.26f); ue.style.opacity = nb; ue.style.translate = new StyleTranslate(new Translate(0f, TickWatchingSeconds * (1f - nb))); }
                 }
-                // The skip hint hides at bcp(), after which a skip does nothing.
-                skipTip.style.opacity = t >= bcp() ? 0f : 1f;
+                // The skip hint hides at TButtons(), after which a skip does nothing.
+                skipTip.style.opacity = t >= TButtons() ? 0f : 1f;
                 // Every canvas depends on t, so all are repainted each frame.
                 hangCv.MarkDirtyRepaint(); cruCv.MarkDirtyRepaint(); moldCv.MarkDirtyRepaint(); speckCv.MarkDirtyRepaint(); streamCv.MarkDirtyRepaint(); raysCv.MarkDirtyRepaint(); sparkCv.MarkDirtyRepaint(); confCv.MarkDirtyRepaint();
             }
         }
 
-        private sealed partial class iq {
+        private sealed partial class GoldChestFxRun {
             public long shown;
             public System.Collections.Generic.List<int> seq;
             public ChatWindowUI bec;
@@ -270,7 +270,7 @@ namespace TalleNo.App
             public float W;
             public float H;
 
-            internal void bed(int f){
+            internal void Frame(int f){
                 if (!(hasFrames)) return;
                 if (f == curFrame) return;
                 curFrame = f;
@@ -279,15 +279,15 @@ namespace TalleNo.App
                 chest.style.backgroundImage = new StyleBackground(frames[Mathf.Clamp(f, 0, 5)]);
             }
             /// <summary>
-            /// Phase time is real time, so bef() ignores the animation speed.
+            /// Phase time is real time, so Sp() ignores the animation speed.
             /// </summary>
-            internal void bee(string p){ phase = p; phaseT0 = UnityEngine.Time.realtimeSinceStartup; }
-            internal float bef(){ return UnityEngine.Time.realtimeSinceStartup - phaseT0; }
+            internal void Next(string p){ phase = p; phaseT0 = UnityEngine.Time.realtimeSinceStartup; }
+            internal float Sp(){ return UnityEngine.Time.realtimeSinceStartup - phaseT0; }
             /// <summary>
             /// Each coin starts near the chest centre moving upward at 260–480 px/s, with a radius
             /// of 4–7 and a spin phase of 0–6.
             /// </summary>
-            internal void beg(int n, float spread){
+            internal void Burst(int n, float spread){
                 for (int i = 0; i < n; i++) {
                     // 금화(x, y, vx, vy, 반지름, 회전 위상)
                     coins.Add(new System.ValueTuple<float, float, float, float, float, float>(cx + ((float)rnd.NextDouble() - 0.5f) * 30f, cy - 20f, ((float)rnd.NextDouble() - 0.5f) * spread, -260f - (float)rnd.NextDouble() * 220f, 4f + (float)rnd.NextDouble() * 3f, (float)rnd.NextDouble() * 6f));
@@ -311,16 +311,16 @@ namespace TalleNo.App
                 // 동전 던지기 — 돌면서 솟았다 떨어진다
                 if (phase == "flip") {
                     // The toss lasts 1.4 s and peaks 150 px up at k = 0.5.
-                    float k = Mathf.Clamp01(bef() / 1.4f);
+                    float k = Mathf.Clamp01(Sp() / 1.4f);
                     float fy = cy + 110f - Mathf.Sin(k * Mathf.PI) * 150f;
-                    float rx = Mathf.Cos(bef() * 26f); float w2 = Mathf.Max(0.08f, Mathf.Abs(rx)) * 26f;
+                    float rx = Mathf.Cos(Sp() * 26f); float w2 = Mathf.Max(0.08f, Mathf.Abs(rx)) * 26f;
                     p.fillColor = rx > 0 ? gold : new Color(0.69f, 0.54f, 0.13f);
                     p.BeginPath();
                     for (int i = 0; i <= EmblemCount; i++) { float a = i * Mathf.PI * 2f / BagFxIcon; var v = new UnityEngine.Vector2(cx + Mathf.Cos(a) * w2, fy + Mathf.Sin(a) * 26f); if (i == 0) p.MoveTo(v); else p.LineTo(v); }
                     p.ClosePath(); p.Fill(UnityEngine.UIElements.FillRule.NonZero);
                 }
             }
-            internal void bei(){
+            internal void Stop(){
                 // The done flag makes teardown and the result message happen only once.
                 if (done) return;
                 done = true;
@@ -331,13 +331,13 @@ namespace TalleNo.App
                 // The response is cleared here so it is reported only once.
                 bec._gcTake = null;
                 if (resp != null) {
-                    bec.Sys("골드 상자 — " + (resp.minutes > 0 ? "" : "") + "기본 " + ChatWindowUI.aap(resp.@base) + " × " + resp.mul.ToString("0.#") + (resp.doubles > 0 ? " · 더블 " + resp.doubles + "번" : "") + " = +" + ChatWindowUI.aap(resp.amount) + " 골드");
+                    bec.Sys("골드 상자 — " + (resp.minutes > 0 ? "" : "") + "기본 " + AmtStr(resp.@base) + " × " + resp.mul.ToString("0.#") + (resp.doubles > 0 ? " · 더블 " + resp.doubles + "번" : "") + " = +" + AmtStr(resp.amount) + " 골드");
                     // 배율이 높을수록 큰 소식
-                    bec.Toast("+" + ChatWindowUI.aap(resp.amount) + " 골드", "골드 상자 ×" + resp.mul.ToString("0.#") + (resp.doubles > 0 ? " · 더블 " + resp.doubles : ""), true, gold, "chest_gold", resp.mul >= 50f ? 3 : resp.mul >= TickWatchingSeconds ? 2 : resp.mul >= 3f ? 1 : 0, null, 0, false);
+                    bec.Toast("+" + AmtStr(resp.amount) + " 골드", "골드 상자 ×" + resp.mul.ToString("0.#") + (resp.doubles > 0 ? " · 더블 " + resp.doubles : ""), true, gold, "chest_gold", resp.mul >= 50f ? 3 : resp.mul >= TickWatchingSeconds ? 2 : resp.mul >= 3f ? 1 : 0, null, 0, false);
                 }
             }
-            internal void bej(){
-                bee("offer");
+            internal void Arp(){
+                Next("offer");
                 btns.style.display = DisplayStyle.Flex;
                 // The double button is hidden once the double limit is reached.
                 bDouble.style.display = doubles < doubleMax ? DisplayStyle.Flex : DisplayStyle.None;
@@ -350,7 +350,7 @@ namespace TalleNo.App
                 btns.style.display = DisplayStyle.None;
                 // Any earlier double result is cleared before the new request is sent.
                 bec._gcDouble = null;
-                bee("flip");
+                Next("flip");
                 cap.text = "앞면이면 2배…";
                 cap.style.color = Color.white;
                 cap2.text = "";
@@ -361,7 +361,7 @@ namespace TalleNo.App
                 // out.
                 if (phase != "offer") return;
                 btns.style.display = DisplayStyle.None;
-                bee("take");
+                Next("take");
                 cap.text = "받았습니다";
                 cap.style.color = Color.white;
                 cap2.text = "";

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TalleNo.Chat;
 using TalleNo.Core;
 using TalleNo.Net;
 using UnityEngine;
@@ -11,7 +10,7 @@ namespace TalleNo.App
 {
     public partial class ChatWindowUI : MonoBehaviour
     {
-        private sealed partial class GoldChestFx
+        private sealed partial class GoldChestFxRun
         {
             internal void Tick()
             {
@@ -246,7 +245,7 @@ namespace TalleNo.App
             }
         }
 
-        private sealed partial class AppraiseFx
+        private sealed partial class AppraiseFxRun
         {
             public System.Random rnd;
             public float wait;
@@ -314,7 +313,7 @@ namespace TalleNo.App
             public FxCanvas heroCv;
 
             internal float Rnd01() { return (float)rnd.NextDouble(); }
-            internal float RndSigned() { return Rnd01() - 0.5f; }
+            internal float RandSigned() { return Rnd01() - 0.5f; }
             /// <summary>
             /// Timeline: glow starts at 2.47 s plus wait, the name 0.56 s later, the card 0.3 s
             /// after that. Rows begin 0.3 s after the card.
@@ -322,6 +321,8 @@ namespace TalleNo.App
             internal float GlowStart() { return 2.47f + wait; }
             internal float NameStart() { return GlowStart() + 0.56f; }
             internal float CardStart() { return NameStart() + 0.3f; }
+            // The hero lifts once the reveal circle (0.3 s from GlowStart) has opened, before the names come in.
+            internal float SettleAt() { return GlowStart() + 0.3f; }
             internal float RowDur(int i)
             {
                 // For tier 2 and up the last row is stretched to 0.95 s.
@@ -349,7 +350,7 @@ namespace TalleNo.App
             /// From EndAt, skipping no longer applies and a click closes the effect.
             /// </summary>
             internal float EndAt() { return ButtonsAt() + 0.3f; }
-            internal void Sparks(float x, float y, int n, Color a, Color b, float d0, float d1)
+            internal void Burst(float x, float y, int n, Color a, Color b, float d0, float d1)
             {
                 for (int i = 0; i < n; i++)
                 {
@@ -371,7 +372,7 @@ namespace TalleNo.App
                 }
             }
 
-            internal Vector2 LocalCenter(VisualElement e)
+            internal Vector2 CenterOf(VisualElement e)
             {
                 // Both bounds are in world space, so the result is relative to the overlay's
                 // top-left corner.
@@ -390,7 +391,7 @@ namespace TalleNo.App
                 over.RemoveFromHierarchy();
                 owner._gacha = null;
                 // The hold is read and cleared before it runs, so it runs at most once. A hold set
-                // after Close is left in place.
+                // after Close (the next-item buttons) starts the next appraisal.
                 var h = owner._apHold;
                 owner._apHold = null;
                 h?.Invoke();
@@ -625,12 +626,12 @@ namespace TalleNo.App
                     var more = new Button(() =>
                     {
                         Close();
-                        byte[] snap = null;
+                        float[] snap = null;
                         if (owner._s.rerollShift != null)
                         {
                             // The copy restores the shift values as they were at click time,
                             // regardless of later writes to the live array.
-                            snap = new byte[owner._s.rerollShift.Length];
+                            snap = new float[owner._s.rerollShift.Length];
                             Array.Copy(owner._s.rerollShift, snap, snap.Length);
                         }
                         owner._apHold = () =>
@@ -642,7 +643,7 @@ namespace TalleNo.App
                             }
                             owner._chat.Reroll(a3, s3);
                         };
-                        owner.ReopenAfterFx();
+                        owner.AppraiseFx(id3, 1, owner._apHold, true, a3, s3);
                     })
                     { text = "한 번 더 재설정  <size=11>재설정권 " + rr + "</size>" };
                     more.AddToClassList("ap-btn");
@@ -660,7 +661,7 @@ namespace TalleNo.App
                     {
                         Close();
                         owner._apHold = () => owner._chat.Appraise(fi, fid);
-                        owner.ReopenAfterFx();
+                        owner.AppraiseFx(fid, 1, owner._apHold);
                     })
                     { text = "하나 더 감정  <size=11>미감정 " + at + "</size>" };
                     less.AddToClassList("ap-btn");
@@ -733,6 +734,36 @@ namespace TalleNo.App
                     p.Fill(FillRule.NonZero);
                 }
             }
+        }
+
+        /// <summary>Gold amounts with thousands separators, e.g. 1234567 → "1,234,567".</summary>
+        static string AmtStr(long v) { return v.ToString("N0"); }
+
+        /// <summary>Ease-out cubic, clamped to 0..1: fast at first, settling at the end.</summary>
+        static float Ease(float k) { k = Mathf.Clamp01(k); return 1f - (1f - k) * (1f - k) * (1f - k); }
+
+        // One option row of the appraisal card: the rolled value against its range, and its
+        // elements (key, value, five-segment bar, marker, grade badge).
+        private sealed class ApRow
+        {
+            public PickOption o;
+            public float lo;
+            public float hi;
+            public float v;
+            public float t;
+            public int g;
+            public string unit;
+            public float from;
+            public float bt;
+            public VisualElement row;
+            public Label k;
+            public Label val;
+            public VisualElement bar;
+            public VisualElement[] segs;
+            public VisualElement mk;
+            public VisualElement bd;
+            public VisualElement shine;
+            public bool landed;
         }
     }
 }

@@ -7,7 +7,7 @@ namespace TalleNo.App
     public partial class ChatWindowUI : MonoBehaviour
     {
         #region private types
-        private sealed partial class iy
+        private sealed partial class AppraiseFxRun
         {
             internal void bfr(Painter2D p, float w, float h)
             {
@@ -38,9 +38,9 @@ namespace TalleNo.App
                         p.Fill();
                     }
                 }
-                if (t >= bez())
+                if (t >= GlowStart())
                 {
-                    var flash = ApK(t, bez(), 0.52f);
+                    var flash = ApK(t, GlowStart(), 0.52f);
                     if (flash < 1f)
                     {
                         // Radius grows from 2 to 90 as the eased value goes from 0 to 1.
@@ -54,7 +54,7 @@ namespace TalleNo.App
                             p.Fill();
                         }
                     }
-                    var wave = ApK(t, bez(), 0.6f);
+                    var wave = ApK(t, GlowStart(), 0.6f);
                     if (wave < 1f)
                     {
                         p.strokeColor = new Color(1f, 0.91f, 0.66f, 1f - wave);

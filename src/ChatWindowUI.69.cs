@@ -7,7 +7,7 @@ namespace TalleNo.App
 {
     public partial class ChatWindowUI : MonoBehaviour
     {
-        private sealed partial class ApAnim
+        private sealed partial class AppraiseFxRun
         {
             internal void Tick()
             {
@@ -23,7 +23,7 @@ namespace TalleNo.App
                 if (skipReq && owner._apGot)
                 {
                     skipReq = false;
-                    if (!built) Build();
+                    if (!built) BuildResult();
                     sparked = true; tierFx = true;
                     foreach (var r in rows) r.landed = true;
                     glints.Clear(); parts.Clear();
@@ -33,7 +33,7 @@ namespace TalleNo.App
                 // While no answer has arrived, the timeline still runs past the reveal point. wait
                 // counts the time since the 2.47 mark, plus a small epsilon so it is above zero
                 // there. The overlay closes on failure or once wait exceeds 6 s.
-                if (!owner._apGot && nt >= EndAt())
+                if (!owner._apGot && nt >= GlowStart())
                 {
                     wait = nt - 2.47f + 0.001f;
                     if (owner._apFail || wait > 6f) { Close(); return; }
@@ -52,8 +52,8 @@ namespace TalleNo.App
                 if (!sent && t >= 0.3f) { sent = true; send?.Invoke(); }
                 // The result UI is built only after the answer arrives and the scan has reached
                 // its end.
-                if (owner._apGot && !built && t >= EndAt()) Build();
-                float e = EndAt();
+                if (owner._apGot && !built && t >= GlowStart()) BuildResult();
+                float e = GlowStart();
                 // 배경 딤
                 over.style.backgroundColor = new StyleColor(new Color(0.03f, 0.045f, 0.07f, 0.94f * ApOut(t / 0.22f)));
 
@@ -155,7 +155,7 @@ namespace TalleNo.App
                     // the rows start.
                     if (built && i < rows.Count)
                     {
-                        float kdn = ApK(t, RowAt(i), 0.3f);
+                        float kdn = ApK(t, RowStart(i), 0.3f);
                         if (kdn > 0f)
                         {
                             var rp = CenterOf(rows[i].k);
@@ -164,7 +164,7 @@ namespace TalleNo.App
                             csc = 1f - 0.2f * e2; cop = .85f * (1f - kdn);
                         }
                     }
-                    else if (built && t >= RowAt(0)) cop *= 1f - ApK(t, RowAt(0), 0.3f);
+                    else if (built && t >= RowStart(0)) cop *= 1f - ApK(t, RowStart(0), 0.3f);
                     else if (!built && t >= e) cop = Mathf.Min(cop, 1f);
                     ch.style.left = cpos.x - chw / 2; ch.style.top = cpos.y - chh / 2;
                     ch.style.scale = new StyleScale(new Scale(Vector2.one * csc));
@@ -219,20 +219,20 @@ namespace TalleNo.App
 
                 if (built)
                 {
-                    float kh = ApK(t, NamesAt(), 0.32f);
+                    float kh = ApK(t, NameStart(), 0.32f);
                     float bk = ApBack(kh);
                     n1.style.top = CY - 38; n2.style.top = CY - 13;
                     n1.style.opacity = n2.style.opacity = Mathf.Clamp01(kh * 2f);
                     n1.style.translate = n2.style.translate = new StyleTranslate(new Translate(0, 8 * (1 - bk)));
                     n1.style.scale = new StyleScale(new Scale(Vector2.one * Mathf.LerpUnclamped(0.9f, 1f, bk)));
-                    float kpop = ApK(t, NamesAt(), 0.34f);
+                    float kpop = ApK(t, NameStart(), 0.34f);
                     float kb = ApBack(kpop);
                     card.style.top = CY + 12; card.style.opacity = Mathf.Clamp01(kpop * 2f);
                     card.style.translate = new StyleTranslate(new Translate(0, 30 * (1 - kb)));
                     for (int i = 0; i < rows.Count; i++)
                     {
                         var r = rows[i];
-                        float at = RowAt(i), cRolT = RowLandAt(i);
+                        float at = RowStart(i), cRolT = RowEnd(i);
                         bool onT = i == rows.Count - 1;
                         float kin = ApK(t, at, 0.2f);
                         r.row.style.opacity = kin; r.row.style.translate = new StyleTranslate(new Translate(0, 6 * (1 - kin)));
@@ -317,8 +317,8 @@ namespace TalleNo.App
                             // 60 confetti pieces start within 0.35 s of each other and cycle
                             // through 5 colours.
                             for (int i = 0; i < 60; i++)
-                                confs.Add(new ApConf { x = Rand01() * W, y = -20f, vx = RandSigned() * 40f, rot = Rand01() * 6f, vr = (Rand01() < .5f ? -1 : 1) * (4f + Rand01() * 8f),
-                                    at = t + Rand01() * .35f, life = 1.6f + Rand01() * 1.2f, c = new[] { new Color(1f, .79f, .24f), new Color(.88f, .22f, .22f), new Color(.31f, .7f, .91f), new Color(.18f, .66f, .31f), new Color(.61f, .42f, .88f) }[i % 5] });
+                                confs.Add(new ApConf { x = Rnd01() * W, y = -20f, vx = RandSigned() * 40f, rot = Rnd01() * 6f, vr = (Rnd01() < .5f ? -1 : 1) * (4f + Rnd01() * 8f),
+                                    at = t + Rnd01() * .35f, life = 1.6f + Rnd01() * 1.2f, c = new[] { new Color(1f, .79f, .24f), new Color(.88f, .22f, .22f), new Color(.31f, .7f, .91f), new Color(.18f, .66f, .31f), new Color(.61f, .42f, .88f) }[i % 5] });
                         }
                         else if (tier == 2) Burst(bp.x, bp.y, 10, new Color(.94f, .55f, 0), new Color(1f, .91f, .66f), 24f, 70f);
                         else if (tier == 1) Burst(bp.x, bp.y, 5, new Color(.18f, .66f, .31f), Color.white, BagFxIcon, 40f);
@@ -358,7 +358,7 @@ namespace TalleNo.App
                 {
                     float gold = 0f;
                     for (int i = 0; i < rows.Count; i++)
-                        if (rows[i].g == 4) { float kw = ApK(t, RowLandAt(i), 0.16f); if (t >= RowLandAt(i) && kw < 1f) gold = 2f * (1f - kw); }
+                        if (rows[i].g == 4) { float kw = ApK(t, RowEnd(i), 0.16f); if (t >= RowEnd(i) && kw < 1f) gold = 2f * (1f - kw); }
                     card.style.left = 22f + RandSigned() * 2f * gold;
                 }
                 // The canvases are repainted every tick because their particles move every frame.

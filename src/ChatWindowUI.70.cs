@@ -10,6 +10,38 @@ namespace TalleNo.App
     {
         private sealed partial class jr
         {
+            public ChatWindowUI bie;
+            public GraidHitResult r;
+            public long hp0;
+            public float mul;
+            public string gname;
+            public VisualElement wrap;
+            public VisualElement stage;
+            public VisualElement boss;
+            public VisualElement fill;
+            public Label hpl;
+            public Label tl;
+            public VisualElement tfill;
+            public FightView fv;
+            public bool fvEnded;
+            public bool ended;
+            public IVisualElementScheduledItem job;
+            public IVisualElementScheduledItem tjob;
+            public System.Random rnd;
+            public long cur;
+            public int shownStage;
+            public int i;
+            public int n;
+            public float fade;
+            public Action bif;
+
+            // 체력 막대 — 지금 단계 풀에서 남은 몫과 그 글씨
+            internal void bii()
+            {
+                fill.style.width = Length.Percent(HpFrac(cur) * 100f);
+                hpl.text = HpText(cur);
+            }
+
             internal void ShowStageBreak(int to)
             {
                 fade = 0.25f;
@@ -221,7 +253,7 @@ namespace TalleNo.App
             public float t0;
             public bool done;
             public IVisualElementScheduledItem job;
-            public ChatWindowUI owner;
+            public ChatWindowUI biv;
             public bool overGone;
             public List<(VisualElement, Vector2, float, float)> orbs;
             public List<(VisualElement, Vector2, float)> puff;
@@ -249,10 +281,10 @@ namespace TalleNo.App
             {
                 // Each half is an S/2-wide clip window. The right half's image is shifted left by
                 // S/2, and each pivots on the centre seam.
-                var half = abc(over, left ? cx - S / 2f : cx, cy - S / 2f, S / 2f, S);
+                var half = MakeBox(over, left ? cx - S / 2f : cx, cy - S / 2f, S / 2f, S);
                 half.style.overflow = Overflow.Hidden;
                 half.style.display = DisplayStyle.None;
-                var img = abc(half, left ? 0f : -S / 2f, 0f, S, S);
+                var img = MakeBox(half, left ? 0f : -S / 2f, 0f, S, S);
                 if (tex != null) img.style.backgroundImage = new StyleBackground(tex);
                 half.style.transformOrigin = new TransformOrigin(
                     Length.Percent(left ? 100 : 0), Length.Percent(50f));
@@ -271,22 +303,22 @@ namespace TalleNo.App
                 if (done) return;
                 done = true;
                 job?.Pause();
-                if (owner._hotHold)
+                if (biv._hotHold)
                 {
-                    owner._hotHold = false;
-                    owner.RefreshStatus();
+                    biv._hotHold = false;
+                    biv.RefreshStatus();
                 }
-                if (owner._hotPill != null)
+                if (biv._hotPill != null)
                 {
-                    owner._hotPill.style.opacity = 1f;
-                    owner._hotPill.style.scale = new Scale(Vector2.one);
+                    biv._hotPill.style.opacity = 1f;
+                    biv._hotPill.style.scale = new Scale(Vector2.one);
                 }
                 if (!overGone)
                 {
                     over.RemoveFromHierarchy();
                     // Only clears _gacha if it still points at this overlay, so a newer overlay is
                     // kept.
-                    if (owner._gacha == over) owner._gacha = null;
+                    if (biv._gacha == over) biv._gacha = null;
                 }
                 // These pieces are removed one by one, and none of the lists may be null here.
                 foreach (var o in orbs) o.Item1.RemoveFromHierarchy();

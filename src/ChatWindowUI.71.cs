@@ -14,7 +14,7 @@ namespace TalleNo.App
             {
                 if (biv._root.panel == null)
                 {
-                    biy();
+                    Finish();
                     return;
                 }
                 // Timeline in seconds from start: ticket 0–1.25, tear 1.25–2.3, orbs from 1.45,
@@ -125,7 +125,7 @@ namespace TalleNo.App
                         float speed = (ReelCellW + (float)rnd.NextDouble() * 90f) * U;
                         // Dot sizes range from 12 to 26 U.
                         float size = (12f + (float)rnd.NextDouble() * 14f) * U;
-                        VisualElement dot = abc(biv._root, tgt.x - size / 2f, tgt.y - size / 2f, size, size);
+                        VisualElement dot = MakeBox(biv._root, tgt.x - size / 2f, tgt.y - size / 2f, size, size);
                         dot.style.backgroundImage = new StyleBackground(FxSoft());
                         dot.style.unityBackgroundImageTintColor = new Color(1f, 0.6f, 0.18f);
                         puff.Add((dot, new Vector2(Mathf.Cos(ang) * speed, Mathf.Sin(ang) * speed), size));
@@ -219,7 +219,7 @@ namespace TalleNo.App
                         biv._hotPill.style.opacity = 1f;
                         biv._hotPill.style.scale = new Scale(Vector2.one);
                     }
-                    biy();
+                    Finish();
                 }
             }
         }
@@ -437,6 +437,12 @@ namespace TalleNo.App
                 // TEND. tmap must be non-empty for any t above zero.
                 if (i >= tmap.Count) return tmap[tmap.Count - 1] + (t - TEND) * LOW;
                 return tmap[i];
+            }
+
+            // 코스 좌표 → 월드(캔버스) 좌표. bju와 공의 top과 같은 +320 오프셋이다.
+            internal Vector2 abe(float x, float y)
+            {
+                return new Vector2(x, y - -320f);
             }
 
             internal void bjs(MeshGenerationContext ctx)

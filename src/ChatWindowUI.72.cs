@@ -249,7 +249,7 @@ namespace TalleNo.App
             }
         }
 
-        sealed partial class ki
+        sealed partial class AscendFxRun
         {
             public UnityEngine.UIElements.VisualElement cam;
 
@@ -531,7 +531,7 @@ namespace TalleNo.App
                 ChatWindowUI.kj a;
                 a.oy = bll();
                 if (ok)
-                {var head = bln(tae ? "태초 승급!" : craft ? "아티팩트 합성!" : leg ? "신화 승급!" : "아티팩트 승급!", "asc-banner", 96f, null, ref a); head.AddToClassList("asc-pop"); if (tae) head.AddToClassList("asc-tae"); if (leg) head.AddToClassList("asc-myth");
+                {var head = AddLabel(tae ? "태초 승급!" : craft ? "아티팩트 합성!" : leg ? "신화 승급!" : "아티팩트 승급!", "asc-banner", 96f, null, ref a); head.AddToClassList("asc-pop"); if (tae) head.AddToClassList("asc-tae"); if (leg) head.AddToClassList("asc-myth");
                     var row = new VisualElement();
                     row.AddToClassList("asc-tagrow");
                     row.pickingMode = PickingMode.Ignore;
@@ -544,9 +544,9 @@ namespace TalleNo.App
                     rarityTag.AddToClassList("asc-tag");
                     bks.RarityBg(rarityTag, reared);
                     row.Add(rarityTag);
-                    bln(Items.NameOf(reward), "fx-rname", 410f, Color.Lerp(CYANL, Color.white, 0.55f), ref a);
-                    bln(tae ? "아티팩트 " + bks._s.taechoNeed + "개 + 월장석 " + bks._s.taechoOre + "개 → 태초 · 미감정" : leg ? "전설 " + bks._s.legendNeed + "개 → 신화 · 미감정" : craft ? "프리즘 원석 " + bks._s.prismNeed + "개 → 아티팩트 · 미감정" : "신화 " + bks._s.ascendNeed + "개 → 아티팩트 · 미감정", "fx-rsub", 440f, new Color(0.75f, 0.84f, 0.9f), ref a);
-                    var hint = bln("가방에 넣었어요 · 감정하면 옵션이 정해져요", "fx-hint", 466f, null, ref a);
+                    AddLabel(Items.NameOf(reward), "fx-rname", 410f, Color.Lerp(CYANL, Color.white, 0.55f), ref a);
+                    AddLabel(tae ? "아티팩트 " + bks._s.taechoNeed + "개 + 월장석 " + bks._s.taechoOre + "개 → 태초 · 미감정" : leg ? "전설 " + bks._s.legendNeed + "개 → 신화 · 미감정" : craft ? "프리즘 원석 " + bks._s.prismNeed + "개 → 아티팩트 · 미감정" : "신화 " + bks._s.ascendNeed + "개 → 아티팩트 · 미감정", "fx-rsub", 440f, new Color(0.75f, 0.84f, 0.9f), ref a);
+                    var hint = AddLabel("가방에 넣었어요 · 감정하면 옵션이 정해져요", "fx-hint", 466f, null, ref a);
                     // Centres the hint assuming a 250 px width.
                     hint.style.left = (over.layout.width - 250f) / 2f;
                     hint.style.right = StyleKeyword.Auto;
@@ -563,8 +563,8 @@ namespace TalleNo.App
                     lost.AddToClassList("asc-tag");
                     lost.style.backgroundColor = (Color)new Color32(91, 107, 127, 255);
                     row.Add(lost);
-                    bln("승급 실패", "fx-rname", 410f, Color.white, ref a);
-                    bln(tae ? "아티팩트 " + bks._s.taechoNeed + "개가 사라지고 월장석 " + (bks._ascRes?.refund ?? 0) + "개를 돌려받았어요" : leg ? "전설 " + bks._s.legendNeed + "개가 사라졌어요" : "신화 " + bks._s.ascendNeed + "개가 사라지고 프리즘 원석 ×" + Mathf.Max(1, bks._ascRes?.prism ?? 1), "fx-rsub", 440f, new Color(0.79f, 0.83f, 0.87f), ref a);
+                    AddLabel("승급 실패", "fx-rname", 410f, Color.white, ref a);
+                    AddLabel(tae ? "아티팩트 " + bks._s.taechoNeed + "개가 사라지고 월장석 " + (bks._ascRes?.refund ?? 0) + "개를 돌려받았어요" : leg ? "전설 " + bks._s.legendNeed + "개가 사라졌어요" : "신화 " + bks._s.ascendNeed + "개가 사라지고 프리즘 원석 ×" + Mathf.Max(1, bks._ascRes?.prism ?? 1), "fx-rsub", 440f, new Color(0.79f, 0.83f, 0.87f), ref a);
                     // Uses the server's next chance when it is positive; otherwise chance0 + 0.1
                     // capped at 1. For example, 0.35 becomes 0.45.
                     float next = bks._ascRes != null && bks._ascRes.nextChance > 0f ? bks._ascRes.nextChance : Mathf.Min(1f, chance0 + 0.1f);

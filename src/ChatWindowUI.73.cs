@@ -7,7 +7,7 @@ namespace TalleNo.App
 {
     public partial class ChatWindowUI : MonoBehaviour
     {
-        private sealed partial class ki
+        private sealed partial class AscendFxRun
         {
             /// <summary>
             /// pickingMode Ignore lets clicks pass through to the buttons. The top is offset by
@@ -649,5 +649,17 @@ namespace TalleNo.App
                 }
             }
         }
+
+        // 결과 글씨들의 기준 높이(oy) — AddLabel이 ref로 받는다.
+        private struct kj
+        {
+            public float oy;
+        }
+
+        /// <summary>
+        /// The charge of the ascend ritual: 0 until the last beat's light has arrived (about 2.25
+        /// s), then rising linearly to 1 at the reveal mark (3.45 s) and staying there.
+        /// </summary>
+        static float yt(float t) { return FK(t, 2.25f, 1.2f); }
     }
 }

@@ -12,7 +12,7 @@ namespace TalleNo.App
     [RequireComponent(typeof(UIDocument))]
     public partial class ChatWindowUI : MonoBehaviour
     {
-        private sealed partial class ki
+        private sealed partial class AscendFxRun
         {
             internal void Tick()
             {
@@ -77,7 +77,7 @@ namespace TalleNo.App
                 // delta c.
                 float d = t;
                 t += c;
-                blw(d, t, c);
+                Step(d, t, c);
                 rot += c * (0.4f + 2.2f * ChatWindowUI.yt(t));
                 Rect e = over.layout;
                 float f = e.width;
@@ -310,7 +310,7 @@ namespace TalleNo.App
                 if (built && t >= bky() && !fired.Contains("btn"))
                 {
                     fired.Add("btn");
-                    blo();
+                    AddButtons();
                 }
                 foreach (VisualElement child in ui.Children())
                 {
@@ -360,7 +360,7 @@ namespace TalleNo.App
         {
             public int at;
 
-            public ChatWindowUI.ki fx;
+            public ChatWindowUI.AscendFxRun fx;
 
             /// <summary>
             /// blj runs before the index is passed to bks.
@@ -375,7 +375,7 @@ namespace TalleNo.App
         {
             public int at;
 
-            public ChatWindowUI.ki fx;
+            public ChatWindowUI.AscendFxRun fx;
 
             internal void Confirm()
             {
@@ -387,7 +387,7 @@ namespace TalleNo.App
         {
             public int at;
 
-            public ChatWindowUI.ki fx;
+            public ChatWindowUI.AscendFxRun fx;
 
             internal void Confirm()
             {
@@ -510,14 +510,14 @@ namespace TalleNo.App
             public List<Texture2D> made;
             public HatchResult res;
             public float t0;
-            public List<(float, float, float, float, float, float, float, ValueTuple<Color>)> chips;
-            public List<(float, float, float, float, float, float)> dust;
-            public List<(float, float, float)> shakes;
+            public List<(float x, float y, float vx, float vy, float t0, float sz, float spin, Color col)> chips;
+            public List<(float x, float y, float vx, float vy, float t0, float r)> dust;
+            public List<(float a, float t0, float d)> shakes;
             public float stopUntil;
             public bool rocksDown;
             public VisualElement rock;
             public VisualElement shardBox;
-            public List<(VisualElement el, float vx, float vy, float w)> rockShards;
+            public List<(VisualElement el, float vx, float vy, float ang)> rockShards;
             public VisualElement pick;
             public float TCrumble;
             public Texture2D rockT;
@@ -564,21 +564,21 @@ namespace TalleNo.App
                 stage.Add(visualElement);
                 return visualElement;
             }
-            internal float Rand01()
+            internal float bqi()
             {
                 return (float)rnd.NextDouble();
             }
             /// <summary>
             /// Returns a value in [-0.5, 0.5).
             /// </summary>
-            internal float RandSigned()
+            internal float bqj()
             {
-                return Rand01() - 0.5f;
+                return bqi() - 0.5f;
             }
             /// <summary>
             /// Particles are stamped with the current now. The default gravity is 500.
             /// </summary>
-            internal void Spawn(float x, float y, float vx, float vy, float life, Color c, float sz, float g = 500f)
+            internal void bqk(float x, float y, float vx, float vy, float life, Color c, float sz, float g = 500f)
             {
                 parts.Add(new FxP
                 {
@@ -596,15 +596,15 @@ namespace TalleNo.App
             /// <summary>
             /// For example, with TC2 = 3, rarity 5 or higher and wait 0, the reveal is at 3.75 s.
             /// </summary>
-            internal float RevealTime()
+            internal float bql()
             {
-                return TC2 + 0.5f + (IsHighRarity() ? 0.25f : 0f) + wait;
+                return TC2 + 0.5f + (fxFellHold() ? 0.25f : 0f) + wait;
             }
             /// <summary>
             /// The done flag makes repeated calls harmless. Generated textures are destroyed only
             /// after the overlay is removed and the owner's references are cleared.
             /// </summary>
-            internal void Close()
+            internal void bqm()
             {
                 if (done)
                 {
@@ -641,7 +641,7 @@ namespace TalleNo.App
             {
                 if (res == null)
                 {
-                    Close();
+                    bqm();
                 }
             }
             /// <summary>
@@ -651,9 +651,9 @@ namespace TalleNo.App
             internal void OnSkip(ClickEvent e)
             {
                 e.StopPropagation();
-                if (res != null && !(now >= RevealTime()))
+                if (res != null && !(now >= bql()))
                 {
-                    float num = RevealTime() + 0.6f;
+                    float num = bql() + 0.6f;
                     // t0 moves back by the same amount that now jumps forward.
                     t0 -= num - now;
                     now = num;
@@ -671,7 +671,7 @@ namespace TalleNo.App
                     pick.style.display = DisplayStyle.None;
                 }
             }
-            internal Color RarityColor()
+            internal Color bqq()
             {
                 if (res == null || res.pet == null)
                 {
@@ -679,9 +679,9 @@ namespace TalleNo.App
                 }
                 return ChatWindowUI.CardColor(ChatWindowUI.PetRar(res.pet.r));
             }
-            internal int Rarity()
+            internal int bqr()
             {
-                // -1 means there is no result yet, so IsHighRarity is false and RevealTime adds no
+                // -1 means there is no result yet, so fxFellHold is false and bql adds no
                 // extra delay.
                 if (res == null || res.pet == null)
                 {
@@ -689,33 +689,33 @@ namespace TalleNo.App
                 }
                 return res.pet.r;
             }
-            internal bool IsHighRarity()
+            internal bool fxFellHold()
             {
-                return Rarity() >= 5;
+                return bqr() >= 5;
             }
-            internal Color GlowColor(float t2)
+            internal Color fxHoldColor(float t2)
             {
                 // From rarity 7, the glow cycles through all hues every 1/0.35 ≈ 2.86 s.
-                if (Rarity() >= 7)
+                if (bqr() >= 7)
                 {
                     return Color.HSVToRGB(t2 * 0.35f % 1f, 0.72f, 1f);
                 }
-                return RarityColor();
+                return bqq();
             }
             /// <summary>
-            /// The pick stays at 0 until TCrumble and eases in to 44 px over 0.32 s. It then dips
+            /// The egg stays at 0 until TCrumble and eases in to 44 px over 0.32 s. It then dips
             /// by up to 8 px over 0.22 s.
             /// </summary>
-            internal float PickOffset(float t)
+            internal float burstSway(float t)
             {
                 if (t < TCrumble)
                 {
                     return 0f;
                 }
-                float num = ChatWindowUI.abr(t, TCrumble, 0.32f);
+                float num = ChatWindowUI.FK(t, TCrumble, 0.32f);
                 if (!(num < 1f))
                 {
-                    return 44f - 8f * Mathf.Sin(ChatWindowUI.abr(t, TCrumble + 0.32f, 0.22f) * (float)Math.PI);
+                    return 44f - 8f * Mathf.Sin(ChatWindowUI.FK(t, TCrumble + 0.32f, 0.22f) * (float)Math.PI);
                 }
                 return 44f * num * num;
             }
@@ -731,9 +731,9 @@ namespace TalleNo.App
                     // and an edge wobbling ±18% in five lobes.
                     for (int i = 0; i < 7; i++)
                     {
-                        float num3 = (lx + RandSigned() * rad) * num;
-                        float num4 = (ly + RandSigned() * rad * 0.8f) * num2;
-                        float num5 = rad * (0.35f + Rand01() * 0.4f) * num;
+                        float num3 = (lx + bqj() * rad) * num;
+                        float num4 = (ly + bqj() * rad * 0.8f) * num2;
+                        float num5 = rad * (0.35f + bqi() * 0.4f) * num;
                         // Bounds are clamped to the texture, so hits near the edge stay in range.
                         int num6 = Mathf.Max(0, (int)(num3 - num5));
                         int num7 = Mathf.Min(RW - 1, (int)(num3 + num5));

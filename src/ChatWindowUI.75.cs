@@ -9,7 +9,7 @@ namespace TalleNo.App
         /// Rock-break reveal: splits the rock texture into shards and paints the glow,
         /// rays, rings, dust and chip effects around it.
         /// </summary>
-        private sealed partial class BurstSeal
+        private sealed partial class mz
         {
             /// <summary>Nearest-centre Voronoi of the rock texture, one background image layer per cell.</summary>
             public void Build(float bx, float by)
@@ -89,15 +89,15 @@ namespace TalleNo.App
                 // --- Pulsing glow before the rock breaks ---
                 if (now >= TGlow && !revealed)
                 {
-                    float fl = fxRp(now, TGlow, 0.4f);
-                    float flDur = 6f + TickWatchingSeconds * fxRp(now, TGlow, fxRevealAt() - TGlow);
+                    float fl = FK(now, TGlow, 0.4f);
+                    float flDur = 6f + TickWatchingSeconds * FK(now, TGlow, bql() - TGlow);
                     float fP = 0.75f + 0.25f * Mathf.Sin(now * flDur);
                     float gy = dY + burstSway(now) - 4f;
                     // Here r = 14 is pure gold and r = 1 is about 46% toward white. The outer
                     // radius is about 154–160.
                     for (int r = 14; r >= 1; r--)
                     {
-                        Color gc = Color.Lerp(fxGold(), Color.white, 0.5f * (1f - r / 14f));
+                        Color gc = Color.Lerp(FxGold, Color.white, 0.5f * (1f - r / 14f));
                         gc.a = 0.075f * fl * fP;
                         p.fillColor = gc;
                         p.BeginPath();
@@ -123,7 +123,7 @@ namespace TalleNo.App
                     }
                 }
                 if (!revealed) return; // rays/sparks/rings start the moment the rock breaks
-                float t = now - fxRevealAt();
+                float t = now - bql();
                 Color col = fxHoldColor(now);
                 bool sp = fxFellHold();
                 if (sp)
@@ -205,9 +205,9 @@ namespace TalleNo.App
                         FxRect(p, px - 5f, dsA - 8f - 150f * p2, TickWatchingSeconds, 150f * p2);
                     }
                 }
-                // fxTickClick is an int, so this gives one ring for 0–1 clicks, two for 2–3, and
-                // three from 4 clicks upward.
-                int flashesA = sp ? 5 : 1 + Mathf.Min(2, fxTickClick() / 2);
+                // bqr() is the pet's rarity, so this gives one ring for rarity 0–1, two for 2–3,
+                // and three from 4 upward.
+                int flashesA = sp ? 5 : 1 + Mathf.Min(2, bqr() / 2);
                 for (int i = 0; i < flashesA; i++)
                 {
                     // Rings start 0.22 s apart during the hold and 0.35 s apart otherwise. Age is
@@ -221,7 +221,7 @@ namespace TalleNo.App
                     // the ring expands.
                     p.lineWidth = (sp ? 5f : 3.5f) * (1f - age) + 1f;
                     p.BeginPath();
-                    p.Arc(new Vector2(cx, dY), 30f + (sp ? 260f : 150f) * QT(age), Angle.Degrees(0f), Angle.Degrees(360f));
+                    p.Arc(new Vector2(cx, dY), 30f + (sp ? 260f : 150f) * FOut(age), Angle.Degrees(0f), Angle.Degrees(360f));
                     p.Stroke();
                 }
             }
@@ -235,8 +235,8 @@ namespace TalleNo.App
                 {
                     // The fan has four jets until TC2, and seven after it.
                     int dustN = now >= TC2 ? 7 : 4;
-                    Color dcol = fxGold();
-                    float gd = fxRp(now, TC1, 0.5f);
+                    Color dcol = FxGold;
+                    float gd = FK(now, TC1, 0.5f);
                     for (int d = 0; d < dustN; d++)
                     {
                         for (int k = 0; k < 3; k++)
@@ -302,7 +302,7 @@ namespace TalleNo.App
                 // White screen flash as the rock breaks, stronger and longer during the hold.
                 if (revealed)
                 {
-                    float rt = now - fxRevealAt();
+                    float rt = now - bql();
                     fxHoldColor(now);
                     // During the hold, the flash lasts 0.45 s from 0.95 alpha. Otherwise it lasts
                     // 0.35 s from 0.8 alpha.

@@ -9,6 +9,117 @@ namespace TalleNo.App
 {
     public partial class ChatWindowUI : MonoBehaviour
     {
+        // ── 부화 연출: 광석 바위를 세 번 캐면 알이 나오고, 결과가 오면 펫이 깨어난다 ──
+        void HatchFx(Action send, string eggId)
+        {
+            // 한 번에 연출 하나. 다른 연출이 떠 있으면 요청도 보내지 않는다.
+            if (_gacha != null) return;
+            CloseToast(); ClosePop();
+            // 간단 모드는 연출 없이 보내기만 한다(결과는 토스트로).
+            if (Simple) { send?.Invoke(); return; }
+            var fx = new mz();
+            fx.owner = this;
+            fx.rnd = new System.Random();
+            fx.parts = new List<FxP>();
+            fx.made = new List<Texture2D>();
+            fx.chips = new List<(float x, float y, float vx, float vy, float t0, float sz, float spin, Color col)>();
+            fx.dust = new List<(float x, float y, float vx, float vy, float t0, float r)>();
+            fx.shakes = new List<(float a, float t0, float d)>();
+            fx.rockShards = new List<(VisualElement el, float vx, float vy, float ang)>();
+            // 타임라인(초): 세 번 내리치기 → 바위가 부서짐 → 빛 → 금 두 번 → 공개(bql)
+            fx.hitAt = new[] { 0.75f, 1.45f, 2.25f };
+            fx.upFor = new[] { 0.35f, 0.35f, 0.5f };
+            fx.tgt = new[] { new Vector2(-38f, -24f), new Vector2(34f, -8f), new Vector2(-2f, -36f) };
+            fx.TCrumble = fx.hitAt[2] + 0.12f;
+            fx.TGlow = fx.TCrumble + 0.9f;
+            fx.TC1 = fx.TGlow + 0.6f;
+            fx.TC2 = fx.TC1 + 0.6f;
+
+            fx.over = new VisualElement();
+            fx.over.AddToClassList("gacha"); fx.over.AddToClassList("hatchfx");
+            fx.over.style.position = Position.Absolute;
+            fx.over.style.left = 0; fx.over.style.top = 0; fx.over.style.right = 0; fx.over.style.bottom = 0;
+            fx.over.style.backgroundColor = new Color(12 / 255f, 10 / 255f, 9 / 255f, 1f);
+            fx.over.style.overflow = Overflow.Hidden;
+            fx.stage = new VisualElement { pickingMode = PickingMode.Ignore };
+            fx.stage.style.position = Position.Absolute;
+            fx.stage.style.left = 0; fx.stage.style.top = 0; fx.stage.style.right = 0; fx.stage.style.bottom = 0;
+            fx.over.Add(fx.stage);
+
+            fx.bgT = Resources.Load<Texture2D>("hatch/bg_tunnel");
+            fx.bg = fx.AddLayer(fx.bgT);
+            fx.rockShadow = fx.AddLayer(null);
+            fx.cvBack = new FxCanvas(); fx.stage.Add(fx.cvBack);
+            // 바위는 캘 때마다 픽셀을 지우므로 읽을 수 있는 사본을 만든다(닫을 때 지운다).
+            var rockSrc = Resources.Load<Texture2D>("hatch/rock");
+            if (rockSrc != null)
+            {
+                try
+                {
+                    var px = rockSrc.GetPixels32();
+                    fx.rockT = new Texture2D(rockSrc.width, rockSrc.height, TextureFormat.RGBA32, false) { filterMode = FilterMode.Bilinear, wrapMode = TextureWrapMode.Clamp };
+                    fx.rockT.SetPixels32(px); fx.rockT.Apply();
+                    fx.rockPx = px; fx.made.Add(fx.rockT);
+                }
+                catch { fx.rockT = null; }
+            }
+            fx.RW = fx.rockT != null ? fx.rockT.width : 1;
+            fx.RH = fx.rockT != null ? fx.rockT.height : 1;
+            fx.BW = 200f;
+            fx.BH = fx.rockT != null ? fx.BW * fx.RH / fx.RW : 170f;
+            var eggT = Resources.Load<Texture2D>("pets/" + eggId) ?? Resources.Load<Texture2D>("items/" + eggId);
+            fx.crackT = Resources.Load<Texture2D>("pets/" + eggId + "_crack");
+            fx.egg = fx.AddLayer(eggT);
+            fx.egg.style.width = 118f; fx.egg.style.height = 118f;
+            fx.egg.style.transformOrigin = new TransformOrigin(Length.Percent(50), Length.Percent(100));
+            fx.rock = fx.AddLayer(fx.rockT);
+            fx.shardBox = fx.AddLayer(null);
+            fx.shardBox.style.left = 0; fx.shardBox.style.top = 0; fx.shardBox.style.right = 0; fx.shardBox.style.bottom = 0;
+            fx.pick = fx.AddLayer(Resources.Load<Texture2D>("hatch/pick"));
+            fx.pick.style.width = 110f; fx.pick.style.height = 110f;
+            fx.pick.style.transformOrigin = new TransformOrigin(Length.Percent(55), Length.Percent(56));
+            fx.pick.style.display = DisplayStyle.None;
+            fx.petArt = fx.AddLayer(null);
+            fx.petArt.style.display = DisplayStyle.None;
+            fx.cvTop = new FxCanvas(); fx.stage.Add(fx.cvTop);
+            fx.plate = fx.AddLayer(null);
+            fx.plate.AddToClassList("hatch-plate");
+            fx.plate.style.width = 236f; fx.plate.style.display = DisplayStyle.None;
+            fx.plate.style.paddingTop = fx.plate.style.paddingBottom = 8f; fx.plate.style.paddingLeft = fx.plate.style.paddingRight = 8f;
+            fx.plate.style.borderTopWidth = fx.plate.style.borderBottomWidth = fx.plate.style.borderLeftWidth = fx.plate.style.borderRightWidth = 2f;
+            fx.plate.style.borderTopLeftRadius = fx.plate.style.borderTopRightRadius = fx.plate.style.borderBottomLeftRadius = fx.plate.style.borderBottomRightRadius = 8f;
+            fx.banner = new Label { pickingMode = PickingMode.Ignore };
+            fx.banner.AddToClassList("hatch-banner");
+            fx.banner.style.position = Position.Absolute; fx.banner.style.left = 0; fx.banner.style.right = 0;
+            fx.banner.style.unityTextAlign = TextAnchor.MiddleCenter; fx.banner.style.fontSize = 30f;
+            fx.banner.style.display = DisplayStyle.None;
+            fx.stage.Add(fx.banner);
+            fx.btnRow = new VisualElement();
+            fx.btnRow.style.position = Position.Absolute; fx.btnRow.style.left = 0; fx.btnRow.style.right = 0;
+            fx.btnRow.style.flexDirection = FlexDirection.Row; fx.btnRow.style.justifyContent = Justify.Center;
+            fx.btnRow.style.display = DisplayStyle.None;
+            fx.stage.Add(fx.btnRow);
+            fx.cap = new Label("") { pickingMode = PickingMode.Ignore };
+            fx.cap.AddToClassList("gacha-cap");
+            fx.cap.style.position = Position.Absolute; fx.cap.style.width = 240f;
+            fx.cap.style.unityTextAlign = TextAnchor.MiddleCenter;
+            fx.stage.Add(fx.cap);
+
+            fx.cvBack.Draw = fx.PaintBurst;
+            fx.cvTop.Draw = fx.PaintImpact;
+            fx.over.RegisterCallback<ClickEvent>(fx.OnSkip);
+            // 결과와 실패는 연출이 받는다(HatchTake / HatchFxFail).
+            _hatchHold = fx.OnResult;
+            _hatchFail = fx.OnFail;
+            _gacha = fx.over;
+            _root.Add(fx.over);
+            fx.t0 = Time.realtimeSinceStartup;
+            fx.lastReal = fx.t0;
+            fx.now = 0f;
+            fx.job = fx.over.schedule.Execute(fx.bqz).Every(16);
+            send?.Invoke();
+        }
+
         private sealed partial class mz
         {
             internal void bqz()
@@ -35,20 +146,20 @@ namespace TalleNo.App
                 float bgW = W + 48, bgH = bgW * (bgT != null ? (float)bgT.height / bgT.width : 1.5f);
                 bg.style.left = -24; bg.style.width = bgW; bg.style.height = bgH;
                 bg.style.top = cyr + BH / 2 - 12 - 0.77f * bgH;   // 바위가 서 있는 지평선=그림 77%. 바위 아래가 허공이 안 되게
-                bg.style.unityBackgroundImageTintColor = Color.Lerp(new Color(.80f, .80f, .80f), new Color(.50f, .50f, .52f), abr(now, TGlow, .6f));
+                bg.style.unityBackgroundImageTintColor = Color.Lerp(new Color(.80f, .80f, .80f), new Color(.50f, .50f, .52f), FK(now, TGlow, .6f));
 
                 // ===== 바위 =====
                 rock.style.left = rl; rock.style.top = rt; rock.style.width = BW; rock.style.height = BH;
                 // e2 is the eased crumble progress over 0.45 s. The shadow shrinks from 96% of the
                 // rock width to 96 px and rises 12 px.
-                float e2 = abq(abr(now, TCrumble, .45f));
+                float e2 = FOut(FK(now, TCrumble, .45f));
                 float shW = Mathf.Lerp(BW * .96f, 96f, e2), shH = Mathf.Lerp(22, 14, e2);
                 rockShadow.style.left = cx - shW / 2; rockShadow.style.top = cyr + BH / 2 - 11 - shH / 2 - 12 * e2;
                 rockShadow.style.width = shW; rockShadow.style.height = shH;
                 rockShadow.style.backgroundColor = new StyleColor(new Color(0, 0, 0, Mathf.Lerp(.45f, .38f, e2)));
                 rockShadow.style.borderTopLeftRadius = rockShadow.style.borderTopRightRadius = rockShadow.style.borderBottomLeftRadius = rockShadow.style.borderBottomRightRadius = 11;
                 // The shadow fades over 0.3 s, starting at the hatch time bql().
-                rockShadow.style.opacity = 1 - abr(now, bql(), .3f);
+                rockShadow.style.opacity = 1 - FK(now, bql(), .3f);
                 cap.style.top = H - 64; cap.style.left = (W - 240) / 2; cap.style.right = StyleKeyword.Auto;
 
                 // ===== 곡괭이 =====
@@ -64,7 +175,7 @@ namespace TalleNo.App
                     if (prev < h && now >= h)
                     {
                         var p = new Vector2(cx, cyr) + tgt[i];
-                        bqv(p.x - rl, p.y - rt, bomb ? 44 : 32);
+                        CarveRock(p.x - rl, p.y - rt, bomb ? 44 : 32);
                         for (int k = 0; k < 12; k++) { float a2 = bqi() * 6.283f, s2 = 80 + bqi() * 220; chips.Add((p.x, p.y, Mathf.Cos(a2) * s2, Mathf.Sin(a2) * s2 * .6f - 160, now, 3 + bqi() * 4, bqj() * 14, (k % 5 == 0 ? new Color(.23f, .56f, .91f) : new Color(.54f + bqi() * .1f, .51f + bqi() * .08f, .48f + bqi() * .06f)))); }
                         for (int k = 0; k < 7; k++) dust.Add((p.x + bqj() * 20, p.y, bqj() * ReelCellW, -15 - bqi() * 30, now, 8 + bqi() * 8));
                         for (int k = 0; k < EmblemCount; k++) bqk(p.x, p.y, bqj() * 440, -(ReelCellW + bqi() * 240), .35f + bqi() * .3f, k % 3 == 0 ? Color.white : new Color(1, .85f + bqi() * .1f, .45f), 1.4f + bqi() * 1.6f, 700);
@@ -80,9 +191,9 @@ namespace TalleNo.App
                         float a;
                         // Wind-up: the u * 1.4 factor reaches the raised angle at about 71% of
                         // upFor. The heavy hit also trembles after 70%.
-                        if (now < h - .08f) { float u = abr(now, up, upFor[i]); a = Mathf.Lerp(TickWatchingSeconds, far, abq(Mathf.Min(1, u * 1.4f))) + (bomb && u > .7f ? Mathf.Sin(now * ReelCellW) * 2 : 0); }
+                        if (now < h - .08f) { float u = FK(now, up, upFor[i]); a = Mathf.Lerp(TickWatchingSeconds, far, FOut(Mathf.Min(1, u * 1.4f))) + (bomb && u > .7f ? Mathf.Sin(now * ReelCellW) * 2 : 0); }
                         else if (now < h) a = Mathf.Lerp(far, 0, (now - (h - .08f)) / .08f);
-                        else a = Mathf.Lerp(0, 18, abq((now - h) / .22f));
+                        else a = Mathf.Lerp(0, 18, FOut((now - h) / .22f));
                         pick.style.display = DisplayStyle.Flex; pick.style.left = hp.x - ReelCellW; pick.style.top = hp.y - 62; pick.style.rotate = new Rotate(a);
                         // The fade starts 0.14 s after the hit and takes 0.08 s, so it reaches 0
                         // exactly at dn (hit + 0.22 s).
@@ -95,7 +206,7 @@ namespace TalleNo.App
                 {
                     // Set first so that the crumble burst and the shard spawn run only once.
                     rocksDown = true;
-                    bqw(rl, rt);
+                    Build(rl, rt);
                     for (int k = 0; k < 24; k++) { float a = bqi() * 6.283f, s = 100 + bqi() * 240; chips.Add((cx + bqj() * 150, cyr + bqj() * 130, Mathf.Cos(a) * s, Mathf.Sin(a) * s * .6f - 150, now, 4 + bqi() * 5, bqj() * 14, new Color(.5f + bqi() * BagFxGap, .47f + bqi() * .1f, .44f + bqi() * .08f))); }
                     for (int k = 0; k < 12; k++) dust.Add((cx + bqj() * 180, cyr + 40 + bqj() * ReelCellW, bqj() * 80, -10 - bqi() * 30, now, 14 + bqi() * 12));
                     shakes.Add((5, now, .35f));
@@ -108,7 +219,7 @@ namespace TalleNo.App
                     {
                         // Shard speed eases up over 0.8 s. Opacity fades between 0.45 s and 0.9 s
                         // after the crumble.
-                        float sp = 30 + 190 * abq(abr(u, 0, .8f)), fade = 1 - abr(u, .45f, .45f);
+                        float sp = 30 + 190 * FOut(FK(u, 0, .8f)), fade = 1 - FK(u, .45f, .45f);
                         r.el.style.opacity = fade; r.el.style.display = fade > 0 ? DisplayStyle.Flex : DisplayStyle.None;
                         // 520 * u * u is the falling term, so the shards arc downward.
                         r.el.style.translate = new StyleTranslate(new Translate(Mathf.Cos(r.ang) * sp, Mathf.Sin(r.ang) * sp * .6f + 520 * u * u));
@@ -137,23 +248,23 @@ namespace TalleNo.App
                 }
 
                 // ===== 알: 금이 간 다음부터 떨림 + 은은한 빛 + 천천히 숨쉬듯 커짐 =====
-                if (bqs() && now >= TC1 && !revealed && bqi() < .6f)   // 빛 알갱이가 알 쪽으로 빨려 듦
+                if (fxFellHold() && now >= TC1 && !revealed && bqi() < .6f)   // 빛 알갱이가 알 쪽으로 빨려 듦
                 {
                     float ang = bqi() * 6.283f, rad = 150 + bqi() * 90, life = .42f + bqi() * BagFxGap;
                     float px = cx + Mathf.Cos(ang) * rad, py = cyr + Mathf.Sin(ang) * rad;
-                    bqk(px, py, (cx - px) / life, (cyr - py) / life, life, Color.Lerp(bqt(now), Color.white, .4f), 1.6f + bqi() * 1.6f, 0);
+                    bqk(px, py, (cx - px) / life, (cyr - py) / life, life, Color.Lerp(fxHoldColor(now), Color.white, .4f), 1.6f + bqi() * 1.6f, 0);
                 }
                 if (!revealed)
                 {
                     // The wobble starts only after TGlow. It grows with progress from TC1 toward
                     // the hatch time.
-                    float tt = now > TGlow ? Mathf.Sin(now * 30) * 3 * abr(now, TC1, bql() - TC1) : 0;   // 세게 금이 간 동안만
-                    float pu = now > TGlow ? 1 + .03f * Mathf.Sin(now * (6 + TickWatchingSeconds * abr(now, TGlow, bql() - TGlow))) : 1;
-                    egg.style.left = cx - 59; egg.style.top = cyr - 62 + bqu(now); egg.style.rotate = new Rotate(tt);
+                    float tt = now > TGlow ? Mathf.Sin(now * 30) * 3 * FK(now, TC1, bql() - TC1) : 0;   // 세게 금이 간 동안만
+                    float pu = now > TGlow ? 1 + .03f * Mathf.Sin(now * (6 + TickWatchingSeconds * FK(now, TGlow, bql() - TGlow))) : 1;
+                    egg.style.left = cx - 59; egg.style.top = cyr - 62 + burstSway(now); egg.style.rotate = new Rotate(tt);
                     // The x and y scale always add to 2, so the egg squashes and stretches with
                     // roughly constant area. For example, pu 1.03 gives 0.97 × 1.03.
                     egg.style.scale = new Scale(new Vector2(2 - pu, pu));
-                    egg.style.unityBackgroundImageTintColor = now > TGlow ? Color.Lerp(Color.white, Color.Lerp(bqq(), Color.white, .55f), .35f * abr(now, TGlow, .6f)) : Color.white;
+                    egg.style.unityBackgroundImageTintColor = now > TGlow ? Color.Lerp(Color.white, Color.Lerp(bqq(), Color.white, .55f), .35f * FK(now, TGlow, .6f)) : Color.white;
                 }
 
                 // ===== 글씨 =====
@@ -196,12 +307,12 @@ namespace TalleNo.App
                         // entries.
                         var tag = new Label(PetRarNames[Mathf.Clamp(res.pet.r, 0, 7)]); tag.AddToClassList("forge-tag");
                         tag.style.backgroundColor = rc; tag.style.color = res.pet.r == 6 ? new Color(BagFxGap, .14f, .18f) : Color.white;
-                        if (res.pet.r >= 7) bqg.RarityBg(tag, Rarity.스페셜);
+                        if (res.pet.r >= 7) owner.RarityBg(tag, Rarity.스페셜);
                         row.Add(tag);
-                        if (res.pet.r >= 7) bqg.NameColor(nm, Rarity.스페셜);
+                        if (res.pet.r >= 7) owner.NameColor(nm, Rarity.스페셜);
                         plate.Add(row);
                         var eff = new Label(PetEffRich(res.pet)); eff.AddToClassList("hatch-skill"); plate.Add(eff);
-                        var sub = new Label("Lv.1 · 먹이로 Lv." + (bqg._s.pet != null ? bqg._s.pet.lvMax : 10) + " 까지 · 최대 +" + PetPvMax(res.pet).ToString("0.#") + res.pet.unit + PetOffNote(res.pet));
+                        var sub = new Label("Lv.1 · 먹이로 Lv." + (owner._s.pet != null ? owner._s.pet.lvMax : 10) + " 까지 · 최대 +" + PetPvMax(res.pet).ToString("0.#") + res.pet.unit + PetOffNote(res.pet));
                         sub.AddToClassList("hatch-sub"); plate.Add(sub);
                         if (res.pet.r >= 5) // 전설 이상 — 화면에 뜨는 등급 글씨
                         {
@@ -211,13 +322,13 @@ namespace TalleNo.App
                         // u is copied to a local so the button acts on this pet's id.
                         var u = res.pet.u;
                         // The scene closes before the equip action runs.
-                        var equip = new Button(() => { bqm(); bqg.Act(() => { bqg._chat.PetEquip(u); }, bqg.OpenPetSheet); });
-                        equip.text = bqg._s.pet != null && bqg._s.pet.mode == "own" ? "대표로" : "데리고 다니기"; equip.AddToClassList("reel-skip"); equip.style.marginTop = 0; equip.style.marginLeft = 6;
+                        var equip = new Button(() => { bqm(); owner.Act(() => { owner._chat.PetEquip(u); }, owner.OpenPetSheet); });
+                        equip.text = owner._s.pet != null && owner._s.pet.mode == "own" ? "대표로" : "데리고 다니기"; equip.AddToClassList("reel-skip"); equip.style.marginTop = 0; equip.style.marginLeft = 6;
                         var close = new Button(bqm); close.text = "닫기"; close.AddToClassList("reel-skip"); close.AddToClassList("reel-skip-close"); close.style.marginTop = 0; close.style.marginRight = 6; close.style.height = 30;
                         btnRow.Add(close); btnRow.Add(equip);   // 닫기가 앞, 대표로가 맨 오른쪽
                     }
                     float u0 = now - bql();
-                    float pop = abq(Mathf.Clamp01(u0 / .32f));
+                    float pop = FOut(Mathf.Clamp01(u0 / .32f));
                     // The bump peaks at 1.35× at u0 = 0.225 and is back to 1 by 0.45 s.
                     float bump = u0 < .45f ? 1 + .35f * Mathf.Sin(Mathf.Clamp01(u0 / .45f) * Mathf.PI) : 1;
                     // The idle bob starts 0.5 s after the hatch. Height uses 2 - bob so the squash
@@ -227,23 +338,23 @@ namespace TalleNo.App
                     petArt.style.scale = new Scale(new Vector2(bump * bob, bump * (2 - bob)));
                     petArt.style.opacity = Mathf.Clamp01(u0 / .18f);
                     // The plate slides up and fades in between 0.22 s and 0.57 s.
-                    float ap = abq(Mathf.Clamp01((u0 - .22f) / .35f));
+                    float ap = FOut(Mathf.Clamp01((u0 - .22f) / .35f));
                     plate.style.left = cx - 118; plate.style.top = cyr + 56 + (1 - ap) * 18; plate.style.opacity = ap;
                     // The buttons fade in between 0.5 s and 0.8 s, after the plate.
-                    btnRow.style.top = cyr + 172; btnRow.style.opacity = abq(Mathf.Clamp01((u0 - .5f) / .3f));
+                    btnRow.style.top = cyr + 172; btnRow.style.opacity = FOut(Mathf.Clamp01((u0 - .5f) / .3f));
                     if (banner.style.display == DisplayStyle.Flex)
                     {
-                        float bp = abq(Mathf.Clamp01(u0 / .4f));
+                        float bp = FOut(Mathf.Clamp01(u0 / .4f));
                         banner.style.top = cyr - 180 - (1 - bp) * 26; banner.style.opacity = bp;
                         // The banner starts at 1.5× and settles to 1 over 0.35 s, on top of a 6%
                         // pulse.
                         float bs = 1 + .06f * Mathf.Sin(u0 * 4.4f) + (u0 < .35f ? .5f * (1 - u0 / .35f) : 0);
                         banner.style.scale = new Scale(new Vector2(bs, bs));
-                        if (bqr() >= 7) banner.style.color = bqt(now);
+                        if (bqr() >= 7) banner.style.color = fxHoldColor(now);
                     }
                     if (now < confettiUntil && bqi() < .85f)
                     {
-                        float fx = bqi() * W; var cc = bqi() < .5f ? Color.white : Color.Lerp(bqt(now), Color.white, .25f);
+                        float fx = bqi() * W; var cc = bqi() < .5f ? Color.white : Color.Lerp(fxHoldColor(now), Color.white, .25f);
                         bqk(fx, -8, bqj() * 26, ReelCellW + bqi() * 70, 1.9f + bqi() * .8f, cc, 1.4f + bqi() * 2.2f, 26);
                     }
                     // A short shake is re-added every frame. Its strength falls linearly from
@@ -262,7 +373,7 @@ namespace TalleNo.App
             }
         }
 
-        private sealed partial class nb
+        private sealed partial class PetFeedFxRun
         {
             public VisualElement layer;
             public IVisualElementScheduledItem job;

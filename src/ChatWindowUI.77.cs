@@ -11,7 +11,99 @@ namespace TalleNo.App
     public partial class ChatWindowUI : MonoBehaviour
     {
         // ---------------- 먹이 연출 ----------------
-        private sealed partial class PetFeedFx
+        // 먹인 펫의 칸(펫 시트의 "pettile-<u>")으로 광석이 날아가 닿는다. 칸이 없거나 간단 모드면
+        // false — 부르는 쪽이 토스트로 알린다.
+        bool PetFeedFx(PetFeedResult fr)
+        {
+            if (Simple || fr == null || fr.pet == null || _root == null) return false;
+            var tile = _root.Q<VisualElement>("pettile-" + fr.pet.u);
+            if (tile == null || tile.panel == null) return false;
+            var fx = new PetFeedFxRun();
+            fx.r = fr;
+            fx.tile = tile;
+            fx.pic = tile.Q<VisualElement>("pettile-pic");
+            fx.lvL = tile.Q<Label>(null, "pet-tile-lv");
+            fx.rnd = new System.Random();
+            // 칸의 그림(38px)을 기준 크기로 잡는다. 레이아웃이 아직 없으면 1.
+            Rect pb = (fx.pic ?? tile).worldBound;
+            fx.U = pb.width > 0f ? pb.width / 38f : 1f;
+            fx.layer = new VisualElement { pickingMode = PickingMode.Ignore };
+            fx.layer.style.position = Position.Absolute;
+            fx.layer.style.left = 0; fx.layer.style.top = 0; fx.layer.style.right = 0; fx.layer.style.bottom = 0;
+            _root.Add(fx.layer);
+            fx.pc = _root.WorldToLocal(pb.center);
+            Rect tb = tile.worldBound;
+            Vector2 tl = _root.WorldToLocal(tb.position);
+
+            // 경험치 막대: 먹이기 전 → 뒤. 레벨이 올랐다면 전 레벨의 필요치를 모르므로 지금 필요치로 어림한다.
+            var pet = fr.pet;
+            fx.up = fr.lvTo > fr.lvFrom;
+            fx.after = pet.need > 0 ? Mathf.Clamp01((float)pet.xp / pet.need) : 1f;
+            fx.before = pet.need > 0
+                ? Mathf.Clamp01(fx.up ? 1f - (float)(fr.value - pet.xp) / pet.need : (float)(pet.xp - fr.value) / pet.need)
+                : 0f;
+            fx.bw = 56f * fx.U;
+            fx.barBg = fx.bre(fx.pc.x - fx.bw / 2f, fx.pc.y + 26f * fx.U, fx.bw, 5f * fx.U);
+            fx.barBg.style.backgroundColor = new Color(0f, 0f, 0f, 0.45f);
+            fx.barFill = fx.bre(fx.pc.x - fx.bw / 2f, fx.pc.y + 26f * fx.U, fx.bw * fx.before, 5f * fx.U);
+            fx.barBg.style.opacity = 0f; fx.barFill.style.opacity = 0f;
+
+            // 먹인 광석 수만큼(최대 8개) 아래에서 포물선으로 날아온다.
+            fx.n = Mathf.Clamp(_feedN, 1, 8);
+            var oreT = !string.IsNullOrEmpty(_feedOre) ? ItemArt.Tex(_feedOre) : null;
+            fx.ores = new List<(VisualElement el, float y, Vector2 tr, float ang)>();
+            for (int i = 0; i < fx.n; i++)
+            {
+                var el = fx.bre(0f, 0f, 34f * fx.U, 34f * fx.U);
+                if (oreT != null)
+                {
+                    el.style.backgroundImage = new StyleBackground(oreT);
+                    el.style.backgroundSize = new StyleBackgroundSize(new BackgroundSize(BackgroundSizeType.Contain));
+                }
+                else el.style.backgroundColor = new Color(0.95f, 0.76f, 0.23f);
+                el.style.opacity = 0f;
+                var from = fx.pc + new Vector2((i - (fx.n - 1) / 2f) * 26f * fx.U + ((float)fx.rnd.NextDouble() - 0.5f) * 10f * fx.U, 130f * fx.U);
+                fx.ores.Add((el, i * 0.09f, from, (40f + (float)fx.rnd.NextDouble() * 30f) * fx.U));
+            }
+            fx.crumbs = new List<(VisualElement el, Vector2 pos, float vr)>();
+            // 마지막 광석이 닿는 때가 레벨 업 순간. 레벨 업이면 알림이 다 사라질 때까지 둔다.
+            float land = (fx.n - 1) * 0.09f + 0.32f;
+            fx.LV = land;
+            fx.END = fx.up ? land + 3.3f : land + 0.8f;
+
+            fx.glowFrame = fx.bre(tl.x, tl.y, tb.width, tb.height);
+            fx.glowFrame.style.borderTopWidth = fx.glowFrame.style.borderBottomWidth = fx.glowFrame.style.borderLeftWidth = fx.glowFrame.style.borderRightWidth = 2f * fx.U;
+            fx.glowFrame.style.borderTopColor = fx.glowFrame.style.borderBottomColor = fx.glowFrame.style.borderLeftColor = fx.glowFrame.style.borderRightColor = new Color(1f, 0.85f, 0.3f);
+            fx.glowFrame.style.borderTopLeftRadius = fx.glowFrame.style.borderTopRightRadius = fx.glowFrame.style.borderBottomLeftRadius = fx.glowFrame.style.borderBottomRightRadius = 6f * fx.U;
+            fx.glowFrame.style.opacity = 0f;
+            fx.canvas = new FxCanvas();
+            fx.layer.Add(fx.canvas);
+            fx.upL = new Label("LEVEL UP!") { pickingMode = PickingMode.Ignore };
+            fx.upL.style.position = Position.Absolute;
+            fx.upL.style.left = fx.pc.x - 60f * fx.U; fx.upL.style.width = 120f * fx.U;
+            fx.upL.style.unityTextAlign = TextAnchor.MiddleCenter; fx.upL.style.fontSize = 14f * fx.U;
+            fx.upL.style.unityFontStyleAndWeight = FontStyle.Bold;
+            fx.upL.style.color = new Color(1f, 0.85f, 0.3f);
+            fx.upL.style.opacity = 0f;
+            fx.layer.Add(fx.upL);
+            fx.pill = new Label("Lv." + fr.lvTo + " · " + PetEffText(pet)) { pickingMode = PickingMode.Ignore };
+            fx.pill.style.position = Position.Absolute;
+            fx.pill.style.left = fx.pc.x - 80f * fx.U; fx.pill.style.width = 160f * fx.U; fx.pill.style.top = fx.pc.y + 36f * fx.U;
+            fx.pill.style.unityTextAlign = TextAnchor.MiddleCenter; fx.pill.style.fontSize = 11f * fx.U;
+            fx.pill.style.whiteSpace = WhiteSpace.Normal;
+            fx.pill.style.color = Color.white;
+            fx.pill.style.backgroundColor = new Color(0.08f, 0.1f, 0.14f, 0.85f);
+            fx.pill.style.borderTopLeftRadius = fx.pill.style.borderTopRightRadius = fx.pill.style.borderBottomLeftRadius = fx.pill.style.borderBottomRightRadius = 9f * fx.U;
+            fx.pill.style.opacity = 0f;
+            fx.layer.Add(fx.pill);
+            // 레벨 표시는 연출이 올린다(닿는 순간). 그 전까지는 전 레벨.
+            if (fx.up && fx.lvL != null) fx.lvL.text = "Lv." + fr.lvFrom;
+            fx.t0 = Time.realtimeSinceStartup;
+            fx.job = fx.layer.schedule.Execute(fx.Tick).Every(16);
+            return true;
+        }
+
+        private sealed partial class PetFeedFxRun
         {
             /// <summary>
             /// Restores the pet picture and level label to rest, since Tick leaves them squashed or
@@ -276,13 +368,128 @@ namespace TalleNo.App
             internal float Rand() => (float)rnd.NextDouble();
             internal float RandC() => Rand() - 0.5f;
 
+            /// <summary>
+            /// 연출을 세우고 돌린다: 고른 셋(spr의 종)이 둥지로 모여 알이 되고, 결과(OnResult)가 오면
+            /// 깨어난다. send는 0.3초 뒤 한 번 보낸다. 결과·실패는 host의 _petFuseHold / _petFuseAbort로
+            /// 받는다(PetFuseTake / PetFuseFxFail).
+            /// </summary>
+            internal void Start(ChatWindowUI h, string[] spr, int rr, Action sendReq)
+            {
+                host = h; r = rr; send = sendReq;
+                rnd = new System.Random();
+                made = new List<Texture2D>();
+                flashes = new List<(Color, float, float, float)>();
+                shakes = new List<(float, float, float)>();
+                parts = new List<FxQ>();
+                puffs = new List<Vector4>();
+                confs = new List<FxConf>();
+                fired = new HashSet<string>();
+                rc0 = rc1 = CardColor(PetRar(r));
+                // 스테이지(380×640) 좌표: 알은 (190, EY)에 바닥을 대고, 셋은 아래쪽에서 날아든다.
+                EY = 400f;
+                beats = new[] { 0.7f, 1.1f, 1.5f };
+                home = new[] { new Vector2(76f, 540f), new Vector2(190f, 566f), new Vector2(304f, 540f) };
+                Texture2D soft = FxSoft();
+                Texture2D bgT = Resources.Load<Texture2D>("hatch/bg_tunnel");
+                Texture2D eggT = Resources.Load<Texture2D>("pets/pet_egg") ?? Resources.Load<Texture2D>("items/pet_egg");
+                crackT = Resources.Load<Texture2D>("pets/pet_egg_crack") ?? eggT;
+
+                over = new VisualElement();
+                over.AddToClassList("gacha"); over.AddToClassList("petfusefx");
+                over.style.position = Position.Absolute;
+                over.style.left = 0; over.style.top = 0; over.style.right = 0; over.style.bottom = 0;
+                over.style.backgroundColor = new Color(12 / 255f, 10 / 255f, 9 / 255f, 1f);
+                over.style.overflow = Overflow.Hidden;
+                cam = FxEl(over, null);
+                cam.style.transformOrigin = new TransformOrigin(0, 0);
+                FxPlace(cam, 0f, 0f, 380f, 640f);
+                float bh = bgT != null ? 440f * bgT.height / bgT.width : 660f;
+                FxPlace(FxEl(cam, bgT), -30f, 430f - 0.77f * bh, 440f, bh);
+                dim = FxEl(cam, null);
+                FxPlace(dim, -300f, -300f, 980f, 1240f);
+                dim.style.backgroundColor = new Color(4 / 255f, 5 / 255f, 10 / 255f, 1f);
+                fire = FxEl(cam, soft);
+                FxPlace(fire, -40f, 200f, 460f, 420f);
+                backCv = new FxCanvas(); cam.Add(backCv);
+                pool = FxEl(cam, soft);
+                FxPlace(pool, 70f, 392f, 240f, 60f);
+                nestGlow = FxEl(cam, soft);
+                nestSh = FxEl(cam, soft);
+                FxPlace(nestSh, 90f, 420f, 200f, 26f);
+                nestSh.style.unityBackgroundImageTintColor = new Color(0f, 0f, 0f, 0.55f);
+                nest = FxEl(cam, Resources.Load<Texture2D>("petfuse/nest"));
+                FxPlace(nest, 100f, 380f, 180f, 56f);
+                petEl = new VisualElement[3]; petTint = new VisualElement[3]; petSh = new VisualElement[3]; petGlow = new VisualElement[3];
+                for (int i = 0; i < 3; i++)
+                {
+                    Texture2D pt = PetTexBig(spr != null && i < spr.Length ? spr[i] : null);
+                    petSh[i] = FxEl(cam, soft);
+                    petSh[i].style.unityBackgroundImageTintColor = new Color(0f, 0f, 0f, 0.6f);
+                    petGlow[i] = FxEl(cam, soft);
+                    petEl[i] = FxEl(cam, pt);
+                    petEl[i].style.transformOrigin = new TransformOrigin(Length.Percent(50), Length.Percent(100));
+                    petTint[i] = FxEl(cam, FxWhite(pt));
+                    petTint[i].style.transformOrigin = new TransformOrigin(Length.Percent(50), Length.Percent(100));
+                }
+                eggGlow = FxEl(cam, soft);
+                eggGlow.style.display = DisplayStyle.None;
+                eggBox = FxEl(cam, null);
+                FxPlace(eggBox, 138f, EY - 104f, 104f, 104f);
+                eggBox.style.transformOrigin = new TransformOrigin(Length.Percent(50), Length.Percent(100));
+                eggBox.style.display = DisplayStyle.None;
+                egg = FxEl(eggBox, eggT);
+                eggWhite = FxEl(eggBox, FxWhite(eggT));
+                eggTint = FxEl(eggBox, FxWhite(eggT));
+                foreach (var e in new[] { egg, eggWhite, eggTint }) FxPlace(e, 0f, 0f, 104f, 104f);
+                shardBox = FxEl(cam, null);
+                raysCv = new FxCanvas(); cam.Add(raysCv);
+                revGlow = FxEl(cam, soft); revGlow.style.opacity = 0f;
+                revAura = FxEl(cam, soft); revAura.style.opacity = 0f;
+                revSh = FxEl(cam, soft); revSh.style.unityBackgroundImageTintColor = new Color(0f, 0f, 0f, 0.5f);
+                revPet = FxEl(cam, null);
+                revPet.style.transformOrigin = new TransformOrigin(Length.Percent(50), Length.Percent(100));
+                revSh.style.display = revPet.style.display = DisplayStyle.None;
+                frontCv = new FxCanvas(); cam.Add(frontCv);
+
+                ui = FxEl(over, null);
+                ui.style.left = 0; ui.style.top = 0; ui.style.right = 0; ui.style.bottom = 0;
+                flash = FxEl(over, null);
+                flash.style.left = 0; flash.style.top = 0; flash.style.right = 0; flash.style.bottom = 0;
+                flash.style.opacity = 0f;
+                confCv = new FxCanvas(); over.Add(confCv);
+                cap = new Label("") { pickingMode = PickingMode.Ignore };
+                cap.AddToClassList("gacha-cap");
+                cap.style.position = Position.Absolute; cap.style.width = 240f;
+                cap.style.unityTextAlign = TextAnchor.MiddleCenter;
+                cap.style.opacity = 0f;
+                over.Add(cap);
+                skipTip = new Label("화면을 누르면 바로 결과") { pickingMode = PickingMode.Ignore };
+                skipTip.AddToClassList("ap-skip");
+                skipTip.style.position = Position.Absolute; skipTip.style.left = 0; skipTip.style.right = 0; skipTip.style.bottom = 24f;
+                skipTip.style.unityTextAlign = TextAnchor.MiddleCenter;
+                over.Add(skipTip);
+
+                backCv.Draw = DrawBack;
+                raysCv.Draw = DrawRays;
+                frontCv.Draw = DrawFront;
+                confCv.Draw = DrawConfetti;
+                over.RegisterCallback<ClickEvent>(OnClick);
+                host._petFuseHold = OnResult;
+                host._petFuseAbort = OnFail;
+                host._gacha = over;
+                host._root.Add(over);
+                t = 0f;
+                lastReal = Time.realtimeSinceStartup;
+                job = over.schedule.Execute(_tickFx).Every(16);
+            }
+
             // 타임라인: 등급 색 전환 → 금 → 깨짐 → 공개 → 정보 → 닫기 가능
             internal float ShiftAt() => 3.25f + wait;
             internal float CrackAt() => (up ? 3.75f : 3.45f) + wait;
             internal float BreakAt() => CrackAt() + 0.32f;
-            internal float RevealAt() => BreakAt() + 0.38f;
-            internal float InfoAt() => RevealAt() + 0.5f;
-            internal float DoneAt() => InfoAt() + 0.4f;
+            internal float RevealT() => BreakAt() + 0.38f;
+            internal float InfoAt() => RevealT() + 0.5f;
+            internal float SkipT() => InfoAt() + 0.4f;
 
             internal Color RayColor(float tt)
             {
@@ -306,12 +513,12 @@ namespace TalleNo.App
                     k);
             }
 
-            internal void HitStop(float s)
+            internal void Flash(float s)
             {
                 stopUntil = Time.realtimeSinceStartup + s;
             }
 
-            internal void Flash(Color c, float a, float d)
+            internal void TintFlash(Color c, float a, float d)
             {
                 flashes.Add((c, a, t, d));
             }
@@ -417,8 +624,8 @@ namespace TalleNo.App
                 // Stops the click reaching elements under the overlay.
                 e.StopPropagation();
                 // Clicks close the effect only after the result is built and the timeline has
-                // passed DoneAt. Earlier clicks only request a skip.
-                if (built && t >= DoneAt())
+                // passed SkipT. Earlier clicks only request a skip.
+                if (built && t >= SkipT())
                 {
                     Close();
                     return;
@@ -426,7 +633,7 @@ namespace TalleNo.App
                 skipReq = true;
             }
 
-            internal void ShowStamp()
+            internal void BagNoticeOffer()
             {
                 if (stamp != null) return;
                 stamp = new VisualElement();
@@ -583,7 +790,7 @@ namespace TalleNo.App
                     }
                 }
 
-                if (built && t >= CrackAt() && t < RevealAt())
+                if (built && t >= CrackAt() && t < RevealT())
                 {
                     Color col = RayColor(t);
                     // Four rays while cracking, seven once the egg breaks.
@@ -631,8 +838,8 @@ namespace TalleNo.App
             // 공개 뒤: 도는 후광 빛줄기와 퍼지는 고리
             internal void DrawRays(Painter2D p, float w, float h)
             {
-                if (!built || t < RevealAt()) return;
-                float since = t - RevealAt();
+                if (!built || t < RevealT()) return;
+                float since = t - RevealT();
                 Vector2 c = new Vector2(190f, 252f);
                 float a = FK(since, 0.05f, 0.5f) * (up ? 1f : 0.75f);
                 // A rank-up gets 24 faster rays at full strength. Otherwise there are EmblemCount

@@ -11,9 +11,9 @@ namespace TalleNo.App
         // 부화 연출 — 톤 · 입자 · 화면 모션
         // 전부 뷰레이어 · Time.realtimeSinceStartup 기반
         // ==========================================================
-        private sealed partial class HatchFx
+        private sealed partial class PetFuseAnim
         {
-            internal void DrawBack(Painter2D p, float w, float h)
+            internal void DrawFront(Painter2D p, float w, float h)
             {
                 foreach (Vector4 b in puffs)
                 {
@@ -32,14 +32,14 @@ namespace TalleNo.App
                 }
                 for (int sl = 0; sl < 3; sl++)
                 {
-                    Vector3 bb = PetArc(sl, t);
+                    Vector3 bb = PetPos(sl, t);
                     if (t < beats[sl] || bb.z >= 1f) continue;
                     float ak=FK(bb.z,0,.5f);
                     for (int j=0;j<5;j++)
                     {
                         // Trail stars sample the pet's arc at earlier times, 35 ms apart, and
                         // shrink and fade along the trail.
-                        Vector3 tp = PetArc(sl, t - 0.04f - j*0.035f);
+                        Vector3 tp = PetPos(sl, t - 0.04f - j*0.035f);
                         FxStar(p, tp.x + Mathf.Sin(j*2.3f+sl)*8f, tp.y - 24f + Mathf.Cos(j*1.7f)*8f, 4f - j*.5f, t*3 + j, new Color(1,.96f,.86f,.8f*(1-j/5f)*ak));
                     }
                 }
@@ -124,7 +124,7 @@ namespace TalleNo.App
                     Shake(3f, .2f);
                 }
                 // Thresholds that come from the result fire only after it has been built.
-                if (built && up && prev < UpColorT() && tt >= UpColorT())
+                if (built && up && prev < ShiftAt() && tt >= ShiftAt())
                 {
                     Burst(190, EY - 20, 36, rc1, new Color(1f,.91f,.66f), 100, 300, 200, .8f);
                     Shake(5f, .3f);
@@ -132,12 +132,12 @@ namespace TalleNo.App
                     TintFlash(Color.Lerp(rc1, Color.white, .6f), .3f, .4f);
                     BagNoticeOffer();
                 }
-                if (built && prev < BigT() && tt >= BigT())
+                if (built && prev < CrackAt() && tt >= CrackAt())
                 {
                     Burst(190, EY - 30, 10, rc1, Color.white, 30f, 110, 300, .4f);
                     Shake(2f, .14f);
                 }
-                if (built && prev < ShockT() && tt >= ShockT())
+                if (built && prev < BreakAt() && tt >= BreakAt())
                 {
                     Burst(190, EY - 30, 14, rc1, Color.white, 40f, 150, 300, .45f);
                     Shake(3f, .18f);
@@ -166,9 +166,9 @@ namespace TalleNo.App
                         // 70 pieces, cycling through the six colours, start up to 100 px above the
                         // top and launch over 0.4 s.
                         for (int j=0;j<70;j++)
-                            confs.Add(new FxConf{ x=Rand01()*rw, y=-20 - Rand01()*80,
-                                vx=RandSym()*ReelCellW, vy=130 + Rand01()*160, r=Rand01()*6, w=RandSym()*12, c=colors[j%6],
-                                at=tt+Rand01()*.4f });
+                            confs.Add(new FxConf{ x=Rand()*rw, y=-20 - Rand()*80,
+                                vx=RandC()*ReelCellW, vy=130 + Rand()*160, r=Rand()*6, w=RandC()*12, c=colors[j%6],
+                                at=tt+Rand()*.4f });
                     }
                 }
                 if (built && prev < RevealT() + .5f && tt >= RevealT() + .5f)
@@ -201,7 +201,7 @@ namespace TalleNo.App
 
             internal void _tickFx()
             {
-                if (over.panel == null) { _finishFx(); return; }
+                if (over.panel == null) { Close(); return; }
                 float real = Time.realtimeSinceStartup;
                 // The step is capped at 50 ms so a long stall advances the timeline by at most
                 // 0.05 s. lastReal is updated even while frozen, so the pause is not paid back
@@ -214,8 +214,8 @@ namespace TalleNo.App
                 // Once the timeline reaches 2.8 s with no result, waiting time accumulates; past 6
                 // s of it the effect gives up and finishes.
                 if (res == null && t + tickDt >= 2.8f)
-                { wait += tickDt; if (wait > 6f) { _finishFx(); return; } }
-                if (res != null && !built) BuildResult();
+                { wait += tickDt; if (wait > 6f) { Close(); return; } }
+                if (res != null && !built) ApplyResult();
                 // ---- 스킵(결과 건너뛰기) ----
                 if (skipReq && built)
                 {
@@ -246,15 +246,15 @@ namespace TalleNo.App
                     // linearly to zero over the duration.
                     float p = (t - sk.Item2) / sk.Item3;
                     if (p < 0 || p >= 1) continue;
-                    sx += RandSym()*2*sk.Item1 * (1-p);
-                    sy += RandSym()*2*sk.Item1 * (1-p);
+                    sx += RandC()*2*sk.Item1 * (1-p);
+                    sy += RandC()*2*sk.Item1 * (1-p);
                 }
                 // Only the last LupinKeep shakes are kept.
                 if (shakes.Count > LupinKeep) shakes.RemoveRange(0, shakes.Count - LupinKeep);
                 // Shifts the stage so its point (190, 320) sits at the panel centre, plus the
                 // summed shake offset.
                 cam.style.translate = new Translate(w/2f - 190 + sx, h/2f - 320 + sy);
-                Color toneC = ToneColorAt(t);
+                Color toneC = RayColor(t);
                 bool got = built && t >= RevealT();
                 float egP = FK(t,0,.4f);
                 dim.style.opacity = BagFxGap + .3f*FK(t,1.8f,1.2f) + .5f*(1-egP);
@@ -275,7 +275,7 @@ namespace TalleNo.App
                     // The egg overshoots to 1.08 during the first 60% of its pop, then settles to
                     // 1.
                     float sc = ap < 0.6f ? Mathf.Lerp(0.4f, 1.08f, FOut(ap / 0.6f)) : Mathf.Lerp(1.08f, 1f, FSmooth((ap - 0.6f) / 0.4f));
-                    float shakeK = built ? FK(t, BigT() - 0.6f, 0.6f) : FK(t, 2.8f, 0.5f)*0.6f;
+                    float shakeK = built ? FK(t, CrackAt() - 0.6f, 0.6f) : FK(t, 2.8f, 0.5f)*0.6f;
                     float wob = t > 2.85f
                                 ? Mathf.Sin(t*(14f + BagFxIcon*FK(t, 2.85f, (built ? RevealT() : 3.8f) - 2.35f))) * (3f + 5f*shakeK) : 0f;
                     eggBox.style.scale = new Scale(new Vector2(sc, sc));
@@ -283,10 +283,10 @@ namespace TalleNo.App
                     eggBox.style.opacity = FK(ap, 0f, 0.35f);
                     // The cracked texture is swapped in once; the "crack" flag stops it from being
                     // reassigned.
-                    if (built && t >= BigT() && crackT != null && !fired.Contains("crack"))
+                    if (built && t >= CrackAt() && crackT != null && !fired.Contains("crack"))
                     { fired.Add("crack"); egg.style.backgroundImage = new StyleBackground(crackT); }
                     eggWhite.style.unityBackgroundImageTintColor = new Color(1, 1, 1, 1 - FK(t, 2.45f, 0.5f));
-                    eggTint.style.unityBackgroundImageTintColor = WithA(toneC, 0.22f + 0.1f * Mathf.Sin(t*6f) + ((built && up && t >= UpColorT()) ? 0.35f*(1 - FK(t, UpColorT(), 0.6f)) : 0f));
+                    eggTint.style.unityBackgroundImageTintColor = WithA(toneC, 0.22f + 0.1f * Mathf.Sin(t*6f) + ((built && up && t >= ShiftAt()) ? 0.35f*(1 - FK(t, ShiftAt(), 0.6f)) : 0f));
                     float gr = 114.4f;
                     FxPlace(eggGlow, 190 - gr, EY - 41.6f - gr, gr*2, gr*2);
                     eggGlow.style.unityBackgroundImageTintColor = WithA(Color.Lerp(toneC, Color.white, .25f), (.45f + .3f*FK(t, 2.35f, 1f))*(0.8f + 0.2f*Mathf.Sin(t*7f)));
@@ -328,7 +328,7 @@ namespace TalleNo.App
                         FxPlace(petGlow[sl], hm.x - 50f, hm.y - 34f - 50f, 100f, 100f);
                         petGlow[sl].style.unityBackgroundImageTintColor = WithA(rc0, .2f*egP);
                     }
-                    else { Vector3 bx = PetArc(sl, t); if (bx.z >= 1f) { petEl[sl].style.display = petSh[sl].style.display = petGlow[sl].style.display = petTint[sl].style.display = DisplayStyle.None; } else
+                    else { Vector3 bx = PetPos(sl, t); if (bx.z >= 1f) { petEl[sl].style.display = petSh[sl].style.display = petGlow[sl].style.display = petTint[sl].style.display = DisplayStyle.None; } else
                     {
                         // The pet shrinks to 25% of 76 px (19 px) by the end of the arc; rotation
                         // peaks mid-arc at 0.6 rad (about 34°).
@@ -383,17 +383,17 @@ namespace TalleNo.App
 
                 // Counts pets that have landed, one per beat plus 0.45 s.
                 int pc = (t >= beats[0]+.45f ? 1:0) + (t >= beats[1]+.45f ? 1:0) + (t >= beats[2]+.45f ? 1:0);
-                SetCaption(t < .5f ? ""
+                Caption(t < .5f ? ""
                     : t < beats[2]+.45f+.05f ? "셋이 둥지로 모인다  " + pc + " / 3"
                     : t < 2.75f ? "새 알이 빚어진다…"
                     : !built ? (wait > .3f ? "곧 깨어난다… 거의 다 됐어요" : "곧 깨어난다…")
-                    : t < RevealT() ? (up && t >= UpColorT() ? "…빛깔이 바뀌었다!" : "곧 깨어난다…")
+                    : t < RevealT() ? (up && t >= ShiftAt() ? "…빛깔이 바뀌었다!" : "곧 깨어난다…")
                     : "");
                 cap.style.top = h - 64; cap.style.left = (w-240f)/2f; cap.style.right = StyleKeyword.Auto;
 
-                if (built && t >= CardT() && !fired.Contains("card")) { fired.Add("card"); _buildCard(); }
-                if (built && t >= SkipT() && !fired.Contains("btn")) { fired.Add("btn"); _buildButtons(); }
-                float stampTop = StampTop();
+                if (built && t >= InfoAt() && !fired.Contains("card")) { fired.Add("card"); ShowInfo(); }
+                if (built && t >= SkipT() && !fired.Contains("btn")) { fired.Add("btn"); ShowButtons(); }
+                float stampTop = OriginY();
                 // Only children whose userData is a float appear-time are animated here.
                 foreach (VisualElement prop in ui.Children())
                 {
@@ -423,37 +423,37 @@ namespace TalleNo.App
         private sealed class FusePickClosure
         {
             public int idx;
-            public HatchFx fx;
+            public PetFuseAnim fx;
 
             internal void Pick()
             {
-                fx._finishFx();
-                fx.owner.PetFusePick(idx, new List<string>());
+                fx.Close();
+                fx.host.PetFusePick(idx, new List<string>());
             }
         }
 
         private sealed class EquipClosure
         {
             public string petId;
-            public HatchFx fx;
+            public PetFuseAnim fx;
             public Action equip;
 
             internal void Run()
             {
-                fx._finishFx();
+                fx.Close();
                 // The equip delegate is created on first use and reused.
-                fx.owner.Act(equip ?? (equip = Equip), fx.owner.OpenPetSheet);
+                fx.host.Act(equip ?? (equip = Equip), fx.host.OpenPetSheet);
             }
 
             internal void Equip()
             {
-                fx.owner._chat.PetEquip(petId);
+                fx.host._chat.PetEquip(petId);
             }
         }
 
-        private sealed partial class Pick3Closure
+        private sealed partial class nj
         {
-            public ChatWindowUI owner;
+            public ChatWindowUI bsz;
             public VisualElement over;
             public VisualElement row;
             public bool flipsStarted;
@@ -465,13 +465,13 @@ namespace TalleNo.App
                 // Stops the click from reaching ancestor handlers. Once the pick is done a tap
                 // closes it; during the intro it skips the intro.
                 e.StopPropagation();
-                if (owner._pick3Done)
+                if (bsz._pick3Done)
                 {
-                    owner.Pick3Close();
+                    bsz.Pick3Close();
                     return;
                 }
-                if (owner._pick3Intro)
-                    owner._pick3IntroSkip?.Invoke();
+                if (bsz._pick3Intro)
+                    bsz._pick3IntroSkip?.Invoke();
             }
         }
     }

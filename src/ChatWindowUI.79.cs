@@ -152,7 +152,7 @@ namespace TalleNo.App
 
             internal void Rise(float k)
             {
-                float e = abt(k);
+                float e = FOut(k);
                 for (int i = 0; i < 12; i++)
                     Place(i, deckX + i * 1.2f, deckY - i * 2f + (over.layout.height + 20f - deckY) * (1f - e), (i - half) * 0.6f * e, 1f);
             }
@@ -164,7 +164,7 @@ namespace TalleNo.App
 
             internal void Split(float k)
             {
-                float e = abt(k);
+                float e = FOut(k);
                 for (int i = 0; i < 12; i++)
                 {
                     int side = i < half ? -1 : 1;
@@ -189,7 +189,7 @@ namespace TalleNo.App
                     // Each card starts later by i/12·0.7 and moves over 0.3 of the tween. Card 11
                     // starts at k≈0.64 and lands at k≈0.94, so all cards settle before k reaches
                     // 1.
-                    float e = abt(Mathf.Clamp01((k - lag) / 0.3f));
+                    float e = FOut(Mathf.Clamp01((k - lag) / 0.3f));
                     if (!moved[i] && e > 0f)
                     {
                         moved[i] = true;
@@ -216,7 +216,7 @@ namespace TalleNo.App
                 bool swapped = false;
                 Tween(0.4f, 0.05f, k =>
                 {
-                    float e = abt(k);
+                    float e = FOut(k);
                     if (!swapped && e > 0.5f)
                     {
                         swapped = true;
@@ -251,7 +251,7 @@ namespace TalleNo.App
                     layer.Add(deck[ci]);
                     Tween(0.42f, i * 0.25f, k =>
                     {
-                        float e = abt(k);
+                        float e = FOut(k);
                         // The tilt (slot-1)·14° puts slot 0 at -14°, slot 1 at 0° and slot 2 at
                         // +14°, and each reaches 0° on landing.
                         Place(ci, x0 + (tgt.x - x0) * e, y0 + (tgt.y - y0) * e - ReelCellW * Mathf.Sin(e * 3.1415927f), (slot - 1) * 14f * (1f - e), 1f + BagFxGap * Mathf.Sin(e * 3.1415927f));
@@ -438,7 +438,7 @@ namespace TalleNo.App
             public BossArt boss;
             public IVisualElementScheduledItem bobJob;
             public float bob0;
-            public ChatWindowUI ui;
+            public ChatWindowUI bvx;
             public VisualElement fill;
             public long hp;
             public RaidResult r;
@@ -467,11 +467,11 @@ namespace TalleNo.App
                 if (boss.panel == null) { bobJob.Pause(); return; }
                 float a = Time.realtimeSinceStartup - bob0;
                 // A hit swell fades linearly over 0.15 s after _dgPunchAt, scaled by _dgPunch.
-                float p = Mathf.Clamp01(1f - (Time.realtimeSinceStartup - ui._dgPunchAt) / 0.15f) * ui._dgPunch;
+                float p = Mathf.Clamp01(1f - (Time.realtimeSinceStartup - bvx._dgPunchAt) / 0.15f) * bvx._dgPunch;
                 boss.style.scale = new Scale(new Vector2(1f + 0.02f * Mathf.Sin(a * 2.2f) + BagFxGap * p, 1f + 0.03f * Mathf.Sin(a * 2.2f) + BagFxGap * p));
             }
 
-            internal void SetHp()
+            internal void bwa()
             {
                 // Max(1, hpMax) avoids division by zero. The bar width is clamped, but the
                 // percentage label is not.

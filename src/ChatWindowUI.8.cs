@@ -77,7 +77,7 @@ namespace TalleNo.App
                     Seg(1, "요일 던전", _dgTab != 1 && week.left > 0);
                 Seg(2, "레이드", false);
                 _sheetBody.Add(seg);
-                var stats = new Row();
+                var stats = new DgStats();
                 stats.row = new VisualElement();
                 stats.row.AddToClassList("dg-stats");
                 Cell("공격력", dv.atk.ToString("0.#"), "골드 획득량", false, ref stats);
@@ -296,6 +296,45 @@ namespace TalleNo.App
                 hint.AddToClassList("hint"); hint.style.unityTextAlign = TextAnchor.MiddleCenter;
                 _sheetBody.Add(hint);
             }
+        }
+
+        // 던전 위 능력치 줄과 그 한 칸 — 큰 값, 이름, 작은 설명. 마지막 칸에는 오른쪽 구분선이 없다.
+        struct DgStats { public VisualElement row; }
+        static void Cell(string name, string value, string sub, bool last, ref DgStats s)
+        {
+            var c = new VisualElement(); c.AddToClassList("dg-stat");
+            if (last) c.AddToClassList("dg-stat-last");
+            var v = new Label(value); v.AddToClassList("dg-stat-v"); c.Add(v);
+            var n = new Label(name); n.AddToClassList("dg-stat-n"); c.Add(n);
+            if (!string.IsNullOrEmpty(sub)) { var sl = new Label(sub); sl.AddToClassList("dg-stat-s"); c.Add(sl); }
+            s.row.Add(c);
+        }
+
+        // 던전 탭 띠 — 가로로 넘긴다. kind(0 던전 · 1 요일 · 2 레이드)마다 넘긴 자리를 _dgScroll에
+        // 기억하고, 처음(-1)에는 고른 칸이 보이게 넘긴다. fit이면 넘기지 않고 칸을 고르게 나눈다.
+        VisualElement DgStrip(List<Button> tabs, int sel, int kind, bool fit = false)
+        {
+            if (fit)
+            {
+                var row = new VisualElement(); row.AddToClassList("dg-strip"); row.AddToClassList("dg-strip-fit");
+                row.style.flexDirection = FlexDirection.Row;
+                foreach (var b in tabs) { b.style.flexGrow = 1; row.Add(b); }
+                return row;
+            }
+            var sv = new ScrollView(ScrollViewMode.Horizontal); sv.AddToClassList("dg-strip");
+            sv.horizontalScrollerVisibility = ScrollerVisibility.Hidden;
+            foreach (var b in tabs) sv.Add(b);
+            EventCallback<GeometryChangedEvent> once = null;
+            once = _ =>
+            {
+                // Placed once, on the first layout; later scrolling is only remembered.
+                sv.UnregisterCallback(once);
+                if (_dgScroll[kind] >= 0f) sv.scrollOffset = new Vector2(_dgScroll[kind], 0f);
+                else if (sel >= 0 && sel < tabs.Count) sv.ScrollTo(tabs[sel]);
+            };
+            sv.RegisterCallback(once);
+            sv.horizontalScroller.valueChanged += x => _dgScroll[kind] = x;
+            return sv;
         }
     }
 }

@@ -336,7 +336,7 @@ namespace TalleNo.App
             {
                 // The spin is eased between 0.45s and 2.75s on an ellipse of radius 128×44 around
                 // (190, 288). z goes from 0 at the back to 1 at the front.
-                float angle = baseA[index] + Ease((tt - 0.45f) / 2.3f) * total + Mathf.Sin(tt * 2f) * 0.02f;
+                float angle = baseA[index] + FIO((tt - 0.45f) / 2.3f) * total + Mathf.Sin(tt * 2f) * 0.02f;
                 return new Vector3(190f + Mathf.Cos(angle) * 128f, 288f + Mathf.Sin(angle) * 44f, (Mathf.Sin(angle) + 1f) / 2f);
             }
 

@@ -10,6 +10,91 @@ namespace TalleNo.App
 {
     public partial class ChatWindowUI : MonoBehaviour
     {
+        // RFX 색 — 재련 연출(RefineFx)의 금·광석·달빛 색을 그대로 쓴다
+        static readonly Color RFX_GOLD = new Color32(255, 211, 90, 255);
+        static readonly Color RFX_OR = new Color32(255, 138, 58, 255);
+        static readonly Color RFX_BLUE = new Color32(140, 170, 255, 255);
+        static readonly Color RFX_GEM = new Color32(192, 140, 255, 255);
+        static readonly Color RFX_USK = new Color32(200, 222, 255, 255);
+
+        int _qfxSeq;                              // QFX 모달 회차 — 새 연출이 설 때마다 올라간다
+        readonly string _bagName = "보석 주머니";  // 인챈트 뽑기 FX 부제
+
+        // QFX 글자·아이콘 색
+        static class T
+        {
+            public static readonly Color C2 = new Color32(94, 116, 136, 255);
+            public static readonly Color Good = new Color(0.13f, 0.64f, 0.36f);
+        }
+
+        // QFX 그림과 배치 — Resources 에서 읽고, 없으면 null(호출 쪽이 대신 그린다)
+        static class R
+        {
+            internal sealed class Part
+            {
+                public float x, y, w, h;
+                public string src;
+                public List<Vector2> slots = new List<Vector2>();
+            }
+
+            // "dir/name.png" → Resources "dir/name"
+            internal static Texture2D Tex(string path)
+            {
+                int dot = path.LastIndexOf('.');
+                return Resources.Load<Texture2D>(dot > path.LastIndexOf('/') ? path.Substring(0, dot) : path);
+            }
+
+            // 배치 XML: <part src x y w h><slot x y/>…</part>
+            internal static Part Geo(string name)
+            {
+                var ta = Resources.Load<TextAsset>(name + "/" + name);
+                if (ta == null) return null;
+                var root = System.Xml.Linq.XElement.Parse(ta.text);
+                float F(System.Xml.Linq.XElement e, string k) => float.Parse((string)e.Attribute(k) ?? "0", System.Globalization.CultureInfo.InvariantCulture);
+                var part = new Part { x = F(root, "x"), y = F(root, "y"), w = F(root, "w"), h = F(root, "h"), src = (string)root.Attribute("src") };
+                foreach (var s in root.Elements("slot")) part.slots.Add(new Vector2(F(s, "x"), F(s, "y")));
+                return part;
+            }
+
+            // 글자 크기는 1/10px 단위
+            internal static Label Label(string text, string cls, int size)
+            {
+                var l = new Label(text);
+                l.AddToClassList(cls);
+                l.pickingMode = PickingMode.Ignore;
+                l.style.position = Position.Absolute;
+                l.style.fontSize = size / 10f;
+                return l;
+            }
+        }
+
+        static StyleBackground Img(string path) => new StyleBackground(R.Tex(path));
+
+        static void QfxAbs(VisualElement e, float x, float y, float w, float h, Length? ox = null, Length? oy = null)
+        {
+            e.style.position = Position.Absolute;
+            FxPlace(e, x, y, w, h);
+            if (ox.HasValue && oy.HasValue) e.style.transformOrigin = new TransformOrigin(ox.Value, oy.Value);
+        }
+
+        static VisualElement ElemPanel(float x, float y, float w, float h)
+        {
+            var e = new VisualElement { pickingMode = PickingMode.Ignore };
+            QfxAbs(e, x, y, w, h);
+            return e;
+        }
+
+        // 모달 바탕 — 누른 것이 아래 화면으로 새지 않게 막는다
+        static void QfxDim(PointerDownEvent e) => e.StopPropagation();
+
+        // 떠 있는 전체 화면 연출을 걷는다 — QFX 모달은 한 번에 하나
+        void QfxStop()
+        {
+            if (_gacha == null) return;
+            _gacha.RemoveFromHierarchy();
+            _gacha = null;
+        }
+
         // 인챈트 뽑기 FX — 꽝과 같은 QFX 컨테이너(모달)를 공유. 파츠 리스트·640×720 컨테이너·RFX 색을 재사용해 룩 통일.
         void EnhBagFx(int slot, Enh b, Action done = null)
         {
@@ -35,7 +120,7 @@ namespace TalleNo.App
             // 가방(보석주머니) + 빈 보석 소켓(옵션1) — 가방 XML 위치만 사용. 연출 토큰을 먼저 만든다
             var part = R.Geo("gem_pouch"); var htx = R.Tex("gem_pouch/gpouch_hot.png");
             var box = new VisualElement();
-            QfxPlace(box, part?.x ?? 50, part?.y ?? 215, part?.w ?? 160, part?.h ?? 260);
+            FxPlace(box, part?.x ?? 50, part?.y ?? 215, part?.w ?? 160, part?.h ?? 260);
             if (part?.src != null) { var ic = new VisualElement(); QfxAbs(ic, 0, 0, part.w, part.h); ic.pickingMode = PickingMode.Ignore; ic.style.backgroundImage = Img("gem_pouch/gpouch.png");
                 if (htx != null) { pickHot = new VisualElement(); QfxAbs(pickHot, 0, 0, 640, 720); pickHot.pickingMode = PickingMode.Ignore;
                     pickHot.style.opacity = 0f; pickHot.style.unityBackgroundImageTintColor = Color.white; pickHot.style.unityBackgroundImageTintColor = Color.white; pickHot.style.backgroundImage = htx; pickBox.Add(pickHot); } box.Add(ic); } else
@@ -77,18 +162,18 @@ namespace TalleNo.App
             flash.style.opacity = 0f;
 
             var title = R.Label("보석이 박힌다", "bag-fx-title", 120);
-            QfxPlace(title, 0, 408, 640, 40);
+            FxPlace(title, 0, 408, 640, 40);
             title.style.opacity = 0f;
             var sub = R.Label(_bagName, "bag-fx-sub", 120);
-            QfxPlace(sub, 0, 472, 640, 36);
+            FxPlace(sub, 0, 472, 640, 36);
             sub.style.opacity = 0f;
             var cap = R.Label("보석이 돈다…", "bag-fx-cap", 130);
-            QfxPlace(cap, 0, 606, 640, 30);
+            FxPlace(cap, 0, 606, 640, 30);
             var card = new VisualElement();
-            QfxPlace(card, 15, 452, 608, 196);
+            FxPlace(card, 15, 452, 608, 196);
             card.AddToClassList("bag-fx-card"); card.style.opacity = 0f;
             var num = R.Label("+0%", "bag-fx-num", 1920);
-            QfxPlace(num, 0, 462, 608, 92);
+            FxPlace(num, 0, 462, 608, 92);
             num.style.letterSpacing = new Length(2, LengthUnit.Pixel);
             num.style.visibility = Visibility.Hidden;
             // kv is the gauge fraction out of 99, and lo is where the count starts. For gain 60,
@@ -122,6 +207,7 @@ namespace TalleNo.App
             ui.Add(title); ui.Add(sub); ui.Add(cap); ui.Add(card); ui.Add(trailCv); ui.Add(fxCv);
             card.Add(num); card.Add(track); card.Add(mark); card.Add(stamp);
 
+            var rnd = new System.Random();
             var parts = new List<FxQ>();
             var shakes = new List<(float amp, float t0, float dur)>();
             float stopUntil = 0;            // 이 시각(realtime)까지 시뮬레이션 정지(히트스톱)
@@ -295,7 +381,7 @@ namespace TalleNo.App
 
                 // 결과 구간
                 float appear = Seg(3.75f, 0.25f);
-                float rt = SmoothBag(Seg(3.85f, 0.9f));
+                float rt = FSmooth(Seg(3.85f, 0.9f));
                 card.style.opacity = appear;
                 // The count rolls up from 55% of gain to gain.
                 num.text = "+" + Enh.Str(Mathf.Lerp(lo, b.gain, rt));
@@ -320,10 +406,48 @@ namespace TalleNo.App
                 trailCv.MarkDirtyRepaint(); fxCv.MarkDirtyRepaint();
             });
             job.Every(0);
+
+            // 연출 시각 t 기준 구간 진행도(0→1)
+            float Seg(float start, float dur) => FK(t, start, dur);
+            // 흔들림용 −0.5~0.5
+            float Rnd() => (float)rnd.NextDouble() - 0.5f;
+            // 보석 i의 궤도 자리 — 0.45~2.75초 사이에 세 바퀴를 돌고 뽑힌 보석이 맨 앞(z 1)에서 멈춘다
+            Vector3 BagRV(int i, float tt)
+            {
+                float total = 6.283f * 3f + (Mathf.PI * 0.5f - pick * 2.094f);
+                float ang = i * 2.094f + FIO((tt - 0.45f) / 2.3f) * total + Mathf.Sin(tt * 2f) * 0.02f;
+                return new Vector3(SX + Mathf.Cos(ang) * 128f, SY + 70f + Mathf.Sin(ang) * 44f, (Mathf.Sin(ang) + 1f) / 2f);
+            }
+            // 불꽃 n개 — 위로 조금 치우쳐 흩어지고, 수명은 60~120%
+            void EnhPop(float x, float y, int n, Color c1, float s0, float s1, float g, float life)
+            {
+                for (int k = 0; k < n; k++)
+                {
+                    float dir = (float)rnd.NextDouble() * 6.283f;
+                    float speed = s0 + (float)rnd.NextDouble() * (s1 - s0);
+                    parts.Add(new FxQ
+                    {
+                        x = x, y = y, vx = Mathf.Cos(dir) * speed, vy = Mathf.Sin(dir) * speed - speed * 0.3f, g = g,
+                        life = life * (0.6f + (float)rnd.NextDouble() * 0.6f), sz = 1.3f + (float)rnd.NextDouble() * 1.8f,
+                        c = k % 3 == 0 ? Color.white : k % 3 == 1 ? c1 : Color.Lerp(c1, Color.white, 0.5f)
+                    });
+                }
+            }
+            // 확인 — 한 번만 닫고 done 으로 넘긴다
+            void close()
+            {
+                if (done2) return;
+                done2 = true;
+                job?.Pause();
+                over.RemoveFromHierarchy();
+                if (_gacha == over) _gacha = null;
+                done?.Invoke();
+                ReopenAfterFx();
+            }
         }
 
         // 각인 연출 상태 — 결과 문구와 버튼, 파편 경로
-        sealed partial class RefineFx
+        sealed partial class RefineFxRun
         {
             public System.Random rnd;
             public float wait;
@@ -380,16 +504,16 @@ namespace TalleNo.App
             public FxCanvas dustCv;
             public FxCanvas frontCv;
 
-            internal float Rnd() => (float)rnd.NextDouble();
-            internal float RndS() => Rnd() - 0.5f;
+            internal float Rand01() => (float)rnd.NextDouble();
+            internal float RandSigned() => Rand01() - 0.5f;
             /// <summary>
             /// Timeline chain. With wait 0, a success shows the result at 3.2, text at 3.65 and
             /// buttons at 4.1; a failure shows them at 3.55, 4.0 and 4.45.
             /// </summary>
-            internal float RollEnd() => 3.2f + wait;
-            internal float ResultAt() => ok ? RollEnd() : RollEnd() + 0.35f;   // 실패는 한 박자 늦게
-            internal float TextAt() => ResultAt() + 0.45f;
-            internal float BtnAt() => TextAt() + 0.45f;
+            internal float RevealTime() => 3.2f + wait;
+            internal float HitTime() => ok ? RevealTime() : RevealTime() + 0.35f;   // 실패는 한 박자 늦게
+            internal float TextAt() => HitTime() + 0.45f;
+            internal float ButtonsTime() => TextAt() + 0.45f;
 
             /// <summary>
             /// Measured in real time, so the freeze length does not depend on the simulated clock.
@@ -406,9 +530,9 @@ namespace TalleNo.App
             {
                 for (int i = 0; i < n; i++)
                 {
-                    float ang = Rnd() * 6.283f;
-                    float sp = s0 + Rnd() * (s1 - s0);
-                    parts.Add(new FxQ { x = x, y = y, vx = Mathf.Cos(ang) * sp, vy = Mathf.Sin(ang) * sp, g = g, life = life * (0.6f + Rnd() * 0.6f), sz = 1.2f + Rnd() * 1.6f, c = i % 2 == 0 ? c1 : c2, dull = dull });
+                    float ang = Rand01() * 6.283f;
+                    float sp = s0 + Rand01() * (s1 - s0);
+                    parts.Add(new FxQ { x = x, y = y, vx = Mathf.Cos(ang) * sp, vy = Mathf.Sin(ang) * sp, g = g, life = life * (0.6f + Rand01() * 0.6f), sz = 1.2f + Rand01() * 1.6f, c = i % 2 == 0 ? c1 : c2, dull = dull });
                 }
             }
 
@@ -477,7 +601,7 @@ namespace TalleNo.App
                 // Stops the click reaching elements underneath. Before the buttons are due, a
                 // click only requests a skip.
                 e.StopPropagation();
-                if (built && t >= BtnAt()) { Close(); return; }
+                if (built && t >= ButtonsTime()) { Close(); return; }
                 skipReq = true;
             }
 

@@ -10,7 +10,7 @@ namespace TalleNo.App
     {
         // ══════════════════════════════ 채굴 연출 ══════════════════════════════
 
-        private sealed partial class MineFx
+        private sealed partial class RefineFxRun
         {
             internal void PaintBeams(Painter2D p, float w, float h)
             {
@@ -24,7 +24,7 @@ namespace TalleNo.App
                         // Each mote drops out at its own time, staggered by index.
                         if (FK(t, 2.4f + i / ReelCellW * 0.4f, 0.5f) >= 1f)
                             continue;
-                        Vector2 pos = OrbitPos(i, 60, t);
+                        Vector2 pos = OrePath(i, 60, t);
                         Color col = i % 3 == 0 ? OC2 : OC;
                         p.fillColor = WithA(col, 0.25f * (1f - fade));
                         FxRect(p, pos.x - 2.5f, pos.y - 2.5f, 5f, 5f);
@@ -271,7 +271,7 @@ namespace TalleNo.App
                 // at once.
                 if (over.panel == null)
                 {
-                    Finish();
+                    Close();
                     return;
                 }
                 float now = Time.realtimeSinceStartup;
@@ -290,16 +290,16 @@ namespace TalleNo.App
                 }
                 // Counts only timeline time once the reveal point is reached without a result; six
                 // seconds of that ends the overlay instead of waiting forever.
-                if (!byv._rfxGot && t + dt >= RevealTime() - 0.05f)
+                if (!owner._rfxGot && t + dt >= RevealTime() - 0.05f)
                 {
                     wait += dt;
                     if (wait > 6f)
                     {
-                        Finish();
+                        Close();
                         return;
                     }
                 }
-                if (byv._rfxGot && !built)
+                if (owner._rfxGot && !built)
                     Build();
                 // A skip is held until the result is built, because the jump target depends on it.
                 if (skipReq && built)
@@ -447,12 +447,12 @@ namespace TalleNo.App
                 flash.style.backgroundColor = flashColor;
                 flash.style.opacity = flashAlpha;
 
-                SetCaption(t < 0.4f
+                Caption(t < 0.4f
                     ? ""
                     : t < 1.25f
                         ? Items.NameOf(oreId) + "을(를) 부순다"
                         : !built || t < HitTime()
-                            ? (!byv._rfxGot && wait > 0.3f ? "별이 차오른다… 거의 다 됐어요" : "별이 차오른다…")
+                            ? (!owner._rfxGot && wait > 0.3f ? "별이 차오른다… 거의 다 됐어요" : "별이 차오른다…")
                             : "");
                 cap.style.top = h - 64f;
                 cap.style.left = (w - 240f) / 2f;
@@ -460,10 +460,10 @@ namespace TalleNo.App
 
                 // The fired set makes the card and buttons appear once, even if t stays past their
                 // times.
-                if (built && t >= CardTime() && !fired.Contains("card"))
+                if (built && t >= TextAt() && !fired.Contains("card"))
                 {
                     fired.Add("card");
-                    ShowCard();
+                    ShowResult();
                 }
                 if (built && t >= ButtonsTime() && !fired.Contains("btn"))
                 {

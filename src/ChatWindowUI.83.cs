@@ -9,7 +9,7 @@ namespace TalleNo.App
 {
     public partial class ChatWindowUI : MonoBehaviour
     {
-        private sealed partial class pq
+        private sealed partial class SoldCard
         {
             /// <summary>
             /// Per-frame fee stamp sequence. Fade in for 0.25 s, stamp at 0.7 s, fold from 2.6 to
@@ -36,7 +36,7 @@ namespace TalleNo.App
                     // The stamp is positioned once, next to the fee row, on the first frame after
                     // 0.7 s.
                     placed = true;
-                    Rect feeRect = bzu.RootRect(feeRow);
+                    Rect feeRect = owner.RootRect(feeRow);
                     stamp.style.left = feeRect.center.x + 6f * U;
                     stamp.style.top = feeRect.center.y;
                 }
@@ -59,11 +59,11 @@ namespace TalleNo.App
                     over.RemoveFromHierarchy();
                     // Clear the shared reference only if it still points at this overlay, so a
                     // newer overlay opened meanwhile is not dropped.
-                    if (bzu._gacha == over)
+                    if (owner._gacha == over)
                     {
-                        bzu._gacha = null;
+                        owner._gacha = null;
                     }
-                    bzu._root.Add(plus);
+                    owner._root.Add(plus);
                     // Added after the overlay is removed, then brought to front so the label draws
                     // above the root's other children.
                     plus.BringToFront();
@@ -88,7 +88,7 @@ namespace TalleNo.App
                         coin.style.borderBottomColor = rim;
                         coin.style.borderLeftColor = rim;
                         coin.style.borderRightColor = rim;
-                        bzu._root.Add(coin);
+                        owner._root.Add(coin);
                         // -π/2 points straight up because UI y grows downward. The spread is ±1.2
                         // rad, and speed is 120–260 U per second.
                         float angle = -1.5707964f + ((float)rnd.NextDouble() - 0.5f) * 2.4f;
@@ -108,11 +108,11 @@ namespace TalleNo.App
                     plus.style.opacity = 1f - Mathf.Clamp01((since - 1.2f) / 0.4f);
                     plus.style.top = goldR.y - 24f * U - 20f * U * FfEaseOut(since / 1.6f);
                     plus.style.scale = new Scale(new Vector2(pop, pop));
-                    if (bzu._noticeGold != null)
+                    if (owner._noticeGold != null)
                     {
                         float glow = Mathf.Clamp01(1f - since / 0.9f);
-                        bzu._noticeGold.style.color = Color.Lerp(new Color(1f, 0.83f, 0.23f), new Color(1f, 0.94f, 0.6f), glow);
-                        bzu._noticeGold.style.scale = new Scale(Vector2.one * (1f + BagFxGap * glow));
+                        owner._noticeGold.style.color = Color.Lerp(new Color(1f, 0.83f, 0.23f), new Color(1f, 0.94f, 0.6f), glow);
+                        owner._noticeGold.style.scale = new Scale(Vector2.one * (1f + BagFxGap * glow));
                     }
                     Vector2 origin = new Vector2(goldR.x + goldR.width * 0.3f, goldR.center.y);
                     foreach (var (coin, velocity, phase) in coins)
@@ -135,16 +135,22 @@ namespace TalleNo.App
                         {
                             coin.Item1.RemoveFromHierarchy();
                         }
-                        if (bzu._noticeGold != null)
+                        if (owner._noticeGold != null)
                         {
                             // The Null keyword hands the colour back to the stylesheet instead of
                             // leaving an inline value.
-                            bzu._noticeGold.style.color = StyleKeyword.Null;
-                            bzu._noticeGold.style.scale = new Scale(Vector2.one);
+                            owner._noticeGold.style.color = StyleKeyword.Null;
+                            owner._noticeGold.style.scale = new Scale(Vector2.one);
                         }
                     }
                 }
             }
+        }
+
+        // 결과 문구 배치 기준 — cau 가 잡은 세로 원점을 cav 에 넘긴다
+        private struct qa
+        {
+            public float oy;
         }
 
         private sealed partial class pz

@@ -488,18 +488,6 @@ namespace TalleNo.App
             }
         }
 
-        private sealed class TaechoConfirm
-        {
-            public int at;
-            public pz fx;
-
-            internal void Run()
-            {
-                fx.car();
-                fx.bzy.ConfirmTaecho(at);
-            }
-        }
-
         /// <summary>말풍선 스킨 — 풍선 크기에 맞춰 장식과 엿보기 배지를 붙인다.</summary>
         private sealed class BubbleSkin
         {
@@ -579,48 +567,19 @@ namespace TalleNo.App
 
         // ===================== 칭호 획득 연출 =====================
 
-        private sealed partial class qt
+        private sealed partial class PlaqueFx
         {
-            public System.Random rnd;
-            public bool done;
-            public IVisualElementScheduledItem job;
-            public VisualElement over;
-            public ChatWindowUI owner;
-            public float t;
-            public bool big;
-            public bool special;
-            public List<FxQ> parts;
-            public List<FxConf> confs;
-            public float lastReal;
-            public float stopUntil;
-            public List<(float, float, float)> shakes;
-            public float PH;
-            public VisualElement cam;
-            public VisualElement dim;
-            public VisualElement plBox;
-            public VisualElement glow;
-            public Color tc;
-            public VisualElement sweep;
-            public TitleClaimResult r;
-            public Label nameL;
-            public Label head;
-            public Label chip;
-            public Label rw;
-            public Label tip;
-            public FxCanvas raysCv;
-            public FxCanvas frontCv;
-
-            internal float Roll()
+            internal float ccj()
             {
                 return (float)rnd.NextDouble();
             }
 
-            internal float RollCentered()
+            internal float cck()
             {
-                return Roll() - 0.5f;
+                return ccj() - 0.5f;
             }
 
-            internal void Close()
+            internal void ccl()
             {
                 // done makes Close run once, so a second click or call does nothing.
                 if (done)
@@ -643,7 +602,7 @@ namespace TalleNo.App
                     t = 1.6f;
                     return;
                 }
-                Close();
+                ccl();
             }
 
             internal void PaintRays(Painter2D p, float w, float h)

@@ -10,7 +10,7 @@ namespace TalleNo.App
     {
         // === 칭호 획득 FX ===
         // 판이 떨어져 바닥에 부딪히면(0.55s) 먼지·폭죽·색종이가 터지고 이름이 한 글자씩 찍힌다.
-        private sealed partial class TitleClaimFx
+        private sealed partial class PlaqueFx
         {
             /// <summary>파티클·색종이를 무대 중심(190, 320) 기준으로 그린다.</summary>
             internal void Draw(Painter2D p, float w, float h)
@@ -338,6 +338,12 @@ namespace TalleNo.App
             }
         }
 
+        // 펫 보기 탭 줄 — AddPetTab 이 만든 탭을 여기에 붙인다
+        private struct tm
+        {
+            public VisualElement tabs;
+        }
+
         // === 상대 프로필 시트 ===
         private sealed class ProfileView
         {
@@ -635,6 +641,21 @@ namespace TalleNo.App
                     r.win ? 0f : Mathf.Clamp01((float)hp / (float)r.hp),
                     (r.win ? 0L : hp).ToString("N0") + " / " + r.hp.ToString("N0"),
                     cjc);
+            }
+
+            /// <summary>결과 화면 — 전투 화면의 마무리와 바로 가는 길이 모두 여기로 온다.</summary>
+            internal void cjc()
+            {
+                // Runs once; both the fight view's callback and the direct path land here.
+                if (ended) return;
+                ended = true;
+                job?.Pause();
+                tjob?.Pause();
+                // The bar snaps to the HP left after the replayed hits.
+                fill.style.width = Length.Percent((float)(hp * 100.0 / r.hp));
+                hpl.text = hp.ToString("N0");
+                r.dealt = r.hp - hp;
+                owner.RenderDungeonResult(r);
             }
         }
     }

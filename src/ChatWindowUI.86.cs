@@ -17,7 +17,7 @@ namespace TalleNo.App
         struct FxBeam { public float x, y, ang, len, w, at, life; }
         struct FxConf { public float x, y, vx, vy, r, w, at; public Color c; }
         struct FxP { public float x, y, vx, vy, life, at, g; public Color c; public float sz; public bool trail; }
-        struct FxQ { public float x, y, vx, vy, g, age, life, sz; public Color c; public bool dull; }
+        struct FxQ { public float x, y, vx, vy, g, age, life, sz, t0, r; public Color c, col, tint; public bool dull; public Texture2D spr; }
         struct FxSteam { public float x, y, vx, vy, r0, at, life; public bool dark; }
         struct ApConf { public float x, y, vx, rot, vr, at, life; public Color c; }
         /// <summary>
@@ -26,7 +26,6 @@ namespace TalleNo.App
         /// </summary>
         struct DispCd { public VisualElement ve; public int sec0; public float t0, whole; public int kind; public string tail, head; public Action zero; }
 
-        struct OreRow { public string id; public int have; public int lots; public Rarity rarity; }
         struct PetGroup { public int r; public List<string> us, sps; }
         struct RefTarget { public int slot, at; public string id; public int plus, star, sf; public float[] roll; }
     }

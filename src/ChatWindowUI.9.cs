@@ -93,6 +93,51 @@ namespace TalleNo.App
             int hits = 0;
             bool done = false;
 
+            // 망치와 불꽃 — 망치는 강화판(big) 오른쪽 위에서 들렸다가 내리친다. 새 타격마다 불꽃 한 줌과
+            // 판 번쩍임. sparks는 (난 때, x, y, 반지름, 방향, 속도, 색).
+            int painted = 0;
+            void EnhPaint(FxCanvas c, Painter2D p, float gw, float gh)
+            {
+                float el = Time.realtimeSinceStartup - t0;
+                Vector2 at = ov.WorldToLocal(big.worldBound.center);
+                // The angle is 0 at rest, −55° when raised and +18° at impact; lift raises the
+                // whole hammer while it is up.
+                float ang = 0f, lift = 0f;
+                for (int i = 0; i < n; i++)
+                {
+                    float raise = swAt[i] - upAt[i] - (i == n - 1 ? hold : 0f);
+                    if (el >= upAt[i] && el < swAt[i]) { float k = FfEaseOut((el - upAt[i]) / Mathf.Max(0.01f, raise)); ang = -55f * k; lift = 18f * k; }
+                    else if (el >= swAt[i] && el < hitAt[i]) { float k = FfEaseIn((el - swAt[i]) / (hitAt[i] - swAt[i])); ang = Mathf.Lerp(-55f, 18f, k); lift = 18f * (1f - k); }
+                    else if (el >= hitAt[i] && (i == n - 1 || el < upAt[i + 1])) ang = Mathf.Lerp(18f, 0f, Mathf.Clamp01((el - hitAt[i]) / 0.12f));
+                }
+                // The head sits near the top-left of the 58 px box, so the box is placed to bring
+                // it onto the board centre.
+                ham.style.left = at.x - 9f; ham.style.top = at.y - 9f - lift;
+                ham.style.rotate = new Rotate(ang);
+                ham.style.opacity = Mathf.Clamp01(el / 0.15f);
+                while (painted < hits)
+                {
+                    // The last swing of a risky upgrade throws more sparks.
+                    int m = risky && painted == n - 1 ? 18 : 10;
+                    for (int j = 0; j < m; j++)
+                        sparks.Add((hitAt[painted], at.x, at.y, 1.5f + (float)rnd.NextDouble() * 2f, (float)rnd.NextDouble() * Mathf.PI * 2f,
+                            120f + (float)rnd.NextDouble() * 160f, j % 3 == 0 ? Color.white : FxGold));
+                    painted++;
+                }
+                float fl = 0f;
+                for (int i = 0; i < hits; i++) fl = Mathf.Max(fl, 1f - (el - hitAt[i]) / 0.15f);
+                flash.style.opacity = 0.6f * Mathf.Clamp01(fl);
+                // Sparks live 0.4 s, fall a little and fade out.
+                for (int i = sparks.Count - 1; i >= 0; i--)
+                {
+                    var s = sparks[i]; float age = el - s.t;
+                    if (age >= 0.4f) { sparks.RemoveAt(i); continue; }
+                    p.fillColor = new Color(s.c.r, s.c.g, s.c.b, 1f - age / 0.4f);
+                    p.BeginPath();
+                    p.Arc(new Vector2(s.x + Mathf.Cos(s.a) * s.da * age, s.y + Mathf.Sin(s.a) * s.da * age + 200f * age * age), s.r, 0f, 360f);
+                    p.Fill();
+                }
+            }
             cv.Draw = (p, gw, gh) => EnhPaint(cv, p, gw, gh);
 
             IVisualElementScheduledItem job = null;
@@ -419,6 +464,26 @@ namespace TalleNo.App
             // This one does overshoot. At k=0.8 it returns about 1.05, then settles to exactly 1
             // at k=1. At k=0 it returns 0.
             return k * k * (2.8f * k + 1.8f) + 1f;
+        }
+
+        // 도장이 찍히는 순간 — 크게 나타났다가 제 크기로 눌려 앉는다. 성공은 더 크게, 대박은 눌린 뒤 잠깐 떤다.
+        void EnhStampBurst(VisualElement box, EnhFx fx)
+        {
+            float from = fx.jackpot ? 1.9f : fx.kind == 1 ? 1.6f : 1.35f, t0 = Time.realtimeSinceStartup;
+            box.style.scale = new Scale(new Vector2(from, from));
+            box.style.opacity = 0f;
+            IVisualElementScheduledItem job = null;
+            job = box.schedule.Execute(() =>
+            {
+                float el = Time.realtimeSinceStartup - t0;
+                float k = Mathf.Clamp01(el / 0.22f), s = Mathf.Lerp(from, 1f, FfBack(k));
+                box.style.scale = new Scale(new Vector2(s, s));
+                box.style.opacity = Mathf.Clamp01(el / 0.08f);
+                // The jackpot shake runs 0.3 s after landing and fades out.
+                float sh = fx.jackpot ? Mathf.Clamp01(1f - (el - 0.22f) / 0.3f) * (el > 0.22f ? 3f : 0f) : 0f;
+                box.style.translate = new Translate(Mathf.Sin(el * 80f) * sh, 0f);
+                if (el >= 0.6f || box.panel == null) { job?.Pause(); box.style.translate = new Translate(0f, 0f); }
+            }).Every(16);
         }
     }
 }

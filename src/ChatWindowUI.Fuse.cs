@@ -10,7 +10,7 @@ namespace TalleNo.App
     public partial class ChatWindowUI
     {
         // ─── 조합 쇼 ───────────────────────────
-        private sealed partial class ii
+        private sealed partial class CastFx
         {
             internal float bcv(float tt)
             {
@@ -19,18 +19,18 @@ namespace TalleNo.App
             }
             internal Color bcw(float tt, float k)
             {
-                if (bct(tt)) return Ramp(GoldRamp, k);
-                if (bcu(tt)) { float ft = FK(tt, bci(), 0.5f); return Ramp(HeatRamp, k * Mathf.Lerp(1f, 0.5f, ft) * (0.92f + 0.08f * Mathf.Sin(tt * 40f))); }
+                if (Shifted(tt)) return Ramp(GoldRamp, k);
+                if (Cracked(tt)) { float ft = FK(tt, TCrack(), 0.5f); return Ramp(HeatRamp, k * Mathf.Lerp(1f, 0.5f, ft) * (0.92f + 0.08f * Mathf.Sin(tt * 40f))); }
                 return Ramp(HeatRamp, k);
             }
 
             // 쇳물량
             internal float bcx(float tt)
             {
-                // The cast makes this a float division. Before bce() the level tracks the landed
-                // portions; it then drains by bcs() until bcg().
-                if (tt < bce()) return (float)landed / N;
-                if (tt < bcg()) return 1f - bcs(tt);
+                // The cast makes this a float division. Before TPour() the level tracks the landed
+                // portions; it then drains by PourFill() until TPourEnd().
+                if (tt < TPour()) return (float)landed / N;
+                if (tt < TPourEnd()) return 1f - PourFill(tt);
                 return 0f;
             }
             internal Vector2 bcy(Vector2 l, float th) // 용기 회전
@@ -42,23 +42,23 @@ namespace TalleNo.App
             }
             internal float[] bcz(float tt)
             {
-                // Index 0 stays 0 so that entries 1 to 3 line up with bcl(1) to bcl(3).
+                // Index 0 stays 0 so that entries 1 to 3 line up with TPiece(1) to TPiece(3).
                 return new[] {
                     0f,
-                    FOut(FK(tt, bcl(1), 0.18f)),
-                    FOut(FK(tt, bcl(2), 0.18f)),
-                    FOut(FK(tt, bcl(3), 0.22f)),
+                    FOut(FK(tt, TPiece(1), 0.18f)),
+                    FOut(FK(tt, TPiece(2), 0.18f)),
+                    FOut(FK(tt, TPiece(3), 0.22f)),
                 };
             }
             internal float bda(float tt)
             {
                 // The baseline is 0.3. Each reached stage adds a lasting 0.18 plus a spike of 0.9
-                // that decays at rate 7. Right at bcl(1), amp is 1.38; one second later that stage
+                // that decays at rate 7. Right at TPiece(1), amp is 1.38; one second later that stage
                 // adds about 0.18.
                 float amp = 0.3f;
                 for (int i = 1; i <= 3; i++)
-                    if (tt >= bcl(i)) amp += 0.18f + 0.9f * Mathf.Exp(-(tt - bcl(i)) * 7f);
-                amp += 1.3f * FK(tt, bcm() - 0.3f, 0.3f);
+                    if (tt >= TPiece(i)) amp += 0.18f + 0.9f * Mathf.Exp(-(tt - TPiece(i)) * 7f);
+                amp += 1.3f * FK(tt, TReveal() - 0.3f, 0.3f);
                 return amp;
             }
             internal float bdb(float tt)
@@ -67,8 +67,8 @@ namespace TalleNo.App
                 // decay at rate 12.
                 float mg = 1f;
                 for (int i = 1; i <= 3; i++)
-                    if (tt >= bcl(i)) mg += (0.018f + 0.008f * (i - 1)) * Mathf.Exp(-(tt - bcl(i)) * 12f);
-                mg += 0.025f * Mathf.Pow(FK(tt, bcm() - 0.3f, 0.3f), 2f);
+                    if (tt >= TPiece(i)) mg += (0.018f + 0.008f * (i - 1)) * Mathf.Exp(-(tt - TPiece(i)) * 12f);
+                mg += 0.025f * Mathf.Pow(FK(tt, TReveal() - 0.3f, 0.3f), 2f);
                 return mg;
             }
 
@@ -79,12 +79,12 @@ namespace TalleNo.App
                 CAM.Add(new[] { 0f, 1f, 190f, 330f });
                 CAM.Add(new[] { TDrop, 1.2f, 150f, 285f });
                 CAM.Add(new[] { TDropEnd, 1.26f, 142f, 270f });
-                CAM.Add(new[] { bcd() + 0.2f, 1.14f, 162f, 318f });
-                CAM.Add(new[] { bce() + 0.35f, 1.2f, 192f, 392f });
-                CAM.Add(new[] { bcg(), 1.3f, 200f, 452f });
-                CAM.Add(new[] { bck() + 0.3f, 1.42f, 200f, 462f });
-                CAM.Add(new[] { bcm(), 1.34f, 200f, 458f });
-                CAM.Add(new[] { bcn() + 0.55f, 1f, 190f, 320f });
+                CAM.Add(new[] { TTilt() + 0.2f, 1.14f, 162f, 318f });
+                CAM.Add(new[] { TPour() + 0.35f, 1.2f, 192f, 392f });
+                CAM.Add(new[] { TPourEnd(), 1.3f, 200f, 452f });
+                CAM.Add(new[] { TOpen() + 0.3f, 1.42f, 200f, 462f });
+                CAM.Add(new[] { TReveal(), 1.34f, 200f, 458f });
+                CAM.Add(new[] { TCard() + 0.55f, 1f, 190f, 320f });
                 // The 999 row repeats the final values, so any time after the last real key still
                 // lands in a segment and holds there.
                 CAM.Add(new[] { 999f, 1f, 190f, 320f });
@@ -92,7 +92,7 @@ namespace TalleNo.App
             internal Vector3 bdd(float tt)
             {
                 // Keyframes are rebuilt on every call, so they follow the current phase times from
-                // bcd(), bce() and the rest. Rows must stay in ascending time order for the search
+                // TTilt(), TPour() and the rest. Rows must stay in ascending time order for the search
                 // below.
                 bdc();
                 for (int i = 1; i < CAM.Count; i++)
@@ -105,28 +105,28 @@ namespace TalleNo.App
                 // This is reached only past 999, and it matches the final keyframe.
                 return new Vector3(1f, 190f, 320f);
             }
-            internal void bde(float s)
+            internal void HitStop(float s)
             {
                 // The hit-stop is skipped at speed 40 and above. realtimeSinceStartup keeps the
                 // pause independent of Time.timeScale.
                 if (speed < 40f) stopUntil = Time.realtimeSinceStartup + s;
             }
-            internal void bdf(Color c, float a, float d)
+            internal void Flash(Color c, float a, float d)
                 { flashes.Add((c, a, t, d)); }
-            internal void bdg(float a, float d)
+            internal void Shake(float a, float d)
                 { shakes.Add((a, t, d)); }
-            internal void bdh(float x, float y, int n, Color c1, Color c2, float s0, float s1, float g, float life)
+            internal void Spray(float x, float y, int n, Color c1, Color c2, float s0, float s1, float g, float life)
             {
                 for (int i = 0; i < n; i++)
                 {
-                    // 6.283 is about 2π, so bcb() is spread over the full circle. Subtracting
+                    // 6.283 is about 2π, so Rand01() is spread over the full circle. Subtracting
                     // 0.35·sp from vy tilts the spray upward, since UI y grows downward.
-                    float ang = bcb() * 6.283f, sp = s0 + bcb() * (s1 - s0);
+                    float ang = Rand01() * 6.283f, sp = s0 + Rand01() * (s1 - s0);
                     // Even and odd particles alternate between c1 and c2.
                     parts.Add(new FxQ
                     {
                         x = x, y = y, vx = Mathf.Cos(ang) * sp, vy = Mathf.Sin(ang) * sp - sp * 0.35f, g = g,
-                        life = life * (0.6f + bcb() * 0.6f), sz = 1.6f + bcb() * 2.2f,
+                        life = life * (0.6f + Rand01() * 0.6f), sz = 1.6f + Rand01() * 2.2f,
                         c = (i % 2 == 0 ? c1 : c2)
                     });
                 }
@@ -144,9 +144,9 @@ namespace TalleNo.App
                 built = true;
                 // Only a non-burst result of tier 1 or more counts as an upgrade and gets the
                 // stamp.
-                up = bca._fuseTier >= 1 && !bca._fuseBurst;
-                burst = bca._fuseBurst;
-                shapeId = bca._fuseReward;
+                up = owner._fuseTier >= 1 && !owner._fuseBurst;
+                burst = owner._fuseBurst;
+                shapeId = owner._fuseReward;
                 // A burst or a missing reward borrows a random appraisable equip of the ore's
                 // rarity that has art, leaving out _hi and _lo ids. It falls back to eq_pick_basic
                 // when none match.
@@ -193,35 +193,116 @@ namespace TalleNo.App
                 }
             }
 
+            /// <summary>
+            /// 틀이 깨질 때의 표면 파편 — 틀 그림을 9칸(3×3, 씨앗은 rnd로 흔든다)의 가장 가까운 씨앗
+            /// 영역으로 나누고, 가운데 108×108 틀 구멍에서 sil이 불투명한 곳은 비워 둔다(그 자리엔
+            /// 보물이나 잔해가 남는다). sx·sy는 250×171 상자 기준 회전축, vx·vy는 px/s, w는 rad/s.
+            /// 틀 그림이 없거나 읽을 수 없으면 빈 목록.
+            /// </summary>
+            internal List<FxShard> MakeShards(Texture2D mold, Texture2D sil, Color rim)
+            {
+                var list = new List<FxShard>();
+                if (mold == null) return list;
+                Color32[] mp, sp = null;
+                try { mp = mold.GetPixels32(); } catch { return list; }
+                if (sil != null) { try { sp = sil.GetPixels32(); } catch { sp = null; } }
+                int W = mold.width, H = mold.height;
+                if (W <= 0 || H <= 0) return list;
+                const int n = 9;
+                var seedX = new float[n]; var seedY = new float[n];
+                for (int k = 0; k < n; k++)
+                {
+                    seedX[k] = (k % 3 + 0.2f + 0.6f * Rand01()) / 3f * W;
+                    seedY[k] = (k / 3 + 0.2f + 0.6f * Rand01()) / 3f * H;
+                }
+                // y counts from the top here; texture rows run bottom-up.
+                var cell = new byte[W * H];
+                for (int y = 0; y < H; y++)
+                    for (int x = 0; x < W; x++)
+                    {
+                        int best = 0; float bestD = float.MaxValue;
+                        for (int k = 0; k < n; k++)
+                        {
+                            float dx = x - seedX[k], dy = y - seedY[k], d2 = dx * dx + dy * dy;
+                            if (d2 < bestD) { bestD = d2; best = k; }
+                        }
+                        cell[y * W + x] = (byte)best;
+                    }
+                // 틀 구멍: 250×171 상자에서 (71, 54)부터 108×108.
+                float hx0 = 71f / 250f * W, hy0 = 54f / 171f * H, hw = 108f / 250f * W, hh = 108f / 171f * H;
+                bool Hole(int x, int y)
+                {
+                    if (sp == null || x < hx0 || y < hy0 || x >= hx0 + hw || y >= hy0 + hh) return false;
+                    int sx = Mathf.Clamp((int)((x - hx0) / hw * sil.width), 0, sil.width - 1);
+                    int sy = Mathf.Clamp((int)((y - hy0) / hh * sil.height), 0, sil.height - 1);
+                    return sp[(sil.height - 1 - sy) * sil.width + sx].a >= 20;
+                }
+                Color32 edge = Color.Lerp(rim, Color.white, 0.55f);
+                for (int k = 0; k < n; k++)
+                {
+                    var px = new Color32[W * H];
+                    bool any = false;
+                    for (int y = 0; y < H; y++)
+                        for (int x = 0; x < W; x++)
+                        {
+                            if (cell[y * W + x] != k) continue;
+                            Color32 c = mp[(H - 1 - y) * W + x];
+                            if (c.a < 20 || Hole(x, y)) continue;
+                            any = true;
+                            bool border = (x + 1 < W && cell[y * W + x + 1] != k) || (x > 0 && cell[y * W + x - 1] != k)
+                                || (y + 1 < H && cell[(y + 1) * W + x] != k) || (y > 0 && cell[(y - 1) * W + x] != k);
+                            px[(H - 1 - y) * W + x] = border ? new Color32(edge.r, edge.g, edge.b, c.a) : c;
+                        }
+                    if (!any) continue;
+                    var tex = new Texture2D(W, H, TextureFormat.RGBA32, false);
+                    tex.filterMode = FilterMode.Bilinear;
+                    tex.wrapMode = TextureWrapMode.Clamp;
+                    tex.SetPixels32(px);
+                    tex.Apply();
+                    // 가운데에서 바깥쪽으로 튀고 살짝 솟았다가 떨어진다.
+                    float ox = seedX[k] / W - 0.5f, oy = seedY[k] / H - 0.5f;
+                    list.Add(new FxShard
+                    {
+                        tex = tex,
+                        sx = seedX[k] / W * 250f,
+                        sy = seedY[k] / H * 171f,
+                        vx = ox * 320f + RandSigned() * 60f,
+                        vy = oy * 160f - 80f - Rand01() * 80f,
+                        w = RandSigned() * 4f,
+                    });
+                }
+                return list;
+            }
+
             internal void bdk()
             {
-                // The done flag makes closing run once, since the OK button, a click after bcq()
+                // The done flag makes closing run once, since the OK button, a click after TDone()
                 // and bdo all end here.
                 if (done) return;
                 done = true;
                 job?.Pause();
                 over.RemoveFromHierarchy();
-                bca._gacha = null;
+                owner._gacha = null;
                 // Shard textures are made for each show in bdj and released here.
                 if (shards != null)
                     foreach (var s in shards)
                         if (s.tex != null) UnityEngine.Object.Destroy(s.tex);
                 // _fuseHold is cleared before it runs, so a re-entrant close cannot run it twice.
                 // The try/finally resets _fuseQuiet even if the callback throws.
-                var hold = bca._fuseHold;
-                bca._fuseHold = null;
-                bca._fuseQuiet = true;
+                var hold = owner._fuseHold;
+                owner._fuseHold = null;
+                owner._fuseQuiet = true;
                 try { hold?.Invoke(); }
-                finally { bca._fuseQuiet = false; }
-                bca.ReopenAfterFx();
+                finally { owner._fuseQuiet = false; }
+                owner.ReopenAfterFx();
             }
 
             internal void bdl(ClickEvent e)
             {
                 e.StopPropagation();
-                // StopPropagation keeps the click off elements underneath. Before bcq(), a click
+                // StopPropagation keeps the click off elements underneath. Before TDone(), a click
                 // only asks to skip ahead.
-                if (t >= bcq()) { bdk(); return; }
+                if (t >= TDone()) { bdk(); return; }
                 skipReq = true;
             }
 
@@ -252,10 +333,10 @@ namespace TalleNo.App
                 ui.Add(name);
                 // Tier 2 or more, tier 1 and negative tiers each get a phrase; tier 0 adds
                 // nothing.
-                string tierTxt = bca._fuseTier >= 2 ? "두 등급 위!!" : bca._fuseTier == 1 ? "한 등급 위!" : bca._fuseTier < 0 ? "한 등급 아래…" : "";
+                string tierTxt = owner._fuseTier >= 2 ? "두 등급 위!!" : owner._fuseTier == 1 ? "한 등급 위!" : owner._fuseTier < 0 ? "한 등급 아래…" : "";
                 // Batches replace the tier text and the unappraised note with a
                 // best-of-several-bundles note.
-                var sub = new Label(Rarities.Name(rar) + " · " + (bca._fuseGroups != null ? "여러 묶음 중 가장 좋은 것" : (tierTxt != "" ? tierTxt + " · " : "") + "미감정"));
+                var sub = new Label(Rarities.Name(rar) + " · " + (owner._fuseGroups != null ? "여러 묶음 중 가장 좋은 것" : (tierTxt != "" ? tierTxt + " · " : "") + "미감정"));
                 sub.AddToClassList("fx-rsub");
                 sub.style.top = cy + 26f;
                 ui.Add(sub);
@@ -266,18 +347,18 @@ namespace TalleNo.App
                     stamp.AddToClassList("fx-stamp");
                     stamp.pickingMode = PickingMode.Ignore;
                     stamp.style.top = cy - 262f;
-                    var stampT = new Label(bca._fuseTier >= 2 ? "대박! 두 등급 위" : "등급 상승!");
+                    var stampT = new Label(owner._fuseTier >= 2 ? "대박! 두 등급 위" : "등급 상승!");
                     stampT.AddToClassList("fx-stamp-t");
                     stamp.Add(stampT);
                     // This shows the rarity before the jump, clamped at 0: a result rarity of 3
                     // with tier 2 reads 1 → 3.
-                    var stampS = new Label(Rarities.Name((Rarity)Mathf.Max(0, (int)rar - bca._fuseTier)) + " → " + Rarities.Name(rar));
+                    var stampS = new Label(Rarities.Name((Rarity)Mathf.Max(0, (int)rar - owner._fuseTier)) + " → " + Rarities.Name(rar));
                     stampS.AddToClassList("fx-stamp-s");
                     stamp.Add(stampS);
                     ui.Add(stamp);
                     stamp.userData = t;
                 }
-                if (bca._fuseGroups != null)
+                if (owner._fuseGroups != null)
                 {
                     var box = new VisualElement();
                     box.AddToClassList("fx-batch");
@@ -286,7 +367,7 @@ namespace TalleNo.App
                     ui.Add(box);
                     int total = 0, bursts = 0;
                     var byRar = new SortedDictionary<int, int>();
-                    foreach (var g in bca._fuseGroups)
+                    foreach (var g in owner._fuseGroups)
                     {
                         total += g.n;
                         // Burst items are counted separately and never enter the rarity chips.
@@ -320,7 +401,7 @@ namespace TalleNo.App
                     var grid = new VisualElement();
                     grid.AddToClassList("fx-grid");
                     box.Add(grid);
-                    var sorted = new List<FuseAgg>(bca._fuseGroups);
+                    var sorted = new List<FuseAgg>(owner._fuseGroups);
                     // Successes sort before bursts, and higher rarity comes first within each.
                     // Bursts are then skipped, so only the order of successes matters.
                     sorted.Sort((a, b) => a.burst == b.burst
@@ -371,8 +452,8 @@ namespace TalleNo.App
                 btns.Add(ok);
                 // A zero or negative fuseCount counts as 1. With lots 3 and fuseCount 5, the bag
                 // needs 15 ore before another round is offered.
-                int need = lots * Mathf.Max(1, bca._s.fuseCount);
-                if (bca.BagCount(oreId) >= need)
+                int need = lots * Mathf.Max(1, owner._s.fuseCount);
+                if (owner.BagCount(oreId) >= need)
                 {
                     var more = new Button(bdo) { text = burst ? "다시 조합" : "한 번 더 조합" };
                     more.AddToClassList("ap-btn");
@@ -387,16 +468,27 @@ namespace TalleNo.App
                 // The current show must close first, so its hold callback and reopen run before
                 // the next FuseFx starts with the same ore, lots and send.
                 bdk();
-                bca.FuseFx(oreId, lots, send);
+                owner.FuseFx(oreId, lots, send);
+            }
+
+            // 도가니를 매단 사슬 한 가닥 — 고리와 같은 색으로 어둡고 굵게, 밝고 가늘게 두 번 긋는다.
+            internal struct ij { public Painter2D p; }
+            void aan(Vector2 a, Vector2 b, ref ij c)
+            {
+                var p = c.p;
+                p.strokeColor = new Color32(0x1B, 0x1C, 0x20, 0xFF); p.lineWidth = 3.5f;
+                p.BeginPath(); p.MoveTo(a); p.LineTo(b); p.Stroke();
+                p.strokeColor = new Color32(0x7A, 0x80, 0x8A, 0xFF); p.lineWidth = 1.5f;
+                p.BeginPath(); p.MoveTo(a); p.LineTo(b); p.Stroke();
             }
 
             internal void bdp(Painter2D p, float w, float h)
             {
                 ij lineCtx;
                 lineCtx.p = p;
-                if (t >= bcm()) return;
-                float rot = bcr(t) + wob * 0.06f;
-                var ar = bcy(new Vector2(-58f, -26f), rot), ge = bcy(new Vector2(52f, -26f), rot);
+                if (t >= TReveal()) return;
+                float rot = TiltAngle(t) + wob * 0.06f;
+                Vector2 ar = bcy(new Vector2(-58f, -26f), rot), ge = bcy(new Vector2(52f, -26f), rot);
                 var gate = new Vector2(PV.x - 4f, PV.y - 122f);
                 aan(ar, gate, ref lineCtx); aan(ge, gate, ref lineCtx); aan(gate, new Vector2(gate.x, -60f), ref lineCtx);
                 p.strokeColor = new Color32(0x1B, 0x1C, 0x20, 0xFF); p.lineWidth = 3.5f;
@@ -406,11 +498,35 @@ namespace TalleNo.App
                 p.strokeColor = new Color32(0x7A, 0x80, 0x8A, 0xFF); p.lineWidth = 1.5f;
                 p.BeginPath(); p.Arc(gate, 6f, (Angle)0f, (Angle)360f, ArcDirection.Clockwise); p.Stroke();
             }
+            // 타원 위의 n개 점 — 중심 c, 반지름 rx·ry, rot(라디안)만큼 돌린다. 각도가 늘어나는 순서라
+            // ClipConvex의 자르는 다각형으로 그대로 쓸 수 있다.
+            internal static List<Vector2> EllipsePts(Vector2 c, float rx, float ry, float rot, int n)
+            {
+                var pts = new List<Vector2>(n);
+                float cr = Mathf.Cos(rot), sr = Mathf.Sin(rot);
+                for (int i = 0; i < n; i++)
+                {
+                    float a = i * Mathf.PI * 2f / n, x = Mathf.Cos(a) * rx, y = Mathf.Sin(a) * ry;
+                    pts.Add(new Vector2(c.x + x * cr - y * sr, c.y + x * sr + y * cr));
+                }
+                return pts;
+            }
+            // 다각형을 한 색으로 채운다. 잘려서 점이 셋 미만이면 그리지 않는다.
+            internal static void FillPoly(Painter2D p, List<Vector2> pts, Color c)
+            {
+                if (pts == null || pts.Count < 3) return;
+                p.fillColor = c;
+                p.BeginPath();
+                p.MoveTo(pts[0]);
+                for (int i = 1; i < pts.Count; i++) p.LineTo(pts[i]);
+                p.ClosePath();
+                p.Fill(FillRule.NonZero);
+            }
             // 쇳물
             internal void bdq(Painter2D p, float w, float h)
             {
-                if (t >= bcm()) return;
-                float rot = bcr(t) + wob * 0.06f;
+                if (t >= TReveal()) return;
+                float rot = TiltAngle(t) + wob * 0.06f;
                 float pc = bcv(t);
                 Color mc = bcw(t, pc);
                 var O = new Vector2(CPX + OPEN.x, CPY + OPEN.y);
@@ -419,9 +535,9 @@ namespace TalleNo.App
                 float lot2 = bcx(t);
                 if (lot2 > 0.005f)
                 {
-                    // fi is 0 before bcd(), eases between bcd() and bce(), then stays 1, which
+                    // fi is 0 before TTilt(), eases between TTilt() and TPour(), then stays 1, which
                     // slides the surface from OPEN toward the lip.
-                    float fi = t < bcd() ? 0f : t < bce() ? FIO(FK(t, bcd(), bce() - bcd())) : 1f;
+                    float fi = t < TTilt() ? 0f : t < TPour() ? FIO(FK(t, TTilt(), TPour() - TTilt())) : 1f;
                     var P = new Vector2(CPX + Mathf.Lerp(OPEN.x, LIP.x - 14f, fi), CPY + Mathf.Lerp(OPEN.y + 26f - 20f * Mathf.Min(1f, lot2), LIP.y + 7f, fi));
                     // The half-width grows from 26 to 54 and tops out once lot2 reaches about 0.71
                     // (1/1.4). The height stays at 0.27 of the width.
@@ -447,30 +563,30 @@ namespace TalleNo.App
             }
             internal void bdr(Painter2D p, float w, float h)
             {
-                ik paintCtx;
+                CrackPainter paintCtx;
                 paintCtx.p = p;
                 // bdj() must have run first, since rc, silT and shards come from it.
-                if (t >= bcm() || !built) return;
-                float sA = FK(t, bcj(), 0.9f);
+                if (t >= TReveal() || !built) return;
+                float sA = FK(t, TCool(), 0.9f);
                 Color dc = burst ? new Color32(0x1D, 0x14, 0x11, 0xFF) : new Color32(0x3A, 0x3F, 0x46, 0xFF);
-                // The channel shape shows from just after bce() until half a second after bcg(),
+                // The channel shape shows from just after TPour() until half a second after TPourEnd(),
                 // shifting toward the dark color dc by sA.
-                if (t >= bce() + 0.1f && t < bcg() + 0.5f)
+                if (t >= TPour() + 0.1f && t < TPourEnd() + 0.5f)
                 {
-                    Color nc = Color.Lerp(bcw(t, 0.95f), dc, sA); nc.a = 1f - FK(t, bcg(), 0.5f) * 0.6f;
+                    Color nc = Color.Lerp(bcw(t, 0.95f), dc, sA); nc.a = 1f - FK(t, TPourEnd(), 0.5f) * 0.6f;
                     p.fillColor = nc;
                     p.BeginPath();
                     p.MoveTo(new Vector2(108f, 30f)); p.LineTo(new Vector2(142f, 30f)); p.LineTo(new Vector2(129f, 48f)); p.LineTo(new Vector2(129f, 56f)); p.LineTo(new Vector2(121f, 56f)); p.LineTo(new Vector2(121f, 48f)); p.ClosePath(); p.Fill(FillRule.NonZero);
                 }
-                if (t >= bck())
+                if (t >= TOpen())
                 {
-                    il progCtx;
+                    CrackProgress progCtx;
                     progCtx.pr = bcz(t);
                     float amp = bda(t);
                     // The passes are drawn widest to narrowest, so the thin bright lines sit on
                     // top of the dark and glow passes. Min caps alpha at 1 because amp can exceed
                     // it.
-                    bds(6f, WithA(rc, 0.1f * amp), ref paintCtx, ref progCtx); bds(3.1f, new Color(0.030f, 0.020f, 0.012f, 0.96f), ref paintCtx, ref progCtx); bds(1.4f, WithA(Color.Lerp(rc, Color.white, 0.25f), Mathf.Min(1f, 0.45f * amp)), ref paintCtx, ref progCtx); bds(0.55f, WithA(Color.Lerp(rc, Color.white, 0.8f), Mathf.Min(1f, 0.35f + 0.35f * amp)), ref paintCtx, ref progCtx);
+                    DrawCracks(6f, WithA(rc, 0.1f * amp), ref paintCtx, ref progCtx); DrawCracks(3.1f, new Color(0.030f, 0.020f, 0.012f, 0.96f), ref paintCtx, ref progCtx); DrawCracks(1.4f, WithA(Color.Lerp(rc, Color.white, 0.25f), Mathf.Min(1f, 0.45f * amp)), ref paintCtx, ref progCtx); DrawCracks(0.55f, WithA(Color.Lerp(rc, Color.white, 0.8f), Mathf.Min(1f, 0.35f + 0.35f * amp)), ref paintCtx, ref progCtx);
                 }
             }
         }

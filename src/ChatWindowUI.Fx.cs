@@ -58,6 +58,21 @@ namespace TalleNo.App
             }, 33);
         }
 
+        /// <summary>
+        /// Height of the pulse line at x: flat at mid, with one beat (P bump, Q-R-S spike, T bump)
+        /// whose spike sits at 0.42–0.5 of the width, where FxEcg flashes the background.
+        /// </summary>
+        static float EcgY(float x, float W, float mid)
+        {
+            float u = W > 0f ? x / W : 0f, a = mid * 0.85f;
+            if (u >= 0.30f && u < 0.38f) return mid - a * 0.15f * Mathf.Sin((u - 0.30f) / 0.08f * Mathf.PI);
+            if (u >= 0.42f && u < 0.44f) return mid + a * 0.15f * Mathf.Sin((u - 0.42f) / 0.02f * Mathf.PI);
+            if (u >= 0.44f && u < 0.47f) return mid - a * Mathf.Sin((u - 0.44f) / 0.03f * Mathf.PI);
+            if (u >= 0.47f && u < 0.50f) return mid + a * 0.35f * Mathf.Sin((u - 0.47f) / 0.03f * Mathf.PI);
+            if (u >= 0.58f && u < 0.70f) return mid - a * 0.25f * Mathf.Sin((u - 0.58f) / 0.12f * Mathf.PI);
+            return mid;
+        }
+
         void FxWarp(VisualElement tg, Label lb)
         {
             tg.style.backgroundColor = new Color(0.043f, 0.063f, 0.188f);

@@ -44,7 +44,6 @@ namespace TalleNo.App
         private int _refSlot = -1;
         private int _refAt = -1;
         private float _refFxAt = -1f;
-        private readonly Queue<MkTrade> _soldQ = new Queue<MkTrade>();
         private string _tutSub = "";
         private GameState _s = new GameState();
         private bool _showTalk = true;
@@ -70,7 +69,7 @@ namespace TalleNo.App
         private readonly Dictionary<string, VisualElement> _tkRows = new Dictionary<string, VisualElement>();
         private string _chartOre = "ore_coal";
         private readonly List<int> _fuseSel = new List<int>();
-        private readonly List<(VisualElement, float, int)> _rainbow = new List<(VisualElement, float, int)>();
+        private readonly List<(VisualElement el, float k, int t)> _rainbow = new List<(VisualElement el, float k, int t)>();
         private int _reelBigAt = -1;
         private int _reelUnder = -1;
         private int _ch = 1;
@@ -293,6 +292,8 @@ namespace TalleNo.App
         void OpenGameSettings()
         {
             VisualElement Sec(string t) { var r = new VisualElement(); r.AddToClassList("inv2-sec"); var l = new Label(t); l.AddToClassList("inv2-sec-t"); r.Add(l); return r; }
+            // 줄 오른쪽 작은 단추 — danger면 빨간 단추
+            Button adt(string t, Action act, bool danger) { var b = new Button(() => act()) { text = t }; b.AddToClassList("bag-tab"); if (danger) b.AddToClassList("pop-danger"); b.RegisterCallback<ClickEvent>(e => e.StopPropagation()); return b; }
             OpenSheet("게임 설정", null);
             _reopen = OpenGameSettings;
 

@@ -11,25 +11,11 @@ namespace TalleNo.App
     public partial class ChatWindowUI : MonoBehaviour
     {
         // ---- appraise fx ----
-        private TalleNo.Net.AppraiseResult _apRes;
         /// <summary>
         /// Counts as running only while _gacha exists and carries the "apfx" class. A null _gacha
         /// means not running, so every Take call below returns false.
         /// </summary>
         private bool AppraiseFxRunning => _gacha != null && _gacha.ClassListContains("apfx");
-        private TalleNo.Net.AppraiseResult[] _apAll;
-        private Action _apHold;
-        private bool _apGot;
-        private bool _apFail;
-        private float[] _apBefore;
-        private static readonly string[] ApWords =
-            {"NOICE","", "좋은걸!", "굿!", "대단해!", "대박...", "WoW!!"};
-        private static readonly Color[] ApWordCols =
-        {
-            new Color(0.62f, 0.64f, 0.68f), new Color(0.62f, 0.64f, 0.68f), new Color(0.55f, 0.80f, 0.62f),
-            new Color(0.45f, 0.86f, 0.66f), new Color(0.95f, 0.78f, 0.32f), new Color(0.97f, 0.68f, 0.32f),
-            new Color(0.99f, 0.52f, 0.38f),
-        };
 
         /// <summary>Returns true if the running appraise fx took the result;
         /// the caller then defers the reward.</summary>
@@ -67,16 +53,6 @@ namespace TalleNo.App
             // Ignored once a result has been taken, and ignored when no frame is running.
             if (AppraiseFxRunning && !_apGot) _apFail = true;
         }
-
-        /// <summary>
-        /// Control points of the Catmull-Rom path sampled by ApCatmull. Five points give four
-        /// segments, and the curve passes through pts[k] at e = k / 4.
-        /// </summary>
-        private static readonly Vector2[] ApPath =
-            {new Vector2(-40, 55), new Vector2(-130, -15), new Vector2(-90, -70), new Vector2(40, -90), new Vector2(130, -35)};
-        private static readonly Vector2[] ApChipAt =
-            {new Vector2(-120, 10), new Vector2(-82, -64), new Vector2(14, -80), new Vector2(120, -20)};
-        private static readonly float[] ApChipK = {0.07f, 0.12f, 0.17f, 0.22f};
 
         /// <summary>
         /// Local 0..1 progress of a sub-animation that starts at a and lasts d. With t=0.5, a=0.3,
@@ -119,8 +95,8 @@ namespace TalleNo.App
             Vector2[] pts = ApPath;
             int last = pts.Length - 1;
             // Capping just below last keeps i at most last-1, so pts[i+1] stays in range. e=1 maps
-            // to s=3.9999 and lands on the end point. Example: e=0.5 gives s=2, i=2, t=0, which
-            // returns ApPath[2] = (-90,-70).
+            // to s=7.9999 and lands on the end point. Example: e=0.5 gives s=4, i=4, t=0, which
+            // returns ApPath[4] = (-30,-45).
             float s = Mathf.Min(last - 0.0001f, Mathf.Clamp01(e) * last);
             int i = (int)s; float t = s - i;
             // At the ends the missing neighbour is replaced by repeating the end point. The first
@@ -206,44 +182,20 @@ namespace TalleNo.App
         }
 
         // ---- ascend ----
-        private Action _ascHold;
-        private Action _ascAbort;
-        private TalleNo.Net.AscendResult _ascRes;
-        private bool _ascGot;
         private bool _ascQuiet;
 
-        /// <summary>
-        /// Static, so it is shared by every ChatWindowUI instance and lives beyond any single
-        /// window.
-        /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<Texture2D, Texture2D> _fxWhite =
-            new System.Collections.Generic.Dictionary<Texture2D, Texture2D>();
         private const float BagFxIcon = 16f;
         private const float BagFxDur = 0.8f;
         private const float BagFxGap = 0.12f;
         private IVisualElementScheduledItem _bagBumpJob;
 
-        /// <summary>
-        /// Five entries, like BonusDark and BonusIcon. Keep the three arrays the same length.
-        /// </summary>
-        private static readonly Color[] BonusCol = {
-            new Color(.56f, .60f, .68f), new Color(.20f, .84f, .44f), new Color(.36f,.68f,.96f),
-            new Color(.68f, .46f, .94f), new Color(.96f, .55f, .16f),
-        };
-        private static readonly Color[] BonusDark = {
-            new Color(.13f,.14f,.17f), new Color(.05f,.22f,.12f), new Color(.05f,.13f,.26f),
-            new Color(.14f,.08f,.26f), new Color(.26f,.13f,.04f),
-        };
-        private static readonly string[] BonusIcon = { "gemC","gemU","gemR","gemE","gemL" };
         private const float SkinPad = 8f;
         private const bool LegacySkinDeco = false;
         private const float PeekOverlap = 1f;
-        private static readonly uint[] SkinTcol = { 0u, 0xFF20A850u, 0xFFC86418u, 0xFF2890D8u, 0xFFC85CB0u, 0xFFC8B008u };
         private VisualElement _reelStage;
         private VisualElement _reelChestEl, _reelBigItem, _reelBigGlow, _reelChestGlow;
         private FxCanvas _reelBack, _reelFront;
         private string _reelChestId;
-        private float _reelT0;
         private bool _reelOpened;
         private Color _reelRevCol;
         private TalleNo.Core.Rarity _reelRevRar;
@@ -264,7 +216,6 @@ namespace TalleNo.App
         private bool _cartsRetry;
         private int _dgTab;
         private int _wdSun;
-        private static readonly string[] DowName;
         private EnhFx _enhFx;
         private bool _enhCharging;
         private VisualElement _enhDim;
@@ -276,15 +227,9 @@ namespace TalleNo.App
         private bool _enhGuard;
         private bool _enhGuardLoaded;
 
-        private static readonly Color FxGold = new Color(0.95f, 0.78f, 0.32f);
-        private static readonly Color FxRed = new Color(0.96f, 0.32f, 0.26f);
-        private static readonly Color FxBlue = new Color(0.36f, 0.68f, 0.96f);
-        private static readonly Color FxGray = new Color(0.60f, 0.62f, 0.65f);
-        private static readonly Color FxOrange = new Color(0.96f, 0.55f, 0.16f);
         private static Texture2D _ffVig, _ffTop;
 
         private int _fontOffScans;
-        private static readonly string[] ForgeTabNames;
         private Action _forgeHold;
         private string _forgeReward;
         private bool _forgeBurst;
@@ -301,26 +246,15 @@ namespace TalleNo.App
         private List<TalleNo.Net.FuseAgg> _fuseGroups;
         private static Texture2D _fxSoft;
         private static Texture2D _fxVig;
-        private static readonly (float, Color)[] HeatRamp;
-        private static readonly (float, Color)[] GoldRamp;
         private TalleNo.Net.GoldChestResult _gcOpen;
         private TalleNo.Net.GoldChestResult _gcDouble;
         private TalleNo.Net.GoldChestResult _gcTake;
-        private static readonly float[] GcMulsFallback;
 
         private Label _hdrLv, _hdrFloor;
         private Label _noticeGain, _noticeXp;
         private Label _roomName;
         private IVisualElementScheduledItem _gainJob;
         private UnityEngine.UIElements.VisualElement _hdrAvatar;
-        private static readonly string[] PetRarNames;
-        private static readonly Color LvBlue;
-        private static readonly Color FloorTeal;
-        private static readonly (string, string, string)[] XpSrcNames = {
-            ("mine", "sprites/xp/axe.png", "퍼블릭 채굴"),
-            ("dig", "sprites/xp/helmet.png", "내 채굴공간 채굴"),
-            ("craft", "sprites/xp/pickaxe.png", "채굴대 운영"),
-        };
 
         private VisualElement _growLayer;
         private IVisualElementScheduledItem _growPump;
@@ -336,26 +270,8 @@ namespace TalleNo.App
         private GListRow[] _glist;
         private string _lastGuildSender;
         private VisualElement _guildDot;
-        private static readonly Color32[] GuildColors = {
-            new Color32(0x24, 0x24, 0x2A, 0xFF),
-            new Color32(0x4A, 0x23, 0x22, 0xFF),
-            new Color32(0xB0, 0x30, 0x30, 0xFF),
-            new Color32(0xFF, 0x6A, 0x00, 0xFF),
-            new Color32(0xF7, 0xB8, 0x2E, 0xFF),
-            new Color32(0x9B, 0x59, 0xB6, 0xFF),
-            new Color32(0xE0, 0x7A, 0xAD, 0xFF),
-            new Color32(0x16, 0x6B, 0x34, 0xFF),
-            new Color32(0x1E, 0x6F, 0xE0, 0xFF),
-            new Color32(0x2E, 0xC4, 0xE6, 0xFF),
-            new Color32(0x6B, 0x6E, 0x76, 0xFF),
-            new Color32(0xC0, 0xC3, 0xC9, 0xFF),
-            new Color32(0x7F, 0x57, 0xDE, 0xFF),
-            new Color32(0xD7, 0x99, 0xDE, 0xFF),
-            new Color32(0x9A, 0xD7, 0x88, 0xFF),
-            new Color32(0x4F, 0xC7, 0xC2, 0xFF),
-        };
         /// <summary>
-        /// Equals the 16 entries of GuildColors. Change both together.
+        /// Sixteen emblems, the cells of EmblemPicker.
         /// </summary>
         private const int EmblemCount = 16;
         /// <summary>
@@ -379,9 +295,6 @@ namespace TalleNo.App
         private TalleNo.Net.LottoView _lotto;
         private bool _lottoRedraw;
         private const string PrefLottoNoPop = "talleno.lotto.nopop";
-        private static readonly string[] LottoOresDefault;
-        private static readonly Color LottoGold;
-        private static readonly Color LottoDark;
         private VisualElement _lottoOver;
 
         private bool _lupinOn;
@@ -402,28 +315,7 @@ namespace TalleNo.App
         private bool _lpClearWanted;
 
         private string _memSnapDir;
-        /// <summary>
-        /// One shared instance. System.Random is not thread-safe, so use it from the main thread
-        /// only.
-        /// </summary>
-        private static readonly System.Random _mournRnd = new System.Random();
         private bool _historyMode;
-        private static readonly Color NcDark = new Color(0.030f, 0.033f, 0.047f);
-        private static readonly (string name, string note, string glyph, Color32 tint)[] NotifyKinds =
-        {
-            ( "공지", "카톡, 만나서 반가워!",       "✦", new Color32(0xC8, 0xB0, 0x7C, 0xFF) ),
-            ( "공지1-1", "어느새 마편치는 샤인이 됐다.", "◆", new Color32(0xE8, 0xB8, 0x4B, 0xFF) ),
-            ( "공지1-3", "헬멧은 소중한 것!",       "♦", new Color32(0xE0, 0x7B, 0x5F, 0xFF) ),
-            ( "패치노트", "그동안 버그가 많았어.",   "☆", new Color32(0x6B, 0xBF, 0x59, 0xFF) ),
-            ( "시즌장터", "6/17 - 9/17",             "✱", new Color32(0xA0, 0x78, 0xE0, 0xFF) ),
-            ( "개인 알림", "2026-08-06 - ",          "✦", new Color32(0xC8, 0xB0, 0x7C, 0xFF) ),
-            ( "광산 소식", "brainrot",               "◆", new Color32(0xE8, 0xB8, 0x4B, 0xFF) ),
-            ( "주인장 서신", "We did it 우리 해냈어!", "♦", new Color32(0xE0, 0x7B, 0x5F, 0xFF) ),
-            ( "점검 안내", "sample 샘플 앨범 2",     "☆", new Color32(0x6B, 0xBF, 0x59, 0xFF) ),
-            ( "업데이트", "8월 12 - 9월 12(안점)",   "✱", new Color32(0xA0, 0x78, 0xE0, 0xFF) ),
-            ( "주인장", "Hi there!",                  "✦", new Color32(0xC8, 0xB0, 0x7C, 0xFF) ),
-            ( "세레나", "세레나의 편지",          "✱", new Color32(0xA0, 0x78, 0xE0, 0xFF) ),
-        };
         private string _robNotified;
         private int _previewKind;
         private NoteRow[] _notes;
@@ -446,28 +338,11 @@ namespace TalleNo.App
         private int _pick3Flipped;
         private Label _pick3Cap, _pick3Sub, _pick3Hint;
         private Button _pick3Ok;
-        private static readonly float[][] FrontLayout = {
-            new float[]{-75f, -24f, 0f},
-            new float[]{ 78f, -24f, 1f},
-            new float[]{ 48f, -58f, 0f},
-            new float[]{-48f, -58f, 0f},
-        };
-
-        private static readonly Color[] RainbowCols = {
-            new Color(0.95f, 0.45f, 0.70f),
-            new Color(0.98f, 0.45f, 0.40f),
-            new Color(0.99f, 0.72f, 0.40f),
-            new Color(0.99f, 0.86f, 0.62f),
-            new Color(0.99f, 0.96f, 0.66f),
-        };
-        private static readonly string[] StampText =
-            {"NOICE","NOICE","NOICE","NOICE","NOICE"};
         private Rect _qfxRect; private bool _qfxCell;
         // ---- raid ----
         private RaidView _raid;
         private VisualElement _raidRow, _raidRowFill;
         private Label _raidRowPct;
-        private static readonly Color RaidColor = new Color(0.96f, 0.64f, 0.20f);
         private const string PrefRank = "TalleNo.RankSeen.";
 
         // ---- refine ----
@@ -478,11 +353,6 @@ namespace TalleNo.App
         private string _refFxId;
         private bool _refBusy;
         private IVisualElementScheduledItem _refTick;
-        private Action _rfxHold;
-        private Action _rfxAbort;
-        private RefineResult _rfxRes;
-        private bool _rfxGot;
-        private IVisualElementScheduledItem _soldWait;
         private int _bannerFloor;
 
         // ---------------- tutorial ----------------
@@ -495,8 +365,6 @@ namespace TalleNo.App
         private bool _tutEnhDone;
         private bool _tutReplay;
         private const string PrefTut = "TalleNo.TutorialDone.";
-        private static readonly TutStep[] TutSteps = new TutStep[] {
-        };
 
         private const float TickWatchingSeconds = 10f;
         private const float TickHiddenSeconds = 30f;
@@ -543,9 +411,7 @@ namespace TalleNo.App
         private Button _segTalk, _segLog;
         private Label _roomSub;
         private string _lastTalkSender;
-        private static StyleFontDefinition BoldFont;
         private Tip _tip;
-        private static readonly HashSet<string> HeaderButtons;
         private bool _painted;
         private bool _revealed;
         private int _framesSincePaint;
@@ -579,10 +445,6 @@ namespace TalleNo.App
         // ---- quest ----
         private int _questTab;
 
-        private static readonly string[] TierNames = {
-            "브론즈", "실버", "골드", "다이아", "루비", "사파이어",
-            "에메랄드", "토파즈", "진주", "펄", "보석"
-        };
         private int _dgSel;
         private Action _dgSkip;
         private float _dgPunch;
@@ -597,7 +459,6 @@ namespace TalleNo.App
         private bool _clearWanted;
         private bool _sendWanted;
         private EquipSlot _enhSlot;
-        private static readonly EquipSlot[] EnhSlots;
         private string _holdKey;
         private Action _holdAct;
         private bool _holdOn;
@@ -612,25 +473,11 @@ namespace TalleNo.App
         private VisualElement _bagPane, _sheetTool;
         private int _bagFilter;
         private int _bagSort;
-        private static readonly string[] BagSortNames = { "최신순", "티어순", "이름순" };
         private bool _combRecomb;
         private FuseEquipAllResult _fuseAllLast;
-        private static readonly Dictionary<int, Texture2D> _bandTex =
-            new Dictionary<int, Texture2D>();
         private static Texture2D _fadeUpTex;
 
-        private static readonly Color BonusColor = new Color(0.99f, 0.77f, 0.25f);
-        private static readonly Color InkColor   = new Color(0.06f, 0.07f, 0.09f);
-        private static readonly Color MaxRollColor = new Color(0.30f, 0.92f, 0.58f);
         // ---------------- compare popup ----------------
-        private static readonly string[] GradeNames  = { "일반", "고급", "희귀", "영웅", "전설" };
-        /// <summary>
-        /// Five entries, like GradeNames and GradeColorsDark. Keep all three the same length.
-        /// </summary>
-        private static readonly Color[] GradeColors  =
-            { GCol.Gray, GCol.Green, GCol.Blue, GCol.Purple, GCol.Orange };
-        private static readonly Color[] GradeColorsDark =
-            { GCol.Near, GCol.Forest, GCol.Navy, GCol.Indigo, GCol.Brown };
 
         private VisualElement _cmpPop, _itemPop;
         private VisualElement _popBlock;
@@ -654,7 +501,6 @@ namespace TalleNo.App
         private const float ReelSpeed = 1300f;
         private bool _reelSkip;
         private float _reelTickAt;
-        private VisualElement _gacha;
 
         private VisualElement _toast;
         private Action _afterToast;
@@ -663,17 +509,6 @@ namespace TalleNo.App
 
         private VisualElement _wow, _wowRays;
         private IVisualElementScheduledItem _wowJob;
-        private static readonly float[] WowVeil;
-        private static readonly int[] WowRayN;
-        private static readonly float[] WowRayA;
-        private static readonly float[] WowRay2A;
-        private static readonly float[] WowGlowA;
-        private static readonly int[] WowStars;
-        private static readonly int[] WowDust;
-        private static readonly int[] WowParts;
-        private static readonly int[] WowRings;
-        private static readonly float[] WowFlash;
-        private static readonly float[] WowSpin;
         private int[] _chCounts;
         private WhoInfo[] _onlineInfo;
         private int _statTab;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using TalleNo.App;
 using TalleNo.Net;
-using TalleNo.World;
 using UnityEngine;
 using UnityEngine.UIElements;
 
@@ -24,7 +23,7 @@ namespace TalleNo.App
             if (lc.Length > 2 && lc[2] > 0) lines.Add(Chip("2등 " + sh.lnames2, null, false));
             if (lc.Length > 3 && lc[3] > 0) lines.Add(Chip("3등 " + lc[3] + "명", null, false));
             var card = NewsCard("복권", gold, "lotto_ticket",
-                "<color=#FFD35C>광석 복권 " + sh.title + "</color> 추첨 결과", lines);
+                "<color=#FFD35C>광석 복권 " + sh.title + "</color> 추첨 결과", lines, sh);
             // The number row is added only when exactly five winning numbers parse.
             if (lw.Length == 5)
             {
@@ -165,22 +164,27 @@ namespace TalleNo.App
             track.style.position = Position.Absolute;
             track.style.left = 0f; track.style.top = 0f; track.style.width = WORLD_W; track.style.height = freeH;
             world.Add(track);
-            track.generateVisualContent = track.generateVisualContent + BgFxSpriteEx.DrawTrack;
+            track.generateVisualContent += c => LottoTrack(c.painter2D, segs);
             float curT = 0;
             var dyn = new VisualElement { pickingMode = PickingMode.Ignore };
             dyn.style.position = Position.Absolute;
             dyn.style.left = 0f; dyn.style.top = 0f; dyn.style.width = WORLD_W; dyn.style.height = freeH;
             world.Add(dyn);
-            dyn.generateVisualContent = dyn.generateVisualContent + delegate (MeshGenerationContext c)
+            dyn.generateVisualContent += delegate (MeshGenerationContext c)
             {
+                // 톱니 바퀴 살 — 경주 시간만큼 돌아간 네 살을 바퀴 위에 그린다.
+                var p = c.painter2D;
+                p.strokeColor = new Color(0.35f, 0.22f, 0.1f); p.lineWidth = 2f;
                 for (int i = 0; i < segs.Length; i++)
                 {
                     var sg = segs[i];
                     if (sg.k != "roll") continue;
-                    string rs = Rolling.GetSprite("lotto/gear", out int n, out _, out _);
-                    var sp = BgFxSpriteEx.Spr(rs, n);
-                    float az = (sg.a - sg.r) * (float)Math.Cos((sg.ang - 90) * Math.PI / 180), asx = sg.r * (float)Math.Sin((sg.ang - 90) * Math.PI / 180);
-                    BgFxSpriteEx.DrawSpriteAt(c, sp, az, asx, n, n, -(sg.v * curT % 360f), false);
+                    for (int q = 0; q < 4; q++)
+                    {
+                        float ang = sg.v * curT + q * Mathf.PI / 2f;
+                        p.BeginPath(); p.MoveTo(new Vector2(sg.a, sg.b));
+                        p.LineTo(new Vector2(sg.a + Mathf.Cos(ang) * sg.r, sg.b + Mathf.Sin(ang) * sg.r)); p.Stroke();
+                    }
                 }
             };
             var gears = new List<(VisualElement e, float v)>();
@@ -311,7 +315,41 @@ namespace TalleNo.App
             close.style.alignSelf = Align.Stretch;
             panel.Add(close);
             int shownSlots = 0; string mineKey = null; PaintMine(0); float t0 = Time.realtimeSinceStartup; bool closed = false;
+            // 릴 칸에 나온 공을 n개까지 채우고, 내 번호 줄에서 나온 번호를 밝힌다. 같은 n이면 다시 그리지 않는다.
+            void PaintMine(int n)
+            {
+                string key = n.ToString();
+                if (key == mineKey) return;
+                mineKey = key;
+                for (int i = 0; i < slots.Length; i++)
+                {
+                    slots[i].Clear();
+                    if (i < n && i < order.Length) slots[i].Add(LottoBall(order[i], 38f, true, i == 5));
+                }
+                var drawn = new List<int>();
+                for (int i = 0; i < Mathf.Min(n, 5); i++) drawn.Add(order[i]);
+                mineRow.Clear();
+                foreach (var tk in mine)
+                {
+                    var tr = new VisualElement { pickingMode = PickingMode.Ignore };
+                    tr.style.flexDirection = FlexDirection.Row; tr.style.marginRight = 8f;
+                    foreach (int x in tk)
+                    {
+                        var b = LottoBall(x, 18f, drawn.Contains(x), false); b.style.marginRight = 1f; tr.Add(b);
+                    }
+                    mineRow.Add(tr);
+                }
+            }
             IVisualElementScheduledItem job = null;
+            // settled: 다 끝나 멈춘 뒤. dimA: 끝 화면 어둡기. dismiss: 창을 닫고 작업을 멈춘다.
+            bool settled = false; float dimA = 0f;
+            var displayPos = new Vector3[1];   // 카메라가 따라갈 화면 쪽 오프셋(기본은 가운데)
+            Action dismiss = () =>
+            {
+                closed = true; job?.Pause();
+                over.RemoveFromHierarchy();
+                if (_lottoOver == over) _lottoOver = null;
+            };
             // Clicks do nothing until the replay has settled.
             close.clicked += () => { if (!settled) return; settled = false; dimA = 0.7f; dismiss(); };
             var camHist = new Queue<Vector3>();
@@ -325,7 +363,7 @@ namespace TalleNo.App
                 // The first 1.5 s holds still before progress starts.
                 float tp = e < 1.5f ? 0f : Mathf.Clamp01((e - 1.5f) / Mathf.Max(0.01f, TEND));
                 float fp = 1f - (1f - LOW) * (1f - (1f - tp) * (1f - tp));
-                float tempo = Tutil.Lerp(LOW, 1f, fp);
+                float tempo = Mathf.Lerp(LOW, 1f, fp);
                 if (!closed && fp >= 1f) closed = true;
                 float ft = 0;
                 if (tmap.Count > 0)
@@ -343,9 +381,9 @@ namespace TalleNo.App
                 {
                     int i0 = Mathf.Min(F - 1, (int)(ft * fps));
                     float jx = (X[i0 * 10 + k] - X[10 + k]) * 0.6f, jy = (Y[i0 * 10 + k] - Y[10 + k]) * 0.6f;
-                    float x = X[i0 * 10 + k] + (float)(Tutil.H(k, "j")) * jx;
-                    float y = Y[i0 * 10 + k] + (float)(Tutil.H(k, "l")) * jy;
-                    float lx = Tutil.Lerp(7f, WORLD_W - 7f, done[k] >= 0 && ft < done[k] / (float)fps ? Mathf.Min(1f, ft / 0.016f) : 1f);
+                    float x = X[i0 * 10 + k] + LottoJit(k, "j") * jx;
+                    float y = Y[i0 * 10 + k] + LottoJit(k, "l") * jy;
+                    float lx = Mathf.Lerp(7f, WORLD_W - 7f, done[k] >= 0 && ft < done[k] / (float)fps ? Mathf.Min(1f, ft / 0.016f) : 1f);
                     // dt grows from 0 to 1 as the ball nears (lx, WORLD_TOP), enlarging it by up
                     // to 28%. At distance 0 the scale is 1.28; at one radius or more it is 1.
                     float dt = (ball - Mathf.Min(ball, Mathf.Sqrt((x - lx) * (x - lx) + (y - WORLD_TOP) * (y - WORLD_TOP)))) / ball;
@@ -392,21 +430,21 @@ namespace TalleNo.App
                 }
                 // v is treated as radians per second of race time and converted to degrees for
                 // Rotate.
-                for (int gi = 0; gi < gears.Count; gi++) { var (g, v) = gears[gi]; g.style.rotate = new Rotate((float)(v * ft * 180.0 / Math.PI)); if (gi < ri) SetPeeled(g, true); }
+                for (int gi = 0; gi < gears.Count; gi++) { var (g, v) = gears[gi]; g.style.rotate = new Rotate((float)(v * ft * 180.0 / Math.PI)); if (gi < ri) g.EnableInClassList("lotto-peeled", true); }
                 // A brick breaks once race time reaches its recorded frame, and stays broken.
-                for (int bj = 0; bj < bricks.Count; bj++) { var (bk, broke) = bricks[bj]; if (broke >= 0 && ft >= broke / (float)fps) SetBroken(bk, true); }
+                for (int bj = 0; bj < bricks.Count; bj++) { var (bk, broke) = bricks[bj]; if (broke >= 0 && ft >= broke / (float)fps) bk.EnableInClassList("lotto-broken", true); }
                 endDim.style.backgroundColor = new Color(0.04f, 0.024f, 0.008f, dimA);
                 float showAt = T6 + 0.35f;
-                if (ft >= T6 && ri < bricks.Count) { bricks[ri].e.AddToClassList("hide"); float we = ft - T6; int a2 = Mathf.Max(0, camHist.Count - LupinKeep); float wxs = 0.0f + BgFxSpriteEx.BossWalldBeat(we) * 4f; panel.style.left = (vw - OW) / 2f - wxs; panel.style.top = (vh - OH) / 2f - BgFxSpriteEx.Lerp(0, 1.5f, we / Mathf.Min(0.6f, TEND - T6)); panel.style.rotate = new Rotate((float)(Math.Cos(we * 16.5) * 1.5f)); }
+                if (ft >= T6 && ri < bricks.Count) { bricks[ri].e.AddToClassList("hide"); float we = ft - T6; int a2 = Mathf.Max(0, camHist.Count - LupinKeep); float wxs = 0.0f + LottoBeat(we) * 4f; panel.style.left = (vw - OW) / 2f - wxs; panel.style.top = (vh - OH) / 2f - Mathf.Lerp(0, 1.5f, we / Mathf.Min(0.6f, TEND - T6)); panel.style.rotate = new Rotate((float)(Math.Cos(we * 16.5) * 1.5f)); }
                 else if (ft < T6)
                 {
                     float W = 1.2f, @out = 0.3f;
                     int i = Mathf.Max(0, camHist.Count - LupinKeep);
                     float dx = 0, dy = 0;
-                    if (ft <= W) { dy = BgFxSpriteEx.Lerp(0, @out, ft / W); camHist.Enqueue(displayPos[0]); if (camHist.Count > LupinKeep) camHist.Dequeue(); }
+                    if (ft <= W) { dy = Mathf.Lerp(0, @out, ft / W); camHist.Enqueue(displayPos[0]); if (camHist.Count > LupinKeep) camHist.Dequeue(); }
                     else { var c = displayPos[0]; if (camHist.Count < LupinKeep || !c.Equals(camHist.Peek())) { camHist.Enqueue(c); if (camHist.Count > LupinKeep) camHist.Dequeue(); } dx = c.x; dy = c.y + @out; }
                     // The zoom factor grows from 1.3 to 1.55 as race time approaches T6 + 1.5.
-                    float st2 = BgFxSpriteEx.Lerp(1.3f, 1.55f, Mathf.Clamp01(ft / (T6 + 1.5f)));
+                    float st2 = Mathf.Lerp(1.3f, 1.55f, Mathf.Clamp01(ft / (T6 + 1.5f)));
                     panel.style.left = (vw - OW) / 2f - dx * st2; panel.style.top = (vh - OH) / 2f - dy * st2; panel.style.rotate = new Rotate(0);
                 }
                 if (ft >= showAt && shownSlots < 6)
@@ -431,9 +469,47 @@ namespace TalleNo.App
                     endL.experimental.animation.Scale(1f, 900);
                     // The skip button's scale animation runs 1.5 s later unless the replay has
                     // already been marked closed.
-                    ScheduleLupinThree(() => { if (!closed) close.experimental.animation.Scale(1f, 400); }, 1500);
+                    _root.schedule.Execute(() => { if (!closed) close.experimental.animation.Scale(1f, 400); }).ExecuteLater(1500);
                 }
             }).Every(16);
         }
+
+        // 배경 그림 한 장을 parent 안 (x, y)에 w×h로 둔다. 그림이 없으면 빈 칸. ignore면 누름을 통과시킨다.
+        VisualElement Bg(VisualElement parent, string path, float x, float y, float w, float h, bool ignore)
+        {
+            var e = new VisualElement();
+            if (ignore) e.pickingMode = PickingMode.Ignore;
+            e.style.position = Position.Absolute;
+            e.style.left = x; e.style.top = y; e.style.width = w; e.style.height = h;
+            var tex = Resources.Load<Texture2D>(path);
+            if (tex != null)
+            {
+                e.style.backgroundImage = new StyleBackground(tex);
+                e.style.backgroundSize = new StyleBackgroundSize(new BackgroundSize(Length.Percent(100), Length.Percent(100)));
+            }
+            parent.Add(e);
+            return e;
+        }
+
+        // 경주 길 — 바퀴·벽돌을 뺀 나머지 칸은 (a, b)→(c, d) 판자로 그린다.
+        static void LottoTrack(Painter2D p, LottoSeg[] segs)
+        {
+            p.strokeColor = new Color(0.55f, 0.36f, 0.18f); p.lineWidth = 4f;
+            foreach (var sg in segs)
+            {
+                if (sg == null || sg.k == "roll" || sg.k == "brick") continue;
+                p.BeginPath(); p.MoveTo(new Vector2(sg.a, sg.b)); p.LineTo(new Vector2(sg.c, sg.d)); p.Stroke();
+            }
+        }
+
+        // 공마다 정해진 작은 흔들림(-0.5~0.5) — 같은 공·같은 축이면 늘 같은 값.
+        static float LottoJit(int k, string axis)
+        {
+            int h = (k + 1) * 73856093 ^ (axis.Length > 0 ? axis[0] : 0) * 19349663;
+            return ((h & 0xffff) / 65535f - 0.5f) * 0.2f;
+        }
+
+        // 마지막 공이 벽을 칠 때의 쿵 — 빠르게 흔들리며 잦아든다.
+        static float LottoBeat(float t) => Mathf.Sin(t * 30f) * Mathf.Exp(-t * 5f);
     }
 }

@@ -38,7 +38,7 @@ sealed class Session
     public string JoinAsk;     // "name\npw" after a refused unknown name: the same again makes the account
 }
 
-public sealed class GameServer
+public sealed partial class GameServer
 {
     static readonly JsonSerializerOptions Json = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 

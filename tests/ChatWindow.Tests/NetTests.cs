@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using System.Threading;
 using TalleNo.Net;
@@ -19,17 +16,7 @@ namespace ChatWindow.Tests
     {
         const string Pw = "secret1";
 
-        static GameServer StartServer()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var srv = new GameServer(port, Path.Combine(AppContext.BaseDirectory, "gamedata.json"));
-            srv.Start();
-            Environment.SetEnvironmentVariable("CHAT_SERVER", "http://127.0.0.1:" + port);
-            return srv;
-        }
+        static GameServer StartServer() => World.StartServer();
 
         // Pumps NetTick/Poll like the UI's Update until a packet matches, or fails after the timeout.
         static Packet Wait(ChatClient c, Func<Packet, bool> match, List<Packet> seen = null, int ms = 5000)

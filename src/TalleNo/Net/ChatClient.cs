@@ -305,6 +305,7 @@ namespace TalleNo.Net
         public void Reroll(int at, int slot) => Req("reroll", "at", at, "slot", slot);
         public void ResetOption(int at, int slot, int opt) => Req("resetoption", "at", at, "slot", slot, "opt", opt);
         public void ResetEnhance(int at, int slot) => Req("resetenhance", "at", at, "slot", slot);
+        public void Enhance(int slot, string mode, int times, int scrolls, bool guard) => Req("enhance", "slot", slot, "mode", mode, "times", times, "scrolls", scrolls, "guard", guard);
         public void Refine(int at, int slot) => Req("refine", "at", at, "slot", slot);
         public void Ascend(int at) => Req("ascend", "at", at);
         public void LegendUp(int at) => Req("legendup", "at", at);

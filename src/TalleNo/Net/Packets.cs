@@ -236,6 +236,7 @@ namespace TalleNo.Net
         public bool @lock;
         public int[] lt;            // 복권 번호
         public int lr;              // 복권 회차
+        public int eLocked;         // 강화 보호가 걸린 개수(거래소에 못 올림)
     }
     [Serializable] public class Drop { public string id; public int count; }
     #endregion

@@ -226,6 +226,8 @@ namespace TalleNo.Net
         public float mul;
         public int doubles;
         public int minutes;
+        public int mulIdx;              // open: 룰렛 배율표(muls) 칸
+        public bool win;                // double: 더블 성공
     }
     #endregion
 
@@ -382,6 +384,12 @@ namespace TalleNo.Net
         public long before, after;
         public int hits;
         public long[] hitDmg;
+        public bool[] hitCrit;          // hitDmg 칸별 크리 여부
+        public long dmg;                // 이번 피해 합
+        public int crits;               // 크리 횟수
+        public int stageFrom, stageTo;  // 전투 전/후 단계
+        public float pct;               // 지금 단계 진행도 0..1
+        public long gold;               // 싸우며 캔 골드
     }
     #endregion
 }

@@ -1,0 +1,53 @@
+using System.Linq;
+using UnityEngine.UIElements;
+using Xunit;
+
+namespace ChatWindow.Tests
+{
+    // Jobs 1 and 2 through the host's own setup against the game-server stand-in.
+    [Collection("items")]
+    public class StartTests
+    {
+        [Fact]
+        public void JoinLogsInAndTheStoredTokenLogsInAgain()
+        {
+            using (var w = new World())
+            {
+                var h = w.Start();
+                Assert.True(w.LoginShown);
+                w.Join("새광부");
+                Assert.False(w.LoginShown);
+
+                w.Start();
+                Assert.True(w.Host.WaitFor(() => !w.LoginShown, 5000));
+            }
+        }
+
+        [Fact]
+        public void ShortNameShowsItsMessageAndSendsNothing()
+        {
+            using (var w = new World())
+            {
+                var h = w.Start();
+                h.Type("login-user", "a");
+                h.Type("login-pw", "secret1");
+                h.Click("login-go");
+                Assert.Equal("아이디는 2자 이상이어야 합니다.", h.Root.Q<Label>("login-msg").text);
+                Assert.True(w.LoginShown);
+            }
+        }
+
+        [Fact]
+        public void WhatIsSaidShowsInTheLog()
+        {
+            using (var w = new World())
+            {
+                var h = w.Join("수다광부");
+                h.Type("input", "안녕하세요 여러분");
+                h.Click("btn-send");
+                bool InLog() => h.Root.Q<ScrollView>("log").Query<Label>().ToList().Any(l => l.text != null && l.text.Contains("안녕하세요 여러분"));
+                Assert.True(h.WaitFor(InLog, 5000));
+            }
+        }
+    }
+}
