@@ -85,7 +85,7 @@ namespace TalleNo.Host
             return sb.ToString();
         }
 
-        /// <summary>A shown element by name, else the first shown element whose text is this.</summary>
+        /// <summary>A shown element by name, else the last (topmost) shown element whose text is this.</summary>
         public VisualElement Find(string key)
         {
             VisualElement byText = null;
@@ -93,7 +93,7 @@ namespace TalleNo.Host
             {
                 if (!Shown(e)) return null;
                 if (e.name == key) return e;
-                if (byText == null && TextOf(e) == key) byText = e;
+                if (TextOf(e) == key) byText = e;
                 foreach (var k in e.hierarchy.Children())
                 {
                     var hit = Walk(k);

@@ -18,8 +18,17 @@ namespace ChatWindow.Tests
                 w.Join("새광부");
                 Assert.False(w.LoginShown);
 
-                w.Start();
-                Assert.True(w.Host.WaitFor(() => !w.LoginShown, 5000));
+                h = w.Start();
+                Assert.True(h.WaitFor(() => !w.LoginShown, 5000));
+
+                h.Click("btn-menu");
+                h.Click("로그아웃");
+                h.Click("로그아웃");
+                Assert.True(w.LoginShown);
+                Assert.Equal("로그아웃했습니다.", h.Root.Q<Label>("login-msg").text);
+                h = w.Start();
+                h.Wait(300);
+                Assert.True(w.LoginShown);
             }
         }
 
