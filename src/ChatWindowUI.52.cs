@@ -196,7 +196,9 @@ public partial class ChatWindowUI : MonoBehaviour {
             // Callbacks capture the bag index, not the display position, so clicks still hit the
             // right slot after sorting or filtering.
             int at = ii;
-            cell.RegisterCallback<ClickEvent>(_ => ShowBagPop(cell, at));
+            var bagCell = new BagCell { anchor = cell, at = at, bag = new BagView { owner = this } };
+            cell.RegisterCallback<ClickEvent>(bagCell.OnClick);   // 탭: 팝업 (시트의 팝 닫기까지 올라가지 않게)
+            cell.RegisterCallback<PointerDownEvent>(bagCell.OnPointerDown);   // 오른쪽 버튼: 퀵 액션
             // 길게 누르면 별표
             cell.RegisterCallback<PointerDownEvent>(_ => LongHoldStart(cell, () =>
                 LongHoldPick(at, IsStarCell(at) ? "극한" : "즐겨찾기", StarCell)));

@@ -117,7 +117,7 @@ public sealed partial class GameServer
             if (path == "/") Page(ctx, 200, "text/plain", "TalleNo game server stand-in");
             else if (path == "/download") Page(ctx, 200, "text/plain", (string)_data["download"] ?? "");
             else if (path == "/notes") Page(ctx, 200, "application/json", (_data["notes"] ?? new JsonArray()).ToJsonString(Json));
-            else if (path.StartsWith("/patch/")) Page(ctx, 404, "text/plain", "no patch files on the stand-in");
+            else if (path.StartsWith("/patch/")) lock (_gate) Patch(ctx, path);
             else Page(ctx, 404, "text/plain", "not found");
         }
         catch { try { ctx.Response.Abort(); } catch { } }
@@ -215,6 +215,7 @@ public sealed partial class GameServer
     {
         if (m[k] is not JsonValue v) return def;
         if (v.TryGetValue(out int i)) return i;
+        if (v.TryGetValue(out long l)) return (int)l;
         if (v.TryGetValue(out double d)) return (int)d;
         if (v.TryGetValue(out string s) && int.TryParse(s, out i)) return i;
         return def;
@@ -243,8 +244,11 @@ public sealed partial class GameServer
     JsonObject Prog(Account a, bool withItems)
     {
         var o = P("prog");
+        WFresh(a);
+        Derive(a);   // 레벨·층·상자 제작표 같은 딸린 칸 (GameServer.Player.cs)
         if (withItems) o["items"] = _data["items"]?.DeepClone() ?? new JsonArray();
         foreach (var kv in a.State) o[kv.Key] = kv.Value?.DeepClone();
+        StateExtras(a, o);   // "start.<area>" defaults, counts kept from the bag, finished dispatches (GameServer.Forge.cs)
         return o;
     }
 
@@ -296,6 +300,7 @@ public sealed partial class GameServer
 
     void Enter(Session s, Account a, bool fresh)
     {
+        if (WBarred(s, a)) return;
         if (s.Account != null && s.Account != a) Logout(s, null);
         // An older connection of the same account is told and closed.
         foreach (var old in _sessions.Where(x => x != s && x.Account == a).ToList())
@@ -312,8 +317,9 @@ public sealed partial class GameServer
         var notes = _data["notes"] as JsonArray;
         string top = notes != null && notes.Count > 0 ? (string)notes[0]?["id"] : "";
         Send(s, P("hi", "uid", a.Uid, "name", a.Nick, "token", a.Token, "fresh", fresh, "nickSet", a.NickSet,
-            "log", Log(s.Ch), "notesTop", top, "version", (string)_data["version"] ?? ""));
+            "log", Log(s.Ch), "notesTop", top, "version", (string)_data["version"] ?? "", "chain", _data["chain"]?.DeepClone()));
         Send(s, Prog(a, true));
+        WEnter(s);
         Who(s.Ch);
     }
 
@@ -329,13 +335,13 @@ public sealed partial class GameServer
     void Say(Session s, JsonObject m)
     {
         string text = (Str(m, "text") ?? "").Trim();
-        if (text.Length == 0) return;
+        if (text.Length == 0 || Muted(s)) return;
         var a = s.Account;
         var msg = new JsonObject { ["uid"] = a.Uid, ["name"] = a.Nick, ["text"] = text, ["at"] = NowMs };
         var h = _history[s.Ch];
         h.Add(msg);
         if (h.Count > _keep) h.RemoveRange(0, h.Count - _keep);
-        foreach (var x in InChannel(s.Ch))
+        foreach (var x in InChannel(s.Ch).Where(x => !Blocks(x.Account, a.Nick)))
         {
             var p = (JsonObject)msg.DeepClone();
             p.Insert(0, "t", "msg");
@@ -356,9 +362,6 @@ public sealed partial class GameServer
         Who(old);
         Who(ch);
     }
-
-    [Req("tick")]
-    void Tick(Session s, JsonObject m) => Send(s, Prog(s.Account, false));
 
     [Req("notes")]
     void Notes(Session s, JsonObject m) => Send(s, P("notes", "notes", _data["notes"]?.DeepClone() ?? new JsonArray()));

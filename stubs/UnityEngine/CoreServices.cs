@@ -390,7 +390,8 @@ namespace UnityEngine
                     case JsonTokenType.True: return "true";
                     case JsonTokenType.False: return "false";
                     case JsonTokenType.Null: return null;
-                    default: throw new JsonException("Expected a string");
+                    // An object or array where a string field stands is skipped, as the engine leaves such a field unset.
+                    default: reader.Skip(); return null;
                 }
             }
 

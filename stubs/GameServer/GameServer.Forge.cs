@@ -1,0 +1,562 @@
+// Stands in for the game server: chests (open, gold chest, pick-3) and the forge (enhance, refine,
+// recombine, reset option/enhance, ascend, legend-up, taecho, equipment fuse, ore fuse).
+// No game balance: every roll takes a plain rule, said beside it.
+using System.Text.Json.Nodes;
+
+namespace TalleNo.Server;
+
+/// <summary>Bag and gold arithmetic over an account's state (shaped like TalleNo.Core.GameState).</summary>
+static class Stash
+{
+    public static JsonArray Bag(JsonObject st)
+    {
+        if (st["bag"] is not JsonArray b) st["bag"] = b = new JsonArray();
+        return b;
+    }
+
+    public static JsonArray Arr(JsonObject o, string k)
+    {
+        if (o[k] is not JsonArray x) o[k] = x = new JsonArray();
+        return x;
+    }
+
+    public static double Num(JsonNode x, double def = 0)
+    {
+        if (x is not JsonValue v) return def;
+        if (v.TryGetValue(out double d)) return d;
+        if (v.TryGetValue(out long l)) return l;
+        if (v.TryGetValue(out int i)) return i;
+        if (v.TryGetValue(out float f)) return f;
+        if (v.TryGetValue(out decimal m)) return (double)m;
+        return def;
+    }
+    public static int I(JsonNode x, int def = 0) => (int)Num(x, def);
+    public static long L(JsonNode x, long def = 0) => (long)Num(x, def);
+    public static int N(JsonNode x) => I(x?["count"], 1);
+    public static string Id(JsonNode e) => (string)e?["id"] ?? (string)e?["itemId"];
+    public static bool Locked(JsonNode e) => e?["lock"] is JsonValue v && v.TryGetValue(out bool b) && b;
+
+    public static int Count(JsonObject st, string id) => Bag(st).Where(x => Id(x) == id).Sum(N);
+
+    public static long Gold(JsonObject st) => L(st["gold"]);
+    public static void AddGold(JsonObject st, long n) => st["gold"] = Gold(st) + n;
+
+    public static JsonObject At(JsonObject st, int at)
+    {
+        var b = Bag(st);
+        return at >= 0 && at < b.Count ? b[at] as JsonObject : null;
+    }
+
+    /// <summary>Takes n of id from its stacks (the last stacks first). False, and nothing taken, if too few.</summary>
+    public static bool Take(JsonObject st, string id, int n)
+    {
+        if (n <= 0) return true;
+        if (Count(st, id) < n) return false;
+        var b = Bag(st);
+        for (int i = b.Count - 1; i >= 0 && n > 0; i--)
+        {
+            if (Id(b[i]) != id) continue;
+            int c = N(b[i]);
+            if (c <= n) { n -= c; b.RemoveAt(i); }
+            else { b[i]["count"] = c - n; n = 0; }
+        }
+        return true;
+    }
+
+    /// <summary>Adds n of id: equipment one entry each (not yet appraised), other kinds on one stack.</summary>
+    public static void Give(JsonObject st, JsonObject def, string id, int n)
+    {
+        if (n <= 0) return;
+        var b = Bag(st);
+        if ((string)def?["kind"] == "equip")
+        {
+            for (int i = 0; i < n; i++) b.Add(new JsonObject { ["id"] = id, ["count"] = 1, ["plus"] = 0, ["graded"] = false });
+        }
+        else
+        {
+            var stack = b.FirstOrDefault(x => Id(x) == id);
+            if (stack != null) stack["count"] = N(stack) + n;
+            else b.Add(new JsonObject { ["id"] = id, ["count"] = n });
+        }
+        var got = Arr(st, "got");
+        if (!got.Any(x => (string)x == id)) got.Add(id);
+    }
+
+    public static JsonObject Equipped(JsonObject st, int slot)
+        => (st["equipped"] as JsonArray)?.OfType<JsonObject>().FirstOrDefault(e => I(e["slot"], -1) == slot && !string.IsNullOrEmpty((string)e["itemId"]));
+
+    public static float F(JsonNode arr, int i)
+        => arr is JsonArray a && i >= 0 && i < a.Count ? (float)Num(a[i]) : 0f;
+
+    public static JsonArray Floats(JsonObject e, string k)
+    {
+        if (e[k] is not JsonArray a) e[k] = a = new JsonArray();
+        while (a.Count < 3) a.Add(0.0);
+        return a;
+    }
+}
+
+public sealed partial class GameServer
+{
+    static readonly string[] OptNames = { "골드 획득량", "크리티컬 확률", "아이템 파밍률" };
+    static readonly string[] OptUnits = { "", "%", "%" };
+
+    JsonObject ItemRowOf(string id)
+        => (_data["items"] as JsonArray)?.OfType<JsonObject>().FirstOrDefault(x => (string)x["id"] == id);
+
+    int RarityOf(string id) => Stash.I(ItemRowOf(id)?["rarity"]);
+    string KindOf(string id) => (string)ItemRowOf(id)?["kind"];
+    string NameOf(string id) => (string)ItemRowOf(id)?["name"] ?? id;
+
+    void GiveItem(JsonObject st, string id, int n) => Stash.Give(st, ItemRowOf(id), id, n);
+
+    /// <summary>The first equipment of that rarity other than the basic pickaxe (else the nearest lower one), preferring one that is not `not`.</summary>
+    string EquipOfRarity(int r, string not = null)
+    {
+        var eq = (_data["items"] as JsonArray).OfType<JsonObject>()
+            .Where(x => (string)x["kind"] == "equip" && (string)x["id"] != "eq_pick_basic").ToList();
+        for (int rr = Math.Clamp(r, 0, 8); rr >= 0; rr--)
+        {
+            var list = eq.Where(x => Stash.I(x["rarity"]) == rr).Select(x => (string)x["id"]).ToList();
+            if (list.Count > 0) return list.FirstOrDefault(x => x != not) ?? list[0];
+        }
+        return "eq_pick_basic";
+    }
+
+    /// <summary>A prog packet of the account's state plus the action and its result fields.</summary>
+    JsonObject Did(Account a, string act, params object[] kv)
+    {
+        var o = Prog(a, false);
+        o["act"] = act;
+        for (int i = 0; i + 1 < kv.Length; i += 2)
+            o[(string)kv[i]] = kv[i + 1] is JsonNode n ? n : System.Text.Json.JsonSerializer.SerializeToNode(kv[i + 1]);
+        return o;
+    }
+
+    // ───────── state kept in step (called by Prog) ─────────
+
+    /// <summary>Fills what the state lacks from the "start.&lt;area&gt;" keys of the data file, keeps the
+    /// counts the UI reads beside the bag in step with it, and finishes due dispatches. Writes the result into o.</summary>
+    void StateExtras(Account a, JsonObject o)
+    {
+        var st = a.State;
+        foreach (var kv in _data.Where(x => x.Key.StartsWith("start.")))
+            if (kv.Value is JsonObject d) FillMissing(st, d);
+        st["scrolls"] = Stash.Count(st, "scroll");
+        var pick = Stash.Equipped(st, 0);
+        st["plus"] = Stash.I(pick?["plus"]);
+        // 옵션 합계: 낀 장비의 감정값(없으면 기본값) + 강화 추가치
+        var equipped = (st["equipped"] as JsonArray)?.OfType<JsonObject>().Where(e => !string.IsNullOrEmpty((string)e["itemId"])).ToList() ?? new();
+        var opts = new JsonArray();
+        for (int i = 0; i < 3; i++)
+        {
+            float gear = 0, added = 0;
+            foreach (var e in equipped)
+            {
+                gear += e["roll"] is JsonArray ? Stash.F(e["roll"], i) : Stash.F(ItemRowOf((string)e["itemId"])?["baseOpt"], i);
+                added += Stash.F(e["opt"], i);
+            }
+            opts.Add(new JsonObject { ["name"] = OptNames[i], ["unit"] = OptUnits[i], ["baseAmt"] = gear, ["added"] = added, ["gear"] = gear, ["total"] = gear + added });
+        }
+        st["opts"] = opts;
+        // 곡괭이 밖의 부위별 강화 정보 — 값은 곡괭이 표를 그대로 쓴다
+        var gearEnh = new JsonArray();
+        foreach (var e in equipped)
+        {
+            int slot = Stash.I(e["slot"]);
+            string id = (string)e["itemId"];
+            if (slot == 0) continue;
+            int opt = GearOpt(id);
+            gearEnh.Add(new JsonObject
+            {
+                ["slot"] = slot, ["item"] = id, ["plus"] = Stash.I(e["plus"]), ["opt"] = opt, ["optName"] = OptNames[opt], ["unit"] = OptUnits[opt],
+                ["added"] = Stash.F(e["opt"], opt), ["cost"] = st["cost"]?.DeepClone(), ["costPlain"] = st["costPlain"]?.DeepClone(),
+                ["chanceBy"] = st["chanceBy"]?.DeepClone(), ["gainFixed"] = Stash.F(st["gainFixed"], opt),
+                ["gainMin"] = Stash.F(st["gainMin"], opt), ["gainMax"] = Stash.F(st["gainMax"], opt), ["rarityCostMul"] = 1,
+            });
+        }
+        st["gearEnh"] = gearEnh;
+        PetsInStep(st);
+        var done = DispatchDue(st);
+        if (st["market"] == null) st["market"] = MarketView();
+        foreach (var kv in st) o[kv.Key] = kv.Value?.DeepClone();
+        if (done.Count > 0) o["dispatchDone"] = done;
+        o.Remove("gcPend");
+    }
+
+    static void FillMissing(JsonObject st, JsonObject d)
+    {
+        foreach (var kv in d)
+        {
+            if (!st.ContainsKey(kv.Key) || st[kv.Key] == null) st[kv.Key] = kv.Value?.DeepClone();
+            else if (st[kv.Key] is JsonObject sub && kv.Value is JsonObject dsub) FillMissing(sub, dsub);
+        }
+    }
+
+    // 부위 장비가 강화하는 옵션: 기본값이 있는 첫 옵션
+    int GearOpt(string id)
+    {
+        var b = ItemRowOf(id)?["baseOpt"];
+        for (int i = 0; i < 3; i++) if (Stash.F(b, i) > 0) return i;
+        return 0;
+    }
+
+    // ───────── chests ─────────
+
+    /// <summary>What the n-th opened chest of that kind gives: its table in turn.</summary>
+    JsonObject ChestRoll(string chest, long nth)
+    {
+        var table = _data["chests"]?[chest] as JsonArray;
+        if (table == null || table.Count == 0) table = _data["chests"]?["chest"] as JsonArray;
+        if (table == null || table.Count == 0) return new JsonObject { ["id"] = "ore_stone", ["n"] = 1 };
+        return (JsonObject)table[(int)(nth % table.Count)];
+    }
+
+    [Req("openchest")]
+    void OpenChest(Session s, JsonObject m)
+    {
+        var a = s.Account; var st = a.State;
+        string id = Str(m, "id") ?? "chest";
+        int n = Math.Max(1, Int(m, "n", 1));
+        if (KindOf(id) != "chest") { Err(s, "상자가 아닙니다."); return; }
+        if (Stash.Count(st, id) < n) { Err(s, "상자가 모자랍니다."); return; }
+        if (id == "chest_gold")
+        {
+            if (st["gcPend"] is JsonObject) { Err(s, "먼저 열어 둔 골드 상자를 받으세요."); return; }
+            // 골드 상자: 배율은 표의 가운데 칸, 대기 시간은 범위의 가운데, 기본은 1분에 10골드
+            var cfg = st["chestInfo"]?["goldChest"];
+            var muls = (cfg?["muls"] as JsonArray)?.Select(x => (float)Stash.Num(x)).ToArray() ?? new[] { 1f };
+            int idx = muls.Length / 2;
+            int minutes = (Stash.I(cfg?["minMinutes"], 10) + Stash.I(cfg?["maxMinutes"], 60)) / 2;
+            long bas = minutes * 10L;
+            long amount = (long)Math.Round(bas * muls[idx]);
+            Stash.Take(st, id, 1);
+            st["gcPend"] = new JsonObject { ["base"] = bas, ["mul"] = muls[idx], ["amount"] = amount, ["doubles"] = 0, ["minutes"] = minutes };
+            Send(s, Did(a, "goldChest", "goldChest", new JsonObject
+            {
+                ["ok"] = true, ["act"] = "open", ["amount"] = amount, ["base"] = bas, ["mul"] = muls[idx], ["doubles"] = 0, ["minutes"] = minutes, ["mulIdx"] = idx,
+            }));
+            return;
+        }
+        if (id == "chest_pick")
+        {
+            if (st["pick3"] is JsonArray open && open.Count == 3) { Err(s, "먼저 열어 둔 상자에서 하나를 고르세요."); return; }
+            var cands = new JsonArray(((_data["chests"]?["chest_pick"] as JsonArray) ?? new JsonArray()).Take(3).Select(x => (JsonNode)(string)x["id"]).ToArray());
+            if (cands.Count == 0) { Err(s, "상자가 비어 있습니다."); return; }
+            Stash.Take(st, id, 1);
+            st["pick3"] = cands.DeepClone();
+            Send(s, Did(a, "pick3Open", "pick3Open", new JsonObject { ["ok"] = true, ["chest"] = id, ["cands"] = cands }));
+            return;
+        }
+        Stash.Take(st, id, n);
+        var ids = new JsonArray(); var ns = new JsonArray();
+        JsonObject first = null;
+        for (int i = 0; i < n; i++)
+        {
+            long nth = Stash.L(st["totalChests"]);
+            var r = ChestRoll(id, nth);
+            st["totalChests"] = nth + 1;
+            string rid = (string)r["id"]; int rn = Stash.I(r["n"], 1);
+            GiveItem(st, rid, rn);
+            first ??= r;
+            ids.Add(rid); ns.Add(rn);
+        }
+        var res = new JsonObject { ["chest"] = id, ["reward"] = (string)first["id"], ["count"] = Stash.I(first["n"], 1) };
+        if (n > 1) Send(s, Did(a, "chest", "chest", res, "chestAll", ids, "chestAllN", ns, "chestOpened", n));
+        else Send(s, Did(a, "chest", "chest", res));
+    }
+
+    [Req("goldchest")]
+    void GoldChest(Session s, JsonObject m)
+    {
+        var a = s.Account; var st = a.State;
+        string mode = Str(m, "mode") ?? "";
+        if (st["gcPend"] is not JsonObject pend) { Err(s, "열어 둔 골드 상자가 없습니다."); return; }
+        long amount = Stash.L(pend["amount"]);
+        int doubles = Stash.I(pend["doubles"]);
+        JsonObject R(string act) => new()
+        {
+            ["ok"] = true, ["act"] = act, ["amount"] = Stash.L(pend["amount"]), ["base"] = pend["base"]?.DeepClone(), ["mul"] = pend["mul"]?.DeepClone(),
+            ["doubles"] = Stash.I(pend["doubles"]), ["minutes"] = pend["minutes"]?.DeepClone(),
+        };
+        if (mode == "double")
+        {
+            int max = Stash.I(st["chestInfo"]?["goldChest"]?["doubleMax"], 2);
+            if (doubles >= max) { Err(s, "더블은 " + max + "번까지입니다."); return; }
+            // 더블은 언제나 이긴다
+            pend["amount"] = amount * 2;
+            pend["doubles"] = doubles + 1;
+            var r = R("double"); r["win"] = true;
+            Send(s, Did(a, "goldChest", "goldChest", r));
+            return;
+        }
+        if (mode == "take")
+        {
+            Stash.AddGold(st, amount);
+            var r = R("take");
+            st.Remove("gcPend");
+            Send(s, Did(a, "goldChest", "goldChest", r));
+            return;
+        }
+        Err(s, "모르는 골드 상자 요청입니다.");
+    }
+
+    [Req("pick3")]
+    void Pick3(Session s, JsonObject m)
+    {
+        var a = s.Account; var st = a.State;
+        if (st["pick3"] is not JsonArray cands || cands.Count == 0) { Err(s, "고를 상자가 없습니다."); return; }
+        // 고른 카드가 곧 받는 것
+        int i = Math.Clamp(Int(m, "pick"), 0, cands.Count - 1);
+        string rid = (string)cands[i];
+        var row = ((_data["chests"]?["chest_pick"] as JsonArray) ?? new JsonArray()).FirstOrDefault(x => (string)x["id"] == rid);
+        GiveItem(st, rid, Stash.I(row?["n"], 1));
+        var list = cands.DeepClone();
+        st.Remove("pick3");
+        Send(s, Did(a, "pick3Done", "pick3Done", new JsonObject { ["ok"] = true, ["i"] = i, ["reward"] = rid, ["cands"] = list }));
+    }
+
+    // ───────── forge ─────────
+
+    [Req("enhance")]
+    void Enhance(Session s, JsonObject m)
+    {
+        var a = s.Account; var st = a.State;
+        int slot = Int(m, "slot");
+        string mode = Str(m, "mode") == "plain" ? "plain" : "dopa";
+        int times = Math.Clamp(Int(m, "times", 1), 1, 100), scrolls = Math.Max(0, Int(m, "scrolls"));
+        var eq = Stash.Equipped(st, slot);
+        if (eq == null) { Err(s, slot == 0 ? "끼고 있는 곡괭이가 없습니다." : "그 칸에 낀 장비가 없습니다."); return; }
+        long cost = Stash.L(st[mode == "plain" ? "costPlain" : "cost"], 100);
+        int max = Stash.I(st["gearEnhanceMax"]);
+        int plusFrom = Stash.I(eq["plus"]);
+        if (slot != 0 && max > 0 && plusFrom >= max) { Err(s, "이 부위는 +" + max + " 까지입니다."); return; }
+        if (Stash.Gold(st) < cost) { Err(s, "골드가 모자랍니다."); return; }
+        if (Stash.Count(st, "scroll") < scrolls) { Err(s, "강화 스크롤이 모자랍니다."); return; }
+        var all = new JsonArray();
+        JsonObject last = null;
+        long spent = 0; string stopped = null;
+        for (int t = 0; t < times; t++)
+        {
+            int plus = Stash.I(eq["plus"]);
+            if (slot != 0 && max > 0 && plus >= max) { stopped = "+" + max + " 에 닿아 멈췄습니다."; break; }
+            if (Stash.Gold(st) < cost) { stopped = "골드가 모자라 멈췄습니다."; break; }
+            if (!Stash.Take(st, "scroll", scrolls)) { stopped = "스크롤이 모자라 멈췄습니다."; break; }
+            Stash.AddGold(st, -cost);
+            spent += cost;
+            // 강화는 언제나 성공. 곡괭이는 옵션을 차례로(단계 순), 부위는 제 옵션 하나를 올린다.
+            // 상승치: 일반 강화는 고정값, 랜덤 강화는 범위의 가운데.
+            int o = slot == 0 ? plus % 3 : GearOpt((string)eq["itemId"]);
+            float gain = mode == "plain" ? Stash.F(st["gainFixed"], o) : (Stash.F(st["gainMin"], o) + Stash.F(st["gainMax"], o)) / 2f;
+            var opt = Stash.Floats(eq, "opt");
+            opt[o] = Stash.F(opt, o) + gain;
+            if (eq["cnt"] is not JsonArray cnt) eq["cnt"] = cnt = new JsonArray(0, 0, 0);
+            while (cnt.Count < 3) cnt.Add(0);
+            cnt[o] = Stash.I(cnt[o]) + 1;
+            eq["plus"] = plus + 1;
+            eq["spent"] = Stash.L(eq["spent"]) + cost;
+            last = new JsonObject
+            {
+                ["ok"] = true, ["attempted"] = true, ["mode"] = mode, ["slot"] = slot, ["plus"] = plus + 1, ["opt"] = o,
+                ["optName"] = OptNames[o], ["unit"] = OptUnits[o], ["gain"] = gain, ["value"] = Stash.F(opt, o), ["scrolls"] = scrolls, ["cost"] = cost,
+            };
+            all.Add(last.DeepClone());
+        }
+        var outp = Did(a, "enhance", "enhance", last);
+        if (times > 1)
+        {
+            outp["enhanceAll"] = all;
+            outp["batch"] = new JsonObject
+            {
+                ["tried"] = all.Count, ["wins"] = all.Count, ["fails"] = 0, ["plusFrom"] = plusFrom, ["plusTo"] = Stash.I(eq["plus"]),
+                ["spent"] = spent, ["stopped"] = stopped ?? "",
+            };
+        }
+        Send(s, outp);
+    }
+
+    /// <summary>A bag entry (at ≥ 0) or the equipped entry of slot.</summary>
+    static JsonObject Target(JsonObject st, int at, int slot) => at >= 0 ? Stash.At(st, at) : Stash.Equipped(st, slot);
+
+    [Req("refine")]
+    void Refine(Session s, JsonObject m)
+    {
+        var a = s.Account; var st = a.State;
+        var e = Target(st, Int(m, "at", -1), Int(m, "slot", -1));
+        string id = Stash.Id(e);
+        if (e == null || KindOf(id) != "equip") { Err(s, "재련할 장비가 없습니다."); return; }
+        int star = Stash.I(e["star"]), max = Stash.I(st["refineMax"], 5);
+        if (star >= max) { Err(s, "더는 재련할 수 없습니다."); return; }
+        var ores = st["refineOreId"] as JsonArray;
+        string ore = ores != null && ores.Count > 0 ? (string)ores[Math.Min(star, ores.Count - 1)] : "ore_copper";
+        int oreN = (int)Stash.F(st["refineOreN"], star);
+        long gold = (long)Stash.F(st["refineGold"], star);
+        if (Stash.Gold(st) < gold) { Err(s, "골드가 모자랍니다."); return; }
+        if (Stash.Count(st, ore) < oreN) { Err(s, NameOf(ore) + "이(가) 모자랍니다."); return; }
+        Stash.Take(st, ore, oreN);
+        Stash.AddGold(st, -gold);
+        // 재련은 언제나 성공
+        e["star"] = star + 1;
+        Send(s, Did(a, "refineRes", "refineRes", new JsonObject
+        {
+            ["ok"] = true, ["success"] = true, ["id"] = id, ["star"] = star + 1, ["ore"] = ore, ["oreN"] = oreN, ["gold"] = gold,
+            ["chance"] = Stash.F(st["refineChance"], star), ["nextChance"] = Stash.F(st["refineChance"], star + 1),
+        }));
+    }
+
+    [Req("resetoption")]
+    void ResetOption(Session s, JsonObject m)
+    {
+        var a = s.Account; var st = a.State;
+        var e = Target(st, Int(m, "at", -1), Int(m, "slot", -1));
+        int o = Int(m, "opt");
+        if (e == null || o < 0 || o > 2) { Err(s, "초기화할 장비가 없습니다."); return; }
+        int count = Stash.I((e["cnt"] as JsonArray)?.ElementAtOrDefault(o));
+        if (count <= 0) { Err(s, "그 옵션은 강화한 적이 없습니다."); return; }
+        float value = Stash.F(e["opt"], o);
+        int plus = Stash.I(e["plus"]);
+        Stash.Floats(e, "opt")[o] = 0.0;
+        ((JsonArray)e["cnt"])[o] = 0;
+        e["plus"] = Math.Max(0, plus - count);
+        Send(s, Did(a, "optreset", "optreset", new JsonObject
+        {
+            ["ok"] = true, ["id"] = Stash.Id(e), ["opt"] = o, ["optName"] = OptNames[o], ["unit"] = OptUnits[o], ["value"] = value,
+            ["count"] = count, ["plusBefore"] = plus, ["plus"] = Math.Max(0, plus - count),
+        }));
+    }
+
+    [Req("resetenhance")]
+    void ResetEnhance(Session s, JsonObject m)
+    {
+        var a = s.Account; var st = a.State;
+        var e = Target(st, Int(m, "at", -1), Int(m, "slot", -1));
+        int plus = Stash.I(e?["plus"]);
+        if (e == null || plus <= 0) { Err(s, "강화한 장비가 아닙니다."); return; }
+        e["plus"] = 0;
+        e["opt"] = new JsonArray(0.0, 0.0, 0.0);
+        e["cnt"] = new JsonArray(0, 0, 0);
+        Send(s, Did(a, "enhreset", "enhreset", new JsonObject { ["ok"] = true, ["id"] = Stash.Id(e), ["plusBefore"] = plus }));
+    }
+
+    /// <summary>The bag entries at those indices, all unlocked equipment of one rarity; null (and err sent) otherwise.</summary>
+    List<JsonObject> SameRarity(Session s, JsonObject st, int[] ats, int need)
+    {
+        var b = Stash.Bag(st);
+        if (ats.Length != need || ats.Distinct().Count() != need || ats.Any(i => i < 0 || i >= b.Count)) { Err(s, "같은 등급 장비 " + need + "개를 고르세요."); return null; }
+        var list = ats.Select(i => (JsonObject)b[i]).ToList();
+        if (list.Any(e => KindOf(Stash.Id(e)) != "equip" || Stash.Id(e) == "eq_pick_basic")) { Err(s, "장비만 넣을 수 있습니다."); return null; }
+        if (list.Any(Stash.Locked)) { Err(s, "잠긴 장비는 쓸 수 없습니다."); return null; }
+        if (list.Select(e => RarityOf(Stash.Id(e))).Distinct().Count() != 1) { Err(s, "같은 등급끼리만 됩니다."); return null; }
+        return list;
+    }
+
+    static int[] Ints(JsonObject m, string k) => (m[k] as JsonArray)?.Select(x => Stash.I(x, -1)).ToArray() ?? Array.Empty<int>();
+
+    static JsonArray Strs(IEnumerable<string> xs) => new(xs.Select(x => (JsonNode)x).ToArray());
+
+    [Req("recomb")]
+    void Recomb(Session s, JsonObject m)
+    {
+        var a = s.Account; var st = a.State;
+        var list = SameRarity(s, st, Ints(m, "ats"), 2);
+        if (list == null) return;
+        var used = list.Select(Stash.Id).ToArray();
+        foreach (var e in list) Stash.Bag(st).Remove(e);
+        // 재조합: 같은 등급의 다른 장비 하나
+        string reward = EquipOfRarity(RarityOf(used[0]), used[0]);
+        GiveItem(st, reward, 1);
+        Send(s, Did(a, "recombDone", "recombDone", new JsonObject { ["ok"] = true, ["used"] = Strs(used), ["reward"] = reward }));
+    }
+
+    // 장비 합성: 같은 등급 셋 → 한 등급 위 하나 (터지지 않는다)
+    JsonObject FuseThree(JsonObject st, List<JsonObject> list)
+    {
+        var used = list.Select(Stash.Id).ToArray();
+        int r = RarityOf(used[0]);
+        foreach (var e in list) Stash.Bag(st).Remove(e);
+        string reward = EquipOfRarity(Math.Min(8, r + 1));
+        GiveItem(st, reward, 1);
+        return new JsonObject { ["used"] = Strs(used), ["reward"] = reward, ["tier"] = RarityOf(reward) - r, ["rarity"] = RarityOf(reward), ["burst"] = false };
+    }
+
+    [Req("fuseequip")]
+    void FuseEquip(Session s, JsonObject m)
+    {
+        var a = s.Account; var st = a.State;
+        var list = SameRarity(s, st, Ints(m, "ats"), 3);
+        if (list == null) return;
+        var r = FuseThree(st, list);
+        r.Remove("rarity");
+        r["ok"] = true;
+        Send(s, Did(a, "fuseEquipDone", "fuseEquipDone", r));
+    }
+
+    [Req("fuseequipall")]
+    void FuseEquipAll(Session s, JsonObject m)
+    {
+        var a = s.Account; var st = a.State;
+        var results = new JsonArray();
+        // 일반~유니크를 셋씩, 강화·감정이 덜 된 것부터 (화면의 일괄 합성과 같은 순서)
+        for (int r = 0; r <= 3; r++)
+        {
+            var cand = Stash.Bag(st).OfType<JsonObject>()
+                .Where(e => KindOf(Stash.Id(e)) == "equip" && Stash.Id(e) != "eq_pick_basic" && !Stash.Locked(e) && RarityOf(Stash.Id(e)) == r)
+                .OrderBy(e => Stash.I(e["plus"]) * 2 + (e["graded"] is JsonValue g && g.TryGetValue(out bool gb) && gb ? 1 : 0)).ToList();
+            for (int i = 0; i + 3 <= cand.Count; i += 3) results.Add(FuseThree(st, cand.GetRange(i, 3)));
+        }
+        if (results.Count == 0) { Err(s, "같은 등급이 셋 모인 장비가 없습니다."); return; }
+        Send(s, Did(a, "fuseEquipAllDone", "fuseEquipAllDone", new JsonObject { ["ok"] = true, ["n"] = results.Count, ["results"] = results }));
+    }
+
+    [Req("fuse")]
+    void Fuse(Session s, JsonObject m)
+    {
+        var a = s.Account; var st = a.State;
+        string id = Str(m, "id");
+        int n = Math.Max(1, Int(m, "n", 1)), per = Math.Max(1, Stash.I(st["fuseCount"], 5));
+        if (KindOf(id) != "ore") { Err(s, "광석만 조합할 수 있습니다."); return; }
+        if (!Stash.Take(st, id, per * n)) { Err(s, NameOf(id) + "이(가) 모자랍니다. " + per * n + "개가 필요합니다."); return; }
+        // 조합: 그 광석 등급의 장비 하나씩 (등급은 그대로, 터지지 않는다)
+        var all = new JsonArray();
+        for (int i = 0; i < n; i++)
+        {
+            string reward = EquipOfRarity(RarityOf(id));
+            GiveItem(st, reward, 1);
+            all.Add(new JsonObject { ["id"] = id, ["used"] = per, ["reward"] = reward, ["tier"] = 0, ["burst"] = false });
+        }
+        var one = (JsonObject)all[0].DeepClone();
+        one["used"] = per * n;
+        if (n > 1) Send(s, Did(a, "fuse", "fuse", one, "fuseAll", all, "fuseN", n));
+        else Send(s, Did(a, "fuse", "fuse", one));
+    }
+
+    /// <summary>Legend-up, ascend, taecho: `need` unlocked items of rarity `from` in bag order (the one at `at` first)
+    /// (+ ore) → one of rarity `to`. Always succeeds.</summary>
+    void Promote(Session s, JsonObject m, int from, int to, string needKey, string ore, int oreN, string act)
+    {
+        var a = s.Account; var st = a.State;
+        int need = Math.Max(1, Stash.I(st[needKey], 3));
+        var b = Stash.Bag(st);
+        var cand = b.OfType<JsonObject>().Where(e => KindOf(Stash.Id(e)) == "equip" && !Stash.Locked(e) && RarityOf(Stash.Id(e)) == from).ToList();
+        var at = Stash.At(st, Int(m, "at", -1));
+        if (at != null && cand.Remove(at)) cand.Insert(0, at);
+        if (cand.Count < need) { Err(s, "재료 장비가 모자랍니다. " + need + "개가 필요합니다."); return; }
+        if (ore != null && Stash.Count(st, ore) < oreN) { Err(s, NameOf(ore) + "이(가) 모자랍니다."); return; }
+        var list = cand.Take(need).ToList();
+        var used = list.Select(Stash.Id).ToArray();
+        foreach (var e in list) b.Remove(e);
+        if (ore != null) Stash.Take(st, ore, oreN);
+        string reward = EquipOfRarity(to);
+        GiveItem(st, reward, 1);
+        Send(s, Did(a, act, act, new JsonObject { ["ok"] = true, ["burst"] = false, ["used"] = Strs(used), ["reward"] = reward, ["nextChance"] = 0 }));
+    }
+
+    [Req("legendup")]
+    void LegendUp(Session s, JsonObject m) => Promote(s, m, 4, 5, "legendNeed", null, 0, "legendRes");
+
+    [Req("ascend")]
+    void Ascend(Session s, JsonObject m) => Promote(s, m, 5, 6, "ascendNeed", null, 0, "ascend");
+
+    [Req("taecho")]
+    void Taecho(Session s, JsonObject m) => Promote(s, m, 6, 8, "taechoNeed", "ore_moon", Math.Max(0, Stash.I(s.Account.State["taechoOre"])), "taechoRes");
+}

@@ -1,0 +1,258 @@
+// Stands in for the game server: pets (hatch, feed, fuse, lead, free) and dispatch (send, cancel,
+// return). The pet view (`pet`) and the dispatch view (`dispatch`) live in the account's state.
+using System.Text.Json.Nodes;
+
+namespace TalleNo.Server;
+
+public sealed partial class GameServer
+{
+    static readonly string[] PetRarNames = { "일반", "고급", "희귀", "영웅", "전설", "신화", "고대", "스페셜" };
+
+    static long NowSec => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+
+    // 펫 화면은 처음 펫을 다룰 때 "pets" 기본값으로 생긴다
+    JsonObject PetView(JsonObject st)
+    {
+        if (st["pet"] is not JsonObject p) st["pet"] = p = new JsonObject();
+        if (_data["pets"] is JsonObject d) FillMissing(p, d);
+        Stash.Arr(p, "list");
+        return p;
+    }
+
+    static JsonObject DispView(JsonObject st)
+    {
+        if (st["dispatch"] is not JsonObject d) st["dispatch"] = d = new JsonObject();
+        Stash.Arr(d, "jobs");
+        return d;
+    }
+
+    JsonObject PetOf(JsonObject st, string uid)
+        => string.IsNullOrEmpty(uid) ? null : PetView(st)["list"].AsArray().OfType<JsonObject>().FirstOrDefault(x => (string)x["u"] == uid);
+
+    static bool PetAway(JsonObject st, string uid)
+        => DispView(st)["jobs"].AsArray().Any(j => !string.IsNullOrEmpty(uid) && (string)j?["pet"] == uid);
+
+    // 특기 값: 종의 등급별 값에 레벨마다 +10%
+    static void PetNumbers(JsonObject pv, JsonObject pet, string on, bool away)
+    {
+        var sp = pv["species"]?.AsArray().OfType<JsonObject>().FirstOrDefault(x => (string)x["id"] == (string)pet["sp"]);
+        int r = Stash.I(pet["r"]), lv = Math.Max(1, Stash.I(pet["lv"], 1)), lvMax = Math.Max(1, Stash.I(pv["lvMax"], 30));
+        float baseV = Stash.F(sp?["vals"], r);
+        pet["label"] = (string)sp?["label"] ?? "";
+        pet["unit"] = (string)sp?["unit"] ?? "";
+        float eff = baseV * (1f + 0.1f * (lv - 1)), effMax = baseV * (1f + 0.1f * (lvMax - 1));
+        pet["eff"] = eff; pet["value"] = eff;
+        pet["effMax"] = effMax; pet["max"] = effMax;
+        pet["pv"] = 0; pet["pvMax"] = 0;
+        pet["need"] = 100L * lv;
+        pet["active"] = (string)pet["u"] == on;
+        pet["own"] = false;
+        pet["away"] = away;
+    }
+
+    /// <summary>Keeps the pet view's counts and each pet's numbers in step, and the pets free to dispatch.</summary>
+    void PetsInStep(JsonObject st)
+    {
+        if (st["pet"] is not JsonObject pv) return;
+        pv["eggs"] = Stash.Count(st, "pet_egg");
+        pv["eggsOdd"] = Stash.Count(st, "pet_egg_odd");
+        string on = (string)pv["on"] ?? "";
+        var free = new JsonArray();
+        foreach (var pet in Stash.Arr(pv, "list").OfType<JsonObject>())
+        {
+            bool away = PetAway(st, (string)pet["u"]);
+            PetNumbers(pv, pet, on, away);
+            if (!away) free.Add(new JsonObject { ["u"] = pet["u"]?.DeepClone(), ["sp"] = pet["sp"]?.DeepClone(), ["r"] = pet["r"]?.DeepClone(), ["pct"] = 5f * (Stash.I(pet["r"]) + 1) });
+        }
+        if (st["dispatch"] is JsonObject d)
+        {
+            d["pets"] = free;
+            foreach (var j in Stash.Arr(d, "jobs").OfType<JsonObject>()) j["leftSec"] = Math.Max(0, Stash.L(j["due"]) - NowSec);
+        }
+    }
+
+    [Req("hatch")]
+    void Hatch(Session s, JsonObject m)
+    {
+        var a = s.Account; var st = a.State;
+        string egg = Str(m, "id") ?? "pet_egg";
+        var pv = PetView(st);
+        var species = pv["species"]?.AsArray();
+        if (KindOf(egg) != "egg") { Err(s, "알이 아닙니다."); return; }
+        if (species == null || species.Count == 0) { Err(s, "부화할 수 있는 펫이 없습니다."); return; }
+        if (pv["list"].AsArray().Count >= Stash.I(pv["max"], 10)) { Err(s, "사육장이 가득 찼습니다."); return; }
+        if (!Stash.Take(st, egg, 1)) { Err(s, NameOf(egg) + "이(가) 없습니다."); return; }
+        // 종은 표를 차례대로, 등급은 알의 가장 낮은 등급 (펫 알 일반 · 이상한 알 희귀)
+        int nth = Stash.I(st["petHatched"]);
+        st["petHatched"] = nth + 1;
+        var sp = (JsonObject)species[nth % species.Count];
+        var pet = new JsonObject
+        {
+            ["u"] = "p" + (nth + 1), ["sp"] = (string)sp["id"], ["name"] = (string)sp["name"], ["r"] = egg == "pet_egg_odd" ? 2 : 0, ["lv"] = 1, ["xp"] = 0,
+        };
+        pv["list"].AsArray().Add(pet);
+        PetNumbers(pv, pet, (string)pv["on"], false);
+        Send(s, Did(a, "hatched", "hatched", new JsonObject { ["ok"] = true, ["egg"] = egg, ["pet"] = pet.DeepClone() }));
+    }
+
+    [Req("petfeed")]
+    void PetFeed(Session s, JsonObject m)
+    {
+        var a = s.Account; var st = a.State;
+        var pv = PetView(st);
+        var pet = PetOf(st, Str(m, "uid"));
+        if (pet == null) { Err(s, "그 펫이 없습니다."); return; }
+        var food = (m["food"] as JsonArray)?.OfType<JsonObject>().Select(x => (id: (string)x["id"], n: Stash.I(x["n"]))).Where(x => x.n > 0).ToList() ?? new();
+        if (food.Count == 0) { Err(s, "먹일 광석을 고르세요."); return; }
+        foreach (var f in food)
+        {
+            if (KindOf(f.id) != "ore") { Err(s, "광석만 먹일 수 있습니다."); return; }
+            if (Stash.Count(st, f.id) < f.n) { Err(s, NameOf(f.id) + "이(가) 모자랍니다."); return; }
+        }
+        long value = 0;
+        foreach (var f in food) { Stash.Take(st, f.id, f.n); value += Stash.L(ItemRowOf(f.id)?["price"]) * f.n; }
+        int lvFrom = Math.Max(1, Stash.I(pet["lv"], 1)), lv = lvFrom, lvMax = Stash.I(pv["lvMax"], 30);
+        long xp = Stash.L(pet["xp"]) + value;
+        while (lv < lvMax && xp >= 100L * lv) { xp -= 100L * lv; lv++; }
+        pet["lv"] = lv; pet["xp"] = xp;
+        PetNumbers(pv, pet, (string)pv["on"], PetAway(st, (string)pet["u"]));
+        Send(s, Did(a, "petFed", "petFed", new JsonObject { ["ok"] = true, ["pet"] = pet.DeepClone(), ["lvFrom"] = lvFrom, ["lvTo"] = lv, ["value"] = value }));
+    }
+
+    [Req("petfuse")]
+    void PetFuse(Session s, JsonObject m)
+    {
+        var a = s.Account; var st = a.State;
+        var pv = PetView(st);
+        var uids = (m["uids"] as JsonArray)?.Select(x => (string)x).Distinct().ToList() ?? new();
+        var pets = uids.Select(u => PetOf(st, u)).ToList();
+        if (pets.Count != 3 || pets.Any(x => x == null)) { Err(s, "같은 등급 펫 셋을 고르세요."); return; }
+        if (pets.Select(x => Stash.I(x["r"])).Distinct().Count() != 1) { Err(s, "같은 등급끼리만 합성할 수 있습니다."); return; }
+        if (pets.Any(x => (string)x["u"] == (string)pv["on"] || PetAway(st, (string)x["u"]))) { Err(s, "데리고 다니거나 파견 나간 펫은 쓸 수 없습니다."); return; }
+        int r = Stash.I(pets[0]["r"]);
+        if (r >= 7) { Err(s, "더 올릴 등급이 없습니다."); return; }
+        foreach (var p in pets) pv["list"].AsArray().Remove(p);
+        // 합성은 언제나 한 등급 위 — 첫 펫의 종으로
+        int nth = Stash.I(st["petHatched"]);
+        st["petHatched"] = nth + 1;
+        var pet = new JsonObject
+        {
+            ["u"] = "p" + (nth + 1), ["sp"] = pets[0]["sp"]?.DeepClone(), ["name"] = pets[0]["name"]?.DeepClone(), ["r"] = r + 1, ["lv"] = 1, ["xp"] = 0,
+        };
+        pv["list"].AsArray().Add(pet);
+        PetNumbers(pv, pet, (string)pv["on"], false);
+        Send(s, Did(a, "petFused", "petFused", new JsonObject { ["ok"] = true, ["up"] = true, ["pet"] = pet.DeepClone() }));
+    }
+
+    [Req("petequip")]
+    void PetEquip(Session s, JsonObject m)
+    {
+        var a = s.Account; var st = a.State;
+        var pv = PetView(st);
+        string uid = Str(m, "uid") ?? "";
+        if (uid.Length == 0)
+        {
+            pv["on"] = "";
+            Send(s, Did(a, "petEquipped", "petEquipped", new JsonObject { ["ok"] = true, ["pet"] = null }));
+            return;
+        }
+        var pet = PetOf(st, uid);
+        if (pet == null) { Err(s, "그 펫이 없습니다."); return; }
+        if (PetAway(st, uid)) { Err(s, "파견 나간 펫은 데려갈 수 없습니다."); return; }
+        pv["on"] = uid;
+        PetNumbers(pv, pet, uid, false);
+        Send(s, Did(a, "petEquipped", "petEquipped", new JsonObject { ["ok"] = true, ["pet"] = pet.DeepClone() }));
+    }
+
+    [Req("petfree")]
+    void PetFree(Session s, JsonObject m)
+    {
+        var a = s.Account; var st = a.State;
+        var pv = PetView(st);
+        string uid = Str(m, "uid");
+        var pet = PetOf(st, uid);
+        if (pet == null) { Err(s, "그 펫이 없습니다."); return; }
+        if (PetAway(st, uid)) { Err(s, "파견 나간 펫은 보낼 수 없습니다."); return; }
+        pv["list"].AsArray().Remove(pet);
+        if ((string)pv["on"] == uid) pv["on"] = "";
+        Send(s, Did(a, "petFreed", "petFreed", new JsonObject { ["ok"] = true, ["pet"] = pet }));
+    }
+
+    // ───────── dispatch ─────────
+
+    [Req("dispatch")]
+    void Dispatch(Session s, JsonObject m)
+    {
+        var a = s.Account; var st = a.State;
+        var d = DispView(st);
+        string placeId = Str(m, "place"), petU = Str(m, "pet") ?? "";
+        int min = Int(m, "min");
+        var place = d["places"]?.AsArray().OfType<JsonObject>().FirstOrDefault(x => (string)x["id"] == placeId);
+        var time = d["times"]?.AsArray().OfType<JsonObject>().FirstOrDefault(x => Stash.I(x["min"]) == min);
+        if (place == null || !((bool?)place["open"] ?? false)) { Err(s, "갈 수 없는 곳입니다."); return; }
+        if (time == null) { Err(s, "고를 수 없는 시간입니다."); return; }
+        if (d["jobs"].AsArray().Count >= Stash.I(d["slots"], 1)) { Err(s, "파견 칸이 가득 찼습니다."); return; }
+        var pet = PetOf(st, petU);
+        if (petU.Length > 0 && pet == null) { Err(s, "그 펫이 없습니다."); return; }
+        if (pet != null && PetAway(st, petU)) { Err(s, "이미 파견 나간 펫입니다."); return; }
+        float petPct = pet == null ? 0f : 5f * (Stash.I(pet["r"]) + 1);
+        // 선금: 화면과 같은 셈 (무료 장소는 0)
+        double worth = Stash.Num(d["base"], 100) * (min / 60.0) * Stash.Num(time["k"], 1) * Stash.Num(place["mul"], 1) * (1 + petPct / 100.0);
+        long cost = ((bool?)place["free"] ?? false) ? 0 : (long)Math.Round(worth * Stash.Num(d["costRate"], 0.1));
+        if (Stash.Gold(st) < cost) { Err(s, "골드가 모자랍니다."); return; }
+        Stash.AddGold(st, -cost);
+        int nth = Stash.I(st["dispSent"]);
+        st["dispSent"] = nth + 1;
+        long now = NowSec, due = now + min * 60L;
+        string name = (string)place["name"];
+        d["jobs"].AsArray().Add(new JsonObject
+        {
+            ["id"] = "d" + (nth + 1), ["place"] = placeId, ["name"] = name, ["pet"] = petU, ["min"] = min, ["petPct"] = petPct,
+            ["at"] = now, ["due"] = due, ["leftSec"] = min * 60,
+        });
+        Send(s, Did(a, "dispatchSent", "dispatchSent", new JsonObject
+        {
+            ["place"] = placeId, ["name"] = pet != null ? (string)pet["name"] : name, ["min"] = min, ["due"] = due, ["cost"] = cost,
+        }));
+    }
+
+    [Req("dispcancel")]
+    void DispCancel(Session s, JsonObject m)
+    {
+        var a = s.Account; var st = a.State;
+        var jobs = DispView(st)["jobs"].AsArray();
+        var j = jobs.OfType<JsonObject>().FirstOrDefault(x => (string)x["id"] == Str(m, "id"));
+        if (j == null) { Err(s, "이미 돌아왔거나 없는 파견입니다."); return; }
+        jobs.Remove(j);
+        Send(s, Did(a, "dispcancel", "dispCanceled", new JsonObject { ["id"] = j["id"]?.DeepClone(), ["name"] = j["name"]?.DeepClone(), ["min"] = j["min"]?.DeepClone() }));
+    }
+
+    /// <summary>Finishes the dispatches that are due: their loot goes onto the cart (`dispatch.cart.items`).
+    /// Loot: the place's first loot, one per 10 minutes.</summary>
+    JsonArray DispatchDue(JsonObject st)
+    {
+        var done = new JsonArray();
+        if (st["dispatch"] is not JsonObject d || d["jobs"] is not JsonArray jobs) return done;
+        long now = NowSec;
+        foreach (var j in jobs.OfType<JsonObject>().Where(x => Stash.L(x["due"]) <= now).ToList())
+        {
+            jobs.Remove(j);
+            var place = d["places"]?.AsArray().OfType<JsonObject>().FirstOrDefault(x => (string)x["id"] == (string)j["place"]);
+            string loot = (string)(place?["loot"] as JsonArray)?.FirstOrDefault() ?? "ore_stone";
+            int n = Math.Max(1, Stash.I(j["min"]) / 10);
+            if (d["cart"] is not JsonObject cart)
+                d["cart"] = cart = new JsonObject { ["items"] = new JsonArray(), ["at"] = now, ["mature"] = 0, ["matureMin"] = 120, ["agedSec"] = 0, ["robbable"] = false };
+            var items = Stash.Arr(cart, "items");
+            var row = items.OfType<JsonObject>().FirstOrDefault(x => (string)x["id"] == loot);
+            if (row != null) row["n"] = Stash.I(row["n"]) + n;
+            else items.Add(new JsonObject { ["id"] = loot, ["n"] = n });
+            done.Add(new JsonObject
+            {
+                ["id"] = j["id"]?.DeepClone(), ["place"] = j["place"]?.DeepClone(), ["name"] = j["name"]?.DeepClone(), ["pet"] = j["pet"]?.DeepClone(),
+                ["min"] = j["min"]?.DeepClone(), ["petPct"] = j["petPct"]?.DeepClone(), ["at"] = now,
+                ["items"] = new JsonArray(new JsonObject { ["id"] = loot, ["n"] = n }),
+            });
+        }
+        return done;
+    }
+}

@@ -1,0 +1,204 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.Json.Nodes;
+using TalleNo.Host;
+using UnityEngine.UIElements;
+using Xunit;
+
+namespace ChatWindow.Tests
+{
+    // Jobs 12–20 through the host's own setup against the game-server stand-in.
+    [Collection("items")]
+    public class JobsWorldTests
+    {
+        // A returning player: the account and its nickname were made earlier (from another client), this computer
+        // has shown the tutorial before, simple mode is on; logged in from the login view.
+        static ChatHost Ready(World w, string name)
+        {
+            var c = new TalleNo.Net.ChatClient();
+            c.Login(name, "secret1", "join");
+            var until = DateTime.UtcNow.AddSeconds(5);
+            while (c.Now != TalleNo.Net.ChatClient.State.로그인됨 && DateTime.UtcNow < until)
+            {
+                c.NetTick();
+                while (c.Poll(out _)) { }
+                System.Threading.Thread.Sleep(20);
+            }
+            c.Rename(name);
+            System.Threading.Thread.Sleep(200);
+            c.Stop();
+            UnityEngine.PlayerPrefs.SetInt("TalleNo.TutorialDone." + name, 1);
+            w.SimpleMode();
+            var h = w.Join(name);
+            h.WaitFor(() => !string.IsNullOrEmpty(h.Root.Q<Label>("notice-gold").text), 5000);   // the state has come
+            return h;
+        }
+
+        static bool InLog(ChatHost h, string part)
+            => h.Root.Q<ScrollView>("log").Query<Label>().ToList().Any(l => l.text != null && l.text.Contains(part));
+
+        // Shown anywhere (log, notices, popups, overlays).
+        static bool Shows(ChatHost h, string part) => h.Show().Contains(part);
+
+        static long Num(JsonNode n) => long.Parse(n.ToJsonString());
+
+        static bool Sheet(ChatHost h, string part)
+            => h.Root.Q("sheet-body").Query<TextElement>().ToList().Any(l => l.text != null && l.text.Contains(part));
+
+        static Button SheetButton(ChatHost h, string start)
+            => h.Root.Q("sheet-body").Query<Button>().ToList().FirstOrDefault(b => b.text != null && b.text.StartsWith(start));
+
+        static void Tap(VisualElement e)
+        {
+            using (var ev = ClickEvent.GetPooled()) { ev.target = e; e.SendEvent(ev); }
+        }
+
+        static int Count(JsonObject st, string id)
+            => st["bag"].AsArray().OfType<JsonObject>().Where(x => (string)x["id"] == id).Sum(x => (int)Num(x["count"]));
+
+        [Fact]
+        public void CollectingTheCartPutsItsOresInTheBag()
+        {
+            using (var w = new World())
+            {
+                var h = Ready(w, "광차주인");
+                int before = Count(w.Server.StateOf("광차주인"), "ore_copper");
+                h.Click("btn-disp");
+                Assert.True(h.WaitFor(() => SheetButton(h, "지금 걷기") != null, 5000));
+                Tap(SheetButton(h, "지금 걷기"));
+                Assert.True(h.WaitFor(() => Shows(h, "광차를 걷었습니다 (100%)"), 5000));
+                Assert.Equal(before + 10, Count(w.Server.StateOf("광차주인"), "ore_copper"));
+            }
+        }
+
+        [Fact]
+        public void ABoughtTicketShowsAndItsDrawReplays()
+        {
+            using (var w = new World())
+            {
+                var h = Ready(w, "복권광부");
+                h.Click("btn-market");
+                h.Click("복권");
+                Assert.True(h.WaitFor(() => SheetButton(h, "복권 사기") != null, 5000));
+                h.Click(SheetButton(h, "복권 사기").text);
+                h.Click("자동");
+                h.Click("구매 · 100");
+                Assert.True(h.WaitFor(() => Sheet(h, "1 / 5장"), 5000));
+                Assert.Equal(900, Num(w.Server.StateOf("복권광부")["gold"]));
+                h.Click("경주 다시 보기");
+                Assert.True(h.WaitFor(() => Shows(h, "광석 복권 · "), 5000));
+            }
+        }
+
+        [Fact]
+        public void ADungeonRunIsWonAndPaid()
+        {
+            using (var w = new World())
+            {
+                var h = Ready(w, "던전광부");
+                h.Click("btn-dungeon");
+                Assert.True(h.WaitFor(() => h.Find("입장") != null, 5000));
+                h.Click("입장");
+                Assert.True(h.WaitFor(() => h.Root.Q<Label>("sheet-title").text == "박쥐 동굴", 5000));
+                var st = w.Server.StateOf("던전광부");
+                Assert.Equal(1200, Num(st["gold"]));
+                Assert.Equal(2, Num(st["dungeon"]["left"]));
+            }
+        }
+
+        [Fact]
+        public void AGuildIsMadeAndItsChatReachesTheGuildTab()
+        {
+            using (var w = new World())
+            {
+                var h = Ready(w, "길드장");
+                h.Click("seg-log");
+                Tap(h.Root.Q<Label>("room-sub"));
+                Assert.True(h.WaitFor(() => h.Find("길드 찾기") != null || SheetButton(h, "길드 만들기") != null, 5000));
+                if (SheetButton(h, "길드 만들기") == null) h.Click("길드 찾기");
+                Assert.True(h.WaitFor(() => SheetButton(h, "길드 만들기") != null, 5000));
+                h.Click(SheetButton(h, "길드 만들기").text);
+                var pop = h.Root.Query(className: "confirm").ToList().Last(p => p.Q<Label>(className: "item-name")?.text == "길드 만들기");
+                pop.Q<TextField>().value = "광부단";
+                h.Click("만들기");
+                Assert.True(h.WaitFor(() => Sheet(h, "멤버 1/20"), 5000));
+                Assert.Equal(500, Num(w.Server.StateOf("길드장")["gold"]));
+            }
+        }
+
+        [Fact]
+        public void AttendanceStampsTheDayAndPays()
+        {
+            using (var w = new World())
+            {
+                var h = Ready(w, "출석광부");
+                h.Click("btn-quest");
+                Assert.True(h.WaitFor(() => h.Find("출석") != null, 5000));
+                h.Click("출석");
+                var go = h.Root.Q("sheet-body").Query<Button>(className: "q-claim").ToList().FirstOrDefault(b => b.text == "출석");
+                Assert.NotNull(go);
+                Tap(go);
+                Assert.True(h.WaitFor(() => Shows(h, "출석 1칸째"), 5000));
+                Assert.Equal(2000, Num(w.Server.StateOf("출석광부")["gold"]));
+            }
+        }
+
+        [Fact]
+        public void SentInquiryIsAnswered()
+        {
+            using (var w = new World())
+            {
+                var h = Ready(w, "문의광부");
+                h.Click("btn-menu");
+                h.Click("문의하기");
+                h.Root.Q("sheet-body").Q<TextField>(className: "inq-text").value = "광차가 안 보여요";
+                h.Click("전송");
+                Assert.True(h.WaitFor(() => InLog(h, "문의를 보냈습니다"), 5000));
+            }
+        }
+
+        [Fact]
+        public void TheTutorialGivesAChestAndAFreeEnhance()
+        {
+            using (var w = new World())
+            {
+                var h = Ready(w, "새내기");
+                h.Click("btn-menu");
+                h.Click("튜토리얼 다시 보기");
+                Assert.NotNull(h.Root.Q(className: "tut"));
+                Assert.True(h.WaitFor(() => w.Server.StateOf("새내기")["tutEnh"] != null, 5000));
+                Assert.Equal("true", w.Server.StateOf("새내기")["tutEnh"].ToJsonString());
+            }
+        }
+
+        [Fact]
+        public void ANewVersionIsFetchedUpToTheLauncher()
+        {
+            using (var w = new World())
+            {
+                var h = Ready(w, "패치광부");
+                string zip = Path.Combine(Path.GetTempPath(), "talleno-update", "talleno-2.0.350.zip");
+                if (File.Exists(zip)) File.Delete(zip);
+                w.Server.Release("2.0.350", "2.0.349", "2.0.350");
+                Assert.True(h.WaitFor(() => h.Find("업데이트") is Button, 5000));
+                h.Click("업데이트");
+                Assert.True(h.WaitFor(() => h.Show().Contains("런처를 찾지 못했습니다"), 10000));
+                Assert.True(File.Exists(zip));
+            }
+        }
+
+        [Fact]
+        public void AnAdminCommandIsRefusedToAPlayer()
+        {
+            using (var w = new World())
+            {
+                var h = Ready(w, "보통광부");
+                h.Type("input", "/공지 모두 모여라");
+                h.Click("btn-send");
+                Assert.True(h.WaitFor(() => InLog(h, "운영자만 쓸 수 있는 명령입니다."), 5000));
+                Assert.False(InLog(h, "[공지] 모두 모여라"));
+            }
+        }
+    }
+}
