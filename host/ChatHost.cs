@@ -110,9 +110,15 @@ namespace TalleNo.Host
             if (e == null) return false;
             // A label inside a button passes the click on to the button, as the pointer would.
             while (!(e is Button) && e.parent != null && e.parent is Button) e = e.parent;
+            Tap(e);
+            return true;
+        }
+
+        /// <summary>Clicks this very element, found by the caller, and steps a frame.</summary>
+        public void Tap(VisualElement e)
+        {
             using (var ev = ClickEvent.GetPooled()) { ev.target = e; e.SendEvent(ev); }
             Step();
-            return true;
         }
 
         public bool Type(string name, string text)

@@ -3,6 +3,7 @@ using TalleNo.Host;
 using TalleNo.Net;
 using UnityEngine.UIElements;
 using Xunit;
+using static ChatWindow.Tests.World;
 
 namespace ChatWindow.Tests
 {
@@ -10,44 +11,16 @@ namespace ChatWindow.Tests
     [Collection("items")]
     public class JobsBagTests
     {
-        // What the program said: the chat log, its notices and toasts (any label on screen).
-        static bool InLog(ChatHost h, string part)
-        {
-            return h.Root.Query<Label>().ToList().Any(l => l.text != null && l.text.Contains(part));
-        }
-
-        static void Tap(ChatHost h, VisualElement e)
-        {
-            using (var ev = ClickEvent.GetPooled()) { ev.target = e; e.SendEvent(ev); }
-            h.Step();
-        }
-
         // The n-th filled item cell of the open sheet's first grid (bag or shop sale grid).
         static VisualElement Cell(ChatHost h, int n)
             => h.Root.Q("sheet-body").Q(className: "bag-grid").Query(className: "cell").ToList()[n];
-
-        static ChatHost Miner(World w, string name)
-        {
-            // A miner who joined earlier and went through the tutorial then (job 18 has its own test; it
-            // closes the sheets): the program starts again on the stored login.
-            w.Join(name);
-            UnityEngine.PlayerPrefs.SetInt("TalleNo.TutorialDone." + name, 1);
-            UnityEngine.PlayerPrefs.Save();
-            var h = w.Start();
-            Assert.True(h.WaitFor(() => !w.LoginShown && h.Root.Q<Label>("stat-rate").text != ""));
-            w.SimpleMode();
-            // The program asks once for a nickname a few seconds in; this miner keeps the login name.
-            Assert.True(h.WaitFor(() => h.Find("나중에") != null, 8000));
-            h.Click("나중에");
-            return h;
-        }
 
         [Fact]
         public void AnotherPlayerCanBeInspectedReportedAndBlocked()
         {
             using (var w = new World())
             {
-                var h = Miner(w, "보는광부");
+                var h = w.Returning("보는광부");
                 var other = new ChatClient();
                 other.Login("옆광부", "secret1", "");
                 Assert.True(h.WaitFor(() =>
@@ -64,16 +37,16 @@ namespace ChatWindow.Tests
 
                 h.Click("신고하기");
                 h.Click("신고");
-                Assert.True(h.WaitFor(() => InLog(h, "옆광부 님을 [기타] 사유로 신고했습니다")));
+                Assert.True(h.WaitFor(() => Said(h, "옆광부 님을 [기타] 사유로 신고했습니다")));
 
                 h.Click("room-sub");
                 h.Click("옆광부");
                 h.Click("차단하기");
-                Assert.True(h.WaitFor(() => InLog(h, "옆광부 님을 차단했습니다")));
+                Assert.True(h.WaitFor(() => Said(h, "옆광부 님을 차단했습니다")));
                 other.Say("차단된 뒤의 말");
                 other.NetTick();
                 h.Wait(800);
-                Assert.False(InLog(h, "차단된 뒤의 말"));
+                Assert.False(Said(h, "차단된 뒤의 말"));
                 other.Stop();
             }
         }
@@ -83,7 +56,7 @@ namespace ChatWindow.Tests
         {
             using (var w = new World())
             {
-                var h = Miner(w, "캐는광부");
+                var h = w.Returning("캐는광부");
                 // The client ticks every 10 seconds; two ores of floor 1 reach floor 2 and level 2.
                 Assert.True(h.WaitFor(() => h.Root.Q<Label>(className: "hdr-floor").text == "2층", 16000));
                 Assert.Equal("구리 갱도", h.Root.Q<Label>("room-name").text);
@@ -99,18 +72,18 @@ namespace ChatWindow.Tests
         {
             using (var w = new World())
             {
-                var h = Miner(w, "가방광부");
+                var h = w.Returning("가방광부");
                 h.Click("btn-bag");
-                Tap(h, Cell(h, 0));                       // 나무 곡괭이
+                h.Tap(Cell(h, 0));                       // 나무 곡괭이
                 h.Click("교체");
-                Assert.True(h.WaitFor(() => InLog(h, "나무 곡괭이를 장착했습니다.")));
+                Assert.True(h.WaitFor(() => Said(h, "나무 곡괭이를 장착했습니다.")));
                 Assert.Equal("eq_pick_basic", (string)w.Server.StateOf("가방광부")["equipped"][0]["itemId"]);
 
                 var helmet = h.Root.Q("sheet-body").Q(className: "bag-grid").Query(className: "cell").ToList()
                     .First(c => c.Query<Label>().ToList().Any(l => l.text == "가"));
-                Tap(h, helmet);
+                h.Tap(helmet);
                 h.Click("잠금");
-                Assert.True(h.WaitFor(() => InLog(h, "가죽 모자를 잠갔습니다.")));
+                Assert.True(h.WaitFor(() => Said(h, "가죽 모자를 잠갔습니다.")));
             }
         }
 
@@ -119,19 +92,19 @@ namespace ChatWindow.Tests
         {
             using (var w = new World())
             {
-                var h = Miner(w, "상점광부");
+                var h = w.Returning("상점광부");
                 h.Click("btn-market");
                 h.Click("아이템 상점");
                 h.Click("보물상자");
                 h.Click("구매");
-                Assert.True(h.WaitFor(() => InLog(h, "보물상자 1개를 개당 1,000 골드에 샀습니다")));
+                Assert.True(h.WaitFor(() => Said(h, "보물상자 1개를 개당 1,000 골드에 샀습니다")));
                 Assert.Equal("0", h.Root.Q<Label>("stat-gold").text);
 
-                Tap(h, Cell(h, 0));                       // 판매 칸의 나무 곡괭이
+                h.Tap(Cell(h, 0));                       // 판매 칸의 나무 곡괭이
                 h.Click("판매");
-                Assert.True(h.WaitFor(() => InLog(h, "1개 팔았습니다")));
+                Assert.True(h.WaitFor(() => Said(h, "1개 팔았습니다")));
                 Assert.Equal("9", h.Root.Q<Label>("stat-gold").text);
-                Tap(h, h.Root.Q("sheet-body").Q(className: "shop-bb-grid").Q(className: "cell"));
+                h.Tap(h.Root.Q("sheet-body").Q(className: "shop-bb-grid").Q(className: "cell"));
                 h.Click("재구매 9 골드");
                 Assert.True(h.WaitFor(() => h.Root.Q<Label>("stat-gold").text == "0"));
                 Assert.Contains(w.Server.StateOf("상점광부")["bag"].AsArray(), x => (string)x["id"] == "eq_pick_basic");
@@ -143,17 +116,17 @@ namespace ChatWindow.Tests
         {
             using (var w = new World())
             {
-                var h = Miner(w, "감정광부");
+                var h = w.Returning("감정광부");
                 h.Click("btn-bag");
                 VisualElement Helmet() => h.Root.Q("sheet-body").Q(className: "bag-grid").Query(className: "cell").ToList()
                     .First(c => c.Query<Label>().ToList().Any(l => l.text == "가"));
-                Tap(h, Helmet());
+                h.Tap(Helmet());
                 h.Click("감정");
-                Assert.True(h.WaitFor(() => InLog(h, "감정 완료")));
-                Tap(h, Helmet());
+                Assert.True(h.WaitFor(() => Said(h, "감정 완료")));
+                h.Tap(Helmet());
                 h.Click("재설정 1");
                 h.Click("재설정");
-                Assert.True(h.WaitFor(() => InLog(h, "옵션 재설정 완료")));
+                Assert.True(h.WaitFor(() => Said(h, "옵션 재설정 완료")));
                 var roll = w.Server.StateOf("감정광부")["bag"].AsArray().First(x => (string)x["id"] == "eq_helmet_1")["roll"];
                 Assert.Equal(1.5f, roll[0].GetValue<float>());
             }

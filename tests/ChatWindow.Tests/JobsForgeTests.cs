@@ -1,8 +1,8 @@
 using System.Linq;
-using System.Text.Json.Nodes;
 using TalleNo.Host;
 using UnityEngine.UIElements;
 using Xunit;
+using static ChatWindow.Tests.World;
 
 namespace ChatWindow.Tests
 {
@@ -10,37 +10,13 @@ namespace ChatWindow.Tests
     [Collection("items")]
     public class JobsForgeTests
     {
-        // A new player in simple mode, logged in, once the first-time tutorial has come up (it closes open sheets).
-        static ChatHost Ready(World w, string name)
-        {
-            w.SimpleMode();
-            var h = w.Join(name);
-            h.WaitFor(() => h.Root.Q(className: "tut") != null, 4000);
-            return h;
-        }
-
-        static bool Sheet(ChatHost h, string cls, string text)
-            => h.Root.Q("sheet-body").Query<Label>(className: cls).ToList().Any(l => l.text == text);
-
-        static bool Toast(ChatHost h, string text)
-            => h.Root.Query<Label>(className: "toast-big").ToList().Any(l => l.text == text);
-
-        static void Tap(VisualElement e)
-        {
-            using (var ev = ClickEvent.GetPooled()) { ev.target = e; e.SendEvent(ev); }
-        }
-
-        static int Count(JsonObject st, string id)
-            => st["bag"].AsArray().OfType<JsonObject>().Where(x => (string)x["id"] == id).Sum(x => (int)x["count"]);
-
         // Opens the bag and taps the cell of the first stack of that item.
         static void TapBagItem(World w, ChatHost h, string name, string id)
         {
             h.Click("btn-bag");
             var bag = w.Server.StateOf(name)["bag"].AsArray();
             int at = bag.Select((x, i) => (x, i)).First(p => (string)p.x["id"] == id).i;
-            Tap(h.Root.Q("sheet-body").Query(className: "bag-cell2").ToList()[at]);
-            h.Step();
+            h.Tap(h.Root.Q("sheet-body").Query(className: "bag-cell2").ToList()[at]);
         }
 
         // The start bag's chest is opened from the bag: it goes, and what it held shows and lands in the bag.
@@ -49,7 +25,7 @@ namespace ChatWindow.Tests
         {
             using (var w = new World())
             {
-                var h = Ready(w, "상자광부");
+                var h = w.Returning("상자광부");
                 TapBagItem(w, h, "상자광부", "chest");
                 Assert.True(h.Click("열기"));
                 Assert.True(h.WaitFor(() => Toast(h, "펫 알"), 5000));
@@ -65,7 +41,7 @@ namespace ChatWindow.Tests
         {
             using (var w = new World())
             {
-                var h = Ready(w, "강화광부");
+                var h = w.Returning("강화광부");
                 TapBagItem(w, h, "강화광부", "eq_pick_basic");
                 Assert.True(h.Click("교체"));
                 Assert.True(h.WaitFor(() => w.Server.StateOf("강화광부")["equipped"].AsArray().Count > 0, 5000));
@@ -73,7 +49,7 @@ namespace ChatWindow.Tests
                 h.Click("일반 강화");
                 var go = h.Root.Q("sheet-body").Q<Button>(className: "enh-go");
                 Assert.True(go.enabledSelf);
-                Tap(go);
+                h.Tap(go);
                 Assert.True(h.WaitFor(() => h.Root.Q("sheet-body").Query<Label>(className: "enh-hero-plus").ToList().Any(l => l.text == "+1"), 5000));
                 var st = w.Server.StateOf("강화광부");
                 Assert.Equal(1, (int)st["plus"]);
@@ -87,19 +63,18 @@ namespace ChatWindow.Tests
         {
             using (var w = new World())
             {
-                var h = Ready(w, "거래광부");
+                var h = w.Returning("거래광부");
                 h.Click("btn-market");
                 h.Click("거래소");
                 Assert.True(h.WaitFor(() => h.Find("+ 내 아이템 등록") != null, 5000));
                 h.Click("+ 내 아이템 등록");
                 // 가방 칸은 그림이 없으면 이름의 첫 글자를 보인다 — 강화 주문서
-                Tap(h.Root.Q("sheet-body").Query(className: "bag-cell2").ToList().First(c => c.Q<Label>()?.text == "강"));
-                h.Step();
+                h.Tap(h.Root.Q("sheet-body").Query(className: "bag-cell2").ToList().First(c => c.Q<Label>()?.text == "강"));
                 h.Click("올리기");
-                Assert.True(h.WaitFor(() => Sheet(h, "mk-name", "강화 주문서 ×2") && h.Find("내리기") != null, 5000));
+                Assert.True(h.WaitFor(() => Sheet(h, "강화 주문서 ×2", "mk-name", whole: true) && h.Find("내리기") != null, 5000));
                 Assert.Equal(0, Count(w.Server.StateOf("거래광부"), "scroll"));
                 h.Click("내리기");
-                Assert.True(h.WaitFor(() => !Sheet(h, "mk-name", "강화 주문서 ×2"), 5000));
+                Assert.True(h.WaitFor(() => !Sheet(h, "강화 주문서 ×2", "mk-name", whole: true), 5000));
                 Assert.Equal(2, Count(w.Server.StateOf("거래광부"), "scroll"));
             }
         }
@@ -110,7 +85,7 @@ namespace ChatWindow.Tests
         {
             using (var w = new World())
             {
-                var h = Ready(w, "펫광부");
+                var h = w.Returning("펫광부");
                 TapBagItem(w, h, "펫광부", "chest");
                 h.Click("열기");
                 Assert.True(h.WaitFor(() => Count(w.Server.StateOf("펫광부"), "pet_egg") == 1, 5000));
@@ -118,11 +93,11 @@ namespace ChatWindow.Tests
                 Assert.True(h.Click("부화"));
                 Assert.True(h.WaitFor(() => Toast(h, "두더지 부화!"), 5000));
                 h.Click("btn-pet");
-                Assert.True(h.WaitFor(() => Sheet(h, "pet-tile-n", "두더지"), 5000));
+                Assert.True(h.WaitFor(() => Sheet(h, "두더지", "pet-tile-n", whole: true), 5000));
                 h.Click("두더지");
                 Assert.True(h.Click("대표로"));
                 Assert.True(h.WaitFor(() => (string)w.Server.StateOf("펫광부")["pet"]["on"] == "p1", 5000));
-                Assert.True(h.WaitFor(() => Sheet(h, "pet-tile-rep", "대표"), 5000));
+                Assert.True(h.WaitFor(() => Sheet(h, "대표", "pet-tile-rep", whole: true), 5000));
             }
         }
     }

@@ -1,10 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Text.Json.Nodes;
 using TalleNo.Host;
 using UnityEngine.UIElements;
 using Xunit;
+using static ChatWindow.Tests.World;
 
 namespace ChatWindow.Tests
 {
@@ -12,8 +12,7 @@ namespace ChatWindow.Tests
     [Collection("items")]
     public class JobsWorldTests
     {
-        // A returning player: the account and its nickname were made earlier (from another client), this computer
-        // has shown the tutorial before, simple mode is on; logged in from the login view.
+        // A returning player whose account and nickname were made from another client: no nickname dialog comes.
         static ChatHost Ready(World w, string name)
         {
             var c = new TalleNo.Net.ChatClient();
@@ -28,34 +27,11 @@ namespace ChatWindow.Tests
             c.Rename(name);
             System.Threading.Thread.Sleep(200);
             c.Stop();
-            UnityEngine.PlayerPrefs.SetInt("TalleNo.TutorialDone." + name, 1);
-            w.SimpleMode();
-            var h = w.Join(name);
-            h.WaitFor(() => !string.IsNullOrEmpty(h.Root.Q<Label>("notice-gold").text), 5000);   // the state has come
-            return h;
+            return w.Returning(name, named: true);
         }
-
-        static bool InLog(ChatHost h, string part)
-            => h.Root.Q<ScrollView>("log").Query<Label>().ToList().Any(l => l.text != null && l.text.Contains(part));
-
-        // Shown anywhere (log, notices, popups, overlays).
-        static bool Shows(ChatHost h, string part) => h.Show().Contains(part);
-
-        static long Num(JsonNode n) => long.Parse(n.ToJsonString());
-
-        static bool Sheet(ChatHost h, string part)
-            => h.Root.Q("sheet-body").Query<TextElement>().ToList().Any(l => l.text != null && l.text.Contains(part));
 
         static Button SheetButton(ChatHost h, string start)
             => h.Root.Q("sheet-body").Query<Button>().ToList().FirstOrDefault(b => b.text != null && b.text.StartsWith(start));
-
-        static void Tap(VisualElement e)
-        {
-            using (var ev = ClickEvent.GetPooled()) { ev.target = e; e.SendEvent(ev); }
-        }
-
-        static int Count(JsonObject st, string id)
-            => st["bag"].AsArray().OfType<JsonObject>().Where(x => (string)x["id"] == id).Sum(x => (int)Num(x["count"]));
 
         [Fact]
         public void CollectingTheCartPutsItsOresInTheBag()
@@ -66,7 +42,7 @@ namespace ChatWindow.Tests
                 int before = Count(w.Server.StateOf("광차주인"), "ore_copper");
                 h.Click("btn-disp");
                 Assert.True(h.WaitFor(() => SheetButton(h, "지금 걷기") != null, 5000));
-                Tap(SheetButton(h, "지금 걷기"));
+                h.Tap(SheetButton(h, "지금 걷기"));
                 Assert.True(h.WaitFor(() => Shows(h, "광차를 걷었습니다 (100%)"), 5000));
                 Assert.Equal(before + 10, Count(w.Server.StateOf("광차주인"), "ore_copper"));
             }
@@ -114,10 +90,12 @@ namespace ChatWindow.Tests
             {
                 var h = Ready(w, "길드장");
                 h.Click("seg-log");
-                Tap(h.Root.Q<Label>("room-sub"));
+                h.Tap(h.Root.Q<Label>("room-sub"));
                 Assert.True(h.WaitFor(() => h.Find("길드 찾기") != null || SheetButton(h, "길드 만들기") != null, 5000));
                 if (SheetButton(h, "길드 만들기") == null) h.Click("길드 찾기");
                 Assert.True(h.WaitFor(() => SheetButton(h, "길드 만들기") != null, 5000));
+                // The guild packet that follows login redraws this sheet (and closes pops) when it lands.
+                h.Wait(400);
                 h.Click(SheetButton(h, "길드 만들기").text);
                 var pop = h.Root.Query(className: "confirm").ToList().Last(p => p.Q<Label>(className: "item-name")?.text == "길드 만들기");
                 pop.Q<TextField>().value = "광부단";
@@ -138,7 +116,7 @@ namespace ChatWindow.Tests
                 h.Click("출석");
                 var go = h.Root.Q("sheet-body").Query<Button>(className: "q-claim").ToList().FirstOrDefault(b => b.text == "출석");
                 Assert.NotNull(go);
-                Tap(go);
+                h.Tap(go);
                 Assert.True(h.WaitFor(() => Shows(h, "출석 1칸째"), 5000));
                 Assert.Equal(2000, Num(w.Server.StateOf("출석광부")["gold"]));
             }

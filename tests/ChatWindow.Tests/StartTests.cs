@@ -1,6 +1,6 @@
-using System.Linq;
 using UnityEngine.UIElements;
 using Xunit;
+using static ChatWindow.Tests.World;
 
 namespace ChatWindow.Tests
 {
@@ -16,10 +16,10 @@ namespace ChatWindow.Tests
                 var h = w.Start();
                 Assert.True(w.LoginShown);
                 w.Join("새광부");
-                Assert.False(w.LoginShown);
+                Assert.True(w.LoggedIn);
 
                 h = w.Start();
-                Assert.True(h.WaitFor(() => !w.LoginShown, 5000));
+                Assert.True(h.WaitFor(() => w.LoggedIn, 5000));
 
                 h.Click("btn-menu");
                 h.Click("로그아웃");
@@ -54,8 +54,7 @@ namespace ChatWindow.Tests
                 var h = w.Join("수다광부");
                 h.Type("input", "안녕하세요 여러분");
                 h.Click("btn-send");
-                bool InLog() => h.Root.Q<ScrollView>("log").Query<Label>().ToList().Any(l => l.text != null && l.text.Contains("안녕하세요 여러분"));
-                Assert.True(h.WaitFor(InLog, 5000));
+                Assert.True(h.WaitFor(() => InLog(h, "안녕하세요 여러분"), 5000));
             }
         }
     }

@@ -3,9 +3,11 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json.Nodes;
 using TalleNo.Host;
 using TalleNo.Server;
 using UnityEngine.UIElements;
+using Xunit;
 
 namespace ChatWindow.Tests
 {
@@ -43,6 +45,8 @@ namespace ChatWindow.Tests
         }
 
         public bool LoginShown => Host.Root.Q("login").resolvedStyle.display != DisplayStyle.None;
+        /// <summary>In and the state has come: the login view also hides while a stored token is tried.</summary>
+        public bool LoggedIn => !LoginShown && !string.IsNullOrEmpty(Host.Root.Q<Label>("stat-gold").text);
 
         /// <summary>Joins a new account from the login view, as a new user would, and waits for the chat view.</summary>
         public ChatHost Join(string name, string pw = "secret1")
@@ -54,7 +58,27 @@ namespace ChatWindow.Tests
             // The server asks to confirm a new name once: the same again makes the account.
             h.WaitFor(() => !LoginShown || h.Root.Q<Button>("login-go").enabledSelf, 5000);
             if (LoginShown) h.Click("login-go");
-            h.WaitFor(() => !LoginShown, 5000);
+            h.WaitFor(() => LoggedIn, 5000);
+            return h;
+        }
+
+        /// <summary>A returning player: the account was made earlier, this computer has shown its tutorial (job 18 has
+        /// its own test; it closes the sheets), simple mode is on, and the program starts again on the stored login.
+        /// Unless named, the nickname dialog that comes a few seconds in is put off: the login name stays.</summary>
+        public ChatHost Returning(string name, bool named = false)
+        {
+            SimpleMode();
+            UnityEngine.PlayerPrefs.SetInt("TalleNo.TutorialDone." + name, 1);
+            UnityEngine.PlayerPrefs.Save();
+            // A new account is shown the tutorial whatever the prefs say: the program starts again before it comes.
+            Join(name);
+            var h = Start();
+            Assert.True(h.WaitFor(() => LoggedIn, 5000));
+            if (!named)
+            {
+                Assert.True(h.WaitFor(() => h.Find("나중에") != null, 8000));
+                h.Click("나중에");
+            }
             return h;
         }
 
@@ -72,11 +96,39 @@ namespace ChatWindow.Tests
             h.Click("btn-menu");
             var sw = h.Root.Q("sheet-body").Query<Label>(className: "menu-row-n").ToList()
                 .First(l => l.text == "연출 줄이기").parent.Q(className: "sw");
-            if (!sw.ClassListContains("sw-on"))
-                using (var ev = ClickEvent.GetPooled()) { ev.target = sw; sw.SendEvent(ev); }
+            if (!sw.ClassListContains("sw-on")) h.Tap(sw);
             h.Click("scrim");
             h.Step();
         }
+
+        // ───────── what the screen and the server hold ─────────
+
+        /// <summary>A text element under e (of class cls, if given) whose text holds part; with whole, is just it.</summary>
+        public static bool Has(VisualElement e, string part, string cls = null, bool whole = false)
+            => e.Query<TextElement>(className: cls).ToList().Any(l => l.text != null && (whole ? l.text == part : l.text.Contains(part)));
+
+        /// <summary>Said anywhere: the chat log, its notices and toasts (any label, shown or not).</summary>
+        public static bool Said(ChatHost h, string part) => Has(h.Root, part);
+
+        /// <summary>Said in the chat log.</summary>
+        public static bool InLog(ChatHost h, string part) => Has(h.Root.Q<ScrollView>("log"), part);
+
+        /// <summary>In the open sheet.</summary>
+        public static bool Sheet(ChatHost h, string part, string cls = null, bool whole = false)
+            => Has(h.Root.Q("sheet-body"), part, cls, whole);
+
+        /// <summary>A big toast that says just this.</summary>
+        public static bool Toast(ChatHost h, string text) => Has(h.Root, text, "toast-big", whole: true);
+
+        /// <summary>Shown anywhere (log, notices, popups, overlays).</summary>
+        public static bool Shows(ChatHost h, string part) => h.Show().Contains(part);
+
+        /// <summary>A number of the server state, whatever type it was stored as.</summary>
+        public static long Num(JsonNode n) => long.Parse(n.ToJsonString());
+
+        /// <summary>How many of the item the bag holds, over all its stacks.</summary>
+        public static int Count(JsonObject st, string id)
+            => st["bag"].AsArray().OfType<JsonObject>().Where(x => (string)x["id"] == id).Sum(x => (int)Num(x["count"]));
 
         public void Dispose()
         {

@@ -145,10 +145,10 @@ namespace TalleNo.Core
         {
             if (string.IsNullOrEmpty(id)) return;
             if (bag == null) bag = new List<ItemStack>();
+            // Every stack of the item folds into one at the first one's place, so the total is n.
             int at = bag.FindIndex(st => st != null && st.id == id);
-            if (n <= 0) { if (at >= 0) bag.RemoveAt(at); return; }
-            if (at >= 0) bag[at].count = n;
-            else bag.Add(new ItemStack { id = id, count = n });
+            bag.RemoveAll(st => st != null && st.id == id);
+            if (n > 0) bag.Insert(at >= 0 ? at : bag.Count, new ItemStack { id = id, count = n });
         }
 
         public EquipSlotEntry EquippedEntry(EquipSlot slot)
