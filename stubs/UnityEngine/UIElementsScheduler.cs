@@ -147,7 +147,7 @@ namespace UnityEngine.UIElements
             }
             catch (Exception ex)
             {
-                Console.Error.WriteLine(ex);
+                Debug.LogException(ex);
             }
         }
     }

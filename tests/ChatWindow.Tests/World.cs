@@ -40,7 +40,7 @@ namespace ChatWindow.Tests
         /// <summary>Starts the program as Unity would: a new host on the same prefs.</summary>
         public ChatHost Start()
         {
-            Host?.Quit();
+            if (Host != null) { Host.Quit(); CheckScripts(); }
             return Host = new ChatHost();
         }
 
@@ -130,11 +130,18 @@ namespace ChatWindow.Tests
         public static int Count(JsonObject st, string id)
             => st["bag"].AsArray().OfType<JsonObject>().Where(x => (string)x["id"] == id).Sum(x => (int)Num(x["count"]));
 
+        /// <summary>Ends the run; a script exception the engine logged on the way fails the test.</summary>
         public void Dispose()
         {
             Host?.Quit();
             Server.Stop();
             try { Directory.Delete(Prefs, true); } catch (IOException) { }
+            if (Host != null) CheckScripts();
+        }
+
+        static void CheckScripts()
+        {
+            if (UnityEngine.EngineHost.ExceptionCount > 0) throw new InvalidOperationException("script exception", UnityEngine.EngineHost.LastException);
         }
     }
 }
