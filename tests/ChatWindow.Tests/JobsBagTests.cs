@@ -99,6 +99,11 @@ namespace ChatWindow.Tests
                 h.Click("구매");
                 Assert.True(h.WaitFor(() => Said(h, "보물상자 1개를 개당 1,000 골드에 샀습니다")));
                 Assert.Equal("0", h.Root.Q<Label>("stat-gold").text);
+                // With no gold left a second one is refused and nothing changes.
+                h.Click("보물상자");
+                h.Click("구매");
+                Assert.True(h.WaitFor(() => Said(h, "골드가 모자랍니다.")));
+                Assert.Equal(2, Count(w.Server.StateOf("상점광부"), "chest"));
 
                 h.Tap(Cell(h, 0));                       // 판매 칸의 나무 곡괭이
                 h.Click("판매");
