@@ -170,25 +170,7 @@ namespace TalleNo.App
             fx.sparkCv = new FxCanvas();
             fx.cam.Add(fx.sparkCv);
 
-            FxFill(FxEl(fx.over, FxVignette()));
-            fx.flash = FxEl(fx.over, null);
-            FxFill(fx.flash);
-            fx.flash.style.opacity = 0f;
-            fx.confCv = new FxCanvas();
-            fx.over.Add(fx.confCv);
-            fx.cap = new Label("");
-            fx.cap.AddToClassList("fx-cap");
-            fx.cap.pickingMode = PickingMode.Ignore;
-            fx.cap.style.position = Position.Absolute;
-            fx.cap.style.width = 240f;
-            fx.cap.style.opacity = 0f;
-            fx.over.Add(fx.cap);
-            fx.ui = FxEl(fx.over, null);
-            FxFill(fx.ui);
-            fx.skipTip = new Label("화면을 누르면 바로 결과");
-            fx.skipTip.AddToClassList("ap-skip");
-            fx.skipTip.pickingMode = PickingMode.Ignore;
-            fx.over.Add(fx.skipTip);
+            (fx.flash, fx.confCv, fx.cap, fx.ui, fx.skipTip) = FxChrome(fx.over);
 
             fx.parts = new List<FxQ>();
             fx.puffs = new List<Vector4>();
@@ -255,6 +237,34 @@ namespace TalleNo.App
             t.Apply();
             _forgeLump = t;
             return t;
+        }
+
+        /// <summary>
+        /// The layers every forge-room overlay puts over its scene, back to front: vignette, flash,
+        /// confetti canvas, caption, button layer and the skip tip.
+        /// </summary>
+        static (VisualElement flash, FxCanvas confCv, Label cap, VisualElement ui, Label skipTip) FxChrome(VisualElement over)
+        {
+            FxFill(FxEl(over, FxVignette()));
+            var flash = FxEl(over, null);
+            FxFill(flash);
+            flash.style.opacity = 0f;
+            var confCv = new FxCanvas();
+            over.Add(confCv);
+            var cap = new Label("");
+            cap.AddToClassList("fx-cap");
+            cap.pickingMode = PickingMode.Ignore;
+            cap.style.position = Position.Absolute;
+            cap.style.width = 240f;
+            cap.style.opacity = 0f;
+            over.Add(cap);
+            var ui = FxEl(over, null);
+            FxFill(ui);
+            var skipTip = new Label("화면을 누르면 바로 결과");
+            skipTip.AddToClassList("ap-skip");
+            skipTip.pickingMode = PickingMode.Ignore;
+            over.Add(skipTip);
+            return (flash, confCv, cap, ui, skipTip);
         }
     }
 }

@@ -176,25 +176,7 @@ namespace TalleNo.App
             fx.sparkCv = new FxCanvas();
             fx.cam.Add(fx.sparkCv);
 
-            FxFill(FxEl(fx.over, FxVignette()));
-            fx.flash = FxEl(fx.over, null);
-            FxFill(fx.flash);
-            fx.flash.style.opacity = 0f;
-            fx.confCv = new FxCanvas();
-            fx.over.Add(fx.confCv);
-            fx.cap = new Label("");
-            fx.cap.AddToClassList("fx-cap");
-            fx.cap.pickingMode = PickingMode.Ignore;
-            fx.cap.style.position = Position.Absolute;
-            fx.cap.style.width = 240f;
-            fx.cap.style.opacity = 0f;
-            fx.over.Add(fx.cap);
-            fx.ui = FxEl(fx.over, null);
-            FxFill(fx.ui);
-            fx.skipTip = new Label("화면을 누르면 바로 결과");
-            fx.skipTip.AddToClassList("ap-skip");
-            fx.skipTip.pickingMode = PickingMode.Ignore;
-            fx.over.Add(fx.skipTip);
+            (fx.flash, fx.confCv, fx.cap, fx.ui, fx.skipTip) = FxChrome(fx.over);
 
             fx.flashes = new List<(Color, float, float, float)>();
             fx.shakes = new List<(float, float, float)>();
