@@ -86,7 +86,7 @@ public partial class ChatWindowUI : MonoBehaviour {
         invAv.AddToClassList("doll2-av-btn");
         // An avatar of 0 or less falls back to avatar 1.
         FillAvatar(invAv, _s.avatar > 0 ? _s.avatar : 1, 44f, SponsorNow);   // 인벤토리 — 44px
-        invAv.RegisterCallback<ClickEvent>(_ => OpenAvatarPop());
+        invAv.RegisterCallback<ClickEvent>(new BagView { owner = this }.OpenAvatar);
         _tip.Attach(invAv, "프로필 사진 바꾸기");
         invHero.Add(invAv);
 
@@ -112,7 +112,7 @@ public partial class ChatWindowUI : MonoBehaviour {
         invTitle.style.marginTop = 5f;
         invTitle.pickingMode = PickingMode.Position;
         invTitle.AddToClassList("title-tag-btn");
-        invTitle.RegisterCallback<ClickEvent>(_ => OpenTitles());
+        invTitle.RegisterCallback<ClickEvent>(new BagView { owner = this }.OpenTitles);
         // 칭호 칩 준비 표시 — 칩 옆에 한 점
         var titleWrap = new VisualElement();
         titleWrap.AddToClassList("tab-wrap");
@@ -128,7 +128,7 @@ public partial class ChatWindowUI : MonoBehaviour {
         invName.AddToClassList("doll2-name");
         invName.AddToClassList("doll2-name-btn");
         invHero.Add(invName);
-        invName.RegisterCallback<ClickEvent>(_ => NicknameDialog(false));
+        invName.RegisterCallback<ClickEvent>(new BagView { owner = this }.Rename);
         _tip.Attach(invName, "누르면 닉네임 변경 (" + _s.renameCost.ToString("N0") + " 골드)");
 
         invLeft.Add(invHero);

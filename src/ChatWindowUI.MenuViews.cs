@@ -153,6 +153,9 @@ namespace TalleNo.App
                     // just the class the switch toggled on itself.
                     OpenMenu();
                 })));
+            _sheetBody.Add(MenuRow("테마", Theme.Names[Theme.Index], OpenThemePop));
+            _sheetBody.Add(MenuRow("화면 크기", Mathf.RoundToInt(WindowShell.Zoom * 100f) + "%", OpenZoomPop));
+            _sheetBody.Add(MenuRow("후원하기", "서버 비용 후원 · 멤버십", OpenDonate));
             // The sheet is closed before the tutorial starts so the tutorial is not covered by it.
             var tut = MenuRow("튜토리얼 다시 보기", "처음 화면 안내", () => { CloseSheet(); StartTutorial(true); });
             tut.style.borderBottomWidth = 0;         // 섹션 마지막 줄 — 밑선 없음

@@ -153,12 +153,14 @@ public sealed partial class GameServer
             float gear = 0, added = 0;
             foreach (var e in equipped)
             {
-                gear += e["roll"] is JsonArray ? Stash.F(e["roll"], i) : Stash.F(ItemRowOf((string)e["itemId"])?["baseOpt"], i);
+                gear += (e["roll"] is JsonArray ? Stash.F(e["roll"], i) : Stash.F(ItemRowOf((string)e["itemId"])?["baseOpt"], i))
+                    * (1 + Stash.I(e["star"]) * (float)Stash.Num(st["refineMul"]));   // 재련 별 하나에 감정값 +refineMul
                 added += Stash.F(e["opt"], i);
             }
             opts.Add(new JsonObject { ["name"] = OptNames[i], ["unit"] = OptUnits[i], ["baseAmt"] = gear, ["added"] = added, ["gear"] = gear, ["total"] = gear + added });
         }
         st["opts"] = opts;
+        st["rate"] = GoldPer10(a) / 10f * HotMul(a);   // Derive ran before the options above were summed
         // 곡괭이 밖의 부위별 강화 정보 — 값은 곡괭이 표를 그대로 쓴다
         var gearEnh = new JsonArray();
         foreach (var e in equipped)
@@ -413,6 +415,7 @@ public sealed partial class GameServer
         if (e == null || o < 0 || o > 2) { Err(s, "초기화할 장비가 없습니다."); return; }
         int count = Stash.I((e["cnt"] as JsonArray)?.ElementAtOrDefault(o));
         if (count <= 0) { Err(s, "그 옵션은 강화한 적이 없습니다."); return; }
+        if (!Stash.Take(st, "tk_pick", 1)) { Err(s, "선택 초기화권이 없습니다."); return; }
         float value = Stash.F(e["opt"], o);
         int plus = Stash.I(e["plus"]);
         Stash.Floats(e, "opt")[o] = 0.0;
@@ -432,6 +435,7 @@ public sealed partial class GameServer
         var e = Target(st, Int(m, "at", -1), Int(m, "slot", -1));
         int plus = Stash.I(e?["plus"]);
         if (e == null || plus <= 0) { Err(s, "강화한 장비가 아닙니다."); return; }
+        if (!Stash.Take(st, "tk_reset", 1)) { Err(s, "강화 초기화권이 없습니다."); return; }
         e["plus"] = 0;
         e["opt"] = new JsonArray(0.0, 0.0, 0.0);
         e["cnt"] = new JsonArray(0, 0, 0);

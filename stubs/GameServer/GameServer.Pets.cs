@@ -10,7 +10,7 @@ public sealed partial class GameServer
 
     static long NowSec => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
-    // 펫 화면은 처음 펫을 다룰 때 "pets" 기본값으로 생긴다
+    // 펫 화면은 처음 상태를 보낼 때 "pets" 기본값으로 생긴다
     JsonObject PetView(JsonObject st)
     {
         if (st["pet"] is not JsonObject p) st["pet"] = p = new JsonObject();
@@ -53,7 +53,7 @@ public sealed partial class GameServer
     /// <summary>Keeps the pet view's counts and each pet's numbers in step, and the pets free to dispatch.</summary>
     void PetsInStep(JsonObject st)
     {
-        if (st["pet"] is not JsonObject pv) return;
+        var pv = PetView(st);   // 펫 화면은 펫이 없어도 보인다 (알 칸·부화)
         pv["eggs"] = Stash.Count(st, "pet_egg");
         pv["eggsOdd"] = Stash.Count(st, "pet_egg_odd");
         string on = (string)pv["on"] ?? "";

@@ -749,9 +749,10 @@ public sealed partial class GameServer
 
     bool _maint;
     string _maintReason;
+    readonly Dictionary<Session, Account> _maintWait = new();   // 점검으로 나간 접속: 점검이 끝나면 다시 들인다
 
     /// <summary>Starts or ends maintenance (the stand-in's operator switch): everyone is told; while on,
-    /// nobody gets in.</summary>
+    /// nobody gets in; when it ends, the connections it kept out are let in again.</summary>
     public void Maintenance(bool on, string reason = null)
     {
         lock (_gate)
@@ -762,8 +763,12 @@ public sealed partial class GameServer
             {
                 if (on) Send(x, P("maint", "reason", reason ?? ""));
                 else Send(x, P("state", "maintenance", false, "version", (string)_data["version"] ?? "", "chain", _data["chain"]?.DeepClone()));
-                if (on && x.Account != null) x.Account = null;
+                if (on && x.Account != null) { _maintWait[x] = x.Account; x.Account = null; }
             }
+            if (on) return;
+            foreach (var (x, a) in _maintWait.ToList())
+                if (_sessions.Contains(x) && x.Account == null) Enter(x, a, false);
+            _maintWait.Clear();
         }
     }
 
@@ -782,7 +787,7 @@ public sealed partial class GameServer
     /// <summary>Whether an account may come in now; if not, the session is told why (maintenance, a ban).</summary>
     bool WBarred(Session s, Account a)
     {
-        if (_maint) { Send(s, P("state", "maintenance", true, "reason", _maintReason ?? "")); return true; }
+        if (_maint) { Send(s, P("state", "maintenance", true, "reason", _maintReason ?? "")); _maintWait[s] = a; return true; }
         if (_bans.TryGetValue(a, out long until) && until > NowMs)
         {
             Fail(s, "server", "운영자가 막았습니다. " + Math.Max(1, (until - NowMs) / 60000) + "분 뒤에 다시 들어올 수 있습니다.");

@@ -193,7 +193,7 @@ public sealed partial class GameServer
         {
             if (t == null) { Err(s, "읽지 못한 요청입니다."); return; }
             if (!_handlers.TryGetValue(t, out var h)) { Err(s, "게임 서버 대역이 아직 모르는 요청입니다: " + t); return; }
-            if (h.needLogin && s.Account == null) { Err(s, "먼저 로그인해 주세요."); return; }
+            if (h.needLogin && s.Account == null) { Send(s, _maintWait.ContainsKey(s) ? P("maint", "reason", _maintReason ?? "") : P("err", "text", "먼저 로그인해 주세요.")); return; }
             h.run(s, m);
         }
     }
@@ -235,8 +235,8 @@ public sealed partial class GameServer
         var here = InChannel(ch).ToList();
         var names = here.Select(x => x.Account.Nick).Distinct().ToArray();
         var info = new JsonArray(names.Select(n => (JsonNode)new JsonObject { ["name"] = n }).ToArray());
-        var counts = new int[_channels + 1];
-        foreach (var x in _sessions) if (x.Account != null && x.Ch >= 1 && x.Ch <= _channels) counts[x.Ch]++;
+        var counts = new int[_channels];   // counts[ch - 1]: channel 1 first, as the client reads them
+        foreach (var x in _sessions) if (x.Account != null && x.Ch >= 1 && x.Ch <= _channels) counts[x.Ch - 1]++;
         foreach (var x in here)
             Send(x, P("who", "users", names, "info", info.DeepClone(), "channels", _channels, "ch", ch, "counts", counts));
     }
@@ -319,6 +319,7 @@ public sealed partial class GameServer
         Send(s, P("hi", "uid", a.Uid, "name", a.Nick, "token", a.Token, "fresh", fresh, "nickSet", a.NickSet,
             "log", Log(s.Ch), "notesTop", top, "version", (string)_data["version"] ?? "", "chain", _data["chain"]?.DeepClone()));
         Send(s, Prog(a, true));
+        SendBlocked(s);
         WEnter(s);
         Who(s.Ch);
     }
@@ -335,9 +336,12 @@ public sealed partial class GameServer
     void Say(Session s, JsonObject m)
     {
         string text = (Str(m, "text") ?? "").Trim();
-        if (text.Length == 0 || Muted(s)) return;
+        if ((text.Length == 0 && Int(m, "at", -1) < 0 && Int(m, "slot", -1) < 0) || Muted(s)) return;
         var a = s.Account;
+        var show = ShowOf(s, m, out bool bad);   // an item shown with the say (GameServer.Chat.cs)
+        if (bad) return;
         var msg = new JsonObject { ["uid"] = a.Uid, ["name"] = a.Nick, ["text"] = text, ["at"] = NowMs };
+        if (show != null) msg["show"] = show;
         var h = _history[s.Ch];
         h.Add(msg);
         if (h.Count > _keep) h.RemoveRange(0, h.Count - _keep);
@@ -345,6 +349,7 @@ public sealed partial class GameServer
         {
             var p = (JsonObject)msg.DeepClone();
             p.Insert(0, "t", "msg");
+            if (p["show"] is JsonObject ps) ps["mine"] = x.Account == a;
             Send(x, p);
         }
     }
