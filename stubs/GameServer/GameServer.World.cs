@@ -661,7 +661,7 @@ public sealed partial class GameServer
         long my = _raidDmg.TryGetValue(a.Nick, out var md) ? md : 0;
         int myRank = my > 0 ? _raidDmg.OrderByDescending(x => x.Value).ToList().FindIndex(x => x.Key == a.Nick) + 1 : 0;
         return P("raid", "alive", _raidHp > 0, "name", WS(c["name"]) ?? "월드 레이드", "boss", WS(c["boss"]) ?? "흑요석 드래곤", "n", _raidN,
-            "hp", _raidHp, "hpMax", hpMax, "phase", 0, "phaseName", "", "phases", c["phases"]?.DeepClone() ?? new JsonArray(),
+            "hp", _raidHp, "hpMax", hpMax, "phase", 0, "phaseName", WS(c["phases"]?[0]?["name"]) ?? "", "phases", c["phases"]?.DeepClone() ?? new JsonArray(),
             "killedAt", _raidHp == 0 ? _raidNextAt - 3_600_000 : 0, "nextAt", _raidHp == 0 ? _raidNextAt : 0, "until", 0,
             "myDmg", my, "myShare", (double)my / total, "myRank", myRank, "joined", _raidDmg.Count,
             "top", new JsonArray(top.Select(x => (JsonNode)new JsonObject { ["name"] = x.Key, ["dmg"] = x.Value, ["share"] = (double)x.Value / total }).ToArray()),
