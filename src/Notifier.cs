@@ -1,10 +1,10 @@
-using System.Collections.Generic;
+using TalleNo.Platform;
 using UnityEngine;
 
 namespace TalleNo.App
 {
-    // 바탕화면 알림(화면 좌하단의 작은 패널). 이 파일은 운영체제 알림 창의 대역이다: 띄운 알림을 Shown 에 쌓고
-    // 출력할 뿐 실제 창은 없다. 알림을 누르는 일은 운영체제 쪽에서 Click() 으로 알려 온다.
+    // 바탕화면 알림(화면 좌하단의 작은 패널). 띄우고 닫는 일은 운영체제 쪽(Desktop)에 맡긴다.
+    // 알림을 누르는 일은 운영체제 쪽에서 Click() 으로 알려 온다.
     public static class Notifier
     {
         public sealed class Note
@@ -14,8 +14,6 @@ namespace TalleNo.App
             public Texture2D icon;
         }
 
-        /// <summary>Every notification shown, oldest first.</summary>
-        public static readonly List<Note> Shown = new List<Note>();
         /// <summary>The one on screen now, or null when the panel is closed.</summary>
         public static Note Current { get; private set; }
 
@@ -24,9 +22,8 @@ namespace TalleNo.App
         public static void Show(string title, string chip, string sub, Color32 color, Texture2D icon = null)
         {
             var n = new Note { title = title, chip = chip, sub = sub, color = color, icon = icon };
-            Shown.Add(n);
             Current = n;
-            Debug.Log("[notify] [" + chip + "] " + title + (string.IsNullOrEmpty(sub) ? "" : " — " + sub));
+            Desktop.Call("notify [" + chip + "] " + title + (string.IsNullOrEmpty(sub) ? "" : " — " + sub));
         }
 
         /// <summary>Closes the panel, if one is open.</summary>
@@ -34,7 +31,7 @@ namespace TalleNo.App
         {
             if (Current == null) return;
             Current = null;
-            Debug.Log("[notify] closed");
+            Desktop.Call("notify closed");
         }
 
         /// <summary>The operating system reports that the player clicked the panel.</summary>

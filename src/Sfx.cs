@@ -1,14 +1,11 @@
-using System.Collections.Generic;
+using TalleNo.Platform;
 using UnityEngine;
 
 namespace TalleNo.App
 {
-    // 효과음. 여기에는 소리 장치가 없으므로 이 클래스는 오디오 출력의 대역이다: 무엇을 울렸는지 Played 에 적기만 한다.
+    // 효과음. 소리를 내는 일은 운영체제 쪽(Desktop)에 맡긴다.
     public static class Sfx
     {
-        /// <summary>Every sound asked for, oldest first: a clip name, or "tone:note" for a synthesised note.</summary>
-        public static readonly List<string> Played = new List<string>();
-
         /// <summary>Plays a named clip ("click", "crit", "boss_hit", ...).</summary>
         public static void Play(string clip)
         {
@@ -29,10 +26,6 @@ namespace TalleNo.App
             Record("tone:" + note + " (" + hz.ToString("0") + " Hz, vol " + Mathf.Clamp01(volume).ToString("0.##") + ", " + seconds.ToString("0.##") + " s)");
         }
 
-        static void Record(string what)
-        {
-            Played.Add(what);
-            if (Played.Count > 500) Played.RemoveAt(0);
-        }
+        static void Record(string what) => Desktop.Call("sound " + what);
     }
 }

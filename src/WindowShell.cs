@@ -1,11 +1,11 @@
-using System.Collections.Generic;
+using TalleNo.Platform;
 using UnityEngine;
 
 namespace TalleNo.App
 {
     // 데스크톱 창 껍데기: 크기 기억·확대·항상 위·끌기·최소화·숨김.
     // 크기는 엔진의 Screen 으로, 설정은 PlayerPrefs 로 다룬다. 운영체제만 할 수 있는 일(창 끌기, 작업 표시줄로
-    // 내리기, 앞으로 가져오기, 항상 위)은 여기서 상태만 들고 OsCalls 에 적어 두는 대역이다 — 운영체제 창 관리자를 대신한다.
+    // 내리기, 앞으로 가져오기, 항상 위)은 운영체제 쪽(Desktop)에 맡긴다.
     public static class WindowShell
     {
         const string PrefW = "talleno.win.w", PrefH = "talleno.win.h", PrefZoom = "talleno.win.zoom", PrefTop = "talleno.win.top";
@@ -13,9 +13,6 @@ namespace TalleNo.App
         const int LupinW = 300, LupinH = 200;   // 루팡 모드의 작은 카드
 
         public static readonly float[] Zooms = { 1f, 1.25f, 1.5f };
-
-        /// <summary>What was asked of the operating system, in order (stand-in record).</summary>
-        public static readonly List<string> OsCalls = new List<string>();
 
         static bool _revealed, _minimized, _lupin, _topLoaded, _topMost;
         static int _lastW, _lastH;
@@ -142,10 +139,6 @@ namespace TalleNo.App
             Os("restore");
         }
 
-        static void Os(string call)
-        {
-            OsCalls.Add(call);
-            Debug.Log("[window] " + call);
-        }
+        static void Os(string call) => Desktop.Call("window " + call);
     }
 }
