@@ -32,19 +32,23 @@ namespace UnityEngine.UIElements
 
         internal static void Tick()
         {
-            // Geometry pass: elements that joined a panel (or asked for it) get one GeometryChangedEvent.
+            // Geometry pass: a watched element whose box changed (or that joined the panel) gets a GeometryChangedEvent.
             foreach (var p in Panel.All.ToArray())
             {
-                if (p.geometryPending.Count == 0) continue;
-                var pending = p.geometryPending.ToArray();
-                p.geometryPending.Clear();
-                var seen = new HashSet<VisualElement>();
-                foreach (var e in pending)
+                foreach (var e in new List<VisualElement>(p.geometryWatched))
                 {
-                    if (!seen.Add(e) || e.panel != p || !e.HasCallback(typeof(GeometryChangedEvent))) continue;
+                    if (e.panel != p || !e.HasCallback(typeof(GeometryChangedEvent)))
+                    {
+                        p.geometryWatched.Remove(e);
+                        continue;
+                    }
+                    var box = e.layout;
+                    if (e.geometrySent == box) continue;
+                    var old = e.geometrySent ?? new Rect(0f, 0f, 0f, 0f);
+                    e.geometrySent = box;
                     try
                     {
-                        e.SendEvent(GeometryChangedEvent.GetPooled(e.layout, e.layout));
+                        e.SendEvent(GeometryChangedEvent.GetPooled(old, box));
                     }
                     catch (Exception ex)
                     {

@@ -558,13 +558,16 @@ namespace UnityEngine.UIElements
         float width { get; }
     }
 
-    // Reads back the inline style (no style sheets, no layout): pixel values as set, else 0.
+    // Reads back the inline style (no style sheets): pixel values as set, else 0; left, top, width and height
+    // read the element's box.
     internal sealed class ResolvedStyle : IResolvedStyle
     {
+        private readonly VisualElement _e;
         private readonly InlineStyle _s;
 
-        internal ResolvedStyle(InlineStyle s)
+        internal ResolvedStyle(VisualElement e, InlineStyle s)
         {
+            _e = e;
             _s = s;
         }
 
@@ -578,15 +581,15 @@ namespace UnityEngine.UIElements
         public float borderTopLeftRadius => Px(_s.borderTopLeftRadius);
         public Color color => _s.color.keyword == StyleKeyword.Undefined ? _s.color.value : new Color(0f, 0f, 0f, 1f);
         public DisplayStyle display => _s.display.keyword == StyleKeyword.Undefined ? _s.display.value : DisplayStyle.Flex;
-        public float height => Px(_s.height);
-        public float left => Px(_s.left);
+        public float height => _e.layout.height;
+        public float left => _e.layout.x;
         public float marginTop => Px(_s.marginTop);
         public float opacity => _s.opacity.keyword == StyleKeyword.Undefined ? _s.opacity.value : 1f;
         public float paddingBottom => Px(_s.paddingBottom);
         public float paddingTop => Px(_s.paddingTop);
-        public float top => Px(_s.top);
+        public float top => _e.layout.y;
         public Visibility visibility => _s.visibility.keyword == StyleKeyword.Undefined ? _s.visibility.value : Visibility.Visible;
-        public float width => Px(_s.width);
+        public float width => _e.layout.width;
 
         public Vector3 translate
         {

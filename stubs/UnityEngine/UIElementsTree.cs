@@ -1,4 +1,7 @@
-// Stand-in for Unity's UI Toolkit (no Unity on this machine): VisualElement tree, panel and focus.
+// Stand-in for Unity's UI Toolkit (no Unity on this machine): VisualElement tree, panel and focus, and a plain
+// box rule in place of a layout engine: the panel is the window's 380 x 640; a box is its style's width/height
+// (pixels, or percent of its parent) where set, else an absolute element's parent box less left/right/top/bottom,
+// else its parent's box; it sits at its style's left/top. Out of a panel every box is empty. Nothing is drawn.
 using System;
 using System.Collections.Generic;
 
@@ -41,7 +44,9 @@ namespace UnityEngine.UIElements
     internal sealed class Panel : IPanel
     {
         internal static readonly List<Panel> All = new List<Panel>();
-        internal readonly List<VisualElement> geometryPending = new List<VisualElement>();
+        internal const float Width = 380f, Height = 640f;
+        // Elements that listen for GeometryChangedEvent; the frame pump sends one when their box changes.
+        internal readonly HashSet<VisualElement> geometryWatched = new HashSet<VisualElement>();
 
         public VisualElement visualTree { get; }
         public FocusController focusController { get; } = new FocusController();
@@ -66,6 +71,7 @@ namespace UnityEngine.UIElements
         private IExperimentalFeatures _experimental;
         internal Panel ownPanel;
         internal List<ScheduledItem> parkedItems;
+        internal Rect? geometrySent;
 
         public string name { get; set; }
         public object userData { get; set; }
@@ -76,19 +82,45 @@ namespace UnityEngine.UIElements
         public VisualElement parent { get; private set; }
         public Action<MeshGenerationContext> generateVisualContent { get; set; }
         public IStyle style => _style;
-        public IResolvedStyle resolvedStyle => _resolved ?? (_resolved = new ResolvedStyle(_style));
+        public IResolvedStyle resolvedStyle => _resolved ?? (_resolved = new ResolvedStyle(this, _style));
         public virtual VisualElement contentContainer => this;
         public Hierarchy hierarchy => _hierarchy ?? (_hierarchy = new Hierarchy(this));
         public IVisualElementScheduler schedule => _scheduler ?? (_scheduler = new VisualElementScheduler(this));
         public VisualElementStyleSheetSet styleSheets => _sheets ?? (_sheets = new VisualElementStyleSheetSet());
         public IExperimentalFeatures experimental => _experimental ?? (_experimental = new ExperimentalFeatures(this));
 
-        // No layout engine: every box is empty.
-        public Rect layout => new Rect(0f, 0f, 0f, 0f);
-        public Rect worldBound => new Rect(0f, 0f, 0f, 0f);
-        public Rect localBound => new Rect(0f, 0f, 0f, 0f);
-        public Rect contentRect => new Rect(0f, 0f, 0f, 0f);
-        public Rect paddingRect => new Rect(0f, 0f, 0f, 0f);
+        // The plain box rule (see the top of the file).
+        public Rect layout => panel == null ? new Rect(0f, 0f, 0f, 0f) : Box();
+        public Rect worldBound
+        {
+            get
+            {
+                var r = layout;
+                if (panel != null)
+                    for (var a = parent; a != null; a = a.parent) r.position += a.Box().position;
+                return r;
+            }
+        }
+        public Rect localBound => layout;
+        public Rect contentRect => new Rect(0f, 0f, layout.width, layout.height);
+        public Rect paddingRect => contentRect;
+
+        private Rect Box()
+        {
+            if (parent == null) return new Rect(0f, 0f, Panel.Width, Panel.Height);
+            var p = parent.Box();
+            bool abs = _style.position.keyword == StyleKeyword.Undefined && _style.position.value == Position.Absolute;
+            float x = Len(_style.left, p.width) ?? 0f, y = Len(_style.top, p.height) ?? 0f;
+            float w = Len(_style.width, p.width) ?? (abs ? p.width - x - (Len(_style.right, p.width) ?? 0f) : p.width);
+            float h = Len(_style.height, p.height) ?? (abs ? p.height - y - (Len(_style.bottom, p.height) ?? 0f) : p.height);
+            return new Rect(x, y, Math.Max(0f, w), Math.Max(0f, h));
+        }
+
+        private static float? Len(StyleLength l, float of)
+        {
+            if (l.keyword != StyleKeyword.Undefined || l.value.keyword != StyleKeyword.Undefined) return null;
+            return l.value.unit == LengthUnit.Percent ? of * l.value.value / 100f : l.value.value;
+        }
 
         public bool enabledInHierarchy => enabledSelf && (parent == null || parent.enabledInHierarchy);
 
@@ -249,14 +281,14 @@ namespace UnityEngine.UIElements
             return null;
         }
 
-        // Coordinates: no layout, so every space is the same.
-        public Vector2 WorldToLocal(Vector2 p) => p;
-        public Vector2 LocalToWorld(Vector2 p) => p;
-        public Rect WorldToLocal(Rect r) => r;
-        public Rect LocalToWorld(Rect r) => r;
-        public Vector2 ChangeCoordinatesTo(VisualElement dest, Vector2 point) => point;
-        public Rect ChangeCoordinatesTo(VisualElement dest, Rect rect) => rect;
-        public bool ContainsPoint(Vector2 localPoint) => false;
+        // Coordinates: a box's own space starts at its world position.
+        public Vector2 WorldToLocal(Vector2 p) => p - worldBound.position;
+        public Vector2 LocalToWorld(Vector2 p) => p + worldBound.position;
+        public Rect WorldToLocal(Rect r) => new Rect(WorldToLocal(r.position), r.size);
+        public Rect LocalToWorld(Rect r) => new Rect(LocalToWorld(r.position), r.size);
+        public Vector2 ChangeCoordinatesTo(VisualElement dest, Vector2 point) => dest.WorldToLocal(LocalToWorld(point));
+        public Rect ChangeCoordinatesTo(VisualElement dest, Rect rect) => dest.WorldToLocal(LocalToWorld(rect));
+        public bool ContainsPoint(Vector2 localPoint) => contentRect.Contains(localPoint);
 
         // Physical children, parent links and panel attach.
         public sealed class Hierarchy
@@ -321,10 +353,11 @@ namespace UnityEngine.UIElements
             }
         }
 
-        // The subtree joined a panel: layout gets its (empty) geometry pass, parked jobs resume.
+        // The subtree joined a panel: its boxes are sent afresh, parked jobs resume.
         private void Attached(Panel p)
         {
-            p.geometryPending.Add(this);
+            geometrySent = null;
+            p.geometryWatched.Add(this);
             if (parkedItems != null)
             {
                 var items = parkedItems;
@@ -336,7 +369,7 @@ namespace UnityEngine.UIElements
 
         internal override void OnCallbackAdded(Type t)
         {
-            if (t == typeof(GeometryChangedEvent) && panel is Panel p) p.geometryPending.Add(this);
+            if (t == typeof(GeometryChangedEvent) && panel is Panel p) p.geometryWatched.Add(this);
         }
 
         // Trickle down from the root, then the target, then bubble up (pointer events skip disabled targets).
