@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -104,9 +105,25 @@ namespace TalleNo.Host
             return Walk(Root) ?? byText;
         }
 
+        /// <summary>The n-th (from 1, in tree order) shown element with this class; n 0 is the last, the topmost.</summary>
+        public VisualElement FindClass(string cls, int n = 0)
+        {
+            var hits = new List<VisualElement>();
+            void Walk(VisualElement e)
+            {
+                if (!Shown(e)) return;
+                if (e.ClassListContains(cls)) hits.Add(e);
+                foreach (var k in e.hierarchy.Children()) Walk(k);
+            }
+            Walk(Root);
+            int i = n > 0 ? n - 1 : hits.Count - 1;
+            return i >= 0 && i < hits.Count ? hits[i] : null;
+        }
+
+        /// <summary>Clicks an element by name or text, or by class as ".class [N]" (see FindClass).</summary>
         public bool Click(string key)
         {
-            var e = Find(key);
+            var e = key.StartsWith(".") ? FindClass(ClassOf(key, out var n), n) : Find(key);
             if (e == null) return false;
             // A label inside a button passes the click on to the button, as the pointer would.
             while (!(e is Button) && e.parent != null && e.parent is Button) e = e.parent;
@@ -121,9 +138,17 @@ namespace TalleNo.Host
             Step();
         }
 
+        static string ClassOf(string key, out int n)
+        {
+            var parts = key.Substring(1).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            n = parts.Length > 1 && int.TryParse(parts[1], out var i) ? i : 0;
+            return parts.Length > 0 ? parts[0] : "";
+        }
+
+        /// <summary>Sets a text field by name, or by class as ".class": the topmost shown one, or the field in it.</summary>
         public bool Type(string name, string text)
         {
-            var f = Root.Q<TextField>(name);
+            var f = name.StartsWith(".") ? FindClass(name.Substring(1))?.Q<TextField>() : Root.Q<TextField>(name);
             if (f == null) return false;
             f.Focus();
             f.value = text;

@@ -5,7 +5,8 @@ using UnityEngine;
 
 namespace TalleNo.Host
 {
-    /// <summary>Reads commands from standard input: show, click X, type NAME TEXT, key KEY, wait MS, quit.</summary>
+    /// <summary>Reads commands from standard input: show, click X, click .CLASS [N], type NAME TEXT,
+    /// type .CLASS TEXT, key KEY, wait MS, quit.</summary>
     public static class Program
     {
         public static int Main(string[] args)
@@ -43,7 +44,7 @@ namespace TalleNo.Host
                         break;
                     case "wait": host.Wait(int.TryParse(arg, out var ms) ? ms : 0); break;
                     case "quit": host.Quit(); return 0;
-                    default: Console.WriteLine("commands: show, click X, type NAME TEXT, key KEY, wait MS, quit"); break;
+                    default: Console.WriteLine("commands: show, click X, click .CLASS [N], type NAME TEXT, type .CLASS TEXT, key KEY, wait MS, quit"); break;
                 }
                 Console.Out.Flush();
             }
