@@ -189,6 +189,7 @@ namespace TalleNo.App
         void CloseSheet()
         {
             CloseToast(); ChestReelStop(); ClosePop();
+            _enhStamp?.RemoveFromHierarchy(); _enhStamp = null;
             _sheetTitleText = null; _sheetKey = null;
             // Updating the jump control is deferred so it runs after the sheet has closed.
             _log.schedule.Execute(UpdateJump).ExecuteLater(1);

@@ -91,6 +91,7 @@ namespace TalleNo.App
             hint.pickingMode = PickingMode.Ignore;
             hint.style.visibility = Visibility.Hidden;
             root.Add(hint);
+            root.RegisterCallback<ClickEvent>(_ => { if (hint.resolvedStyle.visibility == Visibility.Visible) ChestReelStop(); }); //   멈춘 뒤 탭하면 닫힘
             _reel = root; _reelStrip = strip; _reelGhost = ghost; _reelFrame = frame;
             _reelCap = cap; _reelRar = rar; _reelGlow = glow;
             _reelPtrTop = ptrTop; _reelPtrBot = ptrBot; _reelLine = line;
