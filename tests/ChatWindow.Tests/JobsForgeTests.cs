@@ -35,6 +35,25 @@ namespace ChatWindow.Tests
             }
         }
 
+        // With the effects on (the default), the chest's reel spins, lands and closes on a tap; what it held is in the bag.
+        [Fact]
+        public void AChestOpensThroughItsReel()
+        {
+            using (var w = new World())
+            {
+                var h = w.Returning("릴광부", simple: false);
+                TapBagItem(w, h, "릴광부", "chest");
+                Assert.True(h.Click("열기"));
+                Assert.True(h.WaitFor(() => h.FindClass("reel-skip") != null, 15000));
+                h.Click(".toast");
+                Assert.True(h.Click(".gacha-reel"));
+                Assert.Null(h.Root.Q(className: "gacha-reel"));
+                var st = w.Server.StateOf("릴광부");
+                Assert.Equal(0, Count(st, "chest"));
+                Assert.Equal(1, Count(st, "pet_egg"));
+            }
+        }
+
         // The pickaxe is put on from the bag, then enhanced once in plain mode: +1 for its price.
         [Fact]
         public void APlainEnhanceRaisesThePickaxe()

@@ -63,11 +63,11 @@ namespace ChatWindow.Tests
         }
 
         /// <summary>A returning player: the account was made earlier, this computer has shown its tutorial (job 18 has
-        /// its own test; it closes the sheets), simple mode is on, and the program starts again on the stored login.
-        /// Unless named, the nickname dialog that comes a few seconds in is put off: the login name stays.</summary>
-        public ChatHost Returning(string name, bool named = false)
+        /// its own test; it closes the sheets), simple mode is on unless not asked for, and the program starts again on
+        /// the stored login. Unless named, the nickname dialog that comes a few seconds in is put off: the login name stays.</summary>
+        public ChatHost Returning(string name, bool named = false, bool simple = true)
         {
-            SimpleMode();
+            if (simple) SimpleMode();
             UnityEngine.PlayerPrefs.SetInt("TalleNo.TutorialDone." + name, 1);
             UnityEngine.PlayerPrefs.Save();
             // A new account is shown the tutorial whatever the prefs say: the program starts again before it comes.
