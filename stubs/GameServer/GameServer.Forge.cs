@@ -160,7 +160,7 @@ public sealed partial class GameServer
             opts.Add(new JsonObject { ["name"] = OptNames[i], ["unit"] = OptUnits[i], ["baseAmt"] = gear, ["added"] = added, ["gear"] = gear, ["total"] = gear + added });
         }
         st["opts"] = opts;
-        st["rate"] = GoldPer10(a) / 10f * HotMul(a);   // Derive ran before the options above were summed
+        st["rate"] = PerSec(a) * (float)Stash.Num(st["eff"]);   // Derive ran before the options above were summed
         // 곡괭이 밖의 부위별 강화 정보 — 값은 곡괭이 표를 그대로 쓴다
         var gearEnh = new JsonArray();
         foreach (var e in equipped)
@@ -265,6 +265,7 @@ public sealed partial class GameServer
         }
         var res = new JsonObject { ["chest"] = id, ["reward"] = (string)first["id"], ["count"] = Stash.I(first["n"], 1) };
         if (n > 1) Send(s, Did(a, "chest", "chest", res, "chestAll", ids, "chestAllN", ns, "chestOpened", n));
+        else if (_tutChest.Remove(a)) Send(s, Did(a, "chest", "chest", res, "nearMiss", true));   // the tutorial's chest
         else Send(s, Did(a, "chest", "chest", res));
     }
 
@@ -330,6 +331,8 @@ public sealed partial class GameServer
         var eq = Stash.Equipped(st, slot);
         if (eq == null) { Err(s, slot == 0 ? "끼고 있는 곡괭이가 없습니다." : "그 칸에 낀 장비가 없습니다."); return; }
         long cost = Stash.L(st[mode == "plain" ? "costPlain" : "cost"], 100);
+        // 새 계정의 체험 강화(tutEnh): 곡괭이 한 번은 공짜, 그 뒤로 표시가 꺼진다
+        if (slot == 0 && st["tutEnh"] is JsonValue tv && tv.TryGetValue(out bool tut) && tut) { cost = 0; times = 1; st["tutEnh"] = false; }
         int max = Stash.I(st["gearEnhanceMax"]);
         int plusFrom = Stash.I(eq["plus"]);
         if (slot != 0 && max > 0 && plusFrom >= max) { Err(s, "이 부위는 +" + max + " 까지입니다."); return; }

@@ -10,6 +10,7 @@ public sealed partial class GameServer
     readonly Dictionary<Account, long> _lastTick = new();                  // 마지막으로 캔 때 (유닉스 ms)
     readonly Dictionary<Account, HashSet<string>> _blocks = new();         // 내가 차단한 닉네임
     readonly List<JsonObject> _reports = new();
+    JsonObject _hotAll;                                                    // 다같이 핫타임: 서버에 하나, 접속한 모두에게
     int _nextBuyback = 1;
 
     /// <summary>For tests: a copy of the account's state (by login name or nickname), or null.</summary>
@@ -124,8 +125,9 @@ public sealed partial class GameServer
             foreach (var kv in defaults) if (st[kv.Key] == null) st[kv.Key] = kv.Value?.DeepClone();
         if (!_lastTick.ContainsKey(a)) _lastTick[a] = NowMs;
         if (st["equipped"] == null) st["equipped"] = new JsonArray();
+        if (_hotAll != null) st["hot"] = _hotAll.DeepClone();
         // 옵션 합계(opts)는 따로 채워진다. 10초 골드 = 기본 골드 + 골드 옵션 합계
-        st["rate"] = GoldPer10(a) / 10f * HotMul(a);
+        st["rate"] = PerSec(a) * Flt(st, "eff");
         st["prism"] = Count(a, "prism");
 
         // 레벨 (처음에는 시작 자료의 level 숫자)
@@ -176,6 +178,8 @@ public sealed partial class GameServer
     }
 
     float GoldPer10(Account a) => At(Mining["base"], 0) + OptTotal(a.State["opts"], 0);
+    // 초당 골드 (효율 빼고): 10초 골드 / 10 × (1 + 레벨 골드 %) × 핫타임(접속 중에만) — 틱이 내는 그대로
+    float PerSec(Account a, bool hot = true) => GoldPer10(a) / 10f * (1 + (Math.Max(1, Int(a.State, "lvN", 1)) - 1) * Flt(Mining, "goldPctPerLv") / 100f) * (hot ? HotMul(a) : 1f);
     static float OptTotal(JsonNode opts, int i) => opts is JsonArray o && i < o.Count ? Flt(o[i] as JsonObject, "total") : 0f;
 
     int FloorOf(long mined)
@@ -200,9 +204,10 @@ public sealed partial class GameServer
 
     // ───────── 채굴 (job 4) ─────────
 
-    // Plain rules: gold = (base + gold option per 10 s) × seconds/10 × (1 + level gold %) × hot time; no crits;
+    // Plain rules: gold = (base + gold option per 10 s) × seconds/10 × (1 + level gold %) × hot time × efficiency; no crits;
     // one ore of the current floor per `oreEvery` seconds; one xp per ore. 5+ minutes since the last
-    // tick come back as the away summary; more than `maxAwaySec` gives nothing.
+    // tick come back as the away summary, paid at effOff; more than `maxAwaySec` gives nothing. Online,
+    // the day's fullLeft seconds pay effFull, then eff drops to effSpent until a new day.
     [Req("tick")]
     void Tick(Session s, JsonObject m)
     {
@@ -222,12 +227,20 @@ public sealed partial class GameServer
             return;
         }
 
-        float goldPer10 = GoldPer10(a);
         int lvBefore = Math.Max(1, Int(st, "lvN", 1)), floorBefore = FloorOf(Long(st, "totalMined"));
-        double raw = secs / 10.0 * goldPer10 * (1 + (lvBefore - 1) * Flt(mine, "goldPctPerLv") / 100.0) * HotMul(a) + Flt(st, "goldFrac");
+        bool away = secs >= 300;
+        double full = away ? 0 : Math.Min(secs, Flt(st, "fullLeft"));
+        double paid = away ? secs * Flt(st, "effOff") : full * Flt(st, "effFull") + (secs - full) * Flt(st, "effSpent");
+        if (!away)
+        {
+            st["fullLeft"] = Flt(st, "fullLeft") - full;
+            if (Flt(st, "fullLeft") <= 0) st["eff"] = Flt(st, "effSpent");
+        }
+        double raw = paid * PerSec(a, !away) + Flt(st, "goldFrac");
         long gold = (long)Math.Floor(raw);
         st["goldFrac"] = (float)(raw - gold);
         AddGold(a, gold);
+        st["totalMined"] = Long(st, "totalMined") + gold;
 
         double carry = Flt(st, "carry") + secs;
         int every = Math.Max(1, Int(mine, "oreEvery", 10));
@@ -240,7 +253,6 @@ public sealed partial class GameServer
             string ore = floors.Count > 0 ? Str(floors[floorBefore - 1], "ore") : "ore_stone";
             Give(a, ore, ores);
             drops.Add(new JsonObject { ["id"] = ore, ["count"] = ores });
-            st["totalMined"] = Long(st, "totalMined") + ores;
             st["totalOre"] = Long(st, "totalOre") + ores;
         }
 
@@ -269,7 +281,7 @@ public sealed partial class GameServer
         if (floorNow > floorBefore && o["floor"] is JsonObject fv)
             o["floorUp"] = new JsonObject { ["n"] = floorNow, ["from"] = floorBefore, ["name"] = Str(fv, "name"), ["desc"] = Str(fv, "desc"),
                 ["notice"] = Bool((JsonObject)((JsonArray)Mining["floors"])[floorNow - 1], "notice") };
-        if (secs >= 300)
+        if (away)
         {
             var lines = new JsonArray { "골드 +" + gold.ToString("N0") };
             o["away"] = (int)secs;
@@ -305,11 +317,21 @@ public sealed partial class GameServer
             ["lv"] = lvv == null ? 1 : Int(lvv, "lv", 1), ["xp"] = Long(lvv, "xp"), ["need"] = Long(lvv, "need"),
             ["gold"] = GoldPer10(t), ["crit"] = OptTotal(view["opts"], 1), ["farm"] = OptTotal(view["opts"], 2),
             ["plus"] = pick == null ? 0 : Int(pick, "plus"), ["bestPlus"] = Int(t.State, "bestPlus"), ["mined"] = Long(t.State, "totalMined"),
-            ["dg"] = new JsonArray(), ["titles"] = 0, ["cheerGot"] = Long(t.State, "cheerGot"),
+            ["dg"] = new JsonArray(((view["dungeon"] as JsonObject)?["list"] as JsonArray ?? new JsonArray()).OfType<JsonObject>()
+                .Select(d => (JsonNode)new JsonObject { ["name"] = Str(d, "name"), ["best"] = Flt(d, "best") }).ToArray()),
+            ["titles"] = (t.State["titlesGot"] as JsonArray)?.Count ?? 0, ["cheerGot"] = Long(t.State, "cheerGot"),
         };
-        string title = (view["titles"] as JsonObject)?["title"] is JsonValue tv && tv.TryGetValue(out string ts) ? ts : null;
-        Send(s, P("inspect", "name", t.Nick, "equipped", view["equipped"]?.DeepClone() ?? new JsonArray(), "avatar", Int(view, "avatar"),
-            "title", title, "tt", 0, "stats", stats, "online", _sessions.Any(x => x.Account == t), "pets", new JsonArray(), "sp", 0));
+        // 펫: 켜진 특기(이끄는 펫 · 보유 효과)만 값이 있다
+        var pv = view["pet"] as JsonObject;
+        var pets = new JsonArray(((pv?["list"] as JsonArray) ?? new JsonArray()).OfType<JsonObject>().Select(x => (JsonNode)new JsonObject
+        {
+            ["sp"] = Str(x, "sp"), ["name"] = Str(x, "name"), ["r"] = Int(x, "r"), ["lv"] = Int(x, "lv", 1), ["label"] = Str(x, "label"), ["unit"] = Str(x, "unit"),
+            ["eff"] = Bool(x, "active") || Bool(x, "own") ? Flt(x, "eff") : 0f, ["rep"] = Str(x, "u") == Str(pv, "on"),
+        }).ToArray());
+        var face = Face(t, new JsonObject());
+        Send(s, P("inspect", "name", t.Nick, "equipped", view["equipped"]?.DeepClone() ?? new JsonArray(), "avatar", face["avatar"].DeepClone(),
+            "title", face["title"].DeepClone(), "tt", face["tt"].DeepClone(), "stats", stats, "online", _sessions.Any(x => x.Account == t), "pets", pets,
+            "sp", Long(t.State, "sponsorUntil") > NowMs ? 1 : 0));
     }
 
     /// <summary>Whether who has blocked the nickname (their chat is not sent to who).</summary>
@@ -570,12 +592,12 @@ public sealed partial class GameServer
         bool all = Str(m, "mode") == "all";
         if (Unlocked(a, "tk_hot") < 1) { Err(s, "핫타임 이용권이 없습니다."); return; }
         string key = all ? "hot" : "hotMe";
-        if (a.State[key] is JsonObject cur && Long(cur, "until") > NowMs) { Err(s, "같은 핫타임이 돌고 있어 쓸 수 없습니다."); return; }
+        if ((all ? _hotAll : a.State[key]) is JsonObject cur && Long(cur, "until") > NowMs) { Err(s, "같은 핫타임이 돌고 있어 쓸 수 없습니다."); return; }
         float mult = all ? Flt(a.State, "hotAll", 1.5f) : Flt(a.State, "hotSolo", 2f);
         long until = NowMs + Math.Max(1, Int(a.State, "hotTicketMins", 30)) * 60_000L;
         Take(a, "tk_hot", 1);
         var hot = new JsonObject { ["mult"] = mult, ["until"] = until };
-        if (all) foreach (var x in _byName.Values) x.State["hot"] = hot.DeepClone();
+        if (all) _hotAll = hot;
         else a.State["hotMe"] = hot;
         var shout = new JsonObject { ["kind"] = all ? "hot" : "hotme", ["name"] = a.Nick, ["mult"] = mult, ["until"] = until };
         foreach (var x in all ? _sessions.Where(x => x.Account != null) : InChannel(s.Ch))

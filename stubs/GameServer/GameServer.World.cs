@@ -129,6 +129,9 @@ public sealed partial class GameServer
         bool first = a.State["day"] == null;
         a.State["day"] = KDay;
         a.State["days"] = WL(a.State["days"]) + 1;
+        // The day's full-rate mining time comes back (Derive refills both from start.player).
+        a.State.Remove("fullLeft");
+        a.State.Remove("eff");
         var dv = WObj(a.State, "dungeon");
         dv["left"] = WL(WCfg("dungeon")["perDay"], 3);
         dv["raidLeft"] = WL(WCfg("raid")["perDay"], 1);
@@ -473,10 +476,10 @@ public sealed partial class GameServer
             "mine", LottoMine(s.Account), "race", _lottoLast["race"]?.DeepClone(), "stage", _lottoLast["stage"]?.DeepClone()));
     }
 
-    void LottoDue()
+    void LottoDue(bool now = false)
     {
         var r = LottoNow();
-        if (NowSec < r.At) return;
+        if (!now && NowSec < r.At) return;
         LottoDraw(r, true);
         var next = NextDraw(DateTimeOffset.FromUnixTimeSeconds(r.At));
         _lotto = new LottoRound { R = RoundOf(next), At = next.ToUnixTimeSeconds(), Carry = WL(_lottoLast["carryNext"]) };
@@ -720,12 +723,15 @@ public sealed partial class GameServer
 
     // ───────── 18 tutorial ─────────
 
+    readonly HashSet<Account> _tutChest = new();   // the next chest they open is the tutorial's (a near miss)
+
     // The tutorial starts: one free try at enhancing (tutEnh) and a chest to open.
     [Req("tutorial")]
     void Tutorial(Session s, JsonObject m)
     {
         var a = s.Account;
         a.State["tutEnh"] = true;
+        _tutChest.Add(a);
         if (WHave(a, "chest") == 0) WGive(a, "chest", 1);
         Send(s, Prog(a, false));
     }
@@ -782,6 +788,32 @@ public sealed partial class GameServer
             _data["chain"] = WJ(chain);
             SendAll(P("state", "maintenance", false, "version", version, "chain", WJ(chain)));
         }
+    }
+
+    /// <summary>The stand-in's console (a line of its standard input): "maint on REASON", "maint off",
+    /// "release VERSION" (the chain so far, then VERSION), "lotto draw" (this week's draw, now). Returns what it did.</summary>
+    public string Command(string line)
+    {
+        var w = (line ?? "").Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+        string cmd = w.Length > 1 ? w[0] + " " + w[1] : "";
+        if (cmd == "maint on" || cmd == "maint off")
+        {
+            Maintenance(w[1] == "on", w.Length > 2 ? w[2] : null);
+            return "maintenance " + w[1];
+        }
+        if (w.Length == 2 && w[0] == "release")
+        {
+            string[] chain;
+            lock (_gate) chain = ((_data["chain"] as JsonArray)?.Select(x => WS(x)) ?? new[] { WS(_data["version"]) }).Append(w[1]).ToArray();
+            Release(w[1], chain);
+            return "released " + string.Join(" → ", chain);
+        }
+        if (cmd == "lotto draw")
+        {
+            lock (_gate) LottoDue(true);
+            return "lotto drawn";
+        }
+        return "commands: maint on REASON · maint off · release VERSION · lotto draw";
     }
 
     /// <summary>Whether an account may come in now; if not, the session is told why (maintenance, a ban).</summary>

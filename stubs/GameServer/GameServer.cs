@@ -227,14 +227,31 @@ public sealed partial class GameServer
 
     IEnumerable<Session> InChannel(int ch) => _sessions.Where(x => x.Account != null && x.Ch == ch);
 
-    JsonArray Log(int ch) => new(_history[ch].Select(x => (JsonNode)x.DeepClone()).ToArray());
+    // The channel's lines as the viewer sees them: none of the players it blocks, its own item cards marked.
+    JsonArray Log(int ch, Account viewer) => new(_history[ch].Where(x => !Blocks(viewer, Str(x, "name"))).Select(x =>
+    {
+        var c = (JsonObject)x.DeepClone();
+        if (c["show"] is JsonObject sh) sh["mine"] = Str(c, "uid") == viewer.Uid;
+        return (JsonNode)c;
+    }).ToArray());
+
+    // What others see beside a name: picture and title (its name and tier) from the account.
+    JsonObject Face(Account a, JsonObject o)
+    {
+        string id = a.State["titles"] is JsonObject tv ? Str(tv, "title") : null;
+        var row = (_data["titles"] as JsonArray)?.OfType<JsonObject>().FirstOrDefault(x => Str(x, "id") == id);
+        o["avatar"] = Int(a.State, "avatar");
+        o["title"] = Str(a.State, "title") ?? "";
+        o["tt"] = row == null ? 0 : Int(row, "tier");
+        return o;
+    }
 
     // Everyone in the channel gets the channel's people; each gets its own channel number.
     void Who(int ch)
     {
         var here = InChannel(ch).ToList();
         var names = here.Select(x => x.Account.Nick).Distinct().ToArray();
-        var info = new JsonArray(names.Select(n => (JsonNode)new JsonObject { ["name"] = n }).ToArray());
+        var info = new JsonArray(here.Select(x => x.Account).DistinctBy(x => x.Nick).Select(x => (JsonNode)Face(x, new JsonObject { ["name"] = x.Nick })).ToArray());
         var counts = new int[_channels];   // counts[ch - 1]: channel 1 first, as the client reads them
         foreach (var x in _sessions) if (x.Account != null && x.Ch >= 1 && x.Ch <= _channels) counts[x.Ch - 1]++;
         foreach (var x in here)
@@ -317,7 +334,7 @@ public sealed partial class GameServer
         var notes = _data["notes"] as JsonArray;
         string top = notes != null && notes.Count > 0 ? (string)notes[0]?["id"] : "";
         Send(s, P("hi", "uid", a.Uid, "name", a.Nick, "token", a.Token, "fresh", fresh, "nickSet", a.NickSet,
-            "log", Log(s.Ch), "notesTop", top, "version", (string)_data["version"] ?? "", "chain", _data["chain"]?.DeepClone()));
+            "log", Log(s.Ch, a), "notesTop", top, "version", (string)_data["version"] ?? "", "chain", _data["chain"]?.DeepClone()));
         Send(s, Prog(a, true));
         SendBlocked(s);
         WEnter(s);
@@ -340,7 +357,7 @@ public sealed partial class GameServer
         var a = s.Account;
         var show = ShowOf(s, m, out bool bad);   // an item shown with the say (GameServer.Chat.cs)
         if (bad) return;
-        var msg = new JsonObject { ["uid"] = a.Uid, ["name"] = a.Nick, ["text"] = text, ["at"] = NowMs };
+        var msg = Face(a, new JsonObject { ["uid"] = a.Uid, ["name"] = a.Nick, ["text"] = text, ["at"] = NowMs, ["lv"] = Math.Max(1, Int(a.State, "lvN", 1)) });
         if (show != null) msg["show"] = show;
         var h = _history[s.Ch];
         h.Add(msg);
@@ -363,7 +380,7 @@ public sealed partial class GameServer
         int old = s.Ch;
         s.Ch = ch;
         s.Account.Ch = ch;
-        Send(s, P("chmoved", "ch", ch, "log", Log(ch), "text", ch + "번 채널로 옮겼습니다."));
+        Send(s, P("chmoved", "ch", ch, "log", Log(ch, s.Account), "text", ch + "번 채널로 옮겼습니다."));
         Who(old);
         Who(ch);
     }

@@ -74,7 +74,10 @@ namespace ChatWindow.Tests
             {
                 var h = w.Returning("가방광부");
                 h.Click("btn-bag");
-                h.Tap(Cell(h, 0));                       // 나무 곡괭이
+                h.Click("나");                           // 끼고 시작하는 나무 곡괭이
+                h.Click("해제");
+                Assert.True(h.WaitFor(() => Said(h, "나무 곡괭이를 해제했습니다.")));
+                h.Click("나");
                 h.Click("교체");
                 Assert.True(h.WaitFor(() => Said(h, "나무 곡괭이를 장착했습니다.")));
                 Assert.Equal("eq_pick_basic", (string)w.Server.StateOf("가방광부")["equipped"][0]["itemId"]);
@@ -105,14 +108,14 @@ namespace ChatWindow.Tests
                 Assert.True(h.WaitFor(() => Said(h, "골드가 모자랍니다.")));
                 Assert.Equal(2, Count(w.Server.StateOf("상점광부"), "chest"));
 
-                h.Tap(Cell(h, 0));                       // 판매 칸의 나무 곡괭이
+                h.Click("가");                           // 판매 칸의 가죽 모자
                 h.Click("판매");
                 Assert.True(h.WaitFor(() => Said(h, "1개 팔았습니다")));
-                Assert.Equal("9", h.Root.Q<Label>("stat-gold").text);
+                Assert.Equal("27", h.Root.Q<Label>("stat-gold").text);
                 h.Tap(h.Root.Q("sheet-body").Q(className: "shop-bb-grid").Q(className: "cell"));
-                h.Click("재구매 9 골드");
+                h.Click("재구매 27 골드");
                 Assert.True(h.WaitFor(() => h.Root.Q<Label>("stat-gold").text == "0"));
-                Assert.Contains(w.Server.StateOf("상점광부")["bag"].AsArray(), x => (string)x["id"] == "eq_pick_basic");
+                Assert.Contains(w.Server.StateOf("상점광부")["bag"].AsArray(), x => (string)x["id"] == "eq_helmet_1");
             }
         }
 

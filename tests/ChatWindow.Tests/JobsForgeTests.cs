@@ -42,9 +42,6 @@ namespace ChatWindow.Tests
             using (var w = new World())
             {
                 var h = w.Returning("강화광부");
-                TapBagItem(w, h, "강화광부", "eq_pick_basic");
-                Assert.True(h.Click("교체"));
-                Assert.True(h.WaitFor(() => w.Server.StateOf("강화광부")["equipped"].AsArray().Count > 0, 5000));
                 h.Click("btn-plus");
                 h.Click("일반 강화");
                 var go = h.Root.Q("sheet-body").Q<Button>(className: "enh-go");

@@ -136,17 +136,28 @@ namespace ChatWindow.Tests
             }
         }
 
+        // A new account's tutorial, as the user goes through it: the free try enhances the worn pickaxe, the
+        // chest opens, "시작하기" ends it and the nickname dialog comes.
         [Fact]
-        public void TheTutorialGivesAChestAndAFreeEnhance()
+        public void ANewAccountsTutorialRunsToItsEnd()
         {
             using (var w = new World())
             {
-                var h = Ready(w, "새내기");
-                h.Click("btn-menu");
-                h.Click("튜토리얼 다시 보기");
-                Assert.NotNull(h.Root.Q(className: "tut"));
-                Assert.True(h.WaitFor(() => w.Server.StateOf("새내기")["tutEnh"] != null, 5000));
-                Assert.Equal("true", w.Server.StateOf("새내기")["tutEnh"].ToJsonString());
+                w.SimpleMode();   // the chest's reel waits for a layout the engine stand-in lacks
+                var h = w.Join("새내기");
+                Assert.True(h.WaitFor(() => h.Root.Q(className: "tut") != null, 5000));
+                while (h.Root.Q<Label>(className: "tut-title").text != "직접 해 보기 ① 강화") Assert.True(h.Click("다음"));
+                h.Click("btn-plus");
+                Assert.True(h.Click("체험 · 무료"));
+                Assert.True(h.WaitFor(() => h.Find("다음") != null, 5000));
+                h.Click("다음");
+                h.Click("btn-bag");
+                h.Tap(h.Root.Q("sheet-body").Query<TalleNo.App.ItemArt>().ToList().First(a => a.ItemId == "chest").parent);
+                Assert.True(h.Click("열기"));
+                Assert.True(h.WaitFor(() => h.Find("시작하기") != null, 10000));
+                h.Click("시작하기");
+                Assert.Null(h.Root.Q(className: "tut"));
+                Assert.True(h.WaitFor(() => h.Find("나중에") != null, 5000));
             }
         }
 
