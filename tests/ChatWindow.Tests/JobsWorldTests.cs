@@ -143,7 +143,7 @@ namespace ChatWindow.Tests
         {
             using (var w = new World())
             {
-                w.SimpleMode();   // the chest's reel waits for a layout the engine stand-in lacks
+                w.SimpleMode();   // as in the other job tests: the chest opens without its reel
                 var h = w.Join("새내기");
                 Assert.True(h.WaitFor(() => h.Root.Q(className: "tut") != null, 5000));
                 while (h.Root.Q<Label>(className: "tut-title").text != "직접 해 보기 ① 강화") Assert.True(h.Click("다음"));
