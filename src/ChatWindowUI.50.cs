@@ -399,7 +399,7 @@ namespace TalleNo.App
                 string id = d.id;
                 // Clicking the open row closes its chart. Clicking any other row moves the chart
                 // to that row.
-                line.RegisterCallback<ClickEvent>(e => { _chartOre = _chartOre == id ? null : id; OpenPrices(); });
+                line.RegisterCallback<ClickEvent>(new PriceRow { id = id, board = new PriceBoard { owner = this, mv = mv } }.OnClick);
                 t.Add(line);
                 _tkRows[d.id] = line;
                 if (open && row != null)
