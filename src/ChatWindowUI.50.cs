@@ -97,7 +97,7 @@ namespace TalleNo.App
                     // canPost are rewritten without firing this callback again.
                     if (!Int32.TryParse(e.newValue, out n) || n < 1) return;
                     if (n > canPost) { qf.SetValueWithoutNotify(canPost.ToString()); n = canPost; }
-                    price = Mathf.Max(1, (int)(OrePriceOrBase(d) * n));
+                    qty = n; price = Mathf.Max(1, (int)(OrePriceOrBase(d) * n));
                 });
             }
             var prow = new VisualElement();
@@ -123,6 +123,7 @@ namespace TalleNo.App
                 // Only positive whole numbers replace the price. Other text keeps the last valid
                 // value.
                 if (Int64.TryParse(e.newValue, out p) && p > 0) price = p;
+                Recv();
             });
             void Recv()
             {
@@ -135,6 +136,7 @@ namespace TalleNo.App
                       + (qty > 1 ? " · 개당 " + (net / qty).ToString("N0") : "");
             }
             Recv();
+            qf?.RegisterValueChangedCallback(e => { pf.value = price.ToString(); Recv(); });
             var pbtns = new VisualElement();
             pbtns.AddToClassList("confirm-btns");
             var ok = PopButton("올리기", () =>
@@ -152,15 +154,10 @@ namespace TalleNo.App
                     // TryParse leaves n at 0 on failure, and the clamp below turns that into 1.
                     if (qf != null) Int32.TryParse(qf.value, out n);
                     n = Mathf.Clamp(n, 1, ItemLimits.Max);
-                    int have = _s.bag[at].count;
                     // The count is checked against canPost as captured when the dialog opened. A
                     // larger count is refused rather than trimmed.
                     if (n > canPost) { ClosePop(); Sys("가진 것이 바뀌었습니다."); return; }
                     if (_s.bag[at].eLocked > 0) { ClosePop(); Sys("강화 보호가 걸린 제련석은 팔 수 없습니다."); return; }
-                    int rest = have - n;
-                    // Selling the whole stack removes the slot, which shifts the index of every
-                    // later slot.
-                    if (rest <= 0) _s.bag.RemoveAt(at); else _s.bag[at].count = rest;
                     Act(() => _chat.MkPost(at, n, p), OpenExchange);
                 }
                 else

@@ -79,6 +79,29 @@ namespace ChatWindow.Tests
             }
         }
 
+        // A post the server refuses leaves the bag as the server has it: the next cell tapped posts its own item.
+        [Fact]
+        public void ARefusedPostLeavesTheNextPostItsItem()
+        {
+            using (var w = new World())
+            {
+                var h = w.Returning("거절광부");
+                h.Click("btn-market");
+                h.Click("거래소");
+                Assert.True(h.WaitFor(() => h.Find("+ 내 아이템 등록") != null, 5000));
+                h.Click("+ 내 아이템 등록");
+                VisualElement Cell(string first) => h.Root.Q("sheet-body").Query(className: "bag-cell2").ToList().First(c => c.Q<Label>()?.text == first);
+                h.Tap(Cell("재"));                       // 재설정권, which the exchange refuses
+                h.Click("올리기");
+                Assert.True(h.WaitFor(() => Said(h, "거래소에 올릴 수 없는 물건입니다."), 5000));
+                h.Tap(Cell("가"));
+                Assert.NotNull(h.Find("가죽 모자"));     // the dialog of the cell tapped
+                h.Click("올리기");
+                Assert.True(h.WaitFor(() => Sheet(h, "가죽 모자", "mk-name"), 5000));
+                Assert.Equal(0, Count(w.Server.StateOf("거절광부"), "eq_helmet_1"));
+            }
+        }
+
         // The chest's egg hatches from the bag into a pet, which then leads.
         [Fact]
         public void AnEggHatchesAndThePetLeads()
