@@ -270,8 +270,8 @@ namespace TalleNo.App
                 {
                     ItemDef d = Items.Get(s.id);
                     // Counts are cumulative. Each tier includes every sellable equipment item of
-                    // its rarity or lower in enum order. Items with price 0 are left out.
-                    if (d != null && d.Kind == ItemKind.Equip && d.price > 0 && d.Rarity <= r) cnt += s.count;
+                    // its rarity or lower in enum order. Items with price 0 and locked ones are left out.
+                    if (d != null && d.Kind == ItemKind.Equip && d.price > 0 && !s.@lock && d.Rarity <= r) cnt += s.count;
                 }
                 Button b = new Button(() => ConfirmSellBelow(r)) { text = Rarities.Name(r) + " 이하" + (cnt > 0 ? "  " + cnt : "") };
                 b.AddToClassList("mk-tier");

@@ -304,7 +304,7 @@ namespace TalleNo.App
             foreach (var stack in _s.bag)
             {
                 var d = Items.Get(stack.id);
-                if (d == null || d.Kind != ItemKind.Equip || d.price <= 0) continue;
+                if (d == null || d.Kind != ItemKind.Equip || d.price <= 0 || stack.@lock) continue;
                 // This compares rarities as ints, so the chosen grade itself is included.
                 if ((int)d.Rarity > (int)max) continue;
                 cnt += stack.count;
