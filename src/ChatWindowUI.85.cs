@@ -525,7 +525,7 @@ namespace TalleNo.App
                 string v = tf.value.Trim();
                 if (v.Length < 2)
                 {
-                    owner.Toast("2자 이상", "닉네임은 2자 이상이어야 합니다", false, null, null, 0, null, 0, false);
+                    owner.Sys("닉네임은 2자 이상이어야 합니다");
                     return;
                 }
                 // The first rename skips the gold check.
