@@ -308,7 +308,7 @@ namespace TalleNo.App {
                 if (_loggedIn) { if (swap) _chat.Swap(id, qty, (d.Kind == ItemKind.Chest || d.Kind == ItemKind.Ticket) && _shopTab == 0); else _chat.Buy(id, qty); }
                 else _s.SetItem(id, has + qty);
                 if (id == ItemDefs.Lens) _bagFilter = 0;
-            }); Refresh(); CenterOnRoot(pop);
+            }, OpenShop); Refresh(); CenterOnRoot(pop);
         }
     }
 }
