@@ -345,9 +345,9 @@ namespace TalleNo.App
 
         void Logout()
         {
-            // Closes the confirm pop and the menu sheet first, so nothing from the logged-in
-            // screens stays on top of the login view.
-            ClosePop(); CloseSheet();
+            // Closes the tutorial, the confirm pop and the menu sheet first, so nothing from the
+            // logged-in screens stays on top of the login view.
+            EndTutorial(); ClosePop(); CloseSheet();
             _chat.Logout();
             // Deleting the token and saving right away means the next start finds no saved login,
             // even if the app is closed before a normal quit.
