@@ -364,7 +364,6 @@ namespace TalleNo.App
                 float tp = e < 1.5f ? 0f : Mathf.Clamp01((e - 1.5f) / Mathf.Max(0.01f, TEND));
                 float fp = 1f - (1f - LOW) * (1f - (1f - tp) * (1f - tp));
                 float tempo = Mathf.Lerp(LOW, 1f, fp);
-                if (!closed && fp >= 1f) closed = true;
                 float ft = 0;
                 if (tmap.Count > 0)
                 {
