@@ -361,7 +361,7 @@ namespace TalleNo.App
             // damage job. The ended flag makes any later calls do nothing. It stops all three
             // scheduled jobs and drops the broadcast hook. It then snaps hp to hpAfter, so the bar
             // is correct even if the entries don't add up to the change. The final RefreshTime
-            // freezes the clock at the moment of finishing.
+            // freezes the clock at the moment of finishing, and the result follows.
             void FinishAll()
             {
                 if (ended) return;
@@ -373,6 +373,7 @@ namespace TalleNo.App
                 hp = r.hpAfter;
                 RefreshHp();
                 RefreshTime();
+                new oe { bvx = this, r = r, fv = fv, wrap = wrap, boss = mon, fill = hpFill, hpl = hpLbl, tl = tl, tfill = tfill, limit = limit }.FinishFight();
             }
             // FinishAll is wired up before the damage job exists, which is why it pauses the jobs
             // with null checks.

@@ -86,6 +86,20 @@ namespace ChatWindow.Tests
         }
 
         [Fact]
+        public void AWorldRaidAttackShowsItsResult()
+        {
+            using (var w = new World())
+            {
+                var h = Ready(w, "레이드광부");
+                h.Click("btn-dungeon");
+                h.Click("레이드");
+                Assert.True(h.WaitFor(() => h.Find("도전") != null, 5000));
+                h.Click("도전");
+                Assert.True(h.WaitFor(() => Sheet(h, "싸우며 캔 골드 +300", "dg-gold", whole: true), 15000));
+            }
+        }
+
+        [Fact]
         public void AGuildIsMadeAndItsChatReachesTheGuildTab()
         {
             using (var w = new World())
