@@ -343,6 +343,7 @@ public sealed partial class GameServer
         {
             ["ok"] = true, ["boss"] = WS(c["boss"]) ?? "길드 보스", ["bossId"] = WS(c["bossId"]) ?? "graid", ["hp0"] = WL(c["hp0"], 1000),
             ["mul"] = WD(c["mul"], 1.5), ["before"] = before, ["after"] = g.RaidDmg, ["hits"] = hits, ["hitDmg"] = WJ(Enumerable.Repeat(atk, hits)),
+            ["dmg"] = hits * atk, ["crits"] = 0, ["stageFrom"] = GStage(before).stage, ["stageTo"] = GStage(g.RaidDmg).stage, ["pct"] = GStage(g.RaidDmg).pct,
         }));
         foreach (var x in g.Members) SendTo(x.A, GRaidPacket(x.A));
     }
