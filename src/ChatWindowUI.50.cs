@@ -142,7 +142,7 @@ namespace TalleNo.App
             var ok = PopButton("올리기", () =>
             {
                 // The bag can change while the dialog is open, so the slot must still hold the
-                // same item id before anything is taken from it.
+                // same item id before it is posted.
                 if (at >= _s.bag.Count || _s.bag[at].id != st.id) { ClosePop(); Sys("가진 것이 바뀌었습니다."); return; }
                 long p;
                 // An unreadable or non-positive price field falls back to the default bundle
