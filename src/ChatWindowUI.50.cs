@@ -97,7 +97,7 @@ namespace TalleNo.App
                     // canPost are rewritten without firing this callback again.
                     if (!Int32.TryParse(e.newValue, out n) || n < 1) return;
                     if (n > canPost) { qf.SetValueWithoutNotify(canPost.ToString()); n = canPost; }
-                    price = Mathf.Max(1, (int)(OrePriceOrBase(d) * n));
+                    qty = n; price = Mathf.Max(1, (int)(OrePriceOrBase(d) * n));
                 });
             }
             var prow = new VisualElement();
@@ -123,6 +123,7 @@ namespace TalleNo.App
                 // Only positive whole numbers replace the price. Other text keeps the last valid
                 // value.
                 if (Int64.TryParse(e.newValue, out p) && p > 0) price = p;
+                Recv();
             });
             void Recv()
             {
@@ -135,12 +136,13 @@ namespace TalleNo.App
                       + (qty > 1 ? " · 개당 " + (net / qty).ToString("N0") : "");
             }
             Recv();
+            qf?.RegisterValueChangedCallback(e => { pf.value = price.ToString(); Recv(); });
             var pbtns = new VisualElement();
             pbtns.AddToClassList("confirm-btns");
             var ok = PopButton("올리기", () =>
             {
                 // The bag can change while the dialog is open, so the slot must still hold the
-                // same item id before anything is taken from it.
+                // same item id before it is posted.
                 if (at >= _s.bag.Count || _s.bag[at].id != st.id) { ClosePop(); Sys("가진 것이 바뀌었습니다."); return; }
                 long p;
                 // An unreadable or non-positive price field falls back to the default bundle
@@ -152,15 +154,10 @@ namespace TalleNo.App
                     // TryParse leaves n at 0 on failure, and the clamp below turns that into 1.
                     if (qf != null) Int32.TryParse(qf.value, out n);
                     n = Mathf.Clamp(n, 1, ItemLimits.Max);
-                    int have = _s.bag[at].count;
                     // The count is checked against canPost as captured when the dialog opened. A
                     // larger count is refused rather than trimmed.
                     if (n > canPost) { ClosePop(); Sys("가진 것이 바뀌었습니다."); return; }
                     if (_s.bag[at].eLocked > 0) { ClosePop(); Sys("강화 보호가 걸린 제련석은 팔 수 없습니다."); return; }
-                    int rest = have - n;
-                    // Selling the whole stack removes the slot, which shifts the index of every
-                    // later slot.
-                    if (rest <= 0) _s.bag.RemoveAt(at); else _s.bag[at].count = rest;
                     Act(() => _chat.MkPost(at, n, p), OpenExchange);
                 }
                 else
@@ -273,8 +270,8 @@ namespace TalleNo.App
                 {
                     ItemDef d = Items.Get(s.id);
                     // Counts are cumulative. Each tier includes every sellable equipment item of
-                    // its rarity or lower in enum order. Items with price 0 are left out.
-                    if (d != null && d.Kind == ItemKind.Equip && d.price > 0 && d.Rarity <= r) cnt += s.count;
+                    // its rarity or lower in enum order. Items with price 0 and locked ones are left out.
+                    if (d != null && d.Kind == ItemKind.Equip && d.price > 0 && !s.@lock && d.Rarity <= r) cnt += s.count;
                 }
                 Button b = new Button(() => ConfirmSellBelow(r)) { text = Rarities.Name(r) + " 이하" + (cnt > 0 ? "  " + cnt : "") };
                 b.AddToClassList("mk-tier");
@@ -399,7 +396,7 @@ namespace TalleNo.App
                 string id = d.id;
                 // Clicking the open row closes its chart. Clicking any other row moves the chart
                 // to that row.
-                line.RegisterCallback<ClickEvent>(e => { _chartOre = _chartOre == id ? null : id; OpenPrices(); });
+                line.RegisterCallback<ClickEvent>(new PriceRow { id = id, board = new PriceBoard { owner = this, mv = mv } }.OnClick);
                 t.Add(line);
                 _tkRows[d.id] = line;
                 if (open && row != null)

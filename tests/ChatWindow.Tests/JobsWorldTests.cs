@@ -64,6 +64,8 @@ namespace ChatWindow.Tests
                 Assert.Equal(900, Num(w.Server.StateOf("복권광부")["gold"]));
                 h.Click("경주 다시 보기");
                 Assert.True(h.WaitFor(() => Shows(h, "광석 복권 · "), 5000));
+                // Its skip button does nothing until the replay has run to its end and settled; then it closes it.
+                Assert.True(h.WaitFor(() => { h.Click("안 볼래요"); return !Shows(h, "광석 복권 · "); }, 30000));
             }
         }
 
@@ -80,6 +82,20 @@ namespace ChatWindow.Tests
                 var st = w.Server.StateOf("던전광부");
                 Assert.Equal(1200, Num(st["gold"]));
                 Assert.Equal(2, Num(st["dungeon"]["left"]));
+            }
+        }
+
+        [Fact]
+        public void AWorldRaidAttackShowsItsResult()
+        {
+            using (var w = new World())
+            {
+                var h = Ready(w, "레이드광부");
+                h.Click("btn-dungeon");
+                h.Click("레이드");
+                Assert.True(h.WaitFor(() => h.Find("도전") != null, 5000));
+                h.Click("도전");
+                Assert.True(h.WaitFor(() => Sheet(h, "싸우며 캔 골드 +300", "dg-gold", whole: true), 15000));
             }
         }
 
