@@ -1,6 +1,6 @@
 // Stands in for the game server: chests (open, gold chest, pick-3) and the forge (enhance, refine,
 // recombine, reset option/enhance, ascend, legend-up, taecho, equipment fuse, ore fuse).
-// No game balance: every roll takes a plain rule, said beside it.
+// No game balance: a chance the client shows is rolled with the server's one seeded Random; other rolls take a plain rule, said beside it.
 using System.Text.Json.Nodes;
 
 namespace TalleNo.Server;
@@ -101,6 +101,19 @@ public sealed partial class GameServer
     static readonly string[] OptNames = { "골드 획득량", "크리티컬 확률", "아이템 파밍률" };
     static readonly string[] OptUnits = { "", "%", "%" };
 
+    // Every chance is rolled from this one Random, seeded from the data file's "seed", so runs repeat.
+    Random _rng;
+    Random Rng => _rng ??= new Random(Stash.I(_data["seed"]));
+
+    /// <summary>An index drawn by weight: each index comes up with its weight over the sum.</summary>
+    int Roll(IEnumerable<double> weights)
+    {
+        var w = weights.ToArray();
+        double x = Rng.NextDouble() * w.Sum();
+        for (int i = 0; i < w.Length; i++) { if (x < w[i]) return i; x -= w[i]; }
+        return w.Length - 1;
+    }
+
     JsonObject ItemRowOf(string id)
         => (_data["items"] as JsonArray)?.OfType<JsonObject>().FirstOrDefault(x => (string)x["id"] == id);
 
@@ -180,7 +193,7 @@ public sealed partial class GameServer
         st["gearEnh"] = gearEnh;
         PetsInStep(st);
         var done = DispatchDue(st);
-        if (st["market"] == null) st["market"] = MarketView();
+        st["market"] = MarketView();
         foreach (var kv in st) o[kv.Key] = kv.Value?.DeepClone();
         if (done.Count > 0) o["dispatchDone"] = done;
         o.Remove("gcPend");
@@ -205,13 +218,13 @@ public sealed partial class GameServer
 
     // ───────── chests ─────────
 
-    /// <summary>What the n-th opened chest of that kind gives: its table in turn.</summary>
-    JsonObject ChestRoll(string chest, long nth)
+    /// <summary>What an opened chest of that kind gives: a row of its table (the client shows no chances for them).</summary>
+    JsonObject ChestRoll(string chest)
     {
         var table = _data["chests"]?[chest] as JsonArray;
         if (table == null || table.Count == 0) table = _data["chests"]?["chest"] as JsonArray;
         if (table == null || table.Count == 0) return new JsonObject { ["id"] = "ore_stone", ["n"] = 1 };
-        return (JsonObject)table[(int)(nth % table.Count)];
+        return (JsonObject)table[Rng.Next(table.Count)];
     }
 
     [Req("openchest")]
@@ -225,11 +238,12 @@ public sealed partial class GameServer
         if (id == "chest_gold")
         {
             if (st["gcPend"] is JsonObject) { Err(s, "먼저 열어 둔 골드 상자를 받으세요."); return; }
-            // 골드 상자: 배율은 표의 가운데 칸, 대기 시간은 범위의 가운데, 기본은 1분에 10골드
+            // 골드 상자: 배율은 표의 무게대로, 대기 시간은 범위 안 아무 분, 기본은 1분에 10골드
             var cfg = st["chestInfo"]?["goldChest"];
             var muls = (cfg?["muls"] as JsonArray)?.Select(x => (float)Stash.Num(x)).ToArray() ?? new[] { 1f };
-            int idx = muls.Length / 2;
-            int minutes = (Stash.I(cfg?["minMinutes"], 10) + Stash.I(cfg?["maxMinutes"], 60)) / 2;
+            var ws = cfg?["weights"] as JsonArray;
+            int idx = Roll(muls.Select((_, i) => ws != null && i < ws.Count ? Stash.Num(ws[i]) : 1));
+            int minutes = Rng.Next(Stash.I(cfg?["minMinutes"], 10), Stash.I(cfg?["maxMinutes"], 60) + 1);
             long bas = minutes * 10L;
             long amount = (long)Math.Round(bas * muls[idx]);
             Stash.Take(st, id, 1);
@@ -243,8 +257,9 @@ public sealed partial class GameServer
         if (id == "chest_pick")
         {
             if (st["pick3"] is JsonArray open && open.Count == 3) { Err(s, "먼저 열어 둔 상자에서 하나를 고르세요."); return; }
-            var cands = new JsonArray(((_data["chests"]?["chest_pick"] as JsonArray) ?? new JsonArray()).Take(3).Select(x => (JsonNode)(string)x["id"]).ToArray());
-            if (cands.Count == 0) { Err(s, "상자가 비어 있습니다."); return; }
+            if (_data["chests"]?["chest_pick"] is not JsonArray { Count: > 0 }) { Err(s, "상자가 비어 있습니다."); return; }
+            // 후보 셋: 하나하나 표의 한 줄
+            var cands = new JsonArray(Enumerable.Range(0, 3).Select(_ => (JsonNode)(string)ChestRoll(id)["id"]).ToArray());
             Stash.Take(st, id, 1);
             st["pick3"] = cands.DeepClone();
             Send(s, Did(a, "pick3Open", "pick3Open", new JsonObject { ["ok"] = true, ["chest"] = id, ["cands"] = cands }));
@@ -255,9 +270,8 @@ public sealed partial class GameServer
         JsonObject first = null;
         for (int i = 0; i < n; i++)
         {
-            long nth = Stash.L(st["totalChests"]);
-            var r = ChestRoll(id, nth);
-            st["totalChests"] = nth + 1;
+            var r = ChestRoll(id);
+            st["totalChests"] = Stash.L(st["totalChests"]) + 1;
             string rid = (string)r["id"]; int rn = Stash.I(r["n"], 1);
             GiveItem(st, rid, rn);
             first ??= r;
@@ -285,10 +299,11 @@ public sealed partial class GameServer
         {
             int max = Stash.I(st["chestInfo"]?["goldChest"]?["doubleMax"], 2);
             if (doubles >= max) { Err(s, "더블은 " + max + "번까지입니다."); return; }
-            // 더블은 언제나 이긴다
-            pend["amount"] = amount * 2;
+            // 더블: 50:50, 지면 절반
+            bool win = Rng.Next(2) == 0;
+            pend["amount"] = win ? amount * 2 : amount / 2;
             pend["doubles"] = doubles + 1;
-            var r = R("double"); r["win"] = true;
+            var r = R("double"); r["win"] = win;
             Send(s, Did(a, "goldChest", "goldChest", r));
             return;
         }
@@ -338,7 +353,8 @@ public sealed partial class GameServer
         var all = new JsonArray();
         JsonObject last = null;
         long spent = 0; string stopped = null;
-        for (int t = 0; t < times; t++)
+        int wins = 0; bool broken = false;
+        for (int t = 0; t < times && !broken; t++)
         {
             int plus = Stash.I(eq["plus"]);
             if (slot != 0 && max > 0 && plus >= max) { stopped = "+" + max + " 에 닿아 멈췄습니다."; break; }
@@ -346,10 +362,38 @@ public sealed partial class GameServer
             if (!Stash.Take(st, "scroll", scrolls)) { stopped = "스크롤이 모자라 멈췄습니다."; break; }
             Stash.AddGold(st, -cost);
             spent += cost;
-            // 강화는 언제나 성공. 곡괭이는 옵션을 차례로(단계 순), 부위는 제 옵션 하나를 올린다.
-            // 상승치: 일반 강화는 고정값, 랜덤 강화는 범위의 가운데.
-            int o = slot == 0 ? plus % 3 : GearOpt((string)eq["itemId"]);
-            float gain = mode == "plain" ? Stash.F(st["gainFixed"], o) : (Stash.F(st["gainMin"], o) + Stash.F(st["gainMax"], o)) / 2f;
+            // 성공은 스크롤 수의 확률(chanceBy), 실패하면 breakFrom 단계부터 breakBy 확률로 터진다 (화면의 막대와 같은 셈)
+            var chances = st["chanceBy"] as JsonArray;
+            int use = chances == null || chances.Count == 0 ? 0 : Math.Clamp(scrolls, 0, chances.Count - 1);
+            if (Rng.NextDouble() >= Stash.F(chances, use))
+            {
+                int breakFrom = Stash.I(st["breakFrom"]);
+                float bchance = breakFrom > 0 && plus >= breakFrom ? Stash.F(st["breakBy"], scrolls) : 0f;
+                broken = bchance > 0 && Rng.NextDouble() < bchance;
+                last = new JsonObject
+                {
+                    ["ok"] = false, ["attempted"] = true, ["mode"] = mode, ["slot"] = slot, ["plus"] = plus, ["scrolls"] = scrolls, ["cost"] = cost,
+                    ["breakChance"] = bchance, ["broken"] = broken,
+                };
+                if (broken)
+                {
+                    // 터진 장비는 사라지고, 곡괭이 칸에는 기본 곡괭이가 들어간다
+                    last["brokenId"] = (string)eq["itemId"];
+                    last["brokenPlus"] = plus;
+                    var eqs = (JsonArray)st["equipped"];
+                    eqs.Remove(eq);
+                    if (slot == 0) eqs.Add(new JsonObject { ["slot"] = 0, ["itemId"] = "eq_pick_basic" });
+                }
+                all.Add(last.DeepClone());
+                continue;
+            }
+            wins++;
+            // 곡괭이는 옵션을 무게(weights)대로 뽑고, 부위는 제 옵션 하나를 올린다.
+            // 상승치: 일반 강화는 고정값, 랜덤 강화는 범위 안 아무 값.
+            var ws = st["weights"] as JsonArray;
+            int o = slot == 0 ? Roll(Enumerable.Range(0, 3).Select(i => (double)Stash.F(ws, i))) : GearOpt((string)eq["itemId"]);
+            float lo = Stash.F(st["gainMin"], o), hi = Stash.F(st["gainMax"], o);
+            float gain = mode == "plain" ? Stash.F(st["gainFixed"], o) : (float)Math.Round(lo + Rng.NextDouble() * (hi - lo), 2);
             var opt = Stash.Floats(eq, "opt");
             opt[o] = Stash.F(opt, o) + gain;
             if (eq["cnt"] is not JsonArray cnt) eq["cnt"] = cnt = new JsonArray(0, 0, 0);
@@ -370,8 +414,8 @@ public sealed partial class GameServer
             outp["enhanceAll"] = all;
             outp["batch"] = new JsonObject
             {
-                ["tried"] = all.Count, ["wins"] = all.Count, ["fails"] = 0, ["plusFrom"] = plusFrom, ["plusTo"] = Stash.I(eq["plus"]),
-                ["spent"] = spent, ["stopped"] = stopped ?? "",
+                ["tried"] = all.Count, ["wins"] = wins, ["fails"] = all.Count - wins, ["plusFrom"] = plusFrom, ["plusTo"] = Stash.I(eq["plus"]),
+                ["spent"] = spent, ["stopped"] = stopped ?? "", ["broken"] = broken,
             };
         }
         Send(s, outp);
@@ -499,15 +543,16 @@ public sealed partial class GameServer
     void FuseEquipAll(Session s, JsonObject m)
     {
         var a = s.Account; var st = a.State;
-        var results = new JsonArray();
-        // 일반~유니크를 셋씩, 강화·감정이 덜 된 것부터 (화면의 일괄 합성과 같은 순서)
+        var groups = new List<List<JsonObject>>();
+        // 일반~유니크를 셋씩, 강화·감정이 덜 된 것부터 (화면의 일괄 합성과 같은 순서). 묶음은 모두 합성 전의 가방에서 만든다
         for (int r = 0; r <= 3; r++)
         {
             var cand = Stash.Bag(st).OfType<JsonObject>()
                 .Where(e => KindOf(Stash.Id(e)) == "equip" && Stash.Id(e) != "eq_pick_basic" && !Stash.Locked(e) && RarityOf(Stash.Id(e)) == r)
                 .OrderBy(e => Stash.I(e["plus"]) * 2 + (e["graded"] is JsonValue g && g.TryGetValue(out bool gb) && gb ? 1 : 0)).ToList();
-            for (int i = 0; i + 3 <= cand.Count; i += 3) results.Add(FuseThree(st, cand.GetRange(i, 3)));
+            for (int i = 0; i + 3 <= cand.Count; i += 3) groups.Add(cand.GetRange(i, 3));
         }
+        var results = new JsonArray(groups.Select(x => (JsonNode)FuseThree(st, x)).ToArray());
         if (results.Count == 0) { Err(s, "같은 등급이 셋 모인 장비가 없습니다."); return; }
         Send(s, Did(a, "fuseEquipAllDone", "fuseEquipAllDone", new JsonObject { ["ok"] = true, ["n"] = results.Count, ["results"] = results }));
     }

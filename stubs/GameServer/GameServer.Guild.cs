@@ -23,6 +23,7 @@ public sealed partial class GameServer
     readonly Dictionary<Account, Guild> _guildOf = new();
     readonly Dictionary<Account, long> _guildLeftAt = new();
     readonly Dictionary<Account, (string day, int used)> _graidUsed = new();
+    readonly Dictionary<Account, (long week, Guild g)> _graidWith = new();   // the guild each player hit the raid with, and that week's close
     int _nextGuild = 1;
 
     JsonObject GCfg => WCfg("guild");
@@ -300,16 +301,27 @@ public sealed partial class GameServer
         return _graidUsed.TryGetValue(a, out var u) && u.day == KDay ? Math.Max(0, perDay - u.used) : perDay;
     }
 
+    // The raid week: open from Monday 10:00 to Sunday 22:00 (Korean time).
+    static DateTimeOffset GRaidClose()
+    {
+        var k = KNow;
+        var close = new DateTimeOffset(k.Year, k.Month, k.Day, 22, 0, 0, TimeSpan.FromHours(9));
+        while (close.DayOfWeek != DayOfWeek.Sunday || close <= k) close = close.AddDays(1);
+        return close;
+    }
+    static bool GRaidOpen(DateTimeOffset close) => DateTimeOffset.UtcNow >= close.AddDays(-6).AddHours(-12);
+    // Whether the player hit this week's raid with another guild than the one they are in now.
+    bool GRaidMoved(Account a, Guild mine, DateTimeOffset close)
+        => mine != null && _graidWith.TryGetValue(a, out var w) && w.week == close.ToUnixTimeMilliseconds() && w.g != mine;
+
     JsonObject GRaidPacket(Account a)
     {
         var c = GCfg["raid"] as JsonObject ?? new JsonObject();
         _guildOf.TryGetValue(a, out var mine);
         var ranked = _guilds.Values.Where(g => g.RaidDmg > 0).OrderByDescending(g => g.RaidDmg).ToList();
-        var k = KNow;
-        var close = new DateTimeOffset(k.Year, k.Month, k.Day, 22, 0, 0, TimeSpan.FromHours(9));
-        while (close.DayOfWeek != DayOfWeek.Sunday || close <= k) close = close.AddDays(1);
+        var close = GRaidClose();
         var st = GStage(mine?.RaidDmg ?? 0);
-        return P("graid", "open", true, "inGuild", mine != null, "moved", false, "openAt", close.AddDays(-6).AddHours(-12).ToUnixTimeMilliseconds(),
+        return P("graid", "open", GRaidOpen(close), "inGuild", mine != null, "moved", GRaidMoved(a, mine, close), "openAt", close.AddDays(-6).AddHours(-12).ToUnixTimeMilliseconds(),
             "closeAt", close.ToUnixTimeMilliseconds(), "now", NowMs, "hp0", WL(c["hp0"], 1000), "dmg", mine?.RaidDmg ?? 0, "stageHp", st.stageHp,
             "boss", WS(c["boss"]) ?? "길드 보스", "bossId", WS(c["bossId"]) ?? "graid", "guildName", mine?.Name ?? "", "mul", WD(c["mul"], 1.5),
             "pct", st.pct, "left", GRaidLeft(a), "perDay", WL(c["perDay"], 2), "stage", st.stage,
@@ -330,7 +342,11 @@ public sealed partial class GameServer
     {
         var a = s.Account;
         if (!_guildOf.TryGetValue(a, out var g)) { Err(s, "길드에 가입해야 참여할 수 있어요."); return; }
+        var close = GRaidClose();
+        if (!GRaidOpen(close)) { Err(s, "지금은 쉬는 시간입니다. 월요일 10시에 열립니다."); return; }
+        if (GRaidMoved(a, g, close)) { Err(s, "이번 주엔 다른 길드에서 참여했어요."); return; }
         if (GRaidLeft(a) <= 0) { Err(s, "오늘은 더 도전할 수 없습니다."); return; }
+        _graidWith[a] = (close.ToUnixTimeMilliseconds(), g);
         _graidUsed[a] = (KDay, _graidUsed.TryGetValue(a, out var u) && u.day == KDay ? u.used + 1 : 1);
         var c = GCfg["raid"] as JsonObject ?? new JsonObject();
         // Plain rule: a fixed number of blows, each the dungeon attack (no crits).
@@ -339,10 +355,13 @@ public sealed partial class GameServer
         long before = g.RaidDmg;
         g.RaidDmg += hits * atk;
         g.RaidBy[a] = (g.RaidBy.TryGetValue(a, out var had) ? had : 0) + hits * atk;
+        // 싸우는 1분 동안 캔 골드: 채굴 속도(초당) × 60
+        long gold = (long)Math.Round(WD(a.State["rate"]) * 60);
+        WAddGold(a, gold);
         Send(s, WProg(a, "graidHit", new JsonObject
         {
             ["ok"] = true, ["boss"] = WS(c["boss"]) ?? "길드 보스", ["bossId"] = WS(c["bossId"]) ?? "graid", ["hp0"] = WL(c["hp0"], 1000),
-            ["mul"] = WD(c["mul"], 1.5), ["before"] = before, ["after"] = g.RaidDmg, ["hits"] = hits, ["hitDmg"] = WJ(Enumerable.Repeat(atk, hits)),
+            ["mul"] = WD(c["mul"], 1.5), ["before"] = before, ["after"] = g.RaidDmg, ["hits"] = hits, ["hitDmg"] = WJ(Enumerable.Repeat(atk, hits)), ["gold"] = gold,
         }));
         foreach (var x in g.Members) SendTo(x.A, GRaidPacket(x.A));
     }

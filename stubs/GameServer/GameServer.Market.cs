@@ -14,26 +14,78 @@ public sealed partial class GameServer
     int MkHours => Stash.I(_data["exchange"]?["hours"], 24);
     double MkFee => Stash.Num(_data["exchange"]?["fee"], 0.05);
 
-    // 시세: 떨어지는 광석마다 기본 판매가 그대로 (시세는 움직이지 않는다)
+    // 시세: 떨어지는 광석마다 기본 판매가 × 배율. moveMin분마다 배율이 그동안 상점에서 산 수 − 판 수 × push 만큼
+    // 움직이고 ±swing 안에서 한 번 굴린다. 움직이면 모두에게 새 시세와, 가장 크게 움직인 광석의 소식 카드가 간다.
+    sealed class MkPrice { public long Base, Price, Prev; public double Mult = 1; public int Net; public readonly List<long> Hist = new(); }
+    readonly Dictionary<string, MkPrice> _prices = new();
+    long _mkMoveAt;
+
+    JsonObject MkCfg => _data["exchange"] as JsonObject ?? new JsonObject();
+
+    /// <summary>A shop trade of an ore: bought (n &gt; 0) pushes its price up at the next move, sold (n &lt; 0) down.</summary>
+    void MkTrade(string id, int n)
+    {
+        if (_prices.TryGetValue(id, out var p)) p.Net += n;
+    }
+
     JsonObject MarketView()
     {
+        MarketDue();
         var rows = new JsonArray();
-        foreach (var d in (_data["items"] as JsonArray).OfType<JsonObject>())
-        {
-            long price = Stash.L(d["price"]);
-            if ((string)d["kind"] != "ore" || price <= 0 || Stash.Num(d["drop"]) <= 0) continue;
+        foreach (var (id, p) in _prices)
             rows.Add(new JsonObject
             {
-                ["id"] = (string)d["id"], ["price"] = price, ["prev"] = price, ["basePrice"] = price,
-                ["hist"] = new JsonArray(Enumerable.Repeat(price, 12).Select(x => (JsonNode)x).ToArray()),
-                ["depth"] = 100, ["eff"] = 1, ["mult"] = 1,
+                ["id"] = id, ["price"] = p.Price, ["prev"] = p.Prev, ["basePrice"] = p.Base,
+                ["hist"] = new JsonArray(p.Hist.Select(x => (JsonNode)x).ToArray()),
+                ["depth"] = 100, ["eff"] = (double)p.Price / p.Base, ["mult"] = (double)p.Price / p.Base,
             });
-        }
         return new JsonObject
         {
-            ["rows"] = rows, ["minMult"] = 0.5, ["maxMult"] = 2, ["impact"] = 0, ["buyMul"] = Stash.Num(_data["exchange"]?["buyMul"], 1.1),
-            ["next"] = NowMs + 3600_000,
+            ["rows"] = rows, ["minMult"] = Stash.Num(MkCfg["minMult"], 0.5), ["maxMult"] = Stash.Num(MkCfg["maxMult"], 2), ["impact"] = 0,
+            ["buyMul"] = Stash.Num(MkCfg["buyMul"], 1.1), ["next"] = _mkMoveAt,
         };
+    }
+
+    void MarketDue()
+    {
+        long every = Math.Max(1, Stash.I(MkCfg["moveMin"], 10)) * 60_000L;
+        if (_prices.Count == 0)
+        {
+            foreach (var d in (_data["items"] as JsonArray).OfType<JsonObject>())
+            {
+                long price = Stash.L(d["price"]);
+                if ((string)d["kind"] != "ore" || price <= 0 || Stash.Num(d["drop"]) <= 0) continue;
+                var p = new MkPrice { Base = price, Price = price, Prev = price };
+                p.Hist.Add(price);
+                _prices[(string)d["id"]] = p;
+            }
+            _mkMoveAt = NowMs + every;
+        }
+        if (NowMs < _mkMoveAt) return;
+        _mkMoveAt = NowMs + every;
+        double push = Stash.Num(MkCfg["push"], 0.002), swing = Stash.Num(MkCfg["swing"], 0.05);
+        string top = null;
+        double topMove = 0;
+        foreach (var (id, p) in _prices)
+        {
+            p.Mult = Math.Clamp(p.Mult * Math.Exp(push * p.Net) * (1 + swing * (2 * Rng.NextDouble() - 1)), Stash.Num(MkCfg["minMult"], 0.5), Stash.Num(MkCfg["maxMult"], 2));
+            p.Net = 0;
+            p.Prev = p.Price;
+            p.Price = Math.Max(1, (long)Math.Round(p.Base * p.Mult));
+            p.Hist.Add(p.Price);
+            if (p.Hist.Count > Stash.I(MkCfg["histKeep"], 144)) p.Hist.RemoveAt(0);
+            double move = Math.Abs(p.Price - p.Prev) / (double)p.Prev;
+            if (move > topMove) { top = id; topMove = move; }
+        }
+        var mv = MarketView();
+        mv.Insert(0, "t", "market");
+        SendAll(mv);
+        if (top == null) return;
+        var t = _prices[top];
+        SendAll(P("sys", "shout", new JsonObject
+        {
+            ["kind"] = "market", ["item"] = top, ["up"] = t.Price > t.Prev, ["mult"] = (double)t.Price / t.Base, ["price"] = t.Price, ["until"] = _mkMoveAt,
+        }));
     }
 
     JsonObject ListingFor(JsonObject l, Account viewer) => new()

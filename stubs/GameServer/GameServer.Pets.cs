@@ -32,21 +32,29 @@ public sealed partial class GameServer
     static bool PetAway(JsonObject st, string uid)
         => DispView(st)["jobs"].AsArray().Any(j => !string.IsNullOrEmpty(uid) && (string)j?["pet"] == uid);
 
+    static JsonObject SpeciesOf(JsonObject pv, JsonObject pet)
+        => pv["species"]?.AsArray().OfType<JsonObject>().FirstOrDefault(x => (string)x["id"] == (string)pet["sp"]);
+
     // 특기 값: 종의 등급별 값에 레벨마다 +10%
-    static void PetNumbers(JsonObject pv, JsonObject pet, string on, bool away)
+    static float PetEff(JsonObject pv, JsonObject pet, int lv)
+        => Stash.F(SpeciesOf(pv, pet)?["vals"], Stash.I(pet["r"])) * (1f + 0.1f * (lv - 1));
+
+    // 보유 효과(mode "own")는 종마다 가장 좋은 펫 하나만 켜진다 (같으면 먼저 들인 펫)
+    static void PetNumbers(JsonObject pv, JsonObject pet, bool away)
     {
-        var sp = pv["species"]?.AsArray().OfType<JsonObject>().FirstOrDefault(x => (string)x["id"] == (string)pet["sp"]);
-        int r = Stash.I(pet["r"]), lv = Math.Max(1, Stash.I(pet["lv"], 1)), lvMax = Math.Max(1, Stash.I(pv["lvMax"], 30));
-        float baseV = Stash.F(sp?["vals"], r);
+        var sp = SpeciesOf(pv, pet);
+        int lv = Math.Max(1, Stash.I(pet["lv"], 1)), lvMax = Math.Max(1, Stash.I(pv["lvMax"], 30));
         pet["label"] = (string)sp?["label"] ?? "";
         pet["unit"] = (string)sp?["unit"] ?? "";
-        float eff = baseV * (1f + 0.1f * (lv - 1)), effMax = baseV * (1f + 0.1f * (lvMax - 1));
+        float eff = PetEff(pv, pet, lv), effMax = PetEff(pv, pet, lvMax);
         pet["eff"] = eff; pet["value"] = eff;
         pet["effMax"] = effMax; pet["max"] = effMax;
         pet["pv"] = 0; pet["pvMax"] = 0;
         pet["need"] = 100L * lv;
-        pet["active"] = (string)pet["u"] == on;
-        pet["own"] = false;
+        var best = Stash.Arr(pv, "list").OfType<JsonObject>().Where(x => (string)x["sp"] == (string)pet["sp"])
+            .OrderByDescending(x => PetEff(pv, x, Math.Max(1, Stash.I(x["lv"], 1)))).FirstOrDefault();
+        pet["active"] = best == null || best == pet;
+        pet["own"] = (string)pv["mode"] == "own";
         pet["away"] = away;
     }
 
@@ -56,14 +64,17 @@ public sealed partial class GameServer
         var pv = PetView(st);   // 펫 화면은 펫이 없어도 보인다 (알 칸·부화)
         pv["eggs"] = Stash.Count(st, "pet_egg");
         pv["eggsOdd"] = Stash.Count(st, "pet_egg_odd");
-        string on = (string)pv["on"] ?? "";
         var free = new JsonArray();
         foreach (var pet in Stash.Arr(pv, "list").OfType<JsonObject>())
         {
             bool away = PetAway(st, (string)pet["u"]);
-            PetNumbers(pv, pet, on, away);
+            PetNumbers(pv, pet, away);
             if (!away) free.Add(new JsonObject { ["u"] = pet["u"]?.DeepClone(), ["sp"] = pet["sp"]?.DeepClone(), ["r"] = pet["r"]?.DeepClone(), ["pct"] = 5f * (Stash.I(pet["r"]) + 1) });
         }
+        // 파밍 배율: 1 + (장비의 파밍률 + 레벨 파밍 + 켜진 파밍 펫) %
+        float farm = (float)Stash.Num(st["opts"]?[2]?["total"]) + (float)Stash.Num(st["level"]?["farm"])
+            + Stash.Arr(pv, "list").OfType<JsonObject>().Where(x => (string)SpeciesOf(pv, x)?["skill"] == "farm" && (bool?)x["active"] == true).Sum(x => (float)Stash.Num(x["eff"]));
+        st["farmRate"] = 1 + farm / 100f;
         if (st["dispatch"] is JsonObject d)
         {
             d["pets"] = free;
@@ -91,7 +102,7 @@ public sealed partial class GameServer
             ["u"] = "p" + (nth + 1), ["sp"] = (string)sp["id"], ["name"] = (string)sp["name"], ["r"] = egg == "pet_egg_odd" ? 2 : 0, ["lv"] = 1, ["xp"] = 0,
         };
         pv["list"].AsArray().Add(pet);
-        PetNumbers(pv, pet, (string)pv["on"], false);
+        PetNumbers(pv, pet, false);
         Send(s, Did(a, "hatched", "hatched", new JsonObject { ["ok"] = true, ["egg"] = egg, ["pet"] = pet.DeepClone() }));
     }
 
@@ -115,7 +126,7 @@ public sealed partial class GameServer
         long xp = Stash.L(pet["xp"]) + value;
         while (lv < lvMax && xp >= 100L * lv) { xp -= 100L * lv; lv++; }
         pet["lv"] = lv; pet["xp"] = xp;
-        PetNumbers(pv, pet, (string)pv["on"], PetAway(st, (string)pet["u"]));
+        PetNumbers(pv, pet, PetAway(st, (string)pet["u"]));
         Send(s, Did(a, "petFed", "petFed", new JsonObject { ["ok"] = true, ["pet"] = pet.DeepClone(), ["lvFrom"] = lvFrom, ["lvTo"] = lv, ["value"] = value }));
     }
 
@@ -140,7 +151,7 @@ public sealed partial class GameServer
             ["u"] = "p" + (nth + 1), ["sp"] = pets[0]["sp"]?.DeepClone(), ["name"] = pets[0]["name"]?.DeepClone(), ["r"] = r + 1, ["lv"] = 1, ["xp"] = 0,
         };
         pv["list"].AsArray().Add(pet);
-        PetNumbers(pv, pet, (string)pv["on"], false);
+        PetNumbers(pv, pet, false);
         Send(s, Did(a, "petFused", "petFused", new JsonObject { ["ok"] = true, ["up"] = true, ["pet"] = pet.DeepClone() }));
     }
 
@@ -160,7 +171,7 @@ public sealed partial class GameServer
         if (pet == null) { Err(s, "그 펫이 없습니다."); return; }
         if (PetAway(st, uid)) { Err(s, "파견 나간 펫은 데려갈 수 없습니다."); return; }
         pv["on"] = uid;
-        PetNumbers(pv, pet, uid, false);
+        PetNumbers(pv, pet, false);
         Send(s, Did(a, "petEquipped", "petEquipped", new JsonObject { ["ok"] = true, ["pet"] = pet.DeepClone() }));
     }
 
@@ -180,6 +191,11 @@ public sealed partial class GameServer
 
     // ───────── dispatch ─────────
 
+    // 파견의 몫(골드어치): 화면과 같은 셈 — 기본 × 시간 × 시간 배율 × 장소 배율 × 파밍 배율(farmRate ÷ farmRef) × 펫 보너스
+    static double DispWorth(JsonObject st, JsonObject d, JsonObject place, JsonObject time, float petPct)
+        => Stash.Num(d["base"], 100) * (Stash.Num(time?["min"]) / 60.0) * Stash.Num(time?["k"], 1) * Stash.Num(place?["mul"], 1)
+            * Math.Max(0.001, Stash.Num(st["farmRate"], 1)) / Math.Max(0.001, Stash.Num(d["farmRef"], 1)) * (1 + petPct / 100.0);
+
     [Req("dispatch")]
     void Dispatch(Session s, JsonObject m)
     {
@@ -196,8 +212,8 @@ public sealed partial class GameServer
         if (petU.Length > 0 && pet == null) { Err(s, "그 펫이 없습니다."); return; }
         if (pet != null && PetAway(st, petU)) { Err(s, "이미 파견 나간 펫입니다."); return; }
         float petPct = pet == null ? 0f : 5f * (Stash.I(pet["r"]) + 1);
-        // 선금: 화면과 같은 셈 (무료 장소는 0)
-        double worth = Stash.Num(d["base"], 100) * (min / 60.0) * Stash.Num(time["k"], 1) * Stash.Num(place["mul"], 1) * (1 + petPct / 100.0);
+        // 선금: 몫 × costRate (무료 장소는 0)
+        double worth = DispWorth(st, d, place, time, petPct);
         long cost = ((bool?)place["free"] ?? false) ? 0 : (long)Math.Round(worth * Stash.Num(d["costRate"], 0.1));
         if (Stash.Gold(st) < cost) { Err(s, "골드가 모자랍니다."); return; }
         Stash.AddGold(st, -cost);
@@ -228,7 +244,7 @@ public sealed partial class GameServer
     }
 
     /// <summary>Finishes the dispatches that are due: their loot goes onto the cart (`dispatch.cart.items`).
-    /// Loot: the place's first loot, one per 10 minutes.</summary>
+    /// Loot: the dispatch's worth (as its cost reckons it) split evenly over the place's loot, in ores at their price.</summary>
     JsonArray DispatchDue(JsonObject st)
     {
         var done = new JsonArray();
@@ -238,19 +254,29 @@ public sealed partial class GameServer
         {
             jobs.Remove(j);
             var place = d["places"]?.AsArray().OfType<JsonObject>().FirstOrDefault(x => (string)x["id"] == (string)j["place"]);
-            string loot = (string)(place?["loot"] as JsonArray)?.FirstOrDefault() ?? "ore_stone";
-            int n = Math.Max(1, Stash.I(j["min"]) / 10);
+            var time = d["times"]?.AsArray().OfType<JsonObject>().FirstOrDefault(x => Stash.I(x["min"]) == Stash.I(j["min"]));
+            var loots = (place?["loot"] as JsonArray)?.Select(x => (string)x).ToList() ?? new();
+            if (loots.Count == 0) loots.Add("ore_stone");
+            double share = DispWorth(st, d, place, time, (float)Stash.Num(j["petPct"])) / loots.Count;
             if (d["cart"] is not JsonObject cart)
                 d["cart"] = cart = new JsonObject { ["items"] = new JsonArray(), ["at"] = now, ["mature"] = 0, ["matureMin"] = 120, ["agedSec"] = 0, ["robbable"] = false };
             var items = Stash.Arr(cart, "items");
-            var row = items.OfType<JsonObject>().FirstOrDefault(x => (string)x["id"] == loot);
-            if (row != null) row["n"] = Stash.I(row["n"]) + n;
-            else items.Add(new JsonObject { ["id"] = loot, ["n"] = n });
+            var got = new JsonArray();
+            foreach (var loot in loots)
+            {
+                int n = (int)Math.Round(share / Math.Max(1, Stash.Num(ItemRowOf(loot)?["price"], 1)));
+                if (n <= 0 && (got.Count > 0 || loot != loots[^1])) continue;
+                n = Math.Max(1, n);
+                var row = items.OfType<JsonObject>().FirstOrDefault(x => (string)x["id"] == loot);
+                if (row != null) row["n"] = Stash.I(row["n"]) + n;
+                else items.Add(new JsonObject { ["id"] = loot, ["n"] = n });
+                got.Add(new JsonObject { ["id"] = loot, ["n"] = n });
+            }
             done.Add(new JsonObject
             {
                 ["id"] = j["id"]?.DeepClone(), ["place"] = j["place"]?.DeepClone(), ["name"] = j["name"]?.DeepClone(), ["pet"] = j["pet"]?.DeepClone(),
                 ["min"] = j["min"]?.DeepClone(), ["petPct"] = j["petPct"]?.DeepClone(), ["at"] = now,
-                ["items"] = new JsonArray(new JsonObject { ["id"] = loot, ["n"] = n }),
+                ["items"] = got,
             });
         }
         return done;

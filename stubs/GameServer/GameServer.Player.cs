@@ -1,6 +1,6 @@
 // Stands in for the game server: other players (inspect, block, report), mining ticks (gold, ore drops,
 // floors, level, away summary), the bag (equip, lock, sell, hot items), the shop (buy, swap, buy back,
-// craft, chest craft) and appraise/reroll. Plain rules (no chances) where the real server would roll.
+// craft, chest craft) and appraise/reroll. Rolls come from the one seeded Random (GameServer.Forge.cs).
 using System.Text.Json.Nodes;
 
 namespace TalleNo.Server;
@@ -481,6 +481,7 @@ public sealed partial class GameServer
             else st0["count"] = Int(st0, "count") - n;
         }
         else Take(a, id, n);
+        if (Str(d, "kind") == "ore") MkTrade(id, -n);
         AddGold(a, raw - fee);
         sale.Count += n;
         sale.Raw += raw;
@@ -611,6 +612,7 @@ public sealed partial class GameServer
         Give(a, id, n);
         if (ore)
         {
+            MkTrade(id, n);
             var bought = Arr(a.State, "bought");
             var b = bought.OfType<JsonObject>().FirstOrDefault(x => Str(x, "id") == id);
             if (b == null) bought.Add(b = new JsonObject { ["id"] = id, ["n"] = 0, ["avg"] = 0 });
@@ -666,16 +668,17 @@ public sealed partial class GameServer
         Done(s, "buybackDone", new JsonObject { ["ok"] = true, ["id"] = Str(row, "id"), ["plus"] = Int(row, "plus"), ["price"] = price });
     }
 
-    // 원석 합성: 프리즘 prismNeed개 → craftReward (미감정, 실패 없음)
+    // 원석 합성: 프리즘 prismNeed개 → craftReward 표의 한 줄, 무게(w)대로 (미감정, 실패 없음)
     [Req("craft")]
     void Craft(Session s, JsonObject m)
     {
         var a = s.Account;
         int need = Math.Max(1, Int(a.State, "prismNeed", 3));
-        string reward = Str(Mining, "craftReward");
-        if (Def(reward) == null) { Err(s, "만들 수 있는 것이 없습니다."); return; }
+        var table = (Mining["craftReward"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().ToList();
+        if (table.Count == 0 || table.Any(x => Def(Str(x, "id")) == null)) { Err(s, "만들 수 있는 것이 없습니다."); return; }
         if (Unlocked(a, "prism") < need) { Err(s, "프리즘 원석이 " + (need - Unlocked(a, "prism")) + "개 모자랍니다."); return; }
         Take(a, "prism", need);
+        string reward = Str(table[Roll(table.Select(x => (double)Flt(x, "w", 1)))], "id");
         Give(a, reward, 1);
         Done(s, "craft", new JsonObject { ["ok"] = true, ["reward"] = reward });
     }
@@ -706,7 +709,6 @@ public sealed partial class GameServer
 
     // ───────── 감정 · 재설정 (job 9) ─────────
 
-    // 감정: 옵션마다 범위의 한가운데 (plain rule)
     static JsonArray MiddleRoll(JsonObject d)
     {
         var r = new JsonArray();
@@ -714,9 +716,21 @@ public sealed partial class GameServer
         return r;
     }
 
-    static JsonObject AppraiseAt(JsonObject d, JsonObject st)
+    // 감정: 옵션마다 범위(+shift) 안 아무 값
+    JsonArray RangeRoll(JsonObject d, JsonNode shift)
     {
-        st["roll"] = MiddleRoll(d);
+        var r = new JsonArray();
+        for (int i = 0; i < 3; i++)
+        {
+            float lo = At(d["optMin"], i) + At(shift, i), hi = At(d["optMax"], i) + At(shift, i);
+            r.Add((float)Math.Round(lo + Rng.NextDouble() * (hi - lo), 2));
+        }
+        return r;
+    }
+
+    JsonObject AppraiseAt(JsonObject d, JsonObject st)
+    {
+        st["roll"] = RangeRoll(d, null);
         st["graded"] = true;
         return new JsonObject { ["ok"] = true, ["id"] = Str(st, "id"), ["roll"] = st["roll"].DeepClone(), ["top"] = 0, ["tier"] = 0 };
     }
@@ -751,7 +765,7 @@ public sealed partial class GameServer
         Send(s, o);
     }
 
-    // 재설정: 재설정권 1장, 옵션마다 범위(+rerollShift)의 위 끝으로 (plain rule)
+    // 재설정: 재설정권 1장, 옵션마다 범위(+rerollShift) 안 아무 값
     [Req("reroll")]
     void Reroll(Session s, JsonObject m)
     {
@@ -770,8 +784,7 @@ public sealed partial class GameServer
         if (Unlocked(a, "tk_reroll") < 1) { Err(s, "재설정권이 없습니다."); return; }
         Take(a, "tk_reroll", 1);
         var before = st["roll"] is JsonArray b0 ? (JsonArray)b0.DeepClone() : MiddleRoll(d);
-        var roll = new JsonArray();
-        for (int i = 0; i < 3; i++) roll.Add(At(d["optMax"], i) + At(a.State["rerollShift"], i));
+        var roll = RangeRoll(d, a.State["rerollShift"]);
         st["roll"] = roll;
         st["graded"] = true;
         Done(s, "reroll", new JsonObject { ["ok"] = true, ["id"] = id, ["roll"] = roll.DeepClone(), ["before"] = before, ["top"] = 0, ["tier"] = 0 });

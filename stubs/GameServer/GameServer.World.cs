@@ -621,8 +621,8 @@ public sealed partial class GameServer
             foreach (var r in rw.OfType<JsonObject>())
                 if (ratio >= WD(r["min"])) WGive(a, WS(r["id"]), (int)WL(r["n"], 1));
         var best = WObj(WObj(a.State, "dungeonBest"), id);
-        best["last"] = dmg.Count;
-        if (win && (WD(best["best"]) <= 0 || dmg.Count < WD(best["best"]))) best["best"] = dmg.Count;
+        best["last"] = ratio;   // the share of the boss's hp taken, 0–1
+        best["best"] = Math.Max(WD(best["best"]), ratio);
         Send(s, WProg(a, "dungeonDone", new JsonObject
         {
             ["ok"] = true, ["win"] = win, ["id"] = id, ["name"] = WS(d["name"]), ["boss"] = WS(d["boss"]), ["hp"] = hp,
@@ -630,18 +630,28 @@ public sealed partial class GameServer
         }));
     }
 
-    // One dragon for the whole server; it wakes again an hour after it falls.
-    long _raidHp = -1, _raidNextAt;
+    // One dragon for the whole server; it flees if not slain within `hours`, and wakes again an hour after it falls or flees.
+    long _raidHp = -1, _raidNextAt, _raidUntil;
+    bool _raidFled;
     int _raidN = 1;
     string _raidLast;
     readonly Dictionary<string, long> _raidDmg = new();
 
     void RaidDue()
     {
+        if (_raidHp > 0 && NowMs >= _raidUntil)
+        {
+            _raidFled = true;
+            _raidNextAt = NowMs + 3_600_000;
+            SendAll(P("sys", "shout", new JsonObject { ["kind"] = "raid", ["ev"] = "flee", ["boss"] = WS(WCfg("raid")["boss"]), ["hp"] = _raidHp, ["hpMax"] = WL(WCfg("raid")["hp"], 1000), ["nextAt"] = _raidNextAt }));
+            _raidHp = 0;
+        }
         if (_raidHp < 0 || (_raidHp == 0 && NowMs >= _raidNextAt))
         {
             bool wake = _raidHp == 0;
             _raidHp = WL(WCfg("raid")["hp"], 1000);
+            _raidUntil = NowMs + (long)(WD(WCfg("raid")["hours"], 24) * 3_600_000);
+            _raidFled = false;
             _raidDmg.Clear();
             if (wake)
             {
@@ -662,10 +672,36 @@ public sealed partial class GameServer
         int myRank = my > 0 ? _raidDmg.OrderByDescending(x => x.Value).ToList().FindIndex(x => x.Key == a.Nick) + 1 : 0;
         return P("raid", "alive", _raidHp > 0, "name", WS(c["name"]) ?? "월드 레이드", "boss", WS(c["boss"]) ?? "흑요석 드래곤", "n", _raidN,
             "hp", _raidHp, "hpMax", hpMax, "phase", 0, "phaseName", WS(c["phases"]?[0]?["name"]) ?? "", "phases", c["phases"]?.DeepClone() ?? new JsonArray(),
-            "killedAt", _raidHp == 0 ? _raidNextAt - 3_600_000 : 0, "nextAt", _raidHp == 0 ? _raidNextAt : 0, "until", 0,
+            "killedAt", _raidHp == 0 && !_raidFled ? _raidNextAt - 3_600_000 : 0, "nextAt", _raidHp == 0 ? _raidNextAt : 0, "until", _raidUntil,
             "myDmg", my, "myShare", (double)my / total, "myRank", myRank, "joined", _raidDmg.Count,
             "top", new JsonArray(top.Select(x => (JsonNode)new JsonObject { ["name"] = x.Key, ["dmg"] = x.Value, ["share"] = (double)x.Value / total }).ToArray()),
-            "lastName", _raidLast, "rewards", c["rewards"]?.DeepClone() ?? new JsonArray());
+            "lastName", _raidLast, "rewards", WJ((c["rewards"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().Select(r => new JsonObject { ["tag"] = r["tag"]?.DeepClone(), ["items"] = r["items"]?.DeepClone() })));
+    }
+
+    // The kill: everyone who hit gets the first reward row whose `min` share they reach, told like the mailbox
+    // (`mailed`), and the kill is announced.
+    void RaidPay(long sum)
+    {
+        var c = WCfg("raid");
+        var rows = (c["rewards"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().ToList();
+        foreach (var (nick, dmg) in _raidDmg)
+        {
+            var who = FindAccount(nick);
+            var row = rows.FirstOrDefault(r => (double)dmg / sum >= WD(r["min"]));
+            if (who == null || row == null) continue;
+            var lines = new JsonArray();
+            foreach (var it in (row["items"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+            {
+                WGive(who, WS(it["id"]), (int)WL(it["n"], 1));
+                lines.Add((WS(c["boss"]) ?? "용") + " 처치 보상 [" + WS(row["tag"]) + "] " + WName(WS(it["id"])) + " ×" + WL(it["n"], 1));
+            }
+            var o = Prog(who, false);
+            o["mailed"] = lines;
+            SendTo(who, o);
+        }
+        var top = _raidDmg.OrderByDescending(x => x.Value).Take(3)
+            .Select(x => new JsonObject { ["name"] = x.Key, ["dmg"] = x.Value, ["share"] = (double)x.Value / sum });
+        SendAll(P("sys", "shout", new JsonObject { ["kind"] = "raid", ["ev"] = "kill", ["boss"] = WS(c["boss"]), ["top"] = WJ(top), ["last"] = _raidLast, ["joined"] = _raidDmg.Count }));
     }
 
     [Req("raidview")]
@@ -701,12 +737,13 @@ public sealed partial class GameServer
         bool killed = _raidHp == 0;
         long gold = WL(c["gold"], 100);
         WAddGold(a, gold);
+        long sum = Math.Max(1, _raidDmg.Values.Sum());
         if (killed)
         {
             _raidLast = a.Nick;
             _raidNextAt = NowMs + 3_600_000;
+            RaidPay(sum);
         }
-        long sum = Math.Max(1, _raidDmg.Values.Sum());
         int rank = _raidDmg.OrderByDescending(x => x.Value).ToList().FindIndex(x => x.Key == a.Nick) + 1;
         Send(s, WProg(a, "raidDone", new JsonObject
         {

@@ -1,6 +1,7 @@
 // Stands in for the game server: accounts, channels and chat over one WebSocket (/ws, one JSON object
 // per text message), plus the plain HTTP pages the client reads. State lives in memory, seeded from
-// gamedata.json. No game balance: where the real server would decide something, a plain rule does.
+// gamedata.json. No game balance: a chance the client shows is rolled with one seeded Random (GameServer.Forge.cs);
+// elsewhere, where the real server would decide something, a plain rule does.
 using System.Net;
 using System.Net.WebSockets;
 using System.Reflection;

@@ -57,6 +57,35 @@ namespace ChatWindow.Tests
             }
         }
 
+        // Plain enhances are tried until one fails (the seeded rolls fail the fifth): the level stays, the price is
+        // paid, and the alert log tells the failure as the player reads it.
+        [Fact]
+        public void AFailedEnhanceShowsAsAFailure()
+        {
+            using (var w = new World())
+            {
+                var h = w.Returning("실패광부");
+                TapBagItem(w, h, "실패광부", "eq_pick_basic");
+                h.Click("교체");
+                Assert.True(h.WaitFor(() => w.Server.StateOf("실패광부")["equipped"].AsArray().Count > 0, 5000));
+                h.Click("btn-plus");
+                h.Click("일반 강화");
+                int plus = 0, tries = 0;
+                while (plus == tries && tries < 6)
+                {
+                    tries++;
+                    h.Tap(h.Root.Q("sheet-body").Q<Button>(className: "enh-go"));
+                    Assert.True(h.WaitFor(() => h.Root.Q<Label>("stat-gold").text == (1000 - 150 * tries).ToString("N0"), 5000));
+                    plus = (int)w.Server.StateOf("실패광부")["plus"];
+                }
+                Assert.True(plus < tries);
+                Assert.True(h.WaitFor(() => h.Root.Q("sheet-body").Query<Label>(className: "enh-hero-plus").ToList().Any(l => l.text == "+" + plus), 5000));
+                h.Click("btn-menu");
+                h.Click("알림 기록");
+                Assert.True(h.WaitFor(() => Sheet(h, "일반 강화 실패 (150골드 소모, 단계 유지)"), 5000));
+            }
+        }
+
         // Scrolls are put up on the exchange, show under my listings, and come back when taken down.
         [Fact]
         public void AListingIsPostedAndTakenDown()
