@@ -19,6 +19,7 @@ public sealed partial class GameServer
     sealed class MkPrice { public long Base, Price, Prev; public double Mult = 1; public int Net; public readonly List<long> Hist = new(); }
     readonly Dictionary<string, MkPrice> _prices = new();
     long _mkMoveAt;
+    System.Threading.Timer _mkClock;   // moves the prices when due, once a second
 
     JsonObject MkCfg => _data["exchange"] as JsonObject ?? new JsonObject();
 
@@ -30,7 +31,8 @@ public sealed partial class GameServer
 
     JsonObject MarketView()
     {
-        MarketDue();
+        _mkClock ??= new System.Threading.Timer(_ => { lock (_gate) { if (_http != null) MarketDue(); } }, null, 1000, 1000);
+        if (_prices.Count == 0) MarketDue();
         var rows = new JsonArray();
         foreach (var (id, p) in _prices)
             rows.Add(new JsonObject
