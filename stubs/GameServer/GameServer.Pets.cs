@@ -73,7 +73,8 @@ public sealed partial class GameServer
         }
         // 파밍 배율: 1 + (장비의 파밍률 + 레벨 파밍 + 켜진 파밍 펫) %
         float farm = (float)Stash.Num(st["opts"]?[2]?["total"]) + (float)Stash.Num(st["level"]?["farm"])
-            + Stash.Arr(pv, "list").OfType<JsonObject>().Where(x => (string)SpeciesOf(pv, x)?["skill"] == "farm" && (bool?)x["active"] == true).Sum(x => (float)Stash.Num(x["eff"]));
+            + Stash.Arr(pv, "list").OfType<JsonObject>().Where(x => (string)SpeciesOf(pv, x)?["skill"] == "farm" && (bool?)x["active"] == true)
+                .Sum(x => (float)Stash.Num(x["eff"]));
         st["farmRate"] = 1 + farm / 100f;
         if (st["dispatch"] is JsonObject d)
         {
