@@ -391,6 +391,7 @@ namespace TalleNo.App
                     var d = r.dmg[i];
                     hp = Mathf.Max(0, hp - d.amt);
                     RefreshHp();
+                    fv?.Hit(d.amt, r.crits != null && i < r.crits.Length && r.crits[i], Mathf.Clamp01(hp / Mathf.Max(1f, (float)r.hpMax)), HpText(hp));
                     i++;
                 }
                 else { FinishAll(); }
