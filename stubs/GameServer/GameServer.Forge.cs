@@ -270,7 +270,8 @@ public sealed partial class GameServer
         JsonObject first = null;
         for (int i = 0; i < n; i++)
         {
-            var r = ChestRoll(id);
+            // the tutorial's chest is its near miss: one piece of coal, as its last card tells
+            var r = n == 1 && _tutChest.Contains(a) ? new JsonObject { ["id"] = "ore_coal", ["n"] = 1 } : ChestRoll(id);
             st["totalChests"] = Stash.L(st["totalChests"]) + 1;
             string rid = (string)r["id"]; int rn = Stash.I(r["n"], 1);
             GiveItem(st, rid, rn);
