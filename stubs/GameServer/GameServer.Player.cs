@@ -160,7 +160,7 @@ public sealed partial class GameServer
             for (int i = 0; i < floors.Count; i++)
                 list.Add(new JsonObject { ["n"] = i + 1, ["desc"] = Str(floors[i], "desc"), ["need"] = Long(floors[i], "need"), ["notice"] = Bool(floors[i], "notice") });
             st["floor"] = new JsonObject { ["n"] = n, ["z"] = 1, ["step"] = n, ["name"] = Str(f, "name"), ["desc"] = Str(f, "desc"), ["mined"] = mined,
-                ["need"] = nx != null ? Long(nx, "need") : mined, ["next"] = nx != null ? Long(nx, "need") : 0, ["nextName"] = nx != null ? Str(nx, "name") : null, ["list"] = list };
+                ["need"] = Long(f, "need"), ["next"] = nx != null ? Long(nx, "need") : 0, ["nextName"] = nx != null ? Str(nx, "name") : null, ["list"] = list };
         }
 
         // 상자 제작표: 가진 광석 · 지금 만들 수 있는 수
