@@ -348,12 +348,13 @@ public sealed partial class GameServer
         long cost = Stash.L(st[mode == "plain" ? "costPlain" : "cost"], 100);
         // 새 계정의 체험 강화(tutEnh): 곡괭이 한 번은 공짜이고 성공한다(튜토리얼은 성공해야 넘어간다), 그 뒤로 표시가 꺼진다
         bool tut = slot == 0 && st["tutEnh"] is JsonValue tv && tv.TryGetValue(out bool on) && on;
-        if (tut) { cost = 0; times = 1; st["tutEnh"] = false; }
+        if (tut) { cost = 0; times = 1; }
         int max = Stash.I(st["gearEnhanceMax"]);
         int plusFrom = Stash.I(eq["plus"]);
         if (slot != 0 && max > 0 && plusFrom >= max) { Err(s, "이 부위는 +" + max + " 까지입니다."); return; }
         if (Stash.Gold(st) < cost) { Err(s, "골드가 모자랍니다."); return; }
         if (Stash.Count(st, "scroll") < scrolls) { Err(s, "강화 스크롤이 모자랍니다."); return; }
+        if (tut) st["tutEnh"] = false;   // 시도할 때에만 쓴다
         var all = new JsonArray();
         JsonObject last = null;
         long spent = 0; string stopped = null;
