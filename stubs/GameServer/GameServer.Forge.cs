@@ -446,12 +446,17 @@ public sealed partial class GameServer
         if (Stash.Count(st, ore) < oreN) { Err(s, NameOf(ore) + "이(가) 모자랍니다."); return; }
         Stash.Take(st, ore, oreN);
         Stash.AddGold(st, -gold);
-        // 재련은 언제나 성공
-        e["star"] = star + 1;
+        // 성공은 화면의 확률(별의 refineChance + 그 장비의 실패 수 sf × refinePity). 실패하면 별은 그대로, 재료는 사라지고 sf가 오른다
+        float pity = (float)Stash.Num(st["refinePity"]);
+        int sf = Stash.I(e["sf"]);
+        float chance = Math.Min(1f, Stash.F(st["refineChance"], star) + sf * pity);
+        bool ok = Rng.NextDouble() < chance;
+        e["star"] = ok ? star + 1 : star;
+        e["sf"] = ok ? 0 : sf + 1;
         Send(s, Did(a, "refineRes", "refineRes", new JsonObject
         {
-            ["ok"] = true, ["success"] = true, ["id"] = id, ["star"] = star + 1, ["ore"] = ore, ["oreN"] = oreN, ["gold"] = gold,
-            ["chance"] = Stash.F(st["refineChance"], star), ["nextChance"] = Stash.F(st["refineChance"], star + 1),
+            ["ok"] = true, ["success"] = ok, ["id"] = id, ["star"] = ok ? star + 1 : star, ["ore"] = ore, ["oreN"] = oreN, ["gold"] = gold,
+            ["chance"] = chance, ["nextChance"] = ok ? Stash.F(st["refineChance"], star + 1) : Math.Min(1f, chance + pity),
         }));
     }
 
@@ -585,10 +590,12 @@ public sealed partial class GameServer
     }
 
     /// <summary>Legend-up, ascend, taecho: `need` unlocked items of rarity `from` in bag order (the one at `at` first)
-    /// (+ ore) → one of rarity `to`. Always succeeds.</summary>
+    /// (+ ore) → one of rarity `to`, at the chance the card shows (legend/ascend/taecho + "Chance"). A failure loses them (ascend gives a
+    /// prism back, taecho half the ore), counts in its "Fail" and raises the chance by 0.1, as the client shows; a success resets both.</summary>
     void Promote(Session s, JsonObject m, int from, int to, string needKey, string ore, int oreN, string act)
     {
         var a = s.Account; var st = a.State;
+        string key = act.Replace("Res", "");
         int need = Math.Max(1, Stash.I(st[needKey], 3));
         var b = Stash.Bag(st);
         var cand = b.OfType<JsonObject>().Where(e => KindOf(Stash.Id(e)) == "equip" && !Stash.Locked(e) && RarityOf(Stash.Id(e)) == from).ToList();
@@ -600,9 +607,19 @@ public sealed partial class GameServer
         var used = list.Select(Stash.Id).ToArray();
         foreach (var e in list) b.Remove(e);
         if (ore != null) Stash.Take(st, ore, oreN);
-        string reward = EquipOfRarity(to);
-        GiveItem(st, reward, 1);
-        Send(s, Did(a, act, act, new JsonObject { ["ok"] = true, ["burst"] = false, ["used"] = Strs(used), ["reward"] = reward, ["nextChance"] = 0 }));
+        float chance = (float)Stash.Num(st[key + "Chance"]), next = Math.Min(1f, chance + 0.1f);
+        bool ok = Rng.NextDouble() < chance;
+        st[key + "Chance"] = ok ? _data["start.forge"]?[key + "Chance"]?.DeepClone() : next;
+        st[key + "Fail"] = ok ? 0 : Stash.I(st[key + "Fail"]) + 1;
+        string reward = ok ? EquipOfRarity(to) : null;
+        int prism = !ok && key == "ascend" ? 1 : 0, refund = !ok && ore != null ? oreN / 2 : 0;
+        if (ok) GiveItem(st, reward, 1);
+        GiveItem(st, "prism", prism);
+        GiveItem(st, ore, refund);
+        Send(s, Did(a, act, act, new JsonObject
+        {
+            ["ok"] = true, ["burst"] = !ok, ["used"] = Strs(used), ["reward"] = reward, ["nextChance"] = ok ? 0 : next, ["prism"] = prism, ["refund"] = refund,
+        }));
     }
 
     [Req("legendup")]

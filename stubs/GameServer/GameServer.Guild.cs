@@ -349,20 +349,20 @@ public sealed partial class GameServer
         _graidWith[a] = (close.ToUnixTimeMilliseconds(), g);
         _graidUsed[a] = (KDay, _graidUsed.TryGetValue(a, out var u) && u.day == KDay ? u.used + 1 : 1);
         var c = GCfg["raid"] as JsonObject ?? new JsonObject();
-        // Plain rule: a fixed number of blows, each the dungeon attack (no crits).
+        // Plain rule: a fixed number of blows of the dungeon attack.
         int hits = (int)WL(c["hits"], 5);
-        long atk = (long)WD(WCfg("dungeon")["atk"], 100);
-        long before = g.RaidDmg;
-        g.RaidDmg += hits * atk;
-        g.RaidBy[a] = (g.RaidBy.TryGetValue(a, out var had) ? had : 0) + hits * atk;
+        var blows = Enumerable.Range(0, hits).Select(_ => Blow()).ToList();
+        long dmg = blows.Sum(x => x.dmg), before = g.RaidDmg;
+        g.RaidDmg += dmg;
+        g.RaidBy[a] = (g.RaidBy.TryGetValue(a, out var had) ? had : 0) + dmg;
         // 싸우는 1분 동안 캔 골드: 채굴 속도(초당) × 60
         long gold = (long)Math.Round(WD(a.State["rate"]) * 60);
         WAddGold(a, gold);
         Send(s, WProg(a, "graidHit", new JsonObject
         {
             ["ok"] = true, ["boss"] = WS(c["boss"]) ?? "길드 보스", ["bossId"] = WS(c["bossId"]) ?? "graid", ["hp0"] = WL(c["hp0"], 1000),
-            ["mul"] = WD(c["mul"], 1.5), ["before"] = before, ["after"] = g.RaidDmg, ["hits"] = hits, ["hitDmg"] = WJ(Enumerable.Repeat(atk, hits)), ["gold"] = gold,
-            ["dmg"] = hits * atk, ["crits"] = 0, ["stageFrom"] = GStage(before).stage, ["stageTo"] = GStage(g.RaidDmg).stage, ["pct"] = GStage(g.RaidDmg).pct,
+            ["mul"] = WD(c["mul"], 1.5), ["before"] = before, ["after"] = g.RaidDmg, ["hits"] = hits, ["hitDmg"] = WJ(blows.Select(x => x.dmg)), ["hitCrit"] = WJ(blows.Select(x => x.crit)), ["gold"] = gold,
+            ["dmg"] = dmg, ["crits"] = blows.Count(x => x.crit), ["stageFrom"] = GStage(before).stage, ["stageTo"] = GStage(g.RaidDmg).stage, ["pct"] = GStage(g.RaidDmg).pct,
         }));
         foreach (var x in g.Members) SendTo(x.A, GRaidPacket(x.A));
     }

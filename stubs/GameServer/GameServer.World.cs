@@ -1,6 +1,7 @@
 // Stands in for the game server: carts and fuel, the ore lottery and its draw recording, dungeons and the
 // world raid, the tutorial gift, inquiries, maintenance and new versions (with the patch download), and
-// admin commands. Where the real server would roll a chance, a plain rule does (said where it happens).
+// admin commands. A chance the client shows (the crits of dungeon and raid blows) is rolled with the one
+// seeded Random (GameServer.Forge.cs); where the real server would roll another, a plain rule does (said where it happens).
 using System.IO.Compression;
 using System.Net;
 using System.Text.Json.Nodes;
@@ -608,13 +609,12 @@ public sealed partial class GameServer
         bool free = WL(dv["left"]) > 0;
         if (!free && !WTake(a, "tk_dungeon", 1)) { Err(s, "오늘은 더 들어갈 수 없습니다. 입장권이 있으면 한 번 더."); return; }
         if (free) dv["left"] = WL(dv["left"]) - 1;
-        // Plain rule: every second lands one blow of the dungeon attack (no crits), until the boss
-        // falls or time runs out.
-        long hp = WL(d["hp"]), atk = (long)WD(dv["atk"]);
+        // Plain rule: every second lands one blow, until the boss falls or time runs out.
+        long hp = WL(d["hp"]);
         int limit = (int)WL(dv["timeSec"], 60);
         var dmg = new List<long>();
         long dealt = 0;
-        while (dealt < hp && dmg.Count < limit) { dmg.Add(atk); dealt += atk; }
+        while (dealt < hp && dmg.Count < limit) { long h = Blow().dmg; dmg.Add(h); dealt += h; }
         dealt = Math.Min(dealt, hp);
         bool win = dealt >= hp;
         double ratio = hp > 0 ? (double)dealt / hp : 0;
@@ -631,6 +631,14 @@ public sealed partial class GameServer
             ["ok"] = true, ["win"] = win, ["id"] = id, ["name"] = WS(d["name"]), ["boss"] = WS(d["boss"]), ["hp"] = hp,
             ["dmg"] = WJ(dmg), ["dealt"] = dealt, ["ratio"] = ratio, ["seconds"] = dmg.Count, ["gold"] = win ? gold : 0,
         }));
+    }
+
+    /// <summary>One blow of the dungeon attack: a crit (× critMul) at the crit chance the dungeon view shows.</summary>
+    (long dmg, bool crit) Blow()
+    {
+        var c = WCfg("dungeon");
+        bool crit = Rng.NextDouble() < WD(c["crit"], 0.1);
+        return ((long)(WD(c["atk"], 100) * (crit ? WD(c["critMul"], 2) : 1)), crit);
     }
 
     // One dragon for the whole server; it flees if not slain within `hours`, and wakes again an hour after it falls or flees.
@@ -723,15 +731,16 @@ public sealed partial class GameServer
         if (free) dv["raidLeft"] = WL(dv["raidLeft"]) - 1;
         var c = WCfg("raid");
         long hpMax = WL(c["hp"], 1000);
-        // Plain rule: a fixed number of blows of the dungeon attack, no crits.
+        // Plain rule: a fixed number of blows.
         int hits = (int)WL(c["hits"], 5);
-        long atk = (long)WD(dv["atk"]);
         long before = _raidHp;
-        var dmg = new JsonArray();
+        var dmg = new JsonArray(); var crits = new JsonArray();
         long total = 0;
         for (int i = 0; i < hits && _raidHp > 0; i++)
         {
-            long h = Math.Min(atk, _raidHp);
+            var (b, crit) = Blow();
+            long h = Math.Min(b, _raidHp);
+            crits.Add(crit);
             _raidHp -= h;
             total += h;
             dmg.Add(new JsonObject { ["amt"] = h });
@@ -751,7 +760,7 @@ public sealed partial class GameServer
         Send(s, WProg(a, "raidDone", new JsonObject
         {
             ["ok"] = true, ["killed"] = killed, ["name"] = WS(c["name"]) ?? "월드 레이드", ["boss"] = WS(c["boss"]) ?? "흑요석 드래곤",
-            ["hpBefore"] = before, ["hpAfter"] = _raidHp, ["hpMax"] = hpMax, ["dmg"] = dmg, ["crits"] = WJ(dmg.Select(_ => false)),
+            ["hpBefore"] = before, ["hpAfter"] = _raidHp, ["hpMax"] = hpMax, ["dmg"] = dmg, ["crits"] = crits,
             ["total"] = total, ["myDmg"] = _raidDmg[a.Nick], ["myShare"] = (double)_raidDmg[a.Nick] / sum, ["rank"] = rank,
             ["joined"] = _raidDmg.Count, ["gold"] = gold, ["seconds"] = dmg.Count, ["phaseFrom"] = 0, ["phaseTo"] = 0,
         }));
