@@ -19,6 +19,15 @@ namespace ChatWindow.Tests
             h.Tap(h.Root.Q("sheet-body").Query(className: "bag-cell2").ToList()[at]);
         }
 
+        // Opens the exchange's post dialog, which lists the bag.
+        static void OpenPost(ChatHost h)
+        {
+            h.Click("btn-market");
+            h.Click("거래소");
+            Assert.True(h.WaitFor(() => h.Find("+ 내 아이템 등록") != null, 5000));
+            h.Click("+ 내 아이템 등록");
+        }
+
         // The start bag's chest is opened from the bag: it goes, and what it held shows and lands in the bag.
         [Fact]
         public void AChestOpensFromTheBag()
@@ -106,10 +115,7 @@ namespace ChatWindow.Tests
             using (var w = new World())
             {
                 var h = w.Returning("거래광부");
-                h.Click("btn-market");
-                h.Click("거래소");
-                Assert.True(h.WaitFor(() => h.Find("+ 내 아이템 등록") != null, 5000));
-                h.Click("+ 내 아이템 등록");
+                OpenPost(h);
                 // 가방 칸은 그림이 없으면 이름의 첫 글자를 보인다 — 강화 주문서
                 h.Tap(h.Root.Q("sheet-body").Query(className: "bag-cell2").ToList().First(c => c.Q<Label>()?.text == "강"));
                 h.Click("올리기");
@@ -128,10 +134,7 @@ namespace ChatWindow.Tests
             using (var w = new World())
             {
                 var h = w.Returning("거절광부");
-                h.Click("btn-market");
-                h.Click("거래소");
-                Assert.True(h.WaitFor(() => h.Find("+ 내 아이템 등록") != null, 5000));
-                h.Click("+ 내 아이템 등록");
+                OpenPost(h);
                 VisualElement Cell(string first) => h.Root.Q("sheet-body").Query(className: "bag-cell2").ToList().First(c => c.Q<Label>()?.text == first);
                 h.Tap(Cell("재"));                       // 재설정권, which the exchange refuses
                 h.Click("올리기");
