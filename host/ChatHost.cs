@@ -131,9 +131,11 @@ namespace TalleNo.Host
             return true;
         }
 
-        /// <summary>Clicks this very element, found by the caller, and steps a frame.</summary>
+        /// <summary>Taps this very element, found by the caller (press, release, click), and steps a frame.</summary>
         public void Tap(VisualElement e)
         {
+            using (var ev = PointerDownEvent.GetPooled()) { ev.target = e; e.SendEvent(ev); }
+            using (var ev = PointerUpEvent.GetPooled()) { ev.target = e; e.SendEvent(ev); }
             using (var ev = ClickEvent.GetPooled()) { ev.target = e; e.SendEvent(ev); }
             Step();
         }

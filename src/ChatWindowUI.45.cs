@@ -221,6 +221,7 @@ namespace TalleNo.App
                 var fr = FightRoot(); fr.style.translate = Translate.None();
                 stage.RemoveFromClassList("dg-hit"); _dgPunch = 0f; boss.style.translate = Translate.None();
                 r.dealt = (long)r.hp - hp;
+                OpenSheet(r.name); _reopen = () => Reopen("d" + r.id);
                 RenderDungeonResult(r);
                 // Only the tap path shows the "완료!" fly-out.
                 ItemFly(MapPanel(), _bagToggle, r.name + " 완료!", "✅");
@@ -238,6 +239,7 @@ namespace TalleNo.App
                 fr.style.translate = Translate.None();
                 stage.RemoveFromClassList("dg-hit"); _dgPunch = 0f; boss.style.translate = Translate.None();
                 r.dealt = (long)r.hp - hp;
+                OpenSheet(r.name); _reopen = () => Reopen("d" + r.id);
                 RenderDungeonResult(r);
             };
             if (fv != null) fv.Skip = _dgSkip;
