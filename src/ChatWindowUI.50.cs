@@ -129,7 +129,7 @@ namespace TalleNo.App
             {
                 // The payout is rounded down. Example: 600 at fee 0.05 gives 570, and 570 / 5 =
                 // 114 per unit with integer division.
-                long net = Convert.ToInt64(Math.Floor(price * (1.0 - fee)));
+                long net = Convert.ToInt64(Math.Floor(price * (1m - (decimal)fee)));
                 recv.text = !stack
                     ? "팔리면 " + net.ToString("N0") + "골드"
                     : qty.ToString("N0") + "개 팔리면 " + net.ToString("N0") + "골드"

@@ -367,12 +367,12 @@ namespace TalleNo.App
                 float ft = 0;
                 if (tmap.Count > 0)
                 {
-                    // tmap is read at 60 entries per elapsed second and interpolated linearly
-                    // between entries. Past its end, race time advances one-to-one with elapsed
-                    // time from the last entry.
-                    float x = e * 60f; int i = (int)x;
-                    if (i >= tmap.Count) ft = tmap[tmap.Count - 1] + (float)(e - tmap.Count / 60f);
-                    else ft = tmap[i] + (x - i) * ((i + 1 < tmap.Count ? tmap[i + 1] : (float)(tmap[i] + 1.0 / 60.0)) - tmap[i]);
+                    // tmap is read at 120 entries per elapsed second, the rate it was built at, and
+                    // interpolated linearly between entries. Past its end, race time advances
+                    // one-to-one with elapsed time from the last entry.
+                    float x = e * 120f; int i = (int)x;
+                    if (i >= tmap.Count) ft = tmap[tmap.Count - 1] + (float)(e - tmap.Count / 120f);
+                    else ft = tmap[i] + (x - i) * ((i + 1 < tmap.Count ? tmap[i + 1] : (float)(tmap[i] + 1.0 / 120.0)) - tmap[i]);
                 }
                 curT = ft; dyn.MarkDirtyRepaint(); track.MarkDirtyRepaint();
                 float wy = -1;

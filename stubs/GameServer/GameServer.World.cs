@@ -558,7 +558,9 @@ public sealed partial class GameServer
                 ["segs"] = new JsonArray(
                     new JsonObject { ["k"] = "wall", ["a"] = 4, ["b"] = -100, ["c"] = 4, ["d"] = fin + 40 },
                     new JsonObject { ["k"] = "wall", ["a"] = w - 4, ["b"] = -100, ["c"] = w - 4, ["d"] = fin + 40 },
-                    new JsonObject { ["k"] = "pin", ["a"] = w / 2, ["b"] = fin / 2, ["r"] = 6 }),
+                    new JsonObject { ["k"] = "pin", ["a"] = w / 2, ["b"] = fin / 2, ["r"] = 6 },
+                    new JsonObject { ["k"] = "roll", ["a"] = w / 2, ["b"] = fin / 4, ["r"] = 14, ["v"] = 3 },
+                    new JsonObject { ["k"] = "brick", ["a"] = 40, ["b"] = fin * 3 / 4, ["c"] = 120 }),
                 ["water"] = new JsonArray(), ["sw"] = new JsonArray(),
             },
         };

@@ -118,6 +118,8 @@ namespace ChatWindow.Tests
                 OpenPost(h);
                 // 가방 칸은 그림이 없으면 이름의 첫 글자를 보인다 — 강화 주문서
                 h.Tap(h.Root.Q("sheet-body").Query(className: "bag-cell2").ToList().First(c => c.Q<Label>()?.text == "강"));
+                h.Type(".qty-wide", "600");
+                Assert.NotNull(h.Find("2개 팔리면 570골드 · 개당 285"));   // the payout at the 5% fee, rounded down
                 h.Click("올리기");
                 Assert.True(h.WaitFor(() => Sheet(h, "강화 주문서 ×2", "mk-name", whole: true) && h.Find("내리기") != null, 5000));
                 Assert.Equal(0, Count(w.Server.StateOf("거래광부"), "scroll"));

@@ -64,6 +64,8 @@ namespace ChatWindow.Tests
                 Assert.Equal(900, Num(w.Server.StateOf("복권광부")["gold"]));
                 h.Click("경주 다시 보기");
                 Assert.True(h.WaitFor(() => Shows(h, "광석 복권 · "), 5000));
+                // The winners fill the slots one by one before the replay settles.
+                Assert.True(h.WaitFor(() => h.Find("당 첨 광 석").parent[1].Query(className: "item-art").ToList().Count is > 0 and < 6, 15000));
                 // Its skip button does nothing until the replay has run to its end and settled; then it closes it.
                 Assert.True(h.WaitFor(() => { h.Click("안 볼래요"); return !Shows(h, "광석 복권 · "); }, 30000));
             }
