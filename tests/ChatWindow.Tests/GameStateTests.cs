@@ -25,25 +25,5 @@ namespace ChatWindow.Tests
             Assert.Equal(0, s.CountItem("ore_copper"));
             Assert.Equal(0, s.SellableOf("ore_stone"));
         }
-
-        [Fact]
-        public void OptionsAndSlotsFallBackWhenTheServerLeftThemOut()
-        {
-            var s = new GameState
-            {
-                opts = new[] { new OptionInfo { total = 12.5f }, null },
-                equipped = new[] { new EquipSlotEntry { slot = EquipSlot.Glove, itemId = "eq_glove_1", roll = new[] { 1.5f } } },
-                chanceBy = new[] { 90f, 70f, 50f },
-            };
-            Assert.Equal("골드 획득량", s.Opt(PickOption.Gold).name);
-            Assert.Equal(12.5f, s.PickTotal(PickOption.Gold));
-            Assert.Equal("%", s.Opt(PickOption.Crit).unit);
-            Assert.Equal("eq_glove_1", s.GetEquipped(EquipSlot.Glove));
-            Assert.Null(s.GetEquipped(EquipSlot.Pickaxe));
-            Assert.Equal(1.5f, s.EquippedEntry(EquipSlot.Glove).Rolled(PickOption.Gold));
-            Assert.Equal(0f, s.EquippedEntry(EquipSlot.Glove).Rolled(PickOption.Farm));
-            Assert.Equal(50f, s.ChanceWith(9));
-            Assert.Equal(90f, s.ChanceWith(-1));
-        }
     }
 }

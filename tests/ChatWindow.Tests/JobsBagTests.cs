@@ -131,13 +131,14 @@ namespace ChatWindow.Tests
                 h.Tap(Helmet());
                 h.Click("감정");
                 Assert.True(h.WaitFor(() => Said(h, "감정 완료")));
-                float Roll() => w.Server.StateOf("감정광부")["bag"].AsArray().First(x => (string)x["id"] == "eq_helmet_1")["roll"][0].GetValue<float>();
-                float appraised = Roll();
                 h.Tap(Helmet());
+                string Shown() => h.Root.Q(className: "item-pop").Q<Label>(className: "opt-v").text;
+                string appraised = Shown();
                 h.Click("재설정 1");
                 h.Click("재설정");
                 Assert.True(h.WaitFor(() => Said(h, "옵션 재설정 완료")));
-                Assert.NotEqual(appraised, Roll());
+                h.Tap(Helmet());
+                Assert.NotEqual(appraised, Shown());
             }
         }
     }

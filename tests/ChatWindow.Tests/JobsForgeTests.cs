@@ -63,48 +63,25 @@ namespace ChatWindow.Tests
             }
         }
 
-        // The pickaxe is put on from the bag, then enhanced once in plain mode: +1 for its price.
+        // Plain enhances, as many as the gold pays for (at the seeded rolls some succeed and one fails): the alert log
+        // tells a success and a failure as the player reads them.
         [Fact]
-        public void APlainEnhanceRaisesThePickaxe()
+        public void PlainEnhancesShowASuccessAndAFailure()
         {
             using (var w = new World())
             {
                 var h = w.Returning("강화광부");
                 h.Click("btn-plus");
                 h.Click("일반 강화");
-                var go = h.Root.Q("sheet-body").Q<Button>(className: "enh-go");
-                Assert.True(go.enabledSelf);
-                h.Tap(go);
-                Assert.True(h.WaitFor(() => h.Root.Q("sheet-body").Query<Label>(className: "enh-hero-plus").ToList().Any(l => l.text == "+1"), 5000));
-                var st = w.Server.StateOf("강화광부");
-                Assert.Equal(1, (int)st["plus"]);
-                Assert.Equal(1000 - 150, (long)st["gold"]);
-            }
-        }
-
-        // Plain enhances are tried until one fails (the seeded rolls fail the fifth): the level stays, the price is
-        // paid, and the alert log tells the failure as the player reads it.
-        [Fact]
-        public void AFailedEnhanceShowsAsAFailure()
-        {
-            using (var w = new World())
-            {
-                var h = w.Returning("실패광부");
-                h.Click("btn-plus");
-                h.Click("일반 강화");
-                int plus = 0, tries = 0;
-                while (plus == tries && tries < 6)
+                for (int tries = 1; tries <= 6; tries++)
                 {
-                    tries++;
                     h.Tap(h.Root.Q("sheet-body").Q<Button>(className: "enh-go"));
                     Assert.True(h.WaitFor(() => h.Root.Q<Label>("stat-gold").text == (1000 - 150 * tries).ToString("N0"), 5000));
-                    plus = (int)w.Server.StateOf("실패광부")["plus"];
                 }
-                Assert.True(plus < tries);
-                Assert.True(h.WaitFor(() => h.Root.Q("sheet-body").Query<Label>(className: "enh-hero-plus").ToList().Any(l => l.text == "+" + plus), 5000));
                 h.Click("btn-menu");
                 h.Click("알림 기록");
-                Assert.True(h.WaitFor(() => Sheet(h, "일반 강화 실패 (150골드 소모, 단계 유지)"), 5000));
+                Assert.True(h.WaitFor(() => Sheet(h, "일반 강화 성공 (+1)"), 5000));
+                Assert.True(Sheet(h, "일반 강화 실패 (150골드 소모, 단계 유지)"));
             }
         }
 

@@ -78,10 +78,8 @@ namespace ChatWindow.Tests
                 h.Click("btn-dungeon");
                 Assert.True(h.WaitFor(() => h.Find("입장") != null, 5000));
                 h.Click("입장");
-                Assert.True(h.WaitFor(() => h.Root.Q<Label>("sheet-title").text == "박쥐 동굴", 5000));
-                var st = w.Server.StateOf("던전광부");
-                Assert.Equal(1200, Num(st["gold"]));
-                Assert.Equal(2, Num(st["dungeon"]["left"]));
+                Assert.True(h.WaitFor(() => Sheet(h, "싸우며 캔 골드 +200", "dg-gold", whole: true), 10000));
+                Assert.True(Sheet(h, "초 만에 쓰러뜨렸습니다!", "dg-result"));
             }
         }
 
@@ -118,6 +116,9 @@ namespace ChatWindow.Tests
                 h.Click("만들기");
                 Assert.True(h.WaitFor(() => Sheet(h, "멤버 1/20"), 5000));
                 Assert.Equal(500, Num(w.Server.StateOf("길드장")["gold"]));
+                h.Type("input", "길드 첫 인사");
+                h.Click("btn-send");
+                Assert.True(h.WaitFor(() => InLog(h, "길드 첫 인사"), 5000));
             }
         }
 

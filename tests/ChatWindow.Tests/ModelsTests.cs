@@ -74,7 +74,6 @@ namespace ChatWindow.Tests
             Assert.Equal("아티팩트", Rarities.Name(Rarity.아티팩트));
             Assert.Equal("레어", Rarities.Name((Rarity)2));
             Assert.Equal("rare-8", Rarities.Cls(Rarity.태초));
-            Assert.Equal(Rarities.Color((Rarity)6), Rarities.Color((Rarity)6));
             Assert.Equal(Rarities.Color(Rarity.일반), Rarities.Color((Rarity)(-4)));
             Assert.NotEqual(Rarities.Tint(Rarity.일반), Rarities.Tint(Rarity.매직));
         }

@@ -40,9 +40,12 @@ namespace ChatWindow.Tests
                 var h = w.Start();
                 h.Type("login-user", "a");
                 h.Type("login-pw", "secret1");
+                h.Type("login-join", "beta");   // with a join code one press would make the account
                 h.Click("login-go");
                 Assert.Equal("아이디는 2자 이상이어야 합니다.", h.Root.Q<Label>("login-msg").text);
                 Assert.True(w.LoginShown);
+                h.Wait(500);
+                Assert.Null(w.Server.StateOf("a"));
             }
         }
 
