@@ -47,11 +47,10 @@ public sealed partial class GameServer
             {
                 ["id"] = g.Id, ["name"] = g.Name, ["emblem"] = g.Emblem, ["mode"] = g.Mode, ["notice"] = g.Notice, ["color"] = g.Color,
                 ["count"] = g.Members.Count, ["max"] = GMax, ["online"] = g.Members.Count(x => Online(x.A)), ["created"] = g.Created,
-                ["members"] = new JsonArray(g.Members.Select(x => (JsonNode)new JsonObject
+                ["members"] = new JsonArray(g.Members.Select(x => (JsonNode)Face(x.A, new JsonObject
                 {
-                    ["name"] = x.A.Nick, ["role"] = x.Role, ["title"] = WS(x.A.State["title"]) ?? "", ["lv"] = Lv(x.A),
-                    ["avatar"] = WL(x.A.State["avatar"]), ["tt"] = 0, ["online"] = Online(x.A), ["me"] = x.A == viewer,
-                }).ToArray()),
+                    ["name"] = x.A.Nick, ["role"] = x.Role, ["lv"] = Lv(x.A), ["online"] = Online(x.A), ["me"] = x.A == viewer,
+                })).ToArray()),
                 ["applies"] = new JsonArray(g.Applies.Select(x => (JsonNode)new JsonObject { ["name"] = x.a.Nick, ["at"] = x.at }).ToArray()),
             };
         return P("guild", "g", info, "me", me);
@@ -262,11 +261,10 @@ public sealed partial class GameServer
         if (text.Length == 0) return;
         var mem = MemberOf(a);
         if (mem == null) { Err(s, "길드에 들어가 있지 않습니다."); return; }
-        GLine(_guildOf[a], new JsonObject
+        GLine(_guildOf[a], Face(a, new JsonObject
         {
-            ["uid"] = a.Uid, ["name"] = a.Nick, ["text"] = text, ["role"] = mem.Role, ["title"] = WS(a.State["title"]) ?? "",
-            ["avatar"] = WL(a.State["avatar"]), ["lv"] = Lv(a), ["tt"] = 0, ["sys"] = false,
-        });
+            ["uid"] = a.Uid, ["name"] = a.Nick, ["text"] = text, ["role"] = mem.Role, ["lv"] = Lv(a), ["sys"] = false,
+        }));
     }
 
     // gset's "name" is the notice (the settings popup sends the notice in that place).

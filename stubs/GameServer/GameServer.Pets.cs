@@ -49,11 +49,12 @@ public sealed partial class GameServer
         float eff = PetEff(pv, pet, lv), effMax = PetEff(pv, pet, lvMax);
         pet["eff"] = eff; pet["value"] = eff;
         pet["effMax"] = effMax; pet["max"] = effMax;
-        pet["pv"] = 0; pet["pvMax"] = 0;
+        pet["pv"] = eff; pet["pvMax"] = effMax;
         pet["need"] = 100L * lv;
         var best = Stash.Arr(pv, "list").OfType<JsonObject>().Where(x => (string)x["sp"] == (string)pet["sp"])
             .OrderByDescending(x => PetEff(pv, x, Math.Max(1, Stash.I(x["lv"], 1)))).FirstOrDefault();
         pet["active"] = best == null || best == pet;
+        if (best != null && best != pet) pet["eff"] = 0f;   // eff is the effect in force; pv and value stay the pet's own (shown "+pv (꺼짐)")
         pet["own"] = (string)pv["mode"] == "own";
         pet["away"] = away;
     }

@@ -315,7 +315,7 @@ public sealed partial class GameServer
         var stats = new JsonObject
         {
             ["lv"] = lvv == null ? 1 : Int(lvv, "lv", 1), ["xp"] = Long(lvv, "xp"), ["need"] = Long(lvv, "need"),
-            ["gold"] = GoldPer10(t), ["crit"] = OptTotal(view["opts"], 1), ["farm"] = OptTotal(view["opts"], 2),
+            ["gold"] = OptTotal(view["opts"], 0), ["crit"] = OptTotal(view["opts"], 1), ["farm"] = OptTotal(view["opts"], 2),
             ["plus"] = pick == null ? 0 : Int(pick, "plus"), ["bestPlus"] = Int(t.State, "bestPlus"), ["mined"] = Long(t.State, "totalMined"),
             ["dg"] = new JsonArray(((view["dungeon"] as JsonObject)?["list"] as JsonArray ?? new JsonArray()).OfType<JsonObject>()
                 .Select(d => (JsonNode)new JsonObject { ["name"] = Str(d, "name"), ["best"] = Flt(d, "best") }).ToArray()),
@@ -447,7 +447,8 @@ public sealed partial class GameServer
         Done(s, "lock", new JsonObject { ["ok"] = true, ["id"] = Str(st, "id"), ["lock"] = on });
     }
 
-    // 판매: 광석은 fee, 그 밖은 shopFee를 뗀다. 판 장비는 되사기 목록에 남는다.
+    // 판매: 장비는 shopFee, 그 밖은 fee를 떼고 받는 돈을 내린다 (클라이언트가 보여 주는 그대로). 광석은 시세로 판다.
+    // 판 장비는 되사기 목록에 남는다.
     sealed class Sale
     {
         public int Count;
@@ -477,9 +478,9 @@ public sealed partial class GameServer
     void SellOne(Account a, string id, int n, int at, Sale sale)
     {
         var d = Def(id);
-        long raw = Long(d, "price") * n;
-        float rate = Str(d, "kind") == "ore" ? Flt(a.State, "fee") : Flt(a.State, "shopFee");
-        long fee = (long)Math.Floor(raw * rate);
+        long raw = (_prices.TryGetValue(id, out var mp) ? mp.Price : Long(d, "price")) * n;
+        float rate = IsEquip(d) ? Flt(a.State, "shopFee") : Flt(a.State, "fee");
+        long fee = raw - (long)Math.Floor(raw * (1f - rate));
         var bag = Bag(a);
         if (IsEquip(d))
         {
@@ -491,7 +492,7 @@ public sealed partial class GameServer
                 bag.RemoveAt(i);
                 var row = new JsonObject { ["k"] = "b" + _nextBuyback++, ["id"] = id, ["plus"] = Int(st, "plus"), ["graded"] = Bool(st, "graded"),
                     ["roll"] = st["roll"]?.DeepClone(), ["opt"] = st["opt"]?.DeepClone(), ["bon"] = st["bon"]?.DeepClone(),
-                    ["price"] = Long(d, "price") - (long)Math.Floor(Long(d, "price") * rate), ["at"] = NowMs };
+                    ["price"] = (long)Math.Floor(Long(d, "price") * (1f - rate)), ["at"] = NowMs };
                 var bb = Arr(a.State, "buyback");
                 bb.Insert(0, row);
                 while (bb.Count > 10) bb.RemoveAt(bb.Count - 1);
@@ -754,7 +755,24 @@ public sealed partial class GameServer
     {
         st["roll"] = RangeRoll(d, null);
         st["graded"] = true;
-        return new JsonObject { ["ok"] = true, ["id"] = Str(st, "id"), ["roll"] = st["roll"].DeepClone(), ["top"] = 0, ["tier"] = 0 };
+        return Ranked(new JsonObject { ["ok"] = true, ["id"] = Str(st, "id"), ["roll"] = st["roll"].DeepClone() }, d);
+    }
+
+    readonly Dictionary<string, List<float>> _rolls = new();   // 아이템마다 지금까지 굴린 감정 · 재설정의 점수
+
+    // 순위: 옵션마다 범위 안 자리(0..1)의 합을 이 아이템의 지금까지 굴림 가운데 세운다 (같은 점수는 반씩).
+    // top은 상위 몇 %, tier는 클라이언트가 평균에 긋는 선(0.9 · 0.7 · 0.45)을 순위에 그은 것
+    JsonObject Ranked(JsonObject o, JsonObject d)
+    {
+        float sc = 0;
+        for (int i = 0; i < 3; i++)
+            if (At(d["optMax"], i) > At(d["optMin"], i)) sc += (At(o["roll"], i) - At(d["optMin"], i)) / (At(d["optMax"], i) - At(d["optMin"], i));
+        if (!_rolls.TryGetValue(Str(o, "id"), out var all)) _rolls[Str(o, "id")] = all = new List<float>();
+        all.Add(sc);
+        float top = 100f * (all.Count(x => x > sc) + all.Count(x => x == sc) / 2f) / all.Count;
+        o["top"] = top;
+        o["tier"] = top <= 10 ? 3 : top <= 30 ? 2 : top <= 55 ? 1 : 0;
+        return o;
     }
 
     [Req("appraise")]
@@ -809,6 +827,6 @@ public sealed partial class GameServer
         var roll = RangeRoll(d, a.State["rerollShift"]);
         st["roll"] = roll;
         st["graded"] = true;
-        Done(s, "reroll", new JsonObject { ["ok"] = true, ["id"] = id, ["roll"] = roll.DeepClone(), ["before"] = before, ["top"] = 0, ["tier"] = 0 });
+        Done(s, "reroll", Ranked(new JsonObject { ["ok"] = true, ["id"] = id, ["roll"] = roll.DeepClone(), ["before"] = before }, d));
     }
 }

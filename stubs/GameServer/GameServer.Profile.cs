@@ -277,11 +277,10 @@ public sealed partial class GameServer
     {
         string by = Str(m, "by") ?? "gear";
         var all = _byName.Values.Select(x => (a: x, v: RankValue(x, by))).OrderByDescending(x => x.v).ThenBy(x => x.a.Nick).ToList();
-        JsonObject Row(int i) => new()
+        JsonObject Row(int i) => Face(all[i].a, new()
         {
-            ["name"] = all[i].a.Nick, ["title"] = WS(all[i].a.State["title"]) ?? "", ["tt"] = 0, ["avatar"] = WL(all[i].a.State["avatar"]),
-            ["sp"] = 0, ["v"] = all[i].v, ["rank"] = i + 1, ["upV"] = i > 0 ? all[i - 1].v : all[i].v,
-        };
+            ["name"] = all[i].a.Nick, ["sp"] = Long(all[i].a.State, "sponsorUntil") > NowMs ? 1 : 0, ["v"] = all[i].v, ["rank"] = i + 1, ["upV"] = i > 0 ? all[i - 1].v : all[i].v,
+        });
         int me = all.FindIndex(x => x.a == s.Account);
         Send(s, P("rank", "by", by, "rows", new JsonArray(Enumerable.Range(0, Math.Min(50, all.Count)).Select(i => (JsonNode)Row(i)).ToArray()),
             "me", me >= 0 ? Row(me) : null, "total", all.Count, "rankAt", KNow.ToString("M/d HH:mm")));

@@ -306,8 +306,12 @@ public sealed partial class GameServer
         Send(s, p);
     }
 
+    // Empty-handed (blocked, or the cart was collected first), the thief gets today's try back, as their card says.
     JsonObject WRobTook(Account thief, string owner, JsonArray items)
-        => WProg(thief, "robTook", new JsonObject { ["name"] = owner, ["until"] = NowMs, ["items"] = items });
+    {
+        if (items.Count == 0) WDispatch(thief)["robLeft"] = WL(WDispatch(thief)["robLeft"]) + 1;
+        return WProg(thief, "robTook", new JsonObject { ["name"] = owner, ["until"] = NowMs, ["items"] = items });
+    }
 
     // A robbery that was not blocked in time takes robShare of the biggest pile.
     void WRobDue()
