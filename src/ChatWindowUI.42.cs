@@ -140,8 +140,10 @@ namespace TalleNo.App
                         _profPetTab = ti;
                         foreach (var b in tabs.Children()) b.RemoveFromClassList("bag-tab-on");
                         t.AddToClassList("bag-tab-on");
-                        _sheetBody.RemoveAt(_sheetBody.childCount - 1);
-                        _sheetBody.Add(_profPetTab == 0
+                        // The view stands right under the tabs; the record section follows it.
+                        int at = _sheetBody.IndexOf(tabs) + 1;
+                        _sheetBody.RemoveAt(at);
+                        _sheetBody.Insert(at, _profPetTab == 0
                             ? PetGrid(pet, new PetView { mode = "own", lvMax = 10 })
                             : PetStrip(pet, null, "보유 효과", false));
                     });

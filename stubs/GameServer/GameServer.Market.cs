@@ -206,7 +206,7 @@ public sealed partial class GameServer
         var lot = (JsonObject)l["lot"];
         string id = Stash.Id(lot);
         int n = Stash.N(lot);
-        long gain = (long)Math.Floor(price * (1.0 - (float)MkFee));   // 클라이언트의 등록 창이 보여 주는 그대로 (float 수수료)
+        long gain = (long)Math.Floor(price * (1m - (decimal)(float)MkFee));   // 클라이언트의 등록 창이 보여 주는 그대로 (float 수수료)
         Stash.AddGold(st, -price);
         PutLot(st, lot);
         if (seller != null) Stash.AddGold(seller.State, gain);
