@@ -38,8 +38,6 @@ namespace UnityEngine
         public virtual int height { get => _height; set => _height = value; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public int anisoLevel { get; set; } = 1;
-        public bool isReadable => true;
     }
 
     // Pixels are kept (transparent until set); image files are not decoded, only their size is read.
@@ -61,9 +59,6 @@ namespace UnityEngine
 
         public TextureFormat format { get; private set; }
 
-        // The file's bytes when loaded from one.
-        internal byte[] _fileBytes;
-
         Color32[] Pixels => _pixels ??= new Color32[_width * _height];
 
         public Color32[] GetPixels32() => (Color32[])Pixels.Clone();
@@ -78,14 +73,6 @@ namespace UnityEngine
             Array.Copy(colors, Pixels, colors.Length);
         }
 
-        public Color[] GetPixels()
-        {
-            var p = Pixels;
-            var c = new Color[p.Length];
-            for (int i = 0; i < p.Length; i++) c[i] = p[i];
-            return c;
-        }
-
         public void SetPixels(Color[] colors) => SetPixels(colors, 0);
 
         public void SetPixels(Color[] colors, int miplevel)
@@ -94,19 +81,6 @@ namespace UnityEngine
                 throw new ArgumentException("Array size must be width * height.");
             var p = Pixels;
             for (int i = 0; i < p.Length; i++) p[i] = colors[i];
-        }
-
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x < 0 || y < 0 || x >= _width || y >= _height) return;
-            Pixels[y * _width + x] = color;
-        }
-
-        public Color GetPixel(int x, int y)
-        {
-            x = Mathf.Clamp(x, 0, _width - 1);
-            y = Mathf.Clamp(y, 0, _height - 1);
-            return Pixels[y * _width + x];
         }
 
         public void Apply() { }
@@ -125,7 +99,6 @@ namespace UnityEngine
         public bool LoadImage(byte[] data)
         {
             if (data == null || data.Length == 0) return false;
-            _fileBytes = data;
             int w = 1, h = 1;
             if (data.Length >= 24 && data[0] == 0x89 && data[1] == (byte)'P' && data[2] == (byte)'N' && data[3] == (byte)'G'
                 && data[12] == (byte)'I' && data[13] == (byte)'H' && data[14] == (byte)'D' && data[15] == (byte)'R')
@@ -136,8 +109,6 @@ namespace UnityEngine
             Reinitialize(w, h);
             return true;
         }
-
-        public byte[] EncodeToPNG() => _fileBytes;
     }
 
     public class TextAsset : Object
@@ -150,7 +121,6 @@ namespace UnityEngine
 
         public string text => System.Text.Encoding.UTF8.GetString(_bytes);
         public byte[] bytes => _bytes;
-        public long dataSize => _bytes.Length;
         public override string ToString() => text;
     }
 
@@ -163,7 +133,6 @@ namespace UnityEngine
 
         public string[] fontNames { get; set; } = new string[0];
         public int fontSize { get; internal set; }
-        public bool dynamic => true;
 
         // No font files are read; a font object with the asked name is given back.
         public static Font CreateDynamicFontFromOSFont(string fontname, int size) =>
@@ -171,8 +140,6 @@ namespace UnityEngine
 
         public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) =>
             new Font(fontnames.Length > 0 ? fontnames[0] : "") { fontNames = fontnames, fontSize = size };
-
-        public static string[] GetOSInstalledFontNames() => new string[0];
     }
 
     public sealed class Sprite : Object
@@ -252,12 +219,6 @@ namespace UnityEngine
         }
 
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.AllLive<T>().ToArray();
-
-        public static void UnloadAsset(Object assetToUnload)
-        {
-            foreach (var kv in new List<KeyValuePair<(string, Type), Object>>(_loaded))
-                if (ReferenceEquals(kv.Value, assetToUnload)) _loaded.Remove(kv.Key);
-        }
 
         public static AsyncOperation UnloadUnusedAssets()
         {

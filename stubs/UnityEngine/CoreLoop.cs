@@ -13,18 +13,13 @@ namespace UnityEngine
 
         // Real elapsed time, not tied to Step.
         public static float realtimeSinceStartup => (float)_clock.Elapsed.TotalSeconds;
-        public static double realtimeSinceStartupAsDouble => _clock.Elapsed.TotalSeconds;
 
         public static float time { get; internal set; }
-        public static double timeAsDouble => time;
         public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static float smoothDeltaTime => deltaTime;
-        public static float timeSinceLevelLoad => time;
         public static int frameCount { get; internal set; }
         public static float timeScale { get; set; } = 1f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
     }
 
@@ -187,7 +182,6 @@ namespace UnityEngine
         public virtual bool isDone { get; internal set; }
         public virtual float progress => isDone ? 1f : 0f;
         public int priority { get; set; }
-        public bool allowSceneActivation { get; set; } = true;
 
         public event Action<AsyncOperation> completed
         {

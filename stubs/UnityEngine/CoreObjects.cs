@@ -7,20 +7,6 @@ using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
-    [Flags]
-    public enum HideFlags
-    {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
-        HideAndDontSave = 61,
-    }
-
     public class Object
     {
         // Every live object, weakly held, for FindObjectsOfTypeAll.
@@ -37,9 +23,6 @@ namespace UnityEngine
         }
 
         public string name { get; set; } = "";
-        public HideFlags hideFlags { get; set; }
-
-        public int GetInstanceID() => _id;
 
         internal static List<T> AllLive<T>() where T : Object
         {
@@ -80,8 +63,6 @@ namespace UnityEngine
             else obj._destroyed = true;
         }
 
-        public static void DontDestroyOnLoad(Object target) { }
-
         public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
 
         public static Object Instantiate(Object original)
@@ -102,14 +83,6 @@ namespace UnityEngine
             _destroyed = false;
             lock (_all) _all.AddOrUpdate(this, null);
         }
-
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            var all = AllLive<T>();
-            return all.Count > 0 ? all[0] : null;
-        }
-
-        public static T[] FindObjectsOfType<T>() where T : Object => AllLive<T>().ToArray();
     }
 
     public class ScriptableObject : Object
@@ -142,7 +115,6 @@ namespace UnityEngine
             foreach (var t in components) AddComponent(t);
         }
 
-        public bool activeSelf => _active;
         public bool activeInHierarchy => _active && !_destroyed;
         public GameObject gameObject => this;
         public string tag { get; set; } = "Untagged";
@@ -318,8 +290,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool _started;
-
-        public bool useGUILayout { get; set; } = true;
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {

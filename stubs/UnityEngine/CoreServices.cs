@@ -11,41 +11,13 @@ using System.Text.Json.Serialization.Metadata;
 
 namespace UnityEngine
 {
-    public enum RuntimePlatform
-    {
-        OSXEditor = 0,
-        OSXPlayer = 1,
-        WindowsPlayer = 2,
-        WindowsEditor = 7,
-        IPhonePlayer = 8,
-        Android = 11,
-        LinuxPlayer = 13,
-        LinuxEditor = 16,
-        WebGLPlayer = 17,
-    }
-
     public static class Application
     {
         public static string dataPath => Path.Combine(AppContext.BaseDirectory, "ChatWindow_Data");
-        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
-        public static string temporaryCachePath => Path.GetTempPath();
-
-        public static string persistentDataPath =>
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".chatwindow-data");
 
         public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; } = true;
         public static bool isFocused { get; set; } = true;
-        public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isMobilePlatform => false;
         public static string version { get; set; } = "2.0.349";
-        public static string productName { get; set; } = "ChatWindow";
-        public static string companyName { get; set; } = "TalleNo";
-        public static string unityVersion => "stand-in";
-        public static RuntimePlatform platform =>
-            OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer
-            : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
 
         // Prints the address instead of opening a browser.
         public static void OpenURL(string url)
@@ -63,7 +35,6 @@ namespace UnityEngine
     {
         public static int width { get; set; } = 380;
         public static int height { get; set; } = 640;
-        public static float dpi { get; set; } = 96f;
         public static bool fullScreen { get; set; }
 
         public static void SetResolution(int w, int h, bool fullscreen)
@@ -86,34 +57,13 @@ namespace UnityEngine
         Off = 2,
     }
 
-    // Input state is plain stored values; the host may set them.
+    // Input state is plain stored values; the host may set them. No mouse button is held here.
     public static class Input
     {
-        static readonly bool[] _mouse = new bool[3];
-        static readonly HashSet<KeyCode> _keys = new HashSet<KeyCode>();
-
         public static IMECompositionMode imeCompositionMode { get; set; }
         public static string compositionString { get; set; } = "";
-        public static Vector2 compositionCursorPos { get; set; }
-        public static Vector3 mousePosition { get; set; }
-        public static bool anyKey => _keys.Count > 0 || _mouse[0] || _mouse[1] || _mouse[2];
 
-        public static bool GetMouseButton(int button) => button >= 0 && button < 3 && _mouse[button];
-        public static bool GetMouseButtonDown(int button) => false;
-        public static bool GetMouseButtonUp(int button) => false;
-        public static void SetMouseButton(int button, bool down)
-        {
-            if (button >= 0 && button < 3) _mouse[button] = down;
-        }
-
-        public static bool GetKey(KeyCode key) => _keys.Contains(key);
-        public static bool GetKeyDown(KeyCode key) => false;
-        public static bool GetKeyUp(KeyCode key) => false;
-        public static void SetKey(KeyCode key, bool down)
-        {
-            if (down) _keys.Add(key);
-            else _keys.Remove(key);
-        }
+        public static bool GetMouseButton(int button) => false;
     }
 
     public static class Debug
@@ -126,9 +76,6 @@ namespace UnityEngine
         public static void LogWarning(object message, Object context) => Write("warning: ", message);
         public static void LogError(object message) => Write("error: ", message);
         public static void LogError(object message, Object context) => Write("error: ", message);
-        public static void LogFormat(string format, params object[] args) => Write("", string.Format(format, args));
-        public static void LogWarningFormat(string format, params object[] args) => Write("warning: ", string.Format(format, args));
-        public static void LogErrorFormat(string format, params object[] args) => Write("error: ", string.Format(format, args));
 
         public static void LogException(Exception exception)
         {
@@ -235,25 +182,11 @@ namespace UnityEngine
         public static string GetString(string key) => Get(key, "");
         public static string GetString(string key, string defaultValue) => Get(key, defaultValue);
 
-        public static bool HasKey(string key)
-        {
-            lock (_lock) return Values.ContainsKey(key);
-        }
-
         public static void DeleteKey(string key)
         {
             lock (_lock)
             {
                 if (Values.Remove(key)) _dirty = true;
-            }
-        }
-
-        public static void DeleteAll()
-        {
-            lock (_lock)
-            {
-                Values.Clear();
-                _dirty = true;
             }
         }
 
@@ -461,19 +394,6 @@ namespace UnityEngine
             if (string.IsNullOrEmpty(json)) return null;
             return JsonSerializer.Deserialize(json, type, _options);
         }
-
-        // Fields named in the JSON are written into the existing object; others keep their values.
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (string.IsNullOrEmpty(json) || objectToOverwrite == null) return;
-            var type = objectToOverwrite.GetType();
-            var fresh = JsonSerializer.Deserialize(json, type, _options);
-            if (fresh == null) return;
-            var root = JsonNode.Parse(json) as JsonObject;
-            if (root == null) return;
-            foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-                if (root.ContainsKey(f.Name) && !f.IsInitOnly) f.SetValue(objectToOverwrite, f.GetValue(fresh));
-        }
     }
 
     public enum TextAnchor
@@ -502,19 +422,6 @@ namespace UnityEngine
         StretchToFill = 0,
         ScaleAndCrop = 1,
         ScaleToFit = 2,
-    }
-
-    [Flags]
-    public enum EventModifiers
-    {
-        None = 0,
-        Shift = 1,
-        Control = 2,
-        Alt = 4,
-        Command = 8,
-        Numeric = 16,
-        CapsLock = 32,
-        FunctionKey = 64,
     }
 
     public enum KeyCode

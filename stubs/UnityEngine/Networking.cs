@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine (no Unity on this machine): UnityWebRequest over HttpClient.
 using System;
-using System.Collections.Generic;
 using System.Net.Http;
 using System.Text;
 using System.Threading;
@@ -41,7 +40,6 @@ namespace UnityEngine.Networking
     public class UnityWebRequest : IDisposable
     {
         public const string kHttpVerbGET = "GET";
-        public const string kHttpVerbPOST = "POST";
 
         public enum Result
         {
@@ -57,7 +55,6 @@ namespace UnityEngine.Networking
             Timeout = System.Threading.Timeout.InfiniteTimeSpan,
         };
 
-        readonly Dictionary<string, string> _headers = new Dictionary<string, string>();
         readonly CancellationTokenSource _cancel = new CancellationTokenSource();
         UnityWebRequestAsyncOperation _op;
 
@@ -78,14 +75,6 @@ namespace UnityEngine.Networking
         public string error { get; private set; }
         public long responseCode { get; private set; }
         public bool isDone => _op != null && _op.isDone;
-        public float downloadProgress => isDone ? 1f : 0f;
-
-        public void SetRequestHeader(string name, string value) => _headers[name] = value;
-
-        public string GetResponseHeader(string name) =>
-            _responseHeaders != null && _responseHeaders.TryGetValue(name, out var v) ? v : null;
-
-        Dictionary<string, string> _responseHeaders;
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
@@ -100,16 +89,10 @@ namespace UnityEngine.Networking
             try
             {
                 using var req = new HttpRequestMessage(new HttpMethod(method), url);
-                foreach (var kv in _headers)
-                    if (!req.Headers.TryAddWithoutValidation(kv.Key, kv.Value))
-                        (req.Content ??= new ByteArrayContent(new byte[0])).Headers.TryAddWithoutValidation(kv.Key, kv.Value);
                 if (timeout > 0) _cancel.CancelAfter(TimeSpan.FromSeconds(timeout));
                 using var resp = await _http.SendAsync(req, _cancel.Token).ConfigureAwait(false);
                 var body = await resp.Content.ReadAsByteArrayAsync(_cancel.Token).ConfigureAwait(false);
                 responseCode = (long)resp.StatusCode;
-                _responseHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                foreach (var h in resp.Headers) _responseHeaders[h.Key] = string.Join(", ", h.Value);
-                foreach (var h in resp.Content.Headers) _responseHeaders[h.Key] = string.Join(", ", h.Value);
                 if (downloadHandler != null) downloadHandler._data = body;
                 if (resp.IsSuccessStatusCode)
                 {

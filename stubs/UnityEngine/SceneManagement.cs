@@ -5,11 +5,5 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         public string name => "Main";
-        public bool isLoaded => true;
-    }
-
-    public static class SceneManager
-    {
-        public static Scene GetActiveScene() => new Scene();
     }
 }

@@ -3,13 +3,8 @@ namespace UnityEngine.TextCore
 {
     public struct FaceInfo
     {
-        public string familyName { get; set; }
-        public string styleName { get; set; }
         public float pointSize { get; set; }
         public float scale { get; set; }
-        public float lineHeight { get; set; }
-        public float ascentLine { get; set; }
-        public float descentLine { get; set; }
     }
 }
 
@@ -64,8 +59,5 @@ namespace UnityEngine.TextCore.Text
         public bool isMultiAtlasTexturesEnabled { get; set; }
         public AtlasPopulationMode atlasPopulationMode { get; set; } = AtlasPopulationMode.Dynamic;
         public Font sourceFontFile { get; set; }
-
-        public static FontAsset CreateFontAsset(Font font) =>
-            font == null ? null : new FontAsset { sourceFontFile = font, name = font.name };
     }
 }

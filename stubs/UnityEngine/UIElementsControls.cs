@@ -97,8 +97,6 @@ namespace UnityEngine.UIElements
         }
 
         public bool enableRichText { get; set; } = true;
-        public bool displayTooltipWhenElided { get; set; } = true;
-        public bool parseEscapeSequences { get; set; }
     }
 
     public class Label : TextElement
@@ -152,10 +150,8 @@ namespace UnityEngine.UIElements
     {
         public Texture image { get; set; }
         public Sprite sprite { get; set; }
-        public Rect sourceRect { get; set; }
         public Rect uv { get; set; } = new Rect(0f, 0f, 1f, 1f);
         public ScaleMode scaleMode { get; set; } = ScaleMode.ScaleToFit;
-        public Color tintColor { get; set; } = new Color(1f, 1f, 1f, 1f);
     }
 
     public abstract class BaseField<TValueType> : VisualElement, INotifyValueChanged<TValueType>
@@ -262,17 +258,6 @@ namespace UnityEngine.UIElements
         public int cursorIndex { get; private set; }
         public int selectIndex { get; private set; }
 
-        public void SelectAll()
-        {
-            selectIndex = 0;
-            cursorIndex = value.Length;
-        }
-
-        public void SelectNone()
-        {
-            selectIndex = cursorIndex;
-        }
-
         public void SelectRange(int cursorIndex, int selectionIndex)
         {
             this.cursorIndex = Math.Max(0, Math.Min(cursorIndex, value.Length));
@@ -317,9 +302,6 @@ namespace UnityEngine.UIElements
                 valueChanged?.Invoke(v);
             }
         }
-
-        public void ScrollPageUp() { }
-        public void ScrollPageDown() { }
     }
 
     public class ScrollView : VisualElement
@@ -347,7 +329,6 @@ namespace UnityEngine.UIElements
         public ScrollerVisibility horizontalScrollerVisibility { get; set; }
         public ScrollerVisibility verticalScrollerVisibility { get; set; }
         public float mouseWheelScrollSize { get; set; } = 18f;
-        public float elasticity { get; set; } = 0.1f;
 
         public Vector2 scrollOffset
         {

@@ -10,11 +10,8 @@ namespace UnityEngine.UIElements
 
     public class StyleSheet : ScriptableObject { }
 
-    public class ThemeStyleSheet : StyleSheet { }
-
     public class PanelSettings : ScriptableObject
     {
-        public ThemeStyleSheet themeStyleSheet { get; set; }
         public PanelScaleMode scaleMode { get; set; }
         public float scale { get; set; } = 1f;
         public Vector2Int referenceResolution { get; set; }
@@ -142,7 +139,6 @@ namespace UnityEngine.UIElements
         }
 
         public float sortingOrder { get; set; }
-        public UIDocument parentUI => null;
 
         public VisualTreeAsset visualTreeAsset
         {

@@ -27,24 +27,11 @@ namespace UnityEngine.UIElements
         public bool tricklesDown { get; protected set; } = true;
         public long timestamp { get; } = DateTime.UtcNow.Ticks / 10000;
         public bool isPropagationStopped { get; private set; }
-        public bool isImmediatePropagationStopped { get; private set; }
-        public bool isDefaultPrevented { get; private set; }
         internal virtual bool IsPointerEvent => false;
 
         public void StopPropagation()
         {
             isPropagationStopped = true;
-        }
-
-        public void StopImmediatePropagation()
-        {
-            isPropagationStopped = true;
-            isImmediatePropagationStopped = true;
-        }
-
-        public void PreventDefault()
-        {
-            isDefaultPrevented = true;
         }
 
         public void Dispose() { }
@@ -61,16 +48,9 @@ namespace UnityEngine.UIElements
 
     public abstract class PointerEventBase<T> : EventBase<T> where T : PointerEventBase<T>, new()
     {
-        public int pointerId { get; set; }
-        public string pointerType { get; set; } = "mouse";
-        public bool isPrimary { get; set; } = true;
         public int button { get; set; }
-        public int pressedButtons { get; set; }
         public Vector3 position { get; set; }
-        public Vector3 localPosition { get; set; }
-        public Vector3 deltaPosition { get; set; }
         public float deltaTime { get; set; }
-        public int clickCount { get; set; } = 1;
         public bool shiftKey { get; set; }
         public bool ctrlKey { get; set; }
         public bool altKey { get; set; }
@@ -232,7 +212,6 @@ namespace UnityEngine.UIElements
                 if (phase == 2 && c.trickle) continue;
                 if (!_callbacks.Contains(c)) continue;
                 c.run(e);
-                if (e.isImmediatePropagationStopped) return;
             }
         }
 
@@ -261,14 +240,6 @@ namespace UnityEngine.UIElements
             var h = control as CallbackEventHandler;
             if (h == null) return false;
             h.RegisterCallback(callback);
-            return true;
-        }
-
-        public static bool UnregisterValueChangedCallback<T>(this INotifyValueChanged<T> control, EventCallback<ChangeEvent<T>> callback)
-        {
-            var h = control as CallbackEventHandler;
-            if (h == null) return false;
-            h.UnregisterCallback(callback);
             return true;
         }
     }

@@ -16,7 +16,6 @@ namespace UnityEngine.UIElements
         public float lineWidth { get; set; } = 1f;
         public LineJoin lineJoin { get; set; }
         public LineCap lineCap { get; set; }
-        public float miterLimit { get; set; } = 10f;
 
         public void BeginPath() { }
         public void ClosePath() { }

@@ -48,18 +48,6 @@ namespace UnityEngine.UIElements
             return l.Count > 0 ? l[0] : null;
         }
 
-        public T Last()
-        {
-            var l = ToList();
-            return l.Count > 0 ? l[l.Count - 1] : null;
-        }
-
-        public T AtIndex(int index)
-        {
-            var l = ToList();
-            return index >= 0 && index < l.Count ? l[index] : null;
-        }
-
         public UQueryBuilder<T> Build() => this;
     }
 

@@ -16,7 +16,6 @@ namespace UnityEngine.UIElements
     public enum Visibility { Visible, Hidden }
     public enum Overflow { Visible, Hidden }
     public enum WhiteSpace { Normal, NoWrap, Pre, PreWrap }
-    public enum TextOverflow { Clip, Ellipsis }
     public enum Repeat { NoRepeat, Space, Round, Repeat }
     public enum BackgroundSizeType { Length, Cover, Contain }
     public enum BackgroundPositionKeyword { Center, Top, Bottom, Left, Right }
@@ -40,8 +39,6 @@ namespace UnityEngine.UIElements
         public static Length Pixels(float value) => new Length(value, LengthUnit.Pixel);
         public static Length Auto() => new Length { keyword = StyleKeyword.Auto };
         public static Length None() => new Length { keyword = StyleKeyword.None };
-        public bool IsAuto() => keyword == StyleKeyword.Auto;
-        public bool IsNone() => keyword == StyleKeyword.None;
 
         public static implicit operator Length(float value) => new Length(value);
 
@@ -62,7 +59,6 @@ namespace UnityEngine.UIElements
         }
 
         public static Angle Degrees(float value) => new Angle(value, AngleUnit.Degree);
-        public static Angle Radians(float value) => new Angle(value, AngleUnit.Radian);
         public static Angle Turns(float value) => new Angle(value, AngleUnit.Turn);
 
         public float ToDegrees()
@@ -75,8 +71,6 @@ namespace UnityEngine.UIElements
                 default: return value;
             }
         }
-
-        public float ToRadians() => ToDegrees() * (float)Math.PI / 180f;
 
         public static implicit operator Angle(float value) => new Angle(value);
     }

@@ -12,20 +12,12 @@ namespace UnityEngine.UIElements
     public abstract class Focusable : CallbackEventHandler
     {
         public virtual bool focusable { get; set; }
-        public int tabIndex { get; set; }
-        public bool delegatesFocus { get; set; }
         public abstract FocusController focusController { get; }
 
         public virtual void Focus()
         {
             var fc = focusController;
             if (fc != null) fc.focusedElement = this;
-        }
-
-        public virtual void Blur()
-        {
-            var fc = focusController;
-            if (fc != null && fc.focusedElement == this) fc.focusedElement = null;
         }
     }
 
@@ -76,7 +68,6 @@ namespace UnityEngine.UIElements
         public string name { get; set; }
         public object userData { get; set; }
         public string tooltip { get; set; }
-        public string viewDataKey { get; set; }
         public PickingMode pickingMode { get; set; }
         public bool enabledSelf { get; private set; } = true;
         public VisualElement parent { get; private set; }
@@ -101,9 +92,7 @@ namespace UnityEngine.UIElements
                 return r;
             }
         }
-        public Rect localBound => layout;
         public Rect contentRect => new Rect(0f, 0f, layout.width, layout.height);
-        public Rect paddingRect => contentRect;
 
         private Rect Box()
         {
@@ -177,11 +166,6 @@ namespace UnityEngine.UIElements
 
         public IEnumerable<string> GetClasses() => _classes.ToArray();
 
-        public void ClearClassList()
-        {
-            _classes.Clear();
-        }
-
         // Logical children (through contentContainer).
         public void Add(VisualElement child)
         {
@@ -251,22 +235,6 @@ namespace UnityEngine.UIElements
             kids.Insert(0, this);
         }
 
-        public void PlaceBehind(VisualElement sibling)
-        {
-            if (parent == null || sibling == null || sibling.parent != parent) return;
-            var kids = parent._kids;
-            kids.Remove(this);
-            kids.Insert(kids.IndexOf(sibling), this);
-        }
-
-        public void PlaceInFront(VisualElement sibling)
-        {
-            if (parent == null || sibling == null || sibling.parent != parent) return;
-            var kids = parent._kids;
-            kids.Remove(this);
-            kids.Insert(kids.IndexOf(sibling) + 1, this);
-        }
-
         public bool Contains(VisualElement child)
         {
             for (var e = child; e != null; e = e.parent)
@@ -288,7 +256,6 @@ namespace UnityEngine.UIElements
         public Rect LocalToWorld(Rect r) => new Rect(LocalToWorld(r.position), r.size);
         public Vector2 ChangeCoordinatesTo(VisualElement dest, Vector2 point) => dest.WorldToLocal(LocalToWorld(point));
         public Rect ChangeCoordinatesTo(VisualElement dest, Rect rect) => dest.WorldToLocal(LocalToWorld(rect));
-        public bool ContainsPoint(Vector2 localPoint) => contentRect.Contains(localPoint);
 
         // Physical children, parent links and panel attach.
         public sealed class Hierarchy
@@ -440,7 +407,6 @@ namespace UnityEngine.UIElements
     // Animations jump to their end value (nothing is drawn).
     public sealed class ValueAnimation<T>
     {
-        public bool isRunning => false;
         public int durationMs { get; set; }
 
         public void Start() { }
