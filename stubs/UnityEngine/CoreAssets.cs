@@ -54,15 +54,11 @@ namespace UnityEngine
             format = textureFormat;
         }
 
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
-            : this(width, height, textureFormat, mipChain) { }
-
         public TextureFormat format { get; private set; }
 
         Color32[] Pixels => _pixels ??= new Color32[_width * _height];
 
         public Color32[] GetPixels32() => (Color32[])Pixels.Clone();
-        public Color32[] GetPixels32(int miplevel) => GetPixels32();
 
         public void SetPixels32(Color32[] colors) => SetPixels32(colors, 0);
 
@@ -84,7 +80,6 @@ namespace UnityEngine
         }
 
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 
         public bool Reinitialize(int width, int height)
@@ -115,8 +110,6 @@ namespace UnityEngine
     {
         readonly byte[] _bytes;
 
-        public TextAsset() : this("") { }
-        public TextAsset(string text) { _bytes = System.Text.Encoding.UTF8.GetBytes(text ?? ""); }
         internal TextAsset(byte[] bytes) { _bytes = bytes; }
 
         public string text => System.Text.Encoding.UTF8.GetString(_bytes);
@@ -137,9 +130,6 @@ namespace UnityEngine
         // No font files are read; a font object with the asked name is given back.
         public static Font CreateDynamicFontFromOSFont(string fontname, int size) =>
             new Font(fontname) { fontNames = new[] { fontname }, fontSize = size };
-
-        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) =>
-            new Font(fontnames.Length > 0 ? fontnames[0] : "") { fontNames = fontnames, fontSize = size };
     }
 
     public sealed class Sprite : Object
@@ -155,10 +145,7 @@ namespace UnityEngine
 
     public class Material : Object { }
 
-    public sealed class AudioClip : Object
-    {
-        public float length { get; internal set; }
-    }
+    public sealed class AudioClip : Object { }
 
     public static class Resources
     {
@@ -191,8 +178,6 @@ namespace UnityEngine
                 return _dir = "";
             }
         }
-
-        public static Object Load(string path) => Load(path, typeof(Object));
 
         public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
 

@@ -125,14 +125,6 @@ namespace UnityEngine
 
     public class YieldInstruction { }
 
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float m_Seconds;
-        public WaitForSeconds(float seconds) { m_Seconds = seconds; }
-    }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -163,55 +155,17 @@ namespace UnityEngine
         public override void Reset() => _until = -1f;
     }
 
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> _predicate;
-        public WaitUntil(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting => !_predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> _predicate;
-        public WaitWhile(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting => _predicate();
-    }
-
     public class AsyncOperation : YieldInstruction
     {
         public virtual bool isDone { get; internal set; }
-        public virtual float progress => isDone ? 1f : 0f;
-        public int priority { get; set; }
-
-        public event Action<AsyncOperation> completed
-        {
-            add
-            {
-                if (isDone) value(this);
-                else _completed += value;
-            }
-            remove => _completed -= value;
-        }
-
-        Action<AsyncOperation> _completed;
-
-        // Fires `completed` once, on the main thread (from the coroutine step or the caller).
-        internal void FireCompleted()
-        {
-            var c = _completed;
-            _completed = null;
-            c?.Invoke(this);
-        }
     }
 
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour _owner;
-        internal IEnumerator _root;
         internal readonly Stack<IEnumerator> _stack = new Stack<IEnumerator>();
         internal Coroutine _waitCo;
         internal AsyncOperation _waitOp;
-        internal float _waitUntil = float.NegativeInfinity;
         internal bool _done;
     }
 
@@ -221,18 +175,12 @@ namespace UnityEngine
 
         internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
         {
-            var co = new Coroutine { _owner = owner, _root = routine };
+            var co = new Coroutine { _owner = owner };
             co._stack.Push(routine);
             _running.Add(co);
             // The first step runs at once, as in Unity.
             Advance(co);
             return co;
-        }
-
-        internal static void Stop(MonoBehaviour owner, Coroutine co, IEnumerator routine)
-        {
-            foreach (var c in _running)
-                if (c._owner == owner && ((co != null && c == co) || (routine != null && c._root == routine))) c._done = true;
         }
 
         internal static void StopAll(MonoBehaviour owner)
@@ -282,10 +230,8 @@ namespace UnityEngine
             }
             if (co._waitCo != null && !co._waitCo._done) return;
             if (co._waitOp != null && !co._waitOp.isDone) return;
-            if (Time.time < co._waitUntil) return;
             co._waitCo = null;
             co._waitOp = null;
-            co._waitUntil = float.NegativeInfinity;
             Advance(co);
         }
 
@@ -321,9 +267,6 @@ namespace UnityEngine
                         continue;
                     case Coroutine other:
                         co._waitCo = other;
-                        return;
-                    case WaitForSeconds w:
-                        co._waitUntil = Time.time + w.m_Seconds;
                         return;
                     case AsyncOperation op:
                         co._waitOp = op;

@@ -46,14 +46,12 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object x, Object y) => !(x == y);
-        public static implicit operator bool(Object o) => !IsNull(o);
 
         public override bool Equals(object other) => other is Object o ? this == o : other == null && IsNull(this);
         public override int GetHashCode() => _id;
         public override string ToString() => name + " (" + GetType().FullName + ")";
 
         public static void Destroy(Object obj) => DestroyImmediate(obj);
-        public static void Destroy(Object obj, float t) => DestroyImmediate(obj);
 
         public static void DestroyImmediate(Object obj)
         {
@@ -106,8 +104,6 @@ namespace UnityEngine
         internal readonly List<Component> _components = new List<Component>();
         bool _active = true;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -116,9 +112,6 @@ namespace UnityEngine
         }
 
         public bool activeInHierarchy => _active && !_destroyed;
-        public GameObject gameObject => this;
-        public string tag { get; set; } = "Untagged";
-        public int layer { get; set; }
 
         public void SetActive(bool value)
         {
@@ -142,10 +135,7 @@ namespace UnityEngine
         {
             if (_destroyed) throw new InvalidOperationException("The object was destroyed.");
             foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
-            {
-                foreach (var need in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
-                    if (need != null && GetComponent(need) == null) AddComponent(need);
-            }
+                if (rc.m_Type0 != null && GetComponent(rc.m_Type0) == null) AddComponent(rc.m_Type0);
             var c = (Component)Activator.CreateInstance(type, true);
             c._gameObject = this;
             c.name = name;
@@ -161,20 +151,6 @@ namespace UnityEngine
             foreach (var c in _components)
                 if (!c._destroyed && type.IsInstanceOfType(c)) return c;
             return null;
-        }
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
-        public T[] GetComponents<T>()
-        {
-            var list = new List<T>();
-            foreach (var c in _components)
-                if (!c._destroyed && c is T t) list.Add(t);
-            return list.ToArray();
         }
 
         internal void DestroyNow()
@@ -207,16 +183,8 @@ namespace UnityEngine
         internal bool _awoken;
 
         public GameObject gameObject => _gameObject;
-        public string tag => _gameObject?.tag;
 
         public T GetComponent<T>() => _gameObject == null ? default : _gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => _gameObject?.GetComponent(type);
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-        public T[] GetComponents<T>() => _gameObject == null ? new T[0] : _gameObject.GetComponents<T>();
 
         // The game object became active (or this was added to an active one).
         internal virtual void OnActivated()
@@ -243,33 +211,19 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        bool _enabled = true;
         internal bool _enabledCalled;
 
-        public bool enabled
-        {
-            get => _enabled;
-            set
-            {
-                if (_enabled == value) return;
-                _enabled = value;
-                if (_gameObject == null || !_gameObject.activeInHierarchy || !_awoken) return;
-                if (value) CallEnable();
-                else CallDisable();
-            }
-        }
-
-        public bool isActiveAndEnabled => _enabled && _gameObject != null && _gameObject.activeInHierarchy && !_destroyed;
+        public bool isActiveAndEnabled => _gameObject != null && _gameObject.activeInHierarchy && !_destroyed;
 
         internal override void OnActivated()
         {
             base.OnActivated();
-            if (_enabled && !_destroyed && _gameObject.activeInHierarchy) CallEnable();
+            if (!_destroyed && _gameObject.activeInHierarchy) CallEnable();
         }
 
         internal override void OnDeactivated()
         {
-            if (_enabled) CallDisable();
+            CallDisable();
         }
 
         void CallEnable()
@@ -302,18 +256,7 @@ namespace UnityEngine
             return Coroutines.Start(this, routine);
         }
 
-        public Coroutine StartCoroutine(string methodName)
-        {
-            var m = Messages.Find(GetType(), methodName);
-            if (m == null) return null;
-            return StartCoroutine((IEnumerator)m.Invoke(this, null));
-        }
-
-        public void StopCoroutine(Coroutine routine) => Coroutines.Stop(this, routine, null);
-        public void StopCoroutine(IEnumerator routine) => Coroutines.Stop(this, null, routine);
         public void StopAllCoroutines() => Coroutines.StopAll(this);
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     // Calls the engine's messages (private methods such as Awake) by name.
@@ -337,8 +280,6 @@ namespace UnityEngine
             }
         }
 
-        internal static bool Has(Object target, string name) => Find(target.GetType(), name) != null;
-
         // Exceptions are logged, as Unity does, so one failing message does not stop the frame.
         internal static void Send(Object target, string name)
         {
@@ -360,41 +301,11 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
-        public Type m_Type0, m_Type1, m_Type2;
+        public Type m_Type0;
 
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent) { m_Type1 = requiredComponent2; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3)
-            : this(requiredComponent, requiredComponent2) { m_Type2 = requiredComponent3; }
     }
-
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class DisallowMultipleComponent : Attribute { }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class HideInInspector : Attribute { }
-
-    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
-    public class HeaderAttribute : Attribute
-    {
-        public readonly string header;
-        public HeaderAttribute(string header) { this.header = header; }
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public class TooltipAttribute : Attribute
-    {
-        public readonly string tooltip;
-        public TooltipAttribute(string tooltip) { this.tooltip = tooltip; }
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class RangeAttribute : Attribute
-    {
-        public readonly float min, max;
-        public RangeAttribute(float min, float max) { this.min = min; this.max = max; }
-    }
 }

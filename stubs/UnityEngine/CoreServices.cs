@@ -17,7 +17,6 @@ namespace UnityEngine
 
         public static int targetFrameRate { get; set; } = -1;
         public static bool isFocused { get; set; } = true;
-        public static string version { get; set; } = "2.0.349";
 
         // Prints the address instead of opening a browser.
         public static void OpenURL(string url)
@@ -28,7 +27,6 @@ namespace UnityEngine
 
         // Asks the host to stop; it then calls EngineHost.Quit.
         public static void Quit() => EngineHost.QuitRequested = true;
-        public static void Quit(int exitCode) => EngineHost.QuitRequested = true;
     }
 
     public static class Screen
@@ -71,29 +69,14 @@ namespace UnityEngine
         public static bool isDebugBuild => false;
 
         public static void Log(object message) => Write("", message);
-        public static void Log(object message, Object context) => Write("", message);
         public static void LogWarning(object message) => Write("warning: ", message);
-        public static void LogWarning(object message, Object context) => Write("warning: ", message);
         public static void LogError(object message) => Write("error: ", message);
-        public static void LogError(object message, Object context) => Write("error: ", message);
 
         public static void LogException(Exception exception)
         {
             EngineHost.ExceptionCount++;
             EngineHost.LastException = exception;
             Write("exception: ", exception);
-        }
-
-        public static void LogException(Exception exception, Object context) => LogException(exception);
-
-        public static void Assert(bool condition)
-        {
-            if (!condition) Write("assert: ", "Assertion failed");
-        }
-
-        public static void Assert(bool condition, object message)
-        {
-            if (!condition) Write("assert: ", message);
         }
 
         static void Write(string level, object message)
@@ -175,11 +158,8 @@ namespace UnityEngine
         public static void SetInt(string key, int value) => Set(key, value);
         public static void SetFloat(string key, float value) => Set(key, value);
         public static void SetString(string key, string value) => Set(key, value ?? "");
-        public static int GetInt(string key) => Get(key, 0);
         public static int GetInt(string key, int defaultValue) => Get(key, defaultValue);
-        public static float GetFloat(string key) => Get(key, 0f);
         public static float GetFloat(string key, float defaultValue) => Get(key, defaultValue);
-        public static string GetString(string key) => Get(key, "");
         public static string GetString(string key, string defaultValue) => Get(key, defaultValue);
 
         public static void DeleteKey(string key)
@@ -415,13 +395,6 @@ namespace UnityEngine
         Bold = 1,
         Italic = 2,
         BoldAndItalic = 3,
-    }
-
-    public enum ScaleMode
-    {
-        StretchToFill = 0,
-        ScaleAndCrop = 1,
-        ScaleToFit = 2,
     }
 
     public enum KeyCode

@@ -1,7 +1,6 @@
 // Stand-in for the Unity engine (no Unity on this machine): UnityWebRequest over HttpClient.
 using System;
 using System.Net.Http;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -12,8 +11,6 @@ namespace UnityEngine.Networking
         internal byte[] _data;
 
         public byte[] data => _data;
-        public string text => _data == null ? null : Encoding.UTF8.GetString(_data);
-        public bool isDone => _data != null;
         public void Dispose() { }
     }
 
@@ -28,11 +25,7 @@ namespace UnityEngine.Networking
 
         public override bool isDone
         {
-            get
-            {
-                if (_finished) FireCompleted();
-                return _finished;
-            }
+            get => _finished;
             internal set => _finished = value;
         }
     }
@@ -74,7 +67,6 @@ namespace UnityEngine.Networking
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
         public long responseCode { get; private set; }
-        public bool isDone => _op != null && _op.isDone;
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
@@ -121,11 +113,6 @@ namespace UnityEngine.Networking
         }
 
         bool _disposed;
-
-        public void Abort()
-        {
-            if (!_disposed) _cancel.Cancel();
-        }
 
         public void Dispose()
         {

@@ -48,18 +48,12 @@ namespace UnityEngine.UIElements
     public class Clickable : Manipulator
     {
         public event Action clicked;
-        public event Action<EventBase> clickedWithEventInfo;
         public long delay { get; }
         public long interval { get; }
 
         public Clickable(Action handler)
         {
             clicked = handler;
-        }
-
-        public Clickable(Action<EventBase> handler)
-        {
-            clickedWithEventInfo = handler;
         }
 
         public Clickable(Action handler, long delay, long interval) : this(handler)
@@ -81,7 +75,6 @@ namespace UnityEngine.UIElements
         private void OnClick(ClickEvent e)
         {
             if (target == null || !target.enabledInHierarchy) return;
-            clickedWithEventInfo?.Invoke(e);
             clicked?.Invoke();
         }
     }
@@ -146,13 +139,7 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public class Image : VisualElement
-    {
-        public Texture image { get; set; }
-        public Sprite sprite { get; set; }
-        public Rect uv { get; set; } = new Rect(0f, 0f, 1f, 1f);
-        public ScaleMode scaleMode { get; set; } = ScaleMode.ScaleToFit;
-    }
+    public class Image : VisualElement { }
 
     public abstract class BaseField<TValueType> : VisualElement, INotifyValueChanged<TValueType>
     {
@@ -194,11 +181,6 @@ namespace UnityEngine.UIElements
     public interface ITextEdition
     {
         string placeholder { get; set; }
-        bool isReadOnly { get; set; }
-        int maxLength { get; set; }
-        bool multiline { get; set; }
-        bool isDelayed { get; set; }
-        bool isPassword { get; set; }
     }
 
     public class TextField : BaseField<string>, ITextEdition
@@ -216,26 +198,13 @@ namespace UnityEngine.UIElements
             SetValueWithoutNotify(string.Empty);
         }
 
-        public string text
-        {
-            get => value;
-            set => this.value = value;
-        }
-
         public int maxLength { get; set; } = -1;
         public bool multiline { get; set; }
-        public bool isDelayed { get; set; }
         public bool isReadOnly { get; set; }
         public bool isPasswordField { get; set; }
         public char maskChar { get; set; } = '*';
         public string placeholder { get; set; }
         public ITextEdition textEdition => this;
-
-        bool ITextEdition.isPassword
-        {
-            get => isPasswordField;
-            set => isPasswordField = value;
-        }
 
         public override string value
         {

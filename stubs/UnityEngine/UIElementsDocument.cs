@@ -22,8 +22,6 @@ namespace UnityEngine.UIElements
 
     public class TemplateContainer : VisualElement
     {
-        public TemplateContainer() { }
-
         public TemplateContainer(string templateId)
         {
             name = templateId;
@@ -42,15 +40,6 @@ namespace UnityEngine.UIElements
             asset._uxml = XDocument.Load(path).Root;
             asset.name = System.IO.Path.GetFileNameWithoutExtension(path);
             return asset;
-        }
-
-        public TemplateContainer Instantiate() => CloneTree();
-
-        public TemplateContainer CloneTree()
-        {
-            var tc = new TemplateContainer(name);
-            CloneTree(tc);
-            return tc;
         }
 
         public void CloneTree(VisualElement target)

@@ -8,15 +8,8 @@ namespace UnityEngine.UIElements
     public enum PropagationPhase { None, TrickleDown, AtTarget, DefaultActionAtTarget, BubbleUp, DefaultAction }
 
     public delegate void EventCallback<in TEventType>(TEventType evt);
-    public delegate void EventCallback<in TEventType, in TCallbackArgs>(TEventType evt, TCallbackArgs userArgs);
 
-    public interface IEventHandler
-    {
-        void SendEvent(EventBase e);
-        void HandleEvent(EventBase evt);
-        bool HasTrickleDownHandlers();
-        bool HasBubbleUpHandlers();
-    }
+    public interface IEventHandler { }
 
     public abstract class EventBase : IDisposable
     {
@@ -25,7 +18,6 @@ namespace UnityEngine.UIElements
         public PropagationPhase propagationPhase { get; internal set; }
         public bool bubbles { get; protected set; } = true;
         public bool tricklesDown { get; protected set; } = true;
-        public long timestamp { get; } = DateTime.UtcNow.Ticks / 10000;
         public bool isPropagationStopped { get; private set; }
         internal virtual bool IsPointerEvent => false;
 
@@ -50,46 +42,21 @@ namespace UnityEngine.UIElements
     {
         public int button { get; set; }
         public Vector3 position { get; set; }
-        public float deltaTime { get; set; }
-        public bool shiftKey { get; set; }
-        public bool ctrlKey { get; set; }
-        public bool altKey { get; set; }
-        public bool commandKey { get; set; }
-        public bool actionKey => ctrlKey || commandKey;
         internal override bool IsPointerEvent => true;
     }
 
     public sealed class ClickEvent : PointerEventBase<ClickEvent> { }
     public sealed class PointerDownEvent : PointerEventBase<PointerDownEvent> { }
     public sealed class PointerUpEvent : PointerEventBase<PointerUpEvent> { }
-    public sealed class PointerMoveEvent : PointerEventBase<PointerMoveEvent> { }
     public sealed class PointerCancelEvent : PointerEventBase<PointerCancelEvent> { }
-
-    public sealed class PointerEnterEvent : PointerEventBase<PointerEnterEvent>
-    {
-        public PointerEnterEvent()
-        {
-            bubbles = false;
-        }
-    }
-
-    public sealed class PointerLeaveEvent : PointerEventBase<PointerLeaveEvent>
-    {
-        public PointerLeaveEvent()
-        {
-            bubbles = false;
-        }
-    }
+    public sealed class PointerEnterEvent : PointerEventBase<PointerEnterEvent> { }
+    public sealed class PointerLeaveEvent : PointerEventBase<PointerLeaveEvent> { }
 
     public abstract class KeyboardEventBase<T> : EventBase<T> where T : KeyboardEventBase<T>, new()
     {
         public KeyCode keyCode { get; set; }
         public char character { get; set; }
         public bool shiftKey { get; set; }
-        public bool ctrlKey { get; set; }
-        public bool altKey { get; set; }
-        public bool commandKey { get; set; }
-        public bool actionKey => ctrlKey || commandKey;
 
         public static T GetPooled(char c, KeyCode keyCode)
         {
@@ -101,7 +68,6 @@ namespace UnityEngine.UIElements
     }
 
     public sealed class KeyDownEvent : KeyboardEventBase<KeyDownEvent> { }
-    public sealed class KeyUpEvent : KeyboardEventBase<KeyUpEvent> { }
 
     public sealed class GeometryChangedEvent : EventBase<GeometryChangedEvent>
     {
@@ -151,22 +117,7 @@ namespace UnityEngine.UIElements
             AddEntry(typeof(TEventType), callback, e => callback((TEventType)e), useTrickleDown);
         }
 
-        public void RegisterCallback<TEventType, TUserArgsType>(EventCallback<TEventType, TUserArgsType> callback, TUserArgsType userArgs,
-            TrickleDown useTrickleDown = TrickleDown.NoTrickleDown)
-            where TEventType : EventBase<TEventType>, new()
-        {
-            if (callback == null) return;
-            AddEntry(typeof(TEventType), callback, e => callback((TEventType)e, userArgs), useTrickleDown);
-        }
-
         public void UnregisterCallback<TEventType>(EventCallback<TEventType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown)
-            where TEventType : EventBase<TEventType>, new()
-        {
-            RemoveEntry(typeof(TEventType), callback, useTrickleDown);
-        }
-
-        public void UnregisterCallback<TEventType, TUserArgsType>(EventCallback<TEventType, TUserArgsType> callback,
-            TrickleDown useTrickleDown = TrickleDown.NoTrickleDown)
             where TEventType : EventBase<TEventType>, new()
         {
             RemoveEntry(typeof(TEventType), callback, useTrickleDown);
@@ -215,21 +166,6 @@ namespace UnityEngine.UIElements
             }
         }
 
-        public bool HasTrickleDownHandlers()
-        {
-            return _callbacks != null && _callbacks.Exists(c => c.trickle);
-        }
-
-        public bool HasBubbleUpHandlers()
-        {
-            return _callbacks != null && _callbacks.Exists(c => !c.trickle);
-        }
-
-        public virtual void HandleEvent(EventBase evt)
-        {
-            Invoke(evt, 1);
-        }
-
         public abstract void SendEvent(EventBase e);
     }
 
@@ -244,9 +180,5 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public interface INotifyValueChanged<T>
-    {
-        T value { get; set; }
-        void SetValueWithoutNotify(T newValue);
-    }
+    public interface INotifyValueChanged<T> { }
 }

@@ -27,18 +27,11 @@ namespace UnityEngine.UIElements
         public void QuadraticCurveTo(Vector2 p1, Vector2 p2) { }
         public void Fill(FillRule fillRule = FillRule.NonZero) { }
         public void Stroke() { }
-        public void Clear() { }
         public void Dispose() { }
     }
 
     public class MeshGenerationContext
     {
-        public VisualElement visualElement { get; }
         public Painter2D painter2D { get; } = new Painter2D();
-
-        internal MeshGenerationContext(VisualElement element)
-        {
-            visualElement = element;
-        }
     }
 }

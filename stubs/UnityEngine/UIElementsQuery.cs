@@ -32,11 +32,6 @@ namespace UnityEngine.UIElements
             return list;
         }
 
-        public void ToList(List<T> results)
-        {
-            results.AddRange(ToList());
-        }
-
         public void ForEach(Action<T> funcCall)
         {
             foreach (var e in ToList()) funcCall(e);
@@ -47,8 +42,6 @@ namespace UnityEngine.UIElements
             var l = ToList();
             return l.Count > 0 ? l[0] : null;
         }
-
-        public UQueryBuilder<T> Build() => this;
     }
 
     public static class UQueryExtensions

@@ -8,25 +8,19 @@ namespace UnityEngine.UIElements
     {
         public long start { get; set; }
         public long now { get; set; }
-        public long deltaTime => now - start;
     }
 
     public interface IVisualElementScheduledItem
     {
-        VisualElement element { get; }
-        bool isActive { get; }
-        void Resume();
         void Pause();
         void ExecuteLater(long delayMs);
         IVisualElementScheduledItem StartingIn(long delayMs);
         IVisualElementScheduledItem Every(long intervalMs);
         IVisualElementScheduledItem Until(Func<bool> stopCondition);
-        IVisualElementScheduledItem ForDuration(long durationMs);
     }
 
     public interface IVisualElementScheduler
     {
-        IVisualElementScheduledItem Execute(Action<TimerState> timerUpdateEvent);
         IVisualElementScheduledItem Execute(Action updateEvent);
     }
 
@@ -59,7 +53,6 @@ namespace UnityEngine.UIElements
         private long _delay;
         private long _interval;
         private bool _repeat;
-        private long _duration = -1;
         private Func<bool> _until;
         internal long startMs;
         internal long lastMs;
@@ -116,12 +109,6 @@ namespace UnityEngine.UIElements
             return this;
         }
 
-        public IVisualElementScheduledItem ForDuration(long durationMs)
-        {
-            _duration = durationMs;
-            return this;
-        }
-
         private void Stop()
         {
             isActive = false;
@@ -132,7 +119,7 @@ namespace UnityEngine.UIElements
         internal void RunIfDue(long now)
         {
             if (now < nextMs) return;
-            if ((_until != null && _until()) || (_duration >= 0 && now - startMs > _duration + _delay))
+            if (_until != null && _until())
             {
                 Stop();
                 return;

@@ -38,7 +38,6 @@ namespace UnityEngine.UIElements
         public static Length Percent(float value) => new Length(value, LengthUnit.Percent);
         public static Length Pixels(float value) => new Length(value, LengthUnit.Pixel);
         public static Length Auto() => new Length { keyword = StyleKeyword.Auto };
-        public static Length None() => new Length { keyword = StyleKeyword.None };
 
         public static implicit operator Length(float value) => new Length(value);
 
@@ -59,18 +58,6 @@ namespace UnityEngine.UIElements
         }
 
         public static Angle Degrees(float value) => new Angle(value, AngleUnit.Degree);
-        public static Angle Turns(float value) => new Angle(value, AngleUnit.Turn);
-
-        public float ToDegrees()
-        {
-            switch (unit)
-            {
-                case AngleUnit.Radian: return value * 180f / (float)Math.PI;
-                case AngleUnit.Turn: return value * 360f;
-                case AngleUnit.Gradian: return value * 0.9f;
-                default: return value;
-            }
-        }
 
         public static implicit operator Angle(float value) => new Angle(value);
     }
@@ -103,14 +90,6 @@ namespace UnityEngine.UIElements
             this.angle = angle;
             axis = new Vector3(0f, 0f, 1f);
         }
-
-        public Rotate(Angle angle, Vector3 axis)
-        {
-            this.angle = angle;
-            this.axis = axis;
-        }
-
-        public static Rotate None() => new Rotate(0f);
     }
 
     public struct Scale
@@ -126,8 +105,6 @@ namespace UnityEngine.UIElements
         {
             value = scale;
         }
-
-        public static Scale None() => new Scale(new Vector3(1f, 1f, 1f));
     }
 
     public struct TransformOrigin
@@ -144,17 +121,13 @@ namespace UnityEngine.UIElements
             this.y = y;
             this.z = z;
         }
-
-        public static TransformOrigin Initial() => new TransformOrigin(Length.Percent(50), Length.Percent(50));
     }
 
     public struct Background
     {
         public Texture2D texture;
-        public Sprite sprite;
 
         public static Background FromTexture2D(Texture2D t) => new Background { texture = t };
-        public static Background FromSprite(Sprite s) => new Background { sprite = s };
     }
 
     public struct TextShadow
@@ -201,8 +174,6 @@ namespace UnityEngine.UIElements
     {
         public BackgroundPositionKeyword keyword;
         public Length offset;
-
-        public BackgroundPosition(BackgroundPositionKeyword keyword) : this(keyword, 0f) { }
 
         public BackgroundPosition(BackgroundPositionKeyword keyword, Length offset)
         {
@@ -252,16 +223,6 @@ namespace UnityEngine.UIElements
         public override int GetHashCode() => keyword.GetHashCode();
     }
 
-    public struct StyleInt
-    {
-        public int value;
-        public StyleKeyword keyword;
-        public StyleInt(int v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleInt(StyleKeyword k) { value = 0; keyword = k; }
-        public static implicit operator StyleInt(int v) => new StyleInt(v);
-        public static implicit operator StyleInt(StyleKeyword k) => new StyleInt(k);
-    }
-
     public struct StyleColor
     {
         public Color value;
@@ -295,13 +256,9 @@ namespace UnityEngine.UIElements
     {
         public Background value;
         public StyleKeyword keyword;
-        public StyleBackground(Background v) { value = v; keyword = StyleKeyword.Undefined; }
         public StyleBackground(Texture2D v) { value = Background.FromTexture2D(v); keyword = StyleKeyword.Undefined; }
-        public StyleBackground(Sprite v) { value = Background.FromSprite(v); keyword = StyleKeyword.Undefined; }
         public StyleBackground(StyleKeyword k) { value = default; keyword = k; }
-        public static implicit operator StyleBackground(Background v) => new StyleBackground(v);
         public static implicit operator StyleBackground(Texture2D v) => new StyleBackground(v);
-        public static implicit operator StyleBackground(Sprite v) => new StyleBackground(v);
         public static implicit operator StyleBackground(StyleKeyword k) => new StyleBackground(k);
     }
 
@@ -330,10 +287,8 @@ namespace UnityEngine.UIElements
         public Scale value;
         public StyleKeyword keyword;
         public StyleScale(Scale v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleScale(Vector2 v) { value = new Scale(v); keyword = StyleKeyword.Undefined; }
         public StyleScale(StyleKeyword k) { value = default; keyword = k; }
         public static implicit operator StyleScale(Scale v) => new StyleScale(v);
-        public static implicit operator StyleScale(Vector2 v) => new StyleScale(v);
         public static implicit operator StyleScale(StyleKeyword k) => new StyleScale(k);
     }
 
@@ -353,7 +308,6 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword;
         public StyleFontDefinition(FontDefinition v) { value = v; keyword = StyleKeyword.Undefined; }
         public StyleFontDefinition(StyleKeyword k) { value = default; keyword = k; }
-        public static implicit operator StyleFontDefinition(FontDefinition v) => new StyleFontDefinition(v);
         public static implicit operator StyleFontDefinition(StyleKeyword k) => new StyleFontDefinition(k);
     }
 
@@ -373,7 +327,6 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword;
         public StyleBackgroundRepeat(BackgroundRepeat v) { value = v; keyword = StyleKeyword.Undefined; }
         public StyleBackgroundRepeat(StyleKeyword k) { value = default; keyword = k; }
-        public static implicit operator StyleBackgroundRepeat(BackgroundRepeat v) => new StyleBackgroundRepeat(v);
         public static implicit operator StyleBackgroundRepeat(StyleKeyword k) => new StyleBackgroundRepeat(k);
     }
 
@@ -393,7 +346,6 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword;
         public StyleBackgroundPosition(BackgroundPosition v) { value = v; keyword = StyleKeyword.Undefined; }
         public StyleBackgroundPosition(StyleKeyword k) { value = default; keyword = k; }
-        public static implicit operator StyleBackgroundPosition(BackgroundPosition v) => new StyleBackgroundPosition(v);
         public static implicit operator StyleBackgroundPosition(StyleKeyword k) => new StyleBackgroundPosition(k);
     }
 
@@ -440,7 +392,6 @@ namespace UnityEngine.UIElements
         StyleLength maxHeight { get; set; }
         StyleLength maxWidth { get; set; }
         StyleLength minHeight { get; set; }
-        StyleLength minWidth { get; set; }
         StyleFloat opacity { get; set; }
         StyleEnum<Overflow> overflow { get; set; }
         StyleLength paddingBottom { get; set; }
@@ -508,7 +459,6 @@ namespace UnityEngine.UIElements
         public StyleLength maxHeight { get; set; } = StyleKeyword.Null;
         public StyleLength maxWidth { get; set; } = StyleKeyword.Null;
         public StyleLength minHeight { get; set; } = StyleKeyword.Null;
-        public StyleLength minWidth { get; set; } = StyleKeyword.Null;
         public StyleFloat opacity { get; set; } = StyleKeyword.Null;
         public StyleEnum<Overflow> overflow { get; set; } = StyleKeyword.Null;
         public StyleLength paddingBottom { get; set; } = StyleKeyword.Null;

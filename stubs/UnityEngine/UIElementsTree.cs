@@ -208,12 +208,6 @@ namespace UnityEngine.UIElements
         public int IndexOf(VisualElement element) => contentContainer == this ? _kids.IndexOf(element) : contentContainer.IndexOf(element);
         public IEnumerable<VisualElement> Children() => contentContainer == this ? _kids.ToArray() : contentContainer.Children();
 
-        public void Sort(Comparison<VisualElement> comp)
-        {
-            if (contentContainer != this) { contentContainer.Sort(comp); return; }
-            _kids.Sort(comp);
-        }
-
         public void RemoveFromHierarchy()
         {
             parent?.hierarchy.Remove(this);
@@ -251,11 +245,7 @@ namespace UnityEngine.UIElements
 
         // Coordinates: a box's own space starts at its world position.
         public Vector2 WorldToLocal(Vector2 p) => p - worldBound.position;
-        public Vector2 LocalToWorld(Vector2 p) => p + worldBound.position;
         public Rect WorldToLocal(Rect r) => new Rect(WorldToLocal(r.position), r.size);
-        public Rect LocalToWorld(Rect r) => new Rect(LocalToWorld(r.position), r.size);
-        public Vector2 ChangeCoordinatesTo(VisualElement dest, Vector2 point) => dest.WorldToLocal(LocalToWorld(point));
-        public Rect ChangeCoordinatesTo(VisualElement dest, Rect rect) => dest.WorldToLocal(LocalToWorld(rect));
 
         // Physical children, parent links and panel attach.
         public sealed class Hierarchy
@@ -267,11 +257,8 @@ namespace UnityEngine.UIElements
                 _owner = owner;
             }
 
-            public VisualElement parent => _owner.parent;
             public int childCount => _owner._kids.Count;
             public VisualElement this[int key] => _owner._kids[key];
-            public VisualElement ElementAt(int index) => _owner._kids[index];
-            public int IndexOf(VisualElement element) => _owner._kids.IndexOf(element);
             public IEnumerable<VisualElement> Children() => _owner._kids.ToArray();
 
             public void Add(VisualElement child)
@@ -384,14 +371,6 @@ namespace UnityEngine.UIElements
         {
             if (styleSheet != null && !_list.Contains(styleSheet)) _list.Add(styleSheet);
         }
-
-        public bool Remove(StyleSheet styleSheet) => _list.Remove(styleSheet);
-        public bool Contains(StyleSheet styleSheet) => _list.Contains(styleSheet);
-
-        public void Clear()
-        {
-            _list.Clear();
-        }
     }
 
     public interface IExperimentalFeatures
@@ -410,7 +389,6 @@ namespace UnityEngine.UIElements
         public int durationMs { get; set; }
 
         public void Start() { }
-        public void Stop() { }
     }
 
     internal sealed class ExperimentalFeatures : IExperimentalFeatures, ITransitionAnimations
