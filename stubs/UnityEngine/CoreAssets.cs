@@ -38,8 +38,6 @@ namespace UnityEngine
         public virtual int height { get => _height; set => _height = value; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public int anisoLevel { get; set; } = 1;
-        public bool isReadable => true;
     }
 
     // Pixels are kept (transparent until set); image files are not decoded, only their size is read.
@@ -56,18 +54,11 @@ namespace UnityEngine
             format = textureFormat;
         }
 
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
-            : this(width, height, textureFormat, mipChain) { }
-
         public TextureFormat format { get; private set; }
-
-        // The file's bytes when loaded from one.
-        internal byte[] _fileBytes;
 
         Color32[] Pixels => _pixels ??= new Color32[_width * _height];
 
         public Color32[] GetPixels32() => (Color32[])Pixels.Clone();
-        public Color32[] GetPixels32(int miplevel) => GetPixels32();
 
         public void SetPixels32(Color32[] colors) => SetPixels32(colors, 0);
 
@@ -76,14 +67,6 @@ namespace UnityEngine
             if (colors == null || colors.Length != _width * _height)
                 throw new ArgumentException("Array size must be width * height.");
             Array.Copy(colors, Pixels, colors.Length);
-        }
-
-        public Color[] GetPixels()
-        {
-            var p = Pixels;
-            var c = new Color[p.Length];
-            for (int i = 0; i < p.Length; i++) c[i] = p[i];
-            return c;
         }
 
         public void SetPixels(Color[] colors) => SetPixels(colors, 0);
@@ -96,21 +79,7 @@ namespace UnityEngine
             for (int i = 0; i < p.Length; i++) p[i] = colors[i];
         }
 
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x < 0 || y < 0 || x >= _width || y >= _height) return;
-            Pixels[y * _width + x] = color;
-        }
-
-        public Color GetPixel(int x, int y)
-        {
-            x = Mathf.Clamp(x, 0, _width - 1);
-            y = Mathf.Clamp(y, 0, _height - 1);
-            return Pixels[y * _width + x];
-        }
-
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 
         public bool Reinitialize(int width, int height)
@@ -125,7 +94,6 @@ namespace UnityEngine
         public bool LoadImage(byte[] data)
         {
             if (data == null || data.Length == 0) return false;
-            _fileBytes = data;
             int w = 1, h = 1;
             if (data.Length >= 24 && data[0] == 0x89 && data[1] == (byte)'P' && data[2] == (byte)'N' && data[3] == (byte)'G'
                 && data[12] == (byte)'I' && data[13] == (byte)'H' && data[14] == (byte)'D' && data[15] == (byte)'R')
@@ -136,21 +104,16 @@ namespace UnityEngine
             Reinitialize(w, h);
             return true;
         }
-
-        public byte[] EncodeToPNG() => _fileBytes;
     }
 
     public class TextAsset : Object
     {
         readonly byte[] _bytes;
 
-        public TextAsset() : this("") { }
-        public TextAsset(string text) { _bytes = System.Text.Encoding.UTF8.GetBytes(text ?? ""); }
         internal TextAsset(byte[] bytes) { _bytes = bytes; }
 
         public string text => System.Text.Encoding.UTF8.GetString(_bytes);
         public byte[] bytes => _bytes;
-        public long dataSize => _bytes.Length;
         public override string ToString() => text;
     }
 
@@ -163,16 +126,10 @@ namespace UnityEngine
 
         public string[] fontNames { get; set; } = new string[0];
         public int fontSize { get; internal set; }
-        public bool dynamic => true;
 
         // No font files are read; a font object with the asked name is given back.
         public static Font CreateDynamicFontFromOSFont(string fontname, int size) =>
             new Font(fontname) { fontNames = new[] { fontname }, fontSize = size };
-
-        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) =>
-            new Font(fontnames.Length > 0 ? fontnames[0] : "") { fontNames = fontnames, fontSize = size };
-
-        public static string[] GetOSInstalledFontNames() => new string[0];
     }
 
     public sealed class Sprite : Object
@@ -188,10 +145,7 @@ namespace UnityEngine
 
     public class Material : Object { }
 
-    public sealed class AudioClip : Object
-    {
-        public float length { get; internal set; }
-    }
+    public sealed class AudioClip : Object { }
 
     public static class Resources
     {
@@ -225,8 +179,6 @@ namespace UnityEngine
             }
         }
 
-        public static Object Load(string path) => Load(path, typeof(Object));
-
         public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
 
         public static Object Load(string path, Type systemTypeInstance)
@@ -252,12 +204,6 @@ namespace UnityEngine
         }
 
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.AllLive<T>().ToArray();
-
-        public static void UnloadAsset(Object assetToUnload)
-        {
-            foreach (var kv in new List<KeyValuePair<(string, Type), Object>>(_loaded))
-                if (ReferenceEquals(kv.Value, assetToUnload)) _loaded.Remove(kv.Key);
-        }
 
         public static AsyncOperation UnloadUnusedAssets()
         {

@@ -48,18 +48,12 @@ namespace UnityEngine.UIElements
     public class Clickable : Manipulator
     {
         public event Action clicked;
-        public event Action<EventBase> clickedWithEventInfo;
         public long delay { get; }
         public long interval { get; }
 
         public Clickable(Action handler)
         {
             clicked = handler;
-        }
-
-        public Clickable(Action<EventBase> handler)
-        {
-            clickedWithEventInfo = handler;
         }
 
         public Clickable(Action handler, long delay, long interval) : this(handler)
@@ -81,7 +75,6 @@ namespace UnityEngine.UIElements
         private void OnClick(ClickEvent e)
         {
             if (target == null || !target.enabledInHierarchy) return;
-            clickedWithEventInfo?.Invoke(e);
             clicked?.Invoke();
         }
     }
@@ -97,8 +90,6 @@ namespace UnityEngine.UIElements
         }
 
         public bool enableRichText { get; set; } = true;
-        public bool displayTooltipWhenElided { get; set; } = true;
-        public bool parseEscapeSequences { get; set; }
     }
 
     public class Label : TextElement
@@ -148,15 +139,7 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public class Image : VisualElement
-    {
-        public Texture image { get; set; }
-        public Sprite sprite { get; set; }
-        public Rect sourceRect { get; set; }
-        public Rect uv { get; set; } = new Rect(0f, 0f, 1f, 1f);
-        public ScaleMode scaleMode { get; set; } = ScaleMode.ScaleToFit;
-        public Color tintColor { get; set; } = new Color(1f, 1f, 1f, 1f);
-    }
+    public class Image : VisualElement { }
 
     public abstract class BaseField<TValueType> : VisualElement, INotifyValueChanged<TValueType>
     {
@@ -198,11 +181,6 @@ namespace UnityEngine.UIElements
     public interface ITextEdition
     {
         string placeholder { get; set; }
-        bool isReadOnly { get; set; }
-        int maxLength { get; set; }
-        bool multiline { get; set; }
-        bool isDelayed { get; set; }
-        bool isPassword { get; set; }
     }
 
     public class TextField : BaseField<string>, ITextEdition
@@ -220,26 +198,13 @@ namespace UnityEngine.UIElements
             SetValueWithoutNotify(string.Empty);
         }
 
-        public string text
-        {
-            get => value;
-            set => this.value = value;
-        }
-
         public int maxLength { get; set; } = -1;
         public bool multiline { get; set; }
-        public bool isDelayed { get; set; }
         public bool isReadOnly { get; set; }
         public bool isPasswordField { get; set; }
         public char maskChar { get; set; } = '*';
         public string placeholder { get; set; }
         public ITextEdition textEdition => this;
-
-        bool ITextEdition.isPassword
-        {
-            get => isPasswordField;
-            set => isPasswordField = value;
-        }
 
         public override string value
         {
@@ -261,17 +226,6 @@ namespace UnityEngine.UIElements
         public ScrollerVisibility verticalScrollerVisibility { get; set; } = ScrollerVisibility.Hidden;
         public int cursorIndex { get; private set; }
         public int selectIndex { get; private set; }
-
-        public void SelectAll()
-        {
-            selectIndex = 0;
-            cursorIndex = value.Length;
-        }
-
-        public void SelectNone()
-        {
-            selectIndex = cursorIndex;
-        }
 
         public void SelectRange(int cursorIndex, int selectionIndex)
         {
@@ -317,9 +271,6 @@ namespace UnityEngine.UIElements
                 valueChanged?.Invoke(v);
             }
         }
-
-        public void ScrollPageUp() { }
-        public void ScrollPageDown() { }
     }
 
     public class ScrollView : VisualElement
@@ -347,7 +298,6 @@ namespace UnityEngine.UIElements
         public ScrollerVisibility horizontalScrollerVisibility { get; set; }
         public ScrollerVisibility verticalScrollerVisibility { get; set; }
         public float mouseWheelScrollSize { get; set; } = 18f;
-        public float elasticity { get; set; } = 0.1f;
 
         public Vector2 scrollOffset
         {

@@ -10,11 +10,8 @@ namespace UnityEngine.UIElements
 
     public class StyleSheet : ScriptableObject { }
 
-    public class ThemeStyleSheet : StyleSheet { }
-
     public class PanelSettings : ScriptableObject
     {
-        public ThemeStyleSheet themeStyleSheet { get; set; }
         public PanelScaleMode scaleMode { get; set; }
         public float scale { get; set; } = 1f;
         public Vector2Int referenceResolution { get; set; }
@@ -25,8 +22,6 @@ namespace UnityEngine.UIElements
 
     public class TemplateContainer : VisualElement
     {
-        public TemplateContainer() { }
-
         public TemplateContainer(string templateId)
         {
             name = templateId;
@@ -45,15 +40,6 @@ namespace UnityEngine.UIElements
             asset._uxml = XDocument.Load(path).Root;
             asset.name = System.IO.Path.GetFileNameWithoutExtension(path);
             return asset;
-        }
-
-        public TemplateContainer Instantiate() => CloneTree();
-
-        public TemplateContainer CloneTree()
-        {
-            var tc = new TemplateContainer(name);
-            CloneTree(tc);
-            return tc;
         }
 
         public void CloneTree(VisualElement target)
@@ -142,7 +128,6 @@ namespace UnityEngine.UIElements
         }
 
         public float sortingOrder { get; set; }
-        public UIDocument parentUI => null;
 
         public VisualTreeAsset visualTreeAsset
         {

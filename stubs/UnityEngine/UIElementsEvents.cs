@@ -8,15 +8,8 @@ namespace UnityEngine.UIElements
     public enum PropagationPhase { None, TrickleDown, AtTarget, DefaultActionAtTarget, BubbleUp, DefaultAction }
 
     public delegate void EventCallback<in TEventType>(TEventType evt);
-    public delegate void EventCallback<in TEventType, in TCallbackArgs>(TEventType evt, TCallbackArgs userArgs);
 
-    public interface IEventHandler
-    {
-        void SendEvent(EventBase e);
-        void HandleEvent(EventBase evt);
-        bool HasTrickleDownHandlers();
-        bool HasBubbleUpHandlers();
-    }
+    public interface IEventHandler { }
 
     public abstract class EventBase : IDisposable
     {
@@ -25,26 +18,12 @@ namespace UnityEngine.UIElements
         public PropagationPhase propagationPhase { get; internal set; }
         public bool bubbles { get; protected set; } = true;
         public bool tricklesDown { get; protected set; } = true;
-        public long timestamp { get; } = DateTime.UtcNow.Ticks / 10000;
         public bool isPropagationStopped { get; private set; }
-        public bool isImmediatePropagationStopped { get; private set; }
-        public bool isDefaultPrevented { get; private set; }
         internal virtual bool IsPointerEvent => false;
 
         public void StopPropagation()
         {
             isPropagationStopped = true;
-        }
-
-        public void StopImmediatePropagation()
-        {
-            isPropagationStopped = true;
-            isImmediatePropagationStopped = true;
-        }
-
-        public void PreventDefault()
-        {
-            isDefaultPrevented = true;
         }
 
         public void Dispose() { }
@@ -61,55 +40,23 @@ namespace UnityEngine.UIElements
 
     public abstract class PointerEventBase<T> : EventBase<T> where T : PointerEventBase<T>, new()
     {
-        public int pointerId { get; set; }
-        public string pointerType { get; set; } = "mouse";
-        public bool isPrimary { get; set; } = true;
         public int button { get; set; }
-        public int pressedButtons { get; set; }
         public Vector3 position { get; set; }
-        public Vector3 localPosition { get; set; }
-        public Vector3 deltaPosition { get; set; }
-        public float deltaTime { get; set; }
-        public int clickCount { get; set; } = 1;
-        public bool shiftKey { get; set; }
-        public bool ctrlKey { get; set; }
-        public bool altKey { get; set; }
-        public bool commandKey { get; set; }
-        public bool actionKey => ctrlKey || commandKey;
         internal override bool IsPointerEvent => true;
     }
 
     public sealed class ClickEvent : PointerEventBase<ClickEvent> { }
     public sealed class PointerDownEvent : PointerEventBase<PointerDownEvent> { }
     public sealed class PointerUpEvent : PointerEventBase<PointerUpEvent> { }
-    public sealed class PointerMoveEvent : PointerEventBase<PointerMoveEvent> { }
     public sealed class PointerCancelEvent : PointerEventBase<PointerCancelEvent> { }
-
-    public sealed class PointerEnterEvent : PointerEventBase<PointerEnterEvent>
-    {
-        public PointerEnterEvent()
-        {
-            bubbles = false;
-        }
-    }
-
-    public sealed class PointerLeaveEvent : PointerEventBase<PointerLeaveEvent>
-    {
-        public PointerLeaveEvent()
-        {
-            bubbles = false;
-        }
-    }
+    public sealed class PointerEnterEvent : PointerEventBase<PointerEnterEvent> { }
+    public sealed class PointerLeaveEvent : PointerEventBase<PointerLeaveEvent> { }
 
     public abstract class KeyboardEventBase<T> : EventBase<T> where T : KeyboardEventBase<T>, new()
     {
         public KeyCode keyCode { get; set; }
         public char character { get; set; }
         public bool shiftKey { get; set; }
-        public bool ctrlKey { get; set; }
-        public bool altKey { get; set; }
-        public bool commandKey { get; set; }
-        public bool actionKey => ctrlKey || commandKey;
 
         public static T GetPooled(char c, KeyCode keyCode)
         {
@@ -121,7 +68,6 @@ namespace UnityEngine.UIElements
     }
 
     public sealed class KeyDownEvent : KeyboardEventBase<KeyDownEvent> { }
-    public sealed class KeyUpEvent : KeyboardEventBase<KeyUpEvent> { }
 
     public sealed class GeometryChangedEvent : EventBase<GeometryChangedEvent>
     {
@@ -171,22 +117,7 @@ namespace UnityEngine.UIElements
             AddEntry(typeof(TEventType), callback, e => callback((TEventType)e), useTrickleDown);
         }
 
-        public void RegisterCallback<TEventType, TUserArgsType>(EventCallback<TEventType, TUserArgsType> callback, TUserArgsType userArgs,
-            TrickleDown useTrickleDown = TrickleDown.NoTrickleDown)
-            where TEventType : EventBase<TEventType>, new()
-        {
-            if (callback == null) return;
-            AddEntry(typeof(TEventType), callback, e => callback((TEventType)e, userArgs), useTrickleDown);
-        }
-
         public void UnregisterCallback<TEventType>(EventCallback<TEventType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown)
-            where TEventType : EventBase<TEventType>, new()
-        {
-            RemoveEntry(typeof(TEventType), callback, useTrickleDown);
-        }
-
-        public void UnregisterCallback<TEventType, TUserArgsType>(EventCallback<TEventType, TUserArgsType> callback,
-            TrickleDown useTrickleDown = TrickleDown.NoTrickleDown)
             where TEventType : EventBase<TEventType>, new()
         {
             RemoveEntry(typeof(TEventType), callback, useTrickleDown);
@@ -232,23 +163,7 @@ namespace UnityEngine.UIElements
                 if (phase == 2 && c.trickle) continue;
                 if (!_callbacks.Contains(c)) continue;
                 c.run(e);
-                if (e.isImmediatePropagationStopped) return;
             }
-        }
-
-        public bool HasTrickleDownHandlers()
-        {
-            return _callbacks != null && _callbacks.Exists(c => c.trickle);
-        }
-
-        public bool HasBubbleUpHandlers()
-        {
-            return _callbacks != null && _callbacks.Exists(c => !c.trickle);
-        }
-
-        public virtual void HandleEvent(EventBase evt)
-        {
-            Invoke(evt, 1);
         }
 
         public abstract void SendEvent(EventBase e);
@@ -263,19 +178,7 @@ namespace UnityEngine.UIElements
             h.RegisterCallback(callback);
             return true;
         }
-
-        public static bool UnregisterValueChangedCallback<T>(this INotifyValueChanged<T> control, EventCallback<ChangeEvent<T>> callback)
-        {
-            var h = control as CallbackEventHandler;
-            if (h == null) return false;
-            h.UnregisterCallback(callback);
-            return true;
-        }
     }
 
-    public interface INotifyValueChanged<T>
-    {
-        T value { get; set; }
-        void SetValueWithoutNotify(T newValue);
-    }
+    public interface INotifyValueChanged<T> { }
 }

@@ -16,7 +16,6 @@ namespace UnityEngine.UIElements
         public float lineWidth { get; set; } = 1f;
         public LineJoin lineJoin { get; set; }
         public LineCap lineCap { get; set; }
-        public float miterLimit { get; set; } = 10f;
 
         public void BeginPath() { }
         public void ClosePath() { }
@@ -28,18 +27,11 @@ namespace UnityEngine.UIElements
         public void QuadraticCurveTo(Vector2 p1, Vector2 p2) { }
         public void Fill(FillRule fillRule = FillRule.NonZero) { }
         public void Stroke() { }
-        public void Clear() { }
         public void Dispose() { }
     }
 
     public class MeshGenerationContext
     {
-        public VisualElement visualElement { get; }
         public Painter2D painter2D { get; } = new Painter2D();
-
-        internal MeshGenerationContext(VisualElement element)
-        {
-            visualElement = element;
-        }
     }
 }

@@ -12,20 +12,12 @@ namespace UnityEngine.UIElements
     public abstract class Focusable : CallbackEventHandler
     {
         public virtual bool focusable { get; set; }
-        public int tabIndex { get; set; }
-        public bool delegatesFocus { get; set; }
         public abstract FocusController focusController { get; }
 
         public virtual void Focus()
         {
             var fc = focusController;
             if (fc != null) fc.focusedElement = this;
-        }
-
-        public virtual void Blur()
-        {
-            var fc = focusController;
-            if (fc != null && fc.focusedElement == this) fc.focusedElement = null;
         }
     }
 
@@ -76,7 +68,6 @@ namespace UnityEngine.UIElements
         public string name { get; set; }
         public object userData { get; set; }
         public string tooltip { get; set; }
-        public string viewDataKey { get; set; }
         public PickingMode pickingMode { get; set; }
         public bool enabledSelf { get; private set; } = true;
         public VisualElement parent { get; private set; }
@@ -101,9 +92,7 @@ namespace UnityEngine.UIElements
                 return r;
             }
         }
-        public Rect localBound => layout;
         public Rect contentRect => new Rect(0f, 0f, layout.width, layout.height);
-        public Rect paddingRect => contentRect;
 
         private Rect Box()
         {
@@ -177,11 +166,6 @@ namespace UnityEngine.UIElements
 
         public IEnumerable<string> GetClasses() => _classes.ToArray();
 
-        public void ClearClassList()
-        {
-            _classes.Clear();
-        }
-
         // Logical children (through contentContainer).
         public void Add(VisualElement child)
         {
@@ -224,12 +208,6 @@ namespace UnityEngine.UIElements
         public int IndexOf(VisualElement element) => contentContainer == this ? _kids.IndexOf(element) : contentContainer.IndexOf(element);
         public IEnumerable<VisualElement> Children() => contentContainer == this ? _kids.ToArray() : contentContainer.Children();
 
-        public void Sort(Comparison<VisualElement> comp)
-        {
-            if (contentContainer != this) { contentContainer.Sort(comp); return; }
-            _kids.Sort(comp);
-        }
-
         public void RemoveFromHierarchy()
         {
             parent?.hierarchy.Remove(this);
@@ -251,22 +229,6 @@ namespace UnityEngine.UIElements
             kids.Insert(0, this);
         }
 
-        public void PlaceBehind(VisualElement sibling)
-        {
-            if (parent == null || sibling == null || sibling.parent != parent) return;
-            var kids = parent._kids;
-            kids.Remove(this);
-            kids.Insert(kids.IndexOf(sibling), this);
-        }
-
-        public void PlaceInFront(VisualElement sibling)
-        {
-            if (parent == null || sibling == null || sibling.parent != parent) return;
-            var kids = parent._kids;
-            kids.Remove(this);
-            kids.Insert(kids.IndexOf(sibling) + 1, this);
-        }
-
         public bool Contains(VisualElement child)
         {
             for (var e = child; e != null; e = e.parent)
@@ -283,12 +245,7 @@ namespace UnityEngine.UIElements
 
         // Coordinates: a box's own space starts at its world position.
         public Vector2 WorldToLocal(Vector2 p) => p - worldBound.position;
-        public Vector2 LocalToWorld(Vector2 p) => p + worldBound.position;
         public Rect WorldToLocal(Rect r) => new Rect(WorldToLocal(r.position), r.size);
-        public Rect LocalToWorld(Rect r) => new Rect(LocalToWorld(r.position), r.size);
-        public Vector2 ChangeCoordinatesTo(VisualElement dest, Vector2 point) => dest.WorldToLocal(LocalToWorld(point));
-        public Rect ChangeCoordinatesTo(VisualElement dest, Rect rect) => dest.WorldToLocal(LocalToWorld(rect));
-        public bool ContainsPoint(Vector2 localPoint) => contentRect.Contains(localPoint);
 
         // Physical children, parent links and panel attach.
         public sealed class Hierarchy
@@ -300,11 +257,8 @@ namespace UnityEngine.UIElements
                 _owner = owner;
             }
 
-            public VisualElement parent => _owner.parent;
             public int childCount => _owner._kids.Count;
             public VisualElement this[int key] => _owner._kids[key];
-            public VisualElement ElementAt(int index) => _owner._kids[index];
-            public int IndexOf(VisualElement element) => _owner._kids.IndexOf(element);
             public IEnumerable<VisualElement> Children() => _owner._kids.ToArray();
 
             public void Add(VisualElement child)
@@ -417,14 +371,6 @@ namespace UnityEngine.UIElements
         {
             if (styleSheet != null && !_list.Contains(styleSheet)) _list.Add(styleSheet);
         }
-
-        public bool Remove(StyleSheet styleSheet) => _list.Remove(styleSheet);
-        public bool Contains(StyleSheet styleSheet) => _list.Contains(styleSheet);
-
-        public void Clear()
-        {
-            _list.Clear();
-        }
     }
 
     public interface IExperimentalFeatures
@@ -440,11 +386,9 @@ namespace UnityEngine.UIElements
     // Animations jump to their end value (nothing is drawn).
     public sealed class ValueAnimation<T>
     {
-        public bool isRunning => false;
         public int durationMs { get; set; }
 
         public void Start() { }
-        public void Stop() { }
     }
 
     internal sealed class ExperimentalFeatures : IExperimentalFeatures, ITransitionAnimations
