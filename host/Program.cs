@@ -6,7 +6,7 @@ using UnityEngine;
 namespace TalleNo.Host
 {
     /// <summary>Reads commands from standard input: show, click X, click .CLASS [N], type NAME TEXT,
-    /// type .CLASS TEXT, key KEY, wait MS, quit.</summary>
+    /// type .CLASS TEXT, key KEY, notify (clicks the open desktop notification, the OS's part), wait MS, quit.</summary>
     public static class Program
     {
         public static int Main(string[] args)
@@ -42,9 +42,10 @@ namespace TalleNo.Host
                         if (Enum.TryParse(arg, true, out KeyCode k)) host.Key(k);
                         else Console.WriteLine("no key: " + arg);
                         break;
+                    case "notify": if (TalleNo.App.Notifier.Current == null) Console.WriteLine("no notification"); else TalleNo.App.Notifier.Click(); break;
                     case "wait": host.Wait(int.TryParse(arg, out var ms) ? ms : 0); break;
                     case "quit": host.Quit(); return 0;
-                    default: Console.WriteLine("commands: show, click X, click .CLASS [N], type NAME TEXT, type .CLASS TEXT, key KEY, wait MS, quit"); break;
+                    default: Console.WriteLine("commands: show, click X, click .CLASS [N], type NAME TEXT, type .CLASS TEXT, key KEY, notify, wait MS, quit"); break;
                 }
                 Console.Out.Flush();
             }

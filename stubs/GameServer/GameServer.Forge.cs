@@ -275,6 +275,7 @@ public sealed partial class GameServer
             st["totalChests"] = Stash.L(st["totalChests"]) + 1;
             string rid = (string)r["id"]; int rn = Stash.I(r["n"], 1);
             GiveItem(st, rid, rn);
+            NewsDrop(s, "chest", rid, NameOf(id));
             first ??= r;
             ids.Add(rid); ns.Add(rn);
         }
@@ -313,6 +314,9 @@ public sealed partial class GameServer
         {
             Stash.AddGold(st, amount);
             var r = R("take");
+            // news: a take of news.goldChestMul times the base or more
+            double mult = (double)amount / Math.Max(1, Stash.L(pend["base"]));
+            if (mult >= Stash.Num(NewsCfg("goldChestMul"), 3)) News(s, new JsonObject { ["kind"] = "goldchest", ["mult"] = mult, ["price"] = amount, ["count"] = doubles });
             st.Remove("gcPend");
             Send(s, Did(a, "goldChest", "goldChest", r));
             return;
@@ -330,6 +334,7 @@ public sealed partial class GameServer
         string rid = (string)cands[i];
         var row = ((_data["chests"]?["chest_pick"] as JsonArray) ?? new JsonArray()).FirstOrDefault(x => (string)x["id"] == rid);
         GiveItem(st, rid, Stash.I(row?["n"], 1));
+        NewsDrop(s, "chest", rid, NameOf("chest_pick"));
         var list = cands.DeepClone();
         st.Remove("pick3");
         Send(s, Did(a, "pick3Done", "pick3Done", new JsonObject { ["ok"] = true, ["i"] = i, ["reward"] = rid, ["cands"] = list }));
@@ -411,9 +416,16 @@ public sealed partial class GameServer
             {
                 ["ok"] = true, ["attempted"] = true, ["mode"] = mode, ["slot"] = slot, ["plus"] = plus + 1, ["opt"] = o,
                 ["optName"] = OptNames[o], ["unit"] = OptUnits[o], ["gain"] = gain, ["value"] = Stash.F(opt, o), ["scrolls"] = scrolls, ["cost"] = cost,
+                ["t"] = mode == "plain" || hi <= lo ? -1f : (gain - lo) / (hi - lo),
             };
             all.Add(last.DeepClone());
         }
+        // news: the last success of the request that reached +news.enhanceFrom or more, and a break
+        string eid = (string)eq["itemId"];
+        JsonObject Card(JsonObject r, params string[] ks) { var c = new JsonObject { ["kind"] = "enhance", ["item"] = eid }; foreach (var k in ks) c[k] = r[k]?.DeepClone(); return c; }
+        var won = all.OfType<JsonObject>().LastOrDefault(x => (bool)x["ok"]);
+        if (won != null && Stash.I(won["plus"]) >= Stash.I(NewsCfg("enhanceFrom"), 1)) { var c = Card(won, "ok", "mode", "slot", "plus", "optName", "unit", "gain", "t"); c["card"] = CardOf(eq, eid); News(s, c); }
+        if (broken) News(s, Card(last, "mode", "slot", "plus", "broken"));
         var outp = Did(a, "enhance", "enhance", last);
         if (times > 1)
         {
@@ -545,6 +557,7 @@ public sealed partial class GameServer
         var list = SameRarity(s, st, Ints(m, "ats"), 3);
         if (list == null) return;
         var r = FuseThree(st, list);
+        NewsFuse(s, r);
         r.Remove("rarity");
         r["ok"] = true;
         Send(s, Did(a, "fuseEquipDone", "fuseEquipDone", r));
@@ -565,6 +578,7 @@ public sealed partial class GameServer
         }
         var results = new JsonArray(groups.Select(x => (JsonNode)FuseThree(st, x)).ToArray());
         if (results.Count == 0) { Err(s, "같은 등급이 셋 모인 장비가 없습니다."); return; }
+        foreach (var r in results.OfType<JsonObject>()) NewsFuse(s, r);
         Send(s, Did(a, "fuseEquipAllDone", "fuseEquipAllDone", new JsonObject { ["ok"] = true, ["n"] = results.Count, ["results"] = results }));
     }
 

@@ -164,6 +164,7 @@ public sealed partial class GameServer
             ["id"] = "L" + _mkNext++, ["lot"] = lot, ["price"] = price, ["sellerName"] = a.Nick, ["sellerUid"] = a.Uid,
             ["until"] = NowMs + MkHours * 3600_000L,
         });
+        News(s, new JsonObject { ["kind"] = "mkpost", ["item"] = id, ["plus"] = Stash.I(lot["plus"]), ["count"] = n, ["price"] = price, ["lot"] = (string)_mkListings[^1]["id"], ["card"] = CardOf(lot, id) });   // news: every post
         Send(s, Did(a, "mkpost", "mkpost", new JsonObject { ["id"] = id, ["count"] = n, ["price"] = price, ["seller"] = a.Nick }));
         Send(s, MkPacketFor(a));
         MkChanged(s);

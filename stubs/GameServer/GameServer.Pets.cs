@@ -104,6 +104,7 @@ public sealed partial class GameServer
         };
         pv["list"].AsArray().Add(pet);
         PetNumbers(pv, pet, false);
+        if (Stash.I(pet["r"]) >= Stash.I(NewsCfg("petRarity"), 2)) News(s, new JsonObject { ["kind"] = "pet", ["title"] = (string)pet["name"], ["rarity"] = Stash.I(pet["r"]), ["sp"] = (string)pet["sp"] });   // news: a pet of news.petRarity or higher
         Send(s, Did(a, "hatched", "hatched", new JsonObject { ["ok"] = true, ["egg"] = egg, ["pet"] = pet.DeepClone() }));
     }
 

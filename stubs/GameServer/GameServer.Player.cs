@@ -281,6 +281,7 @@ public sealed partial class GameServer
         if (floorNow > floorBefore && o["floor"] is JsonObject fv)
             o["floorUp"] = new JsonObject { ["n"] = floorNow, ["from"] = floorBefore, ["name"] = Str(fv, "name"), ["desc"] = Str(fv, "desc"),
                 ["notice"] = Bool((JsonObject)((JsonArray)Mining["floors"])[floorNow - 1], "notice") };
+        if (o["floorUp"] is JsonObject fu && Bool(fu, "notice")) News(s, new JsonObject { ["kind"] = "floor", ["floor"] = floorNow, ["title"] = Str(fu, "name"), ["text"] = Str(fu, "desc") });   // news: a floor marked notice
         if (away)
         {
             var lines = new JsonArray { "골드 +" + gold.ToString("N0") };

@@ -171,6 +171,7 @@ public sealed partial class GameServer
         if (WTrue(row["got"])) { Err(s, "이미 받은 칭호입니다."); return; }
         if (!WTrue(row["ok"])) { Err(s, "아직 조건을 채우지 못했습니다."); return; }
         WArr(a.State, "titlesGot").Add(id);
+        if (WL(row["tier"]) >= Stash.I(NewsCfg("titleTier"))) News(s, new JsonObject { ["kind"] = "title", ["title"] = WS(row["name"]), ["tier"] = WL(row["tier"]) });   // news: a title of news.titleTier or higher
         if (row["reward"] is JsonArray rw)
             foreach (var r in rw.OfType<JsonObject>()) WGive(a, WS(r["id"]), (int)WL(r["n"], 1));
         Send(s, WProg(a, "titleClaim", new JsonObject { ["ok"] = true, ["name"] = WS(row["name"]), ["tier"] = WL(row["tier"]), ["reward"] = row["reward"]?.DeepClone() }));

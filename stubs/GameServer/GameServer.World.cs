@@ -622,7 +622,7 @@ public sealed partial class GameServer
         if (win) WAddGold(a, gold);
         if (d["rewards"] is JsonArray rw)
             foreach (var r in rw.OfType<JsonObject>())
-                if (ratio >= WD(r["min"])) WGive(a, WS(r["id"]), (int)WL(r["n"], 1));
+                if (ratio >= WD(r["min"])) { WGive(a, WS(r["id"]), (int)WL(r["n"], 1)); NewsDrop(s, "dungeon", WS(r["id"]), WS(d["name"])); }
         var best = WObj(WObj(a.State, "dungeonBest"), id);
         best["last"] = ratio;   // the share of the boss's hp taken, 0–1
         best["best"] = Math.Max(WD(best["best"]), ratio);
@@ -770,15 +770,19 @@ public sealed partial class GameServer
     // ───────── 18 tutorial ─────────
 
     readonly HashSet<Account> _tutChest = new();   // the next chest they open is the tutorial's (a near miss)
+    readonly HashSet<Account> _tutRun = new();     // the tutorial has started once
 
-    // The tutorial starts: one free try at enhancing (tutEnh) and a chest to open.
+    // The tutorial's first run: one free try at enhancing (tutEnh) and a chest to open; a replay arms neither.
     [Req("tutorial")]
     void Tutorial(Session s, JsonObject m)
     {
         var a = s.Account;
-        a.State["tutEnh"] = true;
-        _tutChest.Add(a);
-        if (WHave(a, "chest") == 0) WGive(a, "chest", 1);
+        if (_tutRun.Add(a))
+        {
+            a.State["tutEnh"] = true;
+            _tutChest.Add(a);
+            if (WHave(a, "chest") == 0) WGive(a, "chest", 1);
+        }
         Send(s, Prog(a, false));
     }
 

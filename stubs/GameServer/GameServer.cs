@@ -228,11 +228,12 @@ public sealed partial class GameServer
 
     IEnumerable<Session> InChannel(int ch) => _sessions.Where(x => x.Account != null && x.Ch == ch);
 
-    // The channel's lines as the viewer sees them: none of the players it blocks, its own item cards marked.
+    // The channel's lines as the viewer sees them: none of the players it blocks, its own item and news cards marked.
     JsonArray Log(int ch, Account viewer) => new(_history[ch].Where(x => !Blocks(viewer, Str(x, "name"))).Select(x =>
     {
         var c = (JsonObject)x.DeepClone();
         if (c["show"] is JsonObject sh) sh["mine"] = Str(c, "uid") == viewer.Uid;
+        if (c["shout"] is JsonObject so) so["mine"] = Str(c, "uid") == viewer.Uid;
         return (JsonNode)c;
     }).ToArray());
 

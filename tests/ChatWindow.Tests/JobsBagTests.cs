@@ -1,6 +1,5 @@
 using System.Linq;
 using TalleNo.Host;
-using TalleNo.Net;
 using UnityEngine.UIElements;
 using Xunit;
 using static ChatWindow.Tests.World;
@@ -21,14 +20,7 @@ namespace ChatWindow.Tests
             using (var w = new World())
             {
                 var h = w.Returning("보는광부");
-                var other = new ChatClient();
-                other.Login("옆광부", "secret1", "");
-                Assert.True(h.WaitFor(() =>
-                {
-                    other.NetTick();
-                    while (other.Poll(out var p)) if (p.t == "loginfail") other.Login("옆광부", "secret1", "");
-                    return other.Now == ChatClient.State.로그인됨;
-                }));
+                var other = w.Other("옆광부");
                 Assert.True(h.WaitFor(() => h.Root.Q<Label>("room-sub").text.Contains("2명")));
                 h.Click("room-sub");
                 h.Click("옆광부");

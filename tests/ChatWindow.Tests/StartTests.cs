@@ -57,5 +57,21 @@ namespace ChatWindow.Tests
                 Assert.True(h.WaitFor(() => InLog(h, "안녕하세요 여러분"), 5000));
             }
         }
+
+        // Another player's enhance comes into the chat as a news card; its tap asks for the item as it is now and shows it.
+        [Fact]
+        public void AnotherPlayersEnhanceCardShowsTheItem()
+        {
+            using (var w = new World())
+            {
+                var h = w.Returning("구경광부");
+                var other = w.Other("강화광부");
+                other.Enhance(0, "plain", 1, 0, false);
+                Assert.True(h.WaitFor(() => InLog(h, "+1 달성"), 5000));
+                h.Click(".nc");
+                Assert.True(h.WaitFor(() => Shows(h, "\"나무 곡괭이\"") && Shows(h, "\"+1\"") && !Shows(h, "지금 값을 불러오는 중"), 5000));
+                other.Stop();
+            }
+        }
     }
 }

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using TalleNo.Host;
+using TalleNo.Net;
 using TalleNo.Server;
 using UnityEngine.UIElements;
 using Xunit;
@@ -80,6 +81,20 @@ namespace ChatWindow.Tests
                 h.Click("나중에");
             }
             return h;
+        }
+
+        /// <summary>Another player beside the program, on a client of its own: a new account, logged in.</summary>
+        public ChatClient Other(string name)
+        {
+            var other = new ChatClient();
+            other.Login(name, "secret1", "");
+            Assert.True(Host.WaitFor(() =>
+            {
+                other.NetTick();
+                while (other.Poll(out var p)) if (p.t == "loginfail") other.Login(name, "secret1", "");
+                return other.Now == ChatClient.State.로그인됨;
+            }));
+            return other;
         }
 
         /// <summary>Turns the program's simple mode on (effects skipped) as the user does: once logged in, through
