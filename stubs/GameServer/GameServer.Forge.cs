@@ -123,15 +123,15 @@ public sealed partial class GameServer
 
     void GiveItem(JsonObject st, string id, int n) => Stash.Give(st, ItemRowOf(id), id, n);
 
-    /// <summary>The first equipment of that rarity other than the basic pickaxe (else the nearest lower one), preferring one that is not `not`.</summary>
-    string EquipOfRarity(int r, string not = null)
+    /// <summary>Any equipment of that rarity other than the basic pickaxe (else of the nearest lower one), rolled.</summary>
+    string EquipOfRarity(int r)
     {
         var eq = (_data["items"] as JsonArray).OfType<JsonObject>()
             .Where(x => (string)x["kind"] == "equip" && (string)x["id"] != "eq_pick_basic").ToList();
         for (int rr = Math.Clamp(r, 0, 8); rr >= 0; rr--)
         {
             var list = eq.Where(x => Stash.I(x["rarity"]) == rr).Select(x => (string)x["id"]).ToList();
-            if (list.Count > 0) return list.FirstOrDefault(x => x != not) ?? list[0];
+            if (list.Count > 0) return list[Rng.Next(list.Count)];
         }
         return "eq_pick_basic";
     }
@@ -174,6 +174,7 @@ public sealed partial class GameServer
         }
         st["opts"] = opts;
         st["rate"] = PerSec(a) * (float)Stash.Num(st["eff"]);   // Derive ran before the options above were summed
+        WDungeonFresh(a);                                       // so did WFresh, whose dungeon attack and crit are these options
         // 곡괭이 밖의 부위별 강화 정보 — 값은 곡괭이 표를 그대로 쓴다
         var gearEnh = new JsonArray();
         foreach (var e in equipped)
@@ -238,13 +239,13 @@ public sealed partial class GameServer
         if (id == "chest_gold")
         {
             if (st["gcPend"] is JsonObject) { Err(s, "먼저 열어 둔 골드 상자를 받으세요."); return; }
-            // 골드 상자: 배율은 표의 무게대로, 대기 시간은 범위 안 아무 분, 기본은 1분에 10골드
+            // 골드 상자: 배율은 표의 무게대로, 대기 시간은 범위 안 아무 분, 기본은 그 분 동안 캘 골드 (초당 채굴 속도 × 60 × 분)
             var cfg = st["chestInfo"]?["goldChest"];
             var muls = (cfg?["muls"] as JsonArray)?.Select(x => (float)Stash.Num(x)).ToArray() ?? new[] { 1f };
             var ws = cfg?["weights"] as JsonArray;
             int idx = Roll(muls.Select((_, i) => ws != null && i < ws.Count ? Stash.Num(ws[i]) : 1));
             int minutes = Rng.Next(Stash.I(cfg?["minMinutes"], 10), Stash.I(cfg?["maxMinutes"], 60) + 1);
-            long bas = minutes * 10L;
+            long bas = (long)Math.Round(minutes * 60 * Stash.Num(st["rate"]));
             long amount = (long)Math.Round(bas * muls[idx]);
             Stash.Take(st, id, 1);
             st["gcPend"] = new JsonObject { ["base"] = bas, ["mul"] = muls[idx], ["amount"] = amount, ["doubles"] = 0, ["minutes"] = minutes };
@@ -521,21 +522,23 @@ public sealed partial class GameServer
         if (list == null) return;
         var used = list.Select(Stash.Id).ToArray();
         foreach (var e in list) Stash.Bag(st).Remove(e);
-        // 재조합: 같은 등급의 다른 장비 하나
-        string reward = EquipOfRarity(RarityOf(used[0]), used[0]);
+        // 재조합: 같은 등급의 아무 장비 하나 (같은 것이 나올 수도)
+        string reward = EquipOfRarity(RarityOf(used[0]));
         GiveItem(st, reward, 1);
         Send(s, Did(a, "recombDone", "recombDone", new JsonObject { ["ok"] = true, ["used"] = Strs(used), ["reward"] = reward }));
     }
 
-    // 장비 합성: 같은 등급 셋 → 한 등급 위 하나 (터지지 않는다)
+    // 장비 합성: 같은 등급 셋 → 화면의 확률대로 한 등급 위 · 아래 · 터짐, 나머지는 같은 등급 하나 (전설은 fuseEquipUpMythic, 일반의 아래 몫은 위로)
     JsonObject FuseThree(JsonObject st, List<JsonObject> list)
     {
         var used = list.Select(Stash.Id).ToArray();
         int r = RarityOf(used[0]);
         foreach (var e in list) Stash.Bag(st).Remove(e);
-        string reward = EquipOfRarity(Math.Min(8, r + 1));
-        GiveItem(st, reward, 1);
-        return new JsonObject { ["used"] = Strs(used), ["reward"] = reward, ["tier"] = RarityOf(reward) - r, ["rarity"] = RarityOf(reward), ["burst"] = false };
+        double up = Stash.Num(st[r == 4 ? "fuseEquipUpMythic" : "fuseEquipUp"]), down = Stash.Num(st["fuseEquipDown"]), burst = Stash.Num(st["fuseEquipBurst"]);
+        int k = Roll(new[] { up + (r == 0 ? down : 0), r > 0 ? down : 0, burst, Math.Max(0, 1 - up - down - burst) });
+        string reward = k == 2 ? null : EquipOfRarity(Math.Clamp(r + (k == 0 ? 1 : k == 1 ? -1 : 0), 0, 8));
+        if (k != 2) GiveItem(st, reward, 1);
+        return new JsonObject { ["used"] = Strs(used), ["reward"] = reward, ["tier"] = reward == null ? 0 : RarityOf(reward) - r, ["rarity"] = RarityOf(reward), ["burst"] = k == 2 };
     }
 
     [Req("fuseequip")]

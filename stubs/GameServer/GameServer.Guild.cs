@@ -351,7 +351,7 @@ public sealed partial class GameServer
         var c = GCfg["raid"] as JsonObject ?? new JsonObject();
         // Plain rule: a fixed number of blows of the dungeon attack.
         int hits = (int)WL(c["hits"], 5);
-        var blows = Enumerable.Range(0, hits).Select(_ => Blow()).ToList();
+        var blows = Enumerable.Range(0, hits).Select(_ => Blow(a)).ToList();
         long dmg = blows.Sum(x => x.dmg), before = g.RaidDmg;
         g.RaidDmg += dmg;
         g.RaidBy[a] = (g.RaidBy.TryGetValue(a, out var had) ? had : 0) + dmg;

@@ -94,10 +94,10 @@ public sealed partial class GameServer
         if (species == null || species.Count == 0) { Err(s, "부화할 수 있는 펫이 없습니다."); return; }
         if (pv["list"].AsArray().Count >= Stash.I(pv["max"], 10)) { Err(s, "사육장이 가득 찼습니다."); return; }
         if (!Stash.Take(st, egg, 1)) { Err(s, NameOf(egg) + "이(가) 없습니다."); return; }
-        // 종은 표를 차례대로, 등급은 알의 가장 낮은 등급 (펫 알 일반 · 이상한 알 희귀)
+        // 종은 표에서 아무 하나, 등급은 알의 가장 낮은 등급 (펫 알 일반 · 이상한 알 희귀)
         int nth = Stash.I(st["petHatched"]);
         st["petHatched"] = nth + 1;
-        var sp = (JsonObject)species[nth % species.Count];
+        var sp = (JsonObject)species[Rng.Next(species.Count)];
         var pet = new JsonObject
         {
             ["u"] = "p" + (nth + 1), ["sp"] = (string)sp["id"], ["name"] = (string)sp["name"], ["r"] = egg == "pet_egg_odd" ? 2 : 0, ["lv"] = 1, ["xp"] = 0,
@@ -144,16 +144,17 @@ public sealed partial class GameServer
         int r = Stash.I(pets[0]["r"]);
         if (r >= 7) { Err(s, "더 올릴 등급이 없습니다."); return; }
         foreach (var p in pets) pv["list"].AsArray().Remove(p);
-        // 합성은 언제나 한 등급 위 — 첫 펫의 종으로
+        // 합성은 fuseUp[등급] 확률로 한 등급 위, 실패해도 같은 등급 하나 — 첫 펫의 종으로
+        bool up = Rng.NextDouble() < Stash.F(pv["fuseUp"], r);
         int nth = Stash.I(st["petHatched"]);
         st["petHatched"] = nth + 1;
         var pet = new JsonObject
         {
-            ["u"] = "p" + (nth + 1), ["sp"] = pets[0]["sp"]?.DeepClone(), ["name"] = pets[0]["name"]?.DeepClone(), ["r"] = r + 1, ["lv"] = 1, ["xp"] = 0,
+            ["u"] = "p" + (nth + 1), ["sp"] = pets[0]["sp"]?.DeepClone(), ["name"] = pets[0]["name"]?.DeepClone(), ["r"] = up ? r + 1 : r, ["lv"] = 1, ["xp"] = 0,
         };
         pv["list"].AsArray().Add(pet);
         PetNumbers(pv, pet, false);
-        Send(s, Did(a, "petFused", "petFused", new JsonObject { ["ok"] = true, ["up"] = true, ["pet"] = pet.DeepClone() }));
+        Send(s, Did(a, "petFused", "petFused", new JsonObject { ["ok"] = true, ["up"] = up, ["pet"] = pet.DeepClone() }));
     }
 
     [Req("petequip")]

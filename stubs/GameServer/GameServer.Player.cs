@@ -204,7 +204,8 @@ public sealed partial class GameServer
 
     // ───────── 채굴 (job 4) ─────────
 
-    // Plain rules: gold = (base + gold option per 10 s) × seconds/10 × (1 + level gold %) × hot time × efficiency; no crits;
+    // Plain rules: gold = (base + gold option per 10 s) × seconds/10 × (1 + level gold %) × hot time × efficiency; each
+    // tickSeconds of it crits at the crit option total (%) and then pays × critMul;
     // one ore of the current floor per `oreEvery` seconds; one xp per ore. 5+ minutes since the last
     // tick come back as the away summary, paid at effOff; more than `maxAwaySec` gives nothing. Online,
     // the day's fullLeft seconds pay effFull, then eff drops to effSpent until a new day.
@@ -236,7 +237,9 @@ public sealed partial class GameServer
             st["fullLeft"] = Flt(st, "fullLeft") - full;
             if (Flt(st, "fullLeft") <= 0) st["eff"] = Flt(st, "effSpent");
         }
-        double raw = paid * PerSec(a, !away) + Flt(st, "goldFrac");
+        float crit = OptTotal(st["opts"], 1);   // no roll without a crit chance, so the seeded rolls of other jobs keep their order
+        int ticks = (int)Math.Round(secs / Math.Max(1f, Flt(st, "tickSeconds", 10))), crits = crit > 0 ? Enumerable.Range(0, ticks).Count(_ => Rng.NextDouble() * 100 < crit) : 0;
+        double raw = paid * PerSec(a, !away) * (1 + crits * (Flt(st, "critMul") - 1) / Math.Max(1, ticks)) + Flt(st, "goldFrac");
         long gold = (long)Math.Floor(raw);
         st["goldFrac"] = (float)(raw - gold);
         AddGold(a, gold);
@@ -286,7 +289,7 @@ public sealed partial class GameServer
             var lines = new JsonArray { "골드 +" + gold.ToString("N0") };
             o["away"] = (int)secs;
             o["awayGold"] = gold;
-            o["awayCrits"] = 0;
+            o["awayCrits"] = crits;
             o["awayLines"] = lines;
             o["awayDrops"] = drops;
             o["awayDropAt"] = lines.Count;
@@ -297,7 +300,7 @@ public sealed partial class GameServer
             o["drops"] = drops;
             o["dropAt"] = 0;
             o["tickGold"] = gold;
-            o["tickCrits"] = 0;
+            o["tickCrits"] = crits;
         }
         Send(s, o);
     }

@@ -1,6 +1,6 @@
 // Stands in for the game server: carts and fuel, the ore lottery and its draw recording, dungeons and the
 // world raid, the tutorial gift, inquiries, maintenance and new versions (with the patch download), and
-// admin commands. A chance the client shows (the crits of dungeon and raid blows) is rolled with the one
+// admin commands. A chance the client shows (the crits of dungeon and raid blows) and the lotto draw are rolled with the one
 // seeded Random (GameServer.Forge.cs); where the real server would roll another, a plain rule does (said where it happens).
 using System.IO.Compression;
 using System.Net;
@@ -489,14 +489,13 @@ public sealed partial class GameServer
     }
 
     // The draw: ten ore balls race down a short track. Plain rule instead of physics: the balls reach
-    // the line in the order of a shuffle seeded by the round number; the first five win, the sixth is
+    // the line in the order of a shuffle by the one Random; the first five win, the sixth is
     // the bonus. The recording (40 bytes a frame: ten balls × Int16 x, Int16 y, half units) is made
     // from that order.
     void LottoDraw(LottoRound r, bool announce)
     {
         var c = WCfg("lotto");
-        var rng = new Random(r.R);
-        var order = Enumerable.Range(0, 10).OrderBy(_ => rng.Next()).ToArray();
+        var order = Enumerable.Range(0, 10).OrderBy(_ => Rng.Next()).ToArray();
         var win = order.Take(5).ToArray();
         int bonus = order[5];
         long pot = LottoPot(r);
@@ -578,8 +577,8 @@ public sealed partial class GameServer
         var dv = WObj(a.State, "dungeon");
         dv["perDay"] = WL(c["perDay"], 3);
         dv["timeSec"] = WL(c["timeSec"], 60);
-        dv["atk"] = WD(c["atk"], 100);
-        dv["crit"] = WD(c["crit"], 0.1);
+        dv["atk"] = OptTotal(a.State["opts"], 0);          // 공격력은 골드 획득량, 크리는 크리티컬 확률
+        dv["crit"] = OptTotal(a.State["opts"], 1) / 100;
         dv["critMul"] = WD(c["critMul"], 2);
         dv["raidPerDay"] = WL(WCfg("raid")["perDay"], 1);
         dv["tickets"] = WHave(a, "tk_dungeon");
@@ -614,7 +613,7 @@ public sealed partial class GameServer
         int limit = (int)WL(dv["timeSec"], 60);
         var dmg = new List<long>();
         long dealt = 0;
-        while (dealt < hp && dmg.Count < limit) { long h = Blow().dmg; dmg.Add(h); dealt += h; }
+        while (dealt < hp && dmg.Count < limit) { long h = Blow(a).dmg; dmg.Add(h); dealt += h; }
         dealt = Math.Min(dealt, hp);
         bool win = dealt >= hp;
         double ratio = hp > 0 ? (double)dealt / hp : 0;
@@ -633,12 +632,11 @@ public sealed partial class GameServer
         }));
     }
 
-    /// <summary>One blow of the dungeon attack: a crit (× critMul) at the crit chance the dungeon view shows.</summary>
-    (long dmg, bool crit) Blow()
+    /// <summary>One blow of the player's attack (its gold gain): a crit (× critMul) at its crit chance, as the dungeon view shows.</summary>
+    (long dmg, bool crit) Blow(Account a)
     {
-        var c = WCfg("dungeon");
-        bool crit = Rng.NextDouble() < WD(c["crit"], 0.1);
-        return ((long)(WD(c["atk"], 100) * (crit ? WD(c["critMul"], 2) : 1)), crit);
+        bool crit = Rng.NextDouble() * 100 < OptTotal(a.State["opts"], 1);
+        return ((long)Math.Round(OptTotal(a.State["opts"], 0) * (crit ? WD(WCfg("dungeon")["critMul"], 2) : 1)), crit);
     }
 
     // One dragon for the whole server; it flees if not slain within `hours`, and wakes again an hour after it falls or flees.
@@ -738,7 +736,7 @@ public sealed partial class GameServer
         long total = 0;
         for (int i = 0; i < hits && _raidHp > 0; i++)
         {
-            var (b, crit) = Blow();
+            var (b, crit) = Blow(a);
             long h = Math.Min(b, _raidHp);
             crits.Add(crit);
             _raidHp -= h;
