@@ -174,7 +174,7 @@ public sealed partial class GameServer
         }
         st["opts"] = opts;
         st["rate"] = PerSec(a) * (float)Stash.Num(st["eff"]);   // Derive ran before the options above were summed
-        WDungeonFresh(a);                                       // so did WFresh, whose dungeon attack and crit are these options
+        WDungeonFresh(a);                                       // the dungeon's attack and crit are these options
         // 곡괭이 밖의 부위별 강화 정보 — 값은 곡괭이 표를 그대로 쓴다
         var gearEnh = new JsonArray();
         foreach (var e in equipped)

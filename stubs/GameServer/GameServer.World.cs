@@ -103,15 +103,15 @@ public sealed partial class GameServer
 
     System.Threading.Timer _wClock;
 
-    /// <summary>Brings the computed parts of the state up to now: cart ripeness, fuel table, dungeon counts,
-    /// attendance day, titles and quests, codex. Also starts the one-second clock (robberies, draws, raid).</summary>
+    /// <summary>Brings the computed parts of the state up to now: cart ripeness, fuel table, attendance day, titles
+    /// and quests, codex (the dungeon view follows the options, in StateExtras). Also starts the one-second clock
+    /// (robberies, draws, raid).</summary>
     void WFresh(Account a)
     {
         _wClock ??= new System.Threading.Timer(_ => { lock (_gate) { if (_http != null) WPulse(); } }, null, 1000, 1000);
         WDayTurn(a);
         WCartFresh(a);
         WFuelFresh(a);
-        WDungeonFresh(a);
         ProfileFresh(a);
     }
 
