@@ -127,7 +127,7 @@ public sealed partial class GameServer
         if (st["equipped"] == null) st["equipped"] = new JsonArray();
         if (_hotAll != null) st["hot"] = _hotAll.DeepClone();
         // 옵션 합계(opts)는 따로 채워진다. 10초 골드 = 기본 골드 + 골드 옵션 합계
-        st["rate"] = PerSec(a) * Flt(st, "eff");
+        st["rate"] = PerSec(a) * Flt(st, "eff") * FuelMul(a);
         st["prism"] = Count(a, "prism");
 
         // 레벨 (처음에는 시작 자료의 level 숫자)
@@ -193,6 +193,8 @@ public sealed partial class GameServer
         return n;
     }
 
+    static float FuelMul(Account a) => a.State["fuel"] is JsonObject f && Long(f, "until") > NowMs ? Flt(f, "mul", 1f) : 1f;
+
     static float HotMul(Account a)
     {
         long now = NowMs;
@@ -204,7 +206,8 @@ public sealed partial class GameServer
 
     // ───────── 채굴 (job 4) ─────────
 
-    // Plain rules: gold = (base + gold option per 10 s) × seconds/10 × (1 + level gold %) × hot time × efficiency; each
+    // Plain rules: gold = (base + gold option per 10 s) × seconds/10 × (1 + level gold %) × hot time × efficiency
+    // (× fuel.mul for the seconds that burning fuel covers); each
     // tickSeconds of it crits at the crit option total (%) and then pays × critMul;
     // one ore of the current floor per `oreEvery` seconds; one xp per ore. 5+ minutes since the last
     // tick come back as the away summary, paid at effOff; more than `maxAwaySec` gives nothing. Online,
@@ -231,7 +234,10 @@ public sealed partial class GameServer
         int lvBefore = Math.Max(1, Int(st, "lvN", 1)), floorBefore = FloorOf(Long(st, "totalMined"));
         bool away = secs >= 300;
         double full = away ? 0 : Math.Min(secs, Flt(st, "fullLeft"));
-        double paid = away ? secs * Flt(st, "effOff") : full * Flt(st, "effFull") + (secs - full) * Flt(st, "effSpent");
+        double Paid(double x) => away ? x * Flt(st, "effOff") : Math.Min(x, full) * Flt(st, "effFull") + Math.Max(0, x - full) * Flt(st, "effSpent");
+        var fuel = st["fuel"] as JsonObject;
+        double burnt = Math.Clamp((Long(fuel, "until") - (now - secs * 1000)) / 1000.0, 0, secs);   // the first seconds, while the fuel burns
+        double paid = Paid(secs) + (Flt(fuel, "mul", 1f) - 1) * Paid(burnt);
         if (!away)
         {
             st["fullLeft"] = Flt(st, "fullLeft") - full;
@@ -335,7 +341,7 @@ public sealed partial class GameServer
         var face = Face(t, new JsonObject());
         Send(s, P("inspect", "name", t.Nick, "equipped", view["equipped"]?.DeepClone() ?? new JsonArray(), "avatar", face["avatar"].DeepClone(),
             "title", face["title"].DeepClone(), "tt", face["tt"].DeepClone(), "stats", stats, "online", _sessions.Any(x => x.Account == t), "pets", pets,
-            "sp", Long(t.State, "sponsorUntil") > NowMs ? 1 : 0));
+            "sp", face["sp"].DeepClone()));
     }
 
     /// <summary>Whether who has blocked the nickname (their chat is not sent to who).</summary>

@@ -155,7 +155,8 @@ public sealed partial class GameServer
         int k = Int(m, "avatar", -1);
         bool plain = k >= 0 && k < WL(WCfg("profile")["avatars"], 10);
         bool owned = WArr(a.State, "avatarOwned").Any(x => WL(x, -1) == k);
-        if (!plain && !owned) { Err(s, "아직 가지지 않은 프로필 사진입니다."); return; }
+        bool sponsor = Long(a.State, "sponsorUntil") > NowMs && WArr(WCfg("profile"), "sponsorAvatars").Any(x => WL(x, -1) == k);   // while the sponsorship runs
+        if (!plain && !owned && !sponsor) { Err(s, "아직 가지지 않은 프로필 사진입니다."); return; }
         a.State["avatar"] = k;
         Send(s, WProg(a, "avatarSet", new JsonObject { ["ok"] = true, ["avatar"] = k }));
     }
@@ -280,7 +281,7 @@ public sealed partial class GameServer
         var all = _byName.Values.Select(x => (a: x, v: RankValue(x, by))).OrderByDescending(x => x.v).ThenBy(x => x.a.Nick).ToList();
         JsonObject Row(int i) => Face(all[i].a, new()
         {
-            ["name"] = all[i].a.Nick, ["sp"] = Long(all[i].a.State, "sponsorUntil") > NowMs ? 1 : 0, ["v"] = all[i].v, ["rank"] = i + 1, ["upV"] = i > 0 ? all[i - 1].v : all[i].v,
+            ["name"] = all[i].a.Nick, ["v"] = all[i].v, ["rank"] = i + 1, ["upV"] = i > 0 ? all[i - 1].v : all[i].v,
         });
         int me = all.FindIndex(x => x.a == s.Account);
         Send(s, P("rank", "by", by, "rows", new JsonArray(Enumerable.Range(0, Math.Min(50, all.Count)).Select(i => (JsonNode)Row(i)).ToArray()),

@@ -237,7 +237,7 @@ public sealed partial class GameServer
         return (JsonNode)c;
     }).ToArray());
 
-    // What others see beside a name: picture and title (its name and tier) from the account.
+    // What others see beside a name: picture, title (its name and tier) and sponsor ring from the account.
     JsonObject Face(Account a, JsonObject o)
     {
         string id = a.State["titles"] is JsonObject tv ? Str(tv, "title") : null;
@@ -245,6 +245,7 @@ public sealed partial class GameServer
         o["avatar"] = Int(a.State, "avatar");
         o["title"] = Str(a.State, "title") ?? "";
         o["tt"] = row == null ? 0 : Int(row, "tier");
+        o["sp"] = Long(a.State, "sponsorUntil") > NowMs ? 1 : 0;
         return o;
     }
 
@@ -268,6 +269,8 @@ public sealed partial class GameServer
         if (withItems) o["items"] = _data["items"]?.DeepClone() ?? new JsonArray();
         foreach (var kv in a.State) o[kv.Key] = kv.Value?.DeepClone();
         StateExtras(a, o);   // "start.<area>" defaults, counts kept from the bag, finished dispatches (GameServer.Forge.cs)
+        long since = NowMs - _lastTick[a];   // fullLeft as of now: online, the next tick takes these seconds off it
+        if (since < 300_000) o["fullLeft"] = Math.Max(0, Flt(a.State, "fullLeft") - since / 1000f);
         return o;
     }
 
