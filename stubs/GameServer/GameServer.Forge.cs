@@ -173,7 +173,7 @@ public sealed partial class GameServer
             opts.Add(new JsonObject { ["name"] = OptNames[i], ["unit"] = OptUnits[i], ["baseAmt"] = gear, ["added"] = added, ["gear"] = gear, ["total"] = gear + added });
         }
         st["opts"] = opts;
-        st["rate"] = PerSec(a) * (float)Stash.Num(st["eff"]) * FuelMul(a);   // Derive ran before the options above were summed
+        st["rate"] = PerSec(a) * (float)Stash.Num(st["eff"]) * FuelMul(a);   // the gold a second ticks pay, once the options above are summed
         WDungeonFresh(a);                                       // the dungeon's attack and crit are these options
         // 곡괭이 밖의 부위별 강화 정보 — 값은 곡괭이 표를 그대로 쓴다
         var gearEnh = new JsonArray();

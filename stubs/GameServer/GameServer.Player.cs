@@ -126,8 +126,6 @@ public sealed partial class GameServer
         if (!_lastTick.ContainsKey(a)) _lastTick[a] = NowMs;
         if (st["equipped"] == null) st["equipped"] = new JsonArray();
         if (_hotAll != null) st["hot"] = _hotAll.DeepClone();
-        // 옵션 합계(opts)는 따로 채워진다. 10초 골드 = 기본 골드 + 골드 옵션 합계
-        st["rate"] = PerSec(a) * Flt(st, "eff") * FuelMul(a);
         st["prism"] = Count(a, "prism");
 
         // 레벨 (처음에는 시작 자료의 level 숫자)
