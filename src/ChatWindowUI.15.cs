@@ -101,7 +101,7 @@ namespace TalleNo.App {
             var rnd = new System.Random();
             var parts = new List<FxSp>();
             var confs = new List<FxConf>();
-            float last = t0;
+            float last = -0.08f;
             float t = 0;
             // When there is no bag button, the reward flies to a point 400px below the log
             // instead.
@@ -110,7 +110,7 @@ namespace TalleNo.App {
             cv.Draw = (p, w, h) => {
                 // 반짝임 (0.08s 간격 — 폭발 뒤에 멈춤)
                 if (t < 2.9f)
-                    for (int k = Mathf.Max(0, (int)(last * 12.5f)); k <= (int)(Mathf.Min(t, 2.9f) * 12.5f); k++) {
+                    for (int k = Mathf.Max(0, (int)(last * 12.5f) + 1); k <= (int)(Mathf.Min(t, 2.9f) * 12.5f); k++) {
                         // This is a hash of k scaled into [0,1), so a given sparkle index always
                         // lands on the same spot on every frame.
                         var bx = (0.3f * 2654435761f + k * 999983f) % 1000f / 1000f;
@@ -177,7 +177,7 @@ namespace TalleNo.App {
             // Runs about every 16ms, roughly once per frame at 60fps.
             job = layer.schedule.Execute(() => {
                 var now = Time.realtimeSinceStartup;
-                last = now;
+                last = t;
                 t = now - t0;
                 // The effect ends when END is reached or when the layer has been detached from its
                 // panel. Either way the job is paused and the layer removed, so nothing keeps
