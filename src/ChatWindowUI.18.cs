@@ -473,7 +473,7 @@ namespace TalleNo.App
                 for (int i = 0; i < fl.Count; i++)
                 {
                     var (p, vel, life, size) = fl[i];
-                    float raw = landed ? t - 0.55f - i * 0.004f : (2.8f - 0.55f) + 0.02f;
+                    float raw = landed ? Time.realtimeSinceStartup - tOpen - i * 0.004f : (2.8f - 0.55f) + 0.02f;
                     if (raw < 0f) continue;
                     float pt = Mathf.Clamp01(raw / life);
                     float fo = 1f - pt;
