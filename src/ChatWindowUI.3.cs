@@ -343,7 +343,7 @@ namespace TalleNo.App
             _root.Add(over);
             var rnd = new System.Random();
             var parts = new List<FxQ>(); var shakes = new List<(float amp, float until, float amp2)>();
-            float t = 0, stopUntil = 0, lastReal = Time.realtimeSinceStartup; bool done2 = false, skipped = false;
+            float t = 0, stopUntil = 0, lastReal = Time.realtimeSinceStartup; bool done2 = false, skipped = false, revealed = false;
             Button[] btns = null;
 
             const float EndSec = 31.415f;
@@ -433,8 +433,8 @@ namespace TalleNo.App
                       parts.Add(new FxQ { t0 = t, life = 0.3f, x = SX * 0.5f + ux, y = SY * 0.85f + uy, vx = ux * 0.7f, vy = uy * 0.7f, r = 10 + (float)rnd.NextDouble() * 6, col = new Color(oc.r, oc.g, oc.b, 0.5f) != default ? new Color(oc.r, oc.g, oc.b, 0.6f) : Color.white });
                     }
                     // A skip replaces the step count with 5, which moves the halo to a near-start
-                    // position on the chosen option.
-                    if (skipped && t > 1.2f && t < EndSec - 0.6f) ph = 5;
+                    // position on the chosen option, and moves the clock to 0.6 s before the end.
+                    if (skipped && t > 1.2f && t < EndSec - 0.6f) { ph = 5; t = EndSec - 0.6f; }
 
                     float rem = Mathf.Max(0f, EndSec - t);
                     // The step size shrinks as the end nears and never drops below 0.0018. With
@@ -476,9 +476,9 @@ namespace TalleNo.App
                     }
                     shakes.Add((3.2f, now + 0.9f, 1.2f)); parts.Add(new FxQ { t0 = t, life = 1.4f, x = SX * 0.5f, y = SY * 0.36f, vx = 0, vy = 0, r = 9, spr = tGlow, sz = SX * 5, tint = oc });
                 }
-                if (t >= EndSec && !done2)
+                if (t >= EndSec && !revealed)
                 {
-                    done2 = true;
+                    revealed = true;
                     sockGlow.style.left = SX * 0.35f - 20; sockGlow.style.top = SY * 0.95f - 20; sockGlow.style.width = SX * 0.3f + 40; sockGlow.style.height = SX * 0.3f + 40;
                     sockGlow.style.unityBackgroundImageTintColor = WithA(oc, 0.3f);
                     fly.style.display = DisplayStyle.None; sockGem.style.display = DisplayStyle.Flex;
@@ -488,7 +488,6 @@ namespace TalleNo.App
                     shakes.Add((3.2f, now + 1.0f, 1.2f)); shakes.Add((1f, now + 0.45f, 0.5f));
                     for (int i = 0; i < 3; i++) { int j = i; ScheduleAt(600 + j * 300, () => Sfx.PlingRising(j)); }
                     card.style.scale = new Scale(Vector3.one * 0.7f); card.style.opacity = 0;
-                    ui.Add(_gacha.Q("spinBtns"));
                     foreach (var gI in gemIc) gI.style.display = DisplayStyle.Flex;
                 }
                 if (done2 && t < 8.5f)
@@ -517,6 +516,7 @@ namespace TalleNo.App
                     if (btns == null)
                     {
                         btns = FxSpinButtons("꿀팁 보너스 +" + b.plus + "  ·  " + pillT.text, new[] { "확인" });
+                        ui.Add(_gacha.Q("spinBtns"));
                         foreach (var bt in btns) if (bt.userData is string nm && nm == "확인") bt.style.flexGrow = 1f;
                         foreach (var bt in btns) { bt.Reparent(ui); bt.AddToClassList("bfx-ok"); bt.style.height = 46; bt.style.opacity = 0; }
                         void Press(Button bt, System.Action after)
@@ -526,7 +526,7 @@ namespace TalleNo.App
                             // both overlay references are cleared so a waiting roulette can start,
                             // and the callback runs.
                             bt.AddToClassList("pressed"); _root.schedule.Execute(() =>
-                            { bt.RemoveFromClassList("pressed"); job?.Pause(); _gacha.Q("gachaBackdrop")?.RemoveFromHierarchy(); _gacha = null; _roulette = null; after?.Invoke(); }).ExecuteLater(175);
+                            { bt.RemoveFromClassList("pressed"); job?.Pause(); _gacha.Q("gachaBackdrop")?.RemoveFromHierarchy(); over.RemoveFromHierarchy(); _gacha = null; _roulette = null; after?.Invoke(); }).ExecuteLater(175);
                         }
                         btns[0].RegisterCallback<ClickEvent>(_ => Press(btns[0], done));
                         TalleNo.App.Input.ApplyUI(_gacha);
