@@ -16,7 +16,7 @@ namespace TalleNo.App
             tabs.style.marginTop = 2;
             foreach (var (k, lb2) in new[] { ("gear", "장비값"), ("lv", "레벨"), ("floor", "스테이지"), ("plus", "강화"), ("mined", "채굴"), ("artifact", "아티팩트") })
             {
-                var tab = new Button(() => { _rankBy = k; OpenRank2(); }) { text = lb2 };
+                var tab = new Button(() => { _rankBy = k; _sheetBody.Clear(); OpenRank2(); }) { text = lb2 };
                 tab.AddToClassList("bag-tab");
                 if (_rankBy == k) tab.AddToClassList("bag-tab-on");
                 tabs.Add(tab);
