@@ -12,7 +12,7 @@ namespace TalleNo.App {
 
         private void ShowJoin(bool open) {
             _joinOpen = open;
-            _loginJoin.style.display = DisplayStyle.None;
+            _loginJoin.style.display = open ? DisplayStyle.Flex : DisplayStyle.None;
             _loginGo.text = open ? "새로 만들기" : "입장하기";
             _loginNew.text = ""; // 레거시 버튼은 탭으로 대체(숨김)
             _root.Q<Button>("login-tab-in")?.EnableInClassList("login-tab-on", !open);

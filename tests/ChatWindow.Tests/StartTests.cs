@@ -38,6 +38,8 @@ namespace ChatWindow.Tests
             using (var w = new World())
             {
                 var h = w.Start();
+                h.Click("login-tab-new");
+                Assert.Equal(DisplayStyle.Flex, h.Root.Q("login-join").resolvedStyle.display);
                 h.Type("login-user", "a");
                 h.Type("login-pw", "secret1");
                 h.Type("login-join", "beta");   // with a join code one press would make the account
