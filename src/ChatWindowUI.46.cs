@@ -363,7 +363,7 @@ namespace TalleNo.App
                 _sheetBody.Add(modes);
             }
 
-            int use = _armScrolls;
+            int use = Mathf.Min(_armScrolls, Mathf.Min(_s.scrollMax, _s.scrolls));
 
             float chance = pick ? _s.ChanceWith(use) : g.ChanceWith(use);
             // Gear values replace the pickaxe-wide break settings only when the gear actually sets
