@@ -253,7 +253,7 @@ namespace TalleNo.App {
             if (d.Kind == ItemKind.Chest) head.Add(contentBtn);
             pop.Add(head);
 
-            int qty = Mathf.Max(1, Mathf.Min(1, maxBuy));
+            int qty = Mathf.Max(0, Mathf.Min(1, maxBuy));
             VisualElement qr = new VisualElement(); qr.AddToClassList("qty-row");
             Label ql = new Label("수량"); ql.AddToClassList("qty-label"); qr.Add(ql);
             Button minus = new Button() { text = "−" }; minus.AddToClassList("qty-btn"); qr.Add(minus);

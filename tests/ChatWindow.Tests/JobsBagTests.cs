@@ -94,10 +94,11 @@ namespace ChatWindow.Tests
                 h.Click("구매");
                 Assert.True(h.WaitFor(() => Said(h, "보물상자 1개를 개당 1,000 골드에 샀습니다")));
                 Assert.Equal("0", h.Root.Q<Label>("stat-gold").text);
-                // With no gold left a second one is refused and nothing changes.
+                // With no gold left the dialog offers none, buying is off and nothing changes.
                 h.Click("보물상자");
+                Assert.True(Said(h, "살 수 있을 만큼의 돈이 없습니다."));
                 h.Click("구매");
-                Assert.True(h.WaitFor(() => Said(h, "골드가 모자랍니다.")));
+                h.Click("취소");
                 Assert.Equal(2, Count(w.Server.StateOf("상점광부"), "chest"));
 
                 h.Click("가");                           // 판매 칸의 가죽 모자
