@@ -200,7 +200,8 @@ namespace TalleNo.App
 
             var trailCv = new FxCanvas();
             var fxCv = new FxCanvas();
-            ui.Add(cam); ui.Add(dim); cam.Add(fire); cam.Add(halo); cam.Add(pickBox); cam.Add(flash);
+            cam.pickingMode = PickingMode.Ignore;
+            ui.Insert(0, dim); ui.Add(cam); cam.Add(fire); cam.Add(halo); cam.Add(pickBox); cam.Add(flash);
             cam.Add(backGems);
             box.Add(frontGems); box.Add(fly); box.Add(sock); box.Add(sockGlow); box.Add(sockGem);
             pickBox.Add(box);
