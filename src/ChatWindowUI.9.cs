@@ -25,6 +25,8 @@ namespace TalleNo.App
             // sent at once.
             if (Simple || big == null || big.panel == null || hero == null) { send?.Invoke(); return; }
             // 남아 있는 도장은 이전 강화 결과의 것이므로 지운다
+            // The stamp's timer stops once it is detached, so its bonus is handed out first.
+            if (_enhStamp != null) FireBonus(_enhFx);
             _enhStamp?.RemoveFromHierarchy();
             _enhStamp = null;
             // This stays true until _enhSkip runs. Every later call until then becomes a skip.
