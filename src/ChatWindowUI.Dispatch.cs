@@ -311,7 +311,7 @@ namespace TalleNo.App
             top.Add(cancel);
             box.Add(top);
 
-            var span = Mathf.Max(1f, j.min * ReelCellW);
+            var span = Mathf.Max(1f, j.min * 60f);
             var bar = Bar(1f - Mathf.Clamp01((float)j.leftSec / span), red: false);
             box.Add(bar);
             var inner = bar.Q<VisualElement>(null, "disp-bar-fill");
