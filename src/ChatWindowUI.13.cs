@@ -202,8 +202,8 @@ namespace TalleNo.App
                 // On finish or detach, offset and scale are reset so the next run starts clean.
                 if (t >= 1f || _noticeGain.panel == null) { _noticeGain.style.display = DisplayStyle.None; _noticeGain.style.translate = new Translate(0f, 0f); _noticeGold.style.scale = new Scale(Vector2.one); job.Pause(); return; }
                 float e = 1f - Mathf.Pow(1f - t, 2f); _noticeGain.style.translate = new Translate(0f, -18f * e);
-                // Fades in over the first BagFxGap of the 1.3 s, then fades out quadratically.
-                _noticeGain.style.opacity = t < BagFxGap ? t / BagFxGap : 1f - Mathf.Pow((t - BagFxGap) / (1f - BagFxGap), 2f);
+                // Fades in over the first 0.12 of the 1.3 s, then fades out quadratically.
+                _noticeGain.style.opacity = t < 0.12f ? t / 0.12f : 1f - Mathf.Pow((t - 0.12f) / (1f - 0.12f), 2f);
                 // The gold label swells up to 1.16× during the first 30%.
                 float pop = (t < 0.3f) ? (1f + 0.16f * Mathf.Sin(t / 0.3f * Mathf.PI)) : 1f; _noticeGold.style.scale = new Scale(new Vector2(pop, pop));
             }).Every(16);

@@ -263,8 +263,8 @@ namespace TalleNo.App {
             dark.style.backgroundColor = new Color(0.02f, 0.024f, 0.04f, 1);
             root.Add(dark);
 
-            // The reel is at most 196px tall and always leaves ReelCellW of the log height free.
-            var reelH = Mathf.Min(196f, lr.height - ReelCellW);
+            // The reel is at most 196px tall and always leaves 60px of the log height free.
+            var reelH = Mathf.Min(196f, lr.height - 60f);
             // The plate is centered vertically, then lifted 14px.
             var plateTop = (lr.height - reelH) / 2f - 14f;
             var band = new VisualElement(); GIgnore(band); band.style.overflow = Overflow.Hidden;
@@ -308,7 +308,7 @@ namespace TalleNo.App {
             var sub = GLabel("제 " + z + " 구역   ·   " + h + " ~ " + (h + 24) + "층", "zfx-sub", root); sub.style.position = Position.Absolute; sub.style.left = 0; sub.style.right = 0; sub.style.top = plateTop + reelH - 78;
             // 구역 이름 — 한 글자씩 나타난다
             var nameRow = new VisualElement(); GIgnore(nameRow); nameRow.style.flexDirection = FlexDirection.Row; nameRow.style.justifyContent = Justify.Center;
-            nameRow.style.left = 0; nameRow.style.right = 0; nameRow.style.top = plateTop + reelH - ReelCellW;
+            nameRow.style.left = 0; nameRow.style.right = 0; nameRow.style.top = plateTop + reelH - 60f;
             root.Add(nameRow);
             var chars = new List<Label>();
             foreach (var ch in f.name) {

@@ -541,7 +541,7 @@ namespace TalleNo.App
             if (items != null)
                 foreach (var it in items)
                 {
-                    var art = new ItemArt(it.id, BagFxIcon);
+                    var art = new ItemArt(it.id, 16f);
                     art.pickingMode = PickingMode.Ignore;
                     pill.Add(art);
                     if (it.n > 1)

@@ -297,7 +297,7 @@ namespace TalleNo.App
             var frame = new List<VisualElement>();
             if (all)
             {
-                var tint = new Color(1f, 0.45f, BagFxGap);
+                var tint = new Color(1f, 0.45f, 0.12f);
                 var tT = MakeBox(_root, 0f, 0f, W, 70f * U);
                 tT.style.backgroundImage = new StyleBackground(HotRamp(true));
                 tT.style.unityBackgroundImageTintColor = new StyleColor(tint);
@@ -398,7 +398,7 @@ namespace TalleNo.App
                 float by = cy - 210f * U * (1f - rise) + (tgt.y - cy) * rise;
                 // The ticket shrinks to 18% of its size on arrival.
                 float s = 1f - rise * 0.82f;
-                float co = cash ? 1f - rise * (1f - BagFxGap) : (t > 0.55f ? 1f : 0f);
+                float co = cash ? 1f - rise * (1f - 0.12f) : (t > 0.55f ? 1f : 0f);
                 ticket.style.left = bx - S / 2f;
                 ticket.style.top = by - S / 2f;
                 ticket.style.scale = new StyleScale(new Scale(new Vector2(s, s)));
@@ -417,7 +417,7 @@ namespace TalleNo.App
                     float os = 30f * U;
                     o.style.left = bx + Mathf.Cos(Mathf.Atan2(vel.y, vel.x)) * rad - os / 2f;
                     o.style.top = by + Mathf.Sin(Mathf.Atan2(vel.y, vel.x)) * rad - os / 2f;
-                    o.style.scale = new StyleScale(new Scale(new Vector2(1f - om * BagFxGap, 1f - om * BagFxGap)));
+                    o.style.scale = new StyleScale(new Scale(new Vector2(1f - om * 0.12f, 1f - om * 0.12f)));
                     o.style.opacity = new StyleFloat(ofade);
                 }
                 // Landing fires once, when rise passes 0.88. With smoothstep that is tk ≈ 0.785,
@@ -430,7 +430,7 @@ namespace TalleNo.App
                     over.pickingMode = PickingMode.Ignore;
                     if (!overGone) { overGone = true; frame.Clear(); dim.style.opacity = new StyleFloat(0f); glow.style.display = ticket.style.display = DisplayStyle.None; }
                     flash.style.opacity = new StyleFloat(0.7f);
-                    var sq = new Vector2(1f + BagFxGap, 1f - BagFxGap);
+                    var sq = new Vector2(1f + 0.12f, 1f - 0.12f);
                     // Squashes the notice line and sheet body for 110 ms, then restores their
                     // scale.
                     _noticeLine.style.scale = _sheetBody.style.scale = new StyleScale(new Scale(sq));
@@ -443,8 +443,8 @@ namespace TalleNo.App
                         float a = Mathf.PI * 2f / 12f * i;
                         var sparks = MakeBox(_root, hpos.x - 1f, hpos.y - hrad * 0.25f, 2f, hrad * 0.5f);
                         sparks.style.position = Position.Absolute;
-                        sparks.style.left = hpos.x + Mathf.Cos(a) * hrad * 0.4f + (float)(rnd.NextDouble() - BagFxGap) * 4f;
-                        sparks.style.top = hpos.y + Mathf.Sin(a) * hrad * 0.4f + (float)(rnd.NextDouble() - BagFxGap) * 4f;
+                        sparks.style.left = hpos.x + Mathf.Cos(a) * hrad * 0.4f + (float)(rnd.NextDouble() - 0.12f) * 4f;
+                        sparks.style.top = hpos.y + Mathf.Sin(a) * hrad * 0.4f + (float)(rnd.NextDouble() - 0.12f) * 4f;
                         sparks.style.width = new StyleLength(2f);
                         sparks.style.height = new StyleLength(hrad * 0.5f);
                         sparks.style.backgroundColor = new StyleColor(new Color(1f, 0.95f, 0.7f, 0.9f));
@@ -462,7 +462,7 @@ namespace TalleNo.App
                         pd.style.backgroundColor = new StyleColor(rnd.NextDouble() < 0.35 ? new Color(1f, 0.93f, 0.7f) : rnd.NextDouble() < 0.55 ? new Color(1f, 0.6f, 0.2f) : new Color(1f, 0.3f, 0.12f));
                         pd.style.width = pd.style.height = new StyleLength(psize);
                         pd.style.opacity = new StyleFloat(1f);
-                        fl.Insert(0, (pd, new Vector2(Mathf.Cos(ang) * pdist, Mathf.Sin(ang) * pdist), 0.45f + (float)rnd.NextDouble() * 0.3f, 0.16f + (float)rnd.NextDouble() * BagFxGap));
+                        fl.Insert(0, (pd, new Vector2(Mathf.Cos(ang) * pdist, Mathf.Sin(ang) * pdist), 0.45f + (float)rnd.NextDouble() * 0.3f, 0.16f + (float)rnd.NextDouble() * 0.12f));
                     }
                     var ring = MakeBox(over, cx - 40f * U, cy - 40f * U, 80f * U, 80f * U);
                     ring.style.backgroundImage = new StyleBackground(Frame(new Color(1f, 0.85f, 0.4f, 0.75f)));

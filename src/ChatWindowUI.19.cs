@@ -149,7 +149,7 @@ namespace TalleNo.App
                 // exactly the grid width, and the ten ores wrap into two rows of five.
                 cell.style.width = 54; cell.style.height = 58; cell.style.marginRight = i % 5 == 4 ? 0 : 5; cell.style.marginBottom = 6;
                 cell.style.alignItems = Align.Center; cell.style.justifyContent = Justify.Center;
-                cell.style.borderTopLeftRadius = cell.style.borderTopRightRadius = cell.style.borderBottomLeftRadius = cell.style.borderBottomRightRadius = TickWatchingSeconds;
+                cell.style.borderTopLeftRadius = cell.style.borderTopRightRadius = cell.style.borderBottomLeftRadius = cell.style.borderBottomRightRadius = 10f;
                 cell.style.borderTopWidth = cell.style.borderBottomWidth = cell.style.borderLeftWidth = cell.style.borderRightWidth = 1.5f;
                 cell.Add(new ItemArt(LottoOres[i], 30f) { pickingMode = PickingMode.Ignore });
                 var nm = LottoLabel(Items.NameOf(LottoOres[i]), 9, new Color(0.42f, 0.48f, 0.53f), false); nm.style.marginTop = 1; cell.Add(nm);
@@ -186,7 +186,7 @@ namespace TalleNo.App
             // A ticket with no picks gets only the plain title.
             if (st == null || st.lt == null || st.lt.Length == 0) { pop.Add(HintRow("광석 복권")); return; }
             var box = new VisualElement(); box.style.backgroundColor = new Color(0.96f, 0.97f, 0.98f);
-            box.style.borderBottomLeftRadius = box.style.borderBottomRightRadius = box.style.borderTopLeftRadius = box.style.borderTopRightRadius = TickWatchingSeconds;
+            box.style.borderBottomLeftRadius = box.style.borderBottomRightRadius = box.style.borderTopLeftRadius = box.style.borderTopRightRadius = 10f;
             box.style.paddingLeft = box.style.paddingRight = box.style.paddingTop = box.style.paddingBottom = 8; box.style.marginTop = 6;
             box.Add(LottoLabel("내가 고른 광석", 11, new Color(0.15f, 0.2f, 0.24f), true));
             var last = _lotto != null ? _lotto.last : null;

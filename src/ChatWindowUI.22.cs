@@ -112,7 +112,7 @@ namespace TalleNo.App {
             }
 
             // ⑩ 검은 연기 — 기둥으로 오른다
-            int mN = EmblemCount;
+            int mN = 16;
             var smoke = new VisualElement[mN];
             float[] md = new float[mN], m0 = new float[mN], mv = new float[mN], msz = new float[mN], mph = new float[mN];
             for (int i = 0; i < mN; i++) {
@@ -125,7 +125,7 @@ namespace TalleNo.App {
             }
 
             // ⑪ 검·방패의 썩은 파편이 소용돌이로 떨어짐 (실루엣이 남은 뒤에 이어 바닥에서)
-            int aN = LupinKeep;
+            int aN = 40;
             var ash = new VisualElement[aN];
             Vector2[] a0 = new Vector2[aN], av = new Vector2[aN];
             float[] ar = new float[aN], avr = new float[aN], aph = new float[aN];

@@ -21,7 +21,7 @@ namespace TalleNo.App {
             var x0 = new float[70]; var ph = new float[70]; var sp = new float[70]; var sz = new float[70];
             for (int i = 0; i < 70; i++) {
                 x0[i] = (float)rnd.NextDouble(); ph[i] = (float)rnd.NextDouble() * 100;
-                sp[i] = BagFxIcon + (float)rnd.NextDouble() * 18;
+                sp[i] = 16f + (float)rnd.NextDouble() * 18;
                 sz[i] = 7f + (float)rnd.NextDouble() * 8; }
             var yellow = new Color(1f, 0.9f, 0.45f); var orange = new Color(1f, 0.5f, 0.12f); var red = new Color(0.85f, 0.15f, 0.05f);
             // 잉걸 잔광: 밑에서 솟는 불똥 + 바닥 은은한 주황
@@ -157,8 +157,8 @@ namespace TalleNo.App {
                 // Seeded per card so star layouts differ between cards but stay fixed across
                 // repaints.
                 var watt = new System.Random(card.GetHashCode());
-                var stx = new float[LupinKeep]; var sty = new float[LupinKeep]; var stp = new float[LupinKeep];
-                for (int starIndex = 0; starIndex < LupinKeep; starIndex++) { stx[starIndex] = (float)watt.NextDouble(); sty[starIndex] = (float)watt.NextDouble(); stp[starIndex] = (float)watt.NextDouble() * 6; }
+                var stx = new float[40]; var sty = new float[40]; var stp = new float[40];
+                for (int starIndex = 0; starIndex < 40; starIndex++) { stx[starIndex] = (float)watt.NextDouble(); sty[starIndex] = (float)watt.NextDouble(); stp[starIndex] = (float)watt.NextDouble() * 6; }
                 // Gives the first paint a time value. In Simple mode it is never updated, so the
                 // sky stays still.
                 float skyT = Time.realtimeSinceStartup;
@@ -181,7 +181,7 @@ namespace TalleNo.App {
                             p.Fill();
                         }
                     }
-                    for (int i = 0; i < LupinKeep; i++) { // 별의 반짝임
+                    for (int i = 0; i < 40; i++) { // 별의 반짝임
                         float a = 0.3f + 0.7f * Mathf.Abs(Mathf.Sin(t * 2 + stp[i]));
                         p.fillColor = new Color(1, 1, 1, 0.85f * a);
                         FxRect(p, stx[i] * W, sty[i] * H, 1.5f, 1.5f);

@@ -239,7 +239,7 @@ namespace TalleNo.App
                     if (rr.items != null)
                         foreach (var it in rr.items)
                         {
-                            rrow.Add(new ItemArt(RewardArt(it.id), BagFxIcon));
+                            rrow.Add(new ItemArt(RewardArt(it.id), 16f));
                             var nm2 = new Label(RaidRewardName(it.id) + (it.n > 1 ? " ×" + it.n : ""));
                             nm2.AddToClassList("raid-rw-n");
                             nm2.style.color = RewardColor(it.id);

@@ -157,7 +157,7 @@ namespace TalleNo.App
             job = ic.schedule.Execute(() =>
             {
                 // The whole flight lasts 0.8 s, including the delay offset already folded into t0.
-                float t = (Time.realtimeSinceStartup - t0) / 0.8f;
+                float t = (Time.realtimeSinceStartup - t0) / BagFxDur;
                 if (t < 0f) return;
                 // The icon is also removed if the bag leaves the panel, so no orphan stays on the
                 // overlay.
@@ -223,7 +223,7 @@ namespace TalleNo.App
                     _bagBumpJob.Pause(); _bagBumpJob = null;
                     return;
                 }
-                float s = 1f + BagFxGap * Mathf.Sin(t * Mathf.PI) * (1f - t * 0.5f);  // 가로 스케일은 덜 튄다
+                float s = 1f + 0.12f * Mathf.Sin(t * Mathf.PI) * (1f - t * 0.5f);  // 가로 스케일은 덜 튄다
                 // The horizontal stretch is 70% of the vertical one.
                 bag.style.scale = new Scale(new Vector3(1f + (s - 1f) * 0.7f, s, 1f));
             }).Every(16);

@@ -159,10 +159,10 @@ namespace TalleNo.App
             };
             // The fixed seed gives the same pixel pattern on every run.
             System.Random rg = new System.Random(7);
-            var px = new Color32[EmblemCount * EmblemCount];
+            var px = new Color32[16 * 16];
             for (int i = 0; i < px.Length; i++) px[i] = pal[rg.Next(pal.Length)];
-            // Point filtering keeps each texel a hard square when scaled up to BagFxIcon.
-            _grass = new Texture2D(EmblemCount, EmblemCount, TextureFormat.RGBA32, false) { filterMode = FilterMode.Point, wrapMode = TextureWrapMode.Repeat };
+            // Point filtering keeps each texel a hard square when scaled up to 16 px.
+            _grass = new Texture2D(16, 16, TextureFormat.RGBA32, false) { filterMode = FilterMode.Point, wrapMode = TextureWrapMode.Repeat };
             _grass.SetPixels32(px);
             // No mipmaps. The CPU copy is released, so the texture can no longer be read or
             // written from script after this.
@@ -176,7 +176,7 @@ namespace TalleNo.App
             tg.style.borderTopLeftRadius = tg.style.borderTopRightRadius = tg.style.borderBottomLeftRadius = tg.style.borderBottomRightRadius = 0;
             tg.style.backgroundImage = new StyleBackground(GrassTex());
             tg.style.backgroundRepeat = new StyleBackgroundRepeat(new BackgroundRepeat(Repeat.Repeat, Repeat.Repeat));
-            tg.style.backgroundSize = new StyleBackgroundSize(new BackgroundSize(new Length(BagFxIcon), new Length(BagFxIcon)));
+            tg.style.backgroundSize = new StyleBackgroundSize(new BackgroundSize(new Length(16f), new Length(16f)));
             tg.style.backgroundColor = new Color(0.36f, 0.6f, 0.19f);
             lb.style.color = Color.white;
             lb.style.textShadow = new TextShadow { offset = new Vector2(1, 1), blurRadius = 0, color = new Color(0.11f, 0.16f, 0.07f) };

@@ -41,8 +41,8 @@ namespace TalleNo.App {
       fx.tc = TierColor(tier);
       var soft = FxSoft();
       // PH keeps the texture's aspect at a fixed 300px width. For example, a 600×400 image gives
-      // 300·400/600 = 200. Without the texture, ReelStep is used.
-      fx.PH = plaque != null ? 300f * plaque.height / plaque.width : ReelStep;
+      // 300·400/600 = 200. Without the texture, 66 is used.
+      fx.PH = plaque != null ? 300f * plaque.height / plaque.width : 66f;
 
       fx.over = new VisualElement(); fx.over.AddToClassList("gacha"); fx.over.AddToClassList("tpfx");
       fx.over.style.backgroundColor = new Color(0f, 0f, 0f, 0f);
@@ -351,7 +351,7 @@ namespace TalleNo.App {
       // is below 45% of the height. Otherwise it goes to the bottom.
       if (st.free) y = noHole || cut.center.y > vh * 0.45f ? 78 : vh - h - 12;          // '직접 해 보기'는 가리킨 칸과 겹치지 않게 위 또는 아래 끝에 둔다.
       if (noHole) y = vh / 2 - h / 2;                            // 가운데
-      card.style.left = BagFxIcon; card.style.width = vw - BagFxIcon * 2; card.style.top = Mathf.Max(8, y);
+      card.style.left = 16f; card.style.width = vw - 16f * 2; card.style.top = Mathf.Max(8, y);
     }
 
     // 강화 단계에서 강화 결과가 나오면 '다음'을 열어 준다.

@@ -201,7 +201,7 @@ namespace TalleNo.App
             if (_sinceStatus >= 0.25f) { _sinceStatus = 0f; RefreshStatus(); }
             _sinceTick += dt;
             // The game tick runs every 30 seconds while the window is hidden.
-            if (_sinceTick >= (WindowShell.IsHidden ? 30f : TickWatchingSeconds))
+            if (_sinceTick >= (WindowShell.IsHidden ? TickHiddenSeconds : TickWatchingSeconds))
             {
                 _sinceTick = 0f;
                 if (_loggedIn) _chat.Tick();
@@ -400,7 +400,7 @@ namespace TalleNo.App
         }
 
         static bool ShortNote(string t)
-            => !string.IsNullOrEmpty(t) && t.IndexOf('\n') < 0 && t.Length <= LupinKeep;
+            => !string.IsNullOrEmpty(t) && t.IndexOf('\n') < 0 && t.Length <= 40;
 
         void Sys(string text)
         {

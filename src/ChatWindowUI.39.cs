@@ -709,7 +709,7 @@ namespace TalleNo.App
                     // 연출 없이 연 상자(간단한 모드)는 바로 받는다 — 결과는 아래 take에서 알림.
                     if (gc.act == "open") { _chat.GoldChest("take"); break; }
                     if (gc.act == "take")
-                        Toast("+" + gc.amount.ToString("N0") + " 골드", "골드 상자 ×" + gc.mul.ToString("0.#"), true, new Color(1f, 0.85f, 0.29f), "chest_gold", gc.mul >= TickWatchingSeconds ? 2 : 0);
+                        Toast("+" + gc.amount.ToString("N0") + " 골드", "골드 상자 ×" + gc.mul.ToString("0.#"), true, new Color(1f, 0.85f, 0.29f), "chest_gold", gc.mul >= 10f ? 2 : 0);
                     break;
 
                 case "lottoBought":                    // 광석 복권 1장 구매

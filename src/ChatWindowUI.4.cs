@@ -134,11 +134,11 @@ namespace TalleNo.App
         /// <summary>气泡皮肤装饰：5 档以上画三圈同心外光环，3 档画一圈细内描边。</summary>
         private static void DrawSkin(MeshGenerationContext ctx, Rect cr, string sp, int t, bool mine, bool full, float bw)
         {
-            if (cr.width <= BagFxIcon) return;                     /* 气泡尚未布局，下一次 GeometryChanged 再画 */
+            if (cr.width <= 16f) return;                     /* 气泡尚未布局，下一次 GeometryChanged 再画 */
             Painter2D p = ctx.painter2D;
             // The 8 px inset leaves room for the outermost ring: 8 − 4.2 − 0.8 half-line = 3 px
             // from the edge.
-            float im = 8, x0 = im, y0 = im, x1 = cr.width - im, y1 = cr.height - im, rad = 8;
+            float im = SkinPad, x0 = im, y0 = im, x1 = cr.width - im, y1 = cr.height - im, rad = 8;
             float bx = (x0 + x1) / 2;
             float ox = 0, oy = 0;
             Color fillBub = mine ? Theme.BubbleMine : Theme.BubbleThem, edge = Hex(SkinTcol[t]);
@@ -320,7 +320,7 @@ namespace TalleNo.App
                 // Timeline in seconds: fade-in 0 to 0.15, shake ramps up 0.15 to 0.75, the chest
                 // opens at 0.8, then squash-and-stretch runs 0.8 to 1.1 and peaks at ×1.14 near
                 // 0.95. Scaling x by 1/squash roughly keeps the area.
-                if (!_reelOpened && t >= .8f) ReelOpenChest();
+                if (!_reelOpened && t >= ReelOpenAt) ReelOpenChest();
                 float shake = !_reelOpened ? Mathf.Clamp01((t - .15f) / .6f) : 0;
                 float pop = _reelOpened ? Mathf.Clamp01((t - .8f) / .3f) : 0;
                 float rot = shake > 0 ? Mathf.Sin(t * 42) * (1.5f + 3.5f * shake) : 0;

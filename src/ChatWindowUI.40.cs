@@ -86,9 +86,9 @@ namespace TalleNo.App {
                     h.style.backgroundImage = new StyleBackground(ht);
                     h.style.backgroundSize = new StyleBackgroundSize(new BackgroundSize(BackgroundSizeType.Contain));
                 }
-                // The heart badge is at least TickWatchingSeconds wide, else 36% of size; size 40
+                // The heart badge is at least 10 px wide, else 36% of size; size 40
                 // gives 14.4, pushed about 2.6 px past the bottom-right corner.
-                float b = Mathf.Max(TickWatchingSeconds, size * 0.36f);
+                float b = Mathf.Max(10f, size * 0.36f);
                 h.style.position = Position.Absolute;
                 h.style.width = b; h.style.height = b;
                 h.style.right = -b * 0.18f; h.style.bottom = -b * 0.18f;
@@ -251,7 +251,7 @@ namespace TalleNo.App {
             card.style.overflow = Overflow.Hidden;
             var rnd = new System.Random();
             // Floors keep a usable area on small cards.
-            float w = Mathf.Max(ReelCellW, card.layout.width), h = Mathf.Max(30f, card.layout.height);
+            float w = Mathf.Max(60f, card.layout.width), h = Mathf.Max(30f, card.layout.height);
             var pals = new Color[][] {
                 new[] { new Color(1f, .85f, .2f), new Color(1f, .95f, .6f), new Color(1f, 1f, 1f) },
                 new[] { new Color(1f, .4f, .4f), new Color(1f, .6f, .9f), new Color(1f, .8f, .8f) },
@@ -345,9 +345,9 @@ namespace TalleNo.App {
                 // particles at most one 50 ms step instead of flinging them across the card.
                 float dt = Mathf.Min(DtMax, now - last); last = now;
                 float e = (now - t0) / Life;
-                // The flash fades and grows to 2.2× over BagFxGap seconds, separate from the
+                // The flash fades and grows to 2.2× over 0.12 seconds, separate from the
                 // particle life.
-                float p = Mathf.Clamp01((now - t0) / BagFxGap);
+                float p = Mathf.Clamp01((now - t0) / 0.12f);
                 flash.style.opacity = 1f - p;
                 flash.style.scale = new Scale(new Vector2(1f + p * 1.2f, 1f + p * 1.2f));
                 for (int n = 0; n < BagCount; n++)

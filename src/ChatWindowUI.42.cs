@@ -346,7 +346,7 @@ namespace TalleNo.App
             if (!string.IsNullOrEmpty(pl) && sender != "SYSTEM")
             {
                 petTag = SkinBubble(row, bubble, pl, pu, mine, grouped);
-                if (!grouped) { if (mine) row.style.marginTop = TickWatchingSeconds; else line.style.marginTop = 5; }
+                if (!grouped) { if (mine) row.style.marginTop = 10f; else line.style.marginTop = 5; }
             }
 
             // 자랑칩 — 있으면 말풍선 위 띠로

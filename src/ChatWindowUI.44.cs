@@ -205,7 +205,7 @@ namespace TalleNo.App
             float last = 0f;
             FxLoop(tg, t =>
             {
-                tg.style.backgroundColor = Color.HSVToRGB((t * BagFxGap) % 1f, 0.7f, 0.85f);
+                tg.style.backgroundColor = Color.HSVToRGB((t * 0.12f) % 1f, 0.7f, 0.85f);
                 if (t - last > 0.35f && tg.layout.width > 0f)
                 {
                     last = t;
@@ -281,7 +281,7 @@ namespace TalleNo.App
                     }
                 }
                 bool fl = t < flashUntil;
-                tg.style.backgroundColor = fl ? new Color(0.55f, 0.75f, 1f) : new Color(BagFxGap, 0.23f, 0.55f);
+                tg.style.backgroundColor = fl ? new Color(0.55f, 0.75f, 1f) : new Color(0.12f, 0.23f, 0.55f);
                 lb.style.color = fl ? new Color(0.1f, 0.15f, 0.35f) : new Color(0.9f, 0.95f, 1f);
             });
         }
@@ -348,7 +348,7 @@ namespace TalleNo.App
                         foreach (var s in bits) s.RemoveFromHierarchy();
                         fly.Pause(); return;
                     }
-                    float dist = 4f + BagFxIcon * Mathf.Sqrt(f);
+                    float dist = 4f + 16f * Mathf.Sqrt(f);
                     for (int i = 0; i < N; i++)
                     {
                         bits[i].style.left = cx + Mathf.Cos(ang[i]) * dist - 2f;

@@ -443,7 +443,7 @@ namespace TalleNo.App
             top.Add(new ItemArt(art, 22f));
             var tt = new Label(title); tt.AddToClassList("quest-title"); top.Add(tt);
             var rw = new VisualElement(); rw.AddToClassList("quest-reward");
-            rw.Add(new ItemArt(reward, BagFxIcon));
+            rw.Add(new ItemArt(reward, 16f));
             var rn = new Label(Items.NameOf(reward) + (rewardCount > 1 ? " ×" + rewardCount : "")); rn.AddToClassList("quest-reward-name");
             NameColor(rn, Items.RarityOf(reward));
             rw.Add(rn);

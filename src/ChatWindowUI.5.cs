@@ -79,7 +79,7 @@ namespace TalleNo.App
                     _reelConf.Add(new FxConf
                     {
                         x = (float)rng.NextDouble() * W, y = -20f - (float)rng.NextDouble() * 80f,
-                        vx = ((float)rng.NextDouble() - 0.5f) * ReelCellW, vy = 120f + (float)rng.NextDouble() * 160f,
+                        vx = ((float)rng.NextDouble() - 0.5f) * 60f, vy = 120f + (float)rng.NextDouble() * 160f,
                         r = (float)rng.NextDouble() * 6f, w = ((float)rng.NextDouble() - 0.5f) * 12f,
                         c = paper[i % paper.Length],
                         at = now + 0.3f + (float)rng.NextDouble() * 0.4f,
@@ -123,7 +123,7 @@ namespace TalleNo.App
                 // Rays fade in from 0.2s to 0.6s after the reveal, capped at 1, 0.75 or 0.45 by
                 // rarity. At age 0.4 with rarity 2 this gives 0.5 × 0.75 = 0.375.
                 var boost = Mathf.Clamp01((age - 0.2f) / 0.4f) * (giv ? 1f : big ? 0.75f : 0.45f);
-                var n = giv ? 24 : EmblemCount;
+                var n = giv ? 24 : 16;
                 var rot = now * (giv ? 0.45f : 0.3f);
                 for (int i = 0; i < n; i++)
                     for (int q = 0; q < 3; q++)
@@ -380,7 +380,7 @@ namespace TalleNo.App
                     // Placed relative to the root: 8 right of the notice's left edge and 6 below
                     // its bottom.
                     _robAlert.style.left = rr.x - rb.x + 8;
-                    _robAlert.style.width = rr.width - BagFxIcon;
+                    _robAlert.style.width = rr.width - 16f;
                     _robAlert.style.top = rr.yMax - rb.y + 6;
                 }
                 // beat swings from 0 to 1 about once a second, moving the border's green between

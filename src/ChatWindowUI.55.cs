@@ -49,7 +49,7 @@ namespace TalleNo.App
             for (int side = 0; side < 2; side++)
                 for (int i = 0; i < 10; i++)
                 {
-                    float t = 1f - (float)i / TickWatchingSeconds; t *= t;
+                    float t = 1f - (float)i / 10f; t *= t;
                     var fade = new VisualElement();
                     fade.AddToClassList("reel-fade");
                     fade.pickingMode = PickingMode.Ignore;
@@ -162,8 +162,8 @@ namespace TalleNo.App
             if (_reelBig != null && _reelBig != big)
             { _reelBig.style.scale = new Scale(Vector2.one); _reelBig = null; _reelBigAt = -1; }
             if (big != null) { float sc = 1f + .16f * pump; big.style.scale = new Scale(new Vector2(sc, sc)); _reelBig = big; _reelBigAt = idx; }
-            // Flash drops from 1 to 0 over BagFxGap seconds after each tick.
-            float flash = Mathf.Max(0, 1f - (now - _reelTickAt) / BagFxGap);
+            // Flash drops from 1 to 0 over 0.12 seconds after each tick.
+            float flash = Mathf.Max(0, 1f - (now - _reelTickAt) / 0.12f);
             Color pc = Color.Lerp(new Color(1, .85f, .3f), Color.white, flash);
             _reelPtrTop.Tint = pc; _reelPtrBot.Tint = pc;
             _reelPtrTop.style.translate = new Translate(0, -flash * 3);
@@ -401,7 +401,7 @@ namespace TalleNo.App
             rays.pickingMode = PickingMode.Ignore;
             // landing.layout.x is in strip coordinates; adding the strip's translate converts it
             // to frame coordinates.
-            float lx = landing.layout.x + strip.resolvedStyle.translate.x + 30; // 빛띠 안에서 카드 중심
+            float lx = landing.layout.x + strip.resolvedStyle.translate.x + ReelHalf; // 빛띠 안에서 카드 중심
             float ly = frame.layout.height / 2;
             rays.style.left = lx - 900; rays.style.top = ly - 900;
             rays.style.scale = new Scale(new Vector2(.16f, .16f));
@@ -466,8 +466,8 @@ namespace TalleNo.App
                 //   등급명과 이름이 아래에서 떠오른다
                 float reveal = Mathf.Min(1f, t / .3f);
                 _reelRar.style.opacity = reveal;
-                _reelRar.style.translate = new Translate(0, (1f - reveal) * BagFxIcon);
-                _reelCap.style.translate = new Translate(0, (1f - reveal) * BagFxIcon);
+                _reelRar.style.translate = new Translate(0, (1f - reveal) * 16f);
+                _reelCap.style.translate = new Translate(0, (1f - reveal) * 16f);
             }).Every(16);
             ReelReveal(landing, reward, col, rar);
         }

@@ -106,8 +106,8 @@ namespace TalleNo.App
             // +31 returns 4 here, before the +20 rule is reached.
             if (plusTo >= 30 && plusFrom < 30) return 4;      // +30
             // Integer division means any crossing of a multiple of ten counts once at or above
-            // LupinKeep. For example, +39 → +41 gives 4 > 3.
-            if (plusTo >= LupinKeep && plusTo / 10 > plusFrom / 10) return 4;   // 루팡 구간 10단위 돌파
+            // 40. For example, +39 → +41 gives 4 > 3.
+            if (plusTo >= 40 && plusTo / 10 > plusFrom / 10) return 4;   // 루팡 구간 10단위 돌파
             if (plusTo >= 20 && plusFrom < 20) return 3;      // +20
             if (plusTo >= 10 && plusFrom < 10) return 2;      // +10
             return 1;
@@ -176,7 +176,7 @@ namespace TalleNo.App
                     var row = new VisualElement(); row.AddToClassList("toast-line-row"); row.pickingMode = PickingMode.Ignore;
                     if (!string.IsNullOrEmpty(ln.id))
                     {
-                        var ic = new ItemArt(ln.id, BagFxIcon); ic.AddToClassList("toast-line-art"); ic.pickingMode = PickingMode.Ignore;
+                        var ic = new ItemArt(ln.id, 16f); ic.AddToClassList("toast-line-art"); ic.pickingMode = PickingMode.Ignore;
                         row.Add(ic);
                     }
                     var lb = new Label(ln.text); lb.AddToClassList("toast-line");

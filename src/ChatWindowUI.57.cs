@@ -27,7 +27,7 @@ namespace TalleNo.App
             rays.style.rotate = new Rotate(new Angle(e * WowSpin[level]));
             // From level 4 up, the rays cycle hue. % 1f keeps the hue in [0, 1) while e is not
             // negative.
-            if (level >= 4) rays.Tint = Color.HSVToRGB(e * BagFxGap % 1f, 0.7f, 1f);
+            if (level >= 4) rays.Tint = Color.HSVToRGB(e * 0.12f % 1f, 0.7f, 1f);
             if (rays2 != null)
             {
                 rays2.style.left = c.x - 900f; rays2.style.top = c.y - 900f;
@@ -49,12 +49,12 @@ namespace TalleNo.App
                 float sc = 0.5f + a;
                 stars[i].style.scale = new Scale(new Vector2(sc, sc));
             }
-            // The wrap height is at least 640 plus ReelCellW, so dust still cycles over a full
+            // The wrap height is at least 640 plus 60, so dust still cycles over a full
             // band when the root is shorter than 640.
-            float lane = Mathf.Max(640f, _root.layout.height) + ReelCellW;
+            float lane = Mathf.Max(640f, _root.layout.height) + 60f;
             for (int i = 0; i < dust.Length; i++)
             {
-                float y = dustY[i] - e * dustV[i] * TickWatchingSeconds;
+                float y = dustY[i] - e * dustV[i] * 10f;
                 // C# % keeps the sign of the dividend, so y can come out negative and lane is
                 // added back to keep it in [0, lane). Example: lane 700, y -50 gives -50 % 700 =
                 // -50, then 650.

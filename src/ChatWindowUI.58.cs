@@ -56,18 +56,10 @@ namespace TalleNo.App
             (0f, (Color)new Color32(0x3A,0x0D,0x05,0xFF)), (0.25f, (Color)new Color32(0x8F,0x1D,0x06,0xFF)), (0.5f, (Color)new Color32(0xE0,0x47,0x0A,0xFF)),
             (0.72f, (Color)new Color32(0xFF,0x9A,0x1F,0xFF)), (0.88f, (Color)new Color32(0xFF,0xD3,0x5A,0xFF)), (1f, (Color)new Color32(0xFF,0xF4,0xCF,0xFF)),
         };
-        /// <summary>
-        /// The blue channel of the first stop is cast from EmblemCount, so that constant must fit
-        /// in a byte and any change to it shifts this colour.
-        /// </summary>
         static readonly ValueTuple<float, Color>[] GoldRamp = {
-            (0f, (Color)new Color32(0x9A,0x64,(byte)EmblemCount,0xFF)), (0.45f, (Color)new Color32(0xFF,0xC9,0x3A,0xFF)), (0.8f, (Color)new Color32(0xFF,0xF0,0xA0,0xFF)), (1f, (Color)new Color32(0xFF,0xF3,0xB8,0xFF)),
+            (0f, (Color)new Color32(0x9A,0x64,16,0xFF)), (0.45f, (Color)new Color32(0xFF,0xC9,0x3A,0xFF)), (0.8f, (Color)new Color32(0xFF,0xF0,0xA0,0xFF)), (1f, (Color)new Color32(0xFF,0xF3,0xB8,0xFF)),
         };
-        /// <summary>
-        /// The fifth multiplier comes from TickWatchingSeconds, so it moves whenever that constant
-        /// changes.
-        /// </summary>
-        static readonly float[] GcMulsFallback = { 1, 2, 3, 5, TickWatchingSeconds, 50 };
+        static readonly float[] GcMulsFallback = { 1, 2, 3, 5, 10f, 50 };
         static readonly string[] PetRarNames = { "일반", "고급", "희귀", "에픽", "전설", "신화", "아티팩트", "스페셜" };
         static readonly Color LvBlue = new Color(0.30f, 0.47f, 0.95f);
         static readonly Color FloorTeal = new Color(0.16f, 0.62f, 0.55f);
@@ -105,11 +97,10 @@ namespace TalleNo.App
             ("sold", "거래소 판매", "내가 올린 물건이 팔리면", new Color32(0xE8,0xA8,0x00,0xFF)),
         };
         /// <summary>
-        /// Eight rows of six values each. The second row takes one value from ReelCellW, so that
-        /// constant feeds this layout.
+        /// Eight rows of six values each.
         /// </summary>
         static readonly float[][] FrontLayout = {
-            new[]{ 25.5f,25.5f, 61f,57f, 94f,30.5f }, new[]{ 26f,26f, ReelCellW,55.5f, 94.5f,30f }, new[]{ 26.5f,26f, 59.5f,56f, 94f,30.5f },
+            new[]{ 25.5f,25.5f, 61f,57f, 94f,30.5f }, new[]{ 26f,26f, 60f,55.5f, 94.5f,30f }, new[]{ 26.5f,26f, 59.5f,56f, 94f,30.5f },
             new[]{ 26.5f,25f, 58.5f,54.5f, 92.5f,33f }, new[]{ 27.5f,25.5f, 57f,53.5f, 94.5f,26f }, new[]{ 28f,26f, 56.5f,53f, 97f,22.5f },
             new[]{ 30f,27f, 52.5f,51.5f, 98.5f,23f }, new[]{ 30f,27f, 53.5f,51.5f, 98.5f,22.5f },
         };
@@ -178,20 +169,16 @@ namespace TalleNo.App
         /// shows no reveal effect. Keep every array the same length.
         /// </summary>
         static readonly float[] WowVeil = { 0, .20f, .30f, .40f, .50f };
-        /// <summary>
-        /// This entry takes its value from EmblemCount, as WowStars does from LupinKeep and WowSpin
-        /// does from BagFxIcon, so changing those constants also changes these effects.
-        /// </summary>
-        static readonly int[] WowRayN = { 0, EmblemCount, 20, 24, 28 };
+        static readonly int[] WowRayN = { 0, 16, 20, 24, 28 };
         static readonly float[] WowRayA = { 0, .30f, .38f, .45f, .55f };
         static readonly float[] WowRay2A = { 0, 0, .22f, .30f, .38f };
         static readonly float[] WowGlowA = { 0, .30f, .40f, .55f, .70f };
-        static readonly int[] WowStars = { 0, 15, 25, LupinKeep, 60 };
+        static readonly int[] WowStars = { 0, 15, 25, 40, 60 };
         static readonly int[] WowDust = { 0, 10, 18, 30, 45 };
         static readonly int[] WowParts = { 0, 30, 50, 70, 100 };
         static readonly int[] WowRings = { 0, 2, 3, 3, 4 };
         static readonly float[] WowFlash = { 0, 0, .35f, .55f, .70f };
-        static readonly float[] WowSpin = { 0, BagFxIcon, 20, 24, 30 };
+        static readonly float[] WowSpin = { 0, 16f, 20, 24, 30 };
 
         static float Smooth01(float tt) { return SmoothDamp(tt, 2.3f, 1.15f); }
         /// <summary>

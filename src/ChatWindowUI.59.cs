@@ -59,7 +59,7 @@ namespace TalleNo.App
                     float len = 0;
                     while (len < 110)
                     {
-                        float d = 12 + (float)rnd.NextDouble() * BagFxIcon;
+                        float d = 12 + (float)rnd.NextDouble() * 16f;
                         a += ((float)rnd.NextDouble() - 0.5f) * 0.7f;
                         len += d;
                         // Each point sits at the running length along the current angle from the
@@ -210,7 +210,7 @@ namespace TalleNo.App
             private void Draw(MeshGenerationContext ctx)
             {
                 var r = contentRect;
-                if (r.width < TickWatchingSeconds || r.height < TickWatchingSeconds) return;
+                if (r.width < 10f || r.height < 10f) return;
                 var p = ctx.painter2D;
                 p.lineCap = LineCap.Round; p.lineJoin = LineJoin.Round;
                 // Needs at least one entry, since the first and last entries are read without a
@@ -246,11 +246,11 @@ namespace TalleNo.App
                 }
                 // Red marks price above base. Min keeps each point at or above the baseline, so
                 // stretches below base collapse onto it. The blue pass mirrors this with Max.
-                p.fillColor = new Color(0.88f, 0.22f, 0.22f, BagFxGap);
+                p.fillColor = new Color(0.88f, 0.22f, 0.22f, 0.12f);
                 p.BeginPath(); p.MoveTo(new Vector2(X(0), by));
                 for (int i = 0; i < h.Length; i++) p.LineTo(new Vector2(X(i), Mathf.Min(Y(h[i]), by)));
                 p.LineTo(new Vector2(X(h.Length - 1), by)); p.ClosePath(); p.Fill();
-                p.fillColor = new Color(0.18f, 0.5f, 0.98f, BagFxGap);
+                p.fillColor = new Color(0.18f, 0.5f, 0.98f, 0.12f);
                 p.BeginPath(); p.MoveTo(new Vector2(X(0), by));
                 for (int i = 0; i < h.Length; i++) p.LineTo(new Vector2(X(i), Mathf.Max(Y(h[i]), by)));
                 p.LineTo(new Vector2(X(h.Length - 1), by)); p.ClosePath(); p.Fill();
@@ -281,7 +281,7 @@ namespace TalleNo.App
                 // Only this outer element ignores picking. The scroll view keeps its own, so
                 // clicks pass through the margins while the card still scrolls.
                 pickingMode = PickingMode.Ignore;
-                _sv.style.marginLeft = 20; _sv.style.marginRight = 20; _sv.style.marginTop = BagFxIcon; _sv.style.marginBottom = 26;
+                _sv.style.marginLeft = 20; _sv.style.marginRight = 20; _sv.style.marginTop = 16f; _sv.style.marginBottom = 26;
                 _sv.contentContainer.style.paddingLeft = 14; _sv.contentContainer.style.paddingRight = 14;
                 _sv.contentContainer.style.paddingTop = 12; _sv.contentContainer.style.paddingBottom = 12;
                 // Must use hierarchy.Add. With the contentContainer override, Add would try to put
@@ -302,7 +302,7 @@ namespace TalleNo.App
             public Pointer(bool down)
             {
                 _down = down;
-                style.width = BagFxIcon; style.height = TickWatchingSeconds;
+                style.width = 16f; style.height = 10f;
                 generateVisualContent += ctx =>
                 {
                     var p = ctx.painter2D;
@@ -310,8 +310,8 @@ namespace TalleNo.App
                     p.BeginPath();
                     // With _down, the flat edge is at the bottom and the tip at the top; otherwise
                     // the reverse. The tip always sits at x = 8.
-                    if (_down) { p.MoveTo(new Vector2(0, TickWatchingSeconds)); p.LineTo(new Vector2(BagFxIcon, TickWatchingSeconds)); p.LineTo(new Vector2(8, 0)); }
-                    else { p.MoveTo(new Vector2(0, 0)); p.LineTo(new Vector2(BagFxIcon, 0)); p.LineTo(new Vector2(8, TickWatchingSeconds)); }
+                    if (_down) { p.MoveTo(new Vector2(0, 10f)); p.LineTo(new Vector2(16f, 10f)); p.LineTo(new Vector2(8, 0)); }
+                    else { p.MoveTo(new Vector2(0, 0)); p.LineTo(new Vector2(16f, 0)); p.LineTo(new Vector2(8, 10f)); }
                     p.ClosePath(); p.Fill();
                 };
             }

@@ -147,7 +147,7 @@ namespace TalleNo.App
                 pop.style.left = (b.width - pop.layout.width) / 2f;
                 // Never closer than 8 px to the top, even when the popup is taller than the root.
                 pop.style.top = Mathf.Max(8f, (b.height - pop.layout.height) / 2f);
-                pop.style.maxHeight = b.height - BagFxIcon;
+                pop.style.maxHeight = b.height - 16f;
                 // Made visible only after it has been placed, so it never appears at its first
                 // layout position.
                 pop.style.visibility = Visibility.Visible;
@@ -509,7 +509,7 @@ namespace TalleNo.App
                 // over 0.3 s, in step with the fade-out below, and Tick closes the card at 4 s.
                 float sc = FBack(Mathf.Clamp01(t / 0.35f)) * (t > 3.7f ? 1f - Mathf.Clamp01((t - 3.7f) / 0.3f) * 0.1f : 1f);
                 card.style.scale = new Scale(Vector2.one * sc);
-                card.style.opacity = Mathf.Clamp01(t / BagFxGap) * (t > 3.7f ? 1f - Mathf.Clamp01((t - 3.7f) / 0.3f) : 1f);
+                card.style.opacity = Mathf.Clamp01(t / 0.12f) * (t > 3.7f ? 1f - Mathf.Clamp01((t - 3.7f) / 0.3f) : 1f);
                 float h = Mathf.Clamp01((t - 0.15f) / 0.3f);
                 // h runs from 0 to 1 between 0.15 s and 0.45 s. The heading drops from 2.2× to
                 // 0.95× over the first 70% of that, then settles to 1×.

@@ -72,7 +72,7 @@ namespace TalleNo.App
                 }
                 if (fx.kind == 1 || fx.kind == 4)
                 {
-                    int rays = fx.jackpot ? EmblemCount : 12;
+                    int rays = fx.jackpot ? 16 : 12;
                     float rot = t * 70f;
                     for (int i = 0; i < rays; i++)
                     {
@@ -96,9 +96,9 @@ namespace TalleNo.App
                     if (fx.kind == 2)
                     {
                         // Kind 2 particles drift upward (negative y) and spread sideways. The
-                        // per-particle offset is (TickWatchingSeconds * p) modulo 20, because *
+                        // per-particle offset is (10 * p) modulo 20, because *
                         // binds before %.
-                        pos = center + new Vector2(pdir[p].x * 18f * t, -40f * t - TickWatchingSeconds * p % 20f);
+                        pos = center + new Vector2(pdir[p].x * 18f * t, -40f * t - 10f * p % 20f);
                         alpha = 0.35f * Mathf.Clamp01(1f - t / 1.3f);
                         p2d.fillColor = new Color(0.6f, 0.64f, 0.7f, alpha);
                         p2d.BeginPath();
@@ -160,7 +160,7 @@ namespace TalleNo.App
                 layer.MarkDirtyRepaint();
                 PlaceStampBox();
                 // The stamp slams in from 1.9× to 0.92× over 0.14s, then settles back to 1×.
-                float stampScale = t < 0.14f ? Mathf.Lerp(1.9f, 0.92f, t / 0.14f) : t < 0.26f ? Mathf.Lerp(0.92f, 1f, (t - 0.14f) / BagFxGap) : 1f;
+                float stampScale = t < 0.14f ? Mathf.Lerp(1.9f, 0.92f, t / 0.14f) : t < 0.26f ? Mathf.Lerp(0.92f, 1f, (t - 0.14f) / 0.12f) : 1f;
                 stamp.style.scale = new Scale(Vector2.one * stampScale);
                 float fadeStart = dur - 0.45f;
                 // Fades in over the first 0.05s and out over the last 0.45s. With dur=2 the fade
@@ -358,7 +358,7 @@ namespace TalleNo.App
                 combo++;
                 // Successive hits alternate sides: even combo counts go right.
                 bool right = combo % 2 == 0;
-                SpawnSparks(new Vector2(bx + (right ? 26f : -18f) * U, by + TickWatchingSeconds * U), h.Item3);
+                SpawnSparks(new Vector2(bx + (right ? 26f : -18f) * U, by + 10f * U), h.Item3);
                 Label num = AddLabel(fxLayer, h.Item2.ToString("N0"), h.Item3 ? "ff-dmg-crit" : "ff-dmg");
                 Label critTag = null;
                 if (h.Item3)

@@ -51,13 +51,13 @@ namespace TalleNo.App
                 if (!(ending & killed && elapsed >= endAt + 0.5f))
                 {
                     float bob = Mathf.Sin(elapsed * 2.2f) * 4f * U;
-                    float recoil = Mathf.Exp(-sinceHit * TickWatchingSeconds) * (crit ? 26f : 12f) * U;
+                    float recoil = Mathf.Exp(-sinceHit * 10f) * (crit ? 26f : 12f) * U;
                     float squash = 1f - 0.08f * Mathf.Exp(-sinceHit * 12f) * (crit ? 2f : 1f);
                     bossWrap.style.translate = new Translate((new Length(-recoil * 0.3f)), (new Length(bob - recoil * 0.5f)));
                     // The x scale is the inverse of the y scale, so the sprite squashes without
                     // changing its area much.
                     bossWrap.style.scale = new Scale(new Vector2(1f / squash, squash));
-                    float flash = Mathf.Clamp01(1f - sinceHit / BagFxGap) * (crit ? 0.95f : 0.7f);
+                    float flash = Mathf.Clamp01(1f - sinceHit / 0.12f) * (crit ? 0.95f : 0.7f);
                     // During the final half second before the shatter, the boss blinks between
                     // 0.85 and 0.2 white every 0.08 s.
                     if (ending & killed && elapsed >= endAt) { flash = Mathf.Max(flash, Mathf.FloorToInt((elapsed - endAt) / 0.08f) % 2 == 0 ? 0.85f : 0.2f); }
@@ -102,7 +102,7 @@ namespace TalleNo.App
                         ChatWindowUI.SetRadius(coin, 13f * U);
                         var face = ChatWindowUI.PlaceBox(coin, 3f * U, 3f * U, 20f * U, 20f * U);
                         face.style.backgroundColor = new Color(1f, 0.85f, 0.29f);
-                        ChatWindowUI.SetRadius(face, TickWatchingSeconds * U);
+                        ChatWindowUI.SetRadius(face, 10f * U);
                         // -π/2 points straight up in screen space, where y grows downward. The
                         // spread is ±1.1 rad around it.
                         float coinDir = -1.5707964f + ((float)rnd.NextDouble() - 0.5f) * 2.2f;
@@ -132,12 +132,12 @@ namespace TalleNo.App
                     // Clamping to the floor makes coins land and stay there rather than fall off
                     // screen.
                     if (posY > coinFx.floor) { posY = coinFx.floor; }
-                    float spin = Mathf.Abs(Mathf.Cos(coinAge * TickWatchingSeconds + coinFx.ph));
+                    float spin = Mathf.Abs(Mathf.Cos(coinAge * 10f + coinFx.ph));
                     coinFx.box.style.left = posX - 13f * U;
                     coinFx.box.style.top = posY - 13f * U;
                     // The width follows |cos|, which fakes a spinning coin; the width never drops
-                    // below BagFxGap.
-                    coinFx.box.style.scale = new Scale(new Vector2(BagFxGap + 0.88f * spin, 1f));
+                    // below 0.12.
+                    coinFx.box.style.scale = new Scale(new Vector2(0.12f + 0.88f * spin, 1f));
                     // A coin is fully opaque until 0.9 s and gone at 1.9 s.
                     coinFx.box.style.opacity = Mathf.Clamp01(1.9f - coinAge);
                 }
@@ -145,7 +145,7 @@ namespace TalleNo.App
                 {
                     float stampAge = elapsed - stampAt;
                     // The stamp slams from 2.6× down to 0.92× over 0.18 s, then settles at 1×.
-                    float stampScale = stampAge < 0.18f ? Mathf.Lerp(2.6f, 0.92f, ChatWindowUI.FfEaseIn(stampAge / 0.18f)) : stampAge < 0.3f ? Mathf.Lerp(0.92f, 1f, (stampAge - 0.18f) / BagFxGap) : 1f;
+                    float stampScale = stampAge < 0.18f ? Mathf.Lerp(2.6f, 0.92f, ChatWindowUI.FfEaseIn(stampAge / 0.18f)) : stampAge < 0.3f ? Mathf.Lerp(0.92f, 1f, (stampAge - 0.18f) / 0.12f) : 1f;
                     stampL.style.opacity = stampAge < 0f ? 0f : Mathf.Clamp01(stampAge / 0.08f);
                     stampL.style.scale = new Scale(new Vector2(stampScale, stampScale));
                     stampL.style.rotate = new Rotate((new Angle(-7f)));
@@ -153,7 +153,7 @@ namespace TalleNo.App
                 if (breakL != null)
                 {
                     float breakAge = elapsed - breakAt;
-                    float breakScale = breakAge < 0.18f ? Mathf.Lerp(1.9f, 0.95f, breakAge / 0.18f) : breakAge < 0.3f ? Mathf.Lerp(0.95f, 1f, (breakAge - 0.18f) / BagFxGap) : 1f;
+                    float breakScale = breakAge < 0.18f ? Mathf.Lerp(1.9f, 0.95f, breakAge / 0.18f) : breakAge < 0.3f ? Mathf.Lerp(0.95f, 1f, (breakAge - 0.18f) / 0.12f) : 1f;
                     breakL.style.scale = new Scale(new Vector2(breakScale, breakScale));
                     breakL.style.rotate = new Rotate((new Angle(-7f)));
                     breakL.style.opacity = breakAge < 1.1f ? 1f : 1f - Mathf.Clamp01((breakAge - 1.1f) / 0.4f);
@@ -181,7 +181,7 @@ namespace TalleNo.App
                         // This aims the pickaxe from its pivot (PX, PY) at the boss; 57.29578
                         // converts radians to degrees. The -225° offset pairs with the +225° used
                         // for the trail arc in ays.
-                        float baseAng = Mathf.Atan2(by + TickWatchingSeconds * U - PY, bx - TickWatchingSeconds * U - PX) * 57.29578f - 225f;
+                        float baseAng = Mathf.Atan2(by + 10f * U - PY, bx - 10f * U - PX) * 57.29578f - 225f;
                         float pickAlpha = 1f;
                         float ang;
                         if (swingT < 0.1f) { ang = baseAng + Mathf.Lerp(40f, 95f, ChatWindowUI.FfEaseOut(swingT / 0.1f)); }
@@ -219,7 +219,7 @@ namespace TalleNo.App
                     float numAge = elapsed - num.at;
                     // The damage number pops from 0.2× to 1.6× (crit) or 1.3× in 0.16 s, then
                     // eases back to 1×.
-                    float numScale = numAge < 0.16f ? Mathf.Lerp(0.2f, num.crit ? 1.6f : 1.3f, ChatWindowUI.FfBack(numAge / 0.16f)) : Mathf.Lerp(num.crit ? 1.6f : 1.3f, 1f, Mathf.Clamp01((numAge - 0.16f) / BagFxGap));
+                    float numScale = numAge < 0.16f ? Mathf.Lerp(0.2f, num.crit ? 1.6f : 1.3f, ChatWindowUI.FfBack(numAge / 0.16f)) : Mathf.Lerp(num.crit ? 1.6f : 1.3f, 1f, Mathf.Clamp01((numAge - 0.16f) / 0.12f));
                     // It rises 46·U over 0.9 s, fades between 0.65 s and 1 s, and is removed after
                     // 1 s.
                     float numY = num.oy - ChatWindowUI.FfEaseOut(numAge / 0.9f) * 46f * U;
@@ -244,7 +244,7 @@ namespace TalleNo.App
                 float ghostNow = Mathf.Lerp(ghostFrom, shownFrac, ChatWindowUI.FfEaseOut((elapsed - ghostAt - 0.25f) / 0.45f));
                 fill.style.width = BW * shownFrac;
                 ghost.style.width = BW * Mathf.Max(ghostNow, shownFrac);
-                barFlash.style.opacity = sinceHit < BagFxGap ? 0.7f : 0f;
+                barFlash.style.opacity = sinceHit < 0.12f ? 0.7f : 0f;
                 // A non-negative timeStop freezes the countdown at that moment.
                 float clock = timeStop >= 0f ? timeStop : elapsed;
                 float remain = Mathf.Max(0f, limitSec - clock);
@@ -254,7 +254,7 @@ namespace TalleNo.App
                 // Rounding up keeps 0.2 s left showing as 1 until time is fully out.
                 tlab.text = Mathf.CeilToInt(remain).ToString() + "초";
                 comboL.style.opacity = ending && elapsed > endAt ? 0f : 1f;
-                float comboScale = sinceHit < BagFxGap ? Mathf.Lerp(1.5f, 1f, sinceHit / BagFxGap) : 1f;
+                float comboScale = sinceHit < 0.12f ? Mathf.Lerp(1.5f, 1f, sinceHit / 0.12f) : 1f;
                 comboL.style.scale = new Scale(new Vector2(comboScale, comboScale));
                 if (ending && cardAt < 0f)
                 {
@@ -265,7 +265,7 @@ namespace TalleNo.App
                 // The card is built once; after that it is only animated.
                 if (cardAt >= 0f && card == null && elapsed >= cardAt)
                 {
-                    card = ChatWindowUI.PlaceBox(over, 30f * U, H * 0.72f, W - ReelCellW * U, 104f * U);
+                    card = ChatWindowUI.PlaceBox(over, 30f * U, H * 0.72f, W - 60f * U, 104f * U);
                     card.AddToClassList("ff-card");
                     ChatWindowUI.AddLabel(card, line1, "ff-card-t");
                     ChatWindowUI.AddLabel(card, line2, "ff-card-g");
@@ -276,7 +276,7 @@ namespace TalleNo.App
                 {
                     float cardT = ChatWindowUI.FfEaseOut((elapsed - cardAt) / 0.35f);
                     card.style.opacity = cardT;
-                    card.style.translate = new Translate((new Length(0f)), (new Length((1f - cardT) * ReelCellW * U)));
+                    card.style.translate = new Translate((new Length(0f)), (new Length((1f - cardT) * 60f * U)));
                     // The overlay closes by itself 2.6 s after the card appears.
                     if (elapsed - cardAt > 2.6f) { Close(); }
                 }

@@ -400,11 +400,11 @@ public partial class ChatWindowUI : MonoBehaviour {
             if (t >= B0 + 0.3f && t < TM) {
                 float k = Prog(B0, TM - B0);
                 for (int i = 4; i >= 1; i--) {
-                    p.fillColor = new Color(1f, 0.78f, 0.47f, BagFxGap);
+                    p.fillColor = new Color(1f, 0.78f, 0.47f, 0.12f);
                     p.BeginPath();
                     // Four translucent discs drawn largest first overlap, so the centre builds up
                     // the most colour.
-                    p.Arc(new Vector2(178f, IY), (14f + BagFxIcon * k) * i / 2f, Angle.Degrees(0f), Angle.Degrees(360f), ArcDirection.Clockwise);
+                    p.Arc(new Vector2(178f, IY), (14f + 16f * k) * i / 2f, Angle.Degrees(0f), Angle.Degrees(360f), ArcDirection.Clockwise);
                     p.Fill(FillRule.NonZero);
                 }
             }
@@ -439,7 +439,7 @@ public partial class ChatWindowUI : MonoBehaviour {
                 float hits = HitFraction();
                 // This branch only runs after the third hit, so hits is always 1 here. The last
                 // segment of the crack grows over 0.4 s, starting 0.05 s after that hit.
-                float len = 50f - BagFxIcon * hits;
+                float len = 50f - 16f * hits;
                 float cy = FACE - len / 2f + 2f;
                 p.strokeColor = new Color(1f, 0.35f, 0.24f, 0.9f * Prog(hitAt[2] + 0.05f, 0.2f));
                 p.lineWidth = 1.6f;
@@ -485,8 +485,8 @@ public partial class ChatWindowUI : MonoBehaviour {
             }
             for (int i = 0; i < 22; i++) {
                 // 22 looping embers, each offset in phase by 0.137, rise 560 px from y 640.
-                float k = (t * BagFxGap + i * 0.137f) % 1f;
-                float x = i * 97 % 380 + Mathf.Sin(t + i) * TickWatchingSeconds;
+                float k = (t * 0.12f + i * 0.137f) % 1f;
+                float x = i * 97 % 380 + Mathf.Sin(t + i) * 10f;
                 float y = 640f - k * 560f;
                 p.fillColor = new Color(1f, (140f + i * 37 % 80) / 255f, 0.24f, 0.7f * Mathf.Sin(k * 3.1415927f));
                 FxRect(p, x, y, 2f, 2f);
@@ -498,7 +498,7 @@ public partial class ChatWindowUI : MonoBehaviour {
             float since = t - RevealAt();
             Vector2 center = new Vector2(190f, 300f);
             float fade = FK(since, 0.05f, 0.5f) * (up ? 1f : 0.65f);
-            int count = up ? 24 : EmblemCount;
+            int count = up ? 24 : 16;
             float spin = t * (up ? 0.45f : 0.28f);
             for (int i = 0; i < count; i++) {
                 for (int j = 0; j < 3; j++) {

@@ -18,7 +18,7 @@ namespace TalleNo.App
                 // so it fires once. A zero-dt frame (freeze or skip) fires nothing.
                 if (prev < TM && tt >= TM)
                 {
-                    Sparks(178f, IY, EmblemCount, new Color[] { new Color(1f, 0.89f, 0.63f), new Color(1f, 0.7f, 0.28f), Color.white }, ReelCellW, 220f, 500f, 0.5f, -Mathf.PI / 2f, 6.28f);
+                    Sparks(178f, IY, 16, new Color[] { new Color(1f, 0.89f, 0.63f), new Color(1f, 0.7f, 0.28f), Color.white }, 60f, 220f, 500f, 0.5f, -Mathf.PI / 2f, 6.28f);
                     Shake(2f, 0.15f);
                 }
 
@@ -49,13 +49,13 @@ namespace TalleNo.App
                         if (last && down)
                         {
                             for (int n = 0; n < 10; n++)
-                                puffs.Add(new Vector4(178f + RandCentered() * 40f, IY - TickWatchingSeconds, tt + Rand() * 0.3f, 0.36f));
+                                puffs.Add(new Vector4(178f + RandCentered() * 40f, IY - 10f, tt + Rand() * 0.3f, 0.36f));
                         }
 
                         if (last && burst)
                         {
-                            for (int n = 0; n < EmblemCount; n++)
-                                puffs.Add(new Vector4(178f + RandCentered() * ReelCellW, IY - TickWatchingSeconds, tt + Rand() * 0.4f, 0.16f));
+                            for (int n = 0; n < 16; n++)
+                                puffs.Add(new Vector4(178f + RandCentered() * 60f, IY - 10f, tt + Rand() * 0.4f, 0.16f));
                         }
                     }
 
@@ -74,8 +74,8 @@ namespace TalleNo.App
                         // without pop and recoil, so the shards start exactly over the ingot they
                         // replace.
                         float grow = HitFraction();
-                        float ih = 50f - BagFxIcon * grow;
-                        float iw = ReelStep + 30f * grow;
+                        float ih = 50f - 16f * grow;
+                        float iw = 66f + 30f * grow;
                         float cy = FACE - ih / 2f + 2f;
                         foreach (FxShard s in shards)
                         {
@@ -111,7 +111,7 @@ namespace TalleNo.App
                                 {
                                     x = Rand() * 380f,
                                     y = -20f - Rand() * 80f,
-                                    vx = RandCentered() * ReelCellW,
+                                    vx = RandCentered() * 60f,
                                     vy = 130f + Rand() * 160f,
                                     r = Rand() * 6f,
                                     w = RandCentered() * 12f,
@@ -152,9 +152,9 @@ namespace TalleNo.App
                 }
 
                 // Items are appended with Add, so trimming from index 0 drops the oldest puffs and
-                // keeps the newest LupinKeep.
-                if (puffs.Count > LupinKeep)
-                    puffs.RemoveRange(0, puffs.Count - LupinKeep);
+                // keeps the newest 40.
+                if (puffs.Count > 40)
+                    puffs.RemoveRange(0, puffs.Count - 40);
             }
 
             /// <summary>매 프레임 — 시간을 진행시키고 카메라·모루·재료·망치·결과물·자막을 갱신한다.</summary>
@@ -247,8 +247,8 @@ namespace TalleNo.App
                 }
                 // Trimmed after summing, so this frame still uses every shake. The oldest entries
                 // go first.
-                if (shakes.Count > LupinKeep)
-                    shakes.RemoveRange(0, shakes.Count - LupinKeep);
+                if (shakes.Count > 40)
+                    shakes.RemoveRange(0, shakes.Count - 40);
 
                 float zoom = FIO(Prog(TM - 0.15f, 0.8f)) * (1f - (built ? FIO(Prog(RevealAt() - 0.7f, 0.6f)) : 0f));
                 float scale = 1f + 0.38f * zoom;
@@ -264,8 +264,8 @@ namespace TalleNo.App
                 Color heatC = Ramp(HeatRamp, heat);
                 float flicker = 0.85f + 0.15f * Mathf.Sin(t * 9f) * Mathf.Sin(t * 3.3f);
                 dim.style.opacity = 0.15f + 0.25f * Prog(hits[0], 2f) + 0.5f * (1f - Prog(0f, 0.35f));
-                fireA.style.unityBackgroundImageTintColor = new Color(1f, 0.51f, 0.2f, (0.3f + BagFxGap * Mathf.Sin(t * 2f)) * flicker);
-                fireB.style.unityBackgroundImageTintColor = new Color(1f, 0.47f, 0.16f, BagFxGap * flicker);
+                fireA.style.unityBackgroundImageTintColor = new Color(1f, 0.51f, 0.2f, (0.3f + 0.12f * Mathf.Sin(t * 2f)) * flicker);
+                fireB.style.unityBackgroundImageTintColor = new Color(1f, 0.47f, 0.16f, 0.12f * flicker);
 
                 float anvA = built && !burst ? 1f - 0.8f * Prog(RevealAt() - 0.3f, 0.5f) : 1f;
                 anvil.style.opacity = anvA;
@@ -275,7 +275,7 @@ namespace TalleNo.App
                 for (int k = 0; k < 3; k++)
                 {
                     if (built && t >= hits[k])
-                        recoil = Mathf.Max(recoil, Mathf.Exp(-(t - hits[k]) * BagFxIcon));
+                        recoil = Mathf.Max(recoil, Mathf.Exp(-(t - hits[k]) * 16f));
                 }
                 anvil.style.translate = new Translate(0f, recoil * 2.5f);
 
@@ -318,9 +318,9 @@ namespace TalleNo.App
                 {
                     float pop = FBack(Prog(TM - 0.15f, 0.35f));
                     float grow = built ? HitFraction() : 0f;
-                    float iw = (ReelStep + 30f * grow) * pop;
-                    float ih = (50f - BagFxIcon * grow) * pop * (1f - 0.25f * recoil);
-                    float jitter = burst && t > hits[2] ? Mathf.Sin(t * ReelCellW) * 1.5f : 0f;
+                    float iw = (66f + 30f * grow) * pop;
+                    float ih = (50f - 16f * grow) * pop * (1f - 0.25f * recoil);
+                    float jitter = burst && t > hits[2] ? Mathf.Sin(t * 60f) * 1.5f : 0f;
                     float cy = FACE - ih / 2f + 2f;
                     float sw = iw * (1f + 0.2f * recoil);
                     FxPlace(ingot, 178f + jitter - sw / 2f, cy - ih / 2f, sw, ih);
@@ -335,7 +335,7 @@ namespace TalleNo.App
                     ingRar.style.unityBackgroundImageTintColor = WithA(Color.Lerp(rc, Color.white, 0.3f), (down ? 0.25f : 0.7f) * glow * (0.8f + 0.2f * Mathf.Sin(t * 12f)));
 
                     float bloom = built && !burst && t >= RevealAt() - 0.5f ? Prog(RevealAt() - 0.5f, 0.5f) : 0f;
-                    FxPlace(ingGlow, 118f - 40f * bloom, cy - ReelCellW - 40f * bloom, 120f + 80f * bloom, 120f + 80f * bloom);
+                    FxPlace(ingGlow, 118f - 40f * bloom, cy - 60f - 40f * bloom, 120f + 80f * bloom, 120f + 80f * bloom);
                     ingGlow.style.unityBackgroundImageTintColor = WithA(Color.Lerp(heatC, Color.white, bloom), Mathf.Min(1f, 0.35f * heat + 0.9f * bloom));
                 }
 
@@ -377,7 +377,7 @@ namespace TalleNo.App
                         for (int g = 0; g < 2; g++)
                         {
                             ghost[g].style.display = DisplayStyle.Flex;
-                            ghost[g].style.rotate = new Rotate(swing.Value - (g == 0 ? TickWatchingSeconds : 5f));
+                            ghost[g].style.rotate = new Rotate(swing.Value - (g == 0 ? 10f : 5f));
                             ghost[g].style.opacity = g == 0 ? 0.25f : 0.45f;
                         }
                     }
@@ -390,11 +390,11 @@ namespace TalleNo.App
                     float rise = FIO(Prog(RevealAt() - 0.2f, 0.6f));
                     float rx = Mathf.Lerp(178f, 190f, rise);
                     float ry = Mathf.Lerp(FACE - 20f, 300f, rise) + (since > 0.8f ? Mathf.Sin(t * 2.4f) * 3f : 0f);
-                    float rs = Mathf.Lerp(ReelCellW, 132f, rise);
+                    float rs = Mathf.Lerp(60f, 132f, rise);
                     revItem.style.display = DisplayStyle.Flex;
                     FxPlace(revItem, rx - rs / 2f, ry - rs / 2f, rs, rs);
                     revWhite.style.unityBackgroundImageTintColor = new Color(1f, 1f, 1f, 1f - Prog(RevealAt(), 0.45f));
-                    FxPlace(revGlow, TickWatchingSeconds, 120f, 360f, 360f);
+                    FxPlace(revGlow, 10f, 120f, 360f, 360f);
                     revGlow.style.opacity = Prog(RevealAt(), 0.4f);
                     revGlow.style.unityBackgroundImageTintColor = WithA(Color.Lerp(rc, Color.white, 0.25f), up ? 0.6f : 0.42f);
                     FxPlace(revAura, rx - rs * 0.8f, ry - rs * 0.8f, rs * 1.6f, rs * 1.6f);
@@ -483,7 +483,7 @@ namespace TalleNo.App
                     {
                         float k = fired.Contains("skip") ? 1f : Prog(at, child.ClassListContains("ap-btns") ? 0.26f : 0.4f);
                         child.style.opacity = k;
-                        child.style.translate = new Translate(0f, TickWatchingSeconds * (1f - FOut(k)));
+                        child.style.translate = new Translate(0f, 10f * (1f - FOut(k)));
                     }
                 }
 
@@ -666,7 +666,7 @@ namespace TalleNo.App
 
             internal float TCard()
             {
-                return TReveal() + BagFxGap;
+                return TReveal() + 0.12f;
             }
 
             internal float TStamp()

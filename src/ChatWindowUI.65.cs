@@ -57,7 +57,7 @@ namespace TalleNo.App
                     // Alpha drops from 0.55 to 0.22 as cooling completes. It is scaled by a
                     // flicker between 0.2 and 1.0, with the phase offset by i so the embers don't
                     // pulse together.
-                    p.fillColor = new Color(1f, 0.27f, BagFxGap, 0.55f * (1f - cool * 0.6f) * (0.6f + 0.4f * Mathf.Sin(t * 9f + i)));
+                    p.fillColor = new Color(1f, 0.27f, 0.12f, 0.55f * (1f - cool * 0.6f) * (0.6f + 0.4f * Mathf.Sin(t * 9f + i)));
                     FxRect(p, x, y, 2f + (float)rng.NextDouble() * 5f, 1.5f);
                 }
             }
@@ -71,7 +71,7 @@ namespace TalleNo.App
                     var painter = new StreamPainter { p = p };
                     float tilt = TiltAngle(t);
                     Vector2 from = bcy(LIP + new Vector2(6f, 2f), tilt);
-                    Vector2 ctrl = from + new Vector2(12f, BagFxIcon);
+                    Vector2 ctrl = from + new Vector2(12f, 16f);
                     Vector2 to = SPRUE;
                     float head = FOut(FK(t, TPour(), 0.16f));
                     float tail = FK(t, TPourEnd(), 0.22f);
@@ -109,7 +109,7 @@ namespace TalleNo.App
                         p.strokeColor = Color.Lerp(dim, hot, 0.3f);
                         // This is stroked per segment, so the core widens toward the sprue as i/24
                         // grows.
-                        p.lineWidth = Mathf.Lerp(TickWatchingSeconds, 6.5f, i / 24f) * thin;
+                        p.lineWidth = Mathf.Lerp(10f, 6.5f, i / 24f) * thin;
                         p.BeginPath();
                         p.MoveTo(path.pts[i - 1]);
                         p.LineTo(path.pts[i]);
@@ -136,9 +136,9 @@ namespace TalleNo.App
                     // centre.
                     for (int ring = 4; ring >= 1; ring--)
                     {
-                        p.fillColor = WithA(hot, BagFxGap);
+                        p.fillColor = WithA(hot, 0.12f);
                         p.BeginPath();
-                        p.Arc(to, TickWatchingSeconds * ring, Angle.Degrees(0f), Angle.Degrees(360f), ArcDirection.Clockwise);
+                        p.Arc(to, 10f * ring, Angle.Degrees(0f), Angle.Degrees(360f), ArcDirection.Clockwise);
                         p.Fill(FillRule.NonZero);
                     }
                 }
@@ -183,7 +183,7 @@ namespace TalleNo.App
                         p.BeginPath();
                         p.Arc(new Vector2(q.x, q.y), q.sz * (0.5f + fade * 0.5f), Angle.Degrees(0f), Angle.Degrees(360f), ArcDirection.Clockwise);
                         p.Fill(FillRule.NonZero);
-                        p.fillColor = WithA(q.c, fade * BagFxGap);
+                        p.fillColor = WithA(q.c, fade * 0.12f);
                         p.BeginPath();
                         p.Arc(new Vector2(q.x, q.y), q.sz * 2f, Angle.Degrees(0f), Angle.Degrees(360f), ArcDirection.Clockwise);
                         p.Fill(FillRule.NonZero);
@@ -202,7 +202,7 @@ namespace TalleNo.App
                     if (k < 0f || k > 1f) continue;
                     float radius = puff.r0 + k * 34f;
                     float age = t - puff.at;
-                    Color tint = puff.dark ? new Color(BagFxGap, 0.09f, 0.085f) : new Color(0.92f, 0.93f, 0.95f);
+                    Color tint = puff.dark ? new Color(0.12f, 0.09f, 0.085f) : new Color(0.92f, 0.93f, 0.95f);
                     // Six stacked discs, largest first, give the puff a soft edge. Position is
                     // derived from velocity times age rather than stored.
                     for (int ring = 6; ring >= 1; ring--)
@@ -238,7 +238,7 @@ namespace TalleNo.App
                         {
                             p.strokeColor = new Color(0.88f, 0.22f, 0.22f, 1f - k);
                             p.lineWidth = 3f;
-                            for (int i = 0; i < EmblemCount; i++)
+                            for (int i = 0; i < 16; i++)
                             {
                                 // Dashes start 22.5° apart and each covers 14°, leaving 8.5° gaps.
                                 float start = i * 22.5f;
@@ -353,12 +353,12 @@ namespace TalleNo.App
                     {
                         landed++;
                         Vector2 mouth = bcy(OPEN + new Vector2(0f, 4f), 0f);
-                        Spray(mouth.x + RandSigned() * 20f, mouth.y, lots > 1 ? 3 : 7, bcw(tt, 1f), bcw(tt, 0.8f), ReelCellW, 200f, 900f, 0.6f);
+                        Spray(mouth.x + RandSigned() * 20f, mouth.y, lots > 1 ? 3 : 7, bcw(tt, 1f), bcw(tt, 0.8f), 60f, 200f, 900f, 0.6f);
                         ripples.Add(new Vector2(RandSigned() * 24f, tt));
                         // Impulses alternate in sign per drop, and are softened to 30% when lots >
                         // 1.
                         wobV += (i % 2 == 1 ? 0.6f : -0.6f) * (lots > 1 ? 0.3f : 1f);
-                        Shake(lots > 1 ? 0.6f : 1.6f, BagFxGap);
+                        Shake(lots > 1 ? 0.6f : 1.6f, 0.12f);
                     }
                 }
                 // This is a damped spring with stiffness 90 and damping 6. Velocity is updated
@@ -378,10 +378,10 @@ namespace TalleNo.App
                     Vector2 mouth = bcy(OPEN, TiltAngle(tt));
                     parts.Add(new FxQ
                     {
-                        x = mouth.x + RandSigned() * ReelCellW,
+                        x = mouth.x + RandSigned() * 60f,
                         y = mouth.y,
                         vx = RandSigned() * 30f,
-                        vy = -50f - Rand01() * ReelCellW,
+                        vy = -50f - Rand01() * 60f,
                         g = -20f,
                         life = 1.1f + Rand01(),
                         sz = 1f + Rand01() * 1.6f,
@@ -395,7 +395,7 @@ namespace TalleNo.App
                     {
                         x = -40f + Rand01() * 460f,
                         y = 560f,
-                        vx = RandSigned() * TickWatchingSeconds,
+                        vx = RandSigned() * 10f,
                         vy = -25f - Rand01() * 25f,
                         g = 0f,
                         life = 3f + Rand01() * 2f,
@@ -421,7 +421,7 @@ namespace TalleNo.App
                         {
                             x = MC.x + RandSigned() * 80f,
                             y = MC.y - 40f + Rand01() * 50f,
-                            vx = RandSigned() * BagFxIcon,
+                            vx = RandSigned() * 16f,
                             vy = -30f - Rand01() * 30f,
                             r0 = 6f + Rand01() * 8f,
                             at = tt,
@@ -442,7 +442,7 @@ namespace TalleNo.App
                 {
                     HitStop(0.16f);
                     Shake(3f, 0.3f);
-                    Spray(SPRUE.x, SPRUE.y + 20f, 14, new Color(0.48f, 0.1f, 0.04f), new Color(0.16f, 0.1f, 0.08f), ReelCellW, 200f, 700f, 0.7f);
+                    Spray(SPRUE.x, SPRUE.y + 20f, 14, new Color(0.48f, 0.1f, 0.04f), new Color(0.16f, 0.1f, 0.08f), 60f, 200f, 700f, 0.7f);
                 }
                 if (prev < TCool() && tt >= TCool())
                 {
@@ -460,7 +460,7 @@ namespace TalleNo.App
                             dark = burst,
                         });
                     }
-                    Spray(MC.x, MC.y - 30f, EmblemCount,
+                    Spray(MC.x, MC.y - 30f, 16,
                         burst ? new Color(0.54f, 0.16f, 0.06f) : new Color(1f, 0.7f, 0.35f),
                         burst ? new Color(0.23f, 0.13f, 0.1f) : new Color(1f, 0.88f, 0.63f),
                         30f, 110f, 300f, 0.5f);
@@ -539,9 +539,9 @@ namespace TalleNo.App
                             {
                                 x = MC.x + RandSigned() * 180f,
                                 y = MC.y + RandSigned() * 110f,
-                                vx = RandSigned() * ReelCellW,
+                                vx = RandSigned() * 60f,
                                 vy = -20f - Rand01() * 50f,
-                                r0 = 14f + Rand01() * BagFxIcon,
+                                r0 = 14f + Rand01() * 16f,
                                 at = tt + Rand01() * 0.2f,
                                 life = 1.8f + Rand01() * 0.8f,
                                 dark = true,
@@ -551,11 +551,11 @@ namespace TalleNo.App
                     else
                     {
                         Flash(Color.white, 0.85f, 0.4f);
-                        Spray(MC.x, MC.y, LupinKeep, rc, Color.Lerp(rc, Color.white, 0.5f), 150f, 460f, 380f, 0.9f);
+                        Spray(MC.x, MC.y, 40, rc, Color.Lerp(rc, Color.white, 0.5f), 150f, 460f, 380f, 0.9f);
                     }
-                    // On failure there are 70 dark mould chunks; on success there are LupinKeep
+                    // On failure there are 70 dark mould chunks; on success there are 40
                     // light ones.
-                    for (int i = 0; i < (burst ? 70 : LupinKeep); i++)
+                    for (int i = 0; i < (burst ? 70 : 40); i++)
                     {
                         parts.Add(new FxQ
                         {
@@ -577,7 +577,7 @@ namespace TalleNo.App
                 if (burst && prev < TReveal() + 0.32f && tt >= TReveal() + 0.32f)
                 {
                     Shake(4f, 0.25f);
-                    Spray(MC.x, MC.y + 90f, EmblemCount, new Color(0.16f, 0.1f, 0.08f), new Color(0.35f, 0.16f, 0.09f), 40f, 140f, 900f, 0.6f);
+                    Spray(MC.x, MC.y + 90f, 16, new Color(0.16f, 0.1f, 0.08f), new Color(0.35f, 0.16f, 0.09f), 40f, 140f, 900f, 0.6f);
                 }
                 if (burst && prev < TReveal() + 0.8f && tt >= TReveal() + 0.8f)
                 {
@@ -590,7 +590,7 @@ namespace TalleNo.App
                             y = MC.y + 44f,
                             vx = RandSigned() * 20f,
                             vy = -30f - Rand01() * 30f,
-                            r0 = TickWatchingSeconds + Rand01() * TickWatchingSeconds,
+                            r0 = 10f + Rand01() * 10f,
                             at = tt,
                             life = 1.6f,
                             dark = true,
@@ -616,8 +616,8 @@ namespace TalleNo.App
                         confs.Add(new FxConf
                         {
                             x = Rand01() * width,
-                            y = -20f - Rand01() * ReelCellW,
-                            vx = RandSigned() * ReelCellW,
+                            y = -20f - Rand01() * 60f,
+                            vx = RandSigned() * 60f,
                             vy = 120f + Rand01() * 160f,
                             r = Rand01() * 6f,
                             w = RandSigned() * 12f,
@@ -664,7 +664,7 @@ namespace TalleNo.App
                 if (steam.Count > 80) steam.RemoveRange(0, steam.Count - 80);
                 if (glints.Count > 60) glints.RemoveRange(0, glints.Count - 60);
                 if (beams.Count > 60) beams.RemoveRange(0, beams.Count - 60);
-                if (bubbles.Count > LupinKeep) bubbles.RemoveRange(0, bubbles.Count - LupinKeep);
+                if (bubbles.Count > 40) bubbles.RemoveRange(0, bubbles.Count - 40);
             }
 
             // 描画中に持ち回る筆と割れ目の段ごとの進み具合、注ぎの筆と点列。

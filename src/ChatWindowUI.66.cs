@@ -85,10 +85,10 @@ namespace TalleNo.App
                     // calls must stay fixed.
                     var rr = new System.Random(i * 31 + 7);
                     float fromX = 30f + (float)rr.NextDouble() * 200f;
-                    var a2 = bcy(OPEN + new Vector2(0, BagFxIcon), 0f);
+                    var a2 = bcy(OPEN + new Vector2(0, 16f), 0f);
                     float x = Mathf.Lerp(fromX, a2.x + ((float)rr.NextDouble() - 0.5f) * 30f, p);
-                    // The arc lifts the ore by ReelCellW at its midpoint, p = 0.5.
-                    float y = Mathf.Lerp(-40f, a2.y, p) - Mathf.Sin(p * Mathf.PI) * ReelCellW;
+                    // The arc lifts the ore by 60 px at its midpoint, p = 0.5.
+                    float y = Mathf.Lerp(-40f, a2.y, p) - Mathf.Sin(p * Mathf.PI) * 60f;
                     ores[i].style.display = DisplayStyle.Flex;
                     FxPlace(ores[i], x - 13, y - 13, 26, 26);
                     ores[i].style.rotate = new StyleRotate(new Rotate(p * (4f + (float)rr.NextDouble() * 4f) * Mathf.Rad2Deg));
@@ -126,7 +126,7 @@ namespace TalleNo.App
                     var fc = bcw(t, 0.9f);
                     // Cool is squared so the colour shifts slowly at first.
                     fillSil.style.unityBackgroundImageTintColor = new StyleColor(Color.Lerp(fc, fcf, cool * cool));
-                    fillDet.style.opacity = (burst ? BagFxGap : 0.32f) * (1f - cool);
+                    fillDet.style.opacity = (burst ? 0.12f : 0.32f) * (1f - cool);
                     fillGlow.style.opacity = melt > 0f ? (1f - cool) * 0.9f : 0f;
                     fillGlow.style.unityBackgroundImageTintColor = new StyleColor(WithA(fc, 0.6f));
                     // It starts at TCool() + 0.36 and lasts 0.54, so it ends at TCool() + 0.9,
@@ -179,7 +179,7 @@ namespace TalleNo.App
                     // The slag sinks 44 px over 0.32 s, then bobs up to 6 px over 0.25 s. The
                     // halves part from 0.8 s.
                     float flL = MC.y + 44f * rise * rise - (crt > 0.32f ? 6f * Mathf.Sin(FK(crt, 0.32f, 0.25f) * Mathf.PI) : 0f);
-                    float sep = FOut(FK(crt, 0.8f, 0.5f)) * BagFxIcon;
+                    float sep = FOut(FK(crt, 0.8f, 0.5f)) * 16f;
                     slagL.style.display = slagR.style.display = DisplayStyle.Flex;
                     // Each half is 54 wide, and the shared 108-wide image is offset 0 or −54 so
                     // each side shows its own half.
@@ -193,8 +193,8 @@ namespace TalleNo.App
                 // 화면 번쩍임
                 float fa = 0f; var fcl = Color.white;
                 // The strongest active flash wins, along with its colour. It ramps up over the
-                // first BagFxGap of its life, then down.
-                foreach (var f in flashes) { float a = (t - f.Item3) / f.Item4; if (a < 0f || a > 1f) continue; float v = f.Item2 * (a < BagFxGap ? a / BagFxGap : 1f - (a - BagFxGap) / 0.88f); if (v > fa) { fa = v; fcl = f.Item1; } }
+                // first 0.12 of its life, then down.
+                foreach (var f in flashes) { float a = (t - f.Item3) / f.Item4; if (a < 0f || a > 1f) continue; float v = f.Item2 * (a < 0.12f ? a / 0.12f : 1f - (a - 0.12f) / 0.88f); if (v > fa) { fa = v; fcl = f.Item1; } }
                 flash.style.backgroundColor = fcl; flash.style.opacity = fa;
 
                 // 캡션
@@ -220,7 +220,7 @@ namespace TalleNo.App
                             mi.style.scale = new StyleScale(new Scale(Vector2.one * (nn < 0.6f ? Mathf.Lerp(0.3f, 1.15f, nn / 0.6f) : Mathf.Lerp(1.15f, 1f, (nn - 0.6f) / 0.4f))));
                         }
                     }
-                    if (ue.ClassListContains("ap-btns") && ue.userData is float bt2) { float nb = FK(t, bt2, 0.26f); ue.style.opacity = nb; ue.style.translate = new StyleTranslate(new Translate(0f, TickWatchingSeconds * (1f - nb))); }
+                    if (ue.ClassListContains("ap-btns") && ue.userData is float bt2) { float nb = FK(t, bt2, 0.26f); ue.style.opacity = nb; ue.style.translate = new StyleTranslate(new Translate(0f, 10f * (1f - nb))); }
                 }
                 // The skip hint hides at TButtons(), after which a skip does nothing.
                 skipTip.style.opacity = t >= TButtons() ? 0f : 1f;
@@ -296,7 +296,7 @@ namespace TalleNo.App
             internal void beh(UnityEngine.UIElements.Painter2D p, float w, float h){
                 // 상자 뒤의 은은한 후광(흔드는 중엔 없다)
                 if (phase != "shake") {
-                    for (int g = 4; g >= 1; g--) { var gc = gold; gc.a = 0.08f; p.fillColor = gc; p.BeginPath(); p.Arc(new Vector2(cx, cy - TickWatchingSeconds), 18f * g, new UnityEngine.UIElements.Angle(0f), new UnityEngine.UIElements.Angle(360f), UnityEngine.UIElements.ArcDirection.Clockwise); p.Fill(UnityEngine.UIElements.FillRule.NonZero); }
+                    for (int g = 4; g >= 1; g--) { var gc = gold; gc.a = 0.08f; p.fillColor = gc; p.BeginPath(); p.Arc(new Vector2(cx, cy - 10f), 18f * g, new UnityEngine.UIElements.Angle(0f), new UnityEngine.UIElements.Angle(360f), UnityEngine.UIElements.ArcDirection.Clockwise); p.Fill(UnityEngine.UIElements.FillRule.NonZero); }
                 }
                 // 금화 — 도는 타원으로 그린다
                 foreach (var c in coins) {
@@ -316,7 +316,7 @@ namespace TalleNo.App
                     float rx = Mathf.Cos(Sp() * 26f); float w2 = Mathf.Max(0.08f, Mathf.Abs(rx)) * 26f;
                     p.fillColor = rx > 0 ? gold : new Color(0.69f, 0.54f, 0.13f);
                     p.BeginPath();
-                    for (int i = 0; i <= EmblemCount; i++) { float a = i * Mathf.PI * 2f / BagFxIcon; var v = new UnityEngine.Vector2(cx + Mathf.Cos(a) * w2, fy + Mathf.Sin(a) * 26f); if (i == 0) p.MoveTo(v); else p.LineTo(v); }
+                    for (int i = 0; i <= 16; i++) { float a = i * Mathf.PI * 2f / 16f; var v = new UnityEngine.Vector2(cx + Mathf.Cos(a) * w2, fy + Mathf.Sin(a) * 26f); if (i == 0) p.MoveTo(v); else p.LineTo(v); }
                     p.ClosePath(); p.Fill(UnityEngine.UIElements.FillRule.NonZero);
                 }
             }
@@ -333,7 +333,7 @@ namespace TalleNo.App
                 if (resp != null) {
                     bec.Sys("골드 상자 — " + (resp.minutes > 0 ? "" : "") + "기본 " + AmtStr(resp.@base) + " × " + resp.mul.ToString("0.#") + (resp.doubles > 0 ? " · 더블 " + resp.doubles + "번" : "") + " = +" + AmtStr(resp.amount) + " 골드");
                     // 배율이 높을수록 큰 소식
-                    bec.Toast("+" + AmtStr(resp.amount) + " 골드", "골드 상자 ×" + resp.mul.ToString("0.#") + (resp.doubles > 0 ? " · 더블 " + resp.doubles : ""), true, gold, "chest_gold", resp.mul >= 50f ? 3 : resp.mul >= TickWatchingSeconds ? 2 : resp.mul >= 3f ? 1 : 0, null, 0, false);
+                    bec.Toast("+" + AmtStr(resp.amount) + " 골드", "골드 상자 ×" + resp.mul.ToString("0.#") + (resp.doubles > 0 ? " · 더블 " + resp.doubles : ""), true, gold, "chest_gold", resp.mul >= 50f ? 3 : resp.mul >= 10f ? 2 : resp.mul >= 3f ? 1 : 0, null, 0, false);
                 }
             }
             internal void Arp(){

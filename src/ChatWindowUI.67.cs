@@ -41,7 +41,7 @@ namespace TalleNo.App
                 var sz = hasFrames ? 56f : 36f;
                 chest.style.left = cx - sz;
                 chest.style.top = cy - sz;
-                amt.style.top = cy + ReelCellW;
+                amt.style.top = cy + 60f;
                 row.style.top = cy + 112f;
                 cap.style.top = cy + 176f;
                 cap2.style.top = cy + 198f;
@@ -81,7 +81,7 @@ namespace TalleNo.App
                 {
                     var sp = Sp();
                     chest.style.translate = new Translate(
-                        Mathf.Sin(sp * ReelCellW) * (2f + sp * TickWatchingSeconds), 0f);
+                        Mathf.Sin(sp * 60f) * (2f + sp * 10f), 0f);
                     chest.style.rotate = new Rotate(
                         Mathf.Sin(sp * 50f) * (2f + sp * 6f));
                     Frame(sp < 0.45f ? 0 : 1);
@@ -101,9 +101,9 @@ namespace TalleNo.App
                 else if (phase == "burst")
                 {
                     var bt = Sp();
-                    // This is a half-sine pulse over 0.25 s. It peaks at 1 + BagFxGap at 0.125 s.
+                    // This is a half-sine pulse over 0.25 s. It peaks at 1 + 0.12 at 0.125 s.
                     // After 0.25 s the sine of π keeps the scale at 1.
-                    var sc = 1f + BagFxGap * Mathf.Sin(Mathf.Min(1f, bt / 0.25f) * Mathf.PI);
+                    var sc = 1f + 0.12f * Mathf.Sin(Mathf.Min(1f, bt / 0.25f) * Mathf.PI);
                     chest.style.scale = new Scale(new Vector2(sc, sc));
                     Frame(bt < 0.08f ? 2 : bt < 0.18f ? 3 : 4);
                     if (bt < 0.5f && rnd.NextDouble() < 0.5) Burst(3, 300f);
@@ -169,16 +169,16 @@ namespace TalleNo.App
                         amt.text = AmtStr(amount) + "<size=14><color=#FFFFFF> 골드</color></size>";
                         var m = muls[target];
                         // Only the last multiplier counts as a jackpot. Any multiplier ≥
-                        // TickWatchingSeconds gets the gold caption.
+                        // 10 gets the gold caption.
                         var jp = target == muls.Length - 1;
                         cap.text = jp ? "잭팟!!! ×" + m.ToString("0.#")
-                            : m >= TickWatchingSeconds ? "대박! ×" + m.ToString("0.#") : "×" + m.ToString("0.#");
-                        cap.style.color = m >= TickWatchingSeconds ? gold : Color.white;
+                            : m >= 10f ? "대박! ×" + m.ToString("0.#") : "×" + m.ToString("0.#");
+                        cap.style.color = m >= 10f ? gold : Color.white;
                         // The near-miss line appears only when the ladder lands one below the top
                         // multiplier.
                         cap2.text = target == muls.Length - 2
                             ? "×" + muls[muls.Length - 1].ToString("0") + " 이 바로 옆이었는데…" : "";
-                        Burst(m >= TickWatchingSeconds ? 90 : 30, 600f);
+                        Burst(m >= 10f ? 90 : 30, 600f);
                         Arp();
                     }
                     else
@@ -711,7 +711,7 @@ namespace TalleNo.App
                         {
                             var ang = ro + i * 6.283f / n;
                             var s = 0.045f;
-                            var len = 70f + 65f * j + TickWatchingSeconds * (i * 53 % 5);
+                            var len = 70f + 65f * j + 10f * (i * 53 % 5);
                             var c = new Color(1f, 0.84f, 0.43f, 0.11f * rays);
                             p.fillColor = c;
                             p.BeginPath();

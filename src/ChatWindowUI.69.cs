@@ -74,8 +74,8 @@ namespace TalleNo.App
                 q.style.rotate = new StyleRotate(new Rotate(6f * Mathf.Sin(t * 6f)));
                 // 진행 게이지
                 float g = ApK(t, 0.42f, 1.5f);
-                // The bar stays at 0% until g passes BagFxGap and reaches 100% at BagFxGap + 0.88.
-                float gp = Mathf.Clamp01((g - BagFxGap) / 0.88f);
+                // The bar stays at 0% until g passes 0.12 and reaches 100% at 0.12 + 0.88.
+                float gp = Mathf.Clamp01((g - 0.12f) / 0.88f);
                 float pOp = Mathf.Clamp01((t - 0.2f) / 0.25f) * (1f - ApK(t, e, 0.16f));
                 pt.style.top = CY + 146; pt.style.opacity = pOp;
                 pb.style.top = CY + 171; pb.style.left = CX - 75; pb.style.opacity = pOp;
@@ -104,7 +104,7 @@ namespace TalleNo.App
                     {
                         L2 = new Vector2(CX, CY);
                         float k43 = ApOut(ApK(t, 1.92f, 0.22f));
-                        uSt = 1.45f + 0.45f * k43; opSt = 1f + BagFxGap * k43;
+                        uSt = 1.45f + 0.45f * k43; opSt = 1f + 0.12f * k43;
                         float sh = ApK(t, 2.1399999f, 0.24f);
                         // The shake starts at ±5 px and decays to zero over 0.24 s.
                         if (sh > 0f && sh < 1f) { float a = (1f - sh) * 2.5f; L2 += new Vector2(RandSigned() * a * 2, RandSigned() * a * 2); }
@@ -176,7 +176,7 @@ namespace TalleNo.App
                 {
                     // sparked makes the burst fire once, and skipping sets it to suppress the
                     // burst.
-                    if (!sparked) { sparked = true; Burst(CX, CY, 18, new Color(1f, 0.91f, 0.66f), Color.white, ReelCellW, 130f); }
+                    if (!sparked) { sparked = true; Burst(CX, CY, 18, new Color(1f, 0.91f, 0.66f), Color.white, 60f, 130f); }
                     float k5 = ApK(t, e, 0.38f);
                     flash.style.backgroundColor = Color.white;
                     // The flash rises to 0.55 in the first 15% of its time, then fades linearly.
@@ -186,7 +186,7 @@ namespace TalleNo.App
                     {
                         // The reveal circle grows from radius 56. rimg is offset by the mask's own
                         // position, so the image stays still while the mask grows.
-                        float rr = 56f + ReelStep * ApOut(kc);
+                        float rr = 56f + 66f * ApOut(kc);
                         rmask.style.display = DisplayStyle.Flex;
                         rmask.style.left = CX - rr; rmask.style.top = CY - rr;
                         rmask.style.width = 2 * rr; rmask.style.height = 2 * rr;
@@ -291,7 +291,7 @@ namespace TalleNo.App
                                 r.landed = true;
                                 var bp = CenterOf(r.bd);
                                 if (r.g == 4) Burst(bp.x, bp.y, 8, col5, new Color(1f, 0.91f, 0.66f), 20f, 50f);
-                                else if (r.g == 3) Burst(bp.x, bp.y, 4, col5, new Color(1f, 0.91f, 0.66f), BagFxIcon, 36f);
+                                else if (r.g == 3) Burst(bp.x, bp.y, 4, col5, new Color(1f, 0.91f, 0.66f), 16f, 36f);
                             }
                         }
                         else { r.bd.style.opacity = 0f; r.shine.style.display = DisplayStyle.None; }
@@ -321,7 +321,7 @@ namespace TalleNo.App
                                     at = t + Rnd01() * .35f, life = 1.6f + Rnd01() * 1.2f, c = new[] { new Color(1f, .79f, .24f), new Color(.88f, .22f, .22f), new Color(.31f, .7f, .91f), new Color(.18f, .66f, .31f), new Color(.61f, .42f, .88f) }[i % 5] });
                         }
                         else if (tier == 2) Burst(bp.x, bp.y, 10, new Color(.94f, .55f, 0), new Color(1f, .91f, .66f), 24f, 70f);
-                        else if (tier == 1) Burst(bp.x, bp.y, 5, new Color(.18f, .66f, .31f), Color.white, BagFxIcon, 40f);
+                        else if (tier == 1) Burst(bp.x, bp.y, 5, new Color(.18f, .66f, .31f), Color.white, 16f, 40f);
                     }
                     if (tier >= 2)
                     {
@@ -343,7 +343,7 @@ namespace TalleNo.App
                     }
                     float kbtn = ApK(t, ButtonsAt(), 0.26f);
                     btns.style.display = kbtn > 0 ? DisplayStyle.Flex : DisplayStyle.None;
-                    btns.style.opacity = kbtn; btns.style.translate = new StyleTranslate(new Translate(0, TickWatchingSeconds * (1 - kbtn)));
+                    btns.style.opacity = kbtn; btns.style.translate = new StyleTranslate(new Translate(0, 10f * (1 - kbtn)));
                     // The buttons ignore clicks until fully faded in.
                     btns.pickingMode = kbtn < 1 ? PickingMode.Ignore : PickingMode.Position;
                     skipTip.style.opacity = 1f - ApK(t, ButtonsAt(), 0.15f);

@@ -72,10 +72,10 @@ namespace TalleNo.App
                 {
                     if (stamp.panel == null) { sj.Pause(); return; }
                     float a = Time.realtimeSinceStartup - s0;
-                    // Drops from 1.9x to 0.95x over 0.18s, then settles toward 1x, using BagFxGap
+                    // Drops from 1.9x to 0.95x over 0.18s, then settles toward 1x, using 0.12s
                     // as the length of that second step.
                     float s = a < 0.18f ? Mathf.Lerp(1.9f, 0.95f, a / 0.18f)
-                        : a < 0.3f ? Mathf.Lerp(0.95f, 1f, (a - 0.18f) / BagFxGap) : 1f;
+                        : a < 0.3f ? Mathf.Lerp(0.95f, 1f, (a - 0.18f) / 0.12f) : 1f;
                     stamp.style.scale = new Scale(new Vector2(s, s));
                     stamp.style.rotate = new Rotate(-8f);
                     // Fully visible until 1.1s, then fades over 0.4s and is removed at 1.5s.
@@ -213,7 +213,7 @@ namespace TalleNo.App
                 pop.AddToClassList("dg-dmg");
                 if (crit) pop.AddToClassList("dg-dmg-crit");
                 pop.pickingMode = PickingMode.Ignore;
-                float px = ReelCellW + (float)rnd.NextDouble() * 140f;
+                float px = 60f + (float)rnd.NextDouble() * 140f;
                 float py = 40f + (float)rnd.NextDouble() * 40f;
                 pop.style.left = px; pop.style.top = py;
                 wrap.Add(pop);

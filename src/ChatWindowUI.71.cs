@@ -29,7 +29,7 @@ namespace TalleNo.App
                     {
                         float s = t < 0.3f ? FfBack(t / 0.3f) : 1f;
                         // Shake begins at 0.6 s and reaches full 4 U amplitude at 1.2 s.
-                        float shake = t > 0.6f ? Mathf.Sin(t * ReelCellW) * 4f * U * Mathf.Clamp01((t - 0.6f) / 0.6f) : 0f;
+                        float shake = t > 0.6f ? Mathf.Sin(t * 60f) * 4f * U * Mathf.Clamp01((t - 0.6f) / 0.6f) : 0f;
                         ticket.style.scale = new Scale(new Vector2(s, s));
                         ticket.style.translate = new Translate(shake, 0f);
                         ticket.style.rotate = new Rotate(-5f + shake * 0.3f);
@@ -48,12 +48,12 @@ namespace TalleNo.App
                         {
                             // Halves spread sideways linearly in d while their vertical offset is
                             // quadratic in d.
-                            half.style.translate = new Translate(side * (40f + 260f * d) * U, (300f * d * d - ReelCellW * d) * U);
+                            half.style.translate = new Translate(side * (40f + 260f * d) * U, (300f * d * d - 60f * d) * U);
                             half.style.rotate = new Rotate(side * 80f * d - 5f);
                             // Halves are fully transparent at d = 0.9, which is t = 2.15.
                             half.style.opacity = 1f - Mathf.Clamp01((d - 0.4f) / 0.5f);
                         }
-                        flash.style.opacity = d < BagFxGap ? 0.8f * (1f - d / BagFxGap) : 0f;
+                        flash.style.opacity = d < 0.12f ? 0.8f * (1f - d / 0.12f) : 0f;
                         foreach (var piece in fl)
                         {
                             // Item3 is each fragment's lifetime. Past it, the fragment stays
@@ -66,7 +66,7 @@ namespace TalleNo.App
                             {
                                 float k = d / piece.Item3;
                                 piece.Item1.style.opacity = 1f - k;
-                                piece.Item1.style.translate = new Translate(piece.Item2.x * d, piece.Item2.y * d - ReelCellW * U * d * d);
+                                piece.Item1.style.translate = new Translate(piece.Item2.x * d, piece.Item2.y * d - 60f * U * d * d);
                                 // Fragments shrink to 0.3 of their size by the end of their
                                 // lifetime.
                                 piece.Item1.style.scale = new Scale(Vector2.one * (1f - k * 0.7f));
@@ -122,7 +122,7 @@ namespace TalleNo.App
                         // UI y grows downward, so -π/2 points straight up. The spread is ±0.8 rad
                         // around it.
                         float ang = -Mathf.PI / 2f + ((float)rnd.NextDouble() - 0.5f) * 1.6f;
-                        float speed = (ReelCellW + (float)rnd.NextDouble() * 90f) * U;
+                        float speed = (60f + (float)rnd.NextDouble() * 90f) * U;
                         // Dot sizes range from 12 to 26 U.
                         float size = (12f + (float)rnd.NextDouble() * 14f) * U;
                         VisualElement dot = MakeBox(biv._root, tgt.x - size / 2f, tgt.y - size / 2f, size, size);
@@ -143,8 +143,8 @@ namespace TalleNo.App
                     }
                     if (biv._noticeLine != null)
                     {
-                        // The notice line pops from 1.35 back to 1 over BagFxGap.
-                        float s = since < BagFxGap ? Mathf.Lerp(1.35f, 1f, since / BagFxGap) : 1f;
+                        // The notice line pops from 1.35 back to 1 over 0.12 s.
+                        float s = since < 0.12f ? Mathf.Lerp(1.35f, 1f, since / 0.12f) : 1f;
                         biv._noticeLine.style.scale = new Scale(new Vector2(s, s));
                     }
                     foreach (VisualElement edge in frame)
@@ -323,7 +323,7 @@ namespace TalleNo.App
                         slot.style.width = 32f;
                         slot.style.height = 32f;
                         slot.style.marginRight = 4f;
-                        slot.style.borderTopLeftRadius = slot.style.borderTopRightRadius = slot.style.borderBottomLeftRadius = slot.style.borderBottomRightRadius = BagFxIcon;
+                        slot.style.borderTopLeftRadius = slot.style.borderTopRightRadius = slot.style.borderBottomLeftRadius = slot.style.borderBottomRightRadius = 16f;
                         slot.style.borderTopWidth = slot.style.borderRightWidth = slot.style.borderBottomWidth = slot.style.borderLeftWidth = 1.5f;
                         Color line = new Color(0.79f, 0.82f, 0.85f);
                         slot.style.borderTopColor = slot.style.borderRightColor = slot.style.borderBottomColor = slot.style.borderLeftColor = line;

@@ -175,7 +175,7 @@ namespace TalleNo.App
                     // thin white core, so each narrower stroke lands on top.
                     p.lineCap = LineCap.Round;
                     p.strokeColor = WithA(matC, alpha * 0.22f);
-                    p.lineWidth = BagFxIcon;
+                    p.lineWidth = 16f;
                     p.BeginPath();
                     p.MoveTo(from);
                     p.LineTo(to);
@@ -198,7 +198,7 @@ namespace TalleNo.App
                         // Cubic ease-in makes the orb accelerate into the prism. Halfway through
                         // the flight it has covered only 0.125 of the distance.
                         var ease = fly * fly * fly;
-                        var pos = Vector2.Lerp(from, new Vector2(190f, cy + TickWatchingSeconds), ease);
+                        var pos = Vector2.Lerp(from, new Vector2(190f, cy + 10f), ease);
                         // Largest ring first, so the smaller and whiter rings overlay it. Ring 6
                         // is radius 30 at a 0.4 white mix, and ring 1 is radius 5 at 0.9.
                         for (var ring = 6; ring >= 1; ring--)
@@ -216,14 +216,14 @@ namespace TalleNo.App
                 }
                 if (build > 0.1f && fade > 0f)
                 {
-                    var len = 90f + 90f * build + ReelCellW * glow;
+                    var len = 90f + 90f * build + 60f * glow;
                     var rayAlpha = (0.2f * build + 0.2f * glow) * fade;
-                    for (var s = 0; s < EmblemCount; s++)
+                    for (var s = 0; s < 16; s++)
                     {
-                        // The angle step is 6.283 / BagFxIcon, and the hue steps by 1 / BagFxIcon
+                        // The angle step is 6.283 / 16, and the hue steps by 1 / 16
                         // plus a drift of 0.25 per second.
-                        var ang = rot + s * 6.283f / BagFxIcon;
-                        var col = Color.HSVToRGB((s / BagFxIcon + t * 0.25f) % 1f, 0.6f, 1f);
+                        var ang = rot + s * 6.283f / 16f;
+                        var col = Color.HSVToRGB((s / 16f + t * 0.25f) % 1f, 0.6f, 1f);
                         for (var x = 0; x < 3; x++)
                         {
                             // Three overlapping wedges reach 0.45, 0.725 and 1.0 of len, with
@@ -310,18 +310,18 @@ namespace TalleNo.App
                 var fadeIn = FK(t, bkv(), 0.18f);
                 var grow = FK(t, bkv(), bkw() - bkv());
                 var top = blg(t) + 26f;
-                var bottom = 300f + ReelCellW * grow;
+                var bottom = 300f + 60f * grow;
                 var topHalf = 8f;
-                var bottomHalf = 26f + ReelCellW * grow;
+                var bottomHalf = 26f + 60f * grow;
                 for (var layer = 0; layer < 5; layer++)
                 {
                     // Each layer is 0.55 wider and its alpha is divided by spread squared. Layer 4
                     // (spread 3.2) gets 1/10.24.
                     var spread = 1f + layer * 0.55f;
-                    for (var j = 0; j < EmblemCount; j++)
+                    for (var j = 0; j < 16; j++)
                     {
-                        float k0 = j / BagFxIcon;
-                        float k1 = (j + 1) / BagFxIcon;
+                        float k0 = j / 16f;
+                        float k1 = (j + 1) / 16f;
                         // The bottom edge is extended 30 below bottom.
                         var y0 = Mathf.Lerp(top, bottom + 30f, k0);
                         var y1 = Mathf.Lerp(top, bottom + 30f, k1);
@@ -489,10 +489,10 @@ namespace TalleNo.App
                     // The burst at the pedestal fires on the beat. The arrival burst fires 0.25 s
                     // later, matching the 0.25 s orb flight in DrawBeams.
                     if (prev < beat && tt >= beat)
-                        ble(ped.x, ped.y, 12, matC, Color.white, 30f, 140f, ReelCellW, 0.5f);
+                        ble(ped.x, ped.y, 12, matC, Color.white, 30f, 140f, 60f, 0.5f);
                     if (prev < beat + 0.25f && tt >= beat + 0.25f)
                     {
-                        ble(190f, blg(tt), 18, matC, Color.white, ReelCellW, 220f, 0f, 0.5f);
+                        ble(190f, blg(tt), 18, matC, Color.white, 60f, 220f, 0f, 0.5f);
                         bld(2.5f, 0.18f);
                         blb(0.05f);
                     }
@@ -508,7 +508,7 @@ namespace TalleNo.App
                     blc(tae ? new Color(1f, 0.93f, 0.86f) : new Color(0.92f, 0.99f, 1f), 0.95f, 0.55f);
                     blb(0.08f);
                     bld(6f, 0.4f);
-                    ble(190f, 300f, LupinKeep, CYANL, Color.Lerp(CYANL, Color.white, 0.6f), 150f, 440f, 380f, 0.9f);
+                    ble(190f, 300f, 40, CYANL, Color.Lerp(CYANL, Color.white, 0.6f), 150f, 440f, 380f, 0.9f);
                     var palette = new Color32[]
                     {
                         new Color32(95, 216, 240, 255),
@@ -524,7 +524,7 @@ namespace TalleNo.App
                         {
                             x = bkt() * width,
                             y = -20f - bkt() * 90f,
-                            vx = bku() * ReelCellW,
+                            vx = bku() * 60f,
                             vy = 120f + bkt() * 160f,
                             r = bkt() * 6f,
                             w = bku() * 12f,
@@ -556,8 +556,8 @@ namespace TalleNo.App
                         {
                             parts.Add(new FxQ
                             {
-                                x = 190f + bku() * ReelCellW,
-                                y = blg(tt) + bku() * ReelCellW,
+                                x = 190f + bku() * 60f,
+                                y = blg(tt) + bku() * 60f,
                                 vx = bku() * 300f,
                                 vy = -bkt() * 220f,
                                 g = 900f,
@@ -588,9 +588,9 @@ namespace TalleNo.App
                             {
                                 x = 190f + bku() * 30f,
                                 y = 330f,
-                                vx = bku() * ReelCellW,
+                                vx = bku() * 60f,
                                 vy = -20f - bkt() * 40f,
-                                g = ReelCellW,
+                                g = 60f,
                                 life = 0.8f,
                                 sz = 1.2f + bkt(),
                                 c = new Color(0.6f, 0.62f, 0.75f, 0.8f),
@@ -607,7 +607,7 @@ namespace TalleNo.App
                     {
                         x = -20f + bkt() * 420f,
                         y = 600f,
-                        vx = bku() * TickWatchingSeconds,
+                        vx = bku() * 10f,
                         vy = -18f - bkt() * 20f,
                         g = 0f,
                         life = 4f + bkt() * 2f,

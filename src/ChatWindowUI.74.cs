@@ -174,7 +174,7 @@ namespace TalleNo.App
                     this.prBox.style.rotate = new Rotate(bw);
                     this.prBox.style.opacity = m;
                     this.prDark.style.unityBackgroundImageTintColor = new Color(0.05f, 0.063f, 0.14f, 0.72f * (1f - j));
-                    float by = 0.6f + 0.4f * Mathf.Sin(t * (TickWatchingSeconds + 20f * k));
+                    float by = 0.6f + 0.4f * Mathf.Sin(t * (10f + 20f * k));
                     if (n)
                     {
                         bool cb = Mathf.Sin(t * 38f) > 0f;
@@ -256,7 +256,7 @@ namespace TalleNo.App
                         mi.display = bc;
                         ChatWindowUI.FxPlace(this.oreEl, dg.x - 32f, ej - 32f, 64f, 64f);
                         float el = 44f * (0.5f + 0.5f * ed);
-                        ChatWindowUI.FxPlace(oreSh, dg.x - el / 2f, dg.y + 29f, el, TickWatchingSeconds);
+                        ChatWindowUI.FxPlace(oreSh, dg.x - el / 2f, dg.y + 29f, el, 10f);
                         this.oreSh.style.opacity = ed;
                         ChatWindowUI.FxPlace(revGlow, dg.x - 70f, dg.y - 70f, 140f, 140f);
                         this.revGlow.style.opacity = ChatWindowUI.FK(dc, 0.5f, 0.6f) * (0.8f + 0.2f * Mathf.Sin(t * 3f));
@@ -340,9 +340,9 @@ namespace TalleNo.App
                                 gg = 1f;
                             }
                             child.style.opacity = gg;
-                            // Non-banner children slide up from TickWatchingSeconds px below as
+                            // Non-banner children slide up from 10 px below as
                             // they fade in.
-                            child.style.translate = new Translate(0f, TickWatchingSeconds * (1f - ChatWindowUI.FOut(gg)));
+                            child.style.translate = new Translate(0f, 10f * (1f - ChatWindowUI.FOut(gg)));
                         }
                     }
                 }

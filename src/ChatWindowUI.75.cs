@@ -73,7 +73,7 @@ namespace TalleNo.App
 
             public void PaintBurst(Painter2D p, float W, float H)
             {
-                float now = this.now, cx = W / 2f, dY = H * 0.6f, dsA = dY + ReelStep;
+                float now = this.now, cx = W / 2f, dY = H * 0.6f, dsA = dY + 66f;
                 bool bHold = fxFellHold();
                 // --- Persistent soft warm glow ---
                 float ff = 0.85f + 0.15f * Mathf.Sin(now * 9f) * Mathf.Sin(now * 3.3f);
@@ -83,14 +83,14 @@ namespace TalleNo.App
                 {
                     p.fillColor = new Color(1f, 0.72f, 0.4f, 0.025f * ff);
                     p.BeginPath();
-                    p.Arc(new Vector2(W * 0.2f, H * 0.18f), ReelCellW * g, Angle.Degrees(0f), Angle.Degrees(360f));
+                    p.Arc(new Vector2(W * 0.2f, H * 0.18f), 60f * g, Angle.Degrees(0f), Angle.Degrees(360f));
                     p.Fill();
                 }
                 // --- Pulsing glow before the rock breaks ---
                 if (now >= TGlow && !revealed)
                 {
                     float fl = FK(now, TGlow, 0.4f);
-                    float flDur = 6f + TickWatchingSeconds * FK(now, TGlow, bql() - TGlow);
+                    float flDur = 6f + 10f * FK(now, TGlow, bql() - TGlow);
                     float fP = 0.75f + 0.25f * Mathf.Sin(now * flDur);
                     float gy = dY + burstSway(now) - 4f;
                     // Here r = 14 is pure gold and r = 1 is about 46% toward white. The outer
@@ -108,12 +108,12 @@ namespace TalleNo.App
                 if (revealed && bHold)
                 {
                     Color em = fxHoldColor(now);
-                    for (int i = 0; i < EmblemCount; i++)
+                    for (int i = 0; i < 16; i++)
                     {
-                        float yA = dsA * i / BagFxIcon;
-                        float yB = dsA * (i + 1) / BagFxIcon;
-                        float sA = Mathf.Lerp(34f, 92f, i / BagFxIcon) * 2.1f;
-                        float sB = Mathf.Lerp(34f, 92f, (i + 1) / BagFxIcon) * 2.1f;
+                        float yA = dsA * i / 16f;
+                        float yB = dsA * (i + 1) / 16f;
+                        float sA = Mathf.Lerp(34f, 92f, i / 16f) * 2.1f;
+                        float sB = Mathf.Lerp(34f, 92f, (i + 1) / 16f) * 2.1f;
                         // The band alpha falls to 0.18 at i = 15.
                         float ha = 1f - 0.82f * Mathf.Pow(i / 15f, 1.4f);
                         p.fillColor = new Color(em.r, em.g, em.b, 0.15f * ha);
@@ -159,7 +159,7 @@ namespace TalleNo.App
                     p.Fill();
                 }
                 int rays = sp ? 18 : 14;
-                float rot = t * (sp ? 24f : BagFxIcon);
+                float rot = t * (sp ? 24f : 16f);
                 // Each ray is painted three times, at lengths 140, 250 and 360. The overlapping
                 // translucent wedges are densest near the centre.
                 for (int i = 0; i < rays; i++)
@@ -198,11 +198,11 @@ namespace TalleNo.App
                         // p2 cycles through 0–1. Each streak rises from below the centre, growing
                         // up to 150 tall while it fades.
                         float ph = i * 0.37f, p2 = (t * 0.7f + ph) % 1f;
-                        float px = cx - 150f + i * 42f + Mathf.Sin(i * 2.1f) * TickWatchingSeconds;
+                        float px = cx - 150f + i * 42f + Mathf.Sin(i * 2.1f) * 10f;
                         Color cc = Color.Lerp(col, Color.white, 0.3f);
                         cc.a = 0.1f * (1f - p2);
                         p.fillColor = cc;
-                        FxRect(p, px - 5f, dsA - 8f - 150f * p2, TickWatchingSeconds, 150f * p2);
+                        FxRect(p, px - 5f, dsA - 8f - 150f * p2, 10f, 150f * p2);
                     }
                 }
                 // bqr() is the pet's rarity, so this gives one ring for rarity 0–1, two for 2–3,
@@ -229,7 +229,7 @@ namespace TalleNo.App
             /// <summary>Impact dust, flying rock chips, the reveal flash and the particles.</summary>
             public void PaintImpact(Painter2D p, float W, float H)
             {
-                float now = this.now, cx = W / 2f, dY = H * 0.6f, dsA = dY + ReelStep;
+                float now = this.now, cx = W / 2f, dY = H * 0.6f, dsA = dY + 66f;
                 // Dust shockwave from the impact (before the rock breaks)
                 if (now >= TC1 && !revealed)
                 {
@@ -246,7 +246,7 @@ namespace TalleNo.App
                             float ang = -Mathf.PI / 2 + (d - (dustN - 1) / 2f) * 0.36f + Mathf.Sin(now * 3f + d) * 0.05f;
                             // The three layers reach 40%, 70% and 100% of the length. Each longer
                             // layer is narrower and less white.
-                            float len0 = (90f + ReelCellW * gd) * (0.4f + 0.3f * k);
+                            float len0 = (90f + 60f * gd) * (0.4f + 0.3f * k);
                             float ha = 0.05f - 0.01f * k;
                             Color c = Color.Lerp(dcol, Color.white, 0.65f - k * 0.2f);
                             c.a = 0.22f + 0.06f * Mathf.Sin(now * 20f + d);

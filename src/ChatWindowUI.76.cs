@@ -177,8 +177,8 @@ namespace TalleNo.App
                         var p = new Vector2(cx, cyr) + tgt[i];
                         CarveRock(p.x - rl, p.y - rt, bomb ? 44 : 32);
                         for (int k = 0; k < 12; k++) { float a2 = bqi() * 6.283f, s2 = 80 + bqi() * 220; chips.Add((p.x, p.y, Mathf.Cos(a2) * s2, Mathf.Sin(a2) * s2 * .6f - 160, now, 3 + bqi() * 4, bqj() * 14, (k % 5 == 0 ? new Color(.23f, .56f, .91f) : new Color(.54f + bqi() * .1f, .51f + bqi() * .08f, .48f + bqi() * .06f)))); }
-                        for (int k = 0; k < 7; k++) dust.Add((p.x + bqj() * 20, p.y, bqj() * ReelCellW, -15 - bqi() * 30, now, 8 + bqi() * 8));
-                        for (int k = 0; k < EmblemCount; k++) bqk(p.x, p.y, bqj() * 440, -(ReelCellW + bqi() * 240), .35f + bqi() * .3f, k % 3 == 0 ? Color.white : new Color(1, .85f + bqi() * .1f, .45f), 1.4f + bqi() * 1.6f, 700);
+                        for (int k = 0; k < 7; k++) dust.Add((p.x + bqj() * 20, p.y, bqj() * 60f, -15 - bqi() * 30, now, 8 + bqi() * 8));
+                        for (int k = 0; k < 16; k++) bqk(p.x, p.y, bqj() * 440, -(60f + bqi() * 240), .35f + bqi() * .3f, k % 3 == 0 ? Color.white : new Color(1, .85f + bqi() * .1f, .45f), 1.4f + bqi() * 1.6f, 700);
                         // stopUntil is in real time (eb), so the freeze lasts its full length even
                         // though now stops advancing.
                         shakes.Add((bomb ? 5 : 3, now, .2f)); stopUntil = eb + (bomb ? .08f : .05f);
@@ -187,14 +187,14 @@ namespace TalleNo.App
                     if (now >= up && now <= dn && !rocksDown)
                     {
                         var hp = new Vector2(cx, cyr) + tgt[i] + new Vector2(50, 32);
-                        float far = bomb ? 80 : ReelCellW;
+                        float far = bomb ? 80 : 60f;
                         float a;
                         // Wind-up: the u * 1.4 factor reaches the raised angle at about 71% of
                         // upFor. The heavy hit also trembles after 70%.
-                        if (now < h - .08f) { float u = FK(now, up, upFor[i]); a = Mathf.Lerp(TickWatchingSeconds, far, FOut(Mathf.Min(1, u * 1.4f))) + (bomb && u > .7f ? Mathf.Sin(now * ReelCellW) * 2 : 0); }
+                        if (now < h - .08f) { float u = FK(now, up, upFor[i]); a = Mathf.Lerp(10f, far, FOut(Mathf.Min(1, u * 1.4f))) + (bomb && u > .7f ? Mathf.Sin(now * 60f) * 2 : 0); }
                         else if (now < h) a = Mathf.Lerp(far, 0, (now - (h - .08f)) / .08f);
                         else a = Mathf.Lerp(0, 18, FOut((now - h) / .22f));
-                        pick.style.display = DisplayStyle.Flex; pick.style.left = hp.x - ReelCellW; pick.style.top = hp.y - 62; pick.style.rotate = new Rotate(a);
+                        pick.style.display = DisplayStyle.Flex; pick.style.left = hp.x - 60f; pick.style.top = hp.y - 62; pick.style.rotate = new Rotate(a);
                         // The fade starts 0.14 s after the hit and takes 0.08 s, so it reaches 0
                         // exactly at dn (hit + 0.22 s).
                         pick.style.opacity = now > h + .14f ? 1 - (now - h - .14f) / .08f : 1;
@@ -207,8 +207,8 @@ namespace TalleNo.App
                     // Set first so that the crumble burst and the shard spawn run only once.
                     rocksDown = true;
                     Build(rl, rt);
-                    for (int k = 0; k < 24; k++) { float a = bqi() * 6.283f, s = 100 + bqi() * 240; chips.Add((cx + bqj() * 150, cyr + bqj() * 130, Mathf.Cos(a) * s, Mathf.Sin(a) * s * .6f - 150, now, 4 + bqi() * 5, bqj() * 14, new Color(.5f + bqi() * BagFxGap, .47f + bqi() * .1f, .44f + bqi() * .08f))); }
-                    for (int k = 0; k < 12; k++) dust.Add((cx + bqj() * 180, cyr + 40 + bqj() * ReelCellW, bqj() * 80, -10 - bqi() * 30, now, 14 + bqi() * 12));
+                    for (int k = 0; k < 24; k++) { float a = bqi() * 6.283f, s = 100 + bqi() * 240; chips.Add((cx + bqj() * 150, cyr + bqj() * 130, Mathf.Cos(a) * s, Mathf.Sin(a) * s * .6f - 150, now, 4 + bqi() * 5, bqj() * 14, new Color(.5f + bqi() * 0.12f, .47f + bqi() * .1f, .44f + bqi() * .08f))); }
+                    for (int k = 0; k < 12; k++) dust.Add((cx + bqj() * 180, cyr + 40 + bqj() * 60f, bqj() * 80, -10 - bqi() * 30, now, 14 + bqi() * 12));
                     shakes.Add((5, now, .35f));
                 }
                 // 껍질 조각
@@ -243,14 +243,14 @@ namespace TalleNo.App
                 }
                 if (prev < TC2 && now >= TC2)
                 {
-                    for (int k = 0; k < EmblemCount; k++) bqk(cx + bqj() * 30, cyr + 34, bqj() * 240, -(50 + bqi() * 160), .6f, Color.Lerp(bqq(), Color.white, .5f), 2.2f, 300);
+                    for (int k = 0; k < 16; k++) bqk(cx + bqj() * 30, cyr + 34, bqj() * 240, -(50 + bqi() * 160), .6f, Color.Lerp(bqq(), Color.white, .5f), 2.2f, 300);
                     shakes.Add((3, now, .2f));
                 }
 
                 // ===== 알: 금이 간 다음부터 떨림 + 은은한 빛 + 천천히 숨쉬듯 커짐 =====
                 if (fxFellHold() && now >= TC1 && !revealed && bqi() < .6f)   // 빛 알갱이가 알 쪽으로 빨려 듦
                 {
-                    float ang = bqi() * 6.283f, rad = 150 + bqi() * 90, life = .42f + bqi() * BagFxGap;
+                    float ang = bqi() * 6.283f, rad = 150 + bqi() * 90, life = .42f + bqi() * 0.12f;
                     float px = cx + Mathf.Cos(ang) * rad, py = cyr + Mathf.Sin(ang) * rad;
                     bqk(px, py, (cx - px) / life, (cyr - py) / life, life, Color.Lerp(fxHoldColor(now), Color.white, .4f), 1.6f + bqi() * 1.6f, 0);
                 }
@@ -259,7 +259,7 @@ namespace TalleNo.App
                     // The wobble starts only after TGlow. It grows with progress from TC1 toward
                     // the hatch time.
                     float tt = now > TGlow ? Mathf.Sin(now * 30) * 3 * FK(now, TC1, bql() - TC1) : 0;   // 세게 금이 간 동안만
-                    float pu = now > TGlow ? 1 + .03f * Mathf.Sin(now * (6 + TickWatchingSeconds * FK(now, TGlow, bql() - TGlow))) : 1;
+                    float pu = now > TGlow ? 1 + .03f * Mathf.Sin(now * (6 + 10f * FK(now, TGlow, bql() - TGlow))) : 1;
                     egg.style.left = cx - 59; egg.style.top = cyr - 62 + burstSway(now); egg.style.rotate = new Rotate(tt);
                     // The x and y scale always add to 2, so the egg squashes and stretches with
                     // roughly constant area. For example, pu 1.03 gives 0.97 × 1.03.
@@ -287,10 +287,10 @@ namespace TalleNo.App
                     {
                         revealed = true; egg.style.display = DisplayStyle.None;
                         var rc = bqq();
-                        for (int k = 0; k < EmblemCount; k++) bqk(cx, cyr + 40, bqj() * 340, -(80 + bqi() * 220), .9f, new Color(.86f, .88f, .93f), 2.5f + bqi() * 2.5f, 900);
+                        for (int k = 0; k < 16; k++) bqk(cx, cyr + 40, bqj() * 340, -(80 + bqi() * 220), .9f, new Color(.86f, .88f, .93f), 2.5f + bqi() * 2.5f, 900);
                         // r 5 and up counts as big. Small bursts use 24 + 10·r particles, so r 3
                         // gives 54.
-                        bool big = res.pet.r >= 5; int cc = big ? MaxLogRows + res.pet.r * EmblemCount : 24 + res.pet.r * 10;
+                        bool big = res.pet.r >= 5; int cc = big ? 120 + res.pet.r * 16 : 24 + res.pet.r * 10;
                         for (int k = 0; k < cc; k++) bqk(cx, cyr, bqj() * (big ? 900 : 460), bqj() * (big ? 900 : 460) - 40, .55f + bqi() * (big ? .9f : .5f), k % 2 == 0 ? Color.white : Color.Lerp(rc, Color.white, .35f), 1.5f + bqi() * (big ? 3f : 2f), big ? 120 : 240);
                         if (big) confettiUntil = now + 3.2f;
                         shakes.Add((big ? 7 : 4, now, .35f));
@@ -306,7 +306,7 @@ namespace TalleNo.App
                         // The index is clamped to 0–7, so PetRarNames must hold at least 8
                         // entries.
                         var tag = new Label(PetRarNames[Mathf.Clamp(res.pet.r, 0, 7)]); tag.AddToClassList("forge-tag");
-                        tag.style.backgroundColor = rc; tag.style.color = res.pet.r == 6 ? new Color(BagFxGap, .14f, .18f) : Color.white;
+                        tag.style.backgroundColor = rc; tag.style.color = res.pet.r == 6 ? new Color(0.12f, .14f, .18f) : Color.white;
                         if (res.pet.r >= 7) owner.RarityBg(tag, Rarity.스페셜);
                         row.Add(tag);
                         if (res.pet.r >= 7) owner.NameColor(nm, Rarity.스페셜);
@@ -355,19 +355,19 @@ namespace TalleNo.App
                     if (now < confettiUntil && bqi() < .85f)
                     {
                         float fx = bqi() * W; var cc = bqi() < .5f ? Color.white : Color.Lerp(fxHoldColor(now), Color.white, .25f);
-                        bqk(fx, -8, bqj() * 26, ReelCellW + bqi() * 70, 1.9f + bqi() * .8f, cc, 1.4f + bqi() * 2.2f, 26);
+                        bqk(fx, -8, bqj() * 26, 60f + bqi() * 70, 1.9f + bqi() * .8f, cc, 1.4f + bqi() * 2.2f, 26);
                     }
                     // A short shake is re-added every frame. Its strength falls linearly from
-                    // TickWatchingSeconds to 0 over the 0.7 s window.
-                    if (now < shakeUntil) shakes.Add((TickWatchingSeconds * (shakeUntil - now) / .7f, now, .05f));
+                    // 10 to 0 over the 0.7 s window.
+                    if (now < shakeUntil) shakes.Add((10f * (shakeUntil - now) / .7f, now, .05f));
                 }
                 float amp = 0;
                 // Each shake decays linearly over its own duration, and only the strongest active
                 // one counts. Shakes that are finished or not yet started are skipped.
                 foreach (var s in shakes) { float p = (now - s.t0) / s.d; if (p < 0 || p >= 1) continue; amp = Mathf.Max(amp, s.a * (1 - p)); }
                 // Entries are appended in time order, so trimming the front keeps the newest
-                // LupinKeep.
-                if (shakes.Count > LupinKeep) shakes.RemoveRange(0, shakes.Count - LupinKeep);
+                // 40.
+                if (shakes.Count > 40) shakes.RemoveRange(0, shakes.Count - 40);
                 stage.style.translate = new StyleTranslate(new Translate(bqj() * 2 * amp, bqj() * 2 * amp));
                 cvBack.MarkDirtyRepaint(); cvTop.MarkDirtyRepaint();
             }

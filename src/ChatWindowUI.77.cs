@@ -161,7 +161,7 @@ namespace TalleNo.App
                     }
                     else
                     {
-                        float sz = Mathf.Lerp(34f, BagFxIcon, k) * U;
+                        float sz = Mathf.Lerp(34f, 16f, k) * U;
                         ore.Item1.style.opacity = 1f;
                         ore.Item1.style.width = sz;
                         ore.Item1.style.height = sz;
@@ -225,7 +225,7 @@ namespace TalleNo.App
                     }
                     // A single half-sine hop of 30U lasting 0.6 s.
                     hop = lk < 0.6f ? Mathf.Sin(lk / 0.6f * Mathf.PI) * 30f * U : 0f;
-                    if (lk < BagFxGap) press = 0.8f;
+                    if (lk < 0.12f) press = 0.8f;
                     if (lvL != null)
                     {
                         float s = lk < 0.2f ? Mathf.Lerp(1.6f, 1f, lk / 0.2f) : 1f;
@@ -261,7 +261,7 @@ namespace TalleNo.App
                 p.strokeColor = new Color(col.r, col.g, col.b, 1f - k);
                 p.lineWidth = wd * (1f - k) * U;
                 p.BeginPath();
-                p.Arc(pc, (TickWatchingSeconds + maxR * FfEaseOut(k)) * U, Angle.Degrees(0f), Angle.Degrees(360f), ArcDirection.Clockwise);
+                p.Arc(pc, (10f + maxR * FfEaseOut(k)) * U, Angle.Degrees(0f), Angle.Degrees(360f), ArcDirection.Clockwise);
                 p.Stroke();
             }
 
@@ -509,7 +509,7 @@ namespace TalleNo.App
                 // z is the flight progress.
                 return new Vector3(
                     Mathf.Lerp(h.x, 190f, e),
-                    Mathf.Lerp(h.y - TickWatchingSeconds, EY - TickWatchingSeconds, e) - Mathf.Sin(k * Mathf.PI) * 120f,
+                    Mathf.Lerp(h.y - 10f, EY - 10f, e) - Mathf.Sin(k * Mathf.PI) * 120f,
                     k);
             }
 
@@ -842,9 +842,9 @@ namespace TalleNo.App
                 float since = t - RevealT();
                 Vector2 c = new Vector2(190f, 252f);
                 float a = FK(since, 0.05f, 0.5f) * (up ? 1f : 0.75f);
-                // A rank-up gets 24 faster rays at full strength. Otherwise there are EmblemCount
+                // A rank-up gets 24 faster rays at full strength. Otherwise there are 16
                 // rays at 75% alpha.
-                int cnt = up ? 24 : EmblemCount;
+                int cnt = up ? 24 : 16;
                 float spin = t * (up ? 0.45f : 0.3f);
                 for (int i = 0; i < cnt; i++)
                 {

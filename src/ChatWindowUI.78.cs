@@ -113,14 +113,14 @@ namespace TalleNo.App
                     if (prev < b - 0.18f && tt >= b - 0.18f) Puff(home[sl].x, home[sl].y, 5, 30f);
                     if (prev < b + 0.45f && tt >= b + 0.45f)
                     {
-                        Burst(190, EY, EmblemCount, rc0, new Color(1f,.91f,.66f), ReelCellW, 220, 300, .55f);
+                        Burst(190, EY, 16, rc0, new Color(1f,.91f,.66f), 60f, 220, 300, .55f);
                         Shake(2.5f, .16f);
                         Flash(.05f);
                     }
                 }
                 if (prev < 2.35f && tt >= 2.35f)
                 {
-                    Burst(190, EY - 30, 24, rc0, Color.white, ReelCellW, 200, 100, .6f);
+                    Burst(190, EY - 30, 24, rc0, Color.white, 60f, 200, 100, .6f);
                     Shake(3f, .2f);
                 }
                 // Thresholds that come from the result fire only after it has been built.
@@ -128,7 +128,7 @@ namespace TalleNo.App
                 {
                     Burst(190, EY - 20, 36, rc1, new Color(1f,.91f,.66f), 100, 300, 200, .8f);
                     Shake(5f, .3f);
-                    Flash(BagFxGap);
+                    Flash(0.12f);
                     TintFlash(Color.Lerp(rc1, Color.white, .6f), .3f, .4f);
                     BagNoticeOffer();
                 }
@@ -167,14 +167,14 @@ namespace TalleNo.App
                         // top and launch over 0.4 s.
                         for (int j=0;j<70;j++)
                             confs.Add(new FxConf{ x=Rand()*rw, y=-20 - Rand()*80,
-                                vx=RandC()*ReelCellW, vy=130 + Rand()*160, r=Rand()*6, w=RandC()*12, c=colors[j%6],
+                                vx=RandC()*60f, vy=130 + Rand()*160, r=Rand()*6, w=RandC()*12, c=colors[j%6],
                                 at=tt+Rand()*.4f });
                     }
                 }
                 if (built && prev < RevealT() + .5f && tt >= RevealT() + .5f)
                 {
                     Puff(190, 312, 6, 40f);
-                    Shake(2f, BagFxGap);
+                    Shake(2f, 0.12f);
                 }
 
                 // The loop runs backwards so RemoveAt does not skip the next particle. The copy is
@@ -249,21 +249,21 @@ namespace TalleNo.App
                     sx += RandC()*2*sk.Item1 * (1-p);
                     sy += RandC()*2*sk.Item1 * (1-p);
                 }
-                // Only the last LupinKeep shakes are kept.
-                if (shakes.Count > LupinKeep) shakes.RemoveRange(0, shakes.Count - LupinKeep);
+                // Only the last 40 shakes are kept.
+                if (shakes.Count > 40) shakes.RemoveRange(0, shakes.Count - 40);
                 // Shifts the stage so its point (190, 320) sits at the panel centre, plus the
                 // summed shake offset.
                 cam.style.translate = new Translate(w/2f - 190 + sx, h/2f - 320 + sy);
                 Color toneC = RayColor(t);
                 bool got = built && t >= RevealT();
                 float egP = FK(t,0,.4f);
-                dim.style.opacity = BagFxGap + .3f*FK(t,1.8f,1.2f) + .5f*(1-egP);
+                dim.style.opacity = 0.12f + .3f*FK(t,1.8f,1.2f) + .5f*(1-egP);
                 float pulse = 0.85f + 0.15f*Mathf.Sin(t*9f)*Mathf.Sin(t*3.3f);
                 fire.style.unityBackgroundImageTintColor = new Color(1,.59f,.27f, .28f*pulse);
                 float nestA = built?1-FK(t,RevealT()+.15f,.4f):1;
                 nest.style.opacity = nestSh.style.opacity = nestA;
                 float glowN = Mathf.Min(1.4f, FK(t,.9f,1.2f) + (t >= 2.35f ? .4f : 0f));
-                float glowR = 110f + ReelCellW*FK(t, 2.35f, .5f);
+                float glowR = 110f + 60f*FK(t, 2.35f, .5f);
                 FxPlace(nestGlow, 190f - glowR, 422f - glowR, glowR*2f, glowR*2f);
                 nestGlow.style.unityBackgroundImageTintColor = WithA(Color.Lerp(toneC, new Color(1f,.9f,.75f), .3f), .28f*glowN*(.85f + .15f*Mathf.Sin(t*5f))*nestA);
                 pool.style.unityBackgroundImageTintColor = WithA(Color.Lerp(toneC, Color.white, .4f), (.45f*FK(t,beats[0]+.45f,.3f) + .3f*FK(t,1.95f,.4f))*nestA);
@@ -277,7 +277,7 @@ namespace TalleNo.App
                     float sc = ap < 0.6f ? Mathf.Lerp(0.4f, 1.08f, FOut(ap / 0.6f)) : Mathf.Lerp(1.08f, 1f, FSmooth((ap - 0.6f) / 0.4f));
                     float shakeK = built ? FK(t, CrackAt() - 0.6f, 0.6f) : FK(t, 2.8f, 0.5f)*0.6f;
                     float wob = t > 2.85f
-                                ? Mathf.Sin(t*(14f + BagFxIcon*FK(t, 2.85f, (built ? RevealT() : 3.8f) - 2.35f))) * (3f + 5f*shakeK) : 0f;
+                                ? Mathf.Sin(t*(14f + 16f*FK(t, 2.85f, (built ? RevealT() : 3.8f) - 2.35f))) * (3f + 5f*shakeK) : 0f;
                     eggBox.style.scale = new Scale(new Vector2(sc, sc));
                     eggBox.style.rotate = new Rotate(wob);
                     eggBox.style.opacity = FK(ap, 0f, 0.35f);
@@ -346,7 +346,7 @@ namespace TalleNo.App
                 if (got)
                 {
                     float rvT = t - RevealT(), rvP = FK(rvT, 0f, 0.5f);
-                    Vector2 loc = new Vector2(190f, Mathf.Lerp(EY + 30f, 312f, FOut(rvP)) - Mathf.Sin(rvP*Mathf.PI)*ReelCellW);
+                    Vector2 loc = new Vector2(190f, Mathf.Lerp(EY + 30f, 312f, FOut(rvP)) - Mathf.Sin(rvP*Mathf.PI)*60f);
                     float ps = FK(rvT, 0.5f, 0.25f);
                     // While ps is strictly between 0 and 1, height dips by up to 18% at ps = 0.5
                     // and width widens by the inverse.
@@ -410,7 +410,7 @@ namespace TalleNo.App
                     {
                         float v = fired.Contains("skip") ? 1f : FK(t, at, prop.ClassListContains("ap-btns") ? .26f : .4f);
                         prop.style.opacity = v;
-                        prop.style.translate = new Translate(0f, TickWatchingSeconds*(1f - FOut(v)));
+                        prop.style.translate = new Translate(0f, 10f*(1f - FOut(v)));
                     }
                 }
                 skipTip.style.opacity = built && t>=SkipT() ? 0f : 1f;

@@ -43,7 +43,7 @@ namespace TalleNo.App
                 flipsStarted = true;
                 bsz._pick3Intro = false;
                 bsz._pick3IntroSkip = null;
-                bsz._pick3Hint.style.marginTop = TickWatchingSeconds;
+                bsz._pick3Hint.style.marginTop = 10f;
                 bsz._pick3Hint.text = "";
                 for (int i = 0; i < cands.Length; i++)
                     bsz._pick3Cards[i].style.opacity = 1f;
@@ -254,7 +254,7 @@ namespace TalleNo.App
                         float e = FOut(k);
                         // The tilt (slot-1)·14° puts slot 0 at -14°, slot 1 at 0° and slot 2 at
                         // +14°, and each reaches 0° on landing.
-                        Place(ci, x0 + (tgt.x - x0) * e, y0 + (tgt.y - y0) * e - ReelCellW * Mathf.Sin(e * 3.1415927f), (slot - 1) * 14f * (1f - e), 1f + BagFxGap * Mathf.Sin(e * 3.1415927f));
+                        Place(ci, x0 + (tgt.x - x0) * e, y0 + (tgt.y - y0) * e - 60f * Mathf.Sin(e * 3.1415927f), (slot - 1) * 14f * (1f - e), 1f + 0.12f * Mathf.Sin(e * 3.1415927f));
                     }, null);
                 }
                 var rest = new List<int>();
@@ -335,7 +335,7 @@ namespace TalleNo.App
             {
                 float amp = 1f + 9f * k * k;
                 float t = Time.realtimeSinceStartup;
-                float dx = Mathf.Sin(t * ReelCellW) * amp * 0.5f;
+                float dx = Mathf.Sin(t * 60f) * amp * 0.5f;
                 float dy = Mathf.Cos(t * 47f) * amp * 0.4f;
                 float rot = Mathf.Sin(t * 53f) * amp * 0.35f;
                 // The lift reaches its full -12 px by k = 1/3 and then holds.
@@ -397,7 +397,7 @@ namespace TalleNo.App
                     stamp.style.top = center.y + 70f + 8f;
                     stamp.style.opacity = 0f;
                     fx.Add(stamp);
-                    ui.Anim(stamp, 0.32f, BagFxGap, k =>
+                    ui.Anim(stamp, 0.32f, 0.12f, k =>
                     {
                         float e = 1f - Mathf.Pow(1f - k, 3f);
                         stamp.style.opacity = e;
@@ -413,7 +413,7 @@ namespace TalleNo.App
 
             internal void ShakeStep(float k)
             {
-                float shake = (1f - k) * TickWatchingSeconds;
+                float shake = (1f - k) * 10f;
                 over.style.translate = new Translate(Jitter() * shake, Jitter() * shake);
             }
 
@@ -468,7 +468,7 @@ namespace TalleNo.App
                 float a = Time.realtimeSinceStartup - bob0;
                 // A hit swell fades linearly over 0.15 s after _dgPunchAt, scaled by _dgPunch.
                 float p = Mathf.Clamp01(1f - (Time.realtimeSinceStartup - bvx._dgPunchAt) / 0.15f) * bvx._dgPunch;
-                boss.style.scale = new Scale(new Vector2(1f + 0.02f * Mathf.Sin(a * 2.2f) + BagFxGap * p, 1f + 0.03f * Mathf.Sin(a * 2.2f) + BagFxGap * p));
+                boss.style.scale = new Scale(new Vector2(1f + 0.02f * Mathf.Sin(a * 2.2f) + 0.12f * p, 1f + 0.03f * Mathf.Sin(a * 2.2f) + 0.12f * p));
             }
 
             internal void bwa()

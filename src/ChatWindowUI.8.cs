@@ -250,7 +250,7 @@ namespace TalleNo.App
                     ic.style.left = posX;
                     var rc = RewardColor(rr.id);
                     ic.style.borderTopColor = ic.style.borderBottomColor = ic.style.borderLeftColor = ic.style.borderRightColor = rc;
-                    ic.Add(new ItemArt(RewardArt(rr.id), BagFxIcon));
+                    ic.Add(new ItemArt(RewardArt(rr.id), 16f));
                     if (rr.n > 1) { var ln = new Label("×" + rr.n); ln.AddToClassList("dg-gauge-n"); ln.pickingMode = PickingMode.Ignore; ic.Add(ln); }
                     var rrr = rr;
                     var anchor = ic;

@@ -143,7 +143,7 @@ namespace TalleNo.App
                 pop.label.AddToClassList("dg-dmg");
                 if (crit) pop.label.AddToClassList("dg-dmg-crit");
                 pop.label.pickingMode = PickingMode.Ignore;
-                float x = ReelCellW + (float)rnd.NextDouble() * 140f;
+                float x = 60f + (float)rnd.NextDouble() * 140f;
                 pop.y = 40f + (float)rnd.NextDouble() * 40f;
                 pop.label.style.left = x;
                 pop.label.style.top = pop.y;
@@ -442,7 +442,7 @@ namespace TalleNo.App
                         p.strokeColor = WithA(Color.Lerp(oc, Color.white, 0.4f), 1f - k);
                         p.lineWidth = 3f * (1f - k) + 1f;
                         p.BeginPath();
-                        p.Arc(new Vector2(SX, cy), BagFxIcon + 200f * FOut(k), 0f, 360f, ArcDirection.Clockwise);
+                        p.Arc(new Vector2(SX, cy), 16f + 200f * FOut(k), 0f, 360f, ArcDirection.Clockwise);
                         p.Stroke();
                     }
                     // The rays fade in over 0.3s, then from 4.85s ease down to 40%.
@@ -454,7 +454,7 @@ namespace TalleNo.App
                             // 14 × 0.449 ≈ 2π, so the rays are spaced evenly around the circle.
                             float angle = t * 0.4f + ray * 0.449f;
                             float len = 50f + 35f * band;
-                            p.fillColor = WithA(oc, BagFxGap * rays);
+                            p.fillColor = WithA(oc, 0.12f * rays);
                             p.BeginPath();
                             p.MoveTo(new Vector2(SX, cy));
                             p.LineTo(new Vector2(SX + Mathf.Cos(angle - 0.05f) * len, cy + Mathf.Sin(angle - 0.05f) * len));
@@ -488,7 +488,7 @@ namespace TalleNo.App
                         float angle = s * 2.4f;
                         // The % binds tighter than +, so only s*17 is wrapped, and the 70 is
                         // always added afterwards.
-                        float dist = 70f + s * 17 % LupinKeep;
+                        float dist = 70f + s * 17 % 40;
                         FxStar(p, 190f + Mathf.Cos(angle) * dist, 262f + Mathf.Sin(angle) * dist * 0.8f, 5f * Mathf.Sin(phase * Mathf.PI), phase * 2f, new Color(1f, 0.97f, 0.88f, Mathf.Sin(phase * Mathf.PI)));
                     }
                 }

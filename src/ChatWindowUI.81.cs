@@ -255,7 +255,7 @@ namespace TalleNo.App
                 {
                     var sRV = BagRV(pick, t);
                     EnhPop(sRV.x, sRV.y, 14, oc, 40, 160, 200, 0.5f);
-                    shakes.Add((1.5f, t, BagFxGap));
+                    shakes.Add((1.5f, t, 0.12f));
                 }
                 // 3.45 is the impact. It adds the strongest shake, freezes 0.09 s of real time,
                 // and bursts at the socket; chosen flips at the same instant.
@@ -358,7 +358,7 @@ namespace TalleNo.App
                     float fx = Mathf.Lerp(jr.x, SX, e);
                     // The target uses sY, which includes the hover, so the gem lands on the moving
                     // socket; the sine term lifts the path into an arc.
-                    float fy = Mathf.Lerp(jr.y, sY, e) - Mathf.Sin(g * Mathf.PI) * ReelCellW;
+                    float fy = Mathf.Lerp(jr.y, sY, e) - Mathf.Sin(g * Mathf.PI) * 60f;
                     // The size shrinks to 26, the same size sockGem takes at impact.
                     float fs = Mathf.Lerp(64, 26, e);
                     fly.style.display = DisplayStyle.Flex; FxPlace(fly, fx - fs / 2, fy - fs / 2, fs, fs);

@@ -22,7 +22,7 @@ namespace TalleNo.App
                     for (int i = 0; i < 60; i++)
                     {
                         // Each mote drops out at its own time, staggered by index.
-                        if (FK(t, 2.4f + i / ReelCellW * 0.4f, 0.5f) >= 1f)
+                        if (FK(t, 2.4f + i / 60f * 0.4f, 0.5f) >= 1f)
                             continue;
                         Vector2 pos = OrePath(i, 60, t);
                         Color col = i % 3 == 0 ? OC2 : OC;
@@ -41,9 +41,9 @@ namespace TalleNo.App
                     for (int i = 0; i < 8; i++)
                     {
                         float ang = t * 3f + i * 6.283f / 8f;
-                        float inner = TickWatchingSeconds;
+                        float inner = 10f;
                         float outer = 18f + 22f * charge;
-                        float half = BagFxGap;
+                        float half = 0.12f;
                         p.fillColor = WithA(OC2, 0.55f * charge);
                         p.BeginPath();
                         p.MoveTo(tgt + new Vector2(Mathf.Cos(ang), Mathf.Sin(ang)) * inner);
@@ -67,7 +67,7 @@ namespace TalleNo.App
                         FxRect(p, tgt.x - 1.5f, tgt.y - 44f * fade - 12f, 3f, (44f * fade + 12f) * 2f);
                         for (int i = 0; i < 2; i++)
                         {
-                            float ring = FK(since, i * BagFxGap, 0.8f);
+                            float ring = FK(since, i * 0.12f, 0.8f);
                             if (ring > 0f && ring < 1f)
                             {
                                 p.strokeColor = WithA(i == 0 ? GOLDL : OC, 1f - ring);
@@ -106,7 +106,7 @@ namespace TalleNo.App
                         p.LineTo(end);
                         p.Stroke();
                         p.strokeColor = WithA(GOLDL, 0.3f * (1f - streak));
-                        p.lineWidth = TickWatchingSeconds;
+                        p.lineWidth = 10f;
                         p.BeginPath();
                         p.MoveTo(tgt);
                         p.LineTo(end);
@@ -120,7 +120,7 @@ namespace TalleNo.App
                     p.strokeColor = WithA(OC, 1f - crack);
                     p.lineWidth = 3f * (1f - crack) + 0.5f;
                     p.BeginPath();
-                    p.Arc(new Vector2(190f, 196f), TickWatchingSeconds + 70f * FOut(crack), 0f, 360f, ArcDirection.Clockwise);
+                    p.Arc(new Vector2(190f, 196f), 10f + 70f * FOut(crack), 0f, 360f, ArcDirection.Clockwise);
                     p.Stroke();
                 }
             }
@@ -177,7 +177,7 @@ namespace TalleNo.App
                 {
                     HitStop(0.08f);
                     Shake(5f, 0.3f);
-                    Burst(190f, 196f, LupinKeep, OC, OC2, ReelCellW, 230f, 0f, 0.55f, false);
+                    Burst(190f, 196f, 40, OC, OC2, 60f, 230f, 0f, 0.55f, false);
                     shards = PrismShards(oreT, 52, OC);
                     foreach (FxShard shard in shards)
                     {
@@ -194,7 +194,7 @@ namespace TalleNo.App
                     Shake(9f, 0.45f);
                     Flash(new Color(1f, 0.95f, 0.85f), 0.42f, 0.4f);
                     Burst(tgt.x, tgt.y, 50, GOLDL, Color.white, 100f, 320f, 120f, 0.8f, false);
-                    Burst(tgt.x, tgt.y, 20, OC, GOLD, ReelCellW, 180f, 0f, 0.6f, false);
+                    Burst(tgt.x, tgt.y, 20, OC, GOLD, 60f, 180f, 0f, 0.6f, false);
                     for (int i = 0; i < 26; i++)
                     {
                         float ang = Rand01() * 6.283f;
@@ -223,7 +223,7 @@ namespace TalleNo.App
                             x = tgt.x + RandSigned() * 40f,
                             y = tgt.y - 20f + RandSigned() * 40f,
                             vx = RandSigned() * 24f,
-                            vy = TickWatchingSeconds + Rand01() * 30f,
+                            vy = 10f + Rand01() * 30f,
                             g = 40f,
                             life = 1.4f + Rand01(),
                             sz = 1f + Rand01(),
@@ -237,7 +237,7 @@ namespace TalleNo.App
                 {
                     parts.Add(new FxQ
                     {
-                        x = ReelCellW + Rand01() * 260f,
+                        x = 60f + Rand01() * 260f,
                         y = 580f,
                         vx = RandSigned() * 8f,
                         vy = -16f - Rand01() * 20f,
@@ -358,7 +358,7 @@ namespace TalleNo.App
                 // The success glow ramps up over 0.2 s from the hit, then fades over 1.6 s
                 // starting 0.4 s after it.
                 float hot = built && ok ? FK(t, HitTime(), 0.2f) * (1f - FK(t, HitTime() + 0.4f, 1.6f)) : 0f;
-                dim.style.opacity = 0.45f * (1f - fadeIn) + BagFxGap;
+                dim.style.opacity = 0.45f * (1f - fadeIn) + 0.12f;
                 skyGlow.style.unityBackgroundImageTintColor = WithA(MOONB, 0.25f + 0.55f * hot);
 
                 // Before a successful hit the old count is lit, after it the new one; a failure
@@ -421,7 +421,7 @@ namespace TalleNo.App
                         shard.el.style.display = shardAlpha > 0f ? DisplayStyle.Flex : DisplayStyle.None;
                         if (shardAlpha <= 0f)
                             continue;
-                        float spread = TickWatchingSeconds + 70f * FOut(FK(since, 0f, 0.5f));
+                        float spread = 10f + 70f * FOut(FK(since, 0f, 0.5f));
                         shard.el.style.opacity = shardAlpha;
                         shard.el.style.translate = new Translate(shard.vx * spread, shard.vy * spread);
                         shard.el.style.rotate = new Rotate(new Angle(shard.w * 2f * since * Mathf.Rad2Deg));
@@ -491,7 +491,7 @@ namespace TalleNo.App
                         if (fired.Contains("skip"))
                             k = 1f;
                         child.style.opacity = k;
-                        child.style.translate = new Translate(0f, TickWatchingSeconds * (1f - FOut(k)));
+                        child.style.translate = new Translate(0f, 10f * (1f - FOut(k)));
                     }
                 }
 

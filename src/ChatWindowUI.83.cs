@@ -46,7 +46,7 @@ namespace TalleNo.App
                     float stampScale = sinceStamp < 0.16f
                         ? Mathf.Lerp(2.6f, 0.92f, FfEaseIn(sinceStamp / 0.16f))
                         : sinceStamp < 0.28f
-                            ? Mathf.Lerp(0.92f, 1f, (sinceStamp - 0.16f) / BagFxGap)
+                            ? Mathf.Lerp(0.92f, 1f, (sinceStamp - 0.16f) / 0.12f)
                             : 1f;
                     stamp.style.opacity = Mathf.Clamp01(sinceStamp / 0.06f) * 0.92f * (1f - fold);
                     stamp.style.scale = new Scale(new Vector2(stampScale, stampScale));
@@ -112,7 +112,7 @@ namespace TalleNo.App
                     {
                         float glow = Mathf.Clamp01(1f - since / 0.9f);
                         owner._noticeGold.style.color = Color.Lerp(new Color(1f, 0.83f, 0.23f), new Color(1f, 0.94f, 0.6f), glow);
-                        owner._noticeGold.style.scale = new Scale(Vector2.one * (1f + BagFxGap * glow));
+                        owner._noticeGold.style.scale = new Scale(Vector2.one * (1f + 0.12f * glow));
                     }
                     Vector2 origin = new Vector2(goldR.x + goldR.width * 0.3f, goldR.center.y);
                     foreach (var (coin, velocity, phase) in coins)
@@ -341,7 +341,7 @@ namespace TalleNo.App
                 Vector2 ped = peds[i];
                 // The pedestal rises 22 over 0.6 s with a per-index start delay, plus a 3-unit bob
                 // that is phase-shifted per index.
-                return new Vector2(ped.x, ped.y - 22f * FOut(FK(tt, 0.1f + i * BagFxGap, 0.6f)) + Mathf.Sin(tt * 2.2f + i * 2f) * 3f);
+                return new Vector2(ped.x, ped.y - 22f * FOut(FK(tt, 0.1f + i * 0.12f, 0.6f)) + Mathf.Sin(tt * 2.2f + i * 2f) * 3f);
             }
 
             internal void caq()
@@ -583,9 +583,9 @@ namespace TalleNo.App
                         p.lineWidth = layer == 1 ? 5f : layer == 0 ? 14f : 1.8f;
                         p.lineCap = LineCap.Round;
                         p.BeginPath();
-                        for (int step = 0; step <= EmblemCount; step++)
+                        for (int step = 0; step <= 16; step++)
                         {
-                            float m = Mathf.Lerp(tail, head, step / BagFxIcon);
+                            float m = Mathf.Lerp(tail, head, step / 16f);
                             // Quadratic Bézier from the pedestal to the core point, bent sideways
                             // by ±40 for the outer arcs and lifted 30 above the higher end.
                             Vector2 point = (1f - m) * (1f - m) * from + 2f * (1f - m) * m * control + m * m * to;

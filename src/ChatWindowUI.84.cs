@@ -30,7 +30,7 @@ namespace TalleNo.App
                             // The sine term knocks each of the 11 rays off even spacing. The t
                             // term slowly spins the whole set.
                             float ang = ray * 6.283f / 11f + t * 0.7f + Mathf.Sin(ray * 3.1f) * 0.3f;
-                            float len = (ReelCellW + 170f * charge) * (0.7f + 0.3f * Mathf.Sin(ray * 1.7f)) * (outer ? 1f : 0.6f);
+                            float len = (60f + 170f * charge) * (0.7f + 0.3f * Mathf.Sin(ray * 1.7f)) * (outer ? 1f : 0.6f);
                             // The outer layer is 1.6 times this half-angle and the inner 0.7
                             // times. Outer rays go from about 0.048 to 0.096 radians as charge
                             // goes from 0 to 1.
@@ -70,7 +70,7 @@ namespace TalleNo.App
                         // s % 3 cycles the spoke lengths through 150, 190 and 230.
                         float len = 150f + 40f * (s % 3);
                         float half = 0.035f;
-                        p.fillColor = WithA(s % 3 == 0 ? GOLD : LAVA, BagFxGap * fan);
+                        p.fillColor = WithA(s % 3 == 0 ? GOLD : LAVA, 0.12f * fan);
                         p.BeginPath();
                         p.MoveTo(new Vector2(190f, 262f));
                         p.LineTo(new Vector2(190f + Mathf.Cos(ang - half) * len, 262f + Mathf.Sin(ang - half) * len));
@@ -113,7 +113,7 @@ namespace TalleNo.App
                     float hit = beats[m] + 0.5f;
                     if (prev < hit && now >= hit)
                     {
-                        cai(190f, 262f, EmblemCount, CYAN, Color.white, 40f, 170f, 0f, 0.5f, false);
+                        cai(190f, 262f, 16, CYAN, Color.white, 40f, 170f, 0f, 0.5f, false);
                         cah(2f, 0.15f);
                     }
                 }
@@ -135,7 +135,7 @@ namespace TalleNo.App
                     cah(12f, 0.55f);
                     cag(new Color(1f, 0.86f, 0.66f), 0.6f, 0.45f);
                     cai(190f, 262f, 90, GOLD, LAVAL, 160f, 560f, 260f, 1.1f, false);
-                    cai(190f, 262f, LupinKeep, Color.white, LAVA, 80f, 300f, ReelCellW, 0.8f, false);
+                    cai(190f, 262f, 40, Color.white, LAVA, 80f, 300f, 60f, 0.8f, false);
                     shards = PrismShards(coreB, 150, LAVAL);
                     foreach (FxShard shard in shards)
                     {
@@ -155,8 +155,8 @@ namespace TalleNo.App
                         {
                             x = 190f + caa() * 110f,
                             y = 262f + caa() * 110f,
-                            vx = caa() * ReelCellW,
-                            vy = 20f + bzz() * ReelCellW,
+                            vx = caa() * 60f,
+                            vy = 20f + bzz() * 60f,
                             g = 80f,
                             life = 1.6f + bzz(),
                             sz = 1.2f + bzz() * 1.4f,
@@ -183,7 +183,7 @@ namespace TalleNo.App
                         x = 20f + bzz() * 340f,
                         y = 560f,
                         vx = caa() * 14f,
-                        vy = -40f - bzz() * ReelCellW,
+                        vy = -40f - bzz() * 60f,
                         g = 0f,
                         life = 3f + bzz() * 2f,
                         sz = 0.9f + bzz() * 1.1f,
@@ -335,7 +335,7 @@ namespace TalleNo.App
                     coreBox.style.translate = new Translate(caa() * jitter, Mathf.Sin(t * 1.6f) * 3f);
                     coreBox.style.opacity = FK(t, 1.8f, 0.2f);
                     coreBEl.style.opacity = Mathf.Clamp01(heat * 0.85f + 0.35f * beat + (built & ok ? FK(t, cab(), 0.3f) : 0f)) * (1f - dark);
-                    coreDark.style.unityBackgroundImageTintColor = new Color(0.14f, BagFxGap, BagFxGap, 0.85f * dark);
+                    coreDark.style.unityBackgroundImageTintColor = new Color(0.14f, 0.12f, 0.12f, 0.85f * dark);
                 }
 
                 float coreGlowSize = 285f * (showCore ? 1f + 0.25f * beat : 0f);
@@ -398,7 +398,7 @@ namespace TalleNo.App
                         float fall = FK(since, 0f, 0.8f);
                         float oreY = Mathf.Lerp(152f, 302f, FBounce(fall));
                         oreEl.style.display = DisplayStyle.Flex;
-                        FxPlace(oreEl, 160f, oreY - 30f, ReelCellW, ReelCellW);
+                        FxPlace(oreEl, 160f, oreY - 30f, 60f, 60f);
                         FxPlace(revGlow, 120f, 232f, 140f, 140f);
                         revGlow.style.opacity = FK(since, 0.5f, 0.6f);
                         revGlow.style.unityBackgroundImageTintColor = new Color(0.78f, 0.82f, 1f, 0.35f);
@@ -478,7 +478,7 @@ namespace TalleNo.App
                         if (fired.Contains("skip"))
                             k = 1f;
                         el.style.opacity = k;
-                        el.style.translate = new Translate(0f, TickWatchingSeconds * (1f - FOut(k)));
+                        el.style.translate = new Translate(0f, 10f * (1f - FOut(k)));
                     }
                 }
                 skipTip.style.opacity = built && t >= cae() ? 0f : 1f;
@@ -514,10 +514,10 @@ namespace TalleNo.App
                 // reject NaN widths.
                 if (!(bubBox.width > 0f) || float.IsNaN(bubBox.x) || float.IsNaN(rowBox.x) || !(rowBox.width > 0f))
                     return;
-                deco.style.left = bubBox.x - rowBox.x - 8f;
-                deco.style.top = bubBox.y - rowBox.y - 8f;
-                deco.style.width = bubBox.width + BagFxIcon;
-                deco.style.height = bubBox.height + BagFxIcon;
+                deco.style.left = bubBox.x - rowBox.x - SkinPad;
+                deco.style.top = bubBox.y - rowBox.y - SkinPad;
+                deco.style.width = bubBox.width + 16f;
+                deco.style.height = bubBox.height + 16f;
                 if (peek != null)
                 {
                     // These read the inline style values, not the resolved size, so peek must have
@@ -525,12 +525,12 @@ namespace TalleNo.App
                     float peekW = peek.style.width.value.value;
                     float peekH = peek.style.height.value.value;
                     // The badge's bottom edge ends at 9, one pixel past the 8 px inset.
-                    peek.style.top = 8f - peekH + 1f;
-                    peek.style.left = mine ? BagFxIcon : 8f + bubBox.width - 8f - peekW;
+                    peek.style.top = SkinPad - peekH + PeekOverlap;
+                    peek.style.left = mine ? 16f : 8f + bubBox.width - 8f - peekW;
                     bool fits = true;
                     if (mine)
                     {
-                        float lift = Mathf.Max(0f, peekH - 1f - TickWatchingSeconds);
+                        float lift = Mathf.Max(0f, peekH - 1f - 10f);
                         // Writing a style causes another layout and another GeometryChangedEvent.
                         // Writing the margin only when it differs by more than 0.5, and the
                         // display only when it changes, stops this handler from retriggering
@@ -611,13 +611,13 @@ namespace TalleNo.App
                 if (!big || t < 0.55f)
                     return;
                 float fade = FK(t, 0.55f, 0.5f);
-                for (int i = 0; i < EmblemCount; i++)
+                for (int i = 0; i < 16; i++)
                 {
-                    float ang = t * 0.35f + i * 6.283f / BagFxIcon;
+                    float ang = t * 0.35f + i * 6.283f / 16f;
                     float len = 260f;
                     float half = 0.042f;
                     Color col = special
-                        ? Color.HSVToRGB((i / BagFxIcon + t * 0.15f) % 1f, 0.75f, 1f)
+                        ? Color.HSVToRGB((i / 16f + t * 0.15f) % 1f, 0.75f, 1f)
                         : new Color(1f, 0.84f, 0.35f);
                     p.fillColor = WithA(col, 0.13f * fade);
                     p.BeginPath();

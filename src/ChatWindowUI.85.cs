@@ -82,7 +82,7 @@ namespace TalleNo.App
                             x = 190f + cck() * 300f * 0.9f,
                             y = 290f + PH / 2f - 4f,
                             vx = cck() * 160f,
-                            vy = -20f - ccj() * ReelCellW,
+                            vy = -20f - ccj() * 60f,
                             g = 160f,
                             life = 0.6f + ccj() * 0.4f,
                             sz = 1.5f + ccj() * 2f,
@@ -190,11 +190,11 @@ namespace TalleNo.App
                 {
                     float since = t - 0.55f;
                     // Bounces are |sin| arches shrinking by e^(-7s). The first peak, at s = π/18 ≈
-                    // 0.175, is about 0.29 × BagFxIcon above rest.
-                    py = -Mathf.Abs(Mathf.Sin(since * 9f)) * BagFxIcon * Mathf.Exp(-since * 7f);
-                    // At the moment of landing sq = 1 - BagFxGap, the deepest squash. It then
+                    // 0.175, is about 0.29 × 16 above rest.
+                    py = -Mathf.Abs(Mathf.Sin(since * 9f)) * 16f * Mathf.Exp(-since * 7f);
+                    // At the moment of landing sq = 1 - 0.12, the deepest squash. It then
                     // wobbles at cos(30s) and dies out by e^(-14s).
-                    sq = 1f - BagFxGap * Mathf.Exp(-since * 14f) * Mathf.Cos(since * 30f);
+                    sq = 1f - 0.12f * Mathf.Exp(-since * 14f) * Mathf.Cos(since * 30f);
                 }
                 plBox.style.translate = new Translate(0f, py);
                 // Width is 2 - sq while height is sq, so the two always sum to 2. A squashed plate
@@ -304,7 +304,7 @@ namespace TalleNo.App
                 if (locked)
                 {
                     av.style.opacity = 0.45f;
-                    var lockIcon = new Icon(IconKind.Lock, BagFxIcon) { Tint = new Color32(51, 65, 77, 255) };
+                    var lockIcon = new Icon(IconKind.Lock, 16f) { Tint = new Color32(51, 65, 77, 255) };
                     lockIcon.style.position = Position.Absolute;
                     lockIcon.style.top = 14f;
                     cell.Add(lockIcon);
@@ -599,8 +599,8 @@ namespace TalleNo.App
                 // Breathing stretches height (0.03) more than width (0.02), at 2.2 rad/s, about a
                 // 2.9 s cycle.
                 boss.style.scale = new Scale(new Vector2(
-                    1f + 0.02f * Mathf.Sin(el * 2.2f) + BagFxGap * punch,
-                    1f + 0.03f * Mathf.Sin(el * 2.2f) + BagFxGap * punch));
+                    1f + 0.02f * Mathf.Sin(el * 2.2f) + 0.12f * punch,
+                    1f + 0.03f * Mathf.Sin(el * 2.2f) + 0.12f * punch));
             }
 
             /// <summary>남은 시간 바와 초 표시.</summary>

@@ -70,8 +70,8 @@ namespace TalleNo.App
             var upAt = new float[n];
             var swAt = new float[n];
             var hitAt = new float[n];
-            // Example with n=2 and BagFxGap=G: the hits land at 0.45 and 1.25+G, so total is
-            // 1.41+G seconds.
+            // Example with n=2: the hits land at 0.45 and 1.37, so total is
+            // 1.53 seconds.
             float t = 0.18f;
             for (int i = 0; i < n; i++)
             {
@@ -84,7 +84,7 @@ namespace TalleNo.App
                 hitAt[i] = t;
                 // The extra 0.06 s separates the swings. The last hit only needs the gap before
                 // the end.
-                t += BagFxGap + (last ? 0f : 0.06f);
+                t += 0.12f + (last ? 0f : 0.06f);
             }
             float total = hitAt[n - 1] + 0.16f;
 
@@ -367,7 +367,7 @@ namespace TalleNo.App
         {
             var row = new VisualElement();
             row.AddToClassList("enh-guard");
-            var ic = new ItemArt("tk_guard", BagFxIcon);
+            var ic = new ItemArt("tk_guard", 16f);
             ic.style.marginRight = 5;
             row.Add(ic);
             var t = new Label("파괴 방지권 " + have + "장");

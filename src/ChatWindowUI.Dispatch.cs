@@ -360,7 +360,7 @@ namespace TalleNo.App
             var ic = new VisualElement();
             ic.AddToClassList("disp-slot-ico");
             ic.AddToClassList("disp-slot-ico-off");
-            ic.Add(IcoT(IconKind.Plus, BagFxIcon, new Color32(94, 116, 136, 255)));
+            ic.Add(IcoT(IconKind.Plus, 16f, new Color32(94, 116, 136, 255)));
             row.Add(ic);
             var txt = new VisualElement();
             txt.style.flexGrow = 1;

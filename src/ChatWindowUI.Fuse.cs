@@ -14,7 +14,7 @@ namespace TalleNo.App
         {
             internal float bcv(float tt)
             {
-                if (tt < TDropEnd) return BagFxGap + 0.72f * landed / N;
+                if (tt < TDropEnd) return 0.12f + 0.72f * landed / N;
                 return 0.84f + 0.16f * FK(tt, TDropEnd, 0.50f);
             }
             internal Color bcw(float tt, float k)
@@ -551,7 +551,7 @@ namespace TalleNo.App
                         // Each bubble lives 0.5 s from its b.z start.
                         float age = (t - b.z) / 0.5f; if (age < 0 || age > 1) continue;
                         p.strokeColor = WithA(bcw(t, 1f), (1f - age) * 0.9f); p.lineWidth = 1.2f;
-                        p.BeginPath(); p.Arc(P + new Vector2(b.x * hw / ReelCellW, b.y), b.y * 0f + 1.5f + 3f * age, (Angle)0f, (Angle)360f, ArcDirection.Clockwise); p.Stroke();
+                        p.BeginPath(); p.Arc(P + new Vector2(b.x * hw / 60f, b.y), b.y * 0f + 1.5f + 3f * age, (Angle)0f, (Angle)360f, ArcDirection.Clockwise); p.Stroke();
                     }
                     foreach (var rp in ripples)
                     {

@@ -67,7 +67,7 @@ namespace TalleNo.App
             // Each frame is read as 40 bytes: ten balls, each an Int16 x then an Int16 y. F is
             // capped both by r.frames and by the number of whole frames in bin. Frame 2, ball 3
             // starts at byte 40·2 + 4·3 = 92.
-            int F = Mathf.Min(r.frames, bin.Length / LupinKeep);
+            int F = Mathf.Min(r.frames, bin.Length / 40);
             if (F <= 0) return;
             float[] X = new float[F * 10], Y = new float[F * 10];
             for (int f = 0; f < F; f++) for (int b = 0; b < 10; b++)
@@ -119,7 +119,7 @@ namespace TalleNo.App
             over.RegisterCallback<PointerDownEvent>(e => e.StopPropagation());
             // The scale never exceeds 1 and shrinks the panel to fit. A 480 px tall root gives 456
             // / 560 ≈ 0.81.
-            float s = Mathf.Min(1f, (vw - BagFxIcon) / OW, (vh - 24f) / OH);
+            float s = Mathf.Min(1f, (vw - 16f) / OW, (vh - 24f) / OH);
             var panel = new VisualElement();
             panel.style.position = Position.Absolute;
             panel.style.width = OW; panel.style.height = OH;
@@ -250,7 +250,7 @@ namespace TalleNo.App
             endDim.style.left = 0; endDim.style.top = 0; endDim.style.right = 0; endDim.style.bottom = 0;
             endDim.style.backgroundColor = new Color(0.04f, 0.024f, 0.008f, 0f);
             vp.Add(endDim);
-            var endL = LottoLabel("추첨 종료!", LupinKeep, LottoGold, true);
+            var endL = LottoLabel("추첨 종료!", 40, LottoGold, true);
             endL.style.position = Position.Absolute; endL.style.left = 0; endL.style.right = 0; endL.style.top = 116f;
             endL.style.unityTextAlign = TextAnchor.MiddleCenter; endL.style.opacity = 0f;
             endL.style.unityTextOutlineColor = new Color(0.23f, 0.12f, 0.02f); endL.style.unityTextOutlineWidth = 1f;
@@ -275,7 +275,7 @@ namespace TalleNo.App
             }
             var reel = new VisualElement();
             reel.style.marginLeft = 8f; reel.style.marginRight = 8f; reel.style.marginTop = 6f;
-            reel.style.height = ReelStep;
+            reel.style.height = 66f;
             reel.style.backgroundColor = new Color(0.055f, 0.04f, 0.024f);
             reel.style.borderTopLeftRadius = reel.style.borderTopRightRadius =
                 reel.style.borderBottomLeftRadius = reel.style.borderBottomRightRadius = 12f;
@@ -424,7 +424,7 @@ namespace TalleNo.App
                 {
                     float p = Mathf.Clamp01(te / st.cart.dur);
                     if (mcart != null)
-                        mcart.style.left = (st.cart.x2 - st.cart.x1) * p - BagFxIcon / 2f - 10f;
+                        mcart.style.left = (st.cart.x2 - st.cart.x1) * p - 16f / 2f - 10f;
                     else { startCart.style.left = st.cart.x1 + (st.cart.x2 - st.cart.x1) * p; startCart.style.top = st.cart.cy - 100f - p * 8f; }
                 }
                 // v is treated as radians per second of race time and converted to degrees for
@@ -434,14 +434,14 @@ namespace TalleNo.App
                 for (int bj = 0; bj < bricks.Count; bj++) { var (bk, broke) = bricks[bj]; if (broke >= 0 && ft >= broke / (float)fps) bk.EnableInClassList("lotto-broken", true); }
                 endDim.style.backgroundColor = new Color(0.04f, 0.024f, 0.008f, dimA);
                 float showAt = T6 + 0.35f;
-                if (ft >= T6 && ri < bricks.Count) { bricks[ri].e.AddToClassList("hide"); float we = ft - T6; int a2 = Mathf.Max(0, camHist.Count - LupinKeep); float wxs = 0.0f + LottoBeat(we) * 4f; panel.style.left = (vw - OW) / 2f - wxs; panel.style.top = (vh - OH) / 2f - Mathf.Lerp(0, 1.5f, we / Mathf.Min(0.6f, TEND - T6)); panel.style.rotate = new Rotate((float)(Math.Cos(we * 16.5) * 1.5f)); }
+                if (ft >= T6 && ri < bricks.Count) { bricks[ri].e.AddToClassList("hide"); float we = ft - T6; int a2 = Mathf.Max(0, camHist.Count - 40); float wxs = 0.0f + LottoBeat(we) * 4f; panel.style.left = (vw - OW) / 2f - wxs; panel.style.top = (vh - OH) / 2f - Mathf.Lerp(0, 1.5f, we / Mathf.Min(0.6f, TEND - T6)); panel.style.rotate = new Rotate((float)(Math.Cos(we * 16.5) * 1.5f)); }
                 else if (ft < T6)
                 {
                     float W = 1.2f, @out = 0.3f;
-                    int i = Mathf.Max(0, camHist.Count - LupinKeep);
+                    int i = Mathf.Max(0, camHist.Count - 40);
                     float dx = 0, dy = 0;
-                    if (ft <= W) { dy = Mathf.Lerp(0, @out, ft / W); camHist.Enqueue(displayPos[0]); if (camHist.Count > LupinKeep) camHist.Dequeue(); }
-                    else { var c = displayPos[0]; if (camHist.Count < LupinKeep || !c.Equals(camHist.Peek())) { camHist.Enqueue(c); if (camHist.Count > LupinKeep) camHist.Dequeue(); } dx = c.x; dy = c.y + @out; }
+                    if (ft <= W) { dy = Mathf.Lerp(0, @out, ft / W); camHist.Enqueue(displayPos[0]); if (camHist.Count > 40) camHist.Dequeue(); }
+                    else { var c = displayPos[0]; if (camHist.Count < 40 || !c.Equals(camHist.Peek())) { camHist.Enqueue(c); if (camHist.Count > 40) camHist.Dequeue(); } dx = c.x; dy = c.y + @out; }
                     // The zoom factor grows from 1.3 to 1.55 as race time approaches T6 + 1.5.
                     float st2 = Mathf.Lerp(1.3f, 1.55f, Mathf.Clamp01(ft / (T6 + 1.5f)));
                     panel.style.left = (vw - OW) / 2f - dx * st2; panel.style.top = (vh - OH) / 2f - dy * st2; panel.style.rotate = new Rotate(0);
