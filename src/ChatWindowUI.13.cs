@@ -68,15 +68,15 @@ namespace TalleNo.App
             var seq = new System.Collections.Generic.List<int>();
             var fx = new GoldChestFxRun
             {
-                bec = this, send = send, muls = muls, doubleMax = doubleMax, over = over, cv = cv, frames = frames, hasFrames = hasFrames,
+                owner = this, send = send, muls = muls, doubleMax = doubleMax, over = over, cv = cv, frames = frames, hasFrames = hasFrames,
                 curFrame = curFrame, chest = chest, amt = amt, row = row, cells = cells, cap = cap, cap2 = cap2, btns = btns, bDouble = bDouble,
                 gold = gold, gold2 = gold2, coins = coins, rnd = rnd, phase = phase, t0 = t0, now = now, sent = sent, done = done,
                 W = W, H = H, cx = cx, cy = cy, shown = shown, target = target, lit = lit, doubles = doubles, amount = amount, flipWin = flipWin, seq = seq,
                 phaseT0 = phaseT0,
             };
-            cv.Draw = fx.beh;
-            bDouble.clicked += fx.bek;
-            bTake.clicked += fx.bel;
+            cv.Draw = fx.DrawCoins;
+            bDouble.clicked += fx.OnDouble;
+            bTake.clicked += fx.OnTake;
             fx.job = over.schedule.Execute(fx.Tick).Every(16);
         }
         /// <summary>

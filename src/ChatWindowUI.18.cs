@@ -182,7 +182,7 @@ namespace TalleNo.App
                 var fin = new Label("최종 기록 " + Big(Math.Max(0L, cur - Math.Max(0L, r.before))));
                 fin.AddToClassList("dg-fight-name");
                 wrap.Add(fin);
-                new jr { bie = this, r = r, hp0 = hp0, mul = mul, gname = gname, wrap = wrap, stage = stage, boss = boss, fill = fill, hpl = hpl, tl = tl, tfill = tfill, fv = fv, shownStage = (int)shownStage }.EndFight();
+                new GraidFightRun { owner = this, r = r, hp0 = hp0, mul = mul, gname = gname, wrap = wrap, stage = stage, boss = boss, fill = fill, hpl = hpl, tl = tl, tfill = tfill, fv = fv, shownStage = (int)shownStage }.EndFight();
             }
         }
 

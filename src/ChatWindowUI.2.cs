@@ -179,7 +179,7 @@ namespace TalleNo.App
             fx.over.RegisterCallback<ClickEvent>(fx.OnClick);
             fx.backCv.Draw = fx.DrawMotes;
             fx.heroCv.Draw = fx.DrawGlow;
-            fx.topCv.Draw = fx.bfr;
+            fx.topCv.Draw = fx.DrawTop;
             // Ticks every 16 ms, about 60 times a second.
             fx.job = fx.over.schedule.Execute(fx.Tick).Every(16);
         }
@@ -348,7 +348,7 @@ namespace TalleNo.App
         void AscendFx(string[] mats, bool craft, Action send, bool tae = false, bool leg = false)
         {
             var fx = new AscendFxRun();
-            fx.bks = this;
+            fx.owner = this;
             fx.tae = tae;
             fx.craft = craft;
             fx.leg = leg;
@@ -569,8 +569,8 @@ namespace TalleNo.App
             fx.job = null;
             // Points the shared abort at this run, so AscendFxFail reaches the ritual that is
             // currently showing.
-            _ascAbort = fx.blj;
-            fx.over.RegisterCallback<ClickEvent>(fx.blk);
+            _ascAbort = fx.Close;
+            fx.over.RegisterCallback<ClickEvent>(fx.OnClick);
             fx.backCv.Draw = fx.DrawBeams;
             fx.crackCv.Draw = fx.DrawCracks;
             fx.coneCv.Draw = fx.DrawPillar;

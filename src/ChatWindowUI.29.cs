@@ -373,7 +373,7 @@ namespace TalleNo.App
                 hp = r.hpAfter;
                 RefreshHp();
                 RefreshTime();
-                new oe { bvx = this, r = r, fv = fv, wrap = wrap, boss = mon, fill = hpFill, hpl = hpLbl, tl = tl, tfill = tfill, limit = limit }.FinishFight();
+                new RaidFightRun { owner = this, r = r, fv = fv, wrap = wrap, boss = mon, fill = hpFill, hpl = hpLbl, tl = tl, tfill = tfill, limit = limit }.FinishFight();
             }
             // FinishAll is wired up before the damage job exists, which is why it pauses the jobs
             // with null checks.

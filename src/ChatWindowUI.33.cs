@@ -267,7 +267,7 @@ namespace TalleNo.App
             fx.feeRow = feeRow; fx.stamp = stamp; fx.plus = plus; fx.goldR = goldR; fx.coins = coins; fx.rnd = rnd;
             fx.t0 = t0; fx.jump = jump; fx.folded = folded; fx.done = done; fx.placed = placed;
             over.RegisterCallback<PointerDownEvent>(fx.OnSkipDown);
-            fx.job = _root.schedule.Execute(fx.bzx).Every(16);
+            fx.job = _root.schedule.Execute(fx.Tick).Every(16);
         }
     }
 }

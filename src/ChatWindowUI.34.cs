@@ -290,9 +290,9 @@ namespace TalleNo.App
             string reward = null;
             List<FxShard> shards = null;
             IVisualElementScheduledItem job = null;
-            var fx = new pz
+            var fx = new TaechoFxRun
             {
-                bzy = this, send = send, chance0 = chance0, rnd = rnd, parts = parts, flashes = flashes, shakes = shakes,
+                owner = this, send = send, chance0 = chance0, rnd = rnd, parts = parts, flashes = flashes, shakes = shakes,
                 t = t, wait = wait, stopUntil = stopUntil, lastReal = (float)lastReal, sent = sent, done = done, built = built,
                 ok = ok, skipReq = skipReq, fired = fired, reward = reward, shards = shards, job = job,
                 LAVA = LAVA, LAVAL = LAVAL, GOLD = GOLD, CYAN = CYAN, MOON = MOON, coreA = coreA, coreB = coreB,
@@ -301,10 +301,10 @@ namespace TalleNo.App
                 coreDark = coreDark, shardBox = shardBox, revGlow = revGlow, revItem = revItem, revHot = revHot, oreEl = oreEl,
                 flash = flash, cap = cap, ui = ui, skipTip = skipTip, backCv = backCv, raysCv = raysCv, frontCv = frontCv,
             };
-            _ascAbort = fx.car;
+            _ascAbort = fx.Close;
 
-            over.RegisterCallback<ClickEvent>(fx.cas, TrickleDown.NoTrickleDown);
-            backCv.Draw = fx.cax;
+            over.RegisterCallback<ClickEvent>(fx.OnClick, TrickleDown.NoTrickleDown);
+            backCv.Draw = fx.PaintBack;
             raysCv.Draw = fx.PaintRays;
             frontCv.Draw = fx.PaintParts;
             // The tick runs every 16 ms, about 60 times a second.

@@ -7,9 +7,9 @@ namespace TalleNo.App
 {
     public partial class ChatWindowUI : MonoBehaviour
     {
-        private sealed partial class hj
+        private sealed partial class EnhStampRun
         {
-            public ChatWindowUI axy;
+            public ChatWindowUI owner;
             public EnhFx fx;
             public VisualElement hero;
             public VisualElement big;
@@ -122,7 +122,7 @@ namespace TalleNo.App
 
             internal void PlaceStampBox()
             {
-                Rect rootRect = axy._root.worldBound;
+                Rect rootRect = owner._root.worldBound;
                 Rect heroRect = hero.worldBound;
                 // worldBound is NaN before the first layout and meaningless once detached from a
                 // panel. In those cases the box is hidden rather than placed.
@@ -248,12 +248,12 @@ namespace TalleNo.App
                     big.style.translate = new Translate(0f, 0f);
                     big.style.opacity = 1f;
                     hero.style.translate = new Translate(0f, 0f);
-                    axy.FireBonus(fx);
+                    owner.FireBonus(fx);
                 }
             }
         }
 
-        private sealed partial class hm
+        private sealed partial class BossFightFxRun
         {
             public System.Random rnd;
             public float U;

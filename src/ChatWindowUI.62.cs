@@ -7,14 +7,14 @@ namespace TalleNo.App
 {
     public partial class ChatWindowUI : MonoBehaviour
     {
-        private sealed partial class hm
+        private sealed partial class BossFightFxRun
         {
             /// <summary>
             /// Per-frame tick of the boss-fight overlay. If the overlay is closed or no longer
             /// attached to a panel, the scheduled job is paused. The cleanup then runs once, and it
             /// clears owner._gacha only while that still points at this overlay.
             /// </summary>
-            internal void ayq()
+            internal void Tick()
             {
                 if (closed || over.panel == null)
                 {
@@ -180,7 +180,7 @@ namespace TalleNo.App
                         float swingT = elapsed - (swing.Value.at - 0.24f);
                         // This aims the pickaxe from its pivot (PX, PY) at the boss; 57.29578
                         // converts radians to degrees. The -225° offset pairs with the +225° used
-                        // for the trail arc in ays.
+                        // for the trail arc in DrawFx.
                         float baseAng = Mathf.Atan2(by + 10f * U - PY, bx - 10f * U - PX) * 57.29578f - 225f;
                         float pickAlpha = 1f;
                         float ang;
@@ -196,11 +196,11 @@ namespace TalleNo.App
                         bool swingCrit = swing.Value.crit;
                         // Values are copied into locals so the callback draws this frame's angle
                         // and crit state.
-                        canvas.Draw = (Painter2D painter, float width, float height) => { ays(painter, trail, ang, swingCrit); };
+                        canvas.Draw = (Painter2D painter, float width, float height) => { DrawFx(painter, trail, ang, swingCrit); };
                     }
-                    else { pick.style.display = DisplayStyle.None; canvas.Draw = drawOverlay ?? (drawOverlay = new Action<Painter2D, float, float>(ayr)); }
+                    else { pick.style.display = DisplayStyle.None; canvas.Draw = drawOverlay ?? (drawOverlay = new Action<Painter2D, float, float>(DrawIdle)); }
                 }
-                else { pick.style.display = DisplayStyle.None; canvas.Draw = drawOverlay ?? (drawOverlay = new Action<Painter2D, float, float>(ayr)); }
+                else { pick.style.display = DisplayStyle.None; canvas.Draw = drawOverlay ?? (drawOverlay = new Action<Painter2D, float, float>(DrawIdle)); }
                 canvas.MarkDirtyRepaint();
                 for (int pi = 0; pi < parts.Count; pi++)
                 {
@@ -281,11 +281,11 @@ namespace TalleNo.App
                     if (elapsed - cardAt > 2.6f) { Close(); }
                 }
             }
-            internal void ayr(Painter2D p, float w, float h)
+            internal void DrawIdle(Painter2D p, float w, float h)
             {
-                ays(p, 0f, 0f, false);
+                DrawFx(p, 0f, 0f, false);
             }
-            internal void ays(Painter2D p, float trail, float ang, bool crit)
+            internal void DrawFx(Painter2D p, float trail, float ang, bool crit)
             {
                 float sinceHit = Time.realtimeSinceStartup - t0 - lastHit;
                 // A fixed seed draws the same 26 rays every frame, so the 0.28 s crit burst does
@@ -325,7 +325,7 @@ namespace TalleNo.App
                 }
             }
         }
-        private sealed class hu
+        private sealed class CraftDialogClosure
         {
             public int qty;
             public int maxN;
@@ -333,15 +333,15 @@ namespace TalleNo.App
             public CraftRow row;
             public Label costLine;
             public Label leftLine;
-            public ChatWindowUI azf;
+            public ChatWindowUI owner;
             public string id;
-            internal void azg()
+            internal void Refresh()
             {
                 // qty is clamped to 1..maxN. The order matters: if maxN is below 1, qty ends at
                 // maxN.
                 if (qty < 1) { qty = 1; }
                 if (qty > maxN) { qty = maxN; }
-                // Writing without notify avoids re-entering azk, and skipping an equal value
+                // Writing without notify avoids re-entering OnQtyChanged, and skipping an equal value
                 // leaves the user's typing alone.
                 if (field.value != qty.ToString()) { field.SetValueWithoutNotify(qty.ToString()); }
                 int oreCost = row.oreN * qty;
@@ -351,40 +351,40 @@ namespace TalleNo.App
                 leftLine.text = "만들고 나면 " + oreName + " " + (row.have - oreCost).ToString("N0") + "개 남습니다" + (row.cap > 0 ? " · 한도까지 " + maxN.ToString() + "개" : "");
                 leftLine.style.color = new Color(0.11f, 0.6f, 0.29f);
             }
-            internal void azh()
+            internal void Dec()
             {
                 qty--;
-                azg();
+                Refresh();
             }
-            internal void azi()
+            internal void Inc()
             {
                 qty++;
-                azg();
+                Refresh();
             }
-            internal void azj()
+            internal void Max()
             {
                 qty = maxN;
-                azg();
+                Refresh();
             }
-            internal void azk(ChangeEvent<string> e)
+            internal void OnQtyChanged(ChangeEvent<string> e)
             {
                 int parsed;
                 // Text that does not parse is ignored, and qty keeps its last valid value.
                 if (int.TryParse(e.newValue, out parsed))
                 {
                     qty = parsed;
-                    azg();
+                    Refresh();
                 }
             }
-            internal void azl()
+            internal void Craft()
             {
                 // The count is read before the popup is closed.
                 int count = qty;
-                azf.ClosePop();
-                azf.CraftGo(id, count);
+                owner.ClosePop();
+                owner.CraftGo(id, count);
             }
         }
-        private sealed class hv
+        private sealed class FuseDialogClosure
         {
             public int qty;
             public int maxN;
@@ -394,8 +394,8 @@ namespace TalleNo.App
             public int need;
             public Label leftLine;
             public int have;
-            public ChatWindowUI azm;
-            internal void azn()
+            public ChatWindowUI owner;
+            internal void Refresh()
             {
                 if (qty < 1) { qty = 1; }
                 if (qty > maxN) { qty = maxN; }
@@ -405,47 +405,47 @@ namespace TalleNo.App
                 leftLine.text = "조합하고 나면 " + (have - need * qty).ToString("N0") + "개 남습니다" + (qty > 400 ? " · 가방이 500칸에 닿으면 거기서 멈춰요" : "");
                 leftLine.style.color = new Color(0.11f, 0.6f, 0.29f);
             }
-            internal void azo()
+            internal void Dec()
             {
                 qty--;
-                azn();
+                Refresh();
             }
-            internal void azp()
+            internal void Inc()
             {
                 qty++;
-                azn();
+                Refresh();
             }
-            internal void azq()
+            internal void Max()
             {
                 qty = maxN;
-                azn();
+                Refresh();
             }
-            internal void azr(ChangeEvent<string> e)
+            internal void OnQtyChanged(ChangeEvent<string> e)
             {
                 int parsed;
                 if (int.TryParse(e.newValue, out parsed))
                 {
                     qty = parsed;
-                    azn();
+                    Refresh();
                 }
             }
-            internal void azs()
+            internal void Fuse()
             {
                 int n = qty;
-                azm.ClosePop();
+                owner.ClosePop();
                 // The fuse request is passed to FuseFx as its completion action, so it runs after
                 // the effect. It then reopens the forge.
-                azm.FuseFx(id, n, () => azm.Act(() => azm._chat.Fuse(id, n), () => azm.OpenForge()));
+                owner.FuseFx(id, n, () => owner.Act(() => owner._chat.Fuse(id, n), () => owner.OpenForge()));
             }
         }
-        private sealed class ia
+        private sealed class AscCardClosure
         {
             public float cs;
             public VisualElement row;
             public VisualElement stats;
             public bool can;
             public Action go;
-            internal VisualElement baq(VisualElement cell)
+            internal VisualElement AddCell(VisualElement cell)
             {
                 cell.AddToClassList("asc2-cell");
                 // The cell is 6 larger than cs on each axis.
@@ -454,7 +454,7 @@ namespace TalleNo.App
                 row.Add(cell);
                 return cell;
             }
-            internal void bas(string v, string k, Color? col = null)
+            internal void AddStat(string v, string k, Color? col = null)
             {
                 var stat = new VisualElement();
                 stat.AddToClassList("asc2-stat");
@@ -467,7 +467,7 @@ namespace TalleNo.App
                 stat.Add(keyLabel);
                 stats.Add(stat);
             }
-            internal void bat()
+            internal void TryGo()
             {
                 // go runs only when can is set.
                 if (can) { go.Invoke(); }

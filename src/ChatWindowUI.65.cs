@@ -70,7 +70,7 @@ namespace TalleNo.App
                 {
                     var painter = new StreamPainter { p = p };
                     float tilt = TiltAngle(t);
-                    Vector2 from = bcy(LIP + new Vector2(6f, 2f), tilt);
+                    Vector2 from = TiltPoint(LIP + new Vector2(6f, 2f), tilt);
                     Vector2 ctrl = from + new Vector2(12f, 16f);
                     Vector2 to = SPRUE;
                     float head = FOut(FK(t, TPour(), 0.16f));
@@ -92,8 +92,8 @@ namespace TalleNo.App
                         // sprue.
                         path.pts[i] = (1f - u) * (1f - u) * from + 2f * (1f - u) * u * ctrl + u * u * to;
                     }
-                    Color hot = bcw(t, 1f);
-                    Color dim = bcw(t, 0.85f);
+                    Color hot = MeltColor(t, 1f);
+                    Color dim = MeltColor(t, 0.85f);
                     p.lineCap = LineCap.Round;
                     p.lineJoin = LineJoin.Round;
                     p.strokeColor = WithA(dim, 0.18f);
@@ -352,8 +352,8 @@ namespace TalleNo.App
                     if (prev < hit && tt >= hit)
                     {
                         landed++;
-                        Vector2 mouth = bcy(OPEN + new Vector2(0f, 4f), 0f);
-                        Spray(mouth.x + RandSigned() * 20f, mouth.y, lots > 1 ? 3 : 7, bcw(tt, 1f), bcw(tt, 0.8f), 60f, 200f, 900f, 0.6f);
+                        Vector2 mouth = TiltPoint(OPEN + new Vector2(0f, 4f), 0f);
+                        Spray(mouth.x + RandSigned() * 20f, mouth.y, lots > 1 ? 3 : 7, MeltColor(tt, 1f), MeltColor(tt, 0.8f), 60f, 200f, 900f, 0.6f);
                         ripples.Add(new Vector2(RandSigned() * 24f, tt));
                         // Impulses alternate in sign per drop, and are softened to 30% when lots >
                         // 1.
@@ -366,7 +366,7 @@ namespace TalleNo.App
                 // frequency is about √90 ≈ 9.5 rad/s.
                 wobV += -wob * 90f * dt - wobV * 6f * dt;
                 wob += wobV * dt;
-                float rate = bcv(tt);
+                float rate = HeatLevel(tt);
                 // The per-frame chance dt·26·rate approximates 26·rate bubbles per second. It
                 // saturates once that product reaches 1.
                 if (tt < TPourEnd() && rate > 0.5f && Rand01() < dt * 26f * rate)
@@ -375,7 +375,7 @@ namespace TalleNo.App
                 }
                 if (tt < TPourEnd() + 0.3f && Rand01() < dt * 24f * rate)
                 {
-                    Vector2 mouth = bcy(OPEN, TiltAngle(tt));
+                    Vector2 mouth = TiltPoint(OPEN, TiltAngle(tt));
                     parts.Add(new FxQ
                     {
                         x = mouth.x + RandSigned() * 60f,
@@ -385,7 +385,7 @@ namespace TalleNo.App
                         g = -20f,
                         life = 1.1f + Rand01(),
                         sz = 1f + Rand01() * 1.6f,
-                        c = bcw(tt, 0.9f),
+                        c = MeltColor(tt, 0.9f),
                     });
                 }
                 // Ambient embers rise from y = 560 at about 5 per second.
@@ -407,7 +407,7 @@ namespace TalleNo.App
                 {
                     if (Rand01() < dt * 40f)
                     {
-                        Spray(SPRUE.x + RandSigned() * 8f, SPRUE.y, 2, bcw(tt, 1f), bcw(tt, 0.85f), 40f, 150f, 900f, 0.5f);
+                        Spray(SPRUE.x + RandSigned() * 8f, SPRUE.y, 2, MeltColor(tt, 1f), MeltColor(tt, 0.85f), 40f, 150f, 900f, 0.5f);
                     }
                     if (Shifted(tt) && Rand01() < dt * 30f)
                     {

@@ -11,8 +11,8 @@ namespace TalleNo.App
 
         private sealed partial class CastFx {
 
-            internal void bea(){
-                if (over.panel == null) { bdk(); return; }
+            internal void Tick(){
+                if (over.panel == null) { Close(); return; }
                 float now = Time.realtimeSinceStartup;
                 // Real time is used, and a hitch is capped at 0.05 s, so a long stall can never
                 // jump the timeline by more than 0.05 × speed in one frame.
@@ -22,10 +22,10 @@ namespace TalleNo.App
                 float step = now < stopUntil && speed < 40f ? 0f : dt * speed;
                 if (!sent && t >= 0.3f) { sent = true; send?.Invoke(); }
                 // While no result has arrived and the timeline is about to pass TTilt(), the advance
-                // goes into wait. Past 6 timeline seconds of waiting, bdk() runs and the frame
+                // goes into wait. Past 6 timeline seconds of waiting, Close() runs and the frame
                 // ends.
-                if (!owner._fuseGot && t + step >= TTilt() - 0.05f) { wait += step; if (wait > 6f) { bdk(); return; } }
-                if ((((owner._fuseGot) && !(built)))) { bdj(); }
+                if (!owner._fuseGot && t + step >= TTilt() - 0.05f) { wait += step; if (wait > 6f) { Close(); return; } }
+                if ((((owner._fuseGot) && !(built)))) { BuildReveal(); }
                 // A skip is only honoured once built is set. Before TButtons() it jumps there, counts
                 // every ore as landed and clears all particle lists so no stale effects remain.
                 // Later, the request is simply consumed.
@@ -48,7 +48,7 @@ namespace TalleNo.App
                 // Width is 0 before the first layout pass. The timeline has already advanced, but
                 // nothing is placed this frame.
                 if (W <= 0f) return;
-                Vector3 cm = bdd(t);
+                Vector3 cm = CamAt(t);
                 float shx = 0f, shy = 0f;
                 // Each shake is (amplitude, start, duration) and fades linearly to zero over its
                 // duration.
@@ -59,19 +59,19 @@ namespace TalleNo.App
                 cam.style.scale = new StyleScale(new Scale(new Vector2(cm.x, cm.x)));
 
                 // 빛
-                float kc = bcv(t);
+                float kc = HeatLevel(t);
                 // The product of two sines stays in −1..1, so blink flickers between 0.7 and 1.0.
                 float blink = 0.85f + 0.15f * Mathf.Sin(t * 23f) * Mathf.Sin(t * 7.3f);
                 float warm = 1f - FK(t, TPourEnd(), 0.8f);
                 {
-                    var lp = bcy(OPEN, TiltAngle(t));
+                    var lp = TiltPoint(OPEN, TiltAngle(t));
                     FxPlace(lightA, lp.x - 260f, lp.y - 260f, 520f, 520f);
-                    lightA.style.unityBackgroundImageTintColor = new StyleColor(WithA(bcw(t, kc), 0.34f * kc * blink * warm));
+                    lightA.style.unityBackgroundImageTintColor = new StyleColor(WithA(MeltColor(t, kc), 0.34f * kc * blink * warm));
                 }
                 {
                     float melt = (built && t >= TPour()) ? PourFill(t) : 0f; melt *= 1f - FK(t, TCool(), 0.9f);
                     FxPlace(lightB, MC.x - 200f, MC.y - 200f, 400f, 400f);
-                    lightB.style.unityBackgroundImageTintColor = new StyleColor(WithA(bcw(t, 1f), 0.26f * melt * blink));
+                    lightB.style.unityBackgroundImageTintColor = new StyleColor(WithA(MeltColor(t, 1f), 0.26f * melt * blink));
                 }
 
                 // 광석 — 호를 그리며 떨어진다
@@ -85,7 +85,7 @@ namespace TalleNo.App
                     // calls must stay fixed.
                     var rr = new System.Random(i * 31 + 7);
                     float fromX = 30f + (float)rr.NextDouble() * 200f;
-                    var a2 = bcy(OPEN + new Vector2(0, 16f), 0f);
+                    var a2 = TiltPoint(OPEN + new Vector2(0, 16f), 0f);
                     float x = Mathf.Lerp(fromX, a2.x + ((float)rr.NextDouble() - 0.5f) * 30f, p);
                     // The arc lifts the ore by 60 px at its midpoint, p = 0.5.
                     float y = Mathf.Lerp(-40f, a2.y, p) - Mathf.Sin(p * Mathf.PI) * 60f;
@@ -107,7 +107,7 @@ namespace TalleNo.App
                 if (pouring) {
                     float bx = FK(t, TReveal() - 0.35f, 0.35f) * 2.2f;
                     moldBox.style.translate = new StyleTranslate(new Translate(RandSigned() * bx, RandSigned() * bx));
-                    float ps = bdb(t); moldBox.style.scale = new StyleScale(new Scale(new Vector2(ps, ps)));
+                    float ps = MoldScale(t); moldBox.style.scale = new StyleScale(new Scale(new Vector2(ps, ps)));
                     if (built && !cavShown) { cavShown = true; }
                     // The cavity fades in at 3 per timeline second (about 0.33 s to full) and
                     // drops back to 0 while not built.
@@ -123,7 +123,7 @@ namespace TalleNo.App
                     FxPlace(fillSil, 0, fh - 108, 108, 108);
                     FxPlace(fillDet, 0, fh - 108, 108, 108);
                     FxPlace(speckCv, 0, fh - 108, 108, 108);
-                    var fc = bcw(t, 0.9f);
+                    var fc = MeltColor(t, 0.9f);
                     // Cool is squared so the colour shifts slowly at first.
                     fillSil.style.unityBackgroundImageTintColor = new StyleColor(Color.Lerp(fc, fcf, cool * cool));
                     fillDet.style.opacity = (burst ? 0.12f : 0.32f) * (1f - cool);
@@ -199,12 +199,12 @@ namespace TalleNo.App
 
                 // 캡션
                 string tx = t < TDrop ? "" : t < TDropEnd ? TalleNo.Core.Items.NameOf(oreId) + " 넣는 중 · " + Mathf.RoundToInt(oreTotal * (float)landed / N).ToString("N0") + " / " + oreTotal.ToString("N0") : t < TPour() ? ((!(owner._fuseGot)) && wait > 0.3f ? "녹이는 중… 거의 다 됐어요" : "녹이는 중…") : t < TPourEnd() ? (Shifted(t) ? "…빛깔이 바뀐다!" : Cracked(t) ? "어… 쇳물이 식어 간다…" : "붓는 중…") : t < TOpen() ? (burst ? "굳는다… 뭔가 이상하다" : "식히는 중…") : t < TReveal() ? "…" : "";
-                bdi(tx);
+                SetCaption(tx);
                 cap.style.top = H - 64; cap.style.left = (W - 240) / 2f; cap.style.right = StyleKeyword.Auto;
 
-                // The fired set makes bdm() and bdn() run only once each.
-                if (t >= TStamp() && !fired.Contains("card")) { fired.Add("card"); bdm(); }
-                if (t >= TButtons() && !fired.Contains("btn")) { fired.Add("btn"); bdn(); }
+                // The fired set makes ShowResult() and ShowButtons() run only once each.
+                if (t >= TStamp() && !fired.Contains("card")) { fired.Add("card"); ShowResult(); }
+                if (t >= TButtons() && !fired.Contains("btn")) { fired.Add("btn"); ShowButtons(); }
                 // 도장·로트·버튼이 차례로 나타난다
                 foreach (var ue in ui.Children()) {
                     // A stamp starts 0.15 s after its stored time. Over the first 70% of 0.4 s it
@@ -232,7 +232,7 @@ namespace TalleNo.App
         private sealed partial class GoldChestFxRun {
             public long shown;
             public System.Collections.Generic.List<int> seq;
-            public ChatWindowUI bec;
+            public ChatWindowUI owner;
             public bool hasFrames;
             public int curFrame;
             public UnityEngine.UIElements.Label[] cells;
@@ -293,7 +293,7 @@ namespace TalleNo.App
                     coins.Add(new System.ValueTuple<float, float, float, float, float, float>(cx + ((float)rnd.NextDouble() - 0.5f) * 30f, cy - 20f, ((float)rnd.NextDouble() - 0.5f) * spread, -260f - (float)rnd.NextDouble() * 220f, 4f + (float)rnd.NextDouble() * 3f, (float)rnd.NextDouble() * 6f));
                 }
             }
-            internal void beh(UnityEngine.UIElements.Painter2D p, float w, float h){
+            internal void DrawCoins(UnityEngine.UIElements.Painter2D p, float w, float h){
                 // 상자 뒤의 은은한 후광(흔드는 중엔 없다)
                 if (phase != "shake") {
                     for (int g = 4; g >= 1; g--) { var gc = gold; gc.a = 0.08f; p.fillColor = gc; p.BeginPath(); p.Arc(new Vector2(cx, cy - 10f), 18f * g, new UnityEngine.UIElements.Angle(0f), new UnityEngine.UIElements.Angle(360f), UnityEngine.UIElements.ArcDirection.Clockwise); p.Fill(UnityEngine.UIElements.FillRule.NonZero); }
@@ -326,37 +326,37 @@ namespace TalleNo.App
                 done = true;
                 job?.Pause();
                 over.RemoveFromHierarchy();
-                bec._gacha = null;
-                var resp = bec._gcTake;
+                owner._gacha = null;
+                var resp = owner._gcTake;
                 // The response is cleared here so it is reported only once.
-                bec._gcTake = null;
+                owner._gcTake = null;
                 if (resp != null) {
-                    bec.Sys("골드 상자 — " + (resp.minutes > 0 ? "" : "") + "기본 " + AmtStr(resp.@base) + " × " + resp.mul.ToString("0.#") + (resp.doubles > 0 ? " · 더블 " + resp.doubles + "번" : "") + " = +" + AmtStr(resp.amount) + " 골드");
+                    owner.Sys("골드 상자 — " + (resp.minutes > 0 ? "" : "") + "기본 " + AmtStr(resp.@base) + " × " + resp.mul.ToString("0.#") + (resp.doubles > 0 ? " · 더블 " + resp.doubles + "번" : "") + " = +" + AmtStr(resp.amount) + " 골드");
                     // 배율이 높을수록 큰 소식
-                    bec.Toast("+" + AmtStr(resp.amount) + " 골드", "골드 상자 ×" + resp.mul.ToString("0.#") + (resp.doubles > 0 ? " · 더블 " + resp.doubles : ""), true, gold, "chest_gold", resp.mul >= 50f ? 3 : resp.mul >= 10f ? 2 : resp.mul >= 3f ? 1 : 0, null, 0, false);
+                    owner.Toast("+" + AmtStr(resp.amount) + " 골드", "골드 상자 ×" + resp.mul.ToString("0.#") + (resp.doubles > 0 ? " · 더블 " + resp.doubles : ""), true, gold, "chest_gold", resp.mul >= 50f ? 3 : resp.mul >= 10f ? 2 : resp.mul >= 3f ? 1 : 0, null, 0, false);
                 }
             }
-            internal void Arp(){
+            internal void ShowOffer(){
                 Next("offer");
                 btns.style.display = DisplayStyle.Flex;
                 // The double button is hidden once the double limit is reached.
                 bDouble.style.display = doubles < doubleMax ? DisplayStyle.Flex : DisplayStyle.None;
                 bDouble.text = doubles == 0 ? "더블!  (50:50 · 지면 절반)" : "한 번 더 더블!";
             }
-            internal void bek(){
+            internal void OnDouble(){
                 // Only valid from the offer phase and below the limit. Hiding the buttons blocks a
                 // second press.
                 if (phase != "offer" || doubles >= doubleMax) return;
                 btns.style.display = DisplayStyle.None;
                 // Any earlier double result is cleared before the new request is sent.
-                bec._gcDouble = null;
+                owner._gcDouble = null;
                 Next("flip");
                 cap.text = "앞면이면 2배…";
                 cap.style.color = Color.white;
                 cap2.text = "";
-                bec._chat.GoldChest("double");
+                owner._chat.GoldChest("double");
             }
-            internal void bel(){
+            internal void OnTake(){
                 // Only valid from the offer phase. The buttons are hidden before the request goes
                 // out.
                 if (phase != "offer") return;
@@ -365,7 +365,7 @@ namespace TalleNo.App
                 cap.text = "받았습니다";
                 cap.style.color = Color.white;
                 cap2.text = "";
-                bec._chat.GoldChest("take");
+                owner._chat.GoldChest("take");
             }
         }
 

@@ -20,9 +20,9 @@ namespace TalleNo.App
                 if (over.panel == null)
                 {
                     job.Pause();
-                    bec._gacha = null;
+                    owner._gacha = null;
                     if (phase == "offer" || phase == "flip" || phase == "ladder" || phase == "count")
-                        bec._chat.GoldChest("take");
+                        owner._chat.GoldChest("take");
                     return;
                 }
                 // Real time is used, so Time.timeScale has no effect on the animation.
@@ -53,27 +53,27 @@ namespace TalleNo.App
                 // The loop runs backwards because coins are removed inside it.
                 for (int ci = coins.Count - 1; ci >= 0; ci--)
                 {
-                    var cfa = coins[ci];
+                    var coin = coins[ci];
                     if (phase == "done")
                     {
                         // In "done", velocity is set to 4× the remaining distance to (cx + 130,
                         // -H/2 + 40). Each tick covers 1/15 of the gap, so coins ease in. Example:
                         // 300 px away moves 20 px this tick.
-                        cfa.Item3 = (cx + 130f - cfa.Item1) * 4f;
-                        cfa.Item4 = (-H / 2f + 40f - cfa.Item2) * 4f;
+                        coin.Item3 = (cx + 130f - coin.Item1) * 4f;
+                        coin.Item4 = (-H / 2f + 40f - coin.Item2) * 4f;
                     }
                     else
                     {
                         // Outside "done", coins fall under a gravity of 720 px/s².
-                        cfa.Item4 += 720f * dt;
+                        coin.Item4 += 720f * dt;
                     }
-                    cfa.Item1 += cfa.Item3 * dt;
-                    cfa.Item2 += cfa.Item4 * dt;
-                    cfa.Item6 += 0.3f;
-                    coins[ci] = cfa;
+                    coin.Item1 += coin.Item3 * dt;
+                    coin.Item2 += coin.Item4 * dt;
+                    coin.Item6 += 0.3f;
+                    coins[ci] = coin;
                     // Coins are dropped once they pass H/2 + 20. In "done" they head upward, so
                     // they stay.
-                    if (cfa.Item2 > H / 2f + 20f) coins.RemoveAt(ci);
+                    if (coin.Item2 > H / 2f + 20f) coins.RemoveAt(ci);
                 }
 
                 if (phase != "shake" && phase != "burst") Frame(5);
@@ -108,13 +108,13 @@ namespace TalleNo.App
                     Frame(bt < 0.08f ? 2 : bt < 0.18f ? 3 : 4);
                     if (bt < 0.5f && rnd.NextDouble() < 0.5) Burst(3, 300f);
                     cap.text = "골드 상자";
-                    cap2.text = bec._gcOpen == null ? "…" : "";
+                    cap2.text = owner._gcOpen == null ? "…" : "";
                     // The burst needs both 0.35 s elapsed and the open response. There is no
                     // timeout here, so it waits indefinitely with "…" shown.
-                    if (bt > 0.35f && bec._gcOpen != null)
+                    if (bt > 0.35f && owner._gcOpen != null)
                     {
                         // The server index is clamped so it can never index outside muls.
-                        target = Mathf.Clamp(bec._gcOpen.mulIdx, 0, muls.Length - 1);
+                        target = Mathf.Clamp(owner._gcOpen.mulIdx, 0, muls.Length - 1);
                         Next("count");
                     }
                 }
@@ -124,10 +124,10 @@ namespace TalleNo.App
                     // The count eases to base over 1.2 s with up to 0.4% jitter, which is zero
                     // once ct reaches 1. Example: base 10000 at ct 0.5 shows Ease(0.5)·10000, plus
                     // at most 40.
-                    shown = (long)Mathf.Round(bec._gcOpen.@base * Ease(ct)
+                    shown = (long)Mathf.Round(owner._gcOpen.@base * Ease(ct)
                         * (1f + (ct < 1f ? (float)rnd.NextDouble() * 0.004f : 0f)));
                     amt.text = AmtStr(shown) + "<size=14><color=#FFFFFF> 골드</color></size>";
-                    cap.text = "기본 " + bec._gcOpen.minutes + "분치";
+                    cap.text = "기본 " + owner._gcOpen.minutes + "분치";
                     cap2.text = "";
                     // The exact base is held for 0.2 s before the ladder starts.
                     if (Sp() > 1.4f)
@@ -165,7 +165,7 @@ namespace TalleNo.App
                             cells[i].EnableInClassList("gc-hit", i == target);
                         }
                         // The final amount comes from the server, not from base × multiplier.
-                        amount = bec._gcOpen.amount;
+                        amount = owner._gcOpen.amount;
                         amt.text = AmtStr(amount) + "<size=14><color=#FFFFFF> 골드</color></size>";
                         var m = muls[target];
                         // Only the last multiplier counts as a jackpot. Any multiplier ≥
@@ -179,7 +179,7 @@ namespace TalleNo.App
                         cap2.text = target == muls.Length - 2
                             ? "×" + muls[muls.Length - 1].ToString("0") + " 이 바로 옆이었는데…" : "";
                         Burst(m >= 10f ? 90 : 30, 600f);
-                        Arp();
+                        ShowOffer();
                     }
                     else
                     {
@@ -192,7 +192,7 @@ namespace TalleNo.App
                             for (int i = 0; i < cells.Length; i++)
                                 cells[i].EnableInClassList("gc-lit", i == idx);
                             amt.text = AmtStr((long)Mathf.Round(
-                                bec._gcOpen.@base * muls[idx])) + "<size=14><color=#FFFFFF> 골드</color></size>";
+                                owner._gcOpen.@base * muls[idx])) + "<size=14><color=#FFFFFF> 골드</color></size>";
                         }
                     }
                 }
@@ -209,27 +209,27 @@ namespace TalleNo.App
                 {
                     // The result shows only after at least 1.4 s of flip and once the response
                     // exists. doubles counts completed flips.
-                    if (Sp() >= 1.4f && bec._gcDouble != null)
+                    if (Sp() >= 1.4f && owner._gcDouble != null)
                     {
-                        flipWin = bec._gcDouble.win;
-                        amount = bec._gcDouble.amount;
+                        flipWin = owner._gcDouble.win;
+                        amount = owner._gcDouble.amount;
                         doubles++;
                         amt.text = AmtStr(amount) + "<size=14><color=#FFFFFF> 골드</color></size>";
                         cap.text = flipWin ? "더블 성공! ×2" : "으악… 절반";
                         cap.style.color = flipWin ? gold : new Color(1f, 0.54f, 0.54f);
                         cap2.text = "";
                         if (flipWin) Burst(60, 600f);
-                        Arp();
+                        ShowOffer();
                     }
-                    else if (Sp() >= 6f) { Next("take"); bec._chat.GoldChest("take"); }
+                    else if (Sp() >= 6f) { Next("take"); owner._chat.GoldChest("take"); }
                 }
                 else if (phase == "take")
                 {
                     // If the take response never comes, the effect stops after 6 s without
                     // entering "done".
-                    if (bec._gcTake != null)
+                    if (owner._gcTake != null)
                     {
-                        amount = bec._gcTake.amount;
+                        amount = owner._gcTake.amount;
                         amt.text = AmtStr(amount) + "<size=14><color=#FFFFFF> 골드</color></size>";
                         Next("done");
                         cap2.text = "골드 +" + AmtStr(amount);

@@ -9,7 +9,7 @@ namespace TalleNo.App
         #region private types
         private sealed partial class AppraiseFxRun
         {
-            internal void bfr(Painter2D p, float w, float h)
+            internal void DrawTop(Painter2D p, float w, float h)
             {
                 foreach (var glint in glints)
                 {

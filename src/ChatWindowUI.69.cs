@@ -140,14 +140,14 @@ namespace TalleNo.App
                         var Lc = new Vector2(CX, CY) + ApCatmull(ApIO(ChatWindowUI.ApChipK[i]));
                         ch.userData = new Vector3(Lc.x, Lc.y, lt);
                     }
-                    var lau = (Vector3)ch.userData;
-                    var lav = ch.layout; float chw = lav.width; lav = ch.layout; float chh = lav.height;
+                    var launch = (Vector3)ch.userData;
+                    var chipRect = ch.layout; float chw = chipRect.width; chipRect = ch.layout; float chh = chipRect.height;
                     var targ = new Vector2(CX, CY) + ChatWindowUI.ApChipAt[i];
-                    float ka = ApK(t, lau.z, 0.38f);
+                    float ka = ApK(t, launch.z, 0.38f);
                     // ApBack overshoots, and the unclamped lerps let the chip fly past its target
                     // and return.
                     float ks = ApBack(ka);
-                    Vector2 cpos = Vector2.LerpUnclamped(new Vector2(lau.x, lau.y), targ, ks);
+                    Vector2 cpos = Vector2.LerpUnclamped(new Vector2(launch.x, launch.y), targ, ks);
                     float csc = Mathf.LerpUnclamped(0.2f, 1f, ks);
                     float cop = Mathf.Clamp01(ka * 2.5f);
                     if (t >= SettleAt()) cop = Mathf.Min(cop, 0.85f);

@@ -8,9 +8,9 @@ namespace TalleNo.App
 {
     public partial class ChatWindowUI : MonoBehaviour
     {
-        private sealed partial class jr
+        private sealed partial class GraidFightRun
         {
-            public ChatWindowUI bie;
+            public ChatWindowUI owner;
             public GraidHitResult r;
             public long hp0;
             public float mul;
@@ -33,10 +33,10 @@ namespace TalleNo.App
             public int i;
             public int n;
             public float fade;
-            public Action bif;
+            public Action shakeReset;
 
             // 체력 막대 — 지금 단계 풀에서 남은 몫과 그 글씨
-            internal void bii()
+            internal void RefreshHpBar()
             {
                 fill.style.width = Length.Percent(HpFrac(cur) * 100f);
                 hpl.text = HpText(cur);
@@ -45,7 +45,7 @@ namespace TalleNo.App
             internal void ShowStageBreak(int to)
             {
                 fade = 0.25f;
-                if (!bie.Simple)
+                if (!owner.Simple)
                 {
                     var white = new VisualElement();
                     white.AddToClassList("hit-white");
@@ -134,7 +134,7 @@ namespace TalleNo.App
                 // Jumps straight to the server's final total, even if some hits were never
                 // replayed.
                 cur = Math.Max(0, r.before) + r.dmg;
-                bii();
+                RefreshHpBar();
                 int s = GStage(cur, hp0, mul).Item1;
                 // Stamps a break the replay did not reach, so skipping still shows the stage that
                 // was cleared.
@@ -155,7 +155,7 @@ namespace TalleNo.App
                 wrap.Add(sum);
                 // The server rank only shows when the player is in a guild and the rank is above
                 // 0.
-                int gr2 = bie._graid != null && bie._graid.inGuild ? bie._graid.myRank : 0;
+                int gr2 = owner._graid != null && owner._graid.inGuild ? owner._graid.myRank : 0;
                 var sg = new Label((string.IsNullOrEmpty(gname) ? "우리 길드" : "[" + gname + "]")
                     + " " + r.stageTo + "단계 " + Mathf.FloorToInt(r.pct * 100f) + "%"
                     + (gr2 > 0 ? " · 서버 " + gr2 + "위" : ""));
@@ -167,7 +167,7 @@ namespace TalleNo.App
                 gl.AddToClassList("dg-gold");
                 wrap.Add(gl);
                 // 채팅에도 한 줄
-                bie.Sys("[길드 레이드] " + r.boss + "에게 " + r.dmg.ToString("N0")
+                owner.Sys("[길드 레이드] " + r.boss + "에게 " + r.dmg.ToString("N0")
                     + " 피해 (크리 " + r.crits + "번)"
                     + (r.stageTo > r.stageFrom ? " · " + (r.stageTo - 1) + "단계 돌파!" : "")
                     + " · 골드 +" + r.gold.ToString("N0"));
@@ -182,9 +182,9 @@ namespace TalleNo.App
             internal void BackToRaid()
             {
                 // Sets the tab and raid selection first so OpenDungeons opens on the raid view.
-                bie._dgTab = 2;
-                bie._raidSel = 1;
-                bie.OpenDungeons();
+                owner._dgTab = 2;
+                owner._raidSel = 1;
+                owner.OpenDungeons();
             }
 
             internal void Tick()
@@ -200,7 +200,7 @@ namespace TalleNo.App
                 bool crit = r.hitCrit != null && i < r.hitCrit.Length && r.hitCrit[i];
                 cur += dmg;
                 i++;
-                bii();
+                RefreshHpBar();
                 int s = GStage(cur, hp0, mul).Item1;
                 fv?.Hit(dmg, crit, HpFrac(cur), HpText(cur));
                 if (s > shownStage)
@@ -231,8 +231,8 @@ namespace TalleNo.App
                     (float)(rnd.NextDouble() * 6 - 3));
                 // Each hit reuses the cached ResetShake delegate, and the boss snaps back 120 ms
                 // after every shake.
-                boss.schedule.Execute(bif ?? (bif = ResetShake)).ExecuteLater(120);
-                bie.HitFx(stage, boss, crit, rnd);
+                boss.schedule.Execute(shakeReset ?? (shakeReset = ResetShake)).ExecuteLater(120);
+                owner.HitFx(stage, boss, crit, rnd);
                 if (i >= n) EndFight();
             }
 
@@ -242,7 +242,7 @@ namespace TalleNo.App
             }
         }
 
-        private sealed partial class jv
+        private sealed partial class HotUseFxRun
         {
             public VisualElement over;
             public float cx;
@@ -253,7 +253,7 @@ namespace TalleNo.App
             public float t0;
             public bool done;
             public IVisualElementScheduledItem job;
-            public ChatWindowUI biv;
+            public ChatWindowUI owner;
             public bool overGone;
             public List<(VisualElement, Vector2, float, float)> orbs;
             public List<(VisualElement, Vector2, float)> puff;
@@ -303,22 +303,22 @@ namespace TalleNo.App
                 if (done) return;
                 done = true;
                 job?.Pause();
-                if (biv._hotHold)
+                if (owner._hotHold)
                 {
-                    biv._hotHold = false;
-                    biv.RefreshStatus();
+                    owner._hotHold = false;
+                    owner.RefreshStatus();
                 }
-                if (biv._hotPill != null)
+                if (owner._hotPill != null)
                 {
-                    biv._hotPill.style.opacity = 1f;
-                    biv._hotPill.style.scale = new Scale(Vector2.one);
+                    owner._hotPill.style.opacity = 1f;
+                    owner._hotPill.style.scale = new Scale(Vector2.one);
                 }
                 if (!overGone)
                 {
                     over.RemoveFromHierarchy();
                     // Only clears _gacha if it still points at this overlay, so a newer overlay is
                     // kept.
-                    if (biv._gacha == over) biv._gacha = null;
+                    if (owner._gacha == over) owner._gacha = null;
                 }
                 // These pieces are removed one by one, and none of the lists may be null here.
                 foreach (var o in orbs) o.Item1.RemoveFromHierarchy();

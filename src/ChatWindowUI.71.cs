@@ -8,11 +8,11 @@ namespace TalleNo.App
 {
     public partial class ChatWindowUI : MonoBehaviour
     {
-        private sealed partial class jv
+        private sealed partial class HotUseFxRun
         {
-            internal void biz()
+            internal void Tick()
             {
-                if (biv._root.panel == null)
+                if (owner._root.panel == null)
                 {
                     Finish();
                     return;
@@ -79,7 +79,7 @@ namespace TalleNo.App
                     {
                         overGone = true;
                         over.RemoveFromHierarchy();
-                        if (biv._gacha == over) biv._gacha = null;
+                        if (owner._gacha == over) owner._gacha = null;
                     }
                 }
 
@@ -115,8 +115,8 @@ namespace TalleNo.App
                 {
                     landed = true;
                     // The hold is released before RefreshStatus, so the refresh runs without it.
-                    biv._hotHold = false;
-                    biv.RefreshStatus();
+                    owner._hotHold = false;
+                    owner.RefreshStatus();
                     for (int i = 0; i < 12; i++)
                     {
                         // UI y grows downward, so -π/2 points straight up. The spread is ±0.8 rad
@@ -125,7 +125,7 @@ namespace TalleNo.App
                         float speed = (60f + (float)rnd.NextDouble() * 90f) * U;
                         // Dot sizes range from 12 to 26 U.
                         float size = (12f + (float)rnd.NextDouble() * 14f) * U;
-                        VisualElement dot = MakeBox(biv._root, tgt.x - size / 2f, tgt.y - size / 2f, size, size);
+                        VisualElement dot = MakeBox(owner._root, tgt.x - size / 2f, tgt.y - size / 2f, size, size);
                         dot.style.backgroundImage = new StyleBackground(FxSoft());
                         dot.style.unityBackgroundImageTintColor = new Color(1f, 0.6f, 0.18f);
                         puff.Add((dot, new Vector2(Mathf.Cos(ang) * speed, Mathf.Sin(ang) * speed), size));
@@ -141,11 +141,11 @@ namespace TalleNo.App
                         // Puff dots fade out over 0.7 s after landing.
                         dot.Item1.style.opacity = Mathf.Clamp01(1f - since / 0.7f);
                     }
-                    if (biv._noticeLine != null)
+                    if (owner._noticeLine != null)
                     {
                         // The notice line pops from 1.35 back to 1 over 0.12 s.
                         float s = since < 0.12f ? Mathf.Lerp(1.35f, 1f, since / 0.12f) : 1f;
-                        biv._noticeLine.style.scale = new Scale(new Vector2(s, s));
+                        owner._noticeLine.style.scale = new Scale(new Vector2(s, s));
                     }
                     foreach (VisualElement edge in frame)
                     {
@@ -166,15 +166,15 @@ namespace TalleNo.App
                         band.style.translate = new Translate(0f, (1f - FfEaseOut(bandT / 0.35f)) * -30f * U);
                         // The pill stays hidden while the band is shown, so only one of them is
                         // visible until the flight ends.
-                        if (biv._hotPill != null) biv._hotPill.style.opacity = 0f;
+                        if (owner._hotPill != null) owner._hotPill.style.opacity = 0f;
                     }
                     else if (fly < 1f)
                     {
                         // The negated comparison also treats a NaN width as not laid out. In that
                         // case the band flies to a 160×24 U rect centred horizontally at bandY.
-                        Rect to = biv._hotPill == null || !(biv._hotPill.worldBound.width > 0f)
+                        Rect to = owner._hotPill == null || !(owner._hotPill.worldBound.width > 0f)
                             ? new Rect(W / 2f - 80f * U, bandY - 2f * U, 160f * U, 24f * U)
-                            : biv.RootRect(biv._hotPill);
+                            : owner.RootRect(owner._hotPill);
                         // The slide-in translate is zeroed so that left and top alone position the
                         // band during the flight.
                         band.style.translate = new Translate(0f, 0f);
@@ -192,32 +192,32 @@ namespace TalleNo.App
                         bi.style.opacity = fade;
                         bt.style.opacity = fade;
                         bs.style.opacity = fade;
-                        if (biv._hotPill != null) biv._hotPill.style.opacity = 0f;
+                        if (owner._hotPill != null) owner._hotPill.style.opacity = 0f;
                     }
                     else
                     {
                         band.style.display = DisplayStyle.None;
-                        if (biv._hotPill != null)
+                        if (owner._hotPill != null)
                         {
-                            biv._hotPill.style.opacity = 1f;
+                            owner._hotPill.style.opacity = 1f;
                             // The pop is timed from the end of the flight and shrinks from 1.18 to
                             // 1 over 0.14 s.
                             float pop = bandT - 2.3f - 0.5f;
                             float s = pop < 0.14f ? Mathf.Lerp(1.18f, 1f, pop / 0.14f) : 1f;
-                            biv._hotPill.style.scale = new Scale(new Vector2(s, s));
+                            owner._hotPill.style.scale = new Scale(new Vector2(s, s));
                         }
                     }
                 }
 
                 // Scale and opacity are set from elapsed time, so the last frame may stop mid-pop.
-                // These lines force the final values before biy ends the run.
+                // These lines force the final values before Finish ends the run.
                 if (t >= 5.3f)
                 {
-                    if (biv._noticeLine != null) biv._noticeLine.style.scale = new Scale(Vector2.one);
-                    if (biv._hotPill != null)
+                    if (owner._noticeLine != null) owner._noticeLine.style.scale = new Scale(Vector2.one);
+                    if (owner._hotPill != null)
                     {
-                        biv._hotPill.style.opacity = 1f;
-                        biv._hotPill.style.scale = new Scale(Vector2.one);
+                        owner._hotPill.style.opacity = 1f;
+                        owner._hotPill.style.scale = new Scale(Vector2.one);
                     }
                     Finish();
                 }
@@ -384,7 +384,7 @@ namespace TalleNo.App
             }
         }
 
-        private sealed partial class kc
+        private sealed partial class LottoRaceRun
         {
             public List<float> tmap;
             public float TEND;
@@ -396,7 +396,7 @@ namespace TalleNo.App
             public VisualElement world;
             public int shownSlots;
             public VisualElement[] slots;
-            public ChatWindowUI bjq;
+            public ChatWindowUI owner;
             public int[] order;
             public List<int[]> mine;
             public string mineKey;
@@ -428,7 +428,7 @@ namespace TalleNo.App
             public List<(VisualElement, float, float, float)> conf;
             public Button close;
 
-            internal float bjr(float t)
+            internal float RaceTime(float t)
             {
                 if (t <= 0f) return 0f;
                 // The table holds 120 samples per second, so t = 0.5 reads tmap[60].
@@ -440,12 +440,12 @@ namespace TalleNo.App
             }
 
             // 코스 좌표 → 월드(캔버스) 좌표. bju와 공의 top과 같은 +320 오프셋이다.
-            internal Vector2 abe(float x, float y)
+            internal Vector2 ToWorld(float x, float y)
             {
                 return new Vector2(x, y - -320f);
             }
 
-            internal void bjs(MeshGenerationContext ctx)
+            internal void DrawTrack(MeshGenerationContext ctx)
             {
                 Painter2D p = ctx.painter2D;
                 // A null water list draws nothing.
@@ -453,10 +453,10 @@ namespace TalleNo.App
                 {
                     p.fillColor = new Color(0.24f, 0.55f, 0.86f, 0.28f);
                     p.BeginPath();
-                    p.MoveTo(abe(w.x1, w.y1));
-                    p.LineTo(abe(w.x2, w.y1));
-                    p.LineTo(abe(w.x2, w.y2));
-                    p.LineTo(abe(w.x1, w.y2));
+                    p.MoveTo(ToWorld(w.x1, w.y1));
+                    p.LineTo(ToWorld(w.x2, w.y1));
+                    p.LineTo(ToWorld(w.x2, w.y2));
+                    p.LineTo(ToWorld(w.x1, w.y2));
                     p.ClosePath();
                     p.Fill(FillRule.NonZero);
                 }
@@ -470,21 +470,21 @@ namespace TalleNo.App
                         p.strokeColor = new Color(0.42f, 0.29f, 0.16f);
                         p.lineWidth = 7f;
                         p.BeginPath();
-                        p.MoveTo(abe(seg.a, seg.b));
-                        p.LineTo(abe(seg.c, seg.d));
+                        p.MoveTo(ToWorld(seg.a, seg.b));
+                        p.LineTo(ToWorld(seg.c, seg.d));
                         p.Stroke();
                         p.strokeColor = new Color(0.66f, 0.47f, 0.29f);
                         p.lineWidth = 2f;
                         p.BeginPath();
-                        p.MoveTo(abe(seg.a, seg.b));
-                        p.LineTo(abe(seg.c, seg.d));
+                        p.MoveTo(ToWorld(seg.a, seg.b));
+                        p.LineTo(ToWorld(seg.c, seg.d));
                         p.Stroke();
                     }
                     else if (seg.k == "pin")
                     {
                         p.fillColor = new Color(0.91f, 0.72f, 0.28f);
                         p.BeginPath();
-                        p.Arc(abe(seg.a, seg.b), seg.r, new Angle(0f), new Angle(360f), ArcDirection.Clockwise);
+                        p.Arc(ToWorld(seg.a, seg.b), seg.r, new Angle(0f), new Angle(360f), ArcDirection.Clockwise);
                         p.ClosePath();
                         p.Fill(FillRule.NonZero);
                     }
@@ -493,11 +493,11 @@ namespace TalleNo.App
                         p.strokeColor = new Color(0.16f, 0.18f, 0.2f);
                         p.lineWidth = 11f;
                         p.BeginPath();
-                        p.MoveTo(abe(seg.a, seg.b));
-                        p.LineTo(abe(seg.c, seg.d));
+                        p.MoveTo(ToWorld(seg.a, seg.b));
+                        p.LineTo(ToWorld(seg.c, seg.d));
                         p.Stroke();
                         p.fillColor = new Color(0.54f, 0.58f, 0.62f);
-                        foreach (Vector2 end in new[] { abe(seg.a, seg.b), abe(seg.c, seg.d) })
+                        foreach (Vector2 end in new[] { ToWorld(seg.a, seg.b), ToWorld(seg.c, seg.d) })
                         {
                             p.BeginPath();
                             p.Arc(end, 6f, new Angle(0f), new Angle(360f), ArcDirection.Clockwise);
@@ -515,10 +515,10 @@ namespace TalleNo.App
                     {
                         p.fillColor = (col + row) % 2 == 0 ? Color.white : new Color(0.13f, 0.13f, 0.13f);
                         p.BeginPath();
-                        p.MoveTo(abe(x, FIN + row * 5));
-                        p.LineTo(abe(x + 8f, FIN + row * 5));
-                        p.LineTo(abe(x + 8f, FIN + row * 5 + 5f));
-                        p.LineTo(abe(x, FIN + row * 5 + 5f));
+                        p.MoveTo(ToWorld(x, FIN + row * 5));
+                        p.LineTo(ToWorld(x + 8f, FIN + row * 5));
+                        p.LineTo(ToWorld(x + 8f, FIN + row * 5 + 5f));
+                        p.LineTo(ToWorld(x, FIN + row * 5 + 5f));
                         p.ClosePath();
                         p.Fill(FillRule.NonZero);
                     }

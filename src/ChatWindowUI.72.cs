@@ -9,9 +9,9 @@ namespace TalleNo.App
 {
     public partial class ChatWindowUI : MonoBehaviour
     {
-        sealed partial class kc
+        sealed partial class LottoRaceRun
         {
-            internal void bjt(UnityEngine.UIElements.MeshGenerationContext ctx)
+            internal void DrawMoving(UnityEngine.UIElements.MeshGenerationContext ctx)
             {
                 UnityEngine.UIElements.Painter2D p2d = ctx.painter2D; float t = curT;
                 p2d.lineCap = UnityEngine.UIElements.LineCap.Round;
@@ -27,7 +27,7 @@ namespace TalleNo.App
                         p2d.strokeColor = LottoGold; p2d.lineWidth = 2f;
                         // Dashes are 5 px long and repeat every 16 px, offset 4 px along the belt
                         // normal. Starting at ph makes them crawl at speed v.
-                        for (float u = ph; u < dl; u += 16f) { p2d.BeginPath(); p2d.MoveTo(abe(s.a + ux * u - uy * 4f, s.b + uy * u + ux * 4f)); p2d.LineTo(abe(s.a + ux * (u + 5f) - uy * 4f, s.b + uy * (u + 5f) + ux * 4f)); p2d.Stroke(); }
+                        for (float u = ph; u < dl; u += 16f) { p2d.BeginPath(); p2d.MoveTo(ToWorld(s.a + ux * u - uy * 4f, s.b + uy * u + ux * 4f)); p2d.LineTo(ToWorld(s.a + ux * (u + 5f) - uy * 4f, s.b + uy * (u + 5f) + ux * 4f)); p2d.Stroke(); }
                     }
                 }
                 foreach (var sw2 in st.sw ?? new TalleNo.Net.LottoSw[0])
@@ -36,18 +36,18 @@ namespace TalleNo.App
                     // half the bar length, so it stays centred on (cx, cy).
                     float ang = Mathf.Sin(t * Mathf.PI * 2f / sw2.per) * sw2.amp; float dx = Mathf.Cos(ang) * sw2.len / 2f; float dy = Mathf.Sin(ang) * sw2.len / 2f;
                     p2d.strokeColor = new Color(0.91f, 0.72f, 0.28f); p2d.lineWidth = 7f;
-                    p2d.BeginPath(); p2d.MoveTo(abe(sw2.cx - dx, sw2.cy - dy)); p2d.LineTo(abe(sw2.cx + dx, sw2.cy + dy)); p2d.Stroke();
-                    p2d.fillColor = new Color(0.35f, 0.23f, 0.09f); p2d.BeginPath(); p2d.Arc(abe(sw2.cx, sw2.cy), 5f, new UnityEngine.UIElements.Angle(0f), new UnityEngine.UIElements.Angle(360f), UnityEngine.UIElements.ArcDirection.Clockwise); p2d.ClosePath(); p2d.Fill(UnityEngine.UIElements.FillRule.NonZero);
+                    p2d.BeginPath(); p2d.MoveTo(ToWorld(sw2.cx - dx, sw2.cy - dy)); p2d.LineTo(ToWorld(sw2.cx + dx, sw2.cy + dy)); p2d.Stroke();
+                    p2d.fillColor = new Color(0.35f, 0.23f, 0.09f); p2d.BeginPath(); p2d.Arc(ToWorld(sw2.cx, sw2.cy), 5f, new UnityEngine.UIElements.Angle(0f), new UnityEngine.UIElements.Angle(360f), UnityEngine.UIElements.ArcDirection.Clockwise); p2d.ClosePath(); p2d.Fill(UnityEngine.UIElements.FillRule.NonZero);
                 }
                 if (st.cart != null)
                 {
                     p2d.strokeColor = new Color(0.35f, 0.38f, 0.42f); p2d.lineWidth = 3f;
                     // The rail runs 12 px below the cart centre, inset 16 px on each side.
-                    p2d.BeginPath(); p2d.MoveTo(abe(16f, st.cart.cy + 12f)); p2d.LineTo(abe(st.w - 16f, st.cart.cy + 12f)); p2d.Stroke();
+                    p2d.BeginPath(); p2d.MoveTo(ToWorld(16f, st.cart.cy + 12f)); p2d.LineTo(ToWorld(st.w - 16f, st.cart.cy + 12f)); p2d.Stroke();
                 }
             }
 
-            internal UnityEngine.UIElements.VisualElement bju(string res, float x, float y, float w, float h)
+            internal UnityEngine.UIElements.VisualElement AddSprite(string res, float x, float y, float w, float h)
             {
                 UnityEngine.UIElements.VisualElement e = new UnityEngine.UIElements.VisualElement { pickingMode = UnityEngine.UIElements.PickingMode.Ignore };
                 // y - -320 adds 320. Balls and the camera use the same offset, so all three must
@@ -57,13 +57,13 @@ namespace TalleNo.App
                 world.Add(e); return e;
             }
 
-            internal void bjv(int n)
+            internal void PaintMine(int n)
             {
                 // Only slots not yet filled are built, and at most 6 are ever filled.
                 for (int i = shownSlots; i < Mathf.Min(6, n); i++)
                 {
                     slots[i].Clear();
-                    var ball = bjq.LottoBall(order[i], 38, true, i == 5);
+                    var ball = owner.LottoBall(order[i], 38, true, i == 5);
                     ball.style.marginRight = 0;
                     slots[i].style.backgroundColor = new Color(0f, 0f, 0f, 0f); slots[i].Add(ball);
                 }
@@ -79,19 +79,19 @@ namespace TalleNo.App
                     // Strict > keeps the earliest ticket on ties. With no tickets, best stays -1.
                     if (c > bestC) { bestC = c; best = ti; }
                 }
-                // bjv runs every frame. The row is rebuilt only when the locked count or the
+                // PaintMine runs every frame. The row is rebuilt only when the locked count or the
                 // chosen ticket changes.
                 string key = n + ":" + best;
                 if (key == mineKey) return;
                 mineKey = key; mineRow.Clear();
-                if (best < 0) { mineRow.Add(bjq.LottoLabel("이번 회차에 산 복권이 없어요", 11, new Color(0.7f, 0.72f, 0.75f))); return; }
+                if (best < 0) { mineRow.Add(owner.LottoLabel("이번 회차에 산 복권이 없어요", 11, new Color(0.7f, 0.72f, 0.75f))); return; }
                 {
-                    var o = bjq.LottoLabel("내 복권" + (mine.Count > 1 ? "(" + mine.Count + "장 중)" : ""), 11, new Color(0.9f, 0.92f, 0.94f), true);
+                    var o = owner.LottoLabel("내 복권" + (mine.Count > 1 ? "(" + mine.Count + "장 중)" : ""), 11, new Color(0.9f, 0.92f, 0.94f), true);
                     o.style.marginRight = 6f; mineRow.Add(o);
                 }
                 // Until five numbers are in, every ticket ball gets the highlight flag; after
                 // that, only matched ones do.
-                foreach (int v in mine[best]) { var b = bjq.LottoBall(v, 24, have.Contains(v) || n < 5); b.style.marginRight = 3; mineRow.Add(b); }
+                foreach (int v in mine[best]) { var b = owner.LottoBall(v, 24, have.Contains(v) || n < 5); b.style.marginRight = 3; mineRow.Add(b); }
                 {
                     var spacer = new VisualElement();
                     spacer.style.flexGrow = 1f;
@@ -100,31 +100,31 @@ namespace TalleNo.App
                     // is 1st, and 4 is 2nd if the ticket holds the bonus number, else 3rd. For
                     // example, bestC = 4 with the bonus on the ticket gives "4개 · 2등!".
                     string say = n < 6 ? bestC + "개 맞음" : bestC == 5 ? "1등!!" : bestC == 4 ? (System.Array.IndexOf(mine[best], bonus) >= 0 ? "4개 · 2등!" : "4개 · 3등!") : bestC + "개";
-                    mineRow.Add(bjq.LottoLabel(say, 12, LottoGold, true));
+                    mineRow.Add(owner.LottoLabel(say, 12, LottoGold, true));
                 }
             }
 
-            internal void bjw()
+            internal void Dismiss()
             {
-                // The closed flag makes closing run once and also stops bjx from updating
+                // The closed flag makes closing run once and also stops Tick from updating
                 // afterwards.
                 if (closed) return;
                 closed = true;
                 job?.Pause(); over.RemoveFromHierarchy();
                 // Clears the shared reference only if it still points at this overlay, so a newer
                 // overlay is left in place.
-                if (bjq._lottoOver == over)
-                    bjq._lottoOver = null;
-                if (bjq._sheet.ClassListContains("open") && bjq._shopTab == 4 && bjq._sheetTitleText != null && bjq._sheetTitleText.StartsWith("상점")) bjq._chat.Lotto();
+                if (owner._lottoOver == over)
+                    owner._lottoOver = null;
+                if (owner._sheet.ClassListContains("open") && owner._shopTab == 4 && owner._sheetTitleText != null && owner._sheetTitleText.StartsWith("상점")) owner._chat.Lotto();
             }
 
-            internal void bjx()
+            internal void Tick()
             {
                 if (closed) return;
                 // X and Y are flat arrays with 10 balls per frame, read at [f*10+b]. f is clamped
                 // to [0, F-1], and curT snaps to that frame's time so the painter, gears and cart
                 // use the same instant as the balls.
-                float wall = Time.realtimeSinceStartup - t0; float dt = bjr(wall); int f = Mathf.Clamp((int)(dt * fps), 0, F - 1); curT = f / fps;
+                float wall = Time.realtimeSinceStartup - t0; float dt = RaceTime(wall); int f = Mathf.Clamp((int)(dt * fps), 0, F - 1); curT = f / fps;
                 // A ball counts as dropped once done[b] is non-negative and not after the current
                 // frame; negative means it never drops.
                 int droppedN = 0; for (int b = 0; b < 10; b++) if (done[b] >= 0 && done[b] <= f) droppedN++;
@@ -162,7 +162,7 @@ namespace TalleNo.App
                 float tx = tcam > 1.02f ? Mathf.Clamp(avg.z - 352f / tcam / 2f, 0f, st.w - 352f / tcam + 16f) : -16f;
                 world.style.scale = new StyleScale(new Scale(new Vector2(ty, ty)));
                 // Translation is multiplied by the scale because it applies to scaled content. The
-                // +320 offset must match the one used in bju and for ball tops.
+                // +320 offset must match the one used in AddSprite and for ball tops.
                 world.style.translate = new StyleTranslate(new Translate(new Length(-tx * ty), new Length(-(avg.x - -320f) * ty)));
                 dyn.MarkDirtyRepaint();
                 for (int b = 0; b < 10; b++)
@@ -199,7 +199,7 @@ namespace TalleNo.App
                 // Counts balls in draw order and stops at the first one not yet dropped, so slots
                 // fill strictly in order even if a later ball lands first.
                 for (int i = 0; i < 10; i++) { if (done[order[i]] < 0 || done[order[i]] > f) break; lockedN = i + 1; }
-                bjv(lockedN);
+                PaintMine(lockedN);
                 // The last-ball highlight fades in over the 1.5 s before T6. It is hidden from
                 // TEND on, which is measured in wall time, not playback time.
                 float tp = Mathf.Clamp01((dt - (T6 - 1.5f)) / 1.5f);
@@ -224,13 +224,13 @@ namespace TalleNo.App
             }
         }
 
-        sealed class kg
+        sealed class LupinStopClosure
         {
             public UnityEngine.UIElements.VisualElement row;
 
-            public ChatWindowUI bka;
+            public ChatWindowUI owner;
 
-            internal UnityEngine.UIElements.Button bkb(string text, System.Action a, bool main)
+            internal UnityEngine.UIElements.Button AddButton(string text, System.Action a, bool main)
             {
                 var b = new UnityEngine.UIElements.Button(a) { text = text };
                 b.AddToClassList("lp-stop-b");
@@ -239,13 +239,13 @@ namespace TalleNo.App
                 return b;
             }
 
-            internal void bkc()
-            {   bka.LupinToggle(false);
-                bka.StartUpdateNow();
+            internal void ExitAndUpdate()
+            {   owner.LupinToggle(false);
+                owner.StartUpdateNow();
             }
 
-            internal void bkd()
-            {   bka.LupinToggle(false);
+            internal void ExitLupin()
+            {   owner.LupinToggle(false);
             }
         }
 
@@ -341,7 +341,7 @@ namespace TalleNo.App
 
             public UnityEngine.Vector2[] peds;
 
-            public ChatWindowUI bks;
+            public ChatWindowUI owner;
 
             public string reward;
 
@@ -385,81 +385,81 @@ namespace TalleNo.App
 
             public float rot;
 
-            internal float bkt()
+            internal float Rand01()
             {
                 return (float)rnd.NextDouble();
             }
 
-            internal float bku()
+            internal float RandSigned()
             {
                 // Returns a value in [-0.5, 0.5).
-                return bkt() - 0.5f;
+                return Rand01() - 0.5f;
             }
 
-            internal float bkv()
+            internal float RevealAt()
             {
                 // Reveal timeline. With wait = 0, success gives 3.45, 3.8, 4.25, 4.7 for
-                // bkv/bkw/bkx/bky; failure gives 3.45, 4.35, 4.9, 5.35.
+                // RevealAt/BurstAt/CardAt/ButtonsAt; failure gives 3.45, 4.35, 4.9, 5.35.
                 return 3.45f + wait;
             }
 
-            internal float bkw()
+            internal float BurstAt()
             {
-                if (!ok) return bkv() + 0.9f;
-                return bkv() + 0.35f;
+                if (!ok) return RevealAt() + 0.9f;
+                return RevealAt() + 0.35f;
             }
 
-            internal float bkx()
+            internal float CardAt()
             {
-                return bkw() + (ok ? 0.45f : 0.55f);
+                return BurstAt() + (ok ? 0.45f : 0.55f);
             }
 
-            internal float bky()
+            internal float ButtonsAt()
             {
-                return bkx() + 0.45f;
+                return CardAt() + 0.45f;
             }
 
-            internal float bkz(float tt)
+            internal float GatherProgress(float tt)
             {
                 float acc = 0f;
                 for (int m2 = 0; m2 < NM; m2++) acc += ChatWindowUI.FK(tt, beats[m2] + 0.25f, 0.3f);
                 return acc / NM;
             }
 
-            internal float bla()
+            internal float ShatterAt()
             {
-                return bkv() + 0.6f;
+                return RevealAt() + 0.6f;
             }
 
-            internal void blb(float s)
+            internal void HitStop(float s)
             {
                 stopUntil = Time.realtimeSinceStartup + s;
             }
 
-            internal void blc(Color c, float a, float d)
+            internal void Flash(Color c, float a, float d)
             {
                 // Flashes and shakes store the current t so their decay is measured from when they
                 // were added.
                 flashes.Add((c, a, t, d));
             }
 
-            internal void bld(float a, float d)
+            internal void Shake(float a, float d)
             {
                 shakes.Add((a, t, d));
             }
 
-            internal void ble(float x, float y, int n, Color c1, Color c2, float s0, float s1, float g, float life)
+            internal void Burst(float x, float y, int n, Color c1, Color c2, float s0, float s1, float g, float life)
             {
                 for (int k = 0; k < n; k++)
                 {
-                    float a = bkt() * 6.283f, sp = s0 + bkt() * (s1 - s0);
+                    float a = Rand01() * 6.283f, sp = s0 + Rand01() * (s1 - s0);
                     // Particles fly in a random full-circle direction with an upward bias of
                     // 0.3·speed. Each lives 60–120% of life, and colours alternate by index.
-                    parts.Add(new ChatWindowUI.FxQ { x = x, y = y, vx = Mathf.Cos(a) * sp, vy = Mathf.Sin(a) * sp - sp * 0.3f, g = g, life = life * (0.6f + bkt() * 0.6f), sz = 1.5f + bkt() * 2f, c = k % 2 == 0 ? c1 : c2 });
+                    parts.Add(new ChatWindowUI.FxQ { x = x, y = y, vx = Mathf.Cos(a) * sp, vy = Mathf.Sin(a) * sp - sp * 0.3f, g = g, life = life * (0.6f + Rand01() * 0.6f), sz = 1.5f + Rand01() * 2f, c = k % 2 == 0 ? c1 : c2 });
                 }
             }
 
-            internal void blf(string s)
+            internal void SetCaption(string s)
             {
                 if (cap.text == s) return;
                 cap.text = s;
@@ -467,24 +467,24 @@ namespace TalleNo.App
                 cap.style.opacity = string.IsNullOrEmpty(s) ? 0f : 1f;
             }
 
-            internal float blg(float tt)
+            internal float ItemY(float tt)
             {
                 // The item bobs ±4 px around 214. On success, once built, it rises up to 18 px
-                // with a cubic ease between bkv and bkw.
-                return 214f + Mathf.Sin(tt * 1.8f) * 4f - (ok && built ? 18f * Mathf.Pow(ChatWindowUI.FK(tt, bkv(), bkw() - bkv()), 3f) : 0f);
+                // with a cubic ease between RevealAt and BurstAt.
+                return 214f + Mathf.Sin(tt * 1.8f) * 4f - (ok && built ? 18f * Mathf.Pow(ChatWindowUI.FK(tt, RevealAt(), BurstAt() - RevealAt()), 3f) : 0f);
             }
 
-            internal float blh(int i, float tt)
+            internal float PedY(int i, float tt)
             {
                 // Each pedestal lifts 16 px during the 0.4 s before its beat, plus a small
                 // per-index sway.
                 return peds[i].y - 62f - ChatWindowUI.FOut(ChatWindowUI.FK(tt, beats[i] - 0.4f, 0.4f)) * 16f + Mathf.Sin(tt * 2.4f + i * 2f) * 3f;
             }
 
-            internal void bli()
+            internal void ApplyResult()
             {
                 built = true;
-                AscendResult r = bks._ascRes;
+                AscendResult r = owner._ascRes;
                 // Success needs a result that did not burst and has a non-empty reward.
                 ok = r != null && !r.burst && !string.IsNullOrEmpty(r.reward);
                 reward = ok ? r.reward : null;
@@ -496,40 +496,40 @@ namespace TalleNo.App
                 }
             }
 
-            internal void blj()
+            internal void Close()
             {
                 // The done guard makes closing idempotent.
                 if (done) return;
-                done = true; job?.Pause(); over.RemoveFromHierarchy(); bks._gacha = null;
+                done = true; job?.Pause(); over.RemoveFromHierarchy(); owner._gacha = null;
                 // Shard textures are destroyed here because they are Unity objects.
                 if (shards != null) foreach (var s in shards) { if (s.tex != null) UnityEngine.Object.Destroy(s.tex); }
                 // _ascHold is cleared before it is invoked, so a re-entrant close cannot run it
                 // twice. The finally resets _ascQuiet even if the handler throws.
-                bks._ascAbort = null; Action h = bks._ascHold; bks._ascHold = null;
-                bks._ascQuiet = true; try { if (h != null) h(); } finally { bks._ascQuiet = false; }
-                bks.ReopenAfterFx();
+                owner._ascAbort = null; Action h = owner._ascHold; owner._ascHold = null;
+                owner._ascQuiet = true; try { if (h != null) h(); } finally { owner._ascQuiet = false; }
+                owner.ReopenAfterFx();
             }
 
-            internal void blk(ClickEvent e)
+            internal void OnClick(ClickEvent e)
             {
                 e.StopPropagation();
                 // Once the whole timeline has played, a click closes the overlay; before that it
                 // only requests a skip.
-                if (built && t >= bky()) { blj(); return; }
+                if (built && t >= ButtonsAt()) { Close(); return; }
                 skipReq = true;
             }
 
-            internal float bll()
+            internal float TopY()
             {
                 // Centres a 640 px tall layout vertically. Before layout runs, height is 0 and
                 // this returns -320.
                 return over.layout.height / 2f - 320f;
             }
 
-            internal void blm()
+            internal void ShowResult()
             {
-                ChatWindowUI.kj a;
-                a.oy = bll();
+                ChatWindowUI.ResultOrigin a;
+                a.oy = TopY();
                 if (ok)
                 {var head = AddLabel(tae ? "태초 승급!" : craft ? "아티팩트 합성!" : leg ? "신화 승급!" : "아티팩트 승급!", "asc-banner", 96f, null, ref a); head.AddToClassList("asc-pop"); if (tae) head.AddToClassList("asc-tae"); if (leg) head.AddToClassList("asc-myth");
                     var row = new VisualElement();
@@ -542,10 +542,10 @@ namespace TalleNo.App
                     Rarity reared = tae ? Rarity.태초 : leg ? Rarity.신화 : Rarity.아티팩트;
                     var rarityTag = new Label(Rarities.Name(reared));
                     rarityTag.AddToClassList("asc-tag");
-                    bks.RarityBg(rarityTag, reared);
+                    owner.RarityBg(rarityTag, reared);
                     row.Add(rarityTag);
                     AddLabel(Items.NameOf(reward), "fx-rname", 410f, Color.Lerp(CYANL, Color.white, 0.55f), ref a);
-                    AddLabel(tae ? "아티팩트 " + bks._s.taechoNeed + "개 + 월장석 " + bks._s.taechoOre + "개 → 태초 · 미감정" : leg ? "전설 " + bks._s.legendNeed + "개 → 신화 · 미감정" : craft ? "프리즘 원석 " + bks._s.prismNeed + "개 → 아티팩트 · 미감정" : "신화 " + bks._s.ascendNeed + "개 → 아티팩트 · 미감정", "fx-rsub", 440f, new Color(0.75f, 0.84f, 0.9f), ref a);
+                    AddLabel(tae ? "아티팩트 " + owner._s.taechoNeed + "개 + 월장석 " + owner._s.taechoOre + "개 → 태초 · 미감정" : leg ? "전설 " + owner._s.legendNeed + "개 → 신화 · 미감정" : craft ? "프리즘 원석 " + owner._s.prismNeed + "개 → 아티팩트 · 미감정" : "신화 " + owner._s.ascendNeed + "개 → 아티팩트 · 미감정", "fx-rsub", 440f, new Color(0.75f, 0.84f, 0.9f), ref a);
                     var hint = AddLabel("가방에 넣었어요 · 감정하면 옵션이 정해져요", "fx-hint", 466f, null, ref a);
                     // Centres the hint assuming a 250 px width.
                     hint.style.left = (over.layout.width - 250f) / 2f;
@@ -564,10 +564,10 @@ namespace TalleNo.App
                     lost.style.backgroundColor = (Color)new Color32(91, 107, 127, 255);
                     row.Add(lost);
                     AddLabel("승급 실패", "fx-rname", 410f, Color.white, ref a);
-                    AddLabel(tae ? "아티팩트 " + bks._s.taechoNeed + "개가 사라지고 월장석 " + (bks._ascRes?.refund ?? 0) + "개를 돌려받았어요" : leg ? "전설 " + bks._s.legendNeed + "개가 사라졌어요" : "신화 " + bks._s.ascendNeed + "개가 사라지고 프리즘 원석 ×" + Mathf.Max(1, bks._ascRes?.prism ?? 1), "fx-rsub", 440f, new Color(0.79f, 0.83f, 0.87f), ref a);
+                    AddLabel(tae ? "아티팩트 " + owner._s.taechoNeed + "개가 사라지고 월장석 " + (owner._ascRes?.refund ?? 0) + "개를 돌려받았어요" : leg ? "전설 " + owner._s.legendNeed + "개가 사라졌어요" : "신화 " + owner._s.ascendNeed + "개가 사라지고 프리즘 원석 ×" + Mathf.Max(1, owner._ascRes?.prism ?? 1), "fx-rsub", 440f, new Color(0.79f, 0.83f, 0.87f), ref a);
                     // Uses the server's next chance when it is positive; otherwise chance0 + 0.1
                     // capped at 1. For example, 0.35 becomes 0.45.
-                    float next = bks._ascRes != null && bks._ascRes.nextChance > 0f ? bks._ascRes.nextChance : Mathf.Min(1f, chance0 + 0.1f);
+                    float next = owner._ascRes != null && owner._ascRes.nextChance > 0f ? owner._ascRes.nextChance : Mathf.Min(1f, chance0 + 0.1f);
                     var panel = new VisualElement();
                     panel.AddToClassList("asc-pity");
                     panel.pickingMode = PickingMode.Ignore;

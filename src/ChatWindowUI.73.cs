@@ -13,7 +13,7 @@ namespace TalleNo.App
             /// pickingMode Ignore lets clicks pass through to the buttons. The top is offset by
             /// scope.oy, and userData records the scene time t.
             /// </summary>
-            internal Label AddLabel(string txt, string cls, float y, [Optional] Color? col, ref kj scope)
+            internal Label AddLabel(string txt, string cls, float y, [Optional] Color? col, ref ResultOrigin scope)
             {
                 var label = new Label(txt);
                 label.AddToClassList(cls);
@@ -36,13 +36,13 @@ namespace TalleNo.App
                 row.AddToClassList("ap-btns");
                 row.style.position = Position.Absolute;
                 ui.Add(row);
-                var okBtn = new Button(blj) { text = "확인" };
+                var okBtn = new Button(Close) { text = "확인" };
                 okBtn.AddToClassList("ap-btn");
                 okBtn.AddToClassList("ap-ok");
                 row.Add(okBtn);
                 if (craft)
                 {
-                    if (bks.BagCount("prism") >= bks._s.prismNeed)
+                    if (owner.BagCount("prism") >= owner._s.prismNeed)
                     {
                         var more = new Button(CraftAgain) { text = "한 번 더 합성" };
                         more.AddToClassList("ap-btn");
@@ -54,9 +54,9 @@ namespace TalleNo.App
                 {
                     var first = -1;
                     var count = 0;
-                    for (var i = 0; i < bks._s.bag.Count; i++)
+                    for (var i = 0; i < owner._s.bag.Count; i++)
                     {
-                        var stack = bks._s.bag[i];
+                        var stack = owner._s.bag[i];
                         var def = stack == null ? null : Items.Get(stack.id);
                         // Counts only unlocked, legendary equipment, excluding eq_pick_basic. Null
                         // slots and undefined ids are skipped.
@@ -67,15 +67,15 @@ namespace TalleNo.App
                                 first = i;
                         }
                     }
-                    if (count >= bks._s.legendNeed)
+                    if (count >= owner._s.legendNeed)
                     {
                         // The first eligible slot is copied into a local when the row is built,
                         // and the button passes that index to the confirm call.
                         var at = first;
                         var again = new Button(() =>
                         {
-                            blj();
-                            bks.ConfirmLegendUp(at);
+                            Close();
+                            owner.ConfirmLegendUp(at);
                         }) { text = ok ? "한 번 더 승급" : "다시 승급" };
                         again.AddToClassList("ap-btn");
                         again.AddToClassList("ap-more");
@@ -86,9 +86,9 @@ namespace TalleNo.App
                 {
                     var first = -1;
                     var count = 0;
-                    for (var i = 0; i < bks._s.bag.Count; i++)
+                    for (var i = 0; i < owner._s.bag.Count; i++)
                     {
-                        var stack = bks._s.bag[i];
+                        var stack = owner._s.bag[i];
                         var def = stack == null ? null : Items.Get(stack.id);
                         if (def != null && def.Kind == ItemKind.Equip && Items.RarityOf(stack.id) == Rarity.아티팩트 && !stack.@lock)
                         {
@@ -98,13 +98,13 @@ namespace TalleNo.App
                         }
                     }
                     // This mode needs enough unlocked artifacts and also enough ore_moon.
-                    if (count >= bks._s.taechoNeed && bks.BagCount("ore_moon") >= bks._s.taechoOre)
+                    if (count >= owner._s.taechoNeed && owner.BagCount("ore_moon") >= owner._s.taechoOre)
                     {
                         var at = first;
                         var again = new Button(() =>
                         {
-                            blj();
-                            bks.ConfirmTaecho(at);
+                            Close();
+                            owner.ConfirmTaecho(at);
                         }) { text = ok ? "한 번 더 승급" : "다시 승급" };
                         again.AddToClassList("ap-btn");
                         again.AddToClassList("ap-more");
@@ -115,9 +115,9 @@ namespace TalleNo.App
                 {
                     var first = -1;
                     var count = 0;
-                    for (var i = 0; i < bks._s.bag.Count; i++)
+                    for (var i = 0; i < owner._s.bag.Count; i++)
                     {
-                        var stack = bks._s.bag[i];
+                        var stack = owner._s.bag[i];
                         var def = stack == null ? null : Items.Get(stack.id);
                         // The default mode counts unlocked mythic equipment against ascendNeed.
                         if (def != null && def.Kind == ItemKind.Equip && Items.RarityOf(stack.id) == Rarity.신화 && !stack.@lock)
@@ -127,13 +127,13 @@ namespace TalleNo.App
                                 first = i;
                         }
                     }
-                    if (count >= bks._s.ascendNeed)
+                    if (count >= owner._s.ascendNeed)
                     {
                         var at = first;
                         var again = new Button(() =>
                         {
-                            blj();
-                            bks.ConfirmAscend(at);
+                            Close();
+                            owner.ConfirmAscend(at);
                         }) { text = ok ? "한 번 더 승급" : "다시 승급" };
                         again.AddToClassList("ap-btn");
                         again.AddToClassList("ap-more");
@@ -145,20 +145,20 @@ namespace TalleNo.App
 
             internal void CraftAgain()
             {
-                blj();
-                bks.AscendFx(mats, true, send, false, false);
+                Close();
+                owner.AscendFx(mats, true, send, false, false);
             }
 
             internal void DrawBeams(Painter2D p, float w, float h)
             {
-                var build = bkz(t);
-                var glow = yt(t);
-                var cy = blg(t);
-                // Stays 1 unless a built attempt failed. Then it takes 1 minus FK(t, bla(), 0.3f),
-                // so the rays fade after bla().
-                var fade = !built || ok ? 1f : 1f - FK(t, bla(), 0.3f);
-                // After a success, the beams stop at bkw(), when the burst takes over.
-                if (ok && built && t >= bkw())
+                var build = GatherProgress(t);
+                var glow = AscendCharge(t);
+                var cy = ItemY(t);
+                // Stays 1 unless a built attempt failed. Then it takes 1 minus FK(t, ShatterAt(), 0.3f),
+                // so the rays fade after ShatterAt().
+                var fade = !built || ok ? 1f : 1f - FK(t, ShatterAt(), 0.3f);
+                // After a success, the beams stop at BurstAt(), when the burst takes over.
+                if (ok && built && t >= BurstAt())
                     return;
                 for (var i = 0; i < NM; i++)
                 {
@@ -169,7 +169,7 @@ namespace TalleNo.App
                     // Fades in linearly over the first 0.15 of k, then out linearly. k = 0.075
                     // gives 0.5 * 0.925 = 0.46, and k = 0.5 gives 0.5.
                     var alpha = (1f - k) * (k < 0.15f ? k / 0.15f : 1f);
-                    var from = new Vector2(peds[i].x, blh(i, t));
+                    var from = new Vector2(peds[i].x, PedY(i, t));
                     var to = new Vector2(190f, cy + 20f);
                     // The same line is stroked three times, wide and faint, then medium, then a
                     // thin white core, so each narrower stroke lands on top.
@@ -242,7 +242,7 @@ namespace TalleNo.App
                 }
                 if (glow > 0f)
                 {
-                    if (!built || t < bkv())
+                    if (!built || t < RevealAt())
                     {
                         for (var i = 0; i < 24; i++)
                         {
@@ -267,7 +267,7 @@ namespace TalleNo.App
 
             internal void DrawCracks(Painter2D p, float w, float h)
             {
-                if (!built || ok || t < bkv() || t >= bla())
+                if (!built || ok || t < RevealAt() || t >= ShatterAt())
                     return;
                 p.lineCap = LineCap.Round;
                 p.lineJoin = LineJoin.Round;
@@ -281,7 +281,7 @@ namespace TalleNo.App
                         // Progress is measured in segments, and each crack starts 0.08 s after the
                         // one before. For a 5-point line, a value of 0.6 gives reach 2.4: the full
                         // path to point 2, then 40% of the way to point 3.
-                        var reach = FK(t, bkv() + i * 0.08f, 0.4f) * (line.Length - 1);
+                        var reach = FK(t, RevealAt() + i * 0.08f, 0.4f) * (line.Length - 1);
                         if (reach <= 0f)
                             continue;
                         p.strokeColor = pass == 0 ? new Color(1f, 0.35f, 0.4f, 0.45f) : new Color(1f, 0.98f, 0.98f, 0.95f);
@@ -303,13 +303,13 @@ namespace TalleNo.App
 
             internal void DrawPillar(Painter2D p, float w, float h)
             {
-                // Success only, from bkv() until 0.1 s after bkw(), so it overlaps the start of
+                // Success only, from RevealAt() until 0.1 s after BurstAt(), so it overlaps the start of
                 // the burst.
-                if (!built || !ok || t < bkv() || t >= bkw() + 0.1f)
+                if (!built || !ok || t < RevealAt() || t >= BurstAt() + 0.1f)
                     return;
-                var fadeIn = FK(t, bkv(), 0.18f);
-                var grow = FK(t, bkv(), bkw() - bkv());
-                var top = blg(t) + 26f;
+                var fadeIn = FK(t, RevealAt(), 0.18f);
+                var grow = FK(t, RevealAt(), BurstAt() - RevealAt());
+                var top = ItemY(t) + 26f;
                 var bottom = 300f + 60f * grow;
                 var topHalf = 8f;
                 var bottomHalf = 26f + 60f * grow;
@@ -351,11 +351,11 @@ namespace TalleNo.App
 
             internal void DrawBurst(Painter2D p, float w, float h)
             {
-                // Draws nothing before bkw(), and nothing at all after a failure.
-                if (!built || t < bkw())
+                // Draws nothing before BurstAt(), and nothing at all after a failure.
+                if (!built || t < BurstAt())
                     return;
                 var center = new Vector2(190f, 300f);
-                var since = t - bkw();
+                var since = t - BurstAt();
                 if (ok)
                 {
                     var show = FK(since, 0.05f, 0.5f);
@@ -419,16 +419,16 @@ namespace TalleNo.App
                         p.Fill(FillRule.NonZero);
                     }
                 }
-                if (!built || t < bkw())
+                if (!built || t < BurstAt())
                     return;
-                var since = t - bkw();
+                var since = t - BurstAt();
                 var center = new Vector2(190f, 300f);
                 if (ok)
                 {
                     for (var i = 0; i < 14; i++)
                     {
                         // The cycle lasts 1.5 / 0.9 = 1.67 s and the star shows for the first two
-                        // thirds of it. Nothing appears for 0.3 s after bkw().
+                        // thirds of it. Nothing appears for 0.3 s after BurstAt().
                         var phase = (t * 0.9f + i * 0.31f) % 1.5f;
                         if (phase > 1f || since < 0.3f)
                             continue;
@@ -443,7 +443,7 @@ namespace TalleNo.App
                 for (var i = 0; i < 6; i++)
                 {
                     // After a failure there are six dim stars on a 42 x 34 ellipse. The cycle is
-                    // 2.25 s, each star is visible 1/1.8 of it, and they start 0.8 s after bkw().
+                    // 2.25 s, each star is visible 1/1.8 of it, and they start 0.8 s after BurstAt().
                     var phase = (t * 0.8f + i * 0.41f) % 1.8f;
                     if (phase > 1f || since < 0.8f)
                         continue;
@@ -485,30 +485,30 @@ namespace TalleNo.App
                 for (var i = 0; i < NM; i++)
                 {
                     var beat = beats[i];
-                    var ped = new Vector2(peds[i].x, blh(i, tt));
+                    var ped = new Vector2(peds[i].x, PedY(i, tt));
                     // The burst at the pedestal fires on the beat. The arrival burst fires 0.25 s
                     // later, matching the 0.25 s orb flight in DrawBeams.
                     if (prev < beat && tt >= beat)
-                        ble(ped.x, ped.y, 12, matC, Color.white, 30f, 140f, 60f, 0.5f);
+                        Burst(ped.x, ped.y, 12, matC, Color.white, 30f, 140f, 60f, 0.5f);
                     if (prev < beat + 0.25f && tt >= beat + 0.25f)
                     {
-                        ble(190f, blg(tt), 18, matC, Color.white, 60f, 220f, 0f, 0.5f);
-                        bld(2.5f, 0.18f);
-                        blb(0.05f);
+                        Burst(190f, ItemY(tt), 18, matC, Color.white, 60f, 220f, 0f, 0.5f);
+                        Shake(2.5f, 0.18f);
+                        HitStop(0.05f);
                     }
                 }
-                if (built && ok && prev < bkv() && tt >= bkv())
+                if (built && ok && prev < RevealAt() && tt >= RevealAt())
                 {
-                    bld(5f, 0.3f);
-                    ble(190f, blg(tt), 30, Color.Lerp(CYANL, Color.white, 0.4f), Color.white, 80f, 300f, 200f, 0.8f);
+                    Shake(5f, 0.3f);
+                    Burst(190f, ItemY(tt), 30, Color.Lerp(CYANL, Color.white, 0.4f), Color.white, 80f, 300f, 200f, 0.8f);
                 }
-                if (built && ok && prev < bkw() && tt >= bkw())
+                if (built && ok && prev < BurstAt() && tt >= BurstAt())
                 {
                     // The tae mode gets a warmer flash tint than the other modes.
-                    blc(tae ? new Color(1f, 0.93f, 0.86f) : new Color(0.92f, 0.99f, 1f), 0.95f, 0.55f);
-                    blb(0.08f);
-                    bld(6f, 0.4f);
-                    ble(190f, 300f, 40, CYANL, Color.Lerp(CYANL, Color.white, 0.6f), 150f, 440f, 380f, 0.9f);
+                    Flash(tae ? new Color(1f, 0.93f, 0.86f) : new Color(0.92f, 0.99f, 1f), 0.95f, 0.55f);
+                    HitStop(0.08f);
+                    Shake(6f, 0.4f);
+                    Burst(190f, 300f, 40, CYANL, Color.Lerp(CYANL, Color.white, 0.6f), 150f, 440f, 380f, 0.9f);
                     var palette = new Color32[]
                     {
                         new Color32(95, 216, 240, 255),
@@ -522,48 +522,48 @@ namespace TalleNo.App
                     {
                         confs.Add(new FxConf
                         {
-                            x = bkt() * width,
-                            y = -20f - bkt() * 90f,
-                            vx = bku() * 60f,
-                            vy = 120f + bkt() * 160f,
-                            r = bkt() * 6f,
-                            w = bku() * 12f,
+                            x = Rand01() * width,
+                            y = -20f - Rand01() * 90f,
+                            vx = RandSigned() * 60f,
+                            vy = 120f + Rand01() * 160f,
+                            r = Rand01() * 6f,
+                            w = RandSigned() * 12f,
                             c = palette[i % 5],
-                            at = tt + bkt() * 0.4f,
+                            at = tt + Rand01() * 0.4f,
                         });
                     }
                 }
                 if (built && !ok)
                 {
-                    var start = bkv();
-                    // Three hits at bkv(), +0.2 and +0.38 s, with shake strengths 2, 3.5 and 5.
+                    var start = RevealAt();
+                    // Three hits at RevealAt(), +0.2 and +0.38 s, with shake strengths 2, 3.5 and 5.
                     var hits = new float[] { start, start + 0.2f, start + 0.38f };
                     for (var i = 0; i < 3; i++)
                     {
                         if (prev < hits[i] && tt >= hits[i])
                         {
-                            bld(2f + i * 1.5f, 0.18f);
-                            ble(190f, blg(tt), 8, new Color(1f, 0.54f, 0.6f), Color.white, 40f, 140f, 300f, 0.4f);
+                            Shake(2f + i * 1.5f, 0.18f);
+                            Burst(190f, ItemY(tt), 8, new Color(1f, 0.54f, 0.6f), Color.white, 40f, 140f, 300f, 0.4f);
                         }
                     }
-                    if (prev < bla() && tt >= bla())
+                    if (prev < ShatterAt() && tt >= ShatterAt())
                     {
-                        bld(7f, 0.4f);
-                        blb(0.08f);
-                        blc(new Color(1f, 0.45f, 0.5f), 0.3f, 0.35f);
-                        ble(190f, blg(tt), 30, Color.white, new Color(0.78f, 0.72f, 1f), 80f, 300f, 500f, 0.8f);
+                        Shake(7f, 0.4f);
+                        HitStop(0.08f);
+                        Flash(new Color(1f, 0.45f, 0.5f), 0.3f, 0.35f);
+                        Burst(190f, ItemY(tt), 30, Color.white, new Color(0.78f, 0.72f, 1f), 80f, 300f, 500f, 0.8f);
                         for (var i = 0; i < 26; i++)
                         {
                             parts.Add(new FxQ
                             {
-                                x = 190f + bku() * 60f,
-                                y = blg(tt) + bku() * 60f,
-                                vx = bku() * 300f,
-                                vy = -bkt() * 220f,
+                                x = 190f + RandSigned() * 60f,
+                                y = ItemY(tt) + RandSigned() * 60f,
+                                vx = RandSigned() * 300f,
+                                vy = -Rand01() * 220f,
                                 g = 900f,
                                 life = 0.9f,
-                                sz = 1f + bkt() * 1.6f,
-                                c = Color.HSVToRGB(bkt(), 0.45f, 1f),
+                                sz = 1f + Rand01() * 1.6f,
+                                c = Color.HSVToRGB(Rand01(), 0.45f, 1f),
                                 dull = true,
                             });
                         }
@@ -572,27 +572,27 @@ namespace TalleNo.App
                         {
                             shard.el = FxEl(shardBox, shard.tex);
                             // The box is 116 wide and starts at 132, so its centre is 132 + 58 =
-                            // 190, the prism's x. The y offset of 58 centres it on blg(tt) in the
+                            // 190, the prism's x. The y offset of 58 centres it on ItemY(tt) in the
                             // same way.
-                            FxPlace(shard.el, 132f, blg(tt) - 58f, 116f, 116f);
+                            FxPlace(shard.el, 132f, ItemY(tt) - 58f, 116f, 116f);
                             shard.el.style.transformOrigin = new TransformOrigin(shard.sx, shard.sy);
                         }
                     }
-                    var settle = bkw() + 0.28800002f;
+                    var settle = BurstAt() + 0.28800002f;
                     if (prev < settle && tt >= settle)
                     {
-                        bld(2f, 0.15f);
+                        Shake(2f, 0.15f);
                         for (var i = 0; i < 10; i++)
                         {
                             parts.Add(new FxQ
                             {
-                                x = 190f + bku() * 30f,
+                                x = 190f + RandSigned() * 30f,
                                 y = 330f,
-                                vx = bku() * 60f,
-                                vy = -20f - bkt() * 40f,
+                                vx = RandSigned() * 60f,
+                                vy = -20f - Rand01() * 40f,
                                 g = 60f,
                                 life = 0.8f,
-                                sz = 1.2f + bkt(),
+                                sz = 1.2f + Rand01(),
                                 c = new Color(0.6f, 0.62f, 0.75f, 0.8f),
                                 dull = true,
                             });
@@ -601,17 +601,17 @@ namespace TalleNo.App
                 }
                 // The threshold scales with dt, which ties the ambient spawn test to elapsed time
                 // rather than to frame count.
-                if (bkt() < dt * 6f)
+                if (Rand01() < dt * 6f)
                 {
                     parts.Add(new FxQ
                     {
-                        x = -20f + bkt() * 420f,
+                        x = -20f + Rand01() * 420f,
                         y = 600f,
-                        vx = bku() * 10f,
-                        vy = -18f - bkt() * 20f,
+                        vx = RandSigned() * 10f,
+                        vy = -18f - Rand01() * 20f,
                         g = 0f,
-                        life = 4f + bkt() * 2f,
-                        sz = 0.9f + bkt() * 0.9f,
+                        life = 4f + Rand01() * 2f,
+                        sz = 0.9f + Rand01() * 0.9f,
                         c = new Color(0.55f, 0.7f, 1f, 0.55f),
                     });
                 }
@@ -651,7 +651,7 @@ namespace TalleNo.App
         }
 
         // 결과 글씨들의 기준 높이(oy) — AddLabel이 ref로 받는다.
-        private struct kj
+        private struct ResultOrigin
         {
             public float oy;
         }
@@ -660,6 +660,6 @@ namespace TalleNo.App
         /// The charge of the ascend ritual: 0 until the last beat's light has arrived (about 2.25
         /// s), then rising linearly to 1 at the reveal mark (3.45 s) and staying there.
         /// </summary>
-        static float yt(float t) { return FK(t, 2.25f, 1.2f); }
+        static float AscendCharge(float t) { return FK(t, 2.25f, 1.2f); }
     }
 }

@@ -18,7 +18,7 @@ namespace TalleNo.App
             {
                 if ((object)over.panel == null)
                 {
-                    blj();
+                    Close();
                     return;
                 }
                 float a = Time.realtimeSinceStartup;
@@ -36,32 +36,32 @@ namespace TalleNo.App
                     sent = true;
                     send?.Invoke();
                 }
-                // From just before bkv(), while _ascGot is still false, wait collects timeline
-                // seconds. Past 6 s the effect gives up through blj.
-                if (!bks._ascGot && t + c >= bkv() - 0.05f)
+                // From just before RevealAt(), while _ascGot is still false, wait collects timeline
+                // seconds. Past 6 s the effect gives up through Close.
+                if (!owner._ascGot && t + c >= RevealAt() - 0.05f)
                 {
                     wait += c;
                     if (wait > 6f)
                     {
-                        blj();
+                        Close();
                         return;
                     }
                 }
-                // bli runs only once _ascGot is set and only while built is false.
-                if (bks._ascGot && !built)
+                // ApplyResult runs only once _ascGot is set and only while built is false.
+                if (owner._ascGot && !built)
                 {
-                    bli();
+                    ApplyResult();
                 }
                 // A skip request is consumed only after built. It jumps only if t is still before
-                // bky().
+                // ButtonsAt().
                 if (skipReq && built)
                 {
                     skipReq = false;
-                    if (t < bky())
+                    if (t < ButtonsAt())
                     {
-                        // Jumping to bky() clears every particle, flash and shake and drops
+                        // Jumping to ButtonsAt() clears every particle, flash and shake and drops
                         // hit-stop. c becomes 0 so this frame adds no further time.
-                        t = bky();
+                        t = ButtonsAt();
                         parts.Clear();
                         confs.Clear();
                         flashes.Clear();
@@ -73,12 +73,12 @@ namespace TalleNo.App
                         fired.Add("skip");
                     }
                 }
-                // d keeps the previous time, so blw receives the interval from d to t and the
+                // d keeps the previous time, so Step receives the interval from d to t and the
                 // delta c.
                 float d = t;
                 t += c;
                 Step(d, t, c);
-                rot += c * (0.4f + 2.2f * ChatWindowUI.yt(t));
+                rot += c * (0.4f + 2.2f * ChatWindowUI.AscendCharge(t));
                 Rect e = over.layout;
                 float f = e.width;
                 float g = e.height;
@@ -103,32 +103,32 @@ namespace TalleNo.App
                 int u;
                 float x;
                 // Each shake is (strength, start, duration). x is its 0–1 progress, and the offset
-                // fades linearly to zero at the end. Each axis takes its own bku() sample.
+                // fades linearly to zero at the end. Each axis takes its own RandSigned() sample.
                 foreach ((float, float, float) w in shakes)
                 {
                     x = (t - w.Item2) / w.Item3;
                     if (x >= 0f && x < 1f)
                     {
-                        h += bku() * 2f * w.Item1 * (1f - x);
-                        i += bku() * 2f * w.Item1 * (1f - x);
+                        h += RandSigned() * 2f * w.Item1 * (1f - x);
+                        i += RandSigned() * 2f * w.Item1 * (1f - x);
                     }
                 }
                 // The 190 and 320 offsets centre a 380 by 640 stage. For example, a 1000-wide
                 // overlay puts it at 310 + shake.
                 cam.style.translate = new Translate(f / 2f - 190f + h, g / 2f - 320f + i);
-                j = bkz(t);
-                k = ChatWindowUI.yt(t);
-                l = blg(t);
+                j = GatherProgress(t);
+                k = ChatWindowUI.AscendCharge(t);
+                l = ItemY(t);
                 m = ChatWindowUI.FK(t, 0f, 0.4f);
-                // n means the result failed and bkv() is reached. o means the failure is past
-                // bla(). p keeps the prism visible until a success reaches bkw() or a failure
-                // reaches bla().
-                n = built && !ok && t >= bkv();
-                o = built && !ok && t >= bla();
-                p = !(built && ok && t >= bkw()) && !o;
-                dim.style.opacity = 0.2f + 0.3f * k + ((built && t >= bkw()) ? (0.15f * ChatWindowUI.FK(t, bkw(), 0.5f)) : 0f) + 0.5f * (1f - m);
-                // Pedestals fade out over 0.35 s from bkw(). They stay fully visible until built.
-                q = (built ? (1f - ChatWindowUI.FK(t, bkw(), 0.35f)) : 1f);
+                // n means the result failed and RevealAt() is reached. o means the failure is past
+                // ShatterAt(). p keeps the prism visible until a success reaches BurstAt() or a failure
+                // reaches ShatterAt().
+                n = built && !ok && t >= RevealAt();
+                o = built && !ok && t >= ShatterAt();
+                p = !(built && ok && t >= BurstAt()) && !o;
+                dim.style.opacity = 0.2f + 0.3f * k + ((built && t >= BurstAt()) ? (0.15f * ChatWindowUI.FK(t, BurstAt(), 0.5f)) : 0f) + 0.5f * (1f - m);
+                // Pedestals fade out over 0.35 s from BurstAt(). They stay fully visible until built.
+                q = (built ? (1f - ChatWindowUI.FK(t, BurstAt(), 0.35f)) : 1f);
                 StyleEnum<DisplayStyle> bc;
                 for (int y = 0; y < NM; y++)
                 {
@@ -137,7 +137,7 @@ namespace TalleNo.App
                     // The material shrinks from 50 to 25 and fades as ar goes 0 to 1.
                     float ac = ChatWindowUI.FK(t, z - 0.4f, 0.4f);
                     float ar = ChatWindowUI.FK(t, z, 0.22f);
-                    float @as = blh(y, t);
+                    float @as = PedY(y, t);
                     float at = 0.35f + 0.65f * (1f - ChatWindowUI.FK(t, z + 0.1f, 0.5f));
                     
                     pedEl[y].style.opacity = pedSh[y].style.opacity = q;
@@ -156,20 +156,20 @@ namespace TalleNo.App
                         matGlow[y].style.unityBackgroundImageTintColor = ChatWindowUI.WithA(matC, (0.45f + 0.35f * ac) * (1f - ar) * m);
                     }
                 }
-                float bg = o ? (1f - ChatWindowUI.FK(t, bla(), 0.3f)) : 1f;
+                float bg = o ? (1f - ChatWindowUI.FK(t, ShatterAt(), 0.3f)) : 1f;
                 // The halo gets zero size when neither p nor o holds.
                 float bi = (70f + 80f * j + 40f * k) * 2f * ((p || o) ? 1f : 0f);
                 ChatWindowUI.FxPlace(this.halo, 190f - bi / 2f, l - bi / 2f, bi, bi);
-                Color bs = n ? Color.Lerp(Color.Lerp(PINKL, Color.white, k * 0.6f), new Color(1f, 0.47f, 0.5f), ChatWindowUI.FK(t, bkv(), 0.3f)) : Color.Lerp(this.matC, Color.white, k * 0.6f);
+                Color bs = n ? Color.Lerp(Color.Lerp(PINKL, Color.white, k * 0.6f), new Color(1f, 0.47f, 0.5f), ChatWindowUI.FK(t, RevealAt(), 0.3f)) : Color.Lerp(this.matC, Color.white, k * 0.6f);
                 this.halo.style.unityBackgroundImageTintColor = ChatWindowUI.WithA(bs, Mathf.Min(1f, (0.3f + 0.5f * j + 0.35f * k) * bg));
                 this.prBox.style.display = (p ? DisplayStyle.Flex : DisplayStyle.None);
                 if (p)
                 {
                     // High-frequency jitter grows with k. After a failure it gains up to 3 more
                     // over 0.6 s.
-                    float bt = (k * 2.2f + (n ? (ChatWindowUI.FK(t, bkv(), 0.6f) * 3f) : 0f)) * Mathf.Sin(t * 70f);
+                    float bt = (k * 2.2f + (n ? (ChatWindowUI.FK(t, RevealAt(), 0.6f) * 3f) : 0f)) * Mathf.Sin(t * 70f);
                     float bw = Mathf.Sin(t * 0.9f) * 3.4f + bt * 0.23f;
-                    float bx = (built && ok) ? ChatWindowUI.FK(t, bkv(), bkw() - bkv()) : 0f;
+                    float bx = (built && ok) ? ChatWindowUI.FK(t, RevealAt(), BurstAt() - RevealAt()) : 0f;
                     this.prBox.style.translate = new Translate(bt * 0.6f, l - 214f);
                     this.prBox.style.rotate = new Rotate(bw);
                     this.prBox.style.opacity = m;
@@ -178,7 +178,7 @@ namespace TalleNo.App
                     if (n)
                     {
                         bool cb = Mathf.Sin(t * 38f) > 0f;
-                        this.prHot.style.unityBackgroundImageTintColor = new Color(1f, 0.36f, 0.42f, (cb ? 0.55f : 0.18f) * (0.4f + 0.6f * ChatWindowUI.FK(t, bkv(), 0.6f)));
+                        this.prHot.style.unityBackgroundImageTintColor = new Color(1f, 0.36f, 0.42f, (cb ? 0.55f : 0.18f) * (0.4f + 0.6f * ChatWindowUI.FK(t, RevealAt(), 0.6f)));
                     }
                     else
                     {
@@ -187,9 +187,9 @@ namespace TalleNo.App
                 }
                 if (this.shards != null)
                 {
-                    // Shard time counts from bla(). Shards fade between 0.5 and 1 s and hide at 0,
+                    // Shard time counts from ShatterAt(). Shards fade between 0.5 and 1 s and hide at 0,
                     // and they fall with 380·ch² px.
-                    float ch = t - bla();
+                    float ch = t - ShatterAt();
                     float ci = 1f - ChatWindowUI.FK(ch, 0.5f, 0.5f);
                     foreach (ChatWindowUI.FxShard cr in this.shards)
                     {
@@ -204,11 +204,11 @@ namespace TalleNo.App
                         }
                     }
                 }
-                // The cone glow shows on success only, from bkv() until 0.1 s past bkw().
-                if (built && ok && t >= bkv() && t < bkw() + 0.1f)
+                // The cone glow shows on success only, from RevealAt() until 0.1 s past BurstAt().
+                if (built && ok && t >= RevealAt() && t < BurstAt() + 0.1f)
                 {
-                    float cv = ChatWindowUI.FK(t, bkv(), 0.18f);
-                    float cx = ChatWindowUI.FK(t, bkv(), bkw() - bkv());
+                    float cv = ChatWindowUI.FK(t, RevealAt(), 0.18f);
+                    float cx = ChatWindowUI.FK(t, RevealAt(), BurstAt() - RevealAt());
                     float cy = (50f + 70f * cx) * 2f;
                     ChatWindowUI.FxPlace(this.coneGlow, 190f - cy / 2f, 310f - cy / 2f, cy, cy);
                     this.coneGlow.style.opacity = 1f;
@@ -218,9 +218,9 @@ namespace TalleNo.App
                 {
                     this.coneGlow.style.opacity = 0f;
                 }
-                if (built && t >= bkw())
+                if (built && t >= BurstAt())
                 {
-                    float dc = t - bkw();
+                    float dc = t - BurstAt();
                     Vector2 dg = new Vector2(190f, 300f);
                     if (ok)
                     {
@@ -294,20 +294,20 @@ namespace TalleNo.App
                     }
                 }
                 // The caption is empty for the first 0.5 s and shows progress until 0.3 s after
-                // the last beat. It then reads the bending text until built and bkw(), and is
+                // the last beat. It then reads the bending text until built and BurstAt(), and is
                 // blank after that.
-                blf((t < 0.5f) ? "" : ((t < beats[NM - 1] + 0.3f) ? ((tae ? "아티팩트의 빛을 월장석에 모은다  " : (craft ? "프리즘 원석의 빛을 모은다  " : (leg ? "전설의 빛을 프리즘에 모은다  " : "신화의 빛을 프리즘에 모은다  "))) + u.ToString() + " / " + NM.ToString()) : ((!built || t < bkw()) ? ((!bks._ascGot && wait > 0.3f) ? "빛이 꺾인다… 거의 다 됐어요" : "빛이 꺾인다…") : "")));
+                SetCaption((t < 0.5f) ? "" : ((t < beats[NM - 1] + 0.3f) ? ((tae ? "아티팩트의 빛을 월장석에 모은다  " : (craft ? "프리즘 원석의 빛을 모은다  " : (leg ? "전설의 빛을 프리즘에 모은다  " : "신화의 빛을 프리즘에 모은다  "))) + u.ToString() + " / " + NM.ToString()) : ((!built || t < BurstAt()) ? ((!owner._ascGot && wait > 0.3f) ? "빛이 꺾인다… 거의 다 됐어요" : "빛이 꺾인다…") : "")));
                 ((VisualElement)cap).style.top = (StyleLength)(g - 64f);
                 ((VisualElement)cap).style.left = (StyleLength)((f - 240f) / 2f);
                 ((VisualElement)cap).style.right = StyleKeyword.Auto;
-                // The fired set makes blm and blo run once each, even if t later passes their
+                // The fired set makes ShowResult and AddButtons run once each, even if t later passes their
                 // times again.
-                if (built && t >= bkx() && !fired.Contains("card"))
+                if (built && t >= CardAt() && !fired.Contains("card"))
                 {
                     fired.Add("card");
-                    blm();
+                    ShowResult();
                 }
-                if (built && t >= bky() && !fired.Contains("btn"))
+                if (built && t >= ButtonsAt() && !fired.Contains("btn"))
                 {
                     fired.Add("btn");
                     AddButtons();
@@ -346,7 +346,7 @@ namespace TalleNo.App
                         }
                     }
                 }
-                ((VisualElement)skipTip).style.opacity = ((built && t >= bky()) ? 0f : 1f);
+                ((VisualElement)skipTip).style.opacity = ((built && t >= ButtonsAt()) ? 0f : 1f);
                 // All canvases repaint every tick because their contents depend on t.
                 backCv.MarkDirtyRepaint();
                 crackCv.MarkDirtyRepaint();
@@ -363,12 +363,12 @@ namespace TalleNo.App
             public ChatWindowUI.AscendFxRun fx;
 
             /// <summary>
-            /// blj runs before the index is passed to bks.
+            /// Close runs before the index is passed to owner.
             /// </summary>
             internal void Confirm()
             {
-                fx.blj();
-                fx.bks.ConfirmLegendUp(at);
+                fx.Close();
+                fx.owner.ConfirmLegendUp(at);
             }
         }
         private sealed class TaechoConfirm
@@ -379,8 +379,8 @@ namespace TalleNo.App
 
             internal void Confirm()
             {
-                fx.blj();
-                fx.bks.ConfirmTaecho(at);
+                fx.Close();
+                fx.owner.ConfirmTaecho(at);
             }
         }
         private sealed class AscendConfirm
@@ -391,8 +391,8 @@ namespace TalleNo.App
 
             internal void Confirm()
             {
-                fx.blj();
-                fx.bks.ConfirmAscend(at);
+                fx.Close();
+                fx.owner.ConfirmAscend(at);
             }
         }
         private sealed class NotifySettingsScope
@@ -495,7 +495,7 @@ namespace TalleNo.App
                 return (Group(x) != Group(y)) ? (Group(x) - Group(y)) : ((y.r != x.r) ? (y.r - x.r) : (y.lv - x.lv));
             }
         }
-        private sealed partial class mz
+        private sealed partial class HatchFxRun
         {
             public VisualElement stage;
             public System.Random rnd;
@@ -564,21 +564,21 @@ namespace TalleNo.App
                 stage.Add(visualElement);
                 return visualElement;
             }
-            internal float bqi()
+            internal float Rand()
             {
                 return (float)rnd.NextDouble();
             }
             /// <summary>
             /// Returns a value in [-0.5, 0.5).
             /// </summary>
-            internal float bqj()
+            internal float RandSigned()
             {
-                return bqi() - 0.5f;
+                return Rand() - 0.5f;
             }
             /// <summary>
             /// Particles are stamped with the current now. The default gravity is 500.
             /// </summary>
-            internal void bqk(float x, float y, float vx, float vy, float life, Color c, float sz, float g = 500f)
+            internal void AddParticle(float x, float y, float vx, float vy, float life, Color c, float sz, float g = 500f)
             {
                 parts.Add(new FxP
                 {
@@ -596,7 +596,7 @@ namespace TalleNo.App
             /// <summary>
             /// For example, with TC2 = 3, rarity 5 or higher and wait 0, the reveal is at 3.75 s.
             /// </summary>
-            internal float bql()
+            internal float RevealAt()
             {
                 return TC2 + 0.5f + (fxFellHold() ? 0.25f : 0f) + wait;
             }
@@ -604,7 +604,7 @@ namespace TalleNo.App
             /// The done flag makes repeated calls harmless. Generated textures are destroyed only
             /// after the overlay is removed and the owner's references are cleared.
             /// </summary>
-            internal void bqm()
+            internal void Close()
             {
                 if (done)
                 {
@@ -641,7 +641,7 @@ namespace TalleNo.App
             {
                 if (res == null)
                 {
-                    bqm();
+                    Close();
                 }
             }
             /// <summary>
@@ -651,9 +651,9 @@ namespace TalleNo.App
             internal void OnSkip(ClickEvent e)
             {
                 e.StopPropagation();
-                if (res != null && !(now >= bql()))
+                if (res != null && !(now >= RevealAt()))
                 {
-                    float num = bql() + 0.6f;
+                    float num = RevealAt() + 0.6f;
                     // t0 moves back by the same amount that now jumps forward.
                     t0 -= num - now;
                     now = num;
@@ -671,7 +671,7 @@ namespace TalleNo.App
                     pick.style.display = DisplayStyle.None;
                 }
             }
-            internal Color bqq()
+            internal Color RarityColor()
             {
                 if (res == null || res.pet == null)
                 {
@@ -679,9 +679,9 @@ namespace TalleNo.App
                 }
                 return ChatWindowUI.CardColor(ChatWindowUI.PetRar(res.pet.r));
             }
-            internal int bqr()
+            internal int ResultRarity()
             {
-                // -1 means there is no result yet, so fxFellHold is false and bql adds no
+                // -1 means there is no result yet, so fxFellHold is false and RevealAt adds no
                 // extra delay.
                 if (res == null || res.pet == null)
                 {
@@ -691,16 +691,16 @@ namespace TalleNo.App
             }
             internal bool fxFellHold()
             {
-                return bqr() >= 5;
+                return ResultRarity() >= 5;
             }
             internal Color fxHoldColor(float t2)
             {
                 // From rarity 7, the glow cycles through all hues every 1/0.35 ≈ 2.86 s.
-                if (bqr() >= 7)
+                if (ResultRarity() >= 7)
                 {
                     return Color.HSVToRGB(t2 * 0.35f % 1f, 0.72f, 1f);
                 }
-                return bqq();
+                return RarityColor();
             }
             /// <summary>
             /// The egg stays at 0 until TCrumble and eases in to 44 px over 0.32 s. It then dips
@@ -731,9 +731,9 @@ namespace TalleNo.App
                     // and an edge wobbling ±18% in five lobes.
                     for (int i = 0; i < 7; i++)
                     {
-                        float num3 = (lx + bqj() * rad) * num;
-                        float num4 = (ly + bqj() * rad * 0.8f) * num2;
-                        float num5 = rad * (0.35f + bqi() * 0.4f) * num;
+                        float num3 = (lx + RandSigned() * rad) * num;
+                        float num4 = (ly + RandSigned() * rad * 0.8f) * num2;
+                        float num5 = rad * (0.35f + Rand() * 0.4f) * num;
                         // Bounds are clamped to the texture, so hits near the edge stay in range.
                         int num6 = Mathf.Max(0, (int)(num3 - num5));
                         int num7 = Mathf.Min(RW - 1, (int)(num3 + num5));

@@ -9,7 +9,7 @@ namespace TalleNo.App
         /// Rock-break reveal: splits the rock texture into shards and paints the glow,
         /// rays, rings, dust and chip effects around it.
         /// </summary>
-        private sealed partial class mz
+        private sealed partial class HatchFxRun
         {
             /// <summary>Nearest-centre Voronoi of the rock texture, one background image layer per cell.</summary>
             public void Build(float bx, float by)
@@ -90,7 +90,7 @@ namespace TalleNo.App
                 if (now >= TGlow && !revealed)
                 {
                     float fl = FK(now, TGlow, 0.4f);
-                    float flDur = 6f + 10f * FK(now, TGlow, bql() - TGlow);
+                    float flDur = 6f + 10f * FK(now, TGlow, RevealAt() - TGlow);
                     float fP = 0.75f + 0.25f * Mathf.Sin(now * flDur);
                     float gy = dY + burstSway(now) - 4f;
                     // Here r = 14 is pure gold and r = 1 is about 46% toward white. The outer
@@ -123,7 +123,7 @@ namespace TalleNo.App
                     }
                 }
                 if (!revealed) return; // rays/sparks/rings start the moment the rock breaks
-                float t = now - bql();
+                float t = now - RevealAt();
                 Color col = fxHoldColor(now);
                 bool sp = fxFellHold();
                 if (sp)
@@ -205,9 +205,9 @@ namespace TalleNo.App
                         FxRect(p, px - 5f, dsA - 8f - 150f * p2, 10f, 150f * p2);
                     }
                 }
-                // bqr() is the pet's rarity, so this gives one ring for rarity 0–1, two for 2–3,
+                // ResultRarity() is the pet's rarity, so this gives one ring for rarity 0–1, two for 2–3,
                 // and three from 4 upward.
-                int flashesA = sp ? 5 : 1 + Mathf.Min(2, bqr() / 2);
+                int flashesA = sp ? 5 : 1 + Mathf.Min(2, ResultRarity() / 2);
                 for (int i = 0; i < flashesA; i++)
                 {
                     // Rings start 0.22 s apart during the hold and 0.35 s apart otherwise. Age is
@@ -302,7 +302,7 @@ namespace TalleNo.App
                 // White screen flash as the rock breaks, stronger and longer during the hold.
                 if (revealed)
                 {
-                    float rt = now - bql();
+                    float rt = now - RevealAt();
                     fxHoldColor(now);
                     // During the hold, the flash lasts 0.45 s from 0.95 alpha. Otherwise it lasts
                     // 0.35 s from 0.8 alpha.

@@ -17,7 +17,7 @@ namespace TalleNo.App
             CloseToast(); ClosePop();
             // 간단 모드는 연출 없이 보내기만 한다(결과는 토스트로).
             if (Simple) { send?.Invoke(); return; }
-            var fx = new mz();
+            var fx = new HatchFxRun();
             fx.owner = this;
             fx.rnd = new System.Random();
             fx.parts = new List<FxP>();
@@ -26,7 +26,7 @@ namespace TalleNo.App
             fx.dust = new List<(float x, float y, float vx, float vy, float t0, float r)>();
             fx.shakes = new List<(float a, float t0, float d)>();
             fx.rockShards = new List<(VisualElement el, float vx, float vy, float ang)>();
-            // 타임라인(초): 세 번 내리치기 → 바위가 부서짐 → 빛 → 금 두 번 → 공개(bql)
+            // 타임라인(초): 세 번 내리치기 → 바위가 부서짐 → 빛 → 금 두 번 → 공개(RevealAt)
             fx.hitAt = new[] { 0.75f, 1.45f, 2.25f };
             fx.upFor = new[] { 0.35f, 0.35f, 0.5f };
             fx.tgt = new[] { new Vector2(-38f, -24f), new Vector2(34f, -8f), new Vector2(-2f, -36f) };
@@ -116,27 +116,27 @@ namespace TalleNo.App
             fx.t0 = Time.realtimeSinceStartup;
             fx.lastReal = fx.t0;
             fx.now = 0f;
-            fx.job = fx.over.schedule.Execute(fx.bqz).Every(16);
+            fx.job = fx.over.schedule.Execute(fx.Tick).Every(16);
             send?.Invoke();
         }
 
-        private sealed partial class mz
+        private sealed partial class HatchFxRun
         {
-            internal void bqz()
+            internal void Tick()
             {
-                if (over.panel == null) { bqm(); return; }
-                float eb = Time.realtimeSinceStartup; float dt = Mathf.Min(0.05f, eb - lastReal); lastReal = eb;
+                if (over.panel == null) { Close(); return; }
+                float realNow = Time.realtimeSinceStartup; float dt = Mathf.Min(0.05f, realNow - lastReal); lastReal = realNow;
                 // While the hit-stop window lasts, t0 moves forward with real time, so now stays
                 // frozen. The 0.05 s cap on dt means one long frame can add at most 0.05 s to the
                 // freeze.
-                if (eb < stopUntil) t0 += dt;
+                if (realNow < stopUntil) t0 += dt;
                 // prev keeps last frame's time. Every "prev < X && now >= X" check below then
                 // fires exactly once, on the frame that crosses X.
-                float prev = now; now = eb - t0;
+                float prev = now; now = realNow - t0;
                 // Once the hatch point passes without a result, wait grows by each frame's delta.
                 // This pushes the reveal later and shows "…". After 6 s of waiting the scene
                 // closes.
-                if (res == null && now >= TC2 + 0.45f + wait) { wait += now - prev; if (wait > 6f) { bqm(); return; } }
+                if (res == null && now >= TC2 + 0.45f + wait) { wait += now - prev; if (wait > 6f) { Close(); return; } }
                 float W = over.layout.width, H = over.layout.height;
                 if (W <= 0) return;   // 아직 레이아웃 전
                 float cx = W / 2, cyr = H * 0.60f;
@@ -158,8 +158,8 @@ namespace TalleNo.App
                 rockShadow.style.width = shW; rockShadow.style.height = shH;
                 rockShadow.style.backgroundColor = new StyleColor(new Color(0, 0, 0, Mathf.Lerp(.45f, .38f, e2)));
                 rockShadow.style.borderTopLeftRadius = rockShadow.style.borderTopRightRadius = rockShadow.style.borderBottomLeftRadius = rockShadow.style.borderBottomRightRadius = 11;
-                // The shadow fades over 0.3 s, starting at the hatch time bql().
-                rockShadow.style.opacity = 1 - FK(now, bql(), .3f);
+                // The shadow fades over 0.3 s, starting at the hatch time RevealAt().
+                rockShadow.style.opacity = 1 - FK(now, RevealAt(), .3f);
                 cap.style.top = H - 64; cap.style.left = (W - 240) / 2; cap.style.right = StyleKeyword.Auto;
 
                 // ===== 곡괭이 =====
@@ -176,12 +176,12 @@ namespace TalleNo.App
                     {
                         var p = new Vector2(cx, cyr) + tgt[i];
                         CarveRock(p.x - rl, p.y - rt, bomb ? 44 : 32);
-                        for (int k = 0; k < 12; k++) { float a2 = bqi() * 6.283f, s2 = 80 + bqi() * 220; chips.Add((p.x, p.y, Mathf.Cos(a2) * s2, Mathf.Sin(a2) * s2 * .6f - 160, now, 3 + bqi() * 4, bqj() * 14, (k % 5 == 0 ? new Color(.23f, .56f, .91f) : new Color(.54f + bqi() * .1f, .51f + bqi() * .08f, .48f + bqi() * .06f)))); }
-                        for (int k = 0; k < 7; k++) dust.Add((p.x + bqj() * 20, p.y, bqj() * 60f, -15 - bqi() * 30, now, 8 + bqi() * 8));
-                        for (int k = 0; k < 16; k++) bqk(p.x, p.y, bqj() * 440, -(60f + bqi() * 240), .35f + bqi() * .3f, k % 3 == 0 ? Color.white : new Color(1, .85f + bqi() * .1f, .45f), 1.4f + bqi() * 1.6f, 700);
-                        // stopUntil is in real time (eb), so the freeze lasts its full length even
+                        for (int k = 0; k < 12; k++) { float a2 = Rand() * 6.283f, s2 = 80 + Rand() * 220; chips.Add((p.x, p.y, Mathf.Cos(a2) * s2, Mathf.Sin(a2) * s2 * .6f - 160, now, 3 + Rand() * 4, RandSigned() * 14, (k % 5 == 0 ? new Color(.23f, .56f, .91f) : new Color(.54f + Rand() * .1f, .51f + Rand() * .08f, .48f + Rand() * .06f)))); }
+                        for (int k = 0; k < 7; k++) dust.Add((p.x + RandSigned() * 20, p.y, RandSigned() * 60f, -15 - Rand() * 30, now, 8 + Rand() * 8));
+                        for (int k = 0; k < 16; k++) AddParticle(p.x, p.y, RandSigned() * 440, -(60f + Rand() * 240), .35f + Rand() * .3f, k % 3 == 0 ? Color.white : new Color(1, .85f + Rand() * .1f, .45f), 1.4f + Rand() * 1.6f, 700);
+                        // stopUntil is in real time (realNow), so the freeze lasts its full length even
                         // though now stops advancing.
-                        shakes.Add((bomb ? 5 : 3, now, .2f)); stopUntil = eb + (bomb ? .08f : .05f);
+                        shakes.Add((bomb ? 5 : 3, now, .2f)); stopUntil = realNow + (bomb ? .08f : .05f);
                     }
                     // rocksDown hides the pickaxe for good once the rock has crumbled.
                     if (now >= up && now <= dn && !rocksDown)
@@ -207,8 +207,8 @@ namespace TalleNo.App
                     // Set first so that the crumble burst and the shard spawn run only once.
                     rocksDown = true;
                     Build(rl, rt);
-                    for (int k = 0; k < 24; k++) { float a = bqi() * 6.283f, s = 100 + bqi() * 240; chips.Add((cx + bqj() * 150, cyr + bqj() * 130, Mathf.Cos(a) * s, Mathf.Sin(a) * s * .6f - 150, now, 4 + bqi() * 5, bqj() * 14, new Color(.5f + bqi() * 0.12f, .47f + bqi() * .1f, .44f + bqi() * .08f))); }
-                    for (int k = 0; k < 12; k++) dust.Add((cx + bqj() * 180, cyr + 40 + bqj() * 60f, bqj() * 80, -10 - bqi() * 30, now, 14 + bqi() * 12));
+                    for (int k = 0; k < 24; k++) { float a = Rand() * 6.283f, s = 100 + Rand() * 240; chips.Add((cx + RandSigned() * 150, cyr + RandSigned() * 130, Mathf.Cos(a) * s, Mathf.Sin(a) * s * .6f - 150, now, 4 + Rand() * 5, RandSigned() * 14, new Color(.5f + Rand() * 0.12f, .47f + Rand() * .1f, .44f + Rand() * .08f))); }
+                    for (int k = 0; k < 12; k++) dust.Add((cx + RandSigned() * 180, cyr + 40 + RandSigned() * 60f, RandSigned() * 80, -10 - Rand() * 30, now, 14 + Rand() * 12));
                     shakes.Add((5, now, .35f));
                 }
                 // 껍질 조각
@@ -232,51 +232,51 @@ namespace TalleNo.App
                 // ===== 빛 → 알 =====
                 if (prev < TCrumble + .32f && now >= TCrumble + .32f)
                 {
-                    for (int k = 0; k < 8; k++) dust.Add((cx + bqj() * 70, cyr + 56 + 44, bqj() * 90, -8 - bqi() * 14, now, 8 + bqi() * 8));
+                    for (int k = 0; k < 8; k++) dust.Add((cx + RandSigned() * 70, cyr + 56 + 44, RandSigned() * 90, -8 - Rand() * 14, now, 8 + Rand() * 8));
                     shakes.Add((2.5f, now, .15f));
                 }
                 if (prev < TC1 && now >= TC1)
                 {
                     if (crackT != null) egg.style.backgroundImage = new StyleBackground(crackT);
-                    for (int k = 0; k < 10; k++) bqk(cx + bqj() * 30, cyr + 34, bqj() * 180, -(40 + bqi() * 120), .6f, Color.Lerp(bqq(), Color.white, .5f), 2, 300);
+                    for (int k = 0; k < 10; k++) AddParticle(cx + RandSigned() * 30, cyr + 34, RandSigned() * 180, -(40 + Rand() * 120), .6f, Color.Lerp(RarityColor(), Color.white, .5f), 2, 300);
                     shakes.Add((2, now, .15f));
                 }
                 if (prev < TC2 && now >= TC2)
                 {
-                    for (int k = 0; k < 16; k++) bqk(cx + bqj() * 30, cyr + 34, bqj() * 240, -(50 + bqi() * 160), .6f, Color.Lerp(bqq(), Color.white, .5f), 2.2f, 300);
+                    for (int k = 0; k < 16; k++) AddParticle(cx + RandSigned() * 30, cyr + 34, RandSigned() * 240, -(50 + Rand() * 160), .6f, Color.Lerp(RarityColor(), Color.white, .5f), 2.2f, 300);
                     shakes.Add((3, now, .2f));
                 }
 
                 // ===== 알: 금이 간 다음부터 떨림 + 은은한 빛 + 천천히 숨쉬듯 커짐 =====
-                if (fxFellHold() && now >= TC1 && !revealed && bqi() < .6f)   // 빛 알갱이가 알 쪽으로 빨려 듦
+                if (fxFellHold() && now >= TC1 && !revealed && Rand() < .6f)   // 빛 알갱이가 알 쪽으로 빨려 듦
                 {
-                    float ang = bqi() * 6.283f, rad = 150 + bqi() * 90, life = .42f + bqi() * 0.12f;
+                    float ang = Rand() * 6.283f, rad = 150 + Rand() * 90, life = .42f + Rand() * 0.12f;
                     float px = cx + Mathf.Cos(ang) * rad, py = cyr + Mathf.Sin(ang) * rad;
-                    bqk(px, py, (cx - px) / life, (cyr - py) / life, life, Color.Lerp(fxHoldColor(now), Color.white, .4f), 1.6f + bqi() * 1.6f, 0);
+                    AddParticle(px, py, (cx - px) / life, (cyr - py) / life, life, Color.Lerp(fxHoldColor(now), Color.white, .4f), 1.6f + Rand() * 1.6f, 0);
                 }
                 if (!revealed)
                 {
                     // The wobble starts only after TGlow. It grows with progress from TC1 toward
                     // the hatch time.
-                    float tt = now > TGlow ? Mathf.Sin(now * 30) * 3 * FK(now, TC1, bql() - TC1) : 0;   // 세게 금이 간 동안만
-                    float pu = now > TGlow ? 1 + .03f * Mathf.Sin(now * (6 + 10f * FK(now, TGlow, bql() - TGlow))) : 1;
+                    float tt = now > TGlow ? Mathf.Sin(now * 30) * 3 * FK(now, TC1, RevealAt() - TC1) : 0;   // 세게 금이 간 동안만
+                    float pu = now > TGlow ? 1 + .03f * Mathf.Sin(now * (6 + 10f * FK(now, TGlow, RevealAt() - TGlow))) : 1;
                     egg.style.left = cx - 59; egg.style.top = cyr - 62 + burstSway(now); egg.style.rotate = new Rotate(tt);
                     // The x and y scale always add to 2, so the egg squashes and stretches with
                     // roughly constant area. For example, pu 1.03 gives 0.97 × 1.03.
                     egg.style.scale = new Scale(new Vector2(2 - pu, pu));
-                    egg.style.unityBackgroundImageTintColor = now > TGlow ? Color.Lerp(Color.white, Color.Lerp(bqq(), Color.white, .55f), .35f * FK(now, TGlow, .6f)) : Color.white;
+                    egg.style.unityBackgroundImageTintColor = now > TGlow ? Color.Lerp(Color.white, Color.Lerp(RarityColor(), Color.white, .55f), .35f * FK(now, TGlow, .6f)) : Color.white;
                 }
 
                 // ===== 글씨 =====
                 int nh = 0; for (int i = 0; i < 3; i++) if (now >= hitAt[i]) nh++;
                 cap.text = now < TCrumble ? "광석 바위 속에 뭔가 있다…  " + nh + " / 3"
                          : now < TGlow ? "알이다!"
-                         : now < bql() ? (res == null && wait > .3f ? "…" : "빛이 새어 나온다…") : "";
+                         : now < RevealAt() ? (res == null && wait > .3f ? "…" : "빛이 새어 나온다…") : "";
                 // With an empty caption the label is hidden, not left as an empty box.
                 cap.style.opacity = cap.text.Length > 0 ? 1 : 0;
 
                 // ===== 알까기 → 펫 =====
-                if (now >= bql())
+                if (now >= RevealAt())
                 {
                     // Particles keep animating while the result is still missing. The reveal waits
                     // until res arrives.
@@ -286,12 +286,12 @@ namespace TalleNo.App
                     if (!revealed)
                     {
                         revealed = true; egg.style.display = DisplayStyle.None;
-                        var rc = bqq();
-                        for (int k = 0; k < 16; k++) bqk(cx, cyr + 40, bqj() * 340, -(80 + bqi() * 220), .9f, new Color(.86f, .88f, .93f), 2.5f + bqi() * 2.5f, 900);
+                        var rc = RarityColor();
+                        for (int k = 0; k < 16; k++) AddParticle(cx, cyr + 40, RandSigned() * 340, -(80 + Rand() * 220), .9f, new Color(.86f, .88f, .93f), 2.5f + Rand() * 2.5f, 900);
                         // r 5 and up counts as big. Small bursts use 24 + 10·r particles, so r 3
                         // gives 54.
                         bool big = res.pet.r >= 5; int cc = big ? 120 + res.pet.r * 16 : 24 + res.pet.r * 10;
-                        for (int k = 0; k < cc; k++) bqk(cx, cyr, bqj() * (big ? 900 : 460), bqj() * (big ? 900 : 460) - 40, .55f + bqi() * (big ? .9f : .5f), k % 2 == 0 ? Color.white : Color.Lerp(rc, Color.white, .35f), 1.5f + bqi() * (big ? 3f : 2f), big ? 120 : 240);
+                        for (int k = 0; k < cc; k++) AddParticle(cx, cyr, RandSigned() * (big ? 900 : 460), RandSigned() * (big ? 900 : 460) - 40, .55f + Rand() * (big ? .9f : .5f), k % 2 == 0 ? Color.white : Color.Lerp(rc, Color.white, .35f), 1.5f + Rand() * (big ? 3f : 2f), big ? 120 : 240);
                         if (big) confettiUntil = now + 3.2f;
                         shakes.Add((big ? 7 : 4, now, .35f));
                         var art = PetTexBig(res.pet.sp);
@@ -322,12 +322,12 @@ namespace TalleNo.App
                         // u is copied to a local so the button acts on this pet's id.
                         var u = res.pet.u;
                         // The scene closes before the equip action runs.
-                        var equip = new Button(() => { bqm(); owner.Act(() => { owner._chat.PetEquip(u); }, owner.OpenPetSheet); });
+                        var equip = new Button(() => { Close(); owner.Act(() => { owner._chat.PetEquip(u); }, owner.OpenPetSheet); });
                         equip.text = owner._s.pet != null && owner._s.pet.mode == "own" ? "대표로" : "데리고 다니기"; equip.AddToClassList("reel-skip"); equip.style.marginTop = 0; equip.style.marginLeft = 6;
-                        var close = new Button(bqm); close.text = "닫기"; close.AddToClassList("reel-skip"); close.AddToClassList("reel-skip-close"); close.style.marginTop = 0; close.style.marginRight = 6; close.style.height = 30;
+                        var close = new Button(Close); close.text = "닫기"; close.AddToClassList("reel-skip"); close.AddToClassList("reel-skip-close"); close.style.marginTop = 0; close.style.marginRight = 6; close.style.height = 30;
                         btnRow.Add(close); btnRow.Add(equip);   // 닫기가 앞, 대표로가 맨 오른쪽
                     }
-                    float u0 = now - bql();
+                    float u0 = now - RevealAt();
                     float pop = FOut(Mathf.Clamp01(u0 / .32f));
                     // The bump peaks at 1.35× at u0 = 0.225 and is back to 1 by 0.45 s.
                     float bump = u0 < .45f ? 1 + .35f * Mathf.Sin(Mathf.Clamp01(u0 / .45f) * Mathf.PI) : 1;
@@ -350,12 +350,12 @@ namespace TalleNo.App
                         // pulse.
                         float bs = 1 + .06f * Mathf.Sin(u0 * 4.4f) + (u0 < .35f ? .5f * (1 - u0 / .35f) : 0);
                         banner.style.scale = new Scale(new Vector2(bs, bs));
-                        if (bqr() >= 7) banner.style.color = fxHoldColor(now);
+                        if (ResultRarity() >= 7) banner.style.color = fxHoldColor(now);
                     }
-                    if (now < confettiUntil && bqi() < .85f)
+                    if (now < confettiUntil && Rand() < .85f)
                     {
-                        float fx = bqi() * W; var cc = bqi() < .5f ? Color.white : Color.Lerp(fxHoldColor(now), Color.white, .25f);
-                        bqk(fx, -8, bqj() * 26, 60f + bqi() * 70, 1.9f + bqi() * .8f, cc, 1.4f + bqi() * 2.2f, 26);
+                        float fx = Rand() * W; var cc = Rand() < .5f ? Color.white : Color.Lerp(fxHoldColor(now), Color.white, .25f);
+                        AddParticle(fx, -8, RandSigned() * 26, 60f + Rand() * 70, 1.9f + Rand() * .8f, cc, 1.4f + Rand() * 2.2f, 26);
                     }
                     // A short shake is re-added every frame. Its strength falls linearly from
                     // 10 to 0 over the 0.7 s window.
@@ -368,7 +368,7 @@ namespace TalleNo.App
                 // Entries are appended in time order, so trimming the front keeps the newest
                 // 40.
                 if (shakes.Count > 40) shakes.RemoveRange(0, shakes.Count - 40);
-                stage.style.translate = new StyleTranslate(new Translate(bqj() * 2 * amp, bqj() * 2 * amp));
+                stage.style.translate = new StyleTranslate(new Translate(RandSigned() * 2 * amp, RandSigned() * 2 * amp));
                 cvBack.MarkDirtyRepaint(); cvTop.MarkDirtyRepaint();
             }
         }
@@ -402,7 +402,7 @@ namespace TalleNo.App
             public Label pill;
             public FxCanvas canvas;
 
-            internal VisualElement bre(float l, float t, float w, float h)
+            internal VisualElement AddBox(float l, float t, float w, float h)
             {
                 // Picking is ignored so these decorations never take clicks meant for the controls
                 // under the layer.

@@ -43,9 +43,9 @@ namespace TalleNo.App
                 ? Mathf.Clamp01(fx.up ? 1f - (float)(fr.value - pet.xp) / pet.need : (float)(pet.xp - fr.value) / pet.need)
                 : 0f;
             fx.bw = 56f * fx.U;
-            fx.barBg = fx.bre(fx.pc.x - fx.bw / 2f, fx.pc.y + 26f * fx.U, fx.bw, 5f * fx.U);
+            fx.barBg = fx.AddBox(fx.pc.x - fx.bw / 2f, fx.pc.y + 26f * fx.U, fx.bw, 5f * fx.U);
             fx.barBg.style.backgroundColor = new Color(0f, 0f, 0f, 0.45f);
-            fx.barFill = fx.bre(fx.pc.x - fx.bw / 2f, fx.pc.y + 26f * fx.U, fx.bw * fx.before, 5f * fx.U);
+            fx.barFill = fx.AddBox(fx.pc.x - fx.bw / 2f, fx.pc.y + 26f * fx.U, fx.bw * fx.before, 5f * fx.U);
             fx.barBg.style.opacity = 0f; fx.barFill.style.opacity = 0f;
 
             // 먹인 광석 수만큼(최대 8개) 아래에서 포물선으로 날아온다.
@@ -54,7 +54,7 @@ namespace TalleNo.App
             fx.ores = new List<(VisualElement el, float y, Vector2 tr, float ang)>();
             for (int i = 0; i < fx.n; i++)
             {
-                var el = fx.bre(0f, 0f, 34f * fx.U, 34f * fx.U);
+                var el = fx.AddBox(0f, 0f, 34f * fx.U, 34f * fx.U);
                 if (oreT != null)
                 {
                     el.style.backgroundImage = new StyleBackground(oreT);
@@ -71,7 +71,7 @@ namespace TalleNo.App
             fx.LV = land;
             fx.END = fx.up ? land + 3.3f : land + 0.8f;
 
-            fx.glowFrame = fx.bre(tl.x, tl.y, tb.width, tb.height);
+            fx.glowFrame = fx.AddBox(tl.x, tl.y, tb.width, tb.height);
             fx.glowFrame.style.borderTopWidth = fx.glowFrame.style.borderBottomWidth = fx.glowFrame.style.borderLeftWidth = fx.glowFrame.style.borderRightWidth = 2f * fx.U;
             fx.glowFrame.style.borderTopColor = fx.glowFrame.style.borderBottomColor = fx.glowFrame.style.borderLeftColor = fx.glowFrame.style.borderRightColor = new Color(1f, 0.85f, 0.3f);
             fx.glowFrame.style.borderTopLeftRadius = fx.glowFrame.style.borderTopRightRadius = fx.glowFrame.style.borderBottomLeftRadius = fx.glowFrame.style.borderBottomRightRadius = 6f * fx.U;
@@ -182,7 +182,7 @@ namespace TalleNo.App
                     // they fade out after 0.4 s.
                     for (int i = crumbs.Count; i < landed * 4; i++)
                     {
-                        VisualElement c = bre(pc.x + ((float)rnd.NextDouble() - 0.5f) * 30f * U, pc.y + 6f * U, 3f * U, 3f * U);
+                        VisualElement c = AddBox(pc.x + ((float)rnd.NextDouble() - 0.5f) * 30f * U, pc.y + 6f * U, 3f * U, 3f * U);
                         c.style.backgroundColor = new Color(0.95f, 0.76f, 0.23f);
                         crumbs.Add((c, new Vector2(((float)rnd.NextDouble() - 0.5f) * 80f * U, -50f * U), el));
                     }

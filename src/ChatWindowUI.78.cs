@@ -451,9 +451,9 @@ namespace TalleNo.App
             }
         }
 
-        private sealed partial class nj
+        private sealed partial class Pick3Scope
         {
-            public ChatWindowUI bsz;
+            public ChatWindowUI owner;
             public VisualElement over;
             public VisualElement row;
             public bool flipsStarted;
@@ -465,13 +465,13 @@ namespace TalleNo.App
                 // Stops the click from reaching ancestor handlers. Once the pick is done a tap
                 // closes it; during the intro it skips the intro.
                 e.StopPropagation();
-                if (bsz._pick3Done)
+                if (owner._pick3Done)
                 {
-                    bsz.Pick3Close();
+                    owner.Pick3Close();
                     return;
                 }
-                if (bsz._pick3Intro)
-                    bsz._pick3IntroSkip?.Invoke();
+                if (owner._pick3Intro)
+                    owner._pick3IntroSkip?.Invoke();
             }
         }
     }

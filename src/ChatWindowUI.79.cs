@@ -10,17 +10,17 @@ namespace TalleNo.App
     public partial class ChatWindowUI
     {
         // ── 세 장 뽑기 ──
-        private sealed partial class nj
+        private sealed partial class Pick3Scope
         {
             // 우클릭 — 다 고른 뒤면 닫는다
             internal void OnPointerDown(PointerDownEvent e)
             {
                 // Button 1 is the right mouse button. Close is allowed only after the pick is
                 // done.
-                if (e.button == 1 && bsz._pick3Done)
+                if (e.button == 1 && owner._pick3Done)
                 {
                     e.StopPropagation();
-                    bsz.Pick3Close();
+                    owner.Pick3Close();
                 }
             }
 
@@ -28,28 +28,28 @@ namespace TalleNo.App
             {
                 // _pick3Sent blocks double submits. sel is copied so the request uses the
                 // selection made at confirm time.
-                if (bsz._pick3Sel < 0 || bsz._pick3Sent) return;
-                bsz._pick3Sent = true;
-                bsz._pick3Ok.SetEnabled(false);
-                bsz._pick3Hint.text = "…";
-                int sel = bsz._pick3Sel;
-                bsz.Act(() => bsz._chat.Pick3(sel), bsz.OpenBag);
+                if (owner._pick3Sel < 0 || owner._pick3Sent) return;
+                owner._pick3Sent = true;
+                owner._pick3Ok.SetEnabled(false);
+                owner._pick3Hint.text = "…";
+                int sel = owner._pick3Sel;
+                owner.Act(() => owner._chat.Pick3(sel), owner.OpenBag);
             }
 
             internal void StartFlips()
             {
                 // Flips start only once, and only while this overlay is still the current one.
-                if (flipsStarted || bsz._pick3 != over) return;
+                if (flipsStarted || owner._pick3 != over) return;
                 flipsStarted = true;
-                bsz._pick3Intro = false;
-                bsz._pick3IntroSkip = null;
-                bsz._pick3Hint.style.marginTop = 10f;
-                bsz._pick3Hint.text = "";
+                owner._pick3Intro = false;
+                owner._pick3IntroSkip = null;
+                owner._pick3Hint.style.marginTop = 10f;
+                owner._pick3Hint.text = "";
                 for (int i = 0; i < cands.Length; i++)
-                    bsz._pick3Cards[i].style.opacity = 1f;
-                bsz._pick3Ready = true;
-                bsz._pick3Cap.text = "카드를 눌러 확인하세요";
-                bsz._pick3Sub.style.visibility = Visibility.Hidden;
+                    owner._pick3Cards[i].style.opacity = 1f;
+                owner._pick3Ready = true;
+                owner._pick3Cap.text = "카드를 눌러 확인하세요";
+                owner._pick3Sub.style.visibility = Visibility.Hidden;
             }
 
             internal void OnRowLayout(GeometryChangedEvent e)
@@ -58,7 +58,7 @@ namespace TalleNo.App
                 // makes sure the deck sequence runs only once.
                 if (started || row.layout.width <= 0f) return;
                 started = true;
-                bsz.Pick3Deck(over, row, StartFlips);
+                owner.Pick3Deck(over, row, StartFlips);
             }
         }
 
@@ -66,7 +66,7 @@ namespace TalleNo.App
         {
             public VisualElement card;
             public int at;
-            public nj pick;
+            public Pick3Scope pick;
 
             internal void OnClick(ClickEvent e)
             {
@@ -75,10 +75,10 @@ namespace TalleNo.App
                 // flipped first.
                 if (card.userData is string)
                 {
-                    pick.bsz.Pick3Select(at);
+                    pick.owner.Pick3Select(at);
                     return;
                 }
-                pick.bsz.Pick3Flip(pick.over, pick.row, at);
+                pick.owner.Pick3Flip(pick.over, pick.row, at);
             }
         }
 
@@ -433,12 +433,12 @@ namespace TalleNo.App
         }
 
         // ── 보스전 ──
-        private sealed partial class oe
+        private sealed partial class RaidFightRun
         {
             public BossArt boss;
             public IVisualElementScheduledItem bobJob;
             public float bob0;
-            public ChatWindowUI bvx;
+            public ChatWindowUI owner;
             public VisualElement fill;
             public long hp;
             public RaidResult r;
@@ -467,11 +467,11 @@ namespace TalleNo.App
                 if (boss.panel == null) { bobJob.Pause(); return; }
                 float a = Time.realtimeSinceStartup - bob0;
                 // A hit swell fades linearly over 0.15 s after _dgPunchAt, scaled by _dgPunch.
-                float p = Mathf.Clamp01(1f - (Time.realtimeSinceStartup - bvx._dgPunchAt) / 0.15f) * bvx._dgPunch;
+                float p = Mathf.Clamp01(1f - (Time.realtimeSinceStartup - owner._dgPunchAt) / 0.15f) * owner._dgPunch;
                 boss.style.scale = new Scale(new Vector2(1f + 0.02f * Mathf.Sin(a * 2.2f) + 0.12f * p, 1f + 0.03f * Mathf.Sin(a * 2.2f) + 0.12f * p));
             }
 
-            internal void bwa()
+            internal void RefreshHp()
             {
                 // Max(1, hpMax) avoids division by zero. The bar width is clamped, but the
                 // percentage label is not.

@@ -10,7 +10,7 @@ namespace TalleNo.App
     public partial class ChatWindowUI : MonoBehaviour
     {
         /// <summary>레이드 전투 연출 — 타이머, 피해 숫자, 결과 요약.</summary>
-        sealed partial class oe
+        sealed partial class RaidFightRun
         {
             internal void TickTimer()
             {
@@ -70,7 +70,7 @@ namespace TalleNo.App
                 // The bar snaps to the final value from r, whatever number of hits were actually
                 // played.
                 hp = r.hpAfter;
-                bwa();
+                RefreshHp();
                 tl.text = Mathf.Max(0, limit - r.seconds) + "초";
                 // The float cast matters because limit and r.seconds are whole numbers; without it
                 // the division would truncate to 0 or 1 and the bar would jump instead of showing,
@@ -95,16 +95,16 @@ namespace TalleNo.App
                 var gold = new Label("싸우며 캔 골드 +" + r.gold.ToString("N0"));
                 gold.AddToClassList("dg-gold");
                 wrap.Add(gold);
-                bvx.Sys("[레이드] " + r.boss + "에게 " + r.total.ToString("N0") + " 피해"
+                owner.Sys("[레이드] " + r.boss + "에게 " + r.total.ToString("N0") + " 피해"
                     + (r.killed ? " — 쓰러뜨렸습니다!" : " (남은 체력 " + left + "%)")
                     + " · 누적 " + (r.myShare * 100f).ToString("0.#") + "% " + r.rank + "위 (골드 +" + r.gold.ToString("N0") + ")");
                 if (r.killed)
                 {
-                    bvx.Toast(r.boss + " 처치!", "보상은 지급함으로 옵니다 · 기여 " + (r.myShare * 100f).ToString("0.#") + "% " + r.rank + "위", true, RaidColor, null, 3, null, 0, false);
+                    owner.Toast(r.boss + " 처치!", "보상은 지급함으로 옵니다 · 기여 " + (r.myShare * 100f).ToString("0.#") + "% " + r.rank + "위", true, RaidColor, null, 3, null, 0, false);
                 }
-                else if (r.phaseTo != r.phaseFrom && bvx._raid != null && bvx._raid.phases != null && r.phaseTo < bvx._raid.phases.Length)
+                else if (r.phaseTo != r.phaseFrom && owner._raid != null && owner._raid.phases != null && r.phaseTo < owner._raid.phases.Length)
                 {
-                    bvx.Toast(bvx._raid.phases[r.phaseTo].name + " 단계!", "남은 체력 " + left + "%" + (r.phaseTo == 2 ? " · 모두 크리 +20%p" : ""), true, RaidColor, null, 1, null, 0, false);
+                    owner.Toast(owner._raid.phases[r.phaseTo].name + " 단계!", "남은 체력 " + left + "%" + (r.phaseTo == 2 ? " · 모두 크리 +20%p" : ""), true, RaidColor, null, 1, null, 0, false);
                 }
                 var back = new Button(BackToRaid) { text = "레이드로" };
                 back.AddToClassList("quest-btn");
@@ -115,8 +115,8 @@ namespace TalleNo.App
 
             internal void BackToRaid()
             {
-                bvx._dgTab = 2;
-                bvx.OpenDungeons();
+                owner._dgTab = 2;
+                owner.OpenDungeons();
             }
 
             internal void HitStep()
@@ -135,7 +135,7 @@ namespace TalleNo.App
                 // HP stops at zero and never goes negative.
                 hp = Math.Max(0L, hp - dmg);
                 i++;
-                bwa();
+                RefreshHp();
                 fv?.Hit(dmg, crit, Mathf.Clamp01(hp / Mathf.Max(1f, r.hpMax)), HpText(hp));
 
                 var pop = new DamagePop();
@@ -155,7 +155,7 @@ namespace TalleNo.App
                 // after 120ms.
                 boss.style.translate = new Translate((float)(rnd.NextDouble() * 10d - 5d) * (crit ? 2f : 1f), (float)(rnd.NextDouble() * 6d - 3d));
                 boss.schedule.Execute(ResetBossPose).ExecuteLater(120L);
-                bvx.HitFx(stage, boss, crit, rnd);
+                owner.HitFx(stage, boss, crit, rnd);
                 // The fight ends as soon as HP runs out, even with hits left, or when all n hits
                 // have been shown.
                 if (hp <= 0L || i >= n) FinishFight();
@@ -250,7 +250,7 @@ namespace TalleNo.App
         }
 
         /// <summary>강화 보너스 룰렛 연출 — 보석 궤도, 파티클, 별.</summary>
-        sealed partial class ou
+        sealed partial class BonusRouletteRun
         {
             public ChatWindowUI owner;
             public EnhanceBonus b;

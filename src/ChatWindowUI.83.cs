@@ -15,7 +15,7 @@ namespace TalleNo.App
             /// Per-frame fee stamp sequence. Fade in for 0.25 s, stamp at 0.7 s, fold from 2.6 to
             /// 2.95 s, then a coin burst for 1.7 s before the job stops.
             /// </summary>
-            internal void bzx()
+            internal void Tick()
             {
                 if (done)
                 {
@@ -147,13 +147,13 @@ namespace TalleNo.App
             }
         }
 
-        // 결과 문구 배치 기준 — cau 가 잡은 세로 원점을 cav 에 넘긴다
-        private struct qa
+        // 결과 문구 배치 기준 — ShowResult 가 잡은 세로 원점을 AddText 에 넘긴다
+        private struct TaechoResultOrigin
         {
             public float oy;
         }
 
-        private sealed partial class pz
+        private sealed partial class TaechoFxRun
         {
             public System.Random rnd;
             public float wait;
@@ -167,7 +167,7 @@ namespace TalleNo.App
             public float[] pulses;
             public bool built;
             public Vector2[] peds;
-            public ChatWindowUI bzy;
+            public ChatWindowUI owner;
             public string reward;
             public VisualElement revItem;
             public VisualElement revHot;
@@ -209,71 +209,71 @@ namespace TalleNo.App
             public FxCanvas raysCv;
             public FxCanvas frontCv;
 
-            internal float bzz()
+            internal float Rand01()
             {
                 return (float)rnd.NextDouble();
             }
 
-            internal float caa()
+            internal float RandSigned()
             {
-                return bzz() - 0.5f;
+                return Rand01() - 0.5f;
             }
 
             /// <summary>
             /// Timeline anchors in seconds, each built on the previous. With wait = 0, success
             /// gives 3.75, 4.3, 4.85 and 5.3, and failure gives 3.75, 4.65, 5.25 and 5.7.
             /// </summary>
-            internal float cab()
+            internal float RevealAt()
             {
                 return 3.75f + wait;
             }
 
-            internal float cac()
+            internal float BurstAt()
             {
                 if (!ok)
                 {
-                    return cab() + 0.9f;
+                    return RevealAt() + 0.9f;
                 }
-                return cab() + 0.55f;
+                return RevealAt() + 0.55f;
             }
 
-            internal float cad()
+            internal float CardAt()
             {
-                return cac() + (ok ? 0.55f : 0.6f);
+                return BurstAt() + (ok ? 0.55f : 0.6f);
             }
 
             /// <summary>
             /// A click closes the overlay only after this time. Earlier clicks just request a skip.
             /// </summary>
-            internal float cae()
+            internal float ButtonsAt()
             {
-                return cad() + 0.45f;
+                return CardAt() + 0.45f;
             }
 
-            internal void caf(float s)
+            internal void HitStop(float s)
             {
                 // The deadline is in real time, so it is unaffected by the time scale.
                 stopUntil = Time.realtimeSinceStartup + s;
             }
 
-            internal void cag(Color c, float a, float d)
+            internal void Flash(Color c, float a, float d)
             {
                 flashes.Add((c, a, t, d));
             }
 
-            internal void cah(float a, float d)
+            internal void Shake(float a, float d)
             {
                 shakes.Add((a, t, d));
             }
 
-            internal void cai(float x, float y, int n, Color c1, Color c2, float s0, float s1, float g, float life, bool dull = false)
+            internal void Burst(float x, float y, int n, Color c1, Color c2, float s0, float s1, float g, float life, bool dull = false)
             {
                 for (int index = 0; index < n; index++)
                 {
-                    float angle = bzz() * 6.283f;
+                    float angle = Rand01() * 6.283f;
                     // vy is biased upward by 0.3 of the speed. Each particle's life is 0.6–1.2
                     // times the given life, and its size is 1.5–3.5.
-                    float speed = s0 + bzz() * (s1 - s0);
+                    float speed = s0 + Rand01() * (s1 - s0);
                     parts.Add(new FxQ
                     {
                         x = x,
@@ -281,15 +281,15 @@ namespace TalleNo.App
                         vx = Mathf.Cos(angle) * speed,
                         vy = Mathf.Sin(angle) * speed - speed * 0.3f,
                         g = g,
-                        life = life * (0.6f + bzz() * 0.6f),
-                        sz = 1.5f + bzz() * 2f,
+                        life = life * (0.6f + Rand01() * 0.6f),
+                        sz = 1.5f + Rand01() * 2f,
                         c = index % 2 == 0 ? c1 : c2,
                         dull = dull
                     });
                 }
             }
 
-            internal void caj(string s)
+            internal void SetCaption(string s)
             {
                 // Same text is skipped so the style is not rewritten every frame. Null or empty
                 // text hides the caption.
@@ -305,7 +305,7 @@ namespace TalleNo.App
             /// Pulse strength at time tt. Each pulse falls linearly from 1 to 0 over 0.38 s, and
             /// overlapping pulses take the maximum.
             /// </summary>
-            internal float cak(float tt)
+            internal float PulseAt(float tt)
             {
                 float peak = 0f;
                 foreach (float start in pulses)
@@ -316,12 +316,12 @@ namespace TalleNo.App
                         peak = Mathf.Max(peak, 1f - since / 0.38f);
                     }
                 }
-                if (tt > cab() - 0.05f && !built)
+                if (tt > RevealAt() - 0.05f && !built)
                 {
-                    // C# % keeps the sign of its left side, so during the 0.05 s before cab() the
-                    // phase is negative and the check below skips it. After cab() a pulse repeats
-                    // every 0.55 s until caq() sets built.
-                    float phase = (tt - cab()) % 0.55f;
+                    // C# % keeps the sign of its left side, so during the 0.05 s before RevealAt() the
+                    // phase is negative and the check below skips it. After RevealAt() a pulse repeats
+                    // every 0.55 s until ApplyResult() sets built.
+                    float phase = (tt - RevealAt()) % 0.55f;
                     if (phase >= 0f && phase < 0.38f)
                     {
                         peak = Mathf.Max(peak, 1f - phase / 0.38f);
@@ -330,13 +330,13 @@ namespace TalleNo.App
                 return peak;
             }
 
-            internal float cal(float tt)
+            internal float HeatAt(float tt)
             {
                 // Weights sum to 0.95, so the clamp only guards against FK returning above 1.
                 return Mathf.Clamp01(FK(tt, pulses[0], 0.2f) * 0.3f + FK(tt, pulses[1], 0.2f) * 0.3f + FK(tt, pulses[2], 0.2f) * 0.35f);
             }
 
-            internal Vector2 cao(int i, float tt)
+            internal Vector2 PedestalPos(int i, float tt)
             {
                 Vector2 ped = peds[i];
                 // The pedestal rises 22 over 0.6 s with a per-index start delay, plus a 3-unit bob
@@ -344,11 +344,11 @@ namespace TalleNo.App
                 return new Vector2(ped.x, ped.y - 22f * FOut(FK(tt, 0.1f + i * 0.12f, 0.6f)) + Mathf.Sin(tt * 2.2f + i * 2f) * 3f);
             }
 
-            internal void caq()
+            internal void ApplyResult()
             {
-                // built is set first so cak() stops its repeating pulse from this frame on.
+                // built is set first so PulseAt() stops its repeating pulse from this frame on.
                 built = true;
-                AscendResult result = bzy._ascRes;
+                AscendResult result = owner._ascRes;
                 // Success needs a result that did not burst and carries a reward id. A missing
                 // result counts as failure.
                 ok = result != null && !result.burst && !string.IsNullOrEmpty(result.reward);
@@ -370,7 +370,7 @@ namespace TalleNo.App
                 }
             }
 
-            internal void car()
+            internal void Close()
             {
                 if (done)
                 {
@@ -381,8 +381,8 @@ namespace TalleNo.App
                 done = true;
                 job?.Pause();
                 over.RemoveFromHierarchy();
-                bzy._gacha = null;
-                bzy._ascAbort = null;
+                owner._gacha = null;
+                owner._ascAbort = null;
                 // Shard textures are created at runtime, and Unity does not free them with the
                 // element, so each is destroyed here.
                 if (shards != null)
@@ -396,48 +396,48 @@ namespace TalleNo.App
                     }
                 }
                 // Take and clear the held action before invoking it, so it runs at most once even
-                // if car() is re-entered. _ascQuiet is reset in finally even when the action
+                // if Close() is re-entered. _ascQuiet is reset in finally even when the action
                 // throws.
-                Action hold = bzy._ascHold;
-                bzy._ascHold = null;
-                bzy._ascQuiet = true;
+                Action hold = owner._ascHold;
+                owner._ascHold = null;
+                owner._ascQuiet = true;
                 try
                 {
                     hold?.Invoke();
                 }
                 finally
                 {
-                    bzy._ascQuiet = false;
+                    owner._ascQuiet = false;
                 }
-                bzy.ReopenAfterFx();
+                owner.ReopenAfterFx();
             }
 
-            internal void cas(ClickEvent e)
+            internal void OnClick(ClickEvent e)
             {
                 // Stop the click here so it does not reach elements beneath the overlay.
                 e.StopPropagation();
-                if (built && t >= cae())
+                if (built && t >= ButtonsAt())
                 {
-                    car();
+                    Close();
                     return;
                 }
                 skipReq = true;
             }
 
-            internal float cat()
+            internal float TopY()
             {
                 // The result text is laid out for a 640-unit block centred vertically. Before the
                 // first layout pass, height is 0 and this is -320.
                 return over.layout.height / 2f - 320f;
             }
 
-            internal void cau()
+            internal void ShowResult()
             {
-                qa frame;
-                frame.oy = cat();
+                TaechoResultOrigin frame;
+                frame.oy = TopY();
                 if (ok)
                 {
-                    Label banner = cav("태초 승급!", "asc-banner", 86f, null, ref frame);
+                    Label banner = AddText("태초 승급!", "asc-banner", 86f, null, ref frame);
                     banner.AddToClassList("asc-pop");
                     banner.AddToClassList("asc-tae");
                     VisualElement tagRow = new VisualElement();
@@ -449,11 +449,11 @@ namespace TalleNo.App
                     ui.Add(tagRow);
                     Label tag = new Label(Rarities.Name(Rarity.태초));
                     tag.AddToClassList("asc-tag");
-                    bzy.RarityBg(tag, Rarity.태초);
+                    owner.RarityBg(tag, Rarity.태초);
                     tagRow.Add(tag);
-                    cav(Items.NameOf(reward), "fx-rname", 430f, Color.Lerp(LAVAL, Color.white, 0.45f), ref frame);
-                    cav("아티팩트 " + bzy._s.taechoNeed.ToString() + "개 + 월장석 " + bzy._s.taechoOre.ToString() + "개 → 태초 · 미감정", "fx-rsub", 460f, new Color(0.93f, 0.84f, 0.78f), ref frame);
-                    Label hint = cav("가방에 넣었어요 · 감정하면 옵션이 정해져요", "fx-hint", 486f, null, ref frame);
+                    AddText(Items.NameOf(reward), "fx-rname", 430f, Color.Lerp(LAVAL, Color.white, 0.45f), ref frame);
+                    AddText("아티팩트 " + owner._s.taechoNeed.ToString() + "개 + 월장석 " + owner._s.taechoOre.ToString() + "개 → 태초 · 미감정", "fx-rsub", 460f, new Color(0.93f, 0.84f, 0.78f), ref frame);
+                    Label hint = AddText("가방에 넣었어요 · 감정하면 옵션이 정해져요", "fx-hint", 486f, null, ref frame);
                     // Centres the hint as a 250-wide block by overriding the right anchor.
                     hint.style.left = (over.layout.width - 250f) / 2f;
                     hint.style.right = StyleKeyword.Auto;
@@ -469,12 +469,12 @@ namespace TalleNo.App
                 failTag.AddToClassList("asc-tag");
                 failTag.style.backgroundColor = new StyleColor(new Color32(91, 75, 72, 255));
                 failRow.Add(failTag);
-                cav("승급 실패", "fx-rname", 410f, Color.white, ref frame);
-                int refund = bzy._ascRes?.refund ?? 0;
-                cav("아티팩트 " + bzy._s.taechoNeed.ToString() + "개가 사라지고 월장석 " + refund.ToString() + "개를 돌려받았어요", "fx-rsub", 440f, new Color(0.85f, 0.8f, 0.78f), ref frame);
+                AddText("승급 실패", "fx-rname", 410f, Color.white, ref frame);
+                int refund = owner._ascRes?.refund ?? 0;
+                AddText("아티팩트 " + owner._s.taechoNeed.ToString() + "개가 사라지고 월장석 " + refund.ToString() + "개를 돌려받았어요", "fx-rsub", 440f, new Color(0.85f, 0.8f, 0.78f), ref frame);
                 // The value from the result is used when positive. Otherwise it is estimated as
                 // chance0 + 0.1 capped at 1, for example 0.35 → 0.45.
-                float nextChance = bzy._ascRes != null && bzy._ascRes.nextChance > 0f ? bzy._ascRes.nextChance : Mathf.Min(1f, chance0 + 0.1f);
+                float nextChance = owner._ascRes != null && owner._ascRes.nextChance > 0f ? owner._ascRes.nextChance : Mathf.Min(1f, chance0 + 0.1f);
                 VisualElement pityRow = new VisualElement();
                 pityRow.AddToClassList("asc-pity");
                 pityRow.pickingMode = PickingMode.Ignore;
@@ -490,7 +490,7 @@ namespace TalleNo.App
                 pityRow.Add(pityText);
             }
 
-            internal Label cav(string txt, string cls, float y, Color? col, ref qa frame)
+            internal Label AddText(string txt, string cls, float y, Color? col, ref TaechoResultOrigin frame)
             {
                 Label label = new Label(txt);
                 label.AddToClassList(cls);
@@ -505,21 +505,21 @@ namespace TalleNo.App
                 return label;
             }
 
-            internal void caw()
+            internal void ShowButtons()
             {
                 VisualElement buttons = new VisualElement();
                 buttons.AddToClassList("ap-btns");
                 buttons.style.position = Position.Absolute;
                 ui.Add(buttons);
-                Button okButton = new Button(car) { text = "확인" };
+                Button okButton = new Button(Close) { text = "확인" };
                 okButton.AddToClassList("ap-btn");
                 okButton.AddToClassList("ap-ok");
                 buttons.Add(okButton);
                 int firstIndex = -1;
                 int count = 0;
-                for (int index = 0; index < bzy._s.bag.Count; index++)
+                for (int index = 0; index < owner._s.bag.Count; index++)
                 {
-                    ItemStack stack = bzy._s.bag[index];
+                    ItemStack stack = owner._s.bag[index];
                     ItemDef def = stack == null ? null : Items.Get(stack.id);
                     if (def != null && def.Kind == ItemKind.Equip && Items.RarityOf(stack.id) == Rarity.아티팩트 && !stack.@lock)
                     {
@@ -532,15 +532,15 @@ namespace TalleNo.App
                 }
                 // Retry is offered only when enough unlocked artifact equipment and moon ore
                 // remain. The first eligible bag index is captured for the retry.
-                if (count >= bzy._s.taechoNeed && bzy.BagCount("ore_moon") >= bzy._s.taechoOre)
+                if (count >= owner._s.taechoNeed && owner.BagCount("ore_moon") >= owner._s.taechoOre)
                 {
                     int slot = firstIndex;
                     Button againButton = new Button(() =>
                     {
                         // Tear this overlay down before starting the next promotion so the two
                         // never overlap.
-                        car();
-                        bzy.ConfirmTaecho(slot);
+                        Close();
+                        owner.ConfirmTaecho(slot);
                     })
                     {
                         text = ok ? "한 번 더 승급" : "다시 승급"
@@ -552,7 +552,7 @@ namespace TalleNo.App
                 buttons.userData = t;
             }
 
-            internal void cax(Painter2D p, float w, float h)
+            internal void PaintBack(Painter2D p, float w, float h)
             {
                 for (int index = 0; index < 3; index++)
                 {
@@ -564,7 +564,7 @@ namespace TalleNo.App
                     {
                         continue;
                     }
-                    Vector2 from = cao(index, t);
+                    Vector2 from = PedestalPos(index, t);
                     Vector2 to = new Vector2(190f, 262f);
                     float midX = (from.x + to.x) / 2f;
                     float bend = index == 1 ? 40f : index == 0 ? -40f : 0f;

@@ -10,18 +10,18 @@ namespace TalleNo.App
     {
         // ===================== 인양 뽑기 연출 (아티팩트 발굴) =====================
 
-        private sealed partial class pz
+        private sealed partial class TaechoFxRun
         {
             /// <summary>핵에 빛이 차오를 때의 광선, 터진 뒤의 고리와 살.</summary>
             internal void PaintRays(Painter2D p, float w, float h)
             {
                 if (!built)
                     return;
-                // The charge rays run from cab() until 0.2 past cac(), overlapping the start of
+                // The charge rays run from RevealAt() until 0.2 past BurstAt(), overlapping the start of
                 // the burst.
-                if (ok && t >= cab() && t < cac() + 0.2f)
+                if (ok && t >= RevealAt() && t < BurstAt() + 0.2f)
                 {
-                    float charge = FK(t, cab(), cac() - cab());
+                    float charge = FK(t, RevealAt(), BurstAt() - RevealAt());
                     for (int ray = 0; ray < 11; ray++)
                     {
                         for (int layer = 0; layer < 2; layer++)
@@ -35,7 +35,7 @@ namespace TalleNo.App
                             // times. Outer rays go from about 0.048 to 0.096 radians as charge
                             // goes from 0 to 1.
                             float half = (0.03f + 0.03f * charge) * (outer ? 1.6f : 0.7f);
-                            p.fillColor = WithA(outer ? LAVA : GOLD, (outer ? 0.28f : 0.6f) * FK(t, cab(), 0.15f));
+                            p.fillColor = WithA(outer ? LAVA : GOLD, (outer ? 0.28f : 0.6f) * FK(t, RevealAt(), 0.15f));
                             p.BeginPath();
                             p.MoveTo(new Vector2(190f, 262f));
                             p.LineTo(new Vector2(190f + Mathf.Cos(ang - half) * len, 262f + Mathf.Sin(ang - half) * len));
@@ -45,9 +45,9 @@ namespace TalleNo.App
                         }
                     }
                 }
-                if (ok && t >= cac())
+                if (ok && t >= BurstAt())
                 {
-                    float since = t - cac();
+                    float since = t - BurstAt();
                     for (int ring = 0; ring < 3; ring++)
                     {
                         // The rings start 0.14 s apart and each lasts 0.9 s, growing from radius
@@ -113,8 +113,8 @@ namespace TalleNo.App
                     float hit = beats[m] + 0.5f;
                     if (prev < hit && now >= hit)
                     {
-                        cai(190f, 262f, 16, CYAN, Color.white, 40f, 170f, 0f, 0.5f, false);
-                        cah(2f, 0.15f);
+                        Burst(190f, 262f, 16, CYAN, Color.white, 40f, 170f, 0f, 0.5f, false);
+                        Shake(2f, 0.15f);
                     }
                 }
                 foreach (float pulse in pulses)
@@ -123,19 +123,19 @@ namespace TalleNo.App
                     {
                         // Later pulses shake harder. The first gives 2.5, and a pulse 1 s after it
                         // gives 5.5.
-                        cah(2.5f + (pulse - pulses[0]) * 3f, 0.25f);
-                        caf(0.04f);
-                        cag(new Color(1f, 0.3f, 0.1f), 0.14f, 0.35f);
-                        cai(190f, 262f, 10, LAVAL, GOLD, 40f, 140f, 0f, 0.45f, false);
+                        Shake(2.5f + (pulse - pulses[0]) * 3f, 0.25f);
+                        HitStop(0.04f);
+                        Flash(new Color(1f, 0.3f, 0.1f), 0.14f, 0.35f);
+                        Burst(190f, 262f, 10, LAVAL, GOLD, 40f, 140f, 0f, 0.45f, false);
                     }
                 }
-                if (built & ok && prev < cac() && now >= cac())
+                if (built & ok && prev < BurstAt() && now >= BurstAt())
                 {
-                    caf(0.16f);
-                    cah(12f, 0.55f);
-                    cag(new Color(1f, 0.86f, 0.66f), 0.6f, 0.45f);
-                    cai(190f, 262f, 90, GOLD, LAVAL, 160f, 560f, 260f, 1.1f, false);
-                    cai(190f, 262f, 40, Color.white, LAVA, 80f, 300f, 60f, 0.8f, false);
+                    HitStop(0.16f);
+                    Shake(12f, 0.55f);
+                    Flash(new Color(1f, 0.86f, 0.66f), 0.6f, 0.45f);
+                    Burst(190f, 262f, 90, GOLD, LAVAL, 160f, 560f, 260f, 1.1f, false);
+                    Burst(190f, 262f, 40, Color.white, LAVA, 80f, 300f, 60f, 0.8f, false);
                     shards = PrismShards(coreB, 150, LAVAL);
                     foreach (FxShard shard in shards)
                     {
@@ -145,22 +145,22 @@ namespace TalleNo.App
                         shard.el.style.transformOrigin = new TransformOrigin(shard.sx, shard.sy);
                     }
                 }
-                if (built && !ok && prev < cab() + 0.5f && now >= cab() + 0.5f)
+                if (built && !ok && prev < RevealAt() + 0.5f && now >= RevealAt() + 0.5f)
                 {
-                    cah(6f, 0.4f);
-                    caf(0.06f);
+                    Shake(6f, 0.4f);
+                    HitStop(0.06f);
                     for (int i = 0; i < 50; i++)
                     {
                         parts.Add(new FxQ
                         {
-                            x = 190f + caa() * 110f,
-                            y = 262f + caa() * 110f,
-                            vx = caa() * 60f,
-                            vy = 20f + bzz() * 60f,
+                            x = 190f + RandSigned() * 110f,
+                            y = 262f + RandSigned() * 110f,
+                            vx = RandSigned() * 60f,
+                            vy = 20f + Rand01() * 60f,
                             g = 80f,
-                            life = 1.6f + bzz(),
-                            sz = 1.2f + bzz() * 1.4f,
-                            c = Color.Lerp(new Color(0.3f, 0.26f, 0.25f), new Color(0.55f, 0.5f, 0.48f), bzz()),
+                            life = 1.6f + Rand01(),
+                            sz = 1.2f + Rand01() * 1.4f,
+                            c = Color.Lerp(new Color(0.3f, 0.26f, 0.25f), new Color(0.55f, 0.5f, 0.48f), Rand01()),
                             dull = true
                         });
                     }
@@ -176,18 +176,18 @@ namespace TalleNo.App
                 // At most one ember spawns per frame, with odds dt times the rate. At 60 fps that
                 // is about 7 per second, or 30 per second after the burst. With dt capped at 0.05
                 // the rate tops out at 20 per second.
-                if (bzz() < dt * (built & ok && now >= cac() ? 30f : 7f))
+                if (Rand01() < dt * (built & ok && now >= BurstAt() ? 30f : 7f))
                 {
                     parts.Add(new FxQ
                     {
-                        x = 20f + bzz() * 340f,
+                        x = 20f + Rand01() * 340f,
                         y = 560f,
-                        vx = caa() * 14f,
-                        vy = -40f - bzz() * 60f,
+                        vx = RandSigned() * 14f,
+                        vy = -40f - Rand01() * 60f,
                         g = 0f,
-                        life = 3f + bzz() * 2f,
-                        sz = 0.9f + bzz() * 1.1f,
-                        c = bzz() < 0.5f ? LAVA : GOLD
+                        life = 3f + Rand01() * 2f,
+                        sz = 0.9f + Rand01() * 1.1f,
+                        c = Rand01() < 0.5f ? LAVA : GOLD
                     });
                 }
                 // The loop runs backwards so RemoveAt does not shift entries that are still to be
@@ -213,7 +213,7 @@ namespace TalleNo.App
             {
                 if (over.panel == null)
                 {
-                    car();
+                    Close();
                     return;
                 }
                 float now = Time.realtimeSinceStartup;
@@ -232,32 +232,32 @@ namespace TalleNo.App
                 }
                 // wait adds up dt, not wall time, so frozen frames do not count toward the 6 s
                 // limit. t keeps advancing past this point even without _ascGot.
-                if (!bzy._ascGot && t + dt >= cab() - 0.05f)
+                if (!owner._ascGot && t + dt >= RevealAt() - 0.05f)
                 {
                     wait += dt;
                     if (wait > 6f)
                     {
-                        car();
+                        Close();
                         return;
                     }
                 }
-                if (bzy._ascGot && !built)
-                    caq();
+                if (owner._ascGot && !built)
+                    ApplyResult();
                 // A skip is honoured only once built is set. skipReq is cleared only inside this
                 // branch, so an early request waits for the build instead of being lost.
                 if (skipReq & built)
                 {
                     skipReq = false;
-                    if (t < cae())
+                    if (t < ButtonsAt())
                     {
-                        t = cae();
+                        t = ButtonsAt();
                         parts.Clear();
                         flashes.Clear();
                         shakes.Clear();
                         stopUntil = 0f;
                         // With dt zeroed, prev equals t in the call below, so no crossing test in
                         // FireEvents passes. The beats, pulses and burst or crumble that lay
-                        // between the old t and cae() never fire, and shards stay as they were.
+                        // between the old t and ButtonsAt() never fire, and shards stay as they were.
                         dt = 0f;
                         fired.Add("skip");
                     }
@@ -281,8 +281,8 @@ namespace TalleNo.App
                     float k = (t - shake.Item2) / shake.Item3;
                     if (k >= 0f && k < 1f)
                     {
-                        shakeX += caa() * 2f * shake.Item1 * (1f - k);
-                        shakeY += caa() * 2f * shake.Item1 * (1f - k);
+                        shakeX += RandSigned() * 2f * shake.Item1 * (1f - k);
+                        shakeY += RandSigned() * 2f * shake.Item1 * (1f - k);
                     }
                 }
                 // This puts the design point (190, 320) at the box centre. For example, a 400 ×
@@ -290,8 +290,8 @@ namespace TalleNo.App
                 cam.style.translate = new Translate(boxW / 2f - 190f + shakeX, boxH / 2f - 320f + shakeY);
 
                 float intro = FK(t, 0f, 0.5f);
-                float heat = cal(t);
-                float beat = cak(t);
+                float heat = HeatAt(t);
+                float beat = PulseAt(t);
                 // At intro 0 the dim is 0.7 plus heat. Once the intro is done it settles at 0.15
                 // plus 0.15·heat.
                 dim.style.opacity = 0.55f * (1f - intro) + 0.15f + 0.15f * heat;
@@ -305,7 +305,7 @@ namespace TalleNo.App
                     matEl[m].style.display = matGlow[m].style.display = alive ? DisplayStyle.Flex : DisplayStyle.None;
                     if (alive)
                     {
-                        Vector2 pos = cao(m, t);
+                        Vector2 pos = PedestalPos(m, t);
                         float size = 56f * (1f - 0.6f * absorb);
                         FxPlace(matEl[m], pos.x - size / 2f, pos.y - size / 2f, size, size);
                         matEl[m].style.opacity = intro * (1f - absorb);
@@ -317,9 +317,9 @@ namespace TalleNo.App
 
                 // 원초의 핵
                 float grow = FK(t, 1.8f, 0.45f);
-                float dark = built && !ok ? FK(t, cab(), 0.5f) : 0f;
-                float burst = built & ok && t >= cac() ? 1f : 0f;
-                float crumble = built && !ok && t >= cab() + 0.5f ? 1f : 0f;
+                float dark = built && !ok ? FK(t, RevealAt(), 0.5f) : 0f;
+                float burst = built & ok && t >= BurstAt() ? 1f : 0f;
+                float crumble = built && !ok && t >= RevealAt() + 0.5f ? 1f : 0f;
                 // The core hides for good once it bursts or crumbles. Its glow then also shrinks
                 // to size 0.
                 bool showCore = grow > 0f && burst == 0f && crumble == 0f;
@@ -329,12 +329,12 @@ namespace TalleNo.App
                     // While growing, the core overshoots to 1.06 and then loses 0.06 from t = 2.1
                     // onward, so it settles at 1 before the beat and charge terms are added.
                     float scale = (grow < 1f ? Mathf.Lerp(0.2f, 1.06f, FOut(grow)) - 0.06f * FK(t, 2.1f, 0.2f) : 1f) * (1f + 0.08f * beat)
-                                  + (built & ok ? 0.06f * FK(t, cab(), cac() - cab()) : 0f);
-                    float jitter = (built & ok ? FK(t, cab(), cac() - cab()) * 3f : 0f) + (!built && t > cab() ? 1.2f : 0f);
+                                  + (built & ok ? 0.06f * FK(t, RevealAt(), BurstAt() - RevealAt()) : 0f);
+                    float jitter = (built & ok ? FK(t, RevealAt(), BurstAt() - RevealAt()) * 3f : 0f) + (!built && t > RevealAt() ? 1.2f : 0f);
                     coreBox.style.scale = new Scale(new Vector2(scale, scale));
-                    coreBox.style.translate = new Translate(caa() * jitter, Mathf.Sin(t * 1.6f) * 3f);
+                    coreBox.style.translate = new Translate(RandSigned() * jitter, Mathf.Sin(t * 1.6f) * 3f);
                     coreBox.style.opacity = FK(t, 1.8f, 0.2f);
-                    coreBEl.style.opacity = Mathf.Clamp01(heat * 0.85f + 0.35f * beat + (built & ok ? FK(t, cab(), 0.3f) : 0f)) * (1f - dark);
+                    coreBEl.style.opacity = Mathf.Clamp01(heat * 0.85f + 0.35f * beat + (built & ok ? FK(t, RevealAt(), 0.3f) : 0f)) * (1f - dark);
                     coreDark.style.unityBackgroundImageTintColor = new Color(0.14f, 0.12f, 0.12f, 0.85f * dark);
                 }
 
@@ -346,9 +346,9 @@ namespace TalleNo.App
                 // 깨진 조각 — 성공이면 멀리 흩어지고, 실패면 제자리에서 떨어진다
                 if (shards != null)
                 {
-                    // Success shards fade between 0.5 and 1.0 s after cac(). Failure shards fade
+                    // Success shards fade between 0.5 and 1.0 s after BurstAt(). Failure shards fade
                     // between 0.9 and 1.4 s after the crumble.
-                    float since = ok ? t - cac() : t - (cab() + 0.5f);
+                    float since = ok ? t - BurstAt() : t - (RevealAt() + 0.5f);
                     float life = 1f - FK(since, ok ? 0.5f : 0.9f, 0.5f);
                     foreach (FxShard shard in shards)
                     {
@@ -366,9 +366,9 @@ namespace TalleNo.App
                     }
                 }
 
-                if (built && t >= cac())
+                if (built && t >= BurstAt())
                 {
-                    float since = t - cac();
+                    float since = t - BurstAt();
                     if (ok)
                     {
                         float halo = FK(since, 0.05f, 0.7f);
@@ -432,24 +432,24 @@ namespace TalleNo.App
                              + (t >= beats[2] + 0.5f ? 1 : 0);
                 // The caption is empty for the first 0.4 s and again once the reveal starts. The
                 // "almost done" wording appears only after more than 0.3 s of waiting for _ascGot.
-                caj(t < 0.4f ? ""
+                SetCaption(t < 0.4f ? ""
                     : t < pulses[0] ? "아티팩트의 빛을 모은다  " + gathered + " / 3"
-                    : !built || t < cac()
-                        ? (!bzy._ascGot && wait > 0.3f ? "원초의 핵이 뛴다… 거의 다 됐어요" : "원초의 핵이 뛴다…")
+                    : !built || t < BurstAt()
+                        ? (!owner._ascGot && wait > 0.3f ? "원초의 핵이 뛴다… 거의 다 됐어요" : "원초의 핵이 뛴다…")
                         : "");
                 cap.style.top = boxH - 64f;
                 cap.style.left = (boxW - 240f) / 2f;
                 cap.style.right = StyleKeyword.Auto;
 
-                if (built && t >= cad() && !fired.Contains("card"))
+                if (built && t >= CardAt() && !fired.Contains("card"))
                 {
                     fired.Add("card");
-                    cau();
+                    ShowResult();
                 }
-                if (built && t >= cae() && !fired.Contains("btn"))
+                if (built && t >= ButtonsAt() && !fired.Contains("btn"))
                 {
                     fired.Add("btn");
-                    caw();
+                    ShowButtons();
                 }
 
                 // 결과 요소 — userData 에 등장 시각이 담긴 것만 움직인다
@@ -481,7 +481,7 @@ namespace TalleNo.App
                         el.style.translate = new Translate(0f, 10f * (1f - FOut(k)));
                     }
                 }
-                skipTip.style.opacity = built && t >= cae() ? 0f : 1f;
+                skipTip.style.opacity = built && t >= ButtonsAt() ? 0f : 1f;
                 backCv.MarkDirtyRepaint();
                 raysCv.MarkDirtyRepaint();
                 frontCv.MarkDirtyRepaint();
@@ -569,17 +569,17 @@ namespace TalleNo.App
 
         private sealed partial class PlaqueFx
         {
-            internal float ccj()
+            internal float Rand01()
             {
                 return (float)rnd.NextDouble();
             }
 
-            internal float cck()
+            internal float RandSigned()
             {
-                return ccj() - 0.5f;
+                return Rand01() - 0.5f;
             }
 
-            internal void ccl()
+            internal void Close()
             {
                 // done makes Close run once, so a second click or call does nothing.
                 if (done)
@@ -602,7 +602,7 @@ namespace TalleNo.App
                     t = 1.6f;
                     return;
                 }
-                ccl();
+                Close();
             }
 
             internal void PaintRays(Painter2D p, float w, float h)

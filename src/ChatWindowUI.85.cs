@@ -54,7 +54,7 @@ namespace TalleNo.App
                 // detached elements.
                 if (over.panel == null)
                 {
-                    ccl();
+                    Close();
                     return;
                 }
                 float now = Time.realtimeSinceStartup;
@@ -79,13 +79,13 @@ namespace TalleNo.App
                     {
                         parts.Add(new FxQ
                         {
-                            x = 190f + cck() * 300f * 0.9f,
+                            x = 190f + RandSigned() * 300f * 0.9f,
                             y = 290f + PH / 2f - 4f,
-                            vx = cck() * 160f,
-                            vy = -20f - ccj() * 60f,
+                            vx = RandSigned() * 160f,
+                            vy = -20f - Rand01() * 60f,
                             g = 160f,
-                            life = 0.6f + ccj() * 0.4f,
-                            sz = 1.5f + ccj() * 2f,
+                            life = 0.6f + Rand01() * 0.4f,
+                            sz = 1.5f + Rand01() * 2f,
                             c = new Color(0.78f, 0.74f, 0.7f, 0.8f)
                         });
                     }
@@ -94,8 +94,8 @@ namespace TalleNo.App
                         for (int k = 0; k < 60; k++)
                         {
                             // 6.283 ≈ 2π radians, a full circle of directions.
-                            float ang = ccj() * 6.283f;
-                            float spd = 120f + ccj() * 320f;
+                            float ang = Rand01() * 6.283f;
+                            float spd = 120f + Rand01() * 320f;
                             parts.Add(new FxQ
                             {
                                 x = 190f,
@@ -103,26 +103,26 @@ namespace TalleNo.App
                                 vx = Mathf.Cos(ang) * spd,
                                 vy = Mathf.Sin(ang) * spd,
                                 g = 220f,
-                                life = 0.9f + ccj() * 0.6f,
-                                sz = 1.4f + ccj() * 1.6f,
-                                c = special ? Color.HSVToRGB(ccj(), 0.8f, 1f) : ccj() < 0.5f ? new Color(1f, 0.85f, 0.3f) : Color.white
+                                life = 0.9f + Rand01() * 0.6f,
+                                sz = 1.4f + Rand01() * 1.6f,
+                                c = special ? Color.HSVToRGB(Rand01(), 0.8f, 1f) : Rand01() < 0.5f ? new Color(1f, 0.85f, 0.3f) : Color.white
                             });
                         }
                         for (int k = 0; k < 70; k++)
                         {
                             confs.Add(new FxConf
                             {
-                                x = ccj() * 380f,
-                                y = -20f - ccj() * 120f,
-                                vx = cck() * 50f,
-                                vy = 110f + ccj() * 150f,
-                                r = ccj() * 6f,
-                                w = cck() * 12f,
-                                c = special ? Color.HSVToRGB(ccj(), 0.8f, 1f)
+                                x = Rand01() * 380f,
+                                y = -20f - Rand01() * 120f,
+                                vx = RandSigned() * 50f,
+                                vy = 110f + Rand01() * 150f,
+                                r = Rand01() * 6f,
+                                w = RandSigned() * 12f,
+                                c = special ? Color.HSVToRGB(Rand01(), 0.8f, 1f)
                                     : (Color)(k % 3 == 0 ? new Color32(255, 211, 107, 255)
                                         : k % 3 == 1 ? new Color32(255, 255, 255, 255)
                                         : new Color32(255, 154, 90, 255)),
-                                at = t + ccj() * 0.3f
+                                at = t + Rand01() * 0.3f
                             });
                         }
                     }
@@ -168,13 +168,13 @@ namespace TalleNo.App
                 foreach (var s in shakes)
                 {
                     // k runs 0→1 over the shake's duration and the amplitude falls linearly. For
-                    // example, a big shake (7) halfway through moves up to 7 × |cck()| on each
+                    // example, a big shake (7) halfway through moves up to 7 × |RandSigned()| on each
                     // axis.
                     float k = (t - s.Item2) / s.Item3;
                     if (k >= 0f && k < 1f)
                     {
-                        sx += cck() * 2f * s.Item1 * (1f - k);
-                        sy += cck() * 2f * s.Item1 * (1f - k);
+                        sx += RandSigned() * 2f * s.Item1 * (1f - k);
+                        sy += RandSigned() * 2f * s.Item1 * (1f - k);
                     }
                 }
                 cam.style.translate = new Translate(w / 2f - 190f + sx, h / 2f - 320f + sy);
@@ -339,7 +339,7 @@ namespace TalleNo.App
         }
 
         // 펫 보기 탭 줄 — AddPetTab 이 만든 탭을 여기에 붙인다
-        private struct tm
+        private struct PetTabRow
         {
             public VisualElement tabs;
         }
@@ -394,7 +394,7 @@ namespace TalleNo.App
                 return col;
             }
 
-            internal void AddPetTab(int k, string text, ref tm a)
+            internal void AddPetTab(int k, string text, ref PetTabRow a)
             {
                 var b = new Button(() =>
                 {
@@ -625,7 +625,7 @@ namespace TalleNo.App
             {
                 if (fv == null)
                 {
-                    cjc();
+                    ShowResult();
                     return;
                 }
                 // Runs at most once. Later calls return here once the result is shown.
@@ -640,11 +640,11 @@ namespace TalleNo.App
                     Mathf.Max(0, limit - r.seconds),
                     r.win ? 0f : Mathf.Clamp01((float)hp / (float)r.hp),
                     (r.win ? 0L : hp).ToString("N0") + " / " + r.hp.ToString("N0"),
-                    cjc);
+                    ShowResult);
             }
 
             /// <summary>결과 화면 — 전투 화면의 마무리와 바로 가는 길이 모두 여기로 온다.</summary>
-            internal void cjc()
+            internal void ShowResult()
             {
                 // Runs once; both the fight view's callback and the direct path land here.
                 if (ended) return;

@@ -70,7 +70,7 @@ namespace TalleNo.App
             over.style.left = 0; over.style.top = 0; over.style.right = 0; over.style.bottom = 0;
             over.style.alignItems = Align.Center; over.style.justifyContent = Justify.Center;
             _pick3 = over;
-            var pick = new nj { bsz = this, over = over, cands = cands };
+            var pick = new Pick3Scope { owner = this, over = over, cands = cands };
 
             _pick3Cap = new Label(Items.NameOf(_pick3Chest ?? "chest_pick")); _pick3Cap.AddToClassList("p3-cap");
             _pick3Cap.pickingMode = PickingMode.Ignore;

@@ -12,12 +12,12 @@ namespace TalleNo.App
         // ─── 조합 쇼 ───────────────────────────
         private sealed partial class CastFx
         {
-            internal float bcv(float tt)
+            internal float HeatLevel(float tt)
             {
                 if (tt < TDropEnd) return 0.12f + 0.72f * landed / N;
                 return 0.84f + 0.16f * FK(tt, TDropEnd, 0.50f);
             }
-            internal Color bcw(float tt, float k)
+            internal Color MeltColor(float tt, float k)
             {
                 if (Shifted(tt)) return Ramp(GoldRamp, k);
                 if (Cracked(tt)) { float ft = FK(tt, TCrack(), 0.5f); return Ramp(HeatRamp, k * Mathf.Lerp(1f, 0.5f, ft) * (0.92f + 0.08f * Mathf.Sin(tt * 40f))); }
@@ -25,7 +25,7 @@ namespace TalleNo.App
             }
 
             // 쇳물량
-            internal float bcx(float tt)
+            internal float MeltAmount(float tt)
             {
                 // The cast makes this a float division. Before TPour() the level tracks the landed
                 // portions; it then drains by PourFill() until TPourEnd().
@@ -33,14 +33,14 @@ namespace TalleNo.App
                 if (tt < TPourEnd()) return 1f - PourFill(tt);
                 return 0f;
             }
-            internal Vector2 bcy(Vector2 l, float th) // 용기 회전
+            internal Vector2 TiltPoint(Vector2 l, float th) // 용기 회전
             {
                 float ca = Mathf.Cos(th), sa = Mathf.Sin(th);
                 // This rotates the local point l by th about PV: with th = π/2, l = (1, 0) maps to
                 // PV + (0, 1).
                 return new Vector2(PV.x + l.x * ca - l.y * sa, PV.y + l.x * sa + l.y * ca);
             }
-            internal float[] bcz(float tt)
+            internal float[] CrackStages(float tt)
             {
                 // Index 0 stays 0 so that entries 1 to 3 line up with TPiece(1) to TPiece(3).
                 return new[] {
@@ -50,7 +50,7 @@ namespace TalleNo.App
                     FOut(FK(tt, TPiece(3), 0.22f)),
                 };
             }
-            internal float bda(float tt)
+            internal float CrackGlow(float tt)
             {
                 // The baseline is 0.3. Each reached stage adds a lasting 0.18 plus a spike of 0.9
                 // that decays at rate 7. Right at TPiece(1), amp is 1.38; one second later that stage
@@ -61,7 +61,7 @@ namespace TalleNo.App
                 amp += 1.3f * FK(tt, TReveal() - 0.3f, 0.3f);
                 return amp;
             }
-            internal float bdb(float tt)
+            internal float MoldScale(float tt)
             {
                 // The scale starts at 1. Stages 1 to 3 add pulses of 0.018, 0.026 and 0.034 that
                 // decay at rate 12.
@@ -73,7 +73,7 @@ namespace TalleNo.App
             }
 
             // ─── 카메라 타임라인
-            internal void bdc()
+            internal void BuildCamKeys()
             {
                 CAM.Clear();
                 CAM.Add(new[] { 0f, 1f, 190f, 330f });
@@ -89,12 +89,12 @@ namespace TalleNo.App
                 // lands in a segment and holds there.
                 CAM.Add(new[] { 999f, 1f, 190f, 320f });
             }
-            internal Vector3 bdd(float tt)
+            internal Vector3 CamAt(float tt)
             {
                 // Keyframes are rebuilt on every call, so they follow the current phase times from
                 // TTilt(), TPour() and the rest. Rows must stay in ascending time order for the search
                 // below.
-                bdc();
+                BuildCamKeys();
                 for (int i = 1; i < CAM.Count; i++)
                     if (tt <= CAM[i][0])
                     {
@@ -136,10 +136,10 @@ namespace TalleNo.App
             /// This skips restyling when the text is unchanged. Null or empty text hides the
             /// caption through opacity.
             /// </summary>
-            internal void bdi(string s)
+            internal void SetCaption(string s)
                 { if (cap.text == s) return; cap.text = s; cap.style.opacity = string.IsNullOrEmpty(s) ? 0f : 1f; }
 
-            internal void bdj()
+            internal void BuildReveal()
             {
                 built = true;
                 // Only a non-burst result of tier 1 or more counts as an upgrade and gets the
@@ -274,16 +274,16 @@ namespace TalleNo.App
                 return list;
             }
 
-            internal void bdk()
+            internal void Close()
             {
                 // The done flag makes closing run once, since the OK button, a click after TDone()
-                // and bdo all end here.
+                // and Again all end here.
                 if (done) return;
                 done = true;
                 job?.Pause();
                 over.RemoveFromHierarchy();
                 owner._gacha = null;
-                // Shard textures are made for each show in bdj and released here.
+                // Shard textures are made for each show in BuildReveal and released here.
                 if (shards != null)
                     foreach (var s in shards)
                         if (s.tex != null) UnityEngine.Object.Destroy(s.tex);
@@ -297,16 +297,16 @@ namespace TalleNo.App
                 owner.ReopenAfterFx();
             }
 
-            internal void bdl(ClickEvent e)
+            internal void OnClick(ClickEvent e)
             {
                 e.StopPropagation();
                 // StopPropagation keeps the click off elements underneath. Before TDone(), a click
                 // only asks to skip ahead.
-                if (t >= TDone()) { bdk(); return; }
+                if (t >= TDone()) { Close(); return; }
                 skipReq = true;
             }
 
-            internal void bdm()
+            internal void ShowResult()
             {
                 // Labels are placed relative to half of the overlay's laid-out height.
                 float cy = over.layout.height / 2f;
@@ -440,13 +440,13 @@ namespace TalleNo.App
                 }
             }
 
-            internal void bdn()
+            internal void ShowButtons()
             {
                 var btns = new VisualElement();
                 btns.AddToClassList("ap-btns");
                 btns.style.position = Position.Absolute;
                 ui.Add(btns);
-                var ok = new Button(bdk) { text = "확인" };
+                var ok = new Button(Close) { text = "확인" };
                 ok.AddToClassList("ap-btn");
                 ok.AddToClassList("ap-ok");
                 btns.Add(ok);
@@ -455,7 +455,7 @@ namespace TalleNo.App
                 int need = lots * Mathf.Max(1, owner._s.fuseCount);
                 if (owner.BagCount(oreId) >= need)
                 {
-                    var more = new Button(bdo) { text = burst ? "다시 조합" : "한 번 더 조합" };
+                    var more = new Button(Again) { text = burst ? "다시 조합" : "한 번 더 조합" };
                     more.AddToClassList("ap-btn");
                     more.AddToClassList("ap-more");
                     btns.Add(more);
@@ -463,17 +463,17 @@ namespace TalleNo.App
                 btns.userData = t;
             }
 
-            internal void bdo()
+            internal void Again()
             {
                 // The current show must close first, so its hold callback and reopen run before
                 // the next FuseFx starts with the same ore, lots and send.
-                bdk();
+                Close();
                 owner.FuseFx(oreId, lots, send);
             }
 
             // 도가니를 매단 사슬 한 가닥 — 고리와 같은 색으로 어둡고 굵게, 밝고 가늘게 두 번 긋는다.
-            internal struct ij { public Painter2D p; }
-            void aan(Vector2 a, Vector2 b, ref ij c)
+            internal struct ChainPainter { public Painter2D p; }
+            void DrawChainStrand(Vector2 a, Vector2 b, ref ChainPainter c)
             {
                 var p = c.p;
                 p.strokeColor = new Color32(0x1B, 0x1C, 0x20, 0xFF); p.lineWidth = 3.5f;
@@ -482,15 +482,15 @@ namespace TalleNo.App
                 p.BeginPath(); p.MoveTo(a); p.LineTo(b); p.Stroke();
             }
 
-            internal void bdp(Painter2D p, float w, float h)
+            internal void DrawChains(Painter2D p, float w, float h)
             {
-                ij lineCtx;
+                ChainPainter lineCtx;
                 lineCtx.p = p;
                 if (t >= TReveal()) return;
                 float rot = TiltAngle(t) + wob * 0.06f;
-                Vector2 ar = bcy(new Vector2(-58f, -26f), rot), ge = bcy(new Vector2(52f, -26f), rot);
+                Vector2 ar = TiltPoint(new Vector2(-58f, -26f), rot), ge = TiltPoint(new Vector2(52f, -26f), rot);
                 var gate = new Vector2(PV.x - 4f, PV.y - 122f);
-                aan(ar, gate, ref lineCtx); aan(ge, gate, ref lineCtx); aan(gate, new Vector2(gate.x, -60f), ref lineCtx);
+                DrawChainStrand(ar, gate, ref lineCtx); DrawChainStrand(ge, gate, ref lineCtx); DrawChainStrand(gate, new Vector2(gate.x, -60f), ref lineCtx);
                 p.strokeColor = new Color32(0x1B, 0x1C, 0x20, 0xFF); p.lineWidth = 3.5f;
                 // The ring is stroked twice, first dark and wide, then lighter and narrow, which
                 // gives it an outline.
@@ -523,16 +523,16 @@ namespace TalleNo.App
                 p.Fill(FillRule.NonZero);
             }
             // 쇳물
-            internal void bdq(Painter2D p, float w, float h)
+            internal void DrawMelt(Painter2D p, float w, float h)
             {
                 if (t >= TReveal()) return;
                 float rot = TiltAngle(t) + wob * 0.06f;
-                float pc = bcv(t);
-                Color mc = bcw(t, pc);
+                float pc = HeatLevel(t);
+                Color mc = MeltColor(t, pc);
                 var O = new Vector2(CPX + OPEN.x, CPY + OPEN.y);
                 var bowl = EllipsePts(O, 50f, 14f, 0f, 28);
                 FillPoly(p, EllipsePts(O, 47f, 13f, 0f, 28), WithA(mc, 0.3f * pc));
-                float lot2 = bcx(t);
+                float lot2 = MeltAmount(t);
                 if (lot2 > 0.005f)
                 {
                     // fi is 0 before TTilt(), eases between TTilt() and TPour(), then stays 1, which
@@ -543,29 +543,29 @@ namespace TalleNo.App
                     // (1/1.4). The height stays at 0.27 of the width.
                     float hw = 26f + 28f * Mathf.Min(1f, lot2 * 1.4f), hh = hw * 0.27f;
                     var body = ClipConvex(EllipsePts(P, hw, hh, -rot, 28), bowl);
-                    FillPoly(p, body, bcw(t, 0.8f));
-                    FillPoly(p, ClipConvex(EllipsePts(P + new Vector2(-hw * 0.15f, -hh * 0.2f), hw * 0.7f, hh * 0.6f, -rot, 28), bowl), bcw(t, 0.92f));
-                    FillPoly(p, ClipConvex(EllipsePts(P + new Vector2(-hw * 0.25f, -hh * 0.3f), hw * 0.35f, hh * 0.3f, -rot, 28), bowl), bcw(t, 1f));
+                    FillPoly(p, body, MeltColor(t, 0.8f));
+                    FillPoly(p, ClipConvex(EllipsePts(P + new Vector2(-hw * 0.15f, -hh * 0.2f), hw * 0.7f, hh * 0.6f, -rot, 28), bowl), MeltColor(t, 0.92f));
+                    FillPoly(p, ClipConvex(EllipsePts(P + new Vector2(-hw * 0.25f, -hh * 0.3f), hw * 0.35f, hh * 0.3f, -rot, 28), bowl), MeltColor(t, 1f));
                     foreach (var b in bubbles)
                     {
                         // Each bubble lives 0.5 s from its b.z start.
                         float age = (t - b.z) / 0.5f; if (age < 0 || age > 1) continue;
-                        p.strokeColor = WithA(bcw(t, 1f), (1f - age) * 0.9f); p.lineWidth = 1.2f;
+                        p.strokeColor = WithA(MeltColor(t, 1f), (1f - age) * 0.9f); p.lineWidth = 1.2f;
                         p.BeginPath(); p.Arc(P + new Vector2(b.x * hw / 60f, b.y), b.y * 0f + 1.5f + 3f * age, (Angle)0f, (Angle)360f, ArcDirection.Clockwise); p.Stroke();
                     }
                     foreach (var rp in ripples)
                     {
                         // Ripples live 0.6 s, widening from 6 to 42 with a height ratio of 0.24.
                         float age = (t - rp.y) / 0.6f; if (age < 0 || age > 1) continue;
-                        FillPoly(p, ClipConvex(EllipsePts(P + new Vector2(rp.x, 0f), 6f + age * 36f, (6f + age * 36f) * 0.24f, -rot, 28), bowl), WithA(bcw(t, 1f), (1f - age) * 0.25f));
+                        FillPoly(p, ClipConvex(EllipsePts(P + new Vector2(rp.x, 0f), 6f + age * 36f, (6f + age * 36f) * 0.24f, -rot, 28), bowl), WithA(MeltColor(t, 1f), (1f - age) * 0.25f));
                     }
                 }
             }
-            internal void bdr(Painter2D p, float w, float h)
+            internal void DrawMold(Painter2D p, float w, float h)
             {
                 CrackPainter paintCtx;
                 paintCtx.p = p;
-                // bdj() must have run first, since rc, silT and shards come from it.
+                // BuildReveal() must have run first, since rc, silT and shards come from it.
                 if (t >= TReveal() || !built) return;
                 float sA = FK(t, TCool(), 0.9f);
                 Color dc = burst ? new Color32(0x1D, 0x14, 0x11, 0xFF) : new Color32(0x3A, 0x3F, 0x46, 0xFF);
@@ -573,7 +573,7 @@ namespace TalleNo.App
                 // shifting toward the dark color dc by sA.
                 if (t >= TPour() + 0.1f && t < TPourEnd() + 0.5f)
                 {
-                    Color nc = Color.Lerp(bcw(t, 0.95f), dc, sA); nc.a = 1f - FK(t, TPourEnd(), 0.5f) * 0.6f;
+                    Color nc = Color.Lerp(MeltColor(t, 0.95f), dc, sA); nc.a = 1f - FK(t, TPourEnd(), 0.5f) * 0.6f;
                     p.fillColor = nc;
                     p.BeginPath();
                     p.MoveTo(new Vector2(108f, 30f)); p.LineTo(new Vector2(142f, 30f)); p.LineTo(new Vector2(129f, 48f)); p.LineTo(new Vector2(129f, 56f)); p.LineTo(new Vector2(121f, 56f)); p.LineTo(new Vector2(121f, 48f)); p.ClosePath(); p.Fill(FillRule.NonZero);
@@ -581,8 +581,8 @@ namespace TalleNo.App
                 if (t >= TOpen())
                 {
                     CrackProgress progCtx;
-                    progCtx.pr = bcz(t);
-                    float amp = bda(t);
+                    progCtx.pr = CrackStages(t);
+                    float amp = CrackGlow(t);
                     // The passes are drawn widest to narrowest, so the thin bright lines sit on
                     // top of the dark and glow passes. Min caps alpha at 1 because amp can exceed
                     // it.

@@ -116,7 +116,7 @@ namespace TalleNo.App
             FxPlace(fx.moldBox, fx.MOLD.x, fx.MOLD.y, 250f, 171f);
             fx.moldBox.style.transformOrigin = new TransformOrigin(125f, 108f);
             if (fx.moldT == null) fx.moldBox.style.backgroundColor = new Color(0.45f, 0.36f, 0.25f, 1f);
-            // The cavity: a pale rim under a dark hollow, both in the shape's silhouette (bdj).
+            // The cavity: a pale rim under a dark hollow, both in the shape's silhouette (BuildReveal).
             fx.cavEdge = FxEl(fx.moldBox, null);
             FxPlace(fx.cavEdge, 70f, 53f, 110f, 110f);
             fx.cavEdge.style.unityBackgroundImageTintColor = new Color(0.62f, 0.52f, 0.4f, 0.9f);
@@ -229,16 +229,16 @@ namespace TalleNo.App
             // Setting _gacha marks the overlay as running; FuseFxRunning reads its class.
             _gacha = fx.over;
             _root.Add(fx.over);
-            fx.over.RegisterCallback<ClickEvent>(fx.bdl);
-            fx.hangCv.Draw = fx.bdp;
-            fx.cruCv.Draw = fx.bdq;
-            fx.moldCv.Draw = fx.bdr;
+            fx.over.RegisterCallback<ClickEvent>(fx.OnClick);
+            fx.hangCv.Draw = fx.DrawChains;
+            fx.cruCv.Draw = fx.DrawMelt;
+            fx.moldCv.Draw = fx.DrawMold;
             fx.speckCv.Draw = fx.DrawEmbers;
             fx.streamCv.Draw = fx.DrawPour;
             fx.raysCv.Draw = fx.DrawRays;
             fx.sparkCv.Draw = fx.DrawSparkles;
             fx.confCv.Draw = fx.DrawConfetti;
-            fx.job = fx.over.schedule.Execute(fx.bea).Every(16);
+            fx.job = fx.over.schedule.Execute(fx.Tick).Every(16);
         }
     }
 }
