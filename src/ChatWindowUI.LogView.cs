@@ -186,7 +186,7 @@ namespace TalleNo.App
                 if (_s.loaded) { _bagFilter = 0; OpenBag(); }
             }
 
-            // ✅ 연결·수신은 창 숨김/멈춤과 무관하게 계속 돈다.
+            // 연결·수신은 창 숨김/멈춤과 무관하게 계속 돈다.
             _chat.NetTick();
             // Everything below stops while frozen. The NetTick call above it keeps running.
             if (_frozen) return;
@@ -291,7 +291,7 @@ namespace TalleNo.App
 
         void RedrawLog()
         {
-            // ✅ 맨 아래에 있을 때만 따라간다 — 행을 고쳐 그려도 위치를 그대로 둔다.
+            // 맨 아래에 있을 때만 따라간다 — 행을 고쳐 그려도 위치를 그대로 둔다.
             bool stick = _stickBottom || _log.childCount == 0;
             // Read the offset before Clear, which empties the content. Restoring it is deferred
             // one tick so the re-added rows have a layout to scroll within.
@@ -338,7 +338,7 @@ namespace TalleNo.App
             _log.contentContainer.style.paddingBottom = 12;
             _log.verticalScroller.valueChanged += _ =>
             {
-                float h = _log.contentContainer.layout.height;     // ✅ 끝에 있던 동안은 새 길이에 맞춰 바닥으로 따라 내려간다.
+                float h = _log.contentContainer.layout.height;     // 끝에 있던 동안은 새 길이에 맞춰 바닥으로 따라 내려간다.
                 // The 0.5px tolerance keeps scroll events from layout rounding from being read as
                 // new content.
                 if (_stickBottom && Mathf.Abs(h - _contentH) > 0.5f) { _contentH = h; KeepBottom(); return; }
@@ -450,7 +450,7 @@ namespace TalleNo.App
 
         void OnDestroy() { _chat.Stop(); }
 
-        // ✅ 오류 문구는 토스트(너무 짧게 뜸) 대신 창 안에.
+        // 오류 문구는 토스트(너무 짧게 뜸) 대신 창 안에.
         void TryLogin()
         {
             string u = (_loginUser.value ?? "").Trim();

@@ -143,7 +143,7 @@ namespace TalleNo.App
             OpenSheet(_statTab == 1 ? "랭킹" : "통계", null);
             _reopen = OpenStats;
             _sheetTool.Clear();
-            // [3부] 통계 / 랭킹
+            // 통계 / 랭킹
             if (_statTab == 1) { OpenRank2(); return; }
             var grid = new VisualElement(); grid.AddToClassList("st-grid");
             grid.Add(StatCard("지금 골드", _s.gold.ToString("N0"), "골드"));
@@ -151,7 +151,7 @@ namespace TalleNo.App
             grid.Add(StatCard("캔 광석", _s.totalOre.ToString("N0"), "개"));
             grid.Add(StatCard("연 보물상자", _s.totalChests.ToString("N0"), "개", true));
             _sheetBody.Add(grid);
-            // [3부] 곡괭이 + 옵션
+            // 곡괭이 + 옵션
             var pk = _s.Pick();
             if (pk != null && !string.IsNullOrEmpty(pk.itemId))
             {
@@ -194,7 +194,7 @@ namespace TalleNo.App
                 opts.Add(cell);
             }
             _sheetBody.Add(opts);
-            // [3부] 활동
+            // 활동
             {
                 var sec = new VisualElement(); sec.AddToClassList("inv2-sec");
                 var t = new Label("활동"); t.AddToClassList("inv2-sec-t"); sec.Add(t);
@@ -216,7 +216,7 @@ namespace TalleNo.App
             }
         }
 
-        // [2부] 랭킹
+        // 랭킹
         void OpenRank()
         {
             var bar = new VisualElement(); bar.AddToClassList("bag-tabs"); bar.AddToClassList("rank-tabs"); bar.style.marginTop = 2;
@@ -288,7 +288,7 @@ namespace TalleNo.App
             return c;
         }
 
-        // [3부] 문의하기 — 운영자에게
+        // 문의하기 — 운영자에게
         void OpenInquiry()
         {
             OpenSheet("문의하기", null);

@@ -1,5 +1,5 @@
 // Stands in for the game server: an item shown in chat (say with at/slot), news cards of players' feats, cheers on
-// them and a live card's peek at the item as it is now (job 2).
+// them and a live card's peek at the item as it is now.
 using System.Text.Json.Nodes;
 
 namespace TalleNo.Server;

@@ -202,7 +202,7 @@ public sealed partial class GameServer
         return m;
     }
 
-    // ───────── 채굴 (job 4) ─────────
+    // ───────── 채굴 ─────────
 
     // Plain rules: gold = (base + gold option per 10 s) × seconds/10 × (1 + level gold %) × hot time × efficiency
     // (× fuel.mul for the seconds that burning fuel covers); each
@@ -310,7 +310,7 @@ public sealed partial class GameServer
         Send(s, o);
     }
 
-    // ───────── 다른 사람 (job 3) ─────────
+    // ───────── 다른 사람 ─────────
 
     [Req("inspect")]
     void Inspect(Session s, JsonObject m)
@@ -384,7 +384,7 @@ public sealed partial class GameServer
         Send(s, Only(t.Nick + " 님을 [" + why + "] 사유로 신고했습니다. 운영자가 살펴봅니다."));
     }
 
-    // ───────── 가방 (job 5) ─────────
+    // ───────── 가방 ─────────
 
     JsonObject BagAt(Session s, int at)
     {
@@ -615,7 +615,7 @@ public sealed partial class GameServer
         Done(s, "hotUsed", new JsonObject { ["ok"] = true, ["mode"] = all ? "all" : "solo", ["mult"] = mult, ["until"] = until });
     }
 
-    // ───────── 상점 (job 6) ─────────
+    // ───────── 상점 ─────────
 
     [Req("buy")]
     void Buy(Session s, JsonObject m)
@@ -738,7 +738,7 @@ public sealed partial class GameServer
             ["tries"] = n, ["made"] = n, ["failed"] = 0, ["p"] = 1f, ["cap"] = cap, ["today"] = done + n });
     }
 
-    // ───────── 감정 · 재설정 (job 9) ─────────
+    // ───────── 감정 · 재설정 ─────────
 
     static JsonArray MiddleRoll(JsonObject d)
     {

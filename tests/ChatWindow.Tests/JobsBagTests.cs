@@ -6,7 +6,7 @@ using static ChatWindow.Tests.World;
 
 namespace ChatWindow.Tests
 {
-    // Jobs 3, 4, 5, 6 and 9 through the host's own setup against the game-server stand-in, in simple mode.
+    // Other players, mining, the bag, the shop, appraising and rerolling through the host's own setup against the game-server stand-in, in simple mode.
     [Collection("items")]
     public class JobsBagTests
     {

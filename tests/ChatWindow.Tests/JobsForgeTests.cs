@@ -6,7 +6,7 @@ using static ChatWindow.Tests.World;
 
 namespace ChatWindow.Tests
 {
-    // Jobs 7, 8, 10 and 11 through the host's own setup against the game-server stand-in.
+    // Chests, the forge, the exchange and pets through the host's own setup against the game-server stand-in.
     [Collection("items")]
     public class JobsForgeTests
     {

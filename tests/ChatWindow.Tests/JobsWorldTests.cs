@@ -8,7 +8,7 @@ using static ChatWindow.Tests.World;
 
 namespace ChatWindow.Tests
 {
-    // Jobs 12–20 through the host's own setup against the game-server stand-in.
+    // Carts, lotto, dungeon and raid, guild, profile, menu, tutorial, updates and admin commands through the host's own setup against the game-server stand-in.
     [Collection("items")]
     public class JobsWorldTests
     {

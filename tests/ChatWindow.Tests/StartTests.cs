@@ -4,7 +4,7 @@ using static ChatWindow.Tests.World;
 
 namespace ChatWindow.Tests
 {
-    // Jobs 1 and 2 through the host's own setup against the game-server stand-in.
+    // Start, join, log in and chat through the host's own setup against the game-server stand-in.
     [Collection("items")]
     public class StartTests
     {

@@ -63,7 +63,7 @@ namespace ChatWindow.Tests
             return h;
         }
 
-        /// <summary>A returning player: the account was made earlier, this computer has shown its tutorial (job 18 has
+        /// <summary>A returning player: the account was made earlier, this computer has shown its tutorial (the tutorial has
         /// its own test; it closes the sheets), simple mode is on unless not asked for, and the program starts again on
         /// the stored login. Unless named, the nickname dialog that comes a few seconds in is put off: the login name stays.</summary>
         public ChatHost Returning(string name, bool named = false, bool simple = true)
