@@ -16,7 +16,7 @@ namespace TalleNo.App
         {
             internal void Tick()
             {
-                if ((object)over.panel == null)
+                if (over.panel == null)
                 {
                     Close();
                     return;

@@ -380,7 +380,7 @@ namespace TalleNo.App
             // Oldest rows are dropped past MaxLogRows. removed keeps only the last one dropped.
             while (rows.Count > MaxLogRows) { removed = rows[0]; rows.RemoveAt(0); }
             // This is a reference check. Rows pushed to the list not on screen are only stored.
-            if ((object)rows != (object)(_showTalk ? _talkRows : _guildRows)) return;
+            if (rows != (_showTalk ? _talkRows : _guildRows)) return;
             // have is the child count the log should show before this push. Any mismatch, such as
             // an empty-list hint still shown, forces a full redraw.
             int have = rows.Count - 1 + (removed != null ? 1 : 0);
