@@ -21,14 +21,14 @@ namespace TalleNo.App
                     Close();
                     return;
                 }
-                float a = Time.realtimeSinceStartup;
+                float now = Time.realtimeSinceStartup;
                 // Clamp the real frame delta to 0.05 s so a hitch cannot jump the timeline. For
                 // example, a 0.3 s stall still advances it by only 0.05 s.
-                float b = Mathf.Min(0.05f, a - lastReal);
-                lastReal = a;
+                float step = Mathf.Min(0.05f, now - lastReal);
+                lastReal = now;
                 // During hit-stop the timeline is frozen. lastReal was still updated above, so
                 // time does not pile up and jump once stopUntil passes.
-                float c = ((a < stopUntil) ? 0f : b);
+                float dt = ((now < stopUntil) ? 0f : step);
                 // The sent flag makes send fire exactly once, the first frame the timeline reaches
                 // 0.3 s.
                 if (!sent && t >= 0.3f)
@@ -38,9 +38,9 @@ namespace TalleNo.App
                 }
                 // From just before RevealAt(), while _ascGot is still false, wait collects timeline
                 // seconds. Past 6 s the effect gives up through Close.
-                if (!owner._ascGot && t + c >= RevealAt() - 0.05f)
+                if (!owner._ascGot && t + dt >= RevealAt() - 0.05f)
                 {
-                    wait += c;
+                    wait += dt;
                     if (wait > 6f)
                     {
                         Close();
@@ -60,159 +60,159 @@ namespace TalleNo.App
                     if (t < ButtonsAt())
                     {
                         // Jumping to ButtonsAt() clears every particle, flash and shake and drops
-                        // hit-stop. c becomes 0 so this frame adds no further time.
+                        // hit-stop. dt becomes 0 so this frame adds no further time.
                         t = ButtonsAt();
                         parts.Clear();
                         confs.Clear();
                         flashes.Clear();
                         shakes.Clear();
                         stopUntil = 0f;
-                        c = 0f;
+                        dt = 0f;
                         // The "skip" marker makes the staggered children below show at full
                         // opacity.
                         fired.Add("skip");
                     }
                 }
-                // d keeps the previous time, so Step receives the interval from d to t and the
-                // delta c.
-                float d = t;
-                t += c;
-                Step(d, t, c);
-                rot += c * (0.4f + 2.2f * ChatWindowUI.AscendCharge(t));
-                Rect e = over.layout;
-                float f = e.width;
-                float g = e.height;
+                // prev keeps the previous time, so Step receives the interval from prev to t and the
+                // delta dt.
+                float prev = t;
+                t += dt;
+                Step(prev, t, dt);
+                rot += dt * (0.4f + 2.2f * ChatWindowUI.AscendCharge(t));
+                Rect area = over.layout;
+                float W = area.width;
+                float H = area.height;
                 // Width is zero before the first layout pass. Time has already advanced, but
                 // nothing is positioned this frame.
-                if (f <= 0f)
+                if (W <= 0f)
                 {
                     return;
                 }
-                float h = 0f;
-                float i = 0f;
-                float j;
-                float k;
-                float l;
-                float m;
-                bool n;
-                bool o;
-                bool p;
-                float q;
-                float r;
-                Color s;
-                int u;
-                float x;
-                // Each shake is (strength, start, duration). x is its 0–1 progress, and the offset
+                float shakeX = 0f;
+                float shakeY = 0f;
+                float gather;
+                float charge;
+                float itemY;
+                float fadeIn;
+                bool failRevealed;
+                bool shattered;
+                bool showPrism;
+                float pedAlpha;
+                float flashAlpha;
+                Color flashColor;
+                int gathered;
+                float shakeFrac;
+                // Each shake is (strength, start, duration). shakeFrac is its 0–1 progress, and the offset
                 // fades linearly to zero at the end. Each axis takes its own RandSigned() sample.
-                foreach ((float, float, float) w in shakes)
+                foreach ((float, float, float) shake in shakes)
                 {
-                    x = (t - w.Item2) / w.Item3;
-                    if (x >= 0f && x < 1f)
+                    shakeFrac = (t - shake.Item2) / shake.Item3;
+                    if (shakeFrac >= 0f && shakeFrac < 1f)
                     {
-                        h += RandSigned() * 2f * w.Item1 * (1f - x);
-                        i += RandSigned() * 2f * w.Item1 * (1f - x);
+                        shakeX += RandSigned() * 2f * shake.Item1 * (1f - shakeFrac);
+                        shakeY += RandSigned() * 2f * shake.Item1 * (1f - shakeFrac);
                     }
                 }
                 // The 190 and 320 offsets centre a 380 by 640 stage. For example, a 1000-wide
                 // overlay puts it at 310 + shake.
-                cam.style.translate = new Translate(f / 2f - 190f + h, g / 2f - 320f + i);
-                j = GatherProgress(t);
-                k = ChatWindowUI.AscendCharge(t);
-                l = ItemY(t);
-                m = ChatWindowUI.FK(t, 0f, 0.4f);
-                // n means the result failed and RevealAt() is reached. o means the failure is past
-                // ShatterAt(). p keeps the prism visible until a success reaches BurstAt() or a failure
+                cam.style.translate = new Translate(W / 2f - 190f + shakeX, H / 2f - 320f + shakeY);
+                gather = GatherProgress(t);
+                charge = ChatWindowUI.AscendCharge(t);
+                itemY = ItemY(t);
+                fadeIn = ChatWindowUI.FK(t, 0f, 0.4f);
+                // failRevealed means the result failed and RevealAt() is reached. shattered means the failure is past
+                // ShatterAt(). showPrism keeps the prism visible until a success reaches BurstAt() or a failure
                 // reaches ShatterAt().
-                n = built && !ok && t >= RevealAt();
-                o = built && !ok && t >= ShatterAt();
-                p = !(built && ok && t >= BurstAt()) && !o;
-                dim.style.opacity = 0.2f + 0.3f * k + ((built && t >= BurstAt()) ? (0.15f * ChatWindowUI.FK(t, BurstAt(), 0.5f)) : 0f) + 0.5f * (1f - m);
+                failRevealed = built && !ok && t >= RevealAt();
+                shattered = built && !ok && t >= ShatterAt();
+                showPrism = !(built && ok && t >= BurstAt()) && !shattered;
+                dim.style.opacity = 0.2f + 0.3f * charge + ((built && t >= BurstAt()) ? (0.15f * ChatWindowUI.FK(t, BurstAt(), 0.5f)) : 0f) + 0.5f * (1f - fadeIn);
                 // Pedestals fade out over 0.35 s from BurstAt(). They stay fully visible until built.
-                q = (built ? (1f - ChatWindowUI.FK(t, BurstAt(), 0.35f)) : 1f);
-                StyleEnum<DisplayStyle> bc;
-                for (int y = 0; y < NM; y++)
+                pedAlpha = (built ? (1f - ChatWindowUI.FK(t, BurstAt(), 0.35f)) : 1f);
+                StyleEnum<DisplayStyle> oreDisplay;
+                for (int i = 0; i < NM; i++)
                 {
-                    float z = beats[y];
-                    // ac ramps up in the 0.4 s before this beat, and ar runs 0.22 s from the beat.
-                    // The material shrinks from 50 to 25 and fades as ar goes 0 to 1.
-                    float ac = ChatWindowUI.FK(t, z - 0.4f, 0.4f);
-                    float ar = ChatWindowUI.FK(t, z, 0.22f);
-                    float @as = PedY(y, t);
-                    float at = 0.35f + 0.65f * (1f - ChatWindowUI.FK(t, z + 0.1f, 0.5f));
+                    float beat = beats[i];
+                    // windUp ramps up in the 0.4 s before this beat, and absorb runs 0.22 s from the beat.
+                    // The material shrinks from 50 to 25 and fades as absorb goes 0 to 1.
+                    float windUp = ChatWindowUI.FK(t, beat - 0.4f, 0.4f);
+                    float absorb = ChatWindowUI.FK(t, beat, 0.22f);
+                    float pedY = PedY(i, t);
+                    float pedGlowAlpha = 0.35f + 0.65f * (1f - ChatWindowUI.FK(t, beat + 0.1f, 0.5f));
                     
-                    pedEl[y].style.opacity = pedSh[y].style.opacity = q;
-                    pedGlow[y].style.unityBackgroundImageTintColor = ChatWindowUI.WithA(PINK, 0.45f * at * m * q);
-                    // Material, glow and white overlay are hidden once ar reaches 1.
-                    matEl[y].style.display = matGlow[y].style.display = matWhite[y].style.display = (ar < 1f) ? DisplayStyle.Flex : DisplayStyle.None;
-                    if (ar < 1f)
+                    pedEl[i].style.opacity = pedSh[i].style.opacity = pedAlpha;
+                    pedGlow[i].style.unityBackgroundImageTintColor = ChatWindowUI.WithA(PINK, 0.45f * pedGlowAlpha * fadeIn * pedAlpha);
+                    // Material, glow and white overlay are hidden once absorb reaches 1.
+                    matEl[i].style.display = matGlow[i].style.display = matWhite[i].style.display = (absorb < 1f) ? DisplayStyle.Flex : DisplayStyle.None;
+                    if (absorb < 1f)
                     {
-                        float aw = 50f * (1f - ar * 0.5f);
-                        ChatWindowUI.FxPlace(matEl[y], peds[y].x - aw / 2f, @as - aw / 2f, aw, aw);
-                        matEl[y].style.opacity = (1f - ar) * m;
-                        ChatWindowUI.FxPlace(matWhite[y], peds[y].x - aw / 2f, @as - aw / 2f, aw, aw);
-                        matWhite[y].style.opacity = 0.28f * ac * (1f - ar) + 0.5f * ar;
-                        float ax = 88f;
-                        ChatWindowUI.FxPlace(matGlow[y], peds[y].x - ax / 2f, @as - ax / 2f, ax, ax);
-                        matGlow[y].style.unityBackgroundImageTintColor = ChatWindowUI.WithA(matC, (0.45f + 0.35f * ac) * (1f - ar) * m);
+                        float matSize = 50f * (1f - absorb * 0.5f);
+                        ChatWindowUI.FxPlace(matEl[i], peds[i].x - matSize / 2f, pedY - matSize / 2f, matSize, matSize);
+                        matEl[i].style.opacity = (1f - absorb) * fadeIn;
+                        ChatWindowUI.FxPlace(matWhite[i], peds[i].x - matSize / 2f, pedY - matSize / 2f, matSize, matSize);
+                        matWhite[i].style.opacity = 0.28f * windUp * (1f - absorb) + 0.5f * absorb;
+                        float glowSize = 88f;
+                        ChatWindowUI.FxPlace(matGlow[i], peds[i].x - glowSize / 2f, pedY - glowSize / 2f, glowSize, glowSize);
+                        matGlow[i].style.unityBackgroundImageTintColor = ChatWindowUI.WithA(matC, (0.45f + 0.35f * windUp) * (1f - absorb) * fadeIn);
                     }
                 }
-                float bg = o ? (1f - ChatWindowUI.FK(t, ShatterAt(), 0.3f)) : 1f;
-                // The halo gets zero size when neither p nor o holds.
-                float bi = (70f + 80f * j + 40f * k) * 2f * ((p || o) ? 1f : 0f);
-                ChatWindowUI.FxPlace(this.halo, 190f - bi / 2f, l - bi / 2f, bi, bi);
-                Color bs = n ? Color.Lerp(Color.Lerp(PINKL, Color.white, k * 0.6f), new Color(1f, 0.47f, 0.5f), ChatWindowUI.FK(t, RevealAt(), 0.3f)) : Color.Lerp(this.matC, Color.white, k * 0.6f);
-                this.halo.style.unityBackgroundImageTintColor = ChatWindowUI.WithA(bs, Mathf.Min(1f, (0.3f + 0.5f * j + 0.35f * k) * bg));
-                this.prBox.style.display = (p ? DisplayStyle.Flex : DisplayStyle.None);
-                if (p)
+                float haloFade = shattered ? (1f - ChatWindowUI.FK(t, ShatterAt(), 0.3f)) : 1f;
+                // The halo gets zero size when neither showPrism nor shattered holds.
+                float haloSize = (70f + 80f * gather + 40f * charge) * 2f * ((showPrism || shattered) ? 1f : 0f);
+                ChatWindowUI.FxPlace(this.halo, 190f - haloSize / 2f, itemY - haloSize / 2f, haloSize, haloSize);
+                Color haloColor = failRevealed ? Color.Lerp(Color.Lerp(PINKL, Color.white, charge * 0.6f), new Color(1f, 0.47f, 0.5f), ChatWindowUI.FK(t, RevealAt(), 0.3f)) : Color.Lerp(this.matC, Color.white, charge * 0.6f);
+                this.halo.style.unityBackgroundImageTintColor = ChatWindowUI.WithA(haloColor, Mathf.Min(1f, (0.3f + 0.5f * gather + 0.35f * charge) * haloFade));
+                this.prBox.style.display = (showPrism ? DisplayStyle.Flex : DisplayStyle.None);
+                if (showPrism)
                 {
-                    // High-frequency jitter grows with k. After a failure it gains up to 3 more
+                    // High-frequency jitter grows with charge. After a failure it gains up to 3 more
                     // over 0.6 s.
-                    float bt = (k * 2.2f + (n ? (ChatWindowUI.FK(t, RevealAt(), 0.6f) * 3f) : 0f)) * Mathf.Sin(t * 70f);
-                    float bw = Mathf.Sin(t * 0.9f) * 3.4f + bt * 0.23f;
-                    float bx = (built && ok) ? ChatWindowUI.FK(t, RevealAt(), BurstAt() - RevealAt()) : 0f;
-                    this.prBox.style.translate = new Translate(bt * 0.6f, l - 214f);
-                    this.prBox.style.rotate = new Rotate(bw);
-                    this.prBox.style.opacity = m;
-                    this.prDark.style.unityBackgroundImageTintColor = new Color(0.05f, 0.063f, 0.14f, 0.72f * (1f - j));
-                    float by = 0.6f + 0.4f * Mathf.Sin(t * (10f + 20f * k));
-                    if (n)
+                    float jitter = (charge * 2.2f + (failRevealed ? (ChatWindowUI.FK(t, RevealAt(), 0.6f) * 3f) : 0f)) * Mathf.Sin(t * 70f);
+                    float tilt = Mathf.Sin(t * 0.9f) * 3.4f + jitter * 0.23f;
+                    float burstRamp = (built && ok) ? ChatWindowUI.FK(t, RevealAt(), BurstAt() - RevealAt()) : 0f;
+                    this.prBox.style.translate = new Translate(jitter * 0.6f, itemY - 214f);
+                    this.prBox.style.rotate = new Rotate(tilt);
+                    this.prBox.style.opacity = fadeIn;
+                    this.prDark.style.unityBackgroundImageTintColor = new Color(0.05f, 0.063f, 0.14f, 0.72f * (1f - gather));
+                    float pulse = 0.6f + 0.4f * Mathf.Sin(t * (10f + 20f * charge));
+                    if (failRevealed)
                     {
-                        bool cb = Mathf.Sin(t * 38f) > 0f;
-                        this.prHot.style.unityBackgroundImageTintColor = new Color(1f, 0.36f, 0.42f, (cb ? 0.55f : 0.18f) * (0.4f + 0.6f * ChatWindowUI.FK(t, RevealAt(), 0.6f)));
+                        bool blinkOn = Mathf.Sin(t * 38f) > 0f;
+                        this.prHot.style.unityBackgroundImageTintColor = new Color(1f, 0.36f, 0.42f, (blinkOn ? 0.55f : 0.18f) * (0.4f + 0.6f * ChatWindowUI.FK(t, RevealAt(), 0.6f)));
                     }
                     else
                     {
-                        this.prHot.style.unityBackgroundImageTintColor = new Color(1f, 1f, 1f, Mathf.Min(0.85f, 0.3f * k * by + 0.32f * bx));
+                        this.prHot.style.unityBackgroundImageTintColor = new Color(1f, 1f, 1f, Mathf.Min(0.85f, 0.3f * charge * pulse + 0.32f * burstRamp));
                     }
                 }
                 if (this.shards != null)
                 {
                     // Shard time counts from ShatterAt(). Shards fade between 0.5 and 1 s and hide at 0,
-                    // and they fall with 380·ch² px.
-                    float ch = t - ShatterAt();
-                    float ci = 1f - ChatWindowUI.FK(ch, 0.5f, 0.5f);
-                    foreach (ChatWindowUI.FxShard cr in this.shards)
+                    // and they fall with 380·since² px.
+                    float since = t - ShatterAt();
+                    float shardAlpha = 1f - ChatWindowUI.FK(since, 0.5f, 0.5f);
+                    foreach (ChatWindowUI.FxShard shard in this.shards)
                     {
-                        cr.el.style.display = ((ci > 0f) ? DisplayStyle.Flex : DisplayStyle.None);
-                        if (!(ci <= 0f))
+                        shard.el.style.display = ((shardAlpha > 0f) ? DisplayStyle.Flex : DisplayStyle.None);
+                        if (!(shardAlpha <= 0f))
                         {
-                            float cs = 40f + 200f * ChatWindowUI.FOut(ChatWindowUI.FK(ch, 0f, 0.9f));
-                            cr.el.style.opacity = ci;
-                            cr.el.style.translate = new Translate(cr.vx * cs, cr.vy * cs + 380f * ch * ch);
+                            float spread = 40f + 200f * ChatWindowUI.FOut(ChatWindowUI.FK(since, 0f, 0.9f));
+                            shard.el.style.opacity = shardAlpha;
+                            shard.el.style.translate = new Translate(shard.vx * spread, shard.vy * spread + 380f * since * since);
                             // 57.29578 turns radians into degrees for Rotate.
-                            cr.el.style.rotate = new Rotate(cr.w * 3f * ch * 57.29578f);
+                            shard.el.style.rotate = new Rotate(shard.w * 3f * since * 57.29578f);
                         }
                     }
                 }
                 // The cone glow shows on success only, from RevealAt() until 0.1 s past BurstAt().
                 if (built && ok && t >= RevealAt() && t < BurstAt() + 0.1f)
                 {
-                    float cv = ChatWindowUI.FK(t, RevealAt(), 0.18f);
-                    float cx = ChatWindowUI.FK(t, RevealAt(), BurstAt() - RevealAt());
-                    float cy = (50f + 70f * cx) * 2f;
-                    ChatWindowUI.FxPlace(this.coneGlow, 190f - cy / 2f, 310f - cy / 2f, cy, cy);
+                    float coneAlpha = ChatWindowUI.FK(t, RevealAt(), 0.18f);
+                    float coneGrow = ChatWindowUI.FK(t, RevealAt(), BurstAt() - RevealAt());
+                    float coneSize = (50f + 70f * coneGrow) * 2f;
+                    ChatWindowUI.FxPlace(this.coneGlow, 190f - coneSize / 2f, 310f - coneSize / 2f, coneSize, coneSize);
                     this.coneGlow.style.opacity = 1f;
-                    this.coneGlow.style.unityBackgroundImageTintColor = ChatWindowUI.WithA(CYANL, 0.6f * cv);
+                    this.coneGlow.style.unityBackgroundImageTintColor = ChatWindowUI.WithA(CYANL, 0.6f * coneAlpha);
                 }
                 else
                 {
@@ -220,85 +220,85 @@ namespace TalleNo.App
                 }
                 if (built && t >= BurstAt())
                 {
-                    float dc = t - BurstAt();
-                    Vector2 dg = new Vector2(190f, 300f);
+                    float since = t - BurstAt();
+                    Vector2 center = new Vector2(190f, 300f);
                     if (ok)
                     {
-                        float @do = ChatWindowUI.FK(dc, 0f, 0.4f) * (0.75f + 0.25f * Mathf.Sin(t * 4f));
-                        ChatWindowUI.FxPlace(this.pillar, dg.x - 80f, -300f, 160f, dg.y + 340f);
-                        this.pillar.style.opacity = @do * 0.7f;
+                        float pillarAlpha = ChatWindowUI.FK(since, 0f, 0.4f) * (0.75f + 0.25f * Mathf.Sin(t * 4f));
+                        ChatWindowUI.FxPlace(this.pillar, center.x - 80f, -300f, 160f, center.y + 340f);
+                        this.pillar.style.opacity = pillarAlpha * 0.7f;
                         this.pillar.style.unityBackgroundImageTintColor = ChatWindowUI.WithA(CYANL, 0.7f);
-                        ChatWindowUI.FxPlace(this.revGlow, dg.x - 190f, dg.y - 190f, 380f, 380f);
-                        this.revGlow.style.opacity = ChatWindowUI.FK(dc, 0f, 0.4f);
+                        ChatWindowUI.FxPlace(this.revGlow, center.x - 190f, center.y - 190f, 380f, 380f);
+                        this.revGlow.style.opacity = ChatWindowUI.FK(since, 0f, 0.4f);
                         this.revGlow.style.unityBackgroundImageTintColor = ChatWindowUI.WithA(Color.Lerp(CYANL, Color.white, 0.2f), 0.6f);
-                        float dp = ChatWindowUI.FK(dc, 0.04f, 0.6f);
-                        // Scale pops from 0.2 to 1.2 over the first 55% of dp, then settles back
-                        // to 1. For example, eb peaks at 132 × 1.2 = 158.4.
-                        float dt = ((dp < 0.55f) ? Mathf.Lerp(0.2f, 1.2f, ChatWindowUI.FOut(dp / 0.55f)) : Mathf.Lerp(1.2f, 1f, ChatWindowUI.FSmooth((dp - 0.55f) / 0.45f)));
+                        float rise = ChatWindowUI.FK(since, 0.04f, 0.6f);
+                        // Scale pops from 0.2 to 1.2 over the first 55% of rise, then settles back
+                        // to 1. For example, itemSize peaks at 132 × 1.2 = 158.4.
+                        float pop = ((rise < 0.55f) ? Mathf.Lerp(0.2f, 1.2f, ChatWindowUI.FOut(rise / 0.55f)) : Mathf.Lerp(1.2f, 1f, ChatWindowUI.FSmooth((rise - 0.55f) / 0.45f)));
                         // Bobbing starts only 0.8 s into the reveal, after the pop has settled.
-                        float dv = ((dc > 0.8f) ? (Mathf.Sin(t * 2.4f) * 4f) : 0f);
-                        float eb = 132f * dt;
-                        ChatWindowUI.FxPlace(this.revAura, dg.x - eb * 0.85f, dg.y + dv - eb * 0.85f, eb * 1.7f, eb * 1.7f);
-                        this.revAura.style.opacity = dp;
+                        float bob = ((since > 0.8f) ? (Mathf.Sin(t * 2.4f) * 4f) : 0f);
+                        float itemSize = 132f * pop;
+                        ChatWindowUI.FxPlace(this.revAura, center.x - itemSize * 0.85f, center.y + bob - itemSize * 0.85f, itemSize * 1.7f, itemSize * 1.7f);
+                        this.revAura.style.opacity = rise;
                         this.revAura.style.unityBackgroundImageTintColor = ChatWindowUI.WithA(CYANL, 0.75f);
                         this.revItem.style.display = DisplayStyle.Flex;
-                        ChatWindowUI.FxPlace(this.revItem, dg.x - eb / 2f, dg.y + dv - eb / 2f, eb, eb);
+                        ChatWindowUI.FxPlace(this.revItem, center.x - itemSize / 2f, center.y + bob - itemSize / 2f, itemSize, itemSize);
                         this.revItem.style.rotate = new Rotate(Mathf.Sin(t * 1.3f) * 2.3f);
                     }
                     else if (!leg)
                     {
-                        float ed = ChatWindowUI.FK(dc, 0f, 0.8f);
+                        float fall = ChatWindowUI.FK(since, 0f, 0.8f);
                         // The ore falls from 120 px above its rest point with a bounce over 0.8 s.
                         // Its shadow widens from 22 to 44 meanwhile.
-                        float ej = Mathf.Lerp(dg.y - 120f, dg.y, ChatWindowUI.FBounce(ed));
-                        IStyle mi = this.oreEl.style;
-                        this.oreSh.style.display = bc = DisplayStyle.Flex;
-                        mi.display = bc;
-                        ChatWindowUI.FxPlace(this.oreEl, dg.x - 32f, ej - 32f, 64f, 64f);
-                        float el = 44f * (0.5f + 0.5f * ed);
-                        ChatWindowUI.FxPlace(oreSh, dg.x - el / 2f, dg.y + 29f, el, 10f);
-                        this.oreSh.style.opacity = ed;
-                        ChatWindowUI.FxPlace(revGlow, dg.x - 70f, dg.y - 70f, 140f, 140f);
-                        this.revGlow.style.opacity = ChatWindowUI.FK(dc, 0.5f, 0.6f) * (0.8f + 0.2f * Mathf.Sin(t * 3f));
+                        float oreY = Mathf.Lerp(center.y - 120f, center.y, ChatWindowUI.FBounce(fall));
+                        IStyle oreStyle = this.oreEl.style;
+                        this.oreSh.style.display = oreDisplay = DisplayStyle.Flex;
+                        oreStyle.display = oreDisplay;
+                        ChatWindowUI.FxPlace(this.oreEl, center.x - 32f, oreY - 32f, 64f, 64f);
+                        float shadowW = 44f * (0.5f + 0.5f * fall);
+                        ChatWindowUI.FxPlace(oreSh, center.x - shadowW / 2f, center.y + 29f, shadowW, 10f);
+                        this.oreSh.style.opacity = fall;
+                        ChatWindowUI.FxPlace(revGlow, center.x - 70f, center.y - 70f, 140f, 140f);
+                        this.revGlow.style.opacity = ChatWindowUI.FK(since, 0.5f, 0.6f) * (0.8f + 0.2f * Mathf.Sin(t * 3f));
                         this.revGlow.style.unityBackgroundImageTintColor = new Color(0.78f, 0.75f, 1f, 0.4f);
                     }
                 }
-                r = 0f;
-                s = Color.white;
+                flashAlpha = 0f;
+                flashColor = Color.white;
                 foreach ((Color, float, float, float) fl in flashes)
                 {
                     // Each flash is (colour, peak, start, duration). It rises over the first 10%
                     // and then decays linearly. The strongest active flash decides both colour and
                     // opacity.
-                    float fr = (t - fl.Item3) / fl.Item4;
-                    if (!(fr < 0f) && !(fr > 1f))
+                    float frac = (t - fl.Item3) / fl.Item4;
+                    if (!(frac < 0f) && !(frac > 1f))
                     {
-                        float fu = fl.Item2 * ((fr < 0.1f) ? (fr / 0.1f) : (1f - (fr - 0.1f) / 0.9f));
-                        if (fu > r)
+                        float alpha = fl.Item2 * ((frac < 0.1f) ? (frac / 0.1f) : (1f - (frac - 0.1f) / 0.9f));
+                        if (alpha > flashAlpha)
                         {
-                            r = fu;
-                            s = fl.Item1;
+                            flashAlpha = alpha;
+                            flashColor = fl.Item1;
                         }
                     }
                 }
-                flash.style.backgroundColor = s;
-                flash.style.opacity = r;
-                u = 0;
-                // u counts beats that are at least 0.25 s behind, which gives the "u / NM"
+                flash.style.backgroundColor = flashColor;
+                flash.style.opacity = flashAlpha;
+                gathered = 0;
+                // gathered counts beats that are at least 0.25 s behind, which gives the "gathered / NM"
                 // progress in the caption.
-                for (int fv = 0; fv < NM; fv++)
+                for (int i = 0; i < NM; i++)
                 {
-                    if (t >= beats[fv] + 0.25f)
+                    if (t >= beats[i] + 0.25f)
                     {
-                        u++;
+                        gathered++;
                     }
                 }
                 // The caption is empty for the first 0.5 s and shows progress until 0.3 s after
                 // the last beat. It then reads the bending text until built and BurstAt(), and is
                 // blank after that.
-                SetCaption((t < 0.5f) ? "" : ((t < beats[NM - 1] + 0.3f) ? ((tae ? "아티팩트의 빛을 월장석에 모은다  " : (craft ? "프리즘 원석의 빛을 모은다  " : (leg ? "전설의 빛을 프리즘에 모은다  " : "신화의 빛을 프리즘에 모은다  "))) + u.ToString() + " / " + NM.ToString()) : ((!built || t < BurstAt()) ? ((!owner._ascGot && wait > 0.3f) ? "빛이 꺾인다… 거의 다 됐어요" : "빛이 꺾인다…") : "")));
-                ((VisualElement)cap).style.top = (StyleLength)(g - 64f);
-                ((VisualElement)cap).style.left = (StyleLength)((f - 240f) / 2f);
+                SetCaption((t < 0.5f) ? "" : ((t < beats[NM - 1] + 0.3f) ? ((tae ? "아티팩트의 빛을 월장석에 모은다  " : (craft ? "프리즘 원석의 빛을 모은다  " : (leg ? "전설의 빛을 프리즘에 모은다  " : "신화의 빛을 프리즘에 모은다  "))) + gathered.ToString() + " / " + NM.ToString()) : ((!built || t < BurstAt()) ? ((!owner._ascGot && wait > 0.3f) ? "빛이 꺾인다… 거의 다 됐어요" : "빛이 꺾인다…") : "")));
+                ((VisualElement)cap).style.top = (StyleLength)(H - 64f);
+                ((VisualElement)cap).style.left = (StyleLength)((W - 240f) / 2f);
                 ((VisualElement)cap).style.right = StyleKeyword.Auto;
                 // The fired set makes ShowResult and AddButtons run once each, even if t later passes their
                 // times again.
@@ -315,34 +315,34 @@ namespace TalleNo.App
                 foreach (VisualElement child in ui.Children())
                 {
                     object obj = child.userData;
-                    float gd;
-                    float gg;
+                    float delay;
+                    float appear;
                     // Only children whose userData is a float are animated, with that float as
                     // their start time. Children with ap-btns take 0.26 s, the rest 0.4 s.
-                    if (obj is float gh)
+                    if (obj is float dataDelay)
                     {
-                        gd = gh;
-                        gg = ChatWindowUI.FK(t, gd, child.ClassListContains("ap-btns") ? 0.26f : 0.4f);
+                        delay = dataDelay;
+                        appear = ChatWindowUI.FK(t, delay, child.ClassListContains("ap-btns") ? 0.26f : 0.4f);
                         if (child.ClassListContains("asc-banner"))
                         {
-                            float gr = ChatWindowUI.FK(t, gd + 0.1f, 0.4f);
-                            child.style.opacity = Mathf.Clamp01(gr / 0.7f);
-                            // The banner slams in from 2.2× scale to 0.95× over 70% of gr, then
+                            float bannerIn = ChatWindowUI.FK(t, delay + 0.1f, 0.4f);
+                            child.style.opacity = Mathf.Clamp01(bannerIn / 0.7f);
+                            // The banner slams in from 2.2× scale to 0.95× over 70% of bannerIn, then
                             // settles at 1×.
-                            float gs = ((gr < 0.7f) ? Mathf.Lerp(2.2f, 0.95f, gr / 0.7f) : Mathf.Lerp(0.95f, 1f, (gr - 0.7f) / 0.3f));
-                            child.style.scale = new Scale(new Vector2(gs, gs));
-                            child.style.rotate = new Rotate(-3f * ChatWindowUI.FK(gr, 0f, 0.7f));
+                            float scale = ((bannerIn < 0.7f) ? Mathf.Lerp(2.2f, 0.95f, bannerIn / 0.7f) : Mathf.Lerp(0.95f, 1f, (bannerIn - 0.7f) / 0.3f));
+                            child.style.scale = new Scale(new Vector2(scale, scale));
+                            child.style.rotate = new Rotate(-3f * ChatWindowUI.FK(bannerIn, 0f, 0.7f));
                         }
                         else
                         {
                             if (fired.Contains("skip"))
                             {
-                                gg = 1f;
+                                appear = 1f;
                             }
-                            child.style.opacity = gg;
+                            child.style.opacity = appear;
                             // Non-banner children slide up from 10 px below as
                             // they fade in.
-                            child.style.translate = new Translate(0f, 10f * (1f - ChatWindowUI.FOut(gg)));
+                            child.style.translate = new Translate(0f, 10f * (1f - ChatWindowUI.FOut(appear)));
                         }
                     }
                 }
