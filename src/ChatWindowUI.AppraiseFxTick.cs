@@ -15,7 +15,7 @@ namespace TalleNo.App
                 float rt = Time.realtimeSinceStartup;
                 // Real time is used, so the timeline ignores the game's time scale. The step is
                 // capped at 0.05 s, so a stalled frame cannot jump the animation ahead.
-                float premiere = Mathf.Min(0.05f, rt - lastReal);
+                float dt = Mathf.Min(0.05f, rt - lastReal);
                 lastReal = rt;
                 // A skip request waits until the server's answer has arrived. It then sets the
                 // burst and landing flags, so none of the one-shot effects fire late, and jumps
@@ -29,7 +29,7 @@ namespace TalleNo.App
                     glints.Clear(); parts.Clear();
                     if (t < ButtonsAt()) t = ButtonsAt();
                 }
-                float nt = t + premiere * speed;
+                float nt = t + dt * speed;
                 // While no answer has arrived, the timeline still runs past the reveal point. wait
                 // counts the time since the 2.47 mark, plus a small epsilon so it is above zero
                 // there. The overlay closes on failure or once wait exceeds 6 s.
