@@ -363,7 +363,10 @@ namespace TalleNo.App
                 _sheetBody.Add(modes);
             }
 
-            int use = Mathf.Min(_armScrolls, Mathf.Min(_s.scrollMax, _s.scrolls));
+            int uMax = Mathf.Min(_s.scrollMax, _s.scrolls);
+            // The armed count is kept within both the per-attempt cap and the scrolls owned.
+            if (_armScrolls > uMax) _armScrolls = uMax;
+            int use = _armScrolls;
 
             float chance = pick ? _s.ChanceWith(use) : g.ChanceWith(use);
             // Gear values replace the pickaxe-wide break settings only when the gear actually sets
@@ -407,9 +410,6 @@ namespace TalleNo.App
             if (maxed) { var mx = new Label("이 부위는 +" + _s.gearEnhanceMax + " 까지입니다."); mx.AddToClassList("hint"); _sheetBody.Add(mx); }
 
             // 강화 스크롤
-            int uMax = Mathf.Min(_s.scrollMax, _s.scrolls);
-            // The armed count is kept within both the per-attempt cap and the scrolls owned.
-            if (_armScrolls > uMax) _armScrolls = uMax;
             _sheetBody.Add(ScrollStepper(uMax));
 
             // The guard preference is read from PlayerPrefs only once per session.
