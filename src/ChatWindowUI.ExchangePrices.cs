@@ -248,8 +248,8 @@ namespace TalleNo.App
             AddBlock(_root, pop);
             pop.RegisterCallback<GeometryChangedEvent>(e =>
             {
-                pop.style.left = ((e.newRect.width - pop.resolvedStyle.width) / 2f).ToPx();
-                pop.style.top = ((e.newRect.height - pop.resolvedStyle.height) / 2f).ToPx();
+                pop.style.left = ((_root.layout.width - pop.resolvedStyle.width) / 2f).ToPx();
+                pop.style.top = ((_root.layout.height - pop.resolvedStyle.height) / 2f).ToPx();
                 // The popup is made visible only after its position has been set.
                 pop.style.visibility = Visibility.Visible;
             });

@@ -91,6 +91,9 @@ namespace ChatWindow.Tests
                 h.Click("btn-market");
                 h.Click("아이템 상점");
                 h.Click("보물상자");
+                // The dialog stands in the middle of the window.
+                var dialog = h.Root.Query(className: "confirm").ToList().Last();
+                Assert.Equal((h.Root.layout.width - dialog.layout.width) / 2f, dialog.layout.x);
                 h.Click("구매");
                 Assert.True(h.WaitFor(() => Said(h, "보물상자 1개를 개당 1,000 골드에 샀습니다")));
                 Assert.Equal("0", h.Root.Q<Label>("stat-gold").text);
