@@ -35,20 +35,28 @@ namespace TalleNo.App
             // 직전 순위를 읽고 이번 순위를 적어 둔다
             var prev = new Dictionary<string, int>();
             {
-                // Read the last saved ranks before overwriting them, so Delta compares against the
-                // previous render and not this one. Entries are "name=rank" joined by '|'.
-                // Splitting at the last '=' keeps names that contain '='. cut > 0 skips empty
-                // segments and entries with an empty name.
-                foreach (var seg in PlayerPrefs.GetString(PrefRank + _rankBy, "").Split('|'))
+                // The ranks of the last update seen are kept under the key, its time (rankAt) under
+                // key + "@", and the ranks of the update before it under key + "<". A new update
+                // compares against the last one and moves it back; the same update shown again
+                // compares against the one before, so its arrows stay. Entries are "name=rank"
+                // joined by '|'. Splitting at the last '=' keeps names that contain '='. cut > 0
+                // skips empty segments and entries with an empty name.
+                string key = PrefRank + _rankBy, at = _rank.rankAt ?? "";
+                bool fresh = PlayerPrefs.GetString(key + "@", null) != at;
+                foreach (var seg in PlayerPrefs.GetString(fresh ? key : key + "<", "").Split('|'))
                 {
                     int cut = seg.LastIndexOf('='); int pr;
                     if (cut > 0 && int.TryParse(seg.Substring(cut + 1), out pr)) prev[seg.Substring(0, cut)] = pr;
                 }
-                // This rewrites the whole list on every render with data. Players who dropped off
-                // the list lose their saved rank.
-                var sb = new List<string>();
-                for (int i = 0; i < rows.Length; i++) sb.Add(rows[i].name + "=" + (i + 1));
-                PlayerPrefs.SetString(PrefRank + _rankBy, string.Join("|", sb)); PlayerPrefs.Save();
+                // This rewrites the whole list once an update. Players who dropped off the list
+                // lose their saved rank.
+                if (fresh)
+                {
+                    var sb = new List<string>();
+                    for (int i = 0; i < rows.Length; i++) sb.Add(rows[i].name + "=" + (i + 1));
+                    PlayerPrefs.SetString(key + "<", PlayerPrefs.GetString(key, "")); PlayerPrefs.SetString(key + "@", at);
+                    PlayerPrefs.SetString(key, string.Join("|", sb)); PlayerPrefs.Save();
+                }
             }
             string Delta(string name, int now)
             {

@@ -142,6 +142,25 @@ namespace ChatWindow.Tests
         }
 
         [Fact]
+        public void TheRankingKeepsItsArrowsWhenShownAgain()
+        {
+            using (var w = new World())
+            {
+                var h = Ready(w, "랭킹광부");
+                var others = new[] { w.Other("랭킹둘"), w.Other("랭킹셋"), w.Other("랭킹넷") };
+                // Ranks seen on an earlier update: all four were 9th.
+                UnityEngine.PlayerPrefs.SetString("TalleNo.RankSeen.gear", "랭킹광부=9|랭킹둘=9|랭킹셋=9|랭킹넷=9");
+                h.Click("btn-menu");
+                h.Click("랭킹");
+                Assert.True(h.WaitFor(() => Sheet(h, "▲5", "rank-delta", whole: true), 5000));
+                // The same update drawn again (its tab pressed) compares with the same earlier ranks.
+                h.Click("장비값");
+                Assert.True(Sheet(h, "▲5", "rank-delta", whole: true));
+                foreach (var o in others) o.Stop();
+            }
+        }
+
+        [Fact]
         public void SentInquiryIsAnswered()
         {
             using (var w = new World())
