@@ -346,7 +346,9 @@ namespace TalleNo.App
             float t = 0, stopUntil = 0, lastReal = Time.realtimeSinceStartup; bool done2 = false, skipped = false, revealed = false;
             Button[] btns = null;
 
-            const float EndSec = 31.415f;
+            // The spin ends at 5.6 s: the card pops over the next 0.7 s, up to 6.3 s where its
+            // caption comes, and the reveal windows below run to 8.5 s.
+            const float EndSec = 5.6f;
             // The three options sit 120° apart, in radians. The chosen option's angle is the start
             // of every orbit path below.
             float[] baseA = { 0f, 2.094f, 4.189f };
@@ -438,7 +440,7 @@ namespace TalleNo.App
 
                     float rem = Mathf.Max(0f, EndSec - t);
                     // The step size shrinks as the end nears and never drops below 0.0018. With
-                    // 31.4 s left it is (0.112 + 0.562·31.4)/60 ≈ 0.296; with 0 s left it is
+                    // 4.4 s left it is (0.112 + 0.562·4.4)/60 ≈ 0.043; with 0 s left it is
                     // 0.112/60 ≈ 0.00187.
                     float dI = Mathf.Max(0.0018f, (0.112f + 0.562f * rem) / 60f);
                     // This sums dI over steps 1..ph, equal to dI·ph·(ph+1)/2, so T grows faster
