@@ -186,6 +186,10 @@ namespace TalleNo.App {
                 // FX레이어가 뷰포트의 맨 위를 덮으므로 구역명·성공률 HUD는 그 위에
                 // 다시 올린다.
                 BringZoneHudToFront();
+                // The bonus chips pop in one after the other with the burst (0.4 s); the reward
+                // caption shows from the cell's flight to the bag (2.06 s) and fades out at the end.
+                for (int i = 0; i < chips.Count; i++) { var k = FBack(Mathf.Clamp01((t - 0.4f - i * 0.12f) / 0.35f)); chips[i].style.scale = new StyleScale(new Scale(new Vector2(k, k))); }
+                if (rewCap != null) rewCap.style.opacity = Mathf.Clamp01((t - 2.06f) / 0.2f) * (1f - Mathf.Clamp01((t - (END - 0.3f)) / 0.3f));
                 cv.MarkDirtyRepaint();
             }).Every(16);
         }

@@ -48,9 +48,12 @@ namespace ChatWindow.Tests
         {
             using (var w = new World())
             {
-                var h = w.Returning("캐는광부");
+                var h = w.Returning("캐는광부", simple: false);
                 // The client ticks every 10 seconds; two ores of floor 1 reach floor 2 and level 2.
                 Assert.True(h.WaitFor(() => h.Root.Q<Label>(className: "hdr-floor").text == "2층", 16000));
+                // The level-up's bonus chips pop in and its reward caption shows.
+                Assert.True(h.WaitFor(() => h.Root.Query(className: "lvfx-chip").ToList().Any(c => c.style.scale.value.value.x > 0.9f), 8000));
+                Assert.True(h.WaitFor(() => h.Root.Q(className: "lvfx-cap")?.style.opacity.value > 0.9f, 8000));
                 Assert.Equal("구리 갱도", h.Root.Q<Label>("room-name").text);
                 Assert.Contains("Lv.2", h.Root.Q<Label>("notice-xp").text);
                 Assert.NotEqual("1,000", h.Root.Q<Label>("stat-gold").text);
