@@ -254,8 +254,10 @@ namespace TalleNo.App {
 
         // 새 구역 진입 연출: 로그 영역을 어둡게 덮고 구역 그림 위에 구역 번호·층 범위·이름·설명을 띄운다.
         void ZoneFx(FloorUp f, int z, VisualElement logEl) {
-            // Animation timing is blocked for the 3.6s run plus 0.1s.
-            var t0 = Time.realtimeSinceStartup; _growBusyUntil = t0 + 3.6f + 0.1f;
+            // The run lasts until the name's last letter has come (from 3.34s, 0.5s a letter) and
+            // a second more; animation timing is blocked for it plus 0.1s.
+            var end = 3.34f + f.name.Replace(" ", "").Length * 0.5f + 1f;
+            var t0 = Time.realtimeSinceStartup; _growBusyUntil = t0 + end + 0.1f;
             var lr = RootRect(logEl);
             var parent = GrowLayer();
             var root = new VisualElement(); GIgnore(root);
@@ -335,7 +337,7 @@ namespace TalleNo.App {
             IVisualElementScheduledItem job = null;
             job = root.schedule.Execute(() => {
                 t = Time.realtimeSinceStartup - t0;
-                if (root.panel == null || t >= 3.6f) { job.Pause(); root.RemoveFromHierarchy(); return; }
+                if (root.panel == null || t >= end) { job.Pause(); root.RemoveFromHierarchy(); return; }
 
                 sub.style.opacity = Mathf.Clamp01((t - 2.1f) / 0.45f) - Mathf.Clamp01((t - 3.75f) / 0.45f);
                 for (int n = 0; n < chars.Count; n++) {
